@@ -1,0 +1,54 @@
+using WelvoLia.App.Arayuz;
+using WelvoLia.Core.Veri;
+using Microsoft.EntityFrameworkCore;
+
+namespace WelvoLia.App.Sayfalar;
+
+/// <summary>
+/// Alert list page; rows are Bildirim2 snapshots, so read state is written through the tracked Db
+/// set, then the page reloads.
+/// </summary>
+public sealed class BildirimlerSayfasi : Sayfa
+{
+    private readonly Tablo _t = new();
+    public BildirimlerSayfasi() : base("Bildirimler", "Vadesi gelen ödemeler, kritik stok, geciken makine iadeleri, bakım ve lisans uyarıları.") { }
+
+    protected override void Kur()
+    {
+        _t.Kolon<Bildirim2>("Zaman", x => x.Zaman, KolonTuru.TarihSaat)
+          .Kolon<Bildirim2>("Tür", x => x.Tur, KolonTuru.Rozet, renk: x => x.Tur == "uyari" ? "#33E8B339" : x.Tur == "hata" ? "#33EF5F57" : null)
+          .Kolon<Bildirim2>("Başlık", x => x.Baslik, KolonTuru.Metin, w: 1.6)
+          .Kolon<Bildirim2>("Açıklama", x => x.Metin, w: 3)
+          .Kolon<Bildirim2>("", x => x.Okundu ? "" : "●", KolonTuru.Metin, w: 0.3);
+        _t.Acildi += o =>
+        {
+            // Rows are detached copies; the tracked entity is fetched by Id so SaveChanges
+            // persists the change.
+            var b = (Bildirim2)o;
+            if (!b.Okundu)
+            {
+                Db.Bildirimler.First(x => x.Id == b.Id).Okundu = true;
+                Db.SaveChanges();
+                // Reload so the dot column clears, and refresh the main window's unread count.
+                Yenile(); AnaPencere.Mevcut?.BildirimSay();
+            }
+        };
+        Eylem("Hepsini okundu yap", () =>
+        {
+            // Only unread rows are loaded and tracked; already read alerts are untouched.
+            foreach (var x in Db.Bildirimler.Where(x => !x.Okundu)) x.Okundu = true;
+            Db.SaveChanges(); Yenile(); AnaPencere.Mevcut?.BildirimSay();
+        });
+        Icerik(ListeDuzeni(_t));
+    }
+
+    /// <summary>
+    /// Newest 500 by Id only; older alerts are not listed. Materialised before projecting into
+    /// Bildirim2.
+    /// </summary>
+    public override void Yenile() =>
+        _t.Doldur(Db.Bildirimler.AsNoTracking().OrderByDescending(b => b.Id).Take(500).ToList()
+            .Select(b => new Bildirim2(b.Id, b.Zaman, b.Tur, b.Baslik, b.Metin, b.Okundu)).ToList());
+
+    public sealed record Bildirim2(int Id, DateTime Zaman, string Tur, string Baslik, string Metin, bool Okundu);
+}
