@@ -283,7 +283,7 @@ public sealed class Esitleyici
     /// <summary>Defterden sayaç alır (tablo.sayac); eşitleme kapalıysa veya sunucuya ulaşılamıyorsa null (yerel sayaca düş).</summary>
     public int? SayacAl(string anahtar)
     {
-        if (!Kurulu || !Cevrimici || Mod == EsitlemeModu.Kapali) return null;
+        if (!Kurulu || !Cevrimici || Mod == EsitlemeModu.Yerel) return null;
         try { return _s.Sayac(anahtar); }
         catch (BaglantiHatasi) { Cevrimici = false; return null; }
     }
@@ -397,7 +397,7 @@ public sealed class Esitleyici
     /// <summary>Arka plan: kuyruğu gönder, yabancıları getir. Hata sessizce geçilir; kapalı modda ve elle modda elle çağrı dışında iş yok.</summary>
     public async Task ArkaplanAsync(bool elle = false)
     {
-        if (Mod == EsitlemeModu.Kapali || (Mod == EsitlemeModu.Manuel && !elle)) return;
+        if (Mod == EsitlemeModu.Yerel || (Mod == EsitlemeModu.Manuel && !elle)) return;
         // The run is skipped while the database has an open transaction, because the sync writes
         // would join that transaction or block on it.
         if (_mesgul || !Kurulu || _db.Database.CurrentTransaction != null) return;
@@ -579,7 +579,7 @@ public sealed class Esitleyici
         _onar.Clear();
         // The list is cleared before this check, so flags raised in read-only or disabled mode are
         // dropped and not retried.
-        if (SaltOkunur || Mod == EsitlemeModu.Kapali) return;
+        if (SaltOkunur || Mod == EsitlemeModu.Yerel) return;
         foreach (var (t, id) in liste)
         {
             if (!Tipler.TryGetValue(t, out var et)) continue;
@@ -666,7 +666,7 @@ public sealed class Esitleyici
         // The "1" flag is written only after every chunk has succeeded, so a failed run is done
         // again in full next time.
         if (_db.EsDurumAl("sec01_etiket") == "1") return 0;
-        if (!Kurulu || SaltOkunur || Mod == EsitlemeModu.Kapali) return -1;
+        if (!Kurulu || SaltOkunur || Mod == EsitlemeModu.Yerel) return -1;
         var iz = IzinHaritasi.Varsayilan;
         var bekleyen = KuyrukOku().SelectMany(k => k.Liste).Select(d => (d.T, d.Id)).ToHashSet();
         var paket = new List<EsDegisiklik>();

@@ -364,11 +364,11 @@ public static class HizmetOrnek
             hz.OlayEkle(inek1.Id, HayvanOlayTuru.Dogum, bg.AddDays(-60), "", null, 0, 0,
                 new Hayvan { KupeNo = "TR00ORN004", Disi = true }, 38);
             hz.OlayEkle(inek2.Id, HayvanOlayTuru.Tohumlama, bg.AddDays(-200), "Örnek sperma (SENTETİK)");
-            hz.OlayEkle(inek2.Id, HayvanOlayTuru.GebelikKontrol, bg.AddDays(-160));
+            hz.OlayEkle(inek2.Id, HayvanOlayTuru.GebelikPozitif, bg.AddDays(-160));
             // The two weighings are 59 days apart, from 210 to 282, a gain of 72 kg, so a
             // weight-gain screen has data.
-            hz.OlayEkle(buzagi.Id, HayvanOlayTuru.Kilo, bg.AddDays(-60), "", 210);
-            hz.OlayEkle(buzagi.Id, HayvanOlayTuru.Kilo, bg.AddDays(-1), "", 282);
+            hz.OlayEkle(buzagi.Id, HayvanOlayTuru.Tartim, bg.AddDays(-60), "", 210);
+            hz.OlayEkle(buzagi.Id, HayvanOlayTuru.Tartim, bg.AddDays(-1), "", 282);
             hz.OlayEkle(inek1.Id, HayvanOlayTuru.Tedavi, bg.AddDays(-1), "Örnek ilaç (SENTETİK)", null, 4);
             // Milk per day is 26 + i%3, so over seven days it cycles 27, 28, 26, 27, 28, 26, 27.
             for (int i = 1; i <= 7; i++) // son 7 gün sağım — ekranlar dolsun
@@ -391,21 +391,21 @@ public static class HizmetOrnek
         {
             var lz = new LojistikServisi(db, o);
             // Transfer sektöründe yolcu transferi, diğerlerinde parti yük seferi.
-            var tip = sektor == "transfer" ? SeferTipi.Transfer : SeferTipi.Parti;
+            var tip = sektor == "transfer" ? SeferTipi.Transfer : SeferTipi.Yuk;
             // Only a transfer trip fills flight number and passenger count. A load trip leaves Tip
-            // at its default, taken to be Parti.
+            // at its default, Yuk.
             var sefer = lz.Kaydet(tip == SeferTipi.Transfer
                 ? new Sefer { Tip = SeferTipi.Transfer, PlanZamani = simdi.AddMinutes(30),
                     Plaka = "07ORN200", Sofor = "Örnek Şoför (SENTETİK)", Guzergah = "Havalimanı → Otel", YolcuSayisi = 4, UcusNo = "XX1234" }
                 : new Sefer { PlanZamani = simdi.AddMinutes(30), Plaka = "34ORN100", Sofor = "Örnek Şoför (SENTETİK)", Guzergah = "İstanbul → Ankara" });
-            lz.DurakKaydet(new SeferDurak { SeferId = sefer.Id, CariId = cari1.Id, Adres = tip == SeferTipi.Parti ? "Ankara depo (SENTETİK)" : "Örnek otel (SENTETİK)", Icerik = tip == SeferTipi.Parti ? "8 palet" : "4 yolcu", Adet = tip == SeferTipi.Parti ? 8 : 4, NavlunKurus = tip == SeferTipi.Parti ? 1200000 : 180000 });
-            lz.DurakKaydet(new SeferDurak { SeferId = sefer.Id, CariId = cari2.Id, Adres = tip == SeferTipi.Parti ? "Kırıkkale (SENTETİK)" : "İkinci otel (SENTETİK)", NavlunKurus = tip == SeferTipi.Parti ? 400000 : 90000 });
+            lz.DurakKaydet(new SeferDurak { SeferId = sefer.Id, CariId = cari1.Id, Adres = tip == SeferTipi.Yuk ? "Ankara depo (SENTETİK)" : "Örnek otel (SENTETİK)", Icerik = tip == SeferTipi.Yuk ? "8 palet" : "4 yolcu", Adet = tip == SeferTipi.Yuk ? 8 : 4, NavlunKurus = tip == SeferTipi.Yuk ? 1200000 : 180000 });
+            lz.DurakKaydet(new SeferDurak { SeferId = sefer.Id, CariId = cari2.Id, Adres = tip == SeferTipi.Yuk ? "Kırıkkale (SENTETİK)" : "İkinci otel (SENTETİK)", NavlunKurus = tip == SeferTipi.Yuk ? 400000 : 90000 });
             // Only the first trip sets off. The second, planned for 07:00 tomorrow, stays waiting.
             lz.Yola(sefer.Id, 120000); // ilk sefer yola çıkar
             // Bekleyen (henüz yola çıkmamış) ikinci sefer — rota ekranı boş görünmesin
             var sefer2 = lz.Kaydet(new Sefer { Tip = tip, PlanZamani = simdi.Date.AddDays(1).AddHours(7),
-                Plaka = "34ORN101", Sofor = "İkinci Şoför (SENTETİK)", Guzergah = tip == SeferTipi.Parti ? "İstanbul → İzmir" : "Otel → Havalimanı", YolcuSayisi = tip == SeferTipi.Transfer ? 2 : 0 });
-            lz.DurakKaydet(new SeferDurak { SeferId = sefer2.Id, CariId = cari1.Id, Adres = tip == SeferTipi.Parti ? "İzmir (SENTETİK)" : "Havalimanı", NavlunKurus = 650000 });
+                Plaka = "34ORN101", Sofor = "İkinci Şoför (SENTETİK)", Guzergah = tip == SeferTipi.Yuk ? "İstanbul → İzmir" : "Otel → Havalimanı", YolcuSayisi = tip == SeferTipi.Transfer ? 2 : 0 });
+            lz.DurakKaydet(new SeferDurak { SeferId = sefer2.Id, CariId = cari1.Id, Adres = tip == SeferTipi.Yuk ? "İzmir (SENTETİK)" : "Havalimanı", NavlunKurus = 650000 });
         }
 
         // Kiralama — iki araç + bir ekipman; biri teslim edilmiş, biri ileri tarihli rezervasyon.
@@ -522,7 +522,7 @@ public static class HizmetOrnek
         {
             var uz = new UyelikServisi(db, o);
             var pk = uz.PaketKaydet(new UyelikPaketi { Ad = sektor == "spor" ? "Aylık sınırsız" : "5 seans fön paketi",
-                Tur = sektor == "spor" ? UyelikTuru.SureliSinirsiz : UyelikTuru.Seansli, GunSayisi = 30,
+                Tur = sektor == "spor" ? UyelikTuru.Sureli : UyelikTuru.Seansli, GunSayisi = 30,
                 SeansSayisi = 5, FiyatKurus = sektor == "spor" ? 150000 : 85000, DondurmaHakkiGun = 10 });
             uz.PaketKaydet(new UyelikPaketi { Ad = sektor == "spor" ? "3 aylık + 8 PT" : "Bakım paketi (10 seans)",
                 Tur = UyelikTuru.SureliSeansli, GunSayisi = 90, SeansSayisi = sektor == "spor" ? 8 : 10, FiyatKurus = sektor == "spor" ? 600000 : 300000, DondurmaHakkiGun = 15 });

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using WelvoLia.Core.Format;
 
 namespace WelvoLia.Core.Altyapi;
 

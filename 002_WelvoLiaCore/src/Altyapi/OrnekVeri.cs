@@ -112,7 +112,7 @@ public static class OrnekVeri
         {
             AdSoyad = x, Gorev = i == 3 ? "Depo sorumlusu" : "Usta", Departman = "Saha",
             GirisTarihi = b.AddDays(-200)
-        }).kart).ToList();
+        }).Kayit).ToList();
         foreach (var p in ekip)
             psv.UcretYaz(p.Id, UcretTuru.Gunluk, Tl(1500), null);
         var atolye = atv.AtolyeKaydet(new Atolye { Ad = "Örnek Atölye" });
@@ -169,7 +169,7 @@ var siparis = atv.SiparisKaydet(new Siparis { CariId = musteri.Id, Tarih = b.Add
         // Personel masrafı
         var pf = new PersonelFinansServisi(db, o);
         pf.AvansVer(ekip[0].Id, PfTur.MasrafAvansi, b.AddDays(-10), Tl(5000), hesapId: banka.Id,
-            yapan: o.Kullanici.AdSoyad, santiyeId: santiye.Id, not: "Şantiye küçük alımları");
+            odeyen: o.Kullanici.AdSoyad, santiyeId: santiye.Id, aciklama: "Şantiye küçük alımları");
         // Approved expense paid from the advance given above.
         var m1 = pf.MasrafKaydet(new PersonelMasraf { PersonelId = ekip[0].Id, Tarih = b.AddDays(-8),
             Kategori = MasrafKategori.Malzeme, TutarKurus = Tl(1800), KdvOran = 20,
@@ -188,11 +188,14 @@ var siparis = atv.SiparisKaydet(new Siparis { CariId = musteri.Id, Tarih = b.Add
             Satici = "Örnek Lokanta", Aciklama = "Ekip öğle yemeği", SantiyeId = santiye.Id,
             Kaynak = MasrafKaynak.Avanstan });
         pf.AvansVer(ekip[1].Id, PfTur.MaasAvansi, b.AddDays(-5), Tl(3000), hesapId: hesap.Id,
-            yontem: "Havale / EFT", yapan: o.Kullanici.AdSoyad);
+            yontem: "Havale / EFT", odeyen: o.Kullanici.AdSoyad);
         var onericek = pf.HakEdisOner(ekip[1].Id, b.Year, b.Month);
         // Writes the month's earnings only if the suggestion is positive and none is recorded yet,
         // so running this twice adds no second entry.
         if (onericek.TutarKurus > 0 && !onericek.KayitVar)
             pf.HakEdisKaydet(ekip[1].Id, b.Year, b.Month, onericek.TutarKurus, true);
     }
+
+    /// <summary>Örneklerdeki tutarlar TL; kayıtlar kuruş tutar.</summary>
+    private static long Tl(long tl) => Kurus(tl);
 }

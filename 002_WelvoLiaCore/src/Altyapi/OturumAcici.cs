@@ -143,7 +143,7 @@ public sealed class OturumAcici
         var yerelVar = File.Exists(dbYolu) && Esitleyici.YerelEpoch(dbYolu) != "";
         // An explicit choice from ModAl wins; with no choice, an existing shared copy keeps
         // syncing automatically and a fresh company starts with syncing off.
-        var mod = secilen ?? (yerelVar ? EsitlemeModu.Otomatik : EsitlemeModu.Kapali);
+        var mod = secilen ?? (yerelVar ? EsitlemeModu.Otomatik : EsitlemeModu.Yerel);
         // The caller must ask the user for a mode only when nothing was chosen, nothing is shared
         // locally yet, and a sync server exists.
         ModSecimiGerekli = !secilen.HasValue && !yerelVar && sunucu is not null;
@@ -151,7 +151,7 @@ public sealed class OturumAcici
 
         var kurulacak = false;
         EsDurum? durum = null;
-        if (sunucu is not null && cevrimici && mod != EsitlemeModu.Kapali)
+        if (sunucu is not null && cevrimici && mod != EsitlemeModu.Yerel)
         {
             try
             {
@@ -201,9 +201,9 @@ public sealed class OturumAcici
         var db = Veri.Kurulum.Ac(dbYolu, _saat);
         HassasAnahtar(db, sifreleme, durum);
 
-        // An existing shared copy is still attached even when the mode is Kapali, so its pending
+        // An existing shared copy is still attached even when the mode is Yerel, so its pending
         // state is kept rather than dropped.
-        if (sunucu is not null && (mod != EsitlemeModu.Kapali || yerelVar))
+        if (sunucu is not null && (mod != EsitlemeModu.Yerel || yerelVar))
         {
             var esitleyici = new Esitleyici(db, sunucu, anahtar, _depo.CihazId()) { Mod = mod };
             try

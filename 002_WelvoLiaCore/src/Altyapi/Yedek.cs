@@ -7,7 +7,7 @@ using WelvoLia.Core.Ortak;
 namespace WelvoLia.Core.Altyapi;
 
 public sealed record YedekBilgi(string FirmaId, string FirmaAd, DateTime Zaman,
-                                string ProgramSurumu, int SemaSurumu, string Sha256);
+                                string ProgramSurumu, int SemaSurumu = Veri.Kurulum.SemaSurumu, string Sha256 = "");
 
 public static class Yedek
 {

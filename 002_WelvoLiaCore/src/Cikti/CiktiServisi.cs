@@ -300,7 +300,7 @@ public sealed class CiktiServisi : ServisTemeli
                 // Other columns are summed as decimal, and non-numeric cells count as 0.
                 satir[2 + k] = r.Sutunlar[i].Tur switch
                 {
-                    SutunTuru.Para => g.Sum(x => i < x.Length && x[i] is long l ? l : 0L),
+                    SutunTuru.Para => (object)g.Sum(x => i < x.Length && x[i] is long l ? l : 0L),
                     SutunTuru.Sure => (int)g.Sum(x => i < x.Length ? x[i] is int n ? n : x[i] is long l ? l : 0L : 0L),
                     _ => g.Sum(x => i >= x.Length ? 0m : x[i] is decimal d ? d : x[i] is int n ? n : x[i] is long l ? l : 0m),
                 };
@@ -377,7 +377,7 @@ public sealed class CiktiServisi : ServisTemeli
     }
 
     /// <summary>Cari ekstre: açılış, hareketler (vade, belge no, borç, alacak), yürüyen bakiye.</summary>
-    public CiktiModeli CariEkstre(int cariId, DateOnly? bas, DateOnly? bit)
+    public CiktiModeli CariEkstre(int cariId, DateOnly? bas = null, DateOnly? bit = null)
     {
         // The statement table is built before the customer lookup, so an unknown id can fail
         // inside the report call first.
@@ -388,7 +388,7 @@ public sealed class CiktiServisi : ServisTemeli
             ("Adres", c.Adres), ("Dönem", Ortak.Tarih.Yaz(bas) + " – " + Ortak.Tarih.Yaz(bit)),
             ("Güncel bakiye", P(new MuhasebeServisi(Db, O).CariBakiye(cariId)) + " (+ cari bize borçlu)"));
         m.Tablo(b);
-        m.Paragraf("Mutabakat: Yukarıdaki hareketler ve bakiye kayıtlarınızla uyumlu ise imzalayıp tarafımıza iletmenizi rica ederiz.", Vurgu: true);
+        m.Paragraf("Mutabakat: Yukarıdaki hareketler ve bakiye kayıtlarınızla uyumlu ise imzalayıp tarafımıza iletmenizi rica ederiz.", kalin: true);
         m.Imzalar(TurBul(m.Tur).Imzalar);
         return m;
     }
@@ -435,7 +435,7 @@ public sealed class CiktiServisi : ServisTemeli
         foreach (var k in e.Malzemeler)
             r.Satirlar.Add([UrunAd(k.UrunId), DepoAd(k.DepoId), k.Gereken, k.Ayrilan, k.Tuketilen, k.Fire, Math.Max(0m, k.Gereken - k.Tuketilen)]);
         // With no materials, a highlighted notice replaces the empty table.
-        if (r.Satirlar.Count > 0) m.Tablo(r); else m.Paragraf("Bu iş emrine malzeme bağlanmamış.", Vurgu: true);
+        if (r.Satirlar.Count > 0) m.Tablo(r); else m.Paragraf("Bu iş emrine malzeme bağlanmamış.", kalin: true);
         m.Bolum("Kalite kontrol");
         var kontrol = Yeni("Kontrol listesi", new Sutun("Kontrol", SutunTuru.Metin, 3, false), new Sutun("Uygun", SutunTuru.Metin, .7, false), new Sutun("Not", SutunTuru.Metin, 2, false));
         foreach (var x in new[] { "Ölçüler iş emrine uygun", "Yüzey / görünüm", "Malzeme ve renk doğru", "Adet tam", "Paketleme / etiket" })
@@ -497,7 +497,7 @@ public sealed class CiktiServisi : ServisTemeli
         if (g.Ziyaretciler.Length > 0) m.Bolum("Ziyaretçiler").Paragraf(g.Ziyaretciler);
         // Each non-blank line in Fotograflar counts as one photo.
         var fotoSay = g.Fotograflar.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Length;
-        if (fotoSay > 0) m.Paragraf($"Ekli fotoğraf: {fotoSay} adet (programdaki rapor kaydında).", Vurgu: true);
+        if (fotoSay > 0) m.Paragraf($"Ekli fotoğraf: {fotoSay} adet (programdaki rapor kaydında).", kalin: true);
         m.Imzalar(TurBul(m.Tur).Imzalar);
         return m;
     }

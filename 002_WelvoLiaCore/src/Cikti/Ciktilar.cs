@@ -25,7 +25,7 @@ public static class CiktiBicimleri
     };
     public static string KapsamAd(DisaKapsam k) => k switch
     {
-        DisaKapsam.Secili => "Seçili kayıtlar",
+        DisaKapsam.Secililer => "Seçili kayıtlar",
         DisaKapsam.Tumu => "Tüm yetkili kayıtlar",
         _ => "Filtrelenmiş sonuçlar"
     };

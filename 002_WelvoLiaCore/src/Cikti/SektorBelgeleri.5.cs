@@ -56,7 +56,7 @@ public sealed partial class SektorBelgeleri : ServisTemeli
             ("Ödeme şekli", h.Yontem), ("Açıklama", h.Aciklama));
         // A cancelled movement still prints, but with a warning paragraph instead of the
         // confirmation sentence.
-        if (h.Iptal) b.Paragraf("İPTAL — bu hareket iptal edilmiştir" + (h.IptalNedeni != "" ? ": " + h.IptalNedeni : "."), uyari: true);
+        if (h.Iptal) b.Paragraf("İPTAL — bu hareket iptal edilmiştir" + (h.IptalNedeni != "" ? ": " + h.IptalNedeni : "."), kalin: true);
         else b.Paragraf(tahsilat
             ? "Yukarıda yazılı tutar " + Cari(h.CariId) + " tarafından tahsil edilmiştir."
             : "Yukarıda yazılı tutar " + Cari(h.CariId) + " tarafına ödenmiştir.");
@@ -114,6 +114,8 @@ public sealed partial class SektorBelgeleri : ServisTemeli
         List<StokHareket> h = Db.StokHareketleri.AsNoTracking().Where(x => x.FisNo == fisNo && x.Tur == StokHareketTuru.Transfer).OrderBy(x => x.Id).ToList();
         if (h.Count == 0) throw Hata("Transfer fişi bulunamadı.");
         var depolar = Db.Depolar.AsNoTracking().ToDictionary(x => x.Id, x => x.Ad);
+        // Depo adları, tekrarsız ve virgülle.
+        string omh(IEnumerable<int> idler) => string.Join(", ", idler.Distinct().Select(i => depolar.GetValueOrDefault(i, "?")));
         // Only the products referenced by this fiche are loaded; a product missing from the
         // dictionary prints empty code, name and unit instead of failing.
         var urunler = Db.Urunler.AsNoTracking().Where(u => h.Select(x => x.UrunId).Contains(u.Id)).ToDictionary(u => u.Id);

@@ -12,7 +12,7 @@ namespace WelvoLia.Core.Cikti;
 /// Sektör belgeleri: taşeron hakediş özeti, İSG tutanağı, kalite kontrol
 /// formu ve rezervasyonlu dolu oda listesi.
 /// </summary>
-public sealed class SektorBelgeleri : ServisTemeli
+public sealed partial class SektorBelgeleri : ServisTemeli
 {
     /// <summary>Taşeron hakediş özeti: sözleşme tutarı, fiilî iş, ödeme, kalan.</summary>
     public CiktiModeli TaseronOzeti(int sozlesmeId)

@@ -11,7 +11,7 @@ namespace WelvoLia.Core.Cikti;
 /// Sektör modüllerinin (randevu, üyelik, kurs) çıktı üreticileri. Her biri
 /// yazdırmadan önce YETKİ KONTROLÜNDEN geçer.
 /// </summary>
-public sealed class SektorBelgeleri(FirmaDb db, Oturum o) : ServisTemeli(db, o)
+public sealed partial class SektorBelgeleri(FirmaDb db, Oturum o) : ServisTemeli(db, o)
 {
     private string Cari(int? id) => id.HasValue
         ? Db.Cariler.AsNoTracking().Where(c => c.Id == id).Select(c => c.Ad).FirstOrDefault() ?? ""

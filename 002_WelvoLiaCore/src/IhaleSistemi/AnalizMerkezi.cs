@@ -62,7 +62,7 @@ public sealed class AnalizMerkezi : ServisTemeli
         return A.Hesapla(analizId).Satirlar.Select(x =>
         {
             if (x.Satir.Tur == AnalizSatirTuru.AltAnaliz)
-                return new AnalizSatirDurum(x.Satir, x.BirimFiyat, x.Tutar, null, null,
+                return new AnalizSatirDurum(x.Satir, x.Tutar, x.BirimFiyat, null, null,
                     x.Tutar == 0 ? "Alt analiz fiyatı 0" : "");
             kut.TryGetValue(PozServisi.PozNorm(x.Satir.PozNo), out var kayit);
             // Checks run in priority order: a missing rate wins over everything, rows with an
@@ -72,7 +72,7 @@ public sealed class AnalizMerkezi : ServisTemeli
                 : x.Satir.PozNo == "" ? ""
                 : kayit.Poz == null ? "Kütüphanede yok"
                 : kayit.Poz.BirimFiyatKurus != x.Satir.BirimFiyatKurus ? "Güncel fiyat farklı" : "";
-            return new AnalizSatirDurum(x.Satir, x.BirimFiyat, x.Tutar, kayit.Poz, kayit.Kaynak, durum);
+            return new AnalizSatirDurum(x.Satir, x.Tutar, x.BirimFiyat, kayit.Poz, kayit.Kaynak, durum);
         }).ToList();
     }
 
@@ -352,7 +352,7 @@ public sealed class AnalizMerkezi : ServisTemeli
             {
                 IhaleId = ihaleId, Sira = sira, SiraNo = sira.ToString(), PozNo = a.Kod, Aciklama = a.Ad,
                 Birim = a.Birim, Miktar = miktar, ReferansKurus = birim,
-                Kategori = "Analiz", Durum = miktar <= 0 ? KalemDurumu.Pasif : a.Birim == "" ? KalemDurumu.TeklifAlinmadi : KalemDurumu.Fiyatli,
+                Kategori = "Analiz", Durum = miktar <= 0 ? KalemDurumu.Iptal : a.Birim == "" ? KalemDurumu.Belirsiz : KalemDurumu.Tamam,
                 Not = "Firma analizi " + a.Kod,
             }).Entity;
             // Saved first so the new item gets its generated id before the estimated cost row
@@ -401,7 +401,7 @@ public sealed class AnalizMerkezi : ServisTemeli
         };
         // Sub-analysis rows show the referenced analysis's code and name, or "?" when that
         // analysis no longer exists.
-        foreach ((AnalizSatir x, long f, long tt) in s.Satirlar)
+        foreach ((AnalizSatir x, long tt, long f) in s.Satirlar)
             t.Satirlar.Add([TurAd(x.Tur), x.PozNo,
                 x.Tur == AnalizSatirTuru.AltAnaliz && x.AltAnalizId != null
                     ? analizAd.GetValueOrDefault((int)x.AltAnalizId, "?") : x.Tanim,

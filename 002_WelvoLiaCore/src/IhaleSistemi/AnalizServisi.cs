@@ -5,7 +5,7 @@ using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 using Microsoft.EntityFrameworkCore;
 
-public sealed record AnalizSonuc(BirimFiyatAnaliz Analiz, List<(AnalizSatir Satir, long Tutar, long BirimKurus)> Satirlar, Dictionary<AnalizSatirTuru, long> Turler, long Toplam, long GenelGiderKar, long ToplamGgk, long BirimFiyat);
+public sealed record AnalizSonuc(BirimFiyatAnaliz Analiz, List<(AnalizSatir Satir, long Tutar, long BirimFiyat)> Satirlar, Dictionary<AnalizSatirTuru, long> Turler, long Toplam, long GenelGiderKar, long ToplamGgk, long BirimFiyat);
 
 public sealed class AnalizServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
 {

@@ -117,7 +117,7 @@ public static class ExcelKarsilastir
                 var r2 = s2.GetRow(satir);
                 // LastCellNum is one past the last cell, hence the strict less-than; Max guards
                 // the -1 of an empty row.
-                for (var sut = Math.Max(r1.FirstCellNum, 0); sut < r1.LastCellNum; sut++)
+                for (var sut = Math.Max((int)r1.FirstCellNum, 0); sut < r1.LastCellNum; sut++)
                 {
                     var c1 = r1.GetCell(sut);
                     if (c1 is null) continue;

@@ -138,7 +138,7 @@ public sealed class IhaleServisi : ServisTemeli
             {
                 // Sayfa zaten elimizde; kitaptaki tarayıcıyı yeniden çalıştırmaya gerek yok.
                 bulunan = belirlenen;
-                (bulunanBaslik, bulunanEslesme) = TeklifCetveli.BaslikBul(belirlenen);
+                (bulunanBaslik, bulunanEslesme, _) = TeklifCetveli.BaslikBul(belirlenen);
             }
             else
             {
@@ -222,7 +222,7 @@ public sealed class IhaleServisi : ServisTemeli
     {
         Yaz();
         var kk = Bul<IhaleKalem>(k.Id, "Kalem");
-        // Zero is accepted here but marks the item Hatali below.
+        // Zero is accepted here but marks the item Iptal below.
         if (k.Miktar < 0) throw Hata("Miktar negatif olamaz.");
         kk.PozNo = Temiz(k.PozNo, 60);
         kk.Aciklama = Temiz(k.Aciklama, 2000);
@@ -232,7 +232,7 @@ public sealed class IhaleServisi : ServisTemeli
         kk.Not = Temiz(k.Not, 500);
         // Düzeltme kalemi geçerli hâle getirse "Hatalı" kalıyordu; dışa aktarma onu reddediyordu.
         kk.Durum = k.Durum == KalemDurumu.Baslik ? KalemDurumu.Baslik
-            : kk.Miktar <= 0 ? KalemDurumu.Hatali : kk.Birim == "" ? KalemDurumu.Belirsiz : KalemDurumu.Tamam;
+            : kk.Miktar <= 0 ? KalemDurumu.Iptal : kk.Birim == "" ? KalemDurumu.Belirsiz : KalemDurumu.Tamam;
         if (kk.Durum == KalemDurumu.Tamam) kk.Uyari = "";
         Db.SaveChanges();
         return kk;
@@ -470,7 +470,7 @@ public sealed class IhaleServisi : ServisTemeli
         {
             var i = Db.Ihaleler.First(x => x.Id == ih.Id);
             i.SihirbazAdim = 8;
-            if (i.Durum == IhaleDurumu.Taslak) i.Durum = IhaleDurumu.TeklifHazir;
+            if (i.Durum == IhaleDurumu.Hazirlik) i.Durum = IhaleDurumu.TeklifHazir;
             Db.SaveChanges();
         }
         return new DisaAktarim(yeni, ad, sonuc2, yazimlar.Count);

@@ -52,7 +52,7 @@ public sealed class KesifServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                     mevcut.Miktar += miktar;
                     // A negative total is allowed here, since only the incoming quantity is
                     // checked; any total of zero or below marks the line Iptal.
-                    mevcut.Durum = mevcut.Miktar > 0 ? KalemDurumu.Normal : KalemDurumu.Iptal;
+                    mevcut.Durum = mevcut.Miktar > 0 ? KalemDurumu.Tamam : KalemDurumu.Iptal;
                     eklenen++;
                     continue;
                 }
@@ -62,7 +62,7 @@ public sealed class KesifServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                     PozNo = poz.PozNo, Aciklama = poz.Tanim, Birim = poz.Birim, Miktar = miktar,
                     ReferansKurus = poz.BirimFiyatKurus, ReferansPozId = poz.Id,
                     Kategori = kaynak.Kurum,
-                    Durum = miktar <= 0 ? KalemDurumu.Iptal : poz.Birim == "" ? KalemDurumu.Dikkatli : KalemDurumu.Normal,
+                    Durum = miktar <= 0 ? KalemDurumu.Iptal : poz.Birim == "" ? KalemDurumu.Belirsiz : KalemDurumu.Tamam,
                     Not = $"{kaynak.Kurum} {kaynak.Yil}{(kaynak.Donem != "" ? " " + kaynak.Donem : "")}"
                 }).Entity;
                 // Saving here assigns the new line's Id, which the price record below needs as

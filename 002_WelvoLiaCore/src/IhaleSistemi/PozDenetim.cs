@@ -75,7 +75,7 @@ public static class PozDenetim
             if (a.Fiyat == 0) Bp(PozUyariSeviyesi.Uyari, a, "Fiyat sıfır");
             else if (a.Fiyat > 1_000_000_000L) Bp(PozUyariSeviyesi.Uyari, a, "Fiyat çok yüksek (10 milyon TL üstü) — kontrol edin");
             if (a.Birim == "") Bp(PozUyariSeviyesi.Uyari, a, "Birim okunamadı");
-            else if (!PozDosyaOkuyucu.BirimTanidik(a.Birim)) Bp(PozUyariSeviyesi.Uyari, a, $"Tanınmayan birim \"{a.Birim}\"");
+            else if (!TeklifCetveli.BirimTaninir(a.Birim)) Bp(PozUyariSeviyesi.Uyari, a, $"Tanınmayan birim \"{a.Birim}\"");
             if (a.Tanim == "") Bp(PozUyariSeviyesi.Uyari, a, "Tanım boş");
             else if (Bozuk.IsMatch(a.Tanim)) Bp(PozUyariSeviyesi.Uyari, a, "Türkçe karakterler bozuk görünüyor (dosya kodlaması)");
 

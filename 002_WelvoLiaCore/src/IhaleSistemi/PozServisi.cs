@@ -3,6 +3,7 @@ using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
+using Microsoft.EntityFrameworkCore;
 
 namespace WelvoLia.Core.IhaleSistemi;
 
@@ -317,7 +318,7 @@ public sealed class PozServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                 // and period already exists. Otherwise it is created.
                 k = Db.PozKaynaklari.FirstOrDefault(x => x.Kurum == kurum && x.Ad == ad && x.Yil == hedef.Yil && x.Donem == donem)
                     ?? Db.PozKaynaklari.Add(new PozKaynak { Kurum = kurum, Ad = ad, Yil = hedef.Yil, Donem = donem,
-                           Lisans = hedef.Lisans == KaynakLisans.Ozel ? KaynakLisans.Ozel : KaynakLisans.Bilinmiyor }).Entity;
+                           Lisans = hedef.Lisans == KaynakLisans.Ozel ? KaynakLisans.Ozel : KaynakLisans.Belirsiz }).Entity;
                 // An empty URL, a null validity or an empty note leaves the existing source's
                 // value as it is.
                 if (hedef.Url != "")

@@ -1,4 +1,4 @@
-namespace WelvoLia.Core.Matbaa;
+namespace WelvoLia.Core.Ortak;
 
 /// <summary>
 /// Renk karşıtlık oranı. Ölçüt WCAG'ın eşikleri: 4,5:1 normal yazı, 3:1 iri ya da kalın

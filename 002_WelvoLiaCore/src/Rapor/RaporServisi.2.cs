@@ -49,8 +49,8 @@ public sealed partial class RaporServisi : ServisTemeli
                     // The month end is the month start plus one month minus one day. For example,
                     // 2024-02-01 gives 2024-03-01, then 2024-02-29. Income is the net base
                     // (matrah), so VAT is not included.
-                    long gelir = belgeler.Where(b => b.Tur == BelgeTuru.SatisFaturasi && b.Tarih >= ayBaslangic && b.Tarih <= ayBaslangic.AddMonths(1).AddDays(-1)).Sum(b => b.MatrahKurus);
-                    long gider = belgeler.Where(b => b.Tur == BelgeTuru.AlisFaturasi && b.Tarih >= ayBaslangic && b.Tarih <= ayBaslangic.AddMonths(1).AddDays(-1)).Sum(b => b.MatrahKurus);
+                    long gelir = belgeler.Where(b => b.Tur == BelgeTuru.Satis && b.Tarih >= ayBaslangic && b.Tarih <= ayBaslangic.AddMonths(1).AddDays(-1)).Sum(b => b.MatrahKurus);
+                    long gider = belgeler.Where(b => b.Tur == BelgeTuru.Alis && b.Tarih >= ayBaslangic && b.Tarih <= ayBaslangic.AddMonths(1).AddDays(-1)).Sum(b => b.MatrahKurus);
                     long tahsilat = hareketler.Where(h => h.Tur == HareketTuru.Tahsilat && h.Tarih >= ayBaslangic && h.Tarih <= ayBaslangic.AddMonths(1).AddDays(-1)).Sum(h => h.TutarKurus);
                     long odeme = hareketler.Where(h => h.Tur == HareketTuru.Odeme && h.Tarih >= ayBaslangic && h.Tarih <= ayBaslangic.AddMonths(1).AddDays(-1)).Sum(h => h.TutarKurus);
                     // Fark is income minus expense in kuruş and ignores cash. Collections and
@@ -248,8 +248,8 @@ public sealed partial class RaporServisi : ServisTemeli
                 t.Sutunlar = sutunlar;
                 t.Yatay = true;
                 t.Renkler = new List<string[]>();
-                // Only active rows are printed.
-                foreach (var sat in p.Satirlar.Where(x => x.Aktif))
+                // Rows of staff who have left are not printed.
+                foreach (var sat in p.Satirlar.Where(x => x.Personel.Durum != PersonelDurumu.Ayrildi))
                 {
                     var satir = new List<object> { sat.Personel.AdSoyad, sat.Personel.Gorev };
                     var renkler = new List<string?> { null, null };
@@ -299,7 +299,7 @@ public sealed partial class RaporServisi : ServisTemeli
                     t.ToplamSatiri = false;
                     // A day counts as an absence only if its code is marked for absence and is not
                     // a working code.
-                    foreach (var p in parcalar.Where(x => x.KodId is not null && kod[x.KodId.Value].DevamsizIcin && !kod[x.KodId.Value].Calisma).OrderBy(x => x.Tarih))
+                    foreach (var p in parcalar.Where(x => x.KodId is not null && kod[x.KodId.Value].Tur == PuantajKoduTuru.Devamsiz && !kod[x.KodId.Value].CalismaSayilir).OrderBy(x => x.Tarih))
                         t.Satirlar.Add(new object[] { p.Tarih, Ad(per, p.PersonelId), kod[p.KodId!.Value].Kod, p.Aciklama });
                 }
                 return t;
@@ -376,7 +376,7 @@ public sealed partial class RaporServisi : ServisTemeli
                 // true passes closed work orders as well, so completed jobs are available for the
                 // second report.
                 var emirler = new Servisler.AtolyeServisi(Db, O).IsEmirleri(true);
-                if (anahtar == "tamamlanan-isler") emirler = emirler.Where(x => x.Durum == IsEmriDurumu.Tamamlandi).ToList();
+                if (anahtar == "tamamlanan-isler") emirler = emirler.Where(x => x.Durum == IsEmriDurumu.TeslimEdildi).ToList();
                 var t = Yeni(anahtar == "is-emirleri" ? "İş emirleri ve üretim durumları" : "Tamamlanan işler", anahtar == "is-emirleri" ? "" : Aralik(f),
                     new Sutun("No", SutunTuru.Metin, 1, false), new Sutun("İş", SutunTuru.Metin, 2.5, false), new Sutun("Müşteri", SutunTuru.Metin, 1.5, false), new Sutun("Ölçü", SutunTuru.Metin, 1, false),
                     new Sutun("Miktar", SutunTuru.Miktar, 1, false), new Sutun("Birim", SutunTuru.Metin, 0.6, false), new Sutun("Atölye", SutunTuru.Metin, 1, false), new Sutun("Sorumlu", SutunTuru.Metin, 1, false),
@@ -748,7 +748,7 @@ public sealed partial class RaporServisi : ServisTemeli
                 var ks = new Servisler.KonaklamaServisi(Db, O);
                 // Non-zero balances are kept except on cancelled or no-show bookings. Negative
                 // balances (overpayments) are always kept.
-                var liste = ks.Rezervasyonlar().Where(x => (x.Bakiye != 0 && x.Rez.Durum is not (RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmedI)) || x.Bakiye < 0).OrderBy(x => x.Rez.Giris).ToList();
+                var liste = ks.Rezervasyonlar().Where(x => (x.Bakiye != 0 && x.Rez.Durum is not (RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi)) || x.Bakiye < 0).OrderBy(x => x.Rez.Giris).ToList();
                 var t = Yeni("Açık bakiyeler", "+ misafirden alacak · − fazla tahsilat", new Sutun("No", SutunTuru.Metin, 1, false), new Sutun("Birim", SutunTuru.Metin, 1, false),
                     new Sutun("Misafir", SutunTuru.Metin, 2, false), new Sutun("Giriş", SutunTuru.Tarih, 1, false), new Sutun("Çıkış", SutunTuru.Tarih, 1, false), new Sutun("Durum", SutunTuru.Metin, 1, false),
                     new Sutun("Toplam", SutunTuru.Para, 1, true), new Sutun("Ödenen", SutunTuru.Para, 1, true), new Sutun("Bakiye", SutunTuru.Para, 1, true));
@@ -760,7 +760,7 @@ public sealed partial class RaporServisi : ServisTemeli
             {
                 var ks = new Servisler.KonaklamaServisi(Db, O);
                 // Option, cancelled and no-show bookings do not count toward channel totals.
-                var liste = ks.Rezervasyonlar(f.Bas, f.Bit).Where(x => x.Rez.Durum is not (RezervasyonDurumu.Opsiyon or RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmedI)).ToList();
+                var liste = ks.Rezervasyonlar(f.Bas, f.Bit).Where(x => x.Rez.Durum is not (RezervasyonDurumu.Opsiyon or RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi)).ToList();
                 var t = Yeni("Satış kanalı dağılımı", Aralik(f) + " · tarih aralığına değen rezervasyonların tamamı",
                     new Sutun("Kanal", SutunTuru.Metin, 2, false), new Sutun("Rezervasyon", SutunTuru.Sayi, 1, true), new Sutun("Gece", SutunTuru.Sayi, 1, true), new Sutun("Toplam", SutunTuru.Para, 1, true));
                 foreach (var k in liste.GroupBy(x => x.Rez.Kanal).OrderByDescending(g => g.Sum(x => x.Toplam)))
@@ -776,7 +776,7 @@ public sealed partial class RaporServisi : ServisTemeli
                 var ekstralar = Db.RezervasyonEkstralari.AsNoTracking().Where(x => !x.Iptal && x.Tarih >= y1 && x.Tarih <= y2).Select(x => new { x.Tarih, x.TutarKurus, x.RezervasyonId }).ToList();
                 // Extras belonging to cancelled or no-show bookings are left out of monthly extra
                 // income.
-                var iptalRez = Db.Rezervasyonlar.AsNoTracking().Where(x => x.Durum == RezervasyonDurumu.Iptal || x.Durum == RezervasyonDurumu.GelmedI).Select(x => x.Id).ToHashSet();
+                var iptalRez = Db.Rezervasyonlar.AsNoTracking().Where(x => x.Durum == RezervasyonDurumu.Iptal || x.Durum == RezervasyonDurumu.Gelmedi).Select(x => x.Id).ToHashSet();
                 var tahsilatlar = Db.KonaklamaTahsilatlari.AsNoTracking().Where(x => !x.Iptal && x.Tarih >= y1 && x.Tarih <= y2).Select(x => new { x.Tarih, x.TutarKurus }).ToList();
                 var giderler = ks.Giderler(y1, y2).Where(x => !x.Iptal).ToList();
                 var t = Yeni($"Konaklama gelir / gider — {y}", "Konaklama geliri gece bazında (tahakkuk), tahsilat nakit hareketidir. KDV / konaklama vergisi ayrıştırılmaz.",
@@ -816,7 +816,7 @@ public sealed partial class RaporServisi : ServisTemeli
             }
             case "konaklama-misafir":
             {
-                var rezler = Db.Rezervasyonlar.AsNoTracking().Where(x => x.Durum == RezervasyonDurumu.CikisYapti || x.Durum == RezervasyonDurumu.GirisYapti)
+                var rezler = Db.Rezervasyonlar.AsNoTracking().Where(x => x.Durum == RezervasyonDurumu.CikisYapildi || x.Durum == RezervasyonDurumu.GirisYapildi)
                     .Select(x => new { x.MisafirId, x.Giris, x.Cikis }).ToList();
                 // Only stays that are checked in or checked out count. Nights are checkout minus
                 // check-in, so the 3rd to the 5th gives 2.

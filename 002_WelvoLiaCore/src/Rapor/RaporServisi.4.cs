@@ -1,12 +1,6 @@
 using System.Security.Cryptography;
-using WelvoLia.Core.Ayarlar;
-using WelvoLia.Core.Cari;
-using WelvoLia.Core.Dokum;
-using WelvoLia.Core.Kasa;
 using WelvoLia.Core.Ortak;
-using WelvoLia.Core.Personel;
 using WelvoLia.Core.Servisler;
-using WelvoLia.Core.Stok;
 using WelvoLia.Core.Veri;
 using Microsoft.EntityFrameworkCore;
 
@@ -44,7 +38,7 @@ public sealed partial class RaporServisi : ServisTemeli
                     new Sutun("Tarih", SutunTuru.Tarih, 1), new Sutun("No", SutunTuru.Metin, 1), new Sutun("Personel", SutunTuru.Metin, 1.8),
                     new Sutun("Avans türü", SutunTuru.Metin, 1.6), new Sutun("Şantiye", SutunTuru.Metin, 1.4), new Sutun("Ödeme yöntemi", SutunTuru.Metin, 1),
                     new Sutun("Ödeyen", SutunTuru.Metin, 1), new Sutun("Açıklama", SutunTuru.Metin, 2), new Sutun("Tutar", SutunTuru.Para, 1, true)]);
-                var sorgu = Db.PersonelFinansHareketleri.AsNoTracking().Where(x => !x.Iptal && (x.Tur == PfTur.MaasAvansi || x.Tur == PfTur.MasrafAvansi || x.Tur == PfTur.AvansIadesi || x.Tur == PfTur.MahsupAvanstan));
+                var sorgu = Db.PersonelFinansHareketleri.AsNoTracking().Where(x => !x.Iptal && (x.Tur == PfTur.MaasAvansi || x.Tur == PfTur.MasrafAvansi || x.Tur == PfTur.AvansIadesi || x.Tur == PfTur.AvansMahsup));
                 // Without the wage permission wage advances are dropped from the query itself, so
                 // neither their rows nor their amounts reach the report.
                 if (!ucret) sorgu = sorgu.Where(x => x.Tur != PfTur.MaasAvansi);
@@ -70,7 +64,7 @@ public sealed partial class RaporServisi : ServisTemeli
                     // The oldest date counts expense advances, returns and offsets alike; wage
                     // advances are excluded so they do not age the expense advance.
                     var ilk = Db.PersonelFinansHareketleri.AsNoTracking()
-                        .Where(x => x.PersonelId == h.Personel.Id && !x.Iptal && (x.Tur == PfTur.MasrafAvansi || x.Tur == PfTur.AvansIadesi || x.Tur == PfTur.MahsupAvanstan))
+                        .Where(x => x.PersonelId == h.Personel.Id && !x.Iptal && (x.Tur == PfTur.MasrafAvansi || x.Tur == PfTur.AvansIadesi || x.Tur == PfTur.AvansMahsup))
                         .OrderBy(x => x.Tarih).Select(x => (DateOnly?)x.Tarih).FirstOrDefault();
                     r.Satirlar.Add([h.Personel.AdSoyad, h.Personel.Durum == PersonelDurumu.Ayrildi ? "Ayrıldı" : "Çalışıyor",
                         h.Ozet.VerilenAvans, h.Ozet.AvanstanMasraf, h.Ozet.AvansIadesi, h.Ozet.AvansMahsup + h.Ozet.AvansKesinti, h.Ozet.AcikAvans,
@@ -89,10 +83,10 @@ public sealed partial class RaporServisi : ServisTemeli
                 var ham = new List<(DateOnly T, string No, int PId, string Tur, string Acik, long Tl)>();
                 // A deduction counts as an offset only when it is marked as offsetting an advance;
                 // plain wage deductions stay out.
-                foreach (var x in Db.PersonelFinansHareketleri.AsNoTracking().Where(x => !x.Iptal && (x.Tur == PfTur.MahsupCekince || x.Tur == PfTur.MahsupSenet || (x.Tur == PfTur.Kesinti && x.AvansaMahsup))).ToList())
+                foreach (var x in Db.PersonelFinansHareketleri.AsNoTracking().Where(x => !x.Iptal && (x.Tur == PfTur.AvansMahsup || (x.Tur == PfTur.Kesinti && x.AvansaMahsup))).ToList())
                     ham.Add((x.Tarih, x.No, x.PersonelId, PersonelFinansServisi.TurAd(x.Tur) + (x.Tur == PfTur.Kesinti ? " (avansın ücretten mahsubu)" : ""),
                         x.Tur == PfTur.Kesinti ? "Dayanak: " + x.Dayanak : x.Aciklama, x.TutarKurus));
-                foreach (var m in Db.PersonelMasraflari.AsNoTracking().Where(x => x.Durum == MasrafDurum.Onayli && x.Kaynak == MasrafKaynak.Avans).ToList())
+                foreach (var m in Db.PersonelMasraflari.AsNoTracking().Where(x => x.Durum == MasrafDurum.Onaylandi && x.Kaynak == MasrafKaynak.Avanstan).ToList())
                     ham.Add((m.Tarih, m.No, m.PersonelId, "Avanstan karşılanan masraf · " + PersonelFinansServisi.KategoriAd(m.Kategori),
                         (m.Satici + " " + m.Aciklama).Trim(), m.TutarKurus));
                 // Both sources are merged before filtering, so person and date filters apply the
@@ -212,7 +206,7 @@ public sealed partial class RaporServisi : ServisTemeli
                 var masraflar = new Dictionary<(int? s, int p), long>();
                 // Expenses without a site are excluded so every key has a site; the site filter is
                 // applied after loading.
-                foreach (var x in Db.PersonelMasraflari.AsNoTracking().Where(x => x.Durum == MasrafDurum.Onayli && x.SantiyeId != null).ToList().Where(x => f.SantiyeId is not { } s || x.SantiyeId == s))
+                foreach (var x in Db.PersonelMasraflari.AsNoTracking().Where(x => x.Durum == MasrafDurum.Onaylandi && x.SantiyeId != null).ToList().Where(x => f.SantiyeId is not { } s || x.SantiyeId == s))
                     masraflar[(x.SantiyeId, x.PersonelId)] = masraflar.GetValueOrDefault((x.SantiyeId, x.PersonelId)) + x.TutarKurus;
                 // Keys from both dictionaries are united so a pair with only labour or only
                 // expenses still gets a row.
@@ -230,7 +224,7 @@ public sealed partial class RaporServisi : ServisTemeli
                     new Sutun("İşlem", SutunTuru.Metin, 1.8), new Sutun("Hareket no", SutunTuru.Metin, 1), new Sutun("Hesap", SutunTuru.Metin, 2),
                     new Sutun("Tutar", SutunTuru.Para, 1, true), new Sutun("Durum", SutunTuru.Metin, 1)]);
                 foreach (var x in pfs.KasaBagli(f.Bas, f.Bit, f.HesapId))
-                    r.Satirlar.Add([x.Tarih, x.Kayit, x.No, x.Surec, x.Ref, x.Hesap, x.Iptal ? 0 : x.Tutar, x.Iptal ? "İptal" : ""]);
+                    r.Satirlar.Add([x.Tarih, x.Personel, x.No, x.Tur, x.Ref, x.Hesap, x.Iptal ? 0 : x.TutarKurus, x.Iptal ? "İptal" : ""]);
                 r.Not = "Masraf avansı \"Personel iş avansları\" hesabına virmandır (gider değildir); avanstan karşılanan masrafın ödemesi o hesaptan çıkar.";
                 return r;
             }

@@ -9,7 +9,7 @@ namespace WelvoLia.Core.Rapor;
 /// <param name="Modul">Ekranın ait olduğu modül.</param>
 /// <param name="Yetki">Raporun gerektirdiği yetki anahtarı.</param>
 /// <param name="Parametreler">Raporun gerektirdiği <see cref="RaporFiltre"/> alanları.</param>
-/// <param name="MaliyetGerekir">Maaş/ücret bilgisi gerektiren rapor.</param>
+/// <param name="Tahmini">Tahmini maliyet / yönetim hesabı içeren rapor.</param>
 public sealed record RaporTanim(
     string Anahtar,
     string Grup,
@@ -17,4 +17,4 @@ public sealed record RaporTanim(
     string Modul,
     string Yetki,
     string[] Parametreler,
-    bool MaliyetGerekir = false);
+    bool Tahmini = false);

@@ -427,7 +427,7 @@ public sealed class AdisyonServisi : ServisTemeli
                 // The quantity is negated for an outgoing movement and priced at the current
                 // average cost. A business-rule failure is turned into a warning and the loop
                 // moves on to the next ingredient.
-                st.Ekle(StokHareketTuru.Gider, gg, st.VarsayilanDepo(gg), -mik, belge, st.OrtalamaMaliyet(gg.Id), a.No + " reçete");
+                st.Ekle(StokHareketTuru.SatisCikis, gg, st.VarsayilanDepo(gg), -mik, belge, st.OrtalamaMaliyet(gg.Id), a.No + " reçete");
             }
             catch (IsKuraliHatasi ex) { uyari.Add(gg.Ad + ": stoktan düşülemedi (" + ex.Message + ")"); }
         }

@@ -142,8 +142,8 @@ public sealed class AkilliIslemServisi : ServisTemeli
                     IndirimKurus = Math.Max(0, (long)Math.Round((s.Miktar == 0 ? 1m : s.Miktar) * s.BirimFiyatKurus, MidpointRounding.AwayFromZero) - s.MatrahKurus),
                 }).ToList(),
             };
-            // Despite the name "taslak", the document is saved with kesinlestir: true.
-            taslak = ms.BelgeKaydet(b, kesinlestir: true);
+            // Despite the name "taslak", the document is saved as final (taslak: false).
+            taslak = ms.BelgeKaydet(b, taslak: false);
             // Denetim: programın hesabı, faturadaki ödenecek tutarla tutuyor mu?
             if (f.OdenecekKurus != 0 && Math.Abs(taslak.GenelKurus - f.OdenecekKurus) > f.Satirlar.Count + 1)
                 uyari.Add($"Programın hesapladığı toplam {Para.Yaz(taslak.GenelKurus)}, faturadaki ödenecek {Para.Yaz(f.OdenecekKurus)} — taslağı kontrol edin (tevkifat / istisna olabilir).");

@@ -9,7 +9,7 @@ public sealed record AracTanim(
     string Aciklama,
     AracRisk Risk,
     string Modul, string Yetki,
-    bool OnayGerekir);
+    bool Onayli = false);
 
 /// <summary>Yanıtla birlikte masaüstüne / Raporlar ekranına taşınacak görev — "işletme asistanı" davranışı.</summary>
 public sealed record MasaustuIslem(string Kod, string Aciklama);
@@ -42,7 +42,7 @@ public sealed class AsistanBaglam
     internal BekleyenIslem? Bekleyen;  // onay bekleyen tek eylem; yeni kurulursa eskisi iptal
     internal PuantajTaslak? Puantaj;    // onay bekleyen puantaj tasarısı
     /// <summary>Çok sonuçlu sorgularda kullanıcının henüz seçmediği varlıklar; seçilince bekleyen araç kaldığı yerden sürer.</summary>
-    internal (string Alet, List<(int Id, string Ad)> Adaylar, string Birim)? Secim;
+    internal (string Tip, List<(int Id, string Ad)> Adaylar, string SoruAnaht)? Secim;
 }
 
 /// <summary>Güvenli Okuma dışındaki bir eylemin, ekrandan onaydan önceki hâli: ne yapacak (Ozet),

@@ -1,7 +1,5 @@
-using WelvoLia.Core.Modeller;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Platform;
-using WelvoLia.Core.Raporlar;
 using WelvoLia.Core.Veri;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,6 +1,5 @@
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Veri;
-using WelvoLia.Core.Ortak.Yardimcilar;
 using Microsoft.EntityFrameworkCore;
 
 using WelvoLia.Core.Platform;
@@ -61,12 +60,12 @@ public sealed partial class AsistanMotoru : ServisTemeli
     {
         var oge = new IsKutusuServisi(Db, O).Listele(null, null, 5);
         // Veri yoksa uyarı uydurma, "yok" de.
-        if (oge.Count == 0) return new AsistanYanit(selam + "Bugün dikkat isteyen bir iş görünmüyor.", Oneri: "İş kutusu", Test: "gunluk.ozet");
+        if (oge.Count == 0) return new AsistanYanit(selam + "Bugün dikkat isteyen bir iş görünmüyor.", Kaynak: "İş kutusu", Arac: "gunluk.ozet");
         var kritik = oge.Count(x => x.Seviye == "kritik");
         return new AsistanYanit(selam + (kritik > 0 ? $"{kritik} kritik, toplam {oge.Count} iş var. " : $"{oge.Count} iş var. ")
             + "Öne çıkanlar: " + string.Join("; ", oge.Take(3).Select(x => x.Baslik)) + ". Hangisine bakalım?",
-            oge[0].Ekran, oge[0].KayitId, Alternatifler: oge.Take(3).Select(x => x.Baslik).ToList(),
-            Oneri: "İş kutusu (riskler, onaylar, özet uyarıları, görevler)", Test: "gunluk.ozet");
+            oge[0].Ekran, oge[0].KayitId, Secenekler: oge.Take(3).Select(x => x.Baslik).ToList(),
+            Kaynak: "İş kutusu (riskler, onaylar, özet uyarıları, görevler)", Arac: "gunluk.ozet");
     }
 
     private AsistanYanit Konu(string konu, DateOnly? b, DateOnly? e)
@@ -83,15 +82,15 @@ public sealed partial class AsistanMotoru : ServisTemeli
                 // for collections. The range is inclusive on both days.
                 var ler = Db.Hareketler.AsNoTracking().Where(h => !h.Iptal && h.Tur == HareketTuru.Tahsilat && h.Tarih >= b!.Value && h.Tarih <= e!.Value).Select(h => h.TutarKurus).ToList();
                 return new AsistanYanit($"{Donem(b, e)} arasında {ler.Count} tahsilat, toplam {Para.Yaz(ler.Sum())}.",
-                    KayitTuru: "muhasebe/hareketler",
-                    Oneri: "Kasa/banka hareketleri: tahsilat, iptaller hariç · " + Donem(b, e), Test: "finans.tahsilat");
+                    Ekran: "muhasebe/hareketler",
+                    Kaynak: "Kasa/banka hareketleri: tahsilat, iptaller hariç · " + Donem(b, e), Arac: "finans.tahsilat");
             }
             case "zarar":
             {
                 // This needs both the site cost permission and site view permission.
                 if (!Yetkili("santiye", "santiye.maliyet") || !O.Var("santiye.gor")) return Yetkisiz("proje.zarar");
                 var kars = new KarlilikServisi(Db, O).ProjeKarliligi(false).OrderBy(x => x.NetKar).ToList();
-                if (kars.Count == 0) return new AsistanYanit("Açık proje / şantiye kaydı yok.", Test: "proje.zarar");
+                if (kars.Count == 0) return new AsistanYanit("Açık proje / şantiye kaydı yok.", Arac: "proje.zarar");
                 var k = kars[0];
                 B.SantiyeId = k.Id;
                 // Profit is not period-filtered, so a period in the request only adds this note to
@@ -100,8 +99,8 @@ public sealed partial class AsistanMotoru : ServisTemeli
                 // The list is sorted by net profit in ascending order, so the first row is the
                 // worst. A zero or positive value means nothing is losing money.
                 return k.NetKar >= 0
-                    ? new AsistanYanit($"Zarar eden açık proje yok. En düşük kâr: {k.Ad}, {Para.Yaz(k.NetKar)}.{not}", "santiye/liste", k.Id, Oneri: "Şantiye özeti", Test: "proje.zarar")
-                    : new AsistanYanit($"En çok zarar eden: {k.Ad}, {Para.Yaz(-k.NetKar)} zarar (gelir {Para.Yaz(k.Gelir)}, maliyet {Para.Yaz(k.Maliyet)}).{not} Açmamı ister misiniz?", "santiye/liste", k.Id, Oneri: "Şantiye özeti: kesin belgeler + malzeme + işçilik", Test: "proje.zarar");
+                    ? new AsistanYanit($"Zarar eden açık proje yok. En düşük kâr: {k.Ad}, {Para.Yaz(k.NetKar)}.{not}", "santiye/liste", k.Id, Kaynak: "Şantiye özeti", Arac: "proje.zarar")
+                    : new AsistanYanit($"En çok zarar eden: {k.Ad}, {Para.Yaz(-k.NetKar)} zarar (gelir {Para.Yaz(k.Gelir)}, maliyet {Para.Yaz(k.Maliyet)}).{not} Açmamı ister misiniz?", "santiye/liste", k.Id, Kaynak: "Şantiye özeti: kesin belgeler + malzeme + işçilik", Arac: "proje.zarar");
             }
             case "geciken":
             {
@@ -111,11 +110,11 @@ public sealed partial class AsistanMotoru : ServisTemeli
                 // become overdue the day after they are issued.
                 var liste = new MuhasebeServisi(Db, O).AcikBelgeler().Where(x => x.Alacak && (x.Belge.Vade ?? x.Belge.Tarih) < Bugun)
                     .GroupBy(x => x.Belge.CariId).Select(g => (Cari: cari.GetValueOrDefault(g.Key ?? 0) ?? "(cari)", Tutar: g.Sum(k => k.Kalan))).OrderByDescending(x => x.Tutar).ToList();
-                if (liste.Count == 0) return new AsistanYanit("Vadesi geçmiş alacak yok.", Test: "finans.geciken");
+                if (liste.Count == 0) return new AsistanYanit("Vadesi geçmiş alacak yok.", Arac: "finans.geciken");
                 return new AsistanYanit($"{liste.Count} müşterinin ödemesi gecikti, toplam {Para.Yaz(liste.Sum(x => x.Tutar))}. En büyükler: " + string.Join(", ", liste.Take(3).Select(x => x.Cari + " " + Para.Yaz(x.Tutar))) + ".",
-                    KayitTuru: "muhasebe/cariler", Oneri: "Açık satış belgeleri, vade < bugün", Test: "finans.geciken");
+                    Ekran: "muhasebe/cariler", Kaynak: "Açık satış belgeleri, vade < bugün", Arac: "finans.geciken");
             }
-            default: return new AsistanYanit("Bu konuyu anlayamadım.", SonucOlarakIste: true);
+            default: return new AsistanYanit("Bu konuyu anlayamadım.", Anlasilmadi: true);
         }
     }
 
@@ -123,9 +122,9 @@ public sealed partial class AsistanMotoru : ServisTemeli
     {
         if (!Yetkili("stok", "stok.gor")) return Yetkisiz("stok.kritik");
         var liste = new StokServisi(Db, O).KritikStoklar();
-        if (liste.Count == 0) return new AsistanYanit("Kritik seviyede ürün yok.", KayitTuru: "stok/urunler", Test: "stok.kritik");
+        if (liste.Count == 0) return new AsistanYanit("Kritik seviyede ürün yok.", Ekran: "stok/urunler", Arac: "stok.kritik");
         return new AsistanYanit($"{liste.Count} ürün kritik seviyede: " + string.Join(", ", liste.Take(5).Select(x => $"{x.Item1.Ad} ({x.Item2.ToString("0.##", Tr)} {x.Item1.Birim})")) + ".",
-            KayitTuru: "stok/urunler", Oneri: "Ürün en az stok sınırı", Test: "stok.kritik");
+            Ekran: "stok/urunler", Kaynak: "Ürün en az stok sınırı", Arac: "stok.kritik");
     }
 
     private AsistanYanit YaklasanOdemeler(int gun)
@@ -140,7 +139,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
         // The estimated part is total outflow minus the firm outflow.
         return new AsistanYanit($"Önümüzdeki {gun} günde {Para.Yaz(cikis)} ödeme görünüyor ({Para.Yaz(kesin)} kesin, {Para.Yaz(cikis - kesin)} tahmini)."
             + (kalemler.Count > 0 ? " " + string.Join("; ", kalemler) + "." : ""),
-            KayitTuru: "muhasebe/finans", Oneri: "Nakit akışı tahmini — gerçekleşen nakit değildir", Test: "finans.nakit");
+            Ekran: "muhasebe/finans", Kaynak: "Nakit akışı tahmini — gerçekleşen nakit değildir", Arac: "finans.nakit");
     }
 
     private AsistanYanit StokDurum(int urunId, string ad)
@@ -148,9 +147,9 @@ public sealed partial class AsistanMotoru : ServisTemeli
         B.UrunId = urunId;
         // Rows with exactly zero quantity are hidden, but negative balances are still listed.
         var liste = new StokServisi(Db, O).StokListesi().Where(x => x.Urun.Id == urunId && x.Miktar != 0).ToList();
-        if (liste.Count == 0) return new AsistanYanit($"{ad} için stokta miktar görünmüyor.", KayitTuru: "stok/urunler", Test: "stok.durum");
+        if (liste.Count == 0) return new AsistanYanit($"{ad} için stokta miktar görünmüyor.", Ekran: "stok/urunler", Arac: "stok.durum");
         return new AsistanYanit($"{ad}: " + string.Join(", ", liste.Select(x => $"{x.Depo} {x.Miktar.ToString("0.##", Tr)} {x.Urun.Birim}")) + ".",
-            KayitTuru: "stok/urunler", Oneri: "Stok hareketleri (depo bazında)", Test: "stok.durum");
+            Ekran: "stok/urunler", Kaynak: "Stok hareketleri (depo bazında)", Arac: "stok.durum");
     }
 
     // Elle stok çıkışı: ürün ve miktar sorulur; depo metinden tek olarak anlaşılırsa çıkış
@@ -160,15 +159,15 @@ public sealed partial class AsistanMotoru : ServisTemeli
         if (!Var(s, "dus", "dustur", "cikis yap", "cikisi yap", "cikar", "fire")) return null;
         if (!Yetkili("stok", "stok.yaz")) return Yetkisiz("stok.cikis");
         var u = UrunBul(s);
-        if (u is null) return new AsistanYanit("Hangi üründen düşeyim? Ürün adını söyleyin.", Test: "stok.cikis");
+        if (u is null) return new AsistanYanit("Hangi üründen düşeyim? Ürün adını söyleyin.", Arac: "stok.cikis");
         B.UrunId = u.Value.Id;
         var miktar = Sayi(s);
         // A missing, zero or negative amount asks again instead of preparing a withdrawal.
-        if (miktar is null or <= 0) return new AsistanYanit($"{u.Value.Ad} için kaç birim düşeyim?", Test: "stok.cikis");
+        if (miktar is null or <= 0) return new AsistanYanit($"{u.Value.Ad} için kaç birim düşeyim?", Arac: "stok.cikis");
         // Only depots holding a positive quantity are offered; zero and negative rows are left
         // out, unlike StokDurum, which lists any non-zero row.
         var satirlar = new StokServisi(Db, O).StokListesi().Where(x => x.Urun.Id == u.Value.Id && x.Miktar > 0).ToList();
-        if (satirlar.Count == 0) return new AsistanYanit($"{u.Value.Ad} için hiçbir depoda stok yok; çıkış yapılamaz.", Test: "stok.cikis");
+        if (satirlar.Count == 0) return new AsistanYanit($"{u.Value.Ad} için hiçbir depoda stok yok; çıkış yapılamaz.", Arac: "stok.cikis");
         var depolar = Db.Depolar.AsNoTracking().ToDictionary(x => x.Id);
         // A depot counts as chosen only when its normalised name appears in the request text;
         // depots missing from the Depolar table are dropped silently.
@@ -182,6 +181,6 @@ public sealed partial class AsistanMotoru : ServisTemeli
         // read again once a depot is picked.
         B.Secim = ("depo", secenekler, not_);
         return new AsistanYanit($"{u.Value.Ad}: " + string.Join(", ", secenekler.Select(x => x.Item2)) + ". Hangi depodan düşeyim?",
-            Alternatifler: secenekler.Select(x => x.Item2).ToList(), Test: "stok.cikis");
+            Secenekler: secenekler.Select(x => x.Item2).ToList(), Arac: "stok.cikis");
     }
 }

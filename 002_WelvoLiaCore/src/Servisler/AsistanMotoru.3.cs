@@ -196,7 +196,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
         if (!fire && depo.SantiyeId == null)
             return new AsistanYanit($"{depo.Ad} bir şantiye deposu değil. Bu çıkış fire mi? \"Fire olarak düş\" diyebilir ya da Stok ekranından satış/iade belgesiyle çıkış yapabilirsiniz.",
                 "stok/hareketler", null, false, null, "", false, null, "stok.cikis");
-        var tur = fire ? StokHareketTuru.Fire : StokHareketTuru.SantiyeCikis;
+        var tur = fire ? StokHareketTuru.Fire : StokHareketTuru.SantiyeTuketim;
         var ozet = $"{depo.Ad} deposundan {miktar.ToString("0.##", Tr)} {urun.Birim} {urun.Ad} {(fire ? "fire" : "şantiye tüketimi")} çıkışı";
         B.Bekleyen = new BekleyenIslem("stok.cikis", ozet, () =>
         {

@@ -58,6 +58,27 @@ public sealed partial class AsistanMotoru : ServisTemeli
             "", false, null, "personel.ucret_ode", null);
     }
 
+    /// <summary>Onaylanan ücret ödemesi: her dönemin kalanı eskiden yeniye ayrı ödeme olarak işlenir.</summary>
+    private string UcretOdemesiniKaydet(int personelId, int hesapId, List<DonemUcret> donemler)
+    {
+        var pf = new PersonelFinansServisi(Db, O);
+        var kayit = donemler.Select(d => pf.UcretOde(personelId, d.Yil, d.Ay, d.Kalan, Bugun, hesapId, odeyen: O.Kullanici.AdSoyad, aciklama: "MIVODOR asistan ile")).ToList();
+        Db.Kaydet("asistan", "PersonelFinansHareket", personelId.ToString(), string.Join(", ", kayit.Select(x => x.No)) + " (kullanıcı onayıyla)");
+        Db.SaveChanges();
+        return $"İşlem tamamlandı: {kayit.Count} dönem için toplam {Para.Yaz(kayit.Sum(x => x.TutarKurus))} ücret ödemesi kaydedildi.";
+    }
+
+    /// <summary>Kişinin ad parçaları, i. kelimeden başlayarak art arda kaç kelimeyle eşleşiyor; kelime ekli
+    /// olabilir ya da ad ile en az <paramref name="onEk"/> harflik ortak başlangıcı olabilir.</summary>
+    private static int Kayma(string[] ad, string[] w, int i, int onEk)
+    {
+        var n = 0;
+        while (n < ad.Length && i + n < w.Length
+            && (AdTutar(w[i + n], ad[n]) || (ad[n].Length >= onEk && w[i + n].StartsWith(ad[n][..onEk], StringComparison.Ordinal))))
+            n++;
+        return n;
+    }
+
     // %100 normal gün, varsayılan 450 dk.
     private int NormalGunDk => Db.AyarSayi("gunluk_normal_dk", 450);
 

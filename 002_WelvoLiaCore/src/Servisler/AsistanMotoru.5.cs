@@ -98,14 +98,14 @@ public sealed partial class AsistanMotoru : ServisTemeli
         // The site's word positions are passed so those words are not also read as person names.
         if (KisiBul(n, sar?.Item3 ?? new()).Count == 0)
             return Var(n, "puantaj", "calisti", "calistilar", "yevmiye", "tam gun", "yarim gun")
-                ? new("Kimin için yazayım? Personel adını söyleyin (örn. \"Ahmet bugün 8 saat çalıştı\").", Yol: "puantaj.yaz") : null;
+                ? new("Kimin için yazayım? Personel adını söyleyin (örn. \"Ahmet bugün 8 saat çalıştı\").", Arac: "puantaj.yaz") : null;
         if (!Yetkili("personel", "puantaj.yaz")) return Yetkisiz("puantaj.yaz");
         var t = new PuantajTaslak { Tarih = TarihBul(n, Bugun) ?? Bugun };
         if (sar is { } sA)
         {
             // A site that was named but not found stops the draft instead of saving it without a
             // site.
-            if (sA.Item1 is not { } sId) return new($"\"{sA.Item2}\" adında açık bir şantiye bulamadım. Şantiye adını kontrol edip tekrar söyler misiniz?", Yol: "puantaj.yaz");
+            if (sA.Item1 is not { } sId) return new($"\"{sA.Item2}\" adında açık bir şantiye bulamadım. Şantiye adını kontrol edip tekrar söyler misiniz?", Arac: "puantaj.yaz");
             t.SantiyeId = sId; t.SantiyeAd = sA.Item2;
         }
         DegerleriDagit(t, ham, sar?.Item3 ?? new());

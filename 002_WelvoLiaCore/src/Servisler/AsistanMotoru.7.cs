@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using WelvoLia.Core.Veri;
 using WelvoLia.Core.Ortak;
-using static WelvoLia.Core.Servisler.AsistanBicim;
 
 namespace WelvoLia.Core.Servisler;
 
@@ -197,7 +196,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
 			.Select(gr => { var p = kisiler[gr.Key]; return (Id: p.Id, Ad: p.AdSoyad, Gun: decimal.Round(gr.Sum(g => PersonelServisi.UcretTuruTarihte(p, g.Tarih) == UcretTuru.Gunluk ? (decimal)(g.NormalDk + g.FazlaDk) / NormalGunDk : 1), 2), Saat: PersonelServisi.UcretTuruTarihte(p, b2) == UcretTuru.Saatlik ? Math.Round(gr.Sum(g => (decimal)(g.NormalDk + g.FazlaDk)) / 60, 2) : (decimal?)null); })
 			.Where(x => anma.Count == 0 || anma.Any(a => a.Adaylar.Any(c => c.Item1 == x.Id))).OrderByDescending(x => x.Gun).ToList();
 		var baslik = $"{etiket} ({Ortak.Tarih.Yaz(b1)} – {Ortak.Tarih.Yaz(b2)})";
-		if (satirlar.Count == 0) return new AsistanYanit(baslik + ": puantajda çalışma kaydı yok.", Hedef: "personel/puantaj", Arac: "puantaj.ozet");
+		if (satirlar.Count == 0) return new AsistanYanit(baslik + ": puantajda çalışma kaydı yok.", Ekran: "personel/puantaj", Arac: "puantaj.ozet");
 		return new AsistanYanit(baslik + ": " + string.Join(", ", satirlar.Take(15).Select(x => $"{x.Ad} {x.Gun.ToString("0.##", Tr)} gün" + (x.Saat is null ? "" : $" ({x.Saat.Value.ToString("0.##", Tr)} saat)"))) + (satirlar.Count > 15 ? $" ve {satirlar.Count - 15} kişi daha" : "") + ".", "personel/puantaj", null, false, null, "Puantaj kayıtları (günlük ücretlide gün katsayısı toplamı)", Arac: "puantaj.ozet");
 	}
 }

@@ -24,6 +24,9 @@ public sealed partial class AsistanMotoru : ServisTemeli
     private AsistanYanit? KisiselNiyet(string s)
     {
         var ks = new KisiselServisi(Db, O);
+        bool Yt(string yetki) => Yetkili("kisisel", yetki);
+        // Adı (sadeleşmiş) cümlede geçen fatura / abonelik.
+        bool Ilgili(KsFatura f) => S(f.Ad).Length > 0 && Var(s, S(f.Ad));
         // "gecen ay" selects the previous calendar month; otherwise the range runs from the first
         // of this month to today.
         var (ilk, son) = Var(s, "gecen ay", "onceki ay") ? GecenAy() : (new DateOnly(Bugun.Year, Bugun.Month, 1), Bugun);
@@ -52,12 +55,12 @@ public sealed partial class AsistanMotoru : ServisTemeli
             B.Konu = "ks.harcama"; B.Bas = ilk; B.Bit = son;
             // Only TRY totals are ranked, so amounts in other currencies are never mixed into one
             // figure; at most three categories are listed.
-            var kat = ks.Dagilim(ilk, son).Where(x => x.Key.ParaBirimi == "TRY").OrderByDescending(x => x.Value).Take(3).ToList();
+            var kat = ks.Dagilim(ilk, son, false).Where(x => x.Key.ParaBirimi == "TRY").OrderByDescending(x => x.Value).Take(3).ToList();
             if (kat.Count == 0) return new AsistanYanit(Donem(ilk, son) + " döneminde gider kaydı yok.", "kisisel/islemler", null, false, null, "", false, null, "kisisel.harcama", null);
             var kat2 = ks.Kategoriler().ToDictionary(x => x.Id, x => x.Ad);
             // A category id that is no longer in the list shows as "?", while a null id means the
             // entry has no category.
-            return new AsistanYanit(Donem(ilk, son) + ": en çok " + string.Join(", ", kat.Select(x => (x.Key.KatId is int k ? kat2.GetValueOrDefault(k, "?") : "kategorisiz") + " " + Para.Yaz(x.Value))) + ".",
+            return new AsistanYanit(Donem(ilk, son) + ": en çok " + string.Join(", ", kat.Select(x => (x.Key.KategoriId is int k ? kat2.GetValueOrDefault(k, "?") : "kategorisiz") + " " + Para.Yaz(x.Value))) + ".",
                 "kisisel/raporlar", null, false, null, "Kişisel hareketler", false, null, "kisisel.harcama", null);
         }
 
@@ -134,7 +137,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
             if (!Yt("kisisel.gor")) return Yetkisiz("kisisel.borc");
             var b = ks.Borclar(false);
             if (b.Count == 0) return new AsistanYanit("Açık borç ya da alacak yok.", "kisisel/borclar", null, false, null, "", false, null, "kisisel.borc", null);
-            return new AsistanYanit(string.Join("; ", b.Take(6).Select(x => (x.Borc.Yon == KsBorcYonu.Borc ? "borcunuz" : "alacağınız") + " " + x.Borc.Karsi + " " + Para.Yaz(x.Kalan) + (x.GecikenKurus > 0 ? " (gecikmiş taksit var)" : ""))) + ".",
+            return new AsistanYanit(string.Join("; ", b.Take(6).Select(x => (x.Borc.Yon == KsBorcYonu.Borcum ? "borcunuz" : "alacağınız") + " " + x.Borc.Karsi + " " + Para.Yaz(x.Kalan) + (x.GecikenKurus > 0 ? " (gecikmiş taksit var)" : ""))) + ".",
                 "kisisel/borclar", null, false, null, "Borç ve alacaklar", false, null, "kisisel.borc", null);
         }
         if (Var(s, "sigorta", "garanti", "belge", "police", "suresi bit"))

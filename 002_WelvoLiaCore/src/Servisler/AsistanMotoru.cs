@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelvoLia.Core.Ekranlar;
-using WelvoLia.Core.Erp;
 using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Platform;
@@ -44,6 +42,10 @@ public sealed partial class AsistanMotoru : ServisTemeli
 
     static bool Var(string s, params string[] k)
         => k.Any(x => (" " + s + " ").Contains(" " + x, StringComparison.Ordinal));
+
+    /// <summary>Kelimelerden biri cümlede tam kelime olarak geçiyor mu (Var kelime başını arar).</summary>
+    static bool Kelime(string s, IEnumerable<string> k)
+        => k.Any(x => (" " + s + " ").Contains(" " + x + " ", StringComparison.Ordinal));
 
     public AsistanYanit Isle(string metin, double? tanimaGuveni = null)
     {
@@ -209,7 +211,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
                 return new AsistanYanit("Müzik, ses ve uygulama denetimi MIVODOR Voice AI Pro aboneliğiyle açılır. Lisansınızda bu paket yok.",
                     null, Arac: "masaustu");
             var ozet = string.Join(", ", masaustu.Select(x => x.Aciklama)) + ".";
-            return new AsistanYanit(ozet, null, Islemler: masaustu, Arac: "masaustu");
+            return new AsistanYanit(ozet, null, Masaustu: masaustu, Arac: "masaustu");
         }
 
         // ── 1.5) GERÇEK PARA TRANSFERİ YOK — yalnız ödeme kaydı tutulur
@@ -237,7 +239,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
         // ── 3) TAKİP: konuşulan kişiye ödeme — "ona ödeyelim"
         if (Kelime(s, OdemeKelime) && Baglam.PersonelId is { } pid && s.Split(' ').Length <= 4 &&
             (Kelime(s, new[] { "onu", "ona", "bunu" }) || s.Split(' ').Length <= 2))
-            return UcretOdeHazirla(pid);
+            return UcretOdeHazirla(pid, null);
 
         // ── 3.3) SİGORTA / PUANTAJ
         var sigorta = SigortaNiyeti(s, ham);

@@ -303,7 +303,7 @@ public sealed class AtolyeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
             if (m.Tuketilen + m.Fire + miktar > m.Gereken * 1.5m) throw Hata("Girilen miktar gerekenin çok üstünde. Malzeme listesini güncelleyin.");
             var urun = Bul<Urun>(m.UrunId, "Malzeme");
             var s = new StokServisi(Db, O);
-            s.Ekle(fire ? StokHareketTuru.Fire : StokHareketTuru.Uretim, urun, m.DepoId, -miktar,
+            s.Ekle(fire ? StokHareketTuru.Fire : StokHareketTuru.UretimTuketim, urun, m.DepoId, -miktar,
                 Db.SiradakiNo(fire ? "FR" : "UT"), s.OrtalamaMaliyet(urun.Id), $"{e.No} {aciklama}".Trim(), isEmriId: e.Id);
             // Scrap does not raise `Tuketilen`, so it neither counts toward the need nor changes
             // the reservation. Consumption lifts the reservation so it never falls below what was
@@ -334,7 +334,7 @@ public sealed class AtolyeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                 var urun = Bul<Urun>(m.UrunId, "Malzeme");
                 if (kalaniTuket && kalan > 0)
                 {
-                    s.Ekle(StokHareketTuru.Uretim, urun, m.DepoId, -kalan, Db.SiradakiNo("UT"),
+                    s.Ekle(StokHareketTuru.UretimTuketim, urun, m.DepoId, -kalan, Db.SiradakiNo("UT"),
                         s.OrtalamaMaliyet(urun.Id), $"{e.No} tamamlama", isEmriId: e.Id);
                     m.Tuketilen += kalan; m.Ayrilan = m.Tuketilen;
                 }
@@ -350,7 +350,7 @@ public sealed class AtolyeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                 // lowest-Id active depot with no `SantiyeId`. `First` throws if none exists.
                 int depoId = e.GirisDepoId ?? mamul.VarsayilanDepoId ?? Db.Depolar
                     .Where(d => d.Aktif && d.SantiyeId == null).OrderBy(d => d.Id).Select(d => d.Id).First();
-                s.Ekle(StokHareketTuru.UretimGirisi, mamul, depoId, stokMiktar, Db.SiradakiNo("UG"),
+                s.Ekle(StokHareketTuru.UretimGiris, mamul, depoId, stokMiktar, Db.SiradakiNo("UG"),
                     stokMiktar > 0 ? (long)Math.Round((decimal)harcanan / stokMiktar) : 0, $"{e.No} üretim",
                     isEmriId: e.Id);
             }

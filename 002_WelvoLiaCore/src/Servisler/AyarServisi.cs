@@ -62,7 +62,18 @@ public sealed class AyarServisi : ServisTemeli
         if (string.IsNullOrWhiteSpace(s.Ad)) throw Hata("Şube adını yazın.");
         // Id 0 means a new branch; any other id must already exist.
         var r = s.Id == 0 ? Db.Subeler.Add(new Sube()).Entity : Bul<Sube>(s.Id, "Şube");
-        r.Ad = Temiz(s.Ad, 120); r.Adres = Temiz(s.Adres, 500); r.Aktif = s.Aktif;
+        r.Ad = Temiz(s.Ad, 120); r.Adres = Temiz(s.Adres, 500); r.Telefon = Temiz(s.Telefon, 40); r.Aktif = s.Aktif;
+        Db.SaveChanges();
+    }
+
+    /// <summary>Kayıtlarda kullanılmış şube silinmez; pasifleştirilir.</summary>
+    public void SubeSil(int id)
+    {
+        O.GenelYaz("ayar.yonet");
+        var s = Bul<Sube>(id, "Şube");
+        if (Db.PersonelFinansHareketleri.Any(x => x.SubeId == id) || Db.PersonelMasraflari.Any(x => x.SubeId == id))
+            throw Hata("Kayıtlarda kullanılmış şube silinemez; pasifleştirin.");
+        Db.Subeler.Remove(s);
         Db.SaveChanges();
     }
 }

@@ -441,7 +441,7 @@ public sealed class BayiPortalServisi : ServisTemeli
             var parca = yaz.Skip(skip).Take(500).ToList();
             // SonDurum is updated only after the server accepts each chunk. If a chunk fails,
             // those orders are compared and sent again on the next run.
-            await Calis(() => _sunucu.DurumYaz(parca));
+            await Calis(() => { _sunucu.DurumYaz(parca); return 0; });
             foreach (var x in parca)
             {
                 var bs = siparis.First(y => y.PortalId == x.Id);

@@ -22,7 +22,7 @@ public sealed record BelgeOkuma(string Metin, TaninanAlan? No, TaninanAlan? Tari
     /// <summary>
     /// KDV ORANI başına (oran: KDV kuruş) dökümü.
     /// </summary>
-    public List<ValueTuple<int, long>> KdvDokum { get; init; } = new();
+    public List<(int oran, long tutar)> KdvDokum { get; init; } = new();
 
     /// <summary>Güven kovaları: yüksek (p≥0.8) / orta (≥0.5) / düşük.</summary>
     public static string GuvenAd(double g) => g >= 0.8 ? "yüksek" : g >= 0.5 ? "orta" : "düşük";

@@ -309,19 +309,19 @@ public sealed class CrmServisi : ServisTemeli
         return new(
             cari,
             Bakiye: M.CariBakiye(cariId),
-            ToptanKurus: acik.Sum(x => x.Kalan),
-            AcikGecmisKurus: acik.Where(x => (x.Belge.Vade ?? x.Belge.Tarih) < bugun).Sum(x => x.Kalan),
-            AySatisKurus: son.Where(x => x.Tarih > bas).Sum(x => x.GenelKurus),
-            YilTahsilatKurus: tahsilat,
-            AcikFirsatAdet: acikF.Count,
-            AcikFirsatTutar: acikF.Sum(x => x.TahminiTutarKurus),
+            AcikAlacak: acik.Sum(x => x.Kalan),
+            VadesiGecen: acik.Where(x => (x.Belge.Vade ?? x.Belge.Tarih) < bugun).Sum(x => x.Kalan),
+            Son12AySatis: son.Where(x => x.Tarih > bas).Sum(x => x.GenelKurus),
+            Son12AyTahsilat: tahsilat,
+            AcikFirsat: acikF.Count,
+            AcikFirsatTutari: acikF.Sum(x => x.TahminiTutarKurus),
             Firsatlar: firsatlar,
             SonAktiviteler: [.. Db.Aktiviteler.AsNoTracking().Where(x => x.CariId == cariId)
                                 .OrderByDescending(x => x.Zaman).Take(30)],
             Garantiler: [.. Db.Garantiler.AsNoTracking().Where(x => x.CariId == cariId).OrderByDescending(x => x.Bitis)],
-            Servisler: [.. Db.ServisTalepleri.AsNoTracking().Where(x => x.CariId == cariId)
+            ServisTalepleri: [.. Db.ServisTalepleri.AsNoTracking().Where(x => x.CariId == cariId)
                 .OrderByDescending(x => x.Id).Take(30)],
-            Odeme: new FinansIzlemServisi(Db, O).OdemeDavranislari().FirstOrDefault(x => x.CariId == cariId),
+            Davranis: new FinansIzlemServisi(Db, O).OdemeDavranislari().FirstOrDefault(x => x.CariId == cariId),
             Risk: new FinansAnalizServisi(Db, O).Risk(cariId),
             SonSatis: son.Count == 0 ? null : son.Max(x => x.Tarih));
     }

@@ -164,7 +164,7 @@ public sealed class DashboardServisi : ServisTemeli
             // Open balances are looked up in a window of 60 days either side of today. Only
             // reservations in house or checked out early count.
             var rez = kon.Rezervasyonlar(Bugun.AddDays(-60), Bugun.AddDays(60))
-                .Where(x => x.Bakiye > 0 && x.Rez.Durum is RezervasyonDurumu.Konaklamada or RezervasyonDurumu.ErkenCikis).ToList();
+                .Where(x => x.Bakiye > 0 && x.Rez.Durum is RezervasyonDurumu.GirisYapildi or RezervasyonDurumu.CikisYapildi).ToList();
             // Tonight's occupancy is guests whose checkout is after today plus today's expected
             // arrivals.
             int aktifMisBugun = gun.Konaklayan.Count(x => x.Rez.Cikis > Bugun) + gun.Gelecek.Count;
@@ -195,7 +195,7 @@ public sealed class DashboardServisi : ServisTemeli
             // Cancelled appointments are excluded from every count on this card.
             var bugunR = ra.Gun(Bugun).Where(x => x.Durum != RandevuDurumu.Iptal).ToList();
             // Both approved and waiting appointments count as pending.
-            var bekleyen = bugunR.Where(x => x.Durum is RandevuDurumu.Onaylandi or RandevuDurumu.Bekliyor).ToList();
+            var bekleyen = bugunR.Where(x => x.Durum is RandevuDurumu.Planlandi or RandevuDurumu.Geldi).ToList();
             kartlar.Insert(0, new DashboardKart("Bugün randevu", $"{bugunR.Count}",
                 $"{bekleyen.Count} bekliyor · {bugunR.Count(x => x.Durum == RandevuDurumu.Tamamlandi)} tamamlandı", "randevu/takvim",
                 bekleyen.Count > 0 ? "uyari" : "normal"));
@@ -281,9 +281,9 @@ public sealed class DashboardServisi : ServisTemeli
         if (Acik("eticaret", "eticaret.gor"))
         {
             var siparis = new EticaretServisi(Db, O).Siparisler(false, null);
-            kartlar.Insert(0, new DashboardKart("E-ticaret", $"{siparis.Count(x => x.Durum is EtSiparisDurumu.Bekliyor or EtSiparisDurumu.Hazirlaniyor)} sipariş kargolanacak", $"{siparis.Count(x => x.Durum == EtSiparisDurumu.Kargoda)} kargoda", "eticaret/siparisler"));
+            kartlar.Insert(0, new DashboardKart("E-ticaret", $"{siparis.Count(x => x.Durum is EtSiparisDurumu.Yeni or EtSiparisDurumu.Hazirlaniyor)} sipariş kargolanacak", $"{siparis.Count(x => x.Durum == EtSiparisDurumu.Kargoda)} kargoda", "eticaret/siparisler"));
             // Only waiting orders dated before yesterday count, meaning older than one day.
-            var eskiler = siparis.Count(x => x.Durum == EtSiparisDurumu.Bekliyor && x.Tarih < Bugun.AddDays(-1));
+            var eskiler = siparis.Count(x => x.Durum == EtSiparisDurumu.Yeni && x.Tarih < Bugun.AddDays(-1));
             if (eskiler > 0) kartlar.Insert(1, new DashboardKart("Bekleyen sipariş", eskiler.ToString(), "1 günü geçti", "eticaret/siparisler", "uyari"));
         }
 

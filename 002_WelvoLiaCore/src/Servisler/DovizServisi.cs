@@ -224,7 +224,7 @@ public sealed class DovizServisi : ServisTemeli
         // A difference in our favour becomes a sales document under an income category, and one
         // against us becomes a purchase under an expense category. The amount is always the
         // positive kuruş value.
-        var tur = kf.Lehimize ? BelgeTuru.Satis : BelgeTuru.Alim;
+        var tur = kf.Lehimize ? BelgeTuru.Satis : BelgeTuru.Alis;
         // The category is the first one of that kind whose name starts with "Diğer". If none
         // exists, it stays null.
         var kat = Db.Kategoriler.AsNoTracking().FirstOrDefault(x =>

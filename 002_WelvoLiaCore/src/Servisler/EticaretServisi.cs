@@ -1,3 +1,4 @@
+using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Rapor;
 using WelvoLia.Core.Veri;
@@ -319,7 +320,7 @@ public sealed class EticaretServisi : ServisTemeli
                 kalem.Add(new BelgeKalem { Aciklama = "İade: " + k2.Ad, Miktar = m, Birim = urun.Birim, BirimFiyatKurus = k2.BirimFiyatKurus, KdvOran = urun.KdvOran });
                 // The stock goes back at the cost frozen at shipping, not at today's average, so
                 // the cost on the way back matches the cost on the way out.
-                stok?.Ekle(StokHareketTuru.Iade, urun, stok.VarsayilanDepo(urun), m, Db.SiradakiNo("EI"), maliyetKurus: k2.MaliyetKurus, aciklama: $"{k.Ad} {s.KanalNo} iade: {neden}");
+                stok?.Ekle(StokHareketTuru.Iade, urun, stok.VarsayilanDepo(urun), m, Db.SiradakiNo("EI"), maliyet: k2.MaliyetKurus, aciklama: $"{k.Ad} {s.KanalNo} iade: {neden}");
             }
             if (O.ModulAcik("muhasebe") && O.Var("muhasebe.yaz"))
             {

@@ -279,7 +279,7 @@ public sealed class FinansAnalizServisi : ServisTemeli
             (son > 0 ? "BORÇ (tarafımıza borçlusunuz)" : son < 0 ? "ALACAK (tarafınıza borçluyuz)" : "SIFIR") + " bakiye vermektedir.");
         m.Paragraf("Mutabık olup olmadığınızı, mutabık değilseniz kendi kayıtlarınızdaki bakiyeyi ve hesap ekstrenizi en kısa sürede bildirmenizi rica ederiz.");
         if (acik.Count > 0) m.Bolum("Açık belgeler").Tablo(r);
-        m.Paragraf("☐ Mutabıkız        ☐ Mutabık değiliz — bizim kayıtlarımızdaki bakiye: ........................................", temizle: true);
+        m.Paragraf("☐ Mutabıkız        ☐ Mutabık değiliz — bizim kayıtlarımızdaki bakiye: ........................................");
         m.Imzalar("Gönderen (kaşe / imza)", "Cari (kaşe / imza)");
         // Every generated letter is also stored as sent, with the balance on the letter. Printing
         // it twice creates two records.

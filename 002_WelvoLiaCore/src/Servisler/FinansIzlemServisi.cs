@@ -9,26 +9,6 @@ namespace WelvoLia.Core.Servisler;
 // v1.20 — finans zekası: davranış, tahmin, öncelik, sağlık. Hepsi mevcut kayıtlardan türetilir:
 // "motor" katmanının arkasında veri birikiyor; bunlar onu işe dönüştürür.
 
-#region Tipler
-
-/// <summary>Cariyi ne kadar zamanında ödüyor — geçmiş davranıştan.</summary>
-public record OdemeDavranisi(int CariId, string Cari,
-    int KapananBelge, decimal OrtalamaGecikmeGun,
-    decimal AralikYuzde, long AcikGecikmis, string Degerlendirme);
-
-/// <summary>Açık alacaklar için tahsilatta öncelik sırası.</summary>
-public record TahsilatOnceligi(int BelgeId, string No, string Cari, long Kalan,
-    int GecikmeGun, decimal Puan, string Gerekce);
-
-public record FinansUyari(string Tur, string Baslik, string Aciklama, int? KayitId);
-
-public record FiyatNoktasi(DateOnly Tarih, string Cari, decimal Miktar,
-    string? Birim, long BirimFiyatKurus, string BelgeNo);
-
-public record SaglikGostergesi(string Ad, string Deger, string Aciklama, string Durum);
-
-#endregion
-
 public sealed class FinansIzlemServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
 {
     private MuhasebeServisi M => new(Db, O);

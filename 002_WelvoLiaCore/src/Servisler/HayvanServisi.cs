@@ -280,7 +280,7 @@ public sealed class HayvanServisi : ServisTemeli
                             Birim = "baş", BirimFiyatKurus = bedelKurus, KdvOran = kdvOran },
                     ],
                 };
-                h.BelgeId = muh.BelgeKaydet(belge, emirKaydet: false).Id;
+                h.BelgeId = muh.BelgeKaydet(belge, taslak: false).Id;
             }
             Db.SaveChanges();
             Db.Kaydet("hayvan.cikis", "Hayvan", h.KupeNo, DurumAd(durum) + (bedelKurus > 0 ? " · " + Ortak.Para.Yaz(bedelKurus) : ""));
@@ -343,7 +343,7 @@ public sealed class HayvanServisi : ServisTemeli
                             Birim = "lt", BirimFiyatKurus = litreFiyatKurus, KdvOran = kdvOran },
                     ],
                 };
-                t.BelgeId = muh.BelgeKaydet(belge, emirKaydet: false).Id;
+                t.BelgeId = muh.BelgeKaydet(belge, taslak: false).Id;
                 Db.SaveChanges();
             }
             return t;

@@ -85,7 +85,7 @@ public sealed class IsKutusuServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
             // The status test binds as "Bekliyor && (...)": Acik and Devam tasks pass on status
             // alone, and only Bekliyor tasks must also be due by tomorrow's end or urgent.
             var acik = new GorevServisi(Db, O).Listele(new GorevFiltre(true, false, false, false, null, null, null))
-                .Where(x => x.Durum is GorevDurumu.Acik or GorevDurumu.Devam or GorevDurumu.Bekliyor
+                .Where(x => x.Durum is GorevDurumu.Acik or GorevDurumu.Yapiliyor or GorevDurumu.Bekliyor
                     && (x.Son is not null && x.Son <= sinir || x.Oncelik == GorevOnceligi.Acil))
                 .OrderBy(x => x.Son ?? DateTime.MaxValue)
                 .Take(gorevEnCok).ToList();
@@ -124,7 +124,7 @@ public sealed class IsKutusuServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                     var gun = Bugun.AddDays(-1);
                     while (gun.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday) gun = gun.AddDays(-1);
                     var aktif = Db.Personeller.AsNoTracking()
-                        .Where(p => p.Durum != PersonelDurumu.Cikti
+                        .Where(p => p.Durum != PersonelDurumu.Ayrildi
                             && (p.GirisTarihi == null || p.GirisTarihi <= gun)
                             && (p.CikisTarihi == null || p.CikisTarihi >= gun))
                         .Select(p => p.Id).ToList();

@@ -199,7 +199,7 @@ public sealed class KullaniciServisi : ServisTemeli
     {
         O.GenelYaz("kullanici.yonet");
         if (string.IsNullOrWhiteSpace(r.Ad)) throw Hata("Rol adını yazın.");
-        var gecerli = Yetki.Liste.Select(x => x.Anahtar).Append("*").ToHashSet();
+        var gecerli = Yetki.Liste.Select(x => x.Kod).Append("*").ToHashSet();
         // Unknown permission keys are dropped silently, and only "*" is kept besides the listed
         // keys.
         var yetkiler = r.Yetkiler.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)

@@ -10,7 +10,7 @@ namespace WelvoLia.Core.Servisler;
 public sealed partial class KisiselServisi : ServisTemeli
 {
     /// <summary>Tarih aralığındaki gelir/giderin (kategoriye göre) para birimi bazında dağılımı.</summary>
-    public Dictionary<(string Pb, int? KatId), long> Dagilim(DateOnly bas, DateOnly bit, bool gelir, int? hesapId = null)
+    public Dictionary<(string ParaBirimi, int? KategoriId), long> Dagilim(DateOnly bas, DateOnly bit, bool gelir, int? hesapId = null)
     {
         Gor();
         var tur = gelir ? KsIslemTuru.Gelir : KsIslemTuru.Gider;
@@ -40,7 +40,7 @@ public sealed partial class KisiselServisi : ServisTemeli
     }
 
     public long Toplam(DateOnly bas, DateOnly bit, bool gelir, string paraBirimi = "TRY")
-        => Dagilim(bas, bit, gelir).Where(x => x.Key.Pb == paraBirimi).Sum(x => x.Value);
+        => Dagilim(bas, bit, gelir).Where(x => x.Key.ParaBirimi == paraBirimi).Sum(x => x.Value);
 
     // ─── v1.9: düzenli hareketler ───
 
@@ -129,7 +129,7 @@ public sealed partial class KisiselServisi : ServisTemeli
 
     private long Harcama(DateOnly bas, DateOnly bit, string pb, int? kategoriId, int? hesapId)
         => Dagilim(bas, bit, false, hesapId)
-            .Where(x => x.Key.Pb == pb && (kategoriId == null || x.Key.KatId == kategoriId))
+            .Where(x => x.Key.ParaBirimi == pb && (kategoriId == null || x.Key.KategoriId == kategoriId))
             .Sum(x => x.Value);
 
     /// <summary>Aktif bütçelerin harcama durumu (aylık bütçeler içinde bulunulan aya göre dilimlenir).</summary>

@@ -49,9 +49,9 @@ public sealed partial class KisiselServisi : ServisTemeli
                     throw Hata($"Hesabın para birimi ({hesap.ParaBirimi}) kaydın para birimiyle ({borc.ParaBirimi}) aynı olmalı.");
                 var islem = Db.KsIslemler.Add(new KsIslem
                 {
-                    Tur = borc.Yon == KsBorcYonu.Alacak ? KsIslemTuru.AlacakTahsil : KsIslemTuru.BorcOdeme,
+                    Tur = borc.Yon == KsBorcYonu.Alacagim ? KsIslemTuru.BorcGiris : KsIslemTuru.BorcCikis,
                     Tarih = tarih, HesapId = hid, TutarKurus = tutar,
-                    Aciklama = borc.Karsi + " · " + (borc.Yon == KsBorcYonu.Alacak ? "alacak tahsili" : "borç ödemesi"),
+                    Aciklama = borc.Karsi + " · " + (borc.Yon == KsBorcYonu.Alacagim ? "alacak tahsili" : "borç ödemesi"),
                     BorcOdemeId = o.Id, Zaman = Simdi,
                 }).Entity;
                 Db.SaveChanges();

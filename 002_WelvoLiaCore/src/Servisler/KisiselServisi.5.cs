@@ -73,7 +73,7 @@ public sealed partial class KisiselServisi : ServisTemeli
         // Only the first suggestion is shown on the card; the count reflects them all.
         kartlar["oneri"] = new KsPanoKarti("oneri", "Öneriler", oneriler.Count.ToString(), oneriler.Count == 0 ? "Şimdilik öneri yok" : oneriler[0], "kisisel/raporlar", oneriler.Count == 0);
         // Düzen: PanoDuzeni'ndeki sıra, gizlenmişler çıkarılmış.
-        return PanoDuzeni().Where(x => x.Goster).Select(x => kartlar[x.Anahtar]).ToList();
+        return PanoDuzeni().Where(x => x.Gorunsun).Select(x => kartlar[x.Anahtar]).ToList();
     }
 
     /// <summary>Öneriler: bütçe kurallarından doğan uyarılar,
@@ -93,12 +93,12 @@ public sealed partial class KisiselServisi : ServisTemeli
         var ay = new DateOnly(buguun.Year, buguun.Month, 1);
         // Only TRY amounts are compared; uncategorised rows fold into key 0, which the message
         // loop shows as "Kategorisiz".
-        var cari = Dagilim(ay, buguun).Where(x => x.Key.Para == "TRY").ToDictionary(x => x.Key.Kat ?? 0, x => x.Value);
+        var cari = Dagilim(ay, buguun, false).Where(x => x.Key.ParaBirimi == "TRY").ToDictionary(x => x.Key.KategoriId ?? 0, x => x.Value);
         var onceAy = ay.AddMonths(-1);
         // The comparison window stops at the same day of last month, clamped to that month's
         // length: on 31 March it ends 29 or 28 February, so a short month is never overrun.
-        var once = Dagilim(onceAy, onceAy.AddDays(Math.Min(buguun.Day, DateTime.DaysInMonth(onceAy.Year, onceAy.Month)) - 1)).Where(x => x.Key.Para == "TRY")
-            .ToDictionary(x => x.Key.Kat ?? 0, x => x.Value);
+        var once = Dagilim(onceAy, onceAy.AddDays(Math.Min(buguun.Day, DateTime.DaysInMonth(onceAy.Year, onceAy.Month)) - 1), false).Where(x => x.Key.ParaBirimi == "TRY")
+            .ToDictionary(x => x.Key.KategoriId ?? 0, x => x.Value);
         var adlar = Db.KsKategoriler.AsNoTracking().ToDictionary(x => x.Id, x => x.Ad);
         // A jump counts only when last month's amount was positive and this month's is over 130%
         // of it; integer arithmetic means 1000 → 1301 qualifies but 1300 does not. The two largest

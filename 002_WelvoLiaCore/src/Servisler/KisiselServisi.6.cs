@@ -9,7 +9,7 @@ namespace WelvoLia.Core.Servisler;
 /// <summary>Kişisel finans: kart, hesap, işlem, bütçe, hedef, abonelik, borç, bildirim.</summary>
 public sealed partial class KisiselServisi : ServisTemeli
 {
-    public static readonly (string Kod, string Baslik)[] Kartlar =
+    public static readonly (string Anahtar, string Baslik)[] Kartlar =
     [
         ("genel", "Finansal durum"), ("gelir", "Bu ayın geliri"), ("gider", "Bu ayın harcaması"),
         ("butce", "Kalan bütçe"), ("fatura", "Yaklaşan ödemeler"), ("geciken", "Gecikmiş ödemeler"),
@@ -259,9 +259,9 @@ public sealed partial class KisiselServisi : ServisTemeli
             new Sutun("Tutar", SutunTuru.Para, 1.0, false),
             new Sutun("Para birimi", SutunTuru.Metin, 1.0, false),
             new Sutun("Durum", SutunTuru.Metin, 1.0, false));
-        // The very large page size makes the list effectively unpaged for the report. The total
-        // and count parts of the result are ignored.
-        var (liste, _, _) = Islemler(f with { SayfaBoyu = 100_000 });
+        // The very large page size makes the list effectively unpaged for the report. The count
+        // part of the result is ignored.
+        var (liste, _) = Islemler(f with { SayfaBoyu = 100_000 });
         foreach (var i in liste)
             t.Satirlar.Add(new object[]
             {

@@ -6,21 +6,13 @@ using Microsoft.EntityFrameworkCore;
 namespace WelvoLia.Core.Servisler;
 
 /// <summary>Kişisel hesap modülü.</summary>
-public sealed class KisiselServisi : ServisTemeli
+public sealed partial class KisiselServisi : ServisTemeli
 {
     /// <summary>
     /// Upper limit for an attached document, in bytes: 20 * 1024 * 1024 = 20,971,520.
     /// </summary>
     public const int EnBuyukBelgeBayt = 20 * 1024 * 1024;
     public const string PanoAnahtar = "ks.pano";
-
-    public static readonly string[] GelirKategorileri =
-        { "Maaş", "Ek gelir", "Ticari gelir", "Sigorta", "Kira geliri", "Temettü", "Faiz", "Pirim", "Diyet", "Diğer gelir" };
-
-    public static readonly string[] GiderKategorileri =
-        { "Market", "Kira", "Aidat", "Elektrik", "Su", "Doğalgaz", "İnternet", "Telefon",
-          "Ulaşım", "Akaryakıt", "Sağlık", "Sigorta", "Vergi", "Eğitim", "Kredi taksidi",
-          "Giyim", "Eğlence", "Seyahat", "Hediye", "Bakım-Onarım", "Abonelikler", "Diğer gider" };
 
     public KisiselServisi(FirmaDb db, Oturum o) : base(db, o) { }
 
@@ -124,7 +116,7 @@ public sealed class KisiselServisi : ServisTemeli
         }
         else
         {
-            v = Bul(h.Id, "Hesap");
+            v = Bul<KsHesap>(h.Id, "Hesap");
             // Currency may change only while no transaction uses the account as source or target,
             // because stored amounts are in the old currency.
             if (v.ParaBirimi != h.ParaBirimi && Db.KsIslemler.Any(x => x.HesapId == v.Id || x.HedefHesapId == v.Id))
@@ -213,7 +205,7 @@ public sealed class KisiselServisi : ServisTemeli
         // The same name is allowed once as income and once as expense.
         if (Db.KsKategoriler.Any(x => x.Id != k.Id && x.Ad == k.Ad && x.Gelir == k.Gelir))
             throw Hata("Bu kategori zaten var.");
-        var v = k.Id != 0 ? Bul(k.Id, "Kategori")
+        var v = k.Id != 0 ? Bul<KsKategori>(k.Id, "Kategori")
             : Db.KsKategoriler.Add(new KsKategori { Sira = (Db.KsKategoriler.Max(x => (int?)x.Sira) ?? 0) + 1 }).Entity;
         v.Ad = k.Ad;
         v.Gelir = k.Gelir;

@@ -44,7 +44,7 @@ public sealed class KonaklamaOperasyonServisi : ServisTemeli
         var d = Db.KonaklamaDepozitolari.Add(new KonaklamaDepozito
         {
             RezervasyonId = r.Id, Tarih = Bugun, TutarKurus = tutar, Yontem = yontem,
-            Aciklama = Temiz(aciklama), Kaydeden = O.Kullanici.AdSoyad,
+            Aciklama = Temiz(aciklama, 300), Kaydeden = O.Kullanici.AdSoyad,
         }).Entity;
         Db.SaveChanges();
         return d;
@@ -72,7 +72,7 @@ public sealed class KonaklamaOperasyonServisi : ServisTemeli
             Db.KonaklamaDepozitolari.Add(new KonaklamaDepozito
             {
                 RezervasyonId = r.Id, Tarih = Bugun, TutarKurus = tutar, Yontem = kaynak, Iade = true,
-                Mahsup = mahsup, Aciklama = Temiz(aciklama), Kaydeden = O.Kullanici.AdSoyad,
+                Mahsup = mahsup, Aciklama = Temiz(aciklama, 300), Kaydeden = O.Kullanici.AdSoyad,
             });
             // An offset also adds a folio payment for the same amount. That is why an offset
             // deposit row cannot be cancelled on its own.
@@ -90,7 +90,7 @@ public sealed class KonaklamaOperasyonServisi : ServisTemeli
     public void DepozitoIptal(int id, string neden)
     {
         Yaz("konaklama.tahsilat");
-        neden = Temiz(neden);
+        neden = Temiz(neden, 300);
         if (neden.Length < 3) throw Hata("İptal nedenini yazın.");
         var d = Bul<KonaklamaDepozito>(id, "Depozito");
         // Cancelling twice is a no-op rather than an error.
@@ -104,7 +104,7 @@ public sealed class KonaklamaOperasyonServisi : ServisTemeli
         // cancelled.
         KilitDenetle(d.Tarih);
         d.Iptal = true;
-        d.Aciklama = Temiz((d.Aciklama + " · iptal: " + neden).Trim(' ', '·'));
+        d.Aciklama = Temiz((d.Aciklama + " · iptal: " + neden).Trim(' ', '·'), 300);
         Db.SaveChanges();
     }
 
@@ -184,7 +184,7 @@ public sealed class KonaklamaOperasyonServisi : ServisTemeli
         var hatalar = new List<string>();
         // Only pending or confirmed members are checked in. Members already in, out or cancelled
         // are skipped.
-        foreach (var li in GrupGetir(grupId).Rezervasyonlar.Where(x => x.Rez.Durum is RezervasyonDurumu.Beklemede or RezervasyonDurumu.Onayli))
+        foreach (var li in GrupGetir(grupId).Rezervasyonlar.Where(x => x.Rez.Durum is RezervasyonDurumu.Opsiyon or RezervasyonDurumu.Onayli))
         {
             try { K.GirisYap(li.Rez.Id, false); }
             catch (IsKuraliHatasi ex) { hatalar.Add(li.Birim + ": " + ex.Message); }
@@ -371,7 +371,7 @@ public sealed class KonaklamaOperasyonServisi : ServisTemeli
         Gor();
         var rezler = Db.Rezervasyonlar.AsNoTracking().ToList();
         var rezSat = K.Rezervasyonlar();
-        var gelmesiBeklenen = rezSat.Where(x => x.Rez.Giris <= tarih && x.Rez.Durum is RezervasyonDurumu.Beklemede or RezervasyonDurumu.Onayli).OrderBy(x => x.Rez.Giris).ToList();
+        var gelmesiBeklenen = rezSat.Where(x => x.Rez.Giris <= tarih && x.Rez.Durum is RezervasyonDurumu.Opsiyon or RezervasyonDurumu.Onayli).OrderBy(x => x.Rez.Giris).ToList();
         var tah = Db.KonaklamaTahsilatlari.AsNoTracking().Where(x => !x.Iptal && x.Tarih == tarih).ToList();
         var dep = Db.KonaklamaDepozitolari.AsNoTracking().Where(x => !x.Iptal && x.Tarih == tarih).ToList();
         var birimler = Db.Birimler.AsNoTracking().Where(b => b.Aktif).ToList();
@@ -384,15 +384,15 @@ public sealed class KonaklamaOperasyonServisi : ServisTemeli
             Giris: rezler.Count(r => r.GirisZamani.HasValue && DateOnly.FromDateTime(r.GirisZamani.Value) == tarih),
             Cikis: rezler.Count(r => r.CikisZamani.HasValue && DateOnly.FromDateTime(r.CikisZamani.Value) == tarih),
             Konaklayan: rezler.Count(r => r.Durum == RezervasyonDurumu.GirisYapildi),
-            BosBirim: birimler.Count(b => b.Durum is not (BirimDurumu.Bakimda or BirimDurumu.Devredisi) && !doluBirimler.Contains(b.Id)),
-            Beklenenler: gelmesiBeklenen,
+            BosBirim: birimler.Count(b => b.Durum is not (BirimDurumu.Bakimda or BirimDurumu.Kapali) && !doluBirimler.Contains(b.Id)),
+            GelmeyenAdaylar: gelmesiBeklenen,
             Tahsilat: tah.Sum(x => x.TutarKurus),
-            YontemOzeti: tah.GroupBy(x => x.Yontem).ToDictionary(g => g.Key, g => g.Sum(x => x.TutarKurus)),
+            TahsilatYontem: tah.GroupBy(x => x.Yontem).ToDictionary(g => g.Key, g => g.Sum(x => x.TutarKurus)),
             Depozito: dep.Where(x => !x.Iade).Sum(x => x.TutarKurus) - dep.Where(x => x.Iade && !x.Mahsup).Sum(x => x.TutarKurus),
             AcikBakiye: rezSat.Where(x => (x.Rez.Durum is RezervasyonDurumu.GirisYapildi or RezervasyonDurumu.CikisYapildi) && x.Bakiye > 0).Sum(x => x.Bakiye),
-            AcikArizalar: Db.BakimArizalar.AsNoTracking().Count(a => a.Durum == ArizaDurumu.Acik),
-            KirliBirimler: birimler.Count(b => b.Durum == BirimDurumu.Kirli),
-            Kapanis: Db.GunSonlari.AsNoTracking().FirstOrDefault(x => x.Tarih == tarih));
+            AcikAriza: Db.BakimArizalar.AsNoTracking().Count(a => a.Durum == ArizaDurumu.Acik),
+            Kirli: birimler.Count(b => b.Durum == BirimDurumu.Kirli),
+            Kapanmis: Db.GunSonlari.AsNoTracking().FirstOrDefault(x => x.Tarih == tarih));
     }
 
     /// <summary>Günü kapatır: <paramref name="gelmediIsaretle"/> içindeki rezervasyonlar "misafir gelmedi"
@@ -430,14 +430,3 @@ public sealed class KonaklamaOperasyonServisi : ServisTemeli
     }
 }
 
-// ========================================================= ek records (KonaklamaOperasyonServisi)
-public sealed record DepozitoOzet(long Alinan, long Iade, long Mahsup, long Kalan, List<KonaklamaDepozito> Hareketler);
-public sealed record GrupOzet(RezervasyonGrup Grup, string Sorumlu, List<RezSatir> Rezervasyonlar, long Toplam, long Odenen, long Bakiye);
-public sealed record VergiSatir(DateOnly Ay, long MatrahKurus, long VergiKurus, int AdetRez);
-
-/// <summary>Gün sonu özeti. Beklenenler: giriş tarihi gelmiş, henüz giriş yapmamış (bekleyen/onaylı)
-/// rezervasyonlar.</summary>
-public sealed record GunSonuOnizleme(DateOnly Tarih, int Giris, int Cikis, int Konaklayan,
-    int BosBirim, List<RezSatir> Beklenenler, long Tahsilat,
-    Dictionary<TahsilatYontemi, long> YontemOzeti, long Depozito, long AcikBakiye,
-    int AcikArizalar, int KirliBirimler, GunSonu? Kapanis);

@@ -312,7 +312,7 @@ public sealed class KonaklamaServisi : ServisTemeli
             // sends.
             var v = yeni ? new Rezervasyon { Olusturma = Simdi, Durum = r.Durum == RezervasyonDurumu.Opsiyon ? RezervasyonDurumu.Opsiyon : RezervasyonDurumu.Onayli }
                 : Bul<Rezervasyon>(r.Id, "Rezervasyon");
-            if (!yeni && (v.Durum is RezervasyonDurumu.CikisYapildi or RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmediGore))
+            if (!yeni && (v.Durum is RezervasyonDurumu.CikisYapildi or RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi))
                 throw Hata(DurumAd(v.Durum) + " durumundaki rezervasyon değiştirilemez.");
             var b = Db.Birimler.FirstOrDefault(x => x.Id == r.BirimId) ?? throw Hata("Birim seçin.");
             if (!b.Aktif) throw Hata(b.No + " satışa kapalı (pasif birim).");
@@ -457,7 +457,7 @@ public sealed class KonaklamaServisi : ServisTemeli
         if (r.Durum is not (RezervasyonDurumu.Opsiyon or RezervasyonDurumu.Onayli))
             throw Hata(DurumAd(r.Durum) + " durumundaki rezervasyon iptal edilemez.");
         if (gelmedi && r.Giris > Bugun) throw Hata("Giriş günü gelmeden \"Gelmedi\" işaretlenemez.");
-        r.Durum = gelmedi ? RezervasyonDurumu.GelmediGore : RezervasyonDurumu.Iptal;
+        r.Durum = gelmedi ? RezervasyonDurumu.Gelmedi : RezervasyonDurumu.Iptal;
         r.IptalNedeni = neden;
         Db.SaveChanges();
     }
@@ -510,7 +510,7 @@ public sealed class KonaklamaServisi : ServisTemeli
         var m = Db.Misafirler.AsNoTracking().FirstOrDefault(x => x.Id == r.MisafirId) ?? new Misafir { AdSoyad = "?" };
         // For cancelled or no-show stays the charges count as zero but payments stay, so any
         // deposit appears as a negative balance.
-        var iptal = r.Durum is RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmediGore;
+        var iptal = r.Durum is RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi;
         var konaklama = iptal ? 0 : r.KonaklamaKurus;
         var indirim = iptal ? 0 : r.IndirimKurus;
         var ekToplam = iptal ? 0 : ek.Where(x => !x.Iptal).Sum(x => x.TutarKurus);
@@ -531,7 +531,7 @@ public sealed class KonaklamaServisi : ServisTemeli
     {
         Yaz("konaklama.tahsilat"); // gelir hareketidir
         var r = Bul<Rezervasyon>(rezId, "Rezervasyon");
-        if (r.Durum is RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmediGore)
+        if (r.Durum is RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi)
             throw Hata("İptal edilmiş rezervasyona ek hizmet eklenemez.");
         aciklama = Temiz(aciklama, 200);
         if (aciklama == "") throw Hata("Ek hizmetin açıklamasını yazın.");
@@ -564,7 +564,7 @@ public sealed class KonaklamaServisi : ServisTemeli
         // The folio is computed before adding, so f.Odenen covers only payments that have not been
         // cancelled.
         var f = FolyoHesapla(r);
-        if (r.Durum is RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmediGore)
+        if (r.Durum is RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi)
             throw Hata("İptal edilmiş rezervasyona tahsilat girilemez (alınmış kapora için gider / iade kaydını muhasebeden yapın).");
         // Upper limit is total + half of total + 100,000.00 in kuruş; for example, a total of
         // 10,000.00 allows payments up to 115,000.00 in all.
@@ -674,7 +674,7 @@ public sealed class KonaklamaServisi : ServisTemeli
         {
             // Uses the same rules as FolyoHesapla: charges count as zero for cancelled or no-show
             // stays, and cancelled extras and payments are ignored.
-            var toplam = r.Durum is RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmediGore ? 0
+            var toplam = r.Durum is RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi ? 0
                 : r.KonaklamaKurus - r.IndirimKurus + ek.GetValueOrDefault(r.Id);
             var odenen = od.GetValueOrDefault(r.Id);
             return new RezSatir(r, b.GetValueOrDefault(r.BirimId, "?"), m.GetValueOrDefault(r.MisafirId, "?"),

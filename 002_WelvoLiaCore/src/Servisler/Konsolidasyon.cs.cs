@@ -3,14 +3,6 @@ namespace WelvoLia.Core.Servisler;
 using Microsoft.EntityFrameworkCore;
 using WelvoLia.Core.Veri;
 
-/// <summary>Tek şirket özeti — konsolidasyon girdisi.</summary>
-public sealed record KonsSirket(string FirmaId, string Ad, string ParaBirimi, long Gelir, long Gider,
-    long Alacak, long Borc, Dictionary<string, long> IcSatis, Dictionary<string, long> IcAlis,
-    Dictionary<string, long> IcAlacak, Dictionary<string, long> IcBorc, string Hata);
-
-/// <summary>Mutabakat satırı — bir şirkette "diğer şirketle iç işlem" kalemi.</summary>
-public sealed record KonsFark(string FirmaAd, string KarsiAd, string Tur, long BuTaraf, long KarsiTaraf, long Cikan);
-
 public sealed record KonsSonuc(
     List<KonsSirket> Sirketler,
     long ToplamGelir, long ToplamGider, long ElenenGelir, long ElenenGider, long KonsGelir, long KonsGider,

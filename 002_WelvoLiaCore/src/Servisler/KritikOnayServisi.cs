@@ -278,7 +278,7 @@ public sealed class KritikOnayServisi : ServisTemeli
                .Select(a => a.KararZamani!.Value).DefaultIfEmpty(t.TalepZamani).Max();
 
     /// <summary>Yükseltme süresi dolmuş bekleyen talepler: ilk bekleyen adım açılalı yükseltme saati kadar zaman geçmişse listeye girer.</summary>
-    public List<(KritikOnayTalebi Talep, OnayTalepAdimi Adim, TimeSpan Gecikme)> Gecikenler()
+    public List<(KritikOnayTalebi Talep, OnayTalepAdimi Adim, TimeSpan Bekleme)> Gecikenler()
     {
         var sonuc = new List<(KritikOnayTalebi, OnayTalepAdimi, TimeSpan)>();
         var yukseltmeler = Db.OnayTalepYukseltmeleri.AsNoTracking().Where(y => y.Saat > 0).ToList();
@@ -500,7 +500,7 @@ public sealed class KritikOnayServisi : ServisTemeli
     {
         var e = Db.Esitleme;
         // This check is skipped when syncing is not set up or is switched off.
-        if (e == null || !e.Kurulu || e.Mod == EsitlemeModu.Kapali) return; // eşitleme bu firmada kullanılmıyor
+        if (e == null || !e.Kurulu || e.Mod == EsitlemeModu.Yerel) return; // eşitleme bu firmada kullanılmıyor
         // The action is applied only when online and with an empty queue, so the same request is
         // not applied twice by two machines.
         if (!e.Cevrimici || e.KuyrukSayisi > 0)

@@ -137,10 +137,10 @@ public sealed class KursServisi : ServisTemeli
             var kk = kayitlar.Where(y => y.GrupId == x.Id).Select(y => y.Id).ToHashSet();
             var tk = taksitler.Where(y => kk.Contains(y.KayitId)).ToList();
             return new KursGrupOzet(x,
-                Aktif: kayitlar.Count(y => y.GrupId == x.Id && y.Durum == KursKayitDurumu.Aktif),
+                Kayitli: kayitlar.Count(y => y.GrupId == x.Id && y.Durum == KursKayitDurumu.Aktif),
                 Ders: dersler.Count(y => y.GrupId == x.Id),
-                Yapildi: dersler.Count(y => y.GrupId == x.Id && y.YoklamaAlindi),
-                Toplam: tk.Sum(y => y.TutarKurus),
+                YapilanDers: dersler.Count(y => y.GrupId == x.Id && y.YoklamaAlindi),
+                Tahakkuk: tk.Sum(y => y.TutarKurus),
                 Tahsil: tk.Where(y => y.HareketId != null).Sum(y => y.TutarKurus));
         }).ToList();
     }

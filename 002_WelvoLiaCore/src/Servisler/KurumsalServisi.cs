@@ -3,7 +3,6 @@ using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Platform;
 using WelvoLia.Core.Veri;
 using WelvoLia.Core.Ortak;
-using static WelvoLia.Core.Ortak.Format;
 using static WelvoLia.Core.Ortak.Tarih;
 using P = WelvoLia.Core.Ortak.Para;
 

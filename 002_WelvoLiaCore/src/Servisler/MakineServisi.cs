@@ -462,7 +462,7 @@ public sealed class MakineServisi : ServisTemeli
                         new() { Aciklama = (bakim.Tur + " — " + bakim.YapilanIslem).Trim(' ', '—'), Miktar = 1, Birim = "adet",
                             BirimFiyatKurus = masrafKurus, KdvOran = kdvOran }
                     }
-                }, stokDus: false);
+                });
                 bakim.BelgeId = kaydedilen.Id;
             }
             int? eski = m.KonumId;

@@ -66,7 +66,7 @@ public sealed class ModelUretimServisi : ServisTemeli
             m.VaryantGrupId = g.VaryantGrupId;
             m.HedefMaliyetKurus = g.HedefMaliyetKurus;
             m.Aktif = g.Aktif;
-            m.Not = Temiz(g.Not);
+            m.Not = Temiz(g.Not, 1000);
             // Saved before the material list so a new model has its id.
             Db.SaveChanges();
             if (malzemeler != null)
@@ -167,7 +167,7 @@ public sealed class ModelUretimServisi : ServisTemeli
             var emir = Db.ModelEmirleri.Add(new ModelEmir
             {
                 No = Db.SiradakiNo("ME"), ModelId = model.Id, CariId = cariId,
-                Tarih = Bugun, Termin = termin, Not = Temiz(not),
+                Tarih = Bugun, Termin = termin, Not = Temiz(not, 1000),
             }).Entity;
             // Saved first so the order id exists before its cells reference it.
             Db.SaveChanges();
@@ -444,7 +444,7 @@ public sealed class ModelUretimServisi : ServisTemeli
                 a.Biten += iyi;
                 a.Fire += fire;
                 if (iyi > 0 && a.UrunId is { } uid && st != null)
-                    st.Ekle(StokHareketTuru.UretimAlim, Bul<Urun>(uid, "Ürün"),
+                    st.Ekle(StokHareketTuru.UretimGiris, Bul<Urun>(uid, "Ürün"),
                         st.VarsayilanDepo(Bul<Urun>(uid, "Ürün")), iyi,
                         Db.SiradakiNo("MB"), birim, $"{emir.No} {a.Renk} {a.Beden}");
             }
@@ -478,7 +478,7 @@ public sealed class ModelUretimServisi : ServisTemeli
             ? ModelEmirDurumu.Bitti : ModelEmirDurumu.Iptal;
         // The reason is appended to the note, and stray separators are trimmed when the note was
         // empty.
-        emir.Not = Temiz((emir.Not + " · Kapatıldı: " + neden).Trim(' ', '·'));
+        emir.Not = Temiz((emir.Not + " · Kapatıldı: " + neden).Trim(' ', '·'), 1000);
         Db.SaveChanges();
     }
 

@@ -120,7 +120,7 @@ public sealed class MusteriPortalServisi : ServisTemeli
             {
                 // Only finalised sales invoices are shared, newest first, at most 100 per
                 // customer.
-                var belgeler = Db.Belgeler.AsNoTracking().Where(x => x.CariId == p.CariId && x.Tur == BelgeTuru.SatisFaturasi && x.Durum == BelgeDurumu.Kesinlesmis).OrderByDescending(x => x.Tarih).Take(100).ToList();
+                var belgeler = Db.Belgeler.AsNoTracking().Where(x => x.CariId == p.CariId && x.Tur == BelgeTuru.Satis && x.Durum == BelgeDurumu.Kesin).OrderByDescending(x => x.Tarih).Take(100).ToList();
                 foreach (var b in belgeler)
                     c.Ogeler.Add(new MpOge { Tur = "belge", Ref = b.No, Baslik = b.BelgeNo != "" ? $"Fatura {b.BelgeNo}" : "Satış belgesi", Tarih = Tarih(b.Tarih), Tutar = b.GenelKurus, Dosya = Dosya(b.Id, false), DosyaAd = $"fatura-{b.No}.pdf" });
             }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace WelvoLia.Core.Servisler;
 
+/// <summary>Ödeme yöntemlerinin grubu; formda hangi alanların görüneceğini belirler.</summary>
+public enum OdemeGrup { Nakit, Havale, Kredi, CekSenet, Vadeli, Diger }
+
 /// <summary>Tek ödeme yöntemi tanımı.</summary>
 /// <param name="Kod">Yöntem anahtarı.</param>
 /// <param name="Ad">Listede gösterilen metin.</param>

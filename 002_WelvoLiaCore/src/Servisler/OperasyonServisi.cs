@@ -180,7 +180,7 @@ public sealed class OperasyonServisi : ServisTemeli
         {
             new("Ürün", SutunTuru.Metin, 2), new("Birim", SutunTuru.Metin, 1), new("Elde", SutunTuru.Miktar, 1),
             new("0–30 gün", SutunTuru.Miktar, 1), new("31–90", SutunTuru.Miktar, 1), new("91–180", SutunTuru.Miktar, 1),
-            new("181–365", SutunTuru.Miktar, 1), new("365+", SutunTuru.Miktar, 1), new("Değer", SutunTuru.Para, 1, BuyukToplam: true), new("En eski (gün)", SutunTuru.Sayi, 1)
+            new("181–365", SutunTuru.Miktar, 1), new("365+", SutunTuru.Miktar, 1), new("Değer", SutunTuru.Para, 1, Toplanir: true), new("En eski (gün)", SutunTuru.Sayi, 1)
         }};
         foreach (var x in StokYaslandirma(depoId))
             t.Satirlar.Add(new object[] { x.Urun, x.Birim, x.Miktar, x.G0_30, x.G31_90, x.G91_180, x.G181_365, x.G365Ustu, x.DegerKurus, x.EnEskiGun });

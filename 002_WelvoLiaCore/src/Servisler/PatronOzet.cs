@@ -1,9 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using WelvoLia.Core.Altyapi;
-using WelvoLia.Core.Kdv;
 using WelvoLia.Core.Ortak;
-using WelvoLia.Core.Varlik;
-using WelvoLia.Core.Yazilar;
 
 namespace WelvoLia.Core.Servisler;
 

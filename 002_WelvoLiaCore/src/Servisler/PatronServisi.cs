@@ -122,16 +122,16 @@ public sealed class PatronServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                 riskler.Add(new PatronRisk(
                     gecikenAlacak.Sum(x => x.Kalan) > Math.Max(nakit, 1) ? "yuksek" : "orta",
                     $"{gecikenAlacak.Count} geciken alacak",
-                    $"{gecikenAlacak.Sum(x => x.Kalan).Yaz()} vadesi geçmiş tahsil edilmemiş", "muhasebe/vade"));
+                    $"{Para.Yaz(gecikenAlacak.Sum(x => x.Kalan))} vadesi geçmiş tahsil edilmemiş", "muhasebe/vade"));
             if (gecikenBorc.Count > 0)
                 riskler.Add(new PatronRisk("orta", $"{gecikenBorc.Count} geciken ödeme",
-                    $"{gecikenBorc.Sum(x => x.Kalan).Yaz()} vadesi geçmiş ödenmemiş", "muhasebe/vade"));
+                    $"{Para.Yaz(gecikenBorc.Sum(x => x.Kalan))} vadesi geçmiş ödenmemiş", "muhasebe/vade"));
             if (tahminNakit < 0)
                 riskler.Add(new PatronRisk("yuksek", "30 gün içinde nakit açığı riski",
-                    $"Tahmini nakit {tahminNakit.Yaz()} (varsayımlar metrikte)", "muhasebe/vade"));
+                    $"Tahmini nakit {Para.Yaz(tahminNakit)} (varsayımlar metrikte)", "muhasebe/vade"));
             if (nakit < b30)
                 riskler.Add(new PatronRisk("orta", "Nakit 30 günlük borçlardan az",
-                    $"Nakit {nakit.Yaz()} · 30 gün içinde ödenecek {b30.Yaz()}", "muhasebe/hesaplar"));
+                    $"Nakit {Para.Yaz(nakit)} · 30 gün içinde ödenecek {Para.Yaz(b30)}", "muhasebe/hesaplar"));
 
             var buyuk = acik.Where(x => x.Alacak).GroupBy(x => x.Belge.CariId).Select(g => (Cari: g.Key, Toplam: g.Sum(x => x.Kalan)))
                 .OrderByDescending(x => x.Toplam).FirstOrDefault();
@@ -242,7 +242,7 @@ public sealed class PatronServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
             new("Önceki dönem", SutunTuru.Metin, 1.1), new("Değişim", SutunTuru.Metin, 1), new("Dönem", SutunTuru.Metin, 1.4), new("Kaynak", SutunTuru.Metin, 2.2),
             new("Varsayım", SutunTuru.Metin, 2.4)], ToplamSatiri = false };
         foreach (var x in o.Metrikler)
-            g.Satirlar.Add([x.Grup, x.Ad, x.Deger, x.OncekiKurus?.Yaz() ?? "", x.Degisim is { } d ? $"%{d}" : "", x.Donem, x.Kaynak, x.Varsayim]);
+            g.Satirlar.Add([x.Grup, x.Ad, x.Deger, (x.OncekiKurus is { } ok ? Para.Yaz(ok) : ""), x.Degisim is { } d ? $"%{d}" : "", x.Donem, x.Kaynak, x.Varsayim]);
         var r = new RaporTablo { Baslik = "Riskler", Sutunlar = [new("Seviye", SutunTuru.Metin, 1), new("Risk", SutunTuru.Metin, 2), new("Ayrıntı", SutunTuru.Metin, 3)], ToplamSatiri = false };
         foreach (var x in o.Riskler)
             r.Satirlar.Add([x.Seviye == "yuksek" ? "Yüksek" : x.Seviye == "orta" ? "Orta" : "Bilgi", x.Baslik, x.Aciklama]);

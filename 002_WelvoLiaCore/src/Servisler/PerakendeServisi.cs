@@ -373,7 +373,7 @@ public sealed class PerakendeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                 var urun = Db.Urunler.First(x => x.Id == uid);
                 // Returned goods go back into the product's default depot at its current average
                 // cost.
-                st.Ekle(StokHareketTuru.GirisMusteriIade, urun, st.VarsayilanDepo(urun), mik, Db.SiradakiNo("SG"), st.OrtalamaMaliyet(urun.Id), s.No + " müşteri iadesi");
+                st.Ekle(StokHareketTuru.Iade, urun, st.VarsayilanDepo(urun), mik, Db.SiradakiNo("SG"), st.OrtalamaMaliyet(urun.Id), s.No + " müşteri iadesi");
             }
             // Ters fatura (Gider belgesi → gelir geri alınır), Islem sonunda yazılır
             int? cariId = Db.Belgeler.AsNoTracking().Where(x => x.Id == s.BelgeId).Select(x => x.CariId).First();

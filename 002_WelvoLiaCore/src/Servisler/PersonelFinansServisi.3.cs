@@ -26,13 +26,13 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         };
         if (ucretGorur)
         {
-            t.Sutunlar.Add(new("Ücret ±", SutunTuru.Para, Renk: true));
+            t.Sutunlar.Add(new("Ücret ±", SutunTuru.Para, Toplanir: true));
             t.Sutunlar.Add(new("Ücret bakiyesi", SutunTuru.Para));
         }
         t.Sutunlar.AddRange(new List<Sutun>
         {
-            new("Avans ±", SutunTuru.Para, Renk: true), new("Açık avans", SutunTuru.Para),
-            new("Masraf ±", SutunTuru.Para, Renk: true), new("Masraf alacağı", SutunTuru.Para),
+            new("Avans ±", SutunTuru.Para, Toplanir: true), new("Açık avans", SutunTuru.Para),
+            new("Masraf ±", SutunTuru.Para, Toplanir: true), new("Masraf alacağı", SutunTuru.Para),
             new("Durum", SutunTuru.Metin), new("Ön Muhasebe", SutunTuru.Metin, 1.4),
         });
         foreach (var s in Ekstre(personelId, bas, bit))
@@ -134,11 +134,11 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
             .Where(b => BelgeKalan(b) > 0).ToList();
     }
 
-    private void Bag(int? finansId, int? masrafId, int? hareketId, int? belgeId) =>
+    private void Bag(int? finansId, int? masrafId, int? hareketId, int? belgeId = null) =>
         Db.PersonelFinansBaglari.Add(new PersonelFinansBag { FinansId = finansId ?? 0, MasrafId = masrafId, HareketId = hareketId, BelgeId = belgeId });
 
     /// <summary>Ödemeyi açık belge(ler)e sırayla dağıt; belgelerden artan tutar, izin verilmişse belgesiz ödeme hareketi olarak kalır.</summary>
-    private void OdemeDagit(int finansId, long tutar, int hesapId, int cariId, List<int> belgeler, DateOnly tarih, string yontem, string aciklama, bool fazlaBelgesiz)
+    private void OdemeDagit(int finansId, long tutar, int hesapId, int cariId, List<int> belgeler, DateOnly tarih, string yontem, string aciklama, bool fazlaBelgesiz = false)
     {
         long kalan = tutar;
         foreach (int b in belgeler)

@@ -409,7 +409,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         long tutar;
         switch (tur)
         {
-            case UcretTuru.Aylik:
+            case Veri.UcretTuru.Aylik:
             {
                 var gun = Math.Max(0, bit.DayNumber - basla.DayNumber + 1);
                 var tamAy = basla == ilk && bit == son;
@@ -456,7 +456,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
                 n.Add("Ücretli izin ve rapor günleri aylık ücretten düşülmedi.");
                 break;
             }
-            case UcretTuru.Gunluk:
+            case Veri.UcretTuru.Gunluk:
             {
                 gunluk = ucret;
                 tutar = (long)Math.Round((decimal)ucret * satir.GunKatsayi, MidpointRounding.AwayFromZero);

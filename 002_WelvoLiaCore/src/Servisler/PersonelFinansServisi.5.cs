@@ -54,7 +54,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
             var h = its.Where(x => x.Tur == PfTur.HakEdis).ToList();
             var tur = PersonelServisi.UcretTuruTarihte(s.Personel, new DateOnly(yil, ay, DateTime.DaysInMonth(yil, ay)));
             return new DonemUcret(s.Personel.Id, s.Personel.AdSoyad, tur, yil, ay, ucret,
-                tur == UcretTuru.Gunluk ? s.GunKatsayi : s.CalisilanGun, s.CalisilanDk,
+                tur == Veri.UcretTuru.Gunluk ? s.GunKatsayi : s.CalisilanGun, s.CalisilanDk,
                 dilimi, h.Sum(x => x.TutarKurus), h.Count > 0,
                 its.Where(x => UcretOdemesi(x.Tur)).Sum(x => x.TutarKurus), dokum, ucret > 0);
         }).ToList();
@@ -70,7 +70,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         if (!ozet.UcretGorunur || !O.Var("personel.finans.gor") || !O.Var("personel.ucret") || !O.Var("puantaj.gor"))
             return new UcretKarti(personelId, [], ozet, 0, 0, ozet.KalanUcret);
 
-        var p = Bul<Personel>(personelId);
+        var p = Bul<Personel>(personelId, "Personel");
         var donemler = new List<DonemUcret>();
         foreach (var (y, a) in Aylar(p, adet))
         {
@@ -88,6 +88,30 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         // live calculation counts.
         var hakEdilen = donemler.Sum(x => x.KesinVar ? x.Fark : x.Hesaplanan);
         return new UcretKarti(p.Id, donemler, ozet, avans, hakEdilen, ozet.KalanUcret + hakEdilen);
+    }
+
+    /// <summary>Personel hesapları listesi: her personelin özeti ve UcretDurumu'ndaki gibi puantajdan
+    /// hesaplanıp kesinleşmemiş ücret. <paramref name="yalnizAcik"/> ise bakiyesi ya da bekleyen masrafı olmayanlar çıkar.</summary>
+    public List<PfHesapSatir> Hesaplar(bool yalnizAcik)
+    {
+        O.Gor("personel", "personel.finans.gor");
+        var ucret = O.Var("personel.ucret") && O.Var("puantaj.gor");
+        var personeller = Db.Personeller.AsNoTracking().OrderBy(x => x.AdSoyad).ToList();
+        // Her ayın puantajı bir kez hesaplanır; kişinin ayları kartındakiyle aynı (son 12 ay).
+        var aylar = ucret ? personeller.ToDictionary(p => p.Id, p => Aylar(p, 12)) : new();
+        var donem = aylar.Values.SelectMany(x => x).Distinct()
+            .ToDictionary(x => x, x => DonemUcretleri(x.Yil, x.Ay).ToDictionary(d => d.PersonelId));
+        var sonuc = new List<PfHesapSatir>();
+        foreach (var p in personeller)
+        {
+            var oz = OzetHesapla(p.Id, UcretGorur(p.Id));
+            var hesaplanan = aylar.GetValueOrDefault(p.Id)?.Sum(a => donem[a].GetValueOrDefault(p.Id) is { } d
+                ? (d.KesinVar ? d.Fark : d.Hesaplanan) : 0) ?? 0;
+            if (yalnizAcik && oz.KalanUcret == 0 && hesaplanan == 0 && oz.AcikAvans == 0 && oz.MasrafAlacagi == 0
+                && oz.BekleyenMasrafSayisi == 0) continue;
+            sonuc.Add(new PfHesapSatir(p, oz, hesaplanan, oz.KalanUcret + hesaplanan));
+        }
+        return sonuc;
     }
 
     /// <summary>Personelin çalışma dönemleri: yeniden eskiye ay listesi.</summary>
@@ -147,7 +171,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
                 ["yontem"] = yontem, ["odeyen"] = odeyen, ["aciklama"] = aciklama,
                 ["gider"] = giderBelgesi ? "1" : "0", ["tekrar"] = tekrarOnay ? "1" : "0"
             });
-        var p = Bul<Personel>(personelId);
+        var p = Bul<Personel>(personelId, "Personel");
         if (tutar <= 0) throw Hata("Tutar sıfırdan büyük olmalı.");
         // Aynı ay-donemli maaş ödemesinin aynı tutarla kısa aralıkla kaydı, mükerrerlik taşıyabilir.
         // Kullanıcı onaylarsa denetim atlanır; aksi hâlde uyarı hatası fırlatılır.

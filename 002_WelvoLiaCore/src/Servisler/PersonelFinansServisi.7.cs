@@ -1,5 +1,4 @@
 using WelvoLia.Core.Ortak;
-using WelvoLia.Core.Raporlar;
 using WelvoLia.Core.Veri;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
@@ -57,7 +56,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         if (g.SubeId is { }) Bul<Sube>(g.SubeId, "Şube");
         // The account is checked only for company-paid expenses, because line 80 drops it for
         // every other source.
-        if (g.Kaynak == MasrafKaynak.Kurumca && g.HesapId is { } h) Bul<Veri.Hesap>(h, "Hesap");
+        if (g.Kaynak == MasrafKaynak.Sirket && g.HesapId is { } h) Bul<Veri.Hesap>(h, "Hesap");
         // One of the two is enough: a description of at least 3 characters or a vendor of at least
         // 2.
         if (Temiz(g.Aciklama, 500).Length < 3 && Temiz(g.Satici, 120).Length < 2)
@@ -74,7 +73,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
             else
             {
                 r = Bul<PersonelMasraf>(g.Id, "Masraf");
-                if (r.Durum != MasrafDurum.OnayBekliyor)
+                if (r.Durum != MasrafDurum.Bekliyor)
                     throw Hata("Yalnız onay bekleyen masraf düzenlenebilir.");
                 // Without the general write right, only the person who created the expense may
                 // edit it.
@@ -89,7 +88,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
             r.KdvOran = g.KdvOran; r.BelgeNo = Temiz(g.BelgeNo, 40); r.Satici = Temiz(g.Satici, 120);
             r.Aciklama = Temiz(g.Aciklama, 500); r.SantiyeId = g.SantiyeId; r.SubeId = g.SubeId;
             r.Proje = Temiz(g.Proje, 120); r.Kaynak = g.Kaynak;
-            r.HesapId = g.Kaynak == MasrafKaynak.Kurumca ? g.HesapId : null;
+            r.HesapId = g.Kaynak == MasrafKaynak.Sirket ? g.HesapId : null;
             Db.SaveChanges();
             // Personelin kendi girdiği masraf: yönetime haber ver.
             if (g.Id == 0 && r.KendiGirdi)
@@ -149,7 +148,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
     }
 
     /// <summary>Dosyanın baş baytları uzantıyla uyuşuyor mu? (bozuk/yanıltıcı ekleri reddet)</summary>
-    private static bool ImzaUyar(string uz, byte[] v) => uz switch
+    internal static bool ImzaUyar(string uz, byte[] v) => uz switch
     {
         ".pdf" => v.Length > 4 && v[0] == 0x25 && v[1] == 0x50 && v[2] == 0x44 && v[3] == 0x46,
         ".png" => v.Length > 8 && v[0] == 0x89 && v[1] == 0x50 && v[2] == 0x4E && v[3] == 0x47,
@@ -187,7 +186,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
     {
         O.Yaz("personel", "personel.masraf.onay");
         var m = Bul<PersonelMasraf>(id, "Masraf");
-        if (m.Durum != MasrafDurum.OnayBekliyor) throw Hata("Yalnız onay bekleyen masraf onaylanır.");
+        if (m.Durum != MasrafDurum.Bekliyor) throw Hata("Yalnız onay bekleyen masraf onaylanır.");
         // Separation of duties: even someone with approval rights cannot approve an expense
         // recorded for themselves.
         if (KendiMi(m.PersonelId)) throw Hata("Kendi masrafınızı onaylayamazsınız; başka bir yetkili onaylamalı.");
@@ -217,7 +216,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
                     + (m.Aciklama != "" ? " · " + m.Aciklama : "");
                 // Only costs borne by the employee, whether from an advance or out of pocket, go
                 // to the employee's ledger account. A company-paid expense has no ledger account.
-                int? cari = m.Kaynak != MasrafKaynak.Kurumca ? PersonelCari(p) : null;
+                int? cari = m.Kaynak != MasrafKaynak.Sirket ? PersonelCari(p) : null;
                 var b = M.BelgeKaydet(new Veri.Belge
                 {
                     Tur = BelgeTuru.Gider, Tarih = m.Tarih, CariId = cari,
@@ -239,8 +238,8 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
                     // Advance-funded ones always come from the advance account. Company-paid ones
                     // use the account chosen at approval, falling back to the one stored on the
                     // expense, and the account actually used is written back onto the expense.
-                    int hs = m.Kaynak != MasrafKaynak.Kurumca ? AvansHesabi() : HesapSec(hesapId ?? m.HesapId);
-                    if (m.Kaynak == MasrafKaynak.Kurumca) m.HesapId = hs;
+                    int hs = m.Kaynak != MasrafKaynak.Sirket ? AvansHesabi() : HesapSec(hesapId ?? m.HesapId);
+                    if (m.Kaynak == MasrafKaynak.Sirket) m.HesapId = hs;
                     // The payment covers only what is still open on the document just saved, not
                     // the expense amount, so the document and the payment agree once the entry is
                     // posted.
@@ -266,7 +265,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
     {
         O.Yaz("personel", "personel.masraf.onay");
         var m = Bul<PersonelMasraf>(id, "Masraf");
-        if (m.Durum != MasrafDurum.OnayBekliyor) throw Hata("Yalnız onay bekleyen masraf reddedilir.");
+        if (m.Durum != MasrafDurum.Bekliyor) throw Hata("Yalnız onay bekleyen masraf reddedilir.");
         if (KendiMi(m.PersonelId)) throw Hata("Kendi masrafınızı reddedemezsiniz.");
         neden = Temiz(neden, 300);
         if (neden.Length < 3) throw Hata("Ret nedenini yazın (personel görür).");

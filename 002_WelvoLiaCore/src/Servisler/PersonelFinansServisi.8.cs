@@ -18,7 +18,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         var m = Bul<PersonelMasraf>(id, "Masraf");
         neden = Temiz(neden, 300);
         if (neden.Length < 3) throw Hata("İptal nedenini yazın.");
-        if (m.Durum is MasrafDurum.Iptal or MasrafDurum.Odemede) throw Hata("Masraf zaten kapalı.");
+        if (m.Durum is MasrafDurum.Iptal or MasrafDurum.Reddedildi) throw Hata("Masraf zaten kapalı.");
         if (m.Durum == MasrafDurum.Bekliyor)
         {
             // An employee cancelling their own pending claim that they entered needs only
@@ -36,7 +36,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         KilitDenetle(m.Tarih);
         // The summary is computed with this claim excluded; a negative claim balance means
         // payments or offsets already consumed it, so cancelling would leave them unbacked.
-        if (OzetHesapla(m.PersonelId, dahilEt: false, haricFinansId: null, haricMasrafId: m.Id).MasrafAlacagi < 0)
+        if (OzetHesapla(m.PersonelId, false, null, m.Id).MasrafAlacagi < 0)
             throw Hata("Bu masraf personele ödenmiş ya da avansla mahsup edilmiş. Önce o ödeme / mahsup kaydını iptal edin.");
         var baglar = Db.PersonelFinansBaglari.Where(x => x.MasrafId == m.Id).ToList();
         if (baglar.Count > 0 && !O.Var("muhasebe.iptal")) throw new YetkiHatasi("Masrafın gider belgesi var; iptal için Ön Muhasebe iptal yetkisi gerekir.");
@@ -95,5 +95,5 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         return satirlar.OrderBy(x => x.Tarih).ThenBy(x => x.Ref).ToList();
     }
 
-    private static readonly string[] EkUzantilari = { ".pdf", ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif" };
+    internal static readonly string[] EkUzantilari = { ".pdf", ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif" };
 }

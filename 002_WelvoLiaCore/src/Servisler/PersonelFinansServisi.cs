@@ -21,7 +21,7 @@ public sealed partial class PersonelFinansServisi(FirmaDb db, Oturum o) : Servis
     /// <summary>
     /// Chunk size 1 &lt;&lt; 19 = 524288 bytes, so one attachment at the limit takes 20 chunks.
     /// </summary>
-    private const int ParcaBoyu = 1 << 19;
+    internal const int ParcaBoyu = 1 << 19;
     /// <summary>Ücret özet ibaresi: bu sürüm resmî bordro üretmez.</summary>
     public const string BordroNotu = "Yönetim hesabıdır; resmî bordro yerine geçmez.";
 
@@ -114,7 +114,7 @@ public sealed partial class PersonelFinansServisi(FirmaDb db, Oturum o) : Servis
     public bool UcretGorur(int personelId) => KendiMi(personelId)
         || (O.Var("personel.finans.gor") && O.Var("personel.ucret"));
 
-    private void YazDenetle(bool ucret)
+    private void YazDenetle(bool ucret = false)
     {
         O.Yaz("personel", "personel.finans.yaz");
         // Pay entries additionally need the pay write right on top of finance write.
@@ -170,8 +170,8 @@ public sealed partial class PersonelFinansServisi(FirmaDb db, Oturum o) : Servis
                     PersonelId = personelId, KullaniciId = (int)kullaniciId,
                 });
             }
-            O.Denetim("Personel", "Kullanıcı bağı", p.Id, p.AdSoyad,
-                kullaniciId == null ? "Bağ kaldırıldı" : "Personel kullanıcıya bağlandı");
+            Db.Kaydet("Kullanıcı bağı", "Personel", p.Id.ToString(), p.AdSoyad + ": "
+                + (kullaniciId == null ? "Bağ kaldırıldı" : "Personel kullanıcıya bağlandı"));
             Db.SaveChanges();
         });
     }
@@ -193,7 +193,7 @@ public sealed partial class PersonelFinansServisi(FirmaDb db, Oturum o) : Servis
     /// Optional excluded ids let a caller recompute the summary as if one movement or claim were
     /// absent; 0 matches no row because ids start above zero.
     /// </summary>
-    private PfOzet OzetHesapla(int personelId, bool ucret, int? haricFinans = null, int? haricMasraf = null)
+    private PfOzet OzetHesapla(int personelId, bool ucret = false, int? haricFinans = null, int? haricMasraf = null)
     {
         // Cancelled movements never count toward any total.
         var h = Db.PersonelFinansHareketleri.AsNoTracking()

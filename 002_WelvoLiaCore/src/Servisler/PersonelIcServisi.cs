@@ -216,12 +216,12 @@ public sealed class PersonelIcServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o
 
     public string[] Sablon(SurecTuru t)
     {
-        var s = Db.AyarAl(t == SurecTuru.Giris ? "personel_giris_listesi" : "personel_ayrilis_listesi");
+        var s = Db.AyarAl(t == SurecTuru.IseGiris ? "personel_giris_listesi" : "personel_ayrilis_listesi");
         // A stored list replaces the default completely; blank lines are dropped and each line is
         // trimmed.
         return s is { Length: > 0 }
             ? s.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            : t == SurecTuru.Giris ? VarsayilanGiris : VarsayilanAyrilis;
+            : t == SurecTuru.IseGiris ? VarsayilanGiris : VarsayilanAyrilis;
     }
 
     /// <summary>Ayarlanabilir kontrol listesi (satır başına bir adım). Ayrılış sürecinde
@@ -233,7 +233,7 @@ public sealed class PersonelIcServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o
         // steps are kept.
         var temiz = l.Select(x => Temiz(x, 200)).Where(x => x != "").Take(40).ToList();
         if (temiz.Count == 0) throw Hata("En az bir adım yazın.");
-        Db.AyarYaz(t == SurecTuru.Giris ? "personel_giris_listesi" : "personel_ayrilis_listesi", string.Join("\n", temiz));
+        Db.AyarYaz(t == SurecTuru.IseGiris ? "personel_giris_listesi" : "personel_ayrilis_listesi", string.Join("\n", temiz));
     }
 
     /// <summary>Sürece başlar: yoksa şablonu yazar. Mevcut adımlar dokunulmadan bırakılır.</summary>
@@ -258,7 +258,7 @@ public sealed class PersonelIcServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o
             Db.PersonelSurecAdimlari.Add(new PersonelSurecAdim { PersonelId = personelId, Tur = tur, Sira = ++s,
                 Metin = "Program erişimi kapatıldı (kullanıcı pasif)", Sistem = "erisim" });
         }
-        Db.Kaydet("personel.surec", "Personel", personelId.ToString(), tur == SurecTuru.Giris ? "işe giriş listesi başladı" : "ayrılış listesi başladı");
+        Db.Kaydet("personel.surec", "Personel", personelId.ToString(), tur == SurecTuru.IseGiris ? "işe giriş listesi başladı" : "ayrılış listesi başladı");
         Db.SaveChanges();
         // Reloaded after saving so the caller receives the stored rows with their Ids.
         return Db.PersonelSurecAdimlari.Where(x => x.PersonelId == personelId && x.Tur == tur).OrderBy(x => x.Sira).ToList();

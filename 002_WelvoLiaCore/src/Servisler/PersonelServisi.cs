@@ -175,7 +175,7 @@ public sealed class PersonelServisi : ServisTemeli
 
     private static List<(DateOnly T, UcretTuru Tur)> TurGecmisi(Veri.Personel p)
     {
-        var sonuc = new List<(DateOnly, UcretTuru)>();
+        var sonuc = new List<(DateOnly T, UcretTuru Tur)>();
         foreach (var par in p.UcretTurGecmisi.Split(';', StringSplitOptions.RemoveEmptyEntries))
         {
             var i = par.IndexOf(':');

@@ -199,7 +199,7 @@ public sealed class ProjeServisi : ServisTemeli
             ProjeId = p.Id, AsamaId = g.AsamaId, KullaniciId = kid, Tarih = g.Tarih, Dakika = g.Dakika,
             Aciklama = Temiz(g.Aciklama, 500),
             // Sabit ücretli projede kayıtlar faturalanmaz (zaten karşılığı yansıtılmaz).
-            Faturalanir = p.UcretTuru == ProjeUcretTuru.Tmm && g.Faturalanir,
+            Faturalanir = p.UcretTuru == ProjeUcretTuru.Saatlik && g.Faturalanir,
             SaatUcretKurus = k.SaatUcretKurus > 0 ? k.SaatUcretKurus : p.SaatUcretKurus,
             SaatMaliyetKurus = k.SaatMaliyetKurus
         }).Entity;

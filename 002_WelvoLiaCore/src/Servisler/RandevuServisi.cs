@@ -610,16 +610,3 @@ public sealed class RandevuServisi : ServisTemeli
     }
 }
 
-/// <summary>Müşteriye atılacak randevu hatırlatması; telefon uygunsa wa.me bağlantısıyla.</summary>
-public sealed record Hatirlatma(Randevu Randevu, string Kaynak, string Hizmetler, string Mesaj, string? WaLink);
-
-/// <summary>Kaynak başına randevu sayıları, kazanılan tutar ve doluluk %.</summary>
-public sealed record KaynakPerformans(int KaynakId, string Kaynak, int Tamamlandi, int Gelmedi, int Iptal,
-                                      long KazanilanKurus, decimal DoluluktYuzdesi);
-
-/// <summary>Tamamlanan randevulardan kaynak başına hizmet ve ürün tutarı ile hesaplanan prim.</summary>
-public sealed record PrimSatir(int KaynakId, string Kaynak, int Randevu,
-                               long HizmetKurus, long MateryalKurus, long PrimKurus);
-
-/// <summary>Bir kaynağın verilen süre için boş olduğu zaman aralığı.</summary>
-public sealed record BosSaat(int KaynakId, string Kaynak, DateTime Baslangic, DateTime Bitis);

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using WelvoLia.Core.AI;
 using WelvoLia.Core.Veri;
 
 namespace WelvoLia.Core.Servisler;

@@ -101,7 +101,7 @@ public sealed class SahaServisi : ServisTemeli
         var t = Bul<TeslimatKaydi>(id, "Teslimat");
         if (t.Durum != TeslimatDurumu.Hazirlaniyor) throw Hata("Yalnız hazırlanan teslimat yola çıkabilir.");
         t.Durum = TeslimatDurumu.Yolda;
-        Db.Kaydet("teslimat.yolda", "TeslimatKaydi", t.No);
+        Db.Kaydet("teslimat.yolda", "TeslimatKaydi", t.No, "");
         Db.SaveChanges();
     }
 

@@ -31,7 +31,7 @@ public sealed class SantiyeServisi : ServisTemeli
         return Db.Islem(() =>
         {
             bool yeni = s.Id == 0;
-            Santiye v = yeni ? Db.Santiyeler.Add(new Santiye()).Entity : Bul<Santiye>(s.Id);
+            Santiye v = yeni ? Db.Santiyeler.Add(new Santiye()).Entity : Bul<Santiye>(s.Id, "Şantiye");
             string kod = Temiz(s.Kod, 30).ToUpperInvariant();
             if (kod.Length == 0) kod = yeni ? Db.SiradakiNo("ST") : v.Kod;
             if (Db.Santiyeler.Any(x => x.Kod == kod && x.Id != v.Id)) throw Hata("Bu şantiye kodu kullanılıyor.");
@@ -76,18 +76,18 @@ public sealed class SantiyeServisi : ServisTemeli
     /// belgesi yazılır; ödeme hesabı verilirse ödemesi de hemen kaydedilir.
     /// </summary>
     public Belge MasrafEkle(int santiyeId, DateOnly tarih, int kategoriId, long tutarKurus, int kdvOran,
-        bool kdvDahil, string aciklama, int? cariId, string belgeNo, int? odemeHesapId, string dosyaYolu = "")
+        bool kdvDahil, string aciklama, int? cariId = null, string belgeNo = "", int? hesapId = null, string dosyaYolu = "")
     {
         O.Yaz("santiye", "santiye.yaz");
         if (!O.ModulAcik("muhasebe")) throw Hata("Şantiye masrafı ön muhasebeye işlendiği için Ön Muhasebe modülü açık olmalı.");
         if (tutarKurus <= 0) throw Hata("Tutar sıfırdan büyük olmalı.");
-        var s = Bul<Santiye>(santiyeId);
+        var s = Bul<Santiye>(santiyeId, "Şantiye");
         return Db.Islem(() =>
         {
             MuhasebeServisi muh = new(Db, O);
             var b = muh.BelgeKaydet(new Belge
             {
-                Tur = cariId is not null && belgeNo.Trim().Length > 0 ? BelgeTuru.GelenFatura : BelgeTuru.Gider,
+                Tur = cariId is not null && belgeNo.Trim().Length > 0 ? BelgeTuru.Alis : BelgeTuru.Gider,
                 Tarih = tarih, CariId = cariId, KategoriId = kategoriId, SantiyeId = s.Id,
                 BelgeNo = belgeNo, KdvDahil = kdvDahil,
                 Aciklama = string.Join(" · ", new[] { "Şantiye " + s.Kod, aciklama,
@@ -95,7 +95,7 @@ public sealed class SantiyeServisi : ServisTemeli
                 Kalemler = [new BelgeKalem { Aciklama = string.IsNullOrWhiteSpace(aciklama) ? "Şantiye masrafı" : aciklama,
                     Miktar = 1m, Birim = "adet", BirimFiyatKurus = tutarKurus, KdvOran = kdvOran }]
             });
-            if (odemeHesapId is { } hid)                       // peşin/kart ise HEMEN ödeme
+            if (hesapId is { } hid)                       // peşin/kart ise HEMEN ödeme
                 muh.HareketKaydet(new Hareket
                 {
                     Tur = HareketTuru.Odeme, Tarih = tarih, HesapId = hid, BelgeId = b.Id,
@@ -113,10 +113,10 @@ public sealed class SantiyeServisi : ServisTemeli
         "Bu şantiyenin malzeme deposu yok (Stok modülü açık olmalı).");
 
     public string MalzemeGonder(int santiyeId, int urunId, int kaynakDepoId, decimal miktar, string birim,
-        string teslimEden, string teslimAlan, string aciklama, DateTime? zaman = null)
+        string teslimEden, string teslimAlan, string aciklama = "", DateTime? zaman = null)
     {
         O.Yaz("santiye", "santiye.yaz");
-        var s = Bul<Santiye>(santiyeId);
+        var s = Bul<Santiye>(santiyeId, "Şantiye");
         return new StokServisi(Db, O).Transfer(urunId, kaynakDepoId, SantiyeDepo(s), miktar, birim, teslimEden, teslimAlan,
             $"{s.Kod} gönderim. {aciklama}".Trim(), zaman);
     }
@@ -129,7 +129,7 @@ public sealed class SantiyeServisi : ServisTemeli
         bool fire = false)
     {
         O.Yaz("santiye", "santiye.yaz");
-        var s = Bul<Santiye>(santiyeId);
+        var s = Bul<Santiye>(santiyeId, "Şantiye");
         return new StokServisi(Db, O).Cikis(urunId, SantiyeDepo(s), miktar, birim,
             fire ? StokHareketTuru.Fire : StokHareketTuru.SantiyeTuketim,
             $"{s.Kod} {(fire ? "fire" : "tüketim")}. {aciklama}".Trim(), santiyeId: s.Id);
@@ -142,7 +142,7 @@ public sealed class SantiyeServisi : ServisTemeli
         string teslimEden, string teslimAlan, string aciklama)
     {
         O.Yaz("santiye", "santiye.yaz");
-        var s = Bul<Santiye>(santiyeId);
+        var s = Bul<Santiye>(santiyeId, "Şantiye");
         return new StokServisi(Db, O).Transfer(urunId, SantiyeDepo(s), hedefDepoId, miktar, birim, teslimEden, teslimAlan,
             $"{s.Kod} iade. {aciklama}".Trim());
     }
@@ -151,7 +151,7 @@ public sealed class SantiyeServisi : ServisTemeli
     {
         O.Yaz("santiye", "santiye.yaz");
         if (!O.ModulAcik("muhasebe")) throw Hata("Tahsilat ön muhasebeye işlendiği için Ön Muhasebe modülü açık olmalı.");
-        var s = Bul<Santiye>(santiyeId);
+        var s = Bul<Santiye>(santiyeId, "Şantiye");
         if (s.CariId is null) throw Hata("Önce şantiyenin müşterisini (cari) seçin.");
         return new MuhasebeServisi(Db, O).HareketKaydet(new Hareket
         {
@@ -272,22 +272,3 @@ public sealed class SantiyeServisi : ServisTemeli
             zaman.OrderByDescending(x => x.d).Take(20).Select(x => x.metin).ToList(), dikkat);
     }
 }
-
-/// <summary>
-/// Şantiye özeti. Tutarlar maliyet yetkisi yoksa sıfır gelir.
-/// </summary>
-public sealed record SantiyeOzet(Santiye Santiye, string CariAd, long SozlesmeBedeli, long SozlesmeKdvDahil, long Fatura,
-    long Tahsilat, long Alacak, IReadOnlyList<SantiyeMaliyetKalemi> MaliyetKalemleri, long Maliyet, long MevcutKar,
-    long FaturaKari, long Odeme, long NakitSonucu, bool MaliyetGorunur,
-    int CalisanSayisi, int CalismaGunSayisi,
-    IReadOnlyList<SantiyeMalzeme> Malzeme, IReadOnlyList<ZimmetSatir> Zimmetler, IReadOnlyList<string> Zaman,
-    IReadOnlyList<string> Uyarilar);
-
-public sealed record SantiyeMaliyetKalemi(string Kategori, long TutarKurus);
-
-/// <summary>
-/// Şantiye malzemesi — ürün başına gelen, tüketilen, giden ve fire miktarları;
-/// Stok şantiye deposundaki bakiyedir.
-/// </summary>
-public sealed record SantiyeMalzeme(string Urun, string Birim, decimal Gelen, decimal Tuketilen,
-    decimal Giden, decimal Fire, decimal Stok, long MaliyetKurus);

@@ -29,5 +29,5 @@ public sealed record KarsilastirmaSatir(
 /// <summary>Teklif karşılaştırma tablosu: satırlar = istek kalemleri, sütunlar = teklifler.</summary>
 public sealed record Karsilastirma(
     TeklifIstegi Istek,
-    List<(TedarikciTeklifi Teklif, string CariAd, long Tutar, int KalemSayisi)> Teklifler,
+    List<(TedarikciTeklifi T, string Ad, long Toplam, int EksikKalem)> Teklifler,
     List<KarsilastirmaSatir> Satirlar);

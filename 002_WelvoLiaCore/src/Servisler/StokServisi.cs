@@ -214,14 +214,13 @@ public sealed class StokServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
         return [.. satirlar.OrderBy(x => x.Urun.Ad).ThenBy(x => x.Depo)];
     }
 
-    /// <summary>Tedarik listesi: min stok altındaki ürünler ve eksik miktarı.</summary>
-    public List<(Urun U, decimal Eksik)> KritikStoklar()
+    /// <summary>Tedarik listesi: min stok altındaki ürünler ve eldeki miktarı.</summary>
+    public List<(Urun Urun, decimal Mevcut)> KritikStoklar()
     {
         O.Gor("stok", "stok.gor");
-        // Eksik is the sum of the on-hand quantities of the critical rows, with no subtraction
-        // from MinStok.
+        // Mevcut is the sum of the on-hand quantities of the critical rows across warehouses.
         return StokListesi(null, false).Where(x => x.Kritik).GroupBy(x => x.Urun.Id)
-            .Select(g => (g.First().Urun, Eksik: g.Sum(x => x.Miktar))).ToList();
+            .Select(g => (g.First().Urun, Mevcut: g.Sum(x => x.Miktar))).ToList();
     }
 
     // ---------- beyaz liste (en son — yeni hareket türü buraya eklenmez) ----------

@@ -1,4 +1,3 @@
-using WelvoLia.Core.Alanlar;
 using WelvoLia.Core.Veri;
 using Microsoft.EntityFrameworkCore;
 

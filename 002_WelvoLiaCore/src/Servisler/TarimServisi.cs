@@ -354,7 +354,7 @@ public sealed class TarimServisi : ServisTemeli
     }
 
     /// <summary>Toplam / ekili / boş alan, açık ekim sayısı ve ilaç beklemesindeki ekim sayısı.</summary>
-    public (decimal Alan, decimal Ekili, decimal Bos, int Ekim, int Bekleyen) Ozet()
+    public (decimal ToplamDekar, decimal AktifDekar, decimal Bos, int Acik, int Bekleme) Ozet()
     {
         Gor();
         var alan = Db.Tarlalar.AsNoTracking().Where(x => x.Aktif).Select(x => x.AlanDekar).ToList().Sum();

@@ -19,7 +19,7 @@ public sealed record VaryantMatris(
     VaryantGrup Grup,
     List<string> Renkler,
     List<string> Bedenler,
-    Dictionary<(string renk, string beden), (int id, decimal stok)> Hucre);
+    Dictionary<(string Renk, string Beden), (int UrunId, decimal Stok)> Hucre);
 
 /// <summary>Fiyat/Kampanya raporu.</summary>
 public sealed record KampanyaSatir(int UrunId, string Kampanya, long Indirim);

@@ -294,16 +294,6 @@ public sealed class TurServisi : ServisTemeli
             .OrderBy(x => x.Baslangic).ToList();
     }
 
-    public sealed record TurOzet(TurProgram T, int Kesin, int Opsiyon, int Bos,
-        long SatisKurus, long TahsilatKurus, int EvrakEksik)
-    {
-        /// <summary>
-        /// Counts occupancy among active reservations only. It can exceed 1 when the quota was
-        /// lowered below the booked count.
-        /// </summary>
-        public decimal Doluluk => T.Kontenjan == 0 ? 0 : (decimal)(Kesin + Opsiyon) / T.Kontenjan;
-    }
-
     public List<TurOzet> Ozetler(bool hepsi = false)
     {
         return Turlar(hepsi).Select(OzetCikar).ToList();
@@ -326,11 +316,6 @@ public sealed class TurServisi : ServisTemeli
     {
         if (y.Rez.Durum == TurRezDurumu.Iptal) return false;
         return y.Rez.Durum == TurRezDurumu.Kesin || !(y.Rez.OpsiyonBitis < Bugun);
-    }
-
-    public sealed record TurRezSatir(TurRezervasyon Rez, string Odeyen, int Kisi, long Odenen)
-    {
-        public long Kalan => Rez.ToplamKurus - Odenen;
     }
 
     public List<TurRezSatir> Rezervasyonlar(int turId)
@@ -380,8 +365,6 @@ public sealed class TurServisi : ServisTemeli
         Db.SaveChanges();
         return e;
     }
-
-    public sealed record VizeSatir(TurKatilimci K, string Rezervasyon, TurVize? Vize, string Uyari);
 
     /// <summary>Tur vizesi: pasaportu tur bitişinden 6 ay sonrasından önce biten, vizesi reddedilmiş ya da
     /// kalkışa 14 gün kala vizesi onaylanmamış katılımcılar uyarıyla listelenir.</summary>
@@ -501,8 +484,6 @@ public sealed class TurServisi : ServisTemeli
             var kap = g.Key.Oda switch { OdaTipi.Tek => 1, OdaTipi.Cift => 2, OdaTipi.Uc => 3, _ => 4 };
             return (int)Math.Ceiling(g.Count() / (double)kap);
         });
-
-    public sealed record BlokSatir(TurBlok Blok, int Dolu, string Uyari);
 
     public List<BlokSatir> Bloklar(int turId)
     {

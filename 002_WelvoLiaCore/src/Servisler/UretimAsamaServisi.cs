@@ -54,7 +54,7 @@ public sealed class UretimAsamaServisi : ServisTemeli
         return s.Length;
     }
 
-    /// <summary>Aşama ilerlet: Bekliyor / Basladi / Bitti. Sıralama denetlenir; tüm aşamalar bitince iş emri Kontrolde'ye.</summary>
+    /// <summary>Aşama ilerlet: Bekliyor / Surdu / Bitti. Sıralama denetlenir; tüm aşamalar bitince iş emri Kontrolde'ye.</summary>
     public void Ilerle(int asamaId, AsamaDurumu yeni, string sorumlu = "")
     {
         O.Yaz("atolye", "atolye.yaz");
@@ -65,7 +65,7 @@ public sealed class UretimAsamaServisi : ServisTemeli
             // starting or resetting has no order check.
             if (yeni == AsamaDurumu.Bitti && Db.IsEmriAsamalari.Any(x => x.IsEmriId == a.IsEmriId && x.Sira < a.Sira && x.Durum != AsamaDurumu.Bitti))
                 throw Hata("Önceki aşamalar bitmeden bu aşama bitirilemez.");
-            if (yeni == AsamaDurumu.Basladi && a.Durum == AsamaDurumu.Bekliyor) a.Baslangic = Simdi;
+            if (yeni == AsamaDurumu.Surdu && a.Durum == AsamaDurumu.Bekliyor) a.Baslangic = Simdi;
             // Finishing a never-started stage stamps both times with Simdi, so Baslangic is never
             // null on a finished stage.
             if (yeni == AsamaDurumu.Bitti) { a.Baslangic ??= Simdi; a.Bitis = Simdi; }
@@ -74,7 +74,7 @@ public sealed class UretimAsamaServisi : ServisTemeli
             if (sorumlu != "") a.Sorumlu = Temiz(sorumlu, 120);
             Db.SaveChanges();
             var iey = Bul<IsEmri>(a.IsEmriId, "İş emri");
-            if (iey.Durum is IsEmriDurumu.Planlandi or IsEmriDurumu.MalzemeBekler && yeni != AsamaDurumu.Bekliyor) iey.Durum = IsEmriDurumu.Uretimde;
+            if (iey.Durum is IsEmriDurumu.Bekliyor or IsEmriDurumu.Planlandi && yeni != AsamaDurumu.Bekliyor) iey.Durum = IsEmriDurumu.Uretimde;
             // The order reaches Kontrolde only from Uretimde, and only once every stage of it is
             // Bitti.
             if (iey.Durum == IsEmriDurumu.Uretimde && Db.IsEmriAsamalari.Where(x => x.IsEmriId == iey.Id).All(x => x.Durum == AsamaDurumu.Bitti))

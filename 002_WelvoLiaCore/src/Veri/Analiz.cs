@@ -31,3 +31,22 @@ public sealed class AnalizSatir : Varlik
     /// </summary>
     public int? AltAnalizId { get; set; }
 }
+
+/// <summary>Analiz satırının türü; alt analiz satırı başka bir analizin birim fiyatını kullanır.</summary>
+public enum AnalizSatirTuru { Malzeme, Iscilik, Makine, Nakliye, AltAnaliz, Diger }
+
+public enum AnalizDurumu { Aktif, Arsiv }
+
+/// <summary>Analizin künyesi: kurum/yıl, rayiç kaynağı, arşiv durumu ve kopya kaynağı.</summary>
+public sealed class AnalizBilgi : Varlik
+{
+    public int AnalizId { get; set; }
+    public string Kurum { get; set; } = "";
+    public int? Yil { get; set; }
+    /// <summary>Rayiçlerin alındığı poz listesi; boşsa kütüphanedeki en güncel liste.</summary>
+    public int? RayicKaynakId { get; set; }
+    public DateTime? RayicGuncelleme { get; set; }
+    public string Etiket { get; set; } = "";
+    public AnalizDurumu Durum { get; set; }
+    public int? KopyaKaynakId { get; set; }
+}

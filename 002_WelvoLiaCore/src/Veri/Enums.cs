@@ -121,7 +121,7 @@ public enum ServisKalemTuru { Iscilik, Parca }
 public enum KaynakLisans { KullaniciAktardi, Izinli, Belirsiz, Ozel }
 
 /// <summary>Bir kalemin karşı kaynakla eşleşme durumu.</summary>
-public enum KalemDurumu { Tamam, Belirsiz, EksikMiktar, EksikBirim, Baslik }
+public enum KalemDurumu { Tamam, Belirsiz, EksikMiktar, EksikBirim, Baslik, Iptal }
 
 /// <summary>İhale/teklif kayıt durumu.</summary>
 public enum IhaleDurumu { Hazirlik, TeklifHazir, TeklifVerildi, Kazanildi, Kaybedildi, Iptal }
@@ -175,3 +175,6 @@ public enum KsPeriyot { Haftalik, Aylik, IkiAylik, UcAylik, Yillik }
 /// Var is the 0 default, so an attendance value never set reads as present.
 /// </summary>
 public enum YoklamaDurumu { Var, Yok, Izinli, Gec }
+
+/// <summary>Excel/CSV içe aktarım türü.</summary>
+public enum AktarimTuru { Cari, Urun, CariBakiye, StokBakiye, CariHareket, Personel }

@@ -39,3 +39,28 @@ public sealed class Poz : Varlik
     /// </summary>
     public long BirimFiyatKurus { get; set; }
 }
+
+/// <summary>Poz listesi dosyasının bir içe aktarımı (geçmiş).</summary>
+public sealed class PozIceAktarim : Varlik
+{
+    public int KaynakId { get; set; }
+    public DateTime Zaman { get; set; }
+    public string DosyaAd { get; set; } = "";
+    public string DosyaSha { get; set; } = "";
+    public string Bicim { get; set; } = "";
+    public int Okunan { get; set; }
+    public int Eklenen { get; set; }
+    public int Guncellenen { get; set; }
+    public int Atlanan { get; set; }
+    public int UyariSayisi { get; set; }
+    public string Ozet { get; set; } = "";
+    public string Kullanici { get; set; } = "";
+}
+
+/// <summary>İçe aktarımda bir poza düşülen denetim notu.</summary>
+public sealed class PozDenetimNotu : Varlik
+{
+    public int KaynakId { get; set; }
+    public string PozNo { get; set; } = "";
+    public string Metin { get; set; } = "";
+}

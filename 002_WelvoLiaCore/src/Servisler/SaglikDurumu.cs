@@ -1,0 +1,4 @@
+namespace WelvoLia.Core.Servisler;
+
+/// <summary>Sistem sağlığı ölçümünün sonucu.</summary>
+public enum SaglikDurumu { Iyi, Uyari, Sorun }

@@ -1,0 +1,4 @@
+namespace WelvoLia.Core.Veri;
+
+public enum AdisyonTuru { Masa, Paket, GelAl }
+public enum AdisyonDurumu { Acik, Kapandi, Iptal }
