@@ -130,7 +130,7 @@ public sealed class AnaPencere : Window
         ["emlak/portfoy"] = () => new PortfoySayfasi(),
         ["emlak/talepler"] = () => new EmlakTalepSayfasi(),
         // ── Alan: Servis / Taşıma ──
-        ["sefer/liste"] = () => new SeferlerSayfasi(Core.Veri.SeferTipi.Tur),
+        ["sefer/liste"] = () => new SeferlerSayfasi(Core.Veri.SeferTipi.Yuk),
         ["sefer/transfer"] = () => new SeferlerSayfasi(Core.Veri.SeferTipi.Transfer),
         // ── Alan: Kira ──
         ["kira/sozlesmeler"] = () => new KiraSozlesmeleriSayfasi(),
@@ -221,6 +221,168 @@ public sealed class AnaPencere : Window
     }
 
     public OzelBaslik Baslik { get; private set; } = null!;
+
+    public AnaPencere()
+    {
+        Mevcut = this;
+        Width = 1360; Height = 860;
+        MinWidth = 1000; MinHeight = 640;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI");
+        FontSize = 13;
+        SetResourceReference(BackgroundProperty, "Zemin");
+        SetResourceReference(ForegroundProperty, "Metin");
+        try { Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/WelvoLia;component/Assets/app.ico")); }
+        catch { /* ikon kaynağı yoksa varsayılan ikon kalır */ }
+
+        // ── Üst şerit: sistem, arama, işlem menüsü, lisans rozeti, bildirimler, hesap ──
+        _sistemDugme = new Button { ToolTip = "Sistem seçimi (Ctrl+Shift+S)", Margin = new Thickness(4, 0, 0, 0) };
+        _sistemDugme.SetResourceReference(StyleProperty, "HayaletDugme");
+        _sistemDugme.Click += SistemDugmeTik;
+        Ui.AutomationAdi(_sistemDugme, "Sistem seçimi");
+        _ara = new TextBox { Width = 340, VerticalContentAlignment = VerticalAlignment.Center, ToolTip = "Ara ve komut çalıştır (Ctrl+K)" };
+        Ui.AutomationAdi(_ara, "Ara");
+        _ara.TextChanged += (_, _) => HizliAra();
+        _ara.PreviewKeyDown += AraTus;
+        _ara.GotKeyboardFocus += AraOdaklandi;
+        var araKutu = Ui.IpucluKutu(_ara, "Ara: işlem, ekran, cari, ürün, belge …  (Ctrl+K)");
+        araKutu.Margin = new Thickness(12, 0, 12, 0);
+        _araSonuc = new ListBox { MaxHeight = 480, BorderThickness = new Thickness(0), Background = Brushes.Transparent };
+        _araSonuc.KeyDown += AraSonucTus;
+        _araSonuc.PreviewMouseLeftButtonUp += AraSonucTik;
+        var araKart = new Border { Child = _araSonuc, Width = 460, Padding = new Thickness(4), CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1) };
+        araKart.SetResourceReference(Border.BackgroundProperty, "Yuzey");
+        araKart.SetResourceReference(Border.BorderBrushProperty, "Kenar2");
+        _araPop = new Popup { PlacementTarget = araKutu, Placement = PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true, Child = araKart };
+        _yeniDugme = IkonDugme("\uE710", "İşlem menüsü (Ctrl+Shift+N)", YeniDugmeTik);
+        _lisansRozet = new Border { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) };
+        _bildirimSayi = new TextBlock { FontSize = 9.5, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White };
+        _bildirimNokta = new Border
+        {
+            Child = _bildirimSayi, CornerRadius = new CornerRadius(7), MinWidth = 14, Padding = new Thickness(4, 0, 4, 1),
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+            IsHitTestVisible = false, Visibility = Visibility.Collapsed,
+        };
+        _bildirimNokta.SetResourceReference(Border.BackgroundProperty, "Hata");
+        var zil = new Grid();
+        zil.Children.Add(IkonDugme("\uEA8F", "Bildirimler", BildirimlereGit));
+        zil.Children.Add(_bildirimNokta);
+        _firma = Ui.Metin("", 11, "Metin3", null, false);
+        _kullanici = Ui.Metin("", 12, "Metin", FontWeights.SemiBold, false);
+        var kim = Ui.Dikey(_kullanici, _firma);
+        kim.VerticalAlignment = VerticalAlignment.Center;
+        kim.MaxWidth = 200;
+        kim.Margin = new Thickness(8, 0, 8, 0);
+        _hesapDugme = new Button { Template = HesapSablonu(), Width = 30, Height = 30, FontSize = 11.5, FontWeight = FontWeights.SemiBold, Cursor = Cursors.Hand };
+        _hesapDugme.SetResourceReference(ForegroundProperty, "Metin");
+        _hesapDugme.Click += HesapDugmeTik;
+        Ui.AutomationAdi(_hesapDugme, "Hesap");
+        var sag = Ui.Yatay(_yeniDugme, _lisansRozet, zil, kim, _hesapDugme);
+        sag.VerticalAlignment = VerticalAlignment.Center;
+        sag.Margin = new Thickness(0, 0, 8, 0);
+        var ust = new DockPanel { LastChildFill = false, VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(sag, Dock.Right);
+        ust.Children.Add(sag);
+        ust.Children.Add(_sistemDugme);
+        ust.Children.Add(araKutu);
+        // Başlık şeridine konursa düğmeler tıklanabilsin; aradaki boşluk pencereyi sürüklemeye kalır.
+        foreach (var d in new UIElement[] { _sistemDugme, araKutu, _yeniDugme, zil, _hesapDugme })
+            System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(d, true);
+        _ustYer = new ContentControl { Content = ust };
+
+        // ── Sol ray: alanlar, seçim şeridi, dipte uygulama alanı ve eşitleme düğmesi ──
+        _menu = new StackPanel { Margin = new Thickness(0, 8, 0, 8) };
+        KeyboardNavigation.SetDirectionalNavigation(_menu, KeyboardNavigationMode.Cycle);
+        _raySecim = new Border
+        {
+            Width = 3, Height = 28, CornerRadius = new CornerRadius(2), Opacity = 0, IsHitTestVisible = false,
+            HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
+        };
+        _raySecim.SetResourceReference(Border.BackgroundProperty, "Vurgu");
+        var rayIc = new Grid();
+        rayIc.Children.Add(_menu);
+        rayIc.Children.Add(_raySecim);
+        _rayAlt = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
+        _esDurum = new Button();
+        var rayDuzen = new DockPanel();
+        DockPanel.SetDock(_rayAlt, Dock.Bottom);
+        rayDuzen.Children.Add(_rayAlt);
+        rayDuzen.Children.Add(new ScrollViewer { Content = rayIc, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        var ray = new Border { Child = rayDuzen, BorderThickness = new Thickness(0, 0, 1, 0) };
+        ray.SetResourceReference(Border.BackgroundProperty, "Yuzey");
+        ray.SetResourceReference(Border.BorderBrushProperty, "Kenar");
+        AutomationProperties.SetName(ray, "Alanlar");
+
+        // ── İçerik: ikincil şerit, sayfa, sistem seçimi ve bildirimler ──
+        _ikincil = new Border { BorderThickness = new Thickness(0, 0, 0, 1), Visibility = Visibility.Collapsed };
+        _ikincil.SetResourceReference(Border.BackgroundProperty, "Yuzey");
+        _ikincil.SetResourceReference(Border.BorderBrushProperty, "Kenar");
+        _icerik = new ContentControl { Focusable = false };
+        _secim = new Grid { Visibility = Visibility.Collapsed };
+        _secim.SetResourceReference(Panel.BackgroundProperty, "Zemin");
+        _bildirimKap = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 0, 24, 24) };
+        Bildirim.Kap = _bildirimKap;
+        var alan = new Grid();
+        alan.Children.Add(_icerik);
+        alan.Children.Add(_secim);
+        alan.Children.Add(_bildirimKap);
+        var sagTaraf = new DockPanel();
+        DockPanel.SetDock(_ikincil, Dock.Top);
+        sagTaraf.Children.Add(_ikincil);
+        sagTaraf.Children.Add(alan);
+
+        var govde = new Grid();
+        _solKolon = new ColumnDefinition { Width = new GridLength(RayGenislik) };
+        govde.ColumnDefinitions.Add(_solKolon);
+        govde.ColumnDefinitions.Add(new ColumnDefinition());
+        govde.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        govde.RowDefinitions.Add(new RowDefinition());
+        Grid.SetRow(ray, 1);
+        Grid.SetRow(sagTaraf, 1); Grid.SetColumn(sagTaraf, 1);
+        govde.Children.Add(ray);
+        govde.Children.Add(sagTaraf);
+        Baslik = OzelBaslik.Kur(this, govde, U.StandartBaslik);
+        // Özel başlıkta üst şerit başlığın ortasına girer; Windows başlığında pencerenin ilk satırıdır.
+        if (!Baslik.Orta(_ustYer))
+        {
+            var satir = new Border { Child = _ustYer, Padding = new Thickness(0, 6, 0, 6), BorderThickness = new Thickness(0, 0, 0, 1) };
+            satir.SetResourceReference(Border.BackgroundProperty, "Yuzey");
+            satir.SetResourceReference(Border.BorderBrushProperty, "Kenar");
+            Grid.SetColumnSpan(satir, 2);
+            govde.Children.Add(satir);
+        }
+
+        // ── Olaylar ──
+        PreviewKeyDown += Kisayol;
+        Closing += Kapaniyor;
+        U.OturumDegisti += OturumDegisti;
+        Closed += OturumOlayiniBirak;
+        U.VeriDegisti += VeriGeldi;
+        Closed += VeriOlayiniBirak;
+        U.Atildi += DisariAt;
+        Closed += AtilmaOlayiniBirak;
+        U.EsitlemeDegisti += EsitlemeDegisti;
+        Closed += EsitlemeOlayiniBirak;
+        Uyandirma.Uyandi += AsistanUyandi;
+        Closed += UyandirmayiBirak;
+        if (!U.Duman && SesAyari.Oku().Uyandirma) Uyandirma.Baslat();
+
+        // Günlük yedek ve poz denetimi kendi aralıklarını tutar; zamanlayıcı yalnız sık sık sorar.
+        var yedek = new DispatcherTimer { Interval = TimeSpan.FromMinutes(30) };
+        yedek.Tick += GunlukYedekTik;
+        var esDurum = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        esDurum.Tick += EsDurumZamanlayiciTik;
+        var olay = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
+        olay.Tick += OlayTik;
+        foreach (var z in new[] { yedek, esDurum, olay }) z.Start();
+        Closed += (_, _) => { foreach (var z in new[] { yedek, esDurum, olay }) z.Stop(); };
+
+        UstBilgiYenile();
+        SistemleriYukle(true);
+        BildirimSay();
+        Loaded += (_, _) => Dispatcher.BeginInvoke(new Action(RehberGoster), DispatcherPriority.ApplicationIdle);
+        _ = IlkOlayTaramasi();
+    }
 
     // ── Veri değişince bildirimler ve açık sayfa tazelenir ──
     private void VeriGeldi()
@@ -434,7 +596,7 @@ public sealed class AnaPencere : Window
         var e = U.Esitleme;
         var (simge, yazi) = U.EsitlemeModuEtkin switch
         {
-            EsitlemeModu.YerelOrnek => ("\uE8F0", "Bu cihazda"),
+            EsitlemeModu.Yerel => ("\uE8F0", "Bu cihazda"),
             EsitlemeModu.Manuel => ("\uE895", "Manuel"),
             _ => ("\uE895", e?.Cevrimici == false ? "Çevrimdışı" : "Otomatik"),
         };
@@ -460,7 +622,7 @@ public sealed class AnaPencere : Window
         _esDurum.Content = icerik;
         _esDurum.ToolTip = U.EsitlemeModuEtkin switch
         {
-            EsitlemeModu.YerelOrnek => "Veriler yalnız bu bilgisayarda. Sunucuya iş verisi gönderilmez.",
+            EsitlemeModu.Yerel => "Veriler yalnız bu bilgisayarda. Sunucuya iş verisi gönderilmez.",
             EsitlemeModu.Manuel => $"Manuel eşitleme: {kuyruk} değişiklik bu bilgisayarda bekliyor. Göndermek için Ayarlar › Veri ve eşitleme › Şimdi eşitle.",
             _ => e?.SonEsitleme is { } t ? $"Otomatik eşitleme · son eşitleme {t:HH:mm}" : "Otomatik eşitleme",
         };

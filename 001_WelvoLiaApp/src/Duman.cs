@@ -9,9 +9,12 @@ using Microsoft.EntityFrameworkCore;
 using WelvoLia.App.Arayuz;
 using WelvoLia.App.Hizmetler;
 using WelvoLia.App.Sayfalar;
+using WelvoLia.Core.Altyapi;
 using WelvoLia.Core.Cikti;
+using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Rapor;
+using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 
 namespace WelvoLia.App;
@@ -53,6 +56,129 @@ public static partial class Duman
         };
         app.Run();
         return kod;
+    }
+
+    /// <summary>
+    /// Kendi klasöründe yeni bir firma açar (lisans gerçek denetimden geçer; jetonu olmayan firma
+    /// salt okunur kalır), giriş ekranını, rehberi ve menüdeki her açık ekranı görüntüler; sonuçlar
+    /// rapor.txt'ye yazılır. Bir ekranda beklenmeyen hata ya da ciddi kontrast sorunu varsa 1 döner.
+    /// </summary>
+    private static async Task<int> Yurut(string klasor)
+    {
+        var u = new Uygulama(Path.Combine(klasor, "veri"), new DpapiKasa(), Program.MerkezVarsayilan) { Duman = true };
+        Uygulama.Mevcut = u;
+        u.YogunlukUygula();
+        var tanitim = tanitimKlasor(klasor);
+
+        var giris = new GirisPenceresi();
+        giris.Show();
+        await Bekle();
+        Cek(giris, Path.Combine(tanitim, "giris.png"));
+        giris.Close();
+
+        // Önceki koşunun firması silinir; her koşu boş bir firmayla başlar.
+        const string fid = "duman";
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(u.Depo.Klasor(fid), true);
+        var anahtar = u.Depo.VeriAnahtari(fid);
+        var db = Kurulum.Ac(u.Depo.DbYolu(fid), u.Saat);
+        db.Firma.Add(new FirmaBilgi { MerkezId = fid, Ad = "Duman denetimi", OlusturmaZamani = u.Saat.Simdi });
+        var rol = db.Roller.First(r => r.Ad == "Firma yöneticisi");
+        var k = db.Kullanicilar.Add(new Kullanici
+        {
+            Eposta = "duman@localhost", AdSoyad = "Duman Denetimi", RolId = rol.Id,
+            SifreOzeti = Sifre.Ozet(Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)))
+        }).Entity;
+        db.SaveChanges();
+        var oturum = new Oturum
+        {
+            Kullanici = k, Yetkiler = YerelKimlik.Yetkiler(db, k), Lisans = u.Acici.LisansDenetle(fid),
+            Saat = u.Saat, Sifreleme = new AlanSifreleme(anahtar)
+        };
+        db.Kullanici = (k.Id, k.AdSoyad);
+        VeriKapsami.Uygula(db, oturum);
+        u.OturumAc(new AcikFirma(fid, db, oturum, anahtar));
+
+        var p = new AnaPencere();
+        Application.Current.MainWindow = p;
+        p.Show();
+        Sabitle(p, 1250, 720);
+        await Bekle(900);
+        Cek(p, Path.Combine(tanitim, "ana.png"));
+
+        var rehber = BaslangicRehberi.Olustur(p);
+        rehber.Show();
+        int adim = 0;
+        do
+        {
+            await Bekle();
+            Cek(rehber, Path.Combine(tanitim, $"rehber-{++adim}.png"));
+        } while (rehber.DumanIleri());
+        rehber.Close();
+
+        var sonuclar = new List<SayfaSonuc>();
+        var atlanan = new List<string>();
+        int sira = 0;
+        foreach (var m in AnaPencere.Menu)
+        {
+            // Lisansın ya da yetkinin kapattığı ekran açılmaz, yalnız listelenir.
+            if (!p.EkranAcik(m.Anahtar)) { atlanan.Add(m.Anahtar); continue; }
+            int once = Ui.Hatalar.Count;
+            var sure = System.Diagnostics.Stopwatch.StartNew();
+            p.Gec(m.Anahtar);
+            sure.Stop();
+            await Bekle();
+            var ad = Path.Combine(klasor, $"{++sira:000}-{m.Anahtar.Replace('/', '-')}");
+            Cek(p, ad + ".png");
+            if (p.AktifSayfa is RandevuSayfasi randevu)
+            {
+                randevu.DumanGun(u.O.Saat.Bugun.AddDays(1));
+                await Bekle();
+                Cek(p, ad + "-yarin.png");
+            }
+            else if (p.AktifSayfa is RaporlarSayfasi raporlar)
+                foreach (var t in new RaporServisi(u.Db, u.O).Erisilebilir().ToList())
+                {
+                    raporlar.DumanSec(t.Anahtar);
+                    await Bekle();
+                    Cek(p, ad + "-" + t.Anahtar.Replace('/', '-') + ".png");
+                }
+            // İş kuralı iletileri ("is: ") beklenen sonuçtur; hata sayılmaz.
+            sonuclar.Add(new SayfaSonuc(m.Anahtar, m.Ad, sure.ElapsedMilliseconds,
+                Ui.Hatalar.Skip(once).Where(h => !h.StartsWith("is: ")).ToList()));
+        }
+        var kabuk = p.DumanTasma();
+        if (p.Baslik.Denetle() is { Length: > 0 } baslik) kabuk.Add("başlık: " + baslik);
+        sonuclar.Add(new SayfaSonuc("kabuk", "Ana pencere", 0, kabuk));
+
+        // Örnek birim fiyat listeleri: dosyalar tanıtım klasörüne yazılır ve okuyucuyla geri okunur.
+        var pozHata = new List<string>();
+        foreach (var (yil, kat) in new[] { (u.O.Saat.Bugun.Year - 1, 1m), (u.O.Saat.Bugun.Year, 1.1m) })
+        {
+            var dosya = Path.Combine(tanitim, $"poz-{yil}.csv");
+            File.WriteAllText(dosya, OrnekPozListesi(yil, kat));
+            var okuma = Core.IhaleSistemi.PozDosyaOkuyucu.Oku(File.ReadAllBytes(dosya), Path.GetFileName(dosya));
+            if (okuma.Satirlar.Count == 0) pozHata.Add(Path.GetFileName(dosya) + ": hiç satır okunamadı");
+        }
+        sonuclar.Add(new SayfaSonuc("poz-dosyasi", "Örnek poz listeleri", 0, pozHata));
+
+        var ciddi = _kontrast.Where(Ciddi).ToList();
+        var rapor = new List<string>();
+        foreach (var s in sonuclar)
+        {
+            rapor.Add($"{(s.Hatalar.Count == 0 ? "tamam" : "HATA ")}\t{s.Anahtar}\t{s.Ad}\t{s.Ms} ms");
+            rapor.AddRange(s.Hatalar.Select(h => "\t" + h));
+        }
+        rapor.Add("");
+        rapor.Add("Açılmayan ekranlar (lisans ya da yetki): " + string.Join(", ", atlanan));
+        rapor.Add("");
+        rapor.Add($"Kontrast: {_kontrast.Count} sorun, {ciddi.Count} ciddi");
+        rapor.AddRange(_kontrast.Select(x => $"{(Ciddi(x) ? "CİDDİ" : "")}\t{x.Tema}\t{x.Ekran}\t{x.Oran:0.00} < {x.Esik:0.0}\t{x.Yazi} / {x.Zemin}\t{x.Metin}\t{x.Yol}"));
+        File.WriteAllLines(Path.Combine(klasor, "rapor.txt"), rapor);
+
+        p.Close();
+        u.Cikis();
+        return sonuclar.Any(s => s.Hatalar.Count > 0) || ciddi.Count > 0 ? 1 : 0;
     }
 
     private static async Task Bekle(int ms = 450)

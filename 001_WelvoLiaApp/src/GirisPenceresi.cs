@@ -359,7 +359,7 @@ public sealed class GirisPenceresi : Window
             // A license that does not allow writing still opens the company; the user is only
             // warned.
             if (!af.Oturum.Lisans.Yazilabilir) Bildirim.Goster(af.Oturum.Lisans.Mesaj, BildirimTuru.Uyari);
-            Guncelleyici.Denetle(sessiz: false);    // açılışta merkezde yeni sürüm var mı?
+            Guncelleyici.Denetle(elle: false);    // açılışta merkezde yeni sürüm var mı?
             if (U.Acici.EsitlemeBilgi != "") Bildirim.Goster(U.Acici.EsitlemeBilgi, BildirimTuru.Bilgi);
         }
         catch (MfaGerekli) { GirisEkrani("Doğrulama uygulamanızdaki kodu girin.", mfa: true); }
@@ -373,7 +373,7 @@ public sealed class GirisPenceresi : Window
             .Metin("ad", "Ad soyad", zorunlu: true)
             .Metin("eposta", "E-posta", zorunlu: true)
             .Metin("tel", "Telefon", zorunlu: false)
-            .Metin("firma", "Firma adı", zorunlu: true, not: "Yeni firma mivodor.com onayından sonra açılır.")
+            .Metin("firma", "Firma adı", zorunlu: true, ipucu: "Yeni firma mivodor.com onayından sonra açılır.")
             .Sifre("s1", "Şifre (en az 10 karakter)", zorunlu: true)
             .Sifre("s2", "Şifre tekrar", zorunlu: true)
             .Metin("davet", "Davet kodu (varsa)", zorunlu: false);

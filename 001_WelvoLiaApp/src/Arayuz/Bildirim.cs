@@ -153,3 +153,6 @@ public static class Bildirim
         });
     }
 }
+
+/// <summary>Bildirimin türü; her birinin kendi rengi vardır.</summary>
+public enum BildirimTuru { Olumlu, Bilgi, Uyari, Hata }

@@ -10,4 +10,4 @@ public sealed record DisaKaynak(string Baslik,
     Func<DisaKapsam, RaporTablo>? Liste = null,
     Func<CiktiModeli>? Belge = null,
     int SeciliSayisi = 0,
-    CiktiBicimi Varsayilan = CiktiBicimi.Excel);
+    CiktiBicimi Varsayilan = CiktiBicimi.Xlsx);

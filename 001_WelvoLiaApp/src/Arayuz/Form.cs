@@ -533,3 +533,6 @@ public sealed class Form
                 ? liste.First(x => x.Deger != null) : liste.FirstOrDefault());
     }
 }
+
+/// <summary>Form alanının türü.</summary>
+public enum AlanTuru { Metin, Sayi, Para, Miktar, Tarih, Saat, Secim, CokluSecim, Onay, Sifre, SaltOkunur }

@@ -34,4 +34,7 @@ namespace WelvoLia.App.Arayuz
         KolonTuru Tur = KolonTuru.Metin,
         double Genislik = 1,
         Func<object, string?>? Renk = null);
+
+    /// <summary>Sütunun türü: hücre biçimi ve hizası; Rozet renkli etiket olarak çizilir.</summary>
+    public enum KolonTuru { Metin, Para, Miktar, Sayi, Tarih, TarihSaat, Sure, Rozet }
 }

@@ -38,6 +38,65 @@ public abstract class Sayfa : UserControl
 
     public string Baslik { get; }
 
+    protected Sayfa(string baslik, string aciklama)
+    {
+        Baslik = baslik;
+        // Sol: başlık, açıklama, uyarı şeridi ve içerik; sağ: açılır form paneli (kapalıyken genişliği 0).
+        _basAlan = Ui.Dikey(Ui.Metin(baslik, 22, "Metin", FontWeights.SemiBold));
+        if (aciklama != "")
+        {
+            var a = Ui.Metin(aciklama, 12.5, "Metin2");
+            a.Margin = new Thickness(0, 4, 0, 0);
+            a.MaxWidth = 900;
+            a.HorizontalAlignment = HorizontalAlignment.Left;
+            _basAlan.Children.Add(a);
+        }
+        _eylemler = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(16, 0, 0, 0) };
+        var ust = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
+        DockPanel.SetDock(_eylemler, Dock.Right);
+        ust.Children.Add(_eylemler);
+        ust.Children.Add(_basAlan);
+        _uyari = new Border { Visibility = Visibility.Collapsed };
+        _icerik = new ContentControl { Focusable = false };
+        var sol = new DockPanel { Margin = new Thickness(24, 18, 24, 18) };
+        DockPanel.SetDock(ust, Dock.Top);
+        DockPanel.SetDock(_uyari, Dock.Top);
+        sol.Children.Add(ust);
+        sol.Children.Add(_uyari);
+        sol.Children.Add(_icerik);
+
+        _panelBaslik = Ui.Metin("", 16, "Metin", FontWeights.SemiBold);
+        _panelBaslik.VerticalAlignment = VerticalAlignment.Center;
+        var kapat = Ui.Dugme("\uE8BB", PanelKapat, "HayaletDugme", "Kapat (Esc)");
+        kapat.FontFamily = new("Segoe Fluent Icons, Segoe MDL2 Assets");
+        kapat.Margin = new Thickness(8, 0, 0, 0);
+        var panelUst = new DockPanel { Margin = new Thickness(20, 14, 12, 10) };
+        DockPanel.SetDock(kapat, Dock.Right);
+        panelUst.Children.Add(kapat);
+        panelUst.Children.Add(_panelBaslik);
+        _panelDugmeler = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(20, 6, 20, 14) };
+        _panelIcerik = new ContentControl { Focusable = false, Margin = new Thickness(20, 0, 20, 0) };
+        var panelDuzen = new DockPanel();
+        DockPanel.SetDock(panelUst, Dock.Top);
+        DockPanel.SetDock(_panelDugmeler, Dock.Bottom);
+        panelDuzen.Children.Add(panelUst);
+        panelDuzen.Children.Add(_panelDugmeler);
+        panelDuzen.Children.Add(new ScrollViewer { Content = _panelIcerik, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        _panel = new Border { Width = 0, Child = panelDuzen, BorderThickness = new Thickness(1, 0, 0, 0) };
+        _panel.SetResourceReference(Border.BackgroundProperty, "Yuzey");
+        _panel.SetResourceReference(Border.BorderBrushProperty, "Kenar");
+        Ui.AutomationAdi(_panel, "Form paneli");
+
+        _kok = new Grid();
+        _kok.ColumnDefinitions.Add(new ColumnDefinition());
+        _kok.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(_panel, 1);
+        _kok.Children.Add(sol);
+        _kok.Children.Add(_panel);
+        Content = _kok;
+        KeyDown += TusBasildi;
+    }
+
     public void Baslat()
     {
         Ui.Guvenli(() =>
@@ -418,7 +477,7 @@ public abstract class Sayfa : UserControl
     /// Invalid file name characters and spaces both become hyphens; "Cari şablonu" becomes
     /// "Cari-şablonu".
     /// </summary>
-    static string Dosyaadi(string s) => string.Join("-", s.Split(System.IO.Path.GetInvalidFileNameChars())).Replace(' ', '-');
+    internal static string Dosyaadi(string s) => string.Join("-", s.Split(System.IO.Path.GetInvalidFileNameChars())).Replace(' ', '-');
 
     // ---------------- Başka programdan geçiş: Excel/CSV içe aktarma ----------------
 
@@ -574,13 +633,13 @@ public abstract class Sayfa : UserControl
         Db.Hesaplar.Where(h => h.Aktif).OrderBy(h => h.Id).Select(h => new Secenek(h.Id, h.Ad)).ToList();
 
     /// <summary>
-    /// Personnel with status Ceviren are left out of the list.
+    /// Personnel who have left (Ayrildi) are left out of the list.
     /// </summary>
     protected static List<Secenek> Personeller() =>
-        Db.Personeller.Where(p => p.Durum != Core.Veri.PersonelDurumu.Ceviren).OrderBy(p => p.AdSoyad).Select(p => new Secenek(p.Id, p.AdSoyad)).ToList();
+        Db.Personeller.Where(p => p.Durum != Core.Veri.PersonelDurumu.Ayrildi).OrderBy(p => p.AdSoyad).Select(p => new Secenek(p.Id, p.AdSoyad)).ToList();
 
     protected static List<Secenek> Santiyeler() =>
-        Db.Santiyeler.Where(s => s.Durum != Core.Veri.SantiyeDurumu.Silinmis).OrderBy(s => s.Kod).Select(s => new Secenek(s.Id, s.Kod + " · " + s.Ad)).ToList();
+        Db.Santiyeler.Where(s => s.Durum != Core.Veri.SantiyeDurumu.Iptal).OrderBy(s => s.Kod).Select(s => new Secenek(s.Id, s.Kod + " · " + s.Ad)).ToList();
 
     protected static List<Secenek> Atolyeler() =>
         Db.Atolyeler.Where(a => a.Aktif).OrderBy(a => a.Ad).Select(a => new Secenek(a.Id, a.Ad)).ToList();

@@ -59,7 +59,7 @@ public sealed class YardimPenceresi : Window
 		Owner = ana is { IsVisible: true } && !ReferenceEquals(ana, this) ? ana : null;
 		SetResourceReference(BackgroundProperty, "Zemin");
 		FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI");
-		_durum = Ui.Metin("", 12, "Metin3", fit: true);
+		_durum = Ui.Metin("", 12, "Metin3", sar: true);
 
 		// Her tuşta bir sorgu gitmesin diye arama 350 ms bekletilir.
 		Ui.AutomationAdi(_ara, "Yardımda ara");
@@ -95,7 +95,7 @@ public sealed class YardimPenceresi : Window
 		// Sorun hiçbir rehberde çıkmadıysa destek talebi açılır; program sürümü ve ekran adı eşlik eder.
 		var eylemler = Ui.Yatay(
 			Ui.Dugme("Destek talebi oluştur", () => Tarayici(_y.DestekAdresi(_ekranAdi, Uygulama.Surum, "")),
-				tooltip: "Mevcut MIVODOR destek sistemi; günlük ya da firma verisi gönderilmez"),
+				ipucu: "Mevcut MIVODOR destek sistemi; günlük ya da firma verisi gönderilmez"),
 			new Border { Width = 8 },
 			Ui.Dugme("Yardım Merkezi'ni tarayıcıda aç", () => Tarayici(_y.TamAdres("yardim")), stil: "HayaletDugme"));
 		eylemler.Margin = new Thickness(20, 0, 20, 16);
@@ -157,7 +157,7 @@ public sealed class YardimPenceresi : Window
 		{
 			var satir = new StackPanel();
 			satir.Children.Add(Ui.Metin(m.Baslik, 13.5, "Metin", FontWeights.SemiBold));
-			if (m.Ozet != "") satir.Children.Add(Ui.Metin(m.Ozet, 12, "Metin2", fit: true));
+			if (m.Ozet != "") satir.Children.Add(Ui.Metin(m.Ozet, 12, "Metin2", sar: true));
 			var dugme = new Button
 			{
 				Content = satir,
@@ -180,7 +180,7 @@ public sealed class YardimPenceresi : Window
 			_liste.Children.Add(Ui.Metin(q.Length >= 2
 					? "Bu arama için rehber bulunamadı. Farklı kelimelerle deneyin ya da destek talebi oluşturun."
 					: "Bu ekran için henüz rehber yok. Yukarıdan arayabilirsiniz.",
-				12.5, "Metin2", fit: true));
+				12.5, "Metin2", sar: true));
 			_okuma.Children.Clear();
 		}
 		else
@@ -197,7 +197,7 @@ public sealed class YardimPenceresi : Window
 	private void Goster(YardimMakale m)
 	{
 		_okuma.Children.Clear();
-		_okuma.Children.Add(Ui.Metin(m.Kategori, 11.5, "Metin3", fit: true));
+		_okuma.Children.Add(Ui.Metin(m.Kategori, 11.5, "Metin3", sar: true));
 		_okuma.Children.Add(Ui.Metin(m.Baslik, 20, "Metin", FontWeights.SemiBold));
 		if (m.Guncelleme > 0)
 		{
@@ -224,7 +224,7 @@ public sealed class YardimPenceresi : Window
 					satir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
 					satir.ColumnDefinitions.Add(new ColumnDefinition());
 					satir.Children.Add(Ui.Metin(b.No, 13, "Metin3"));
-					var metin = Ui.Metin(Temiz(b.Metin), 13, "Metin", fit: true);
+					var metin = Ui.Metin(Temiz(b.Metin), 13, "Metin", sar: true);
 					Grid.SetColumn(metin, 1);
 					satir.Children.Add(metin);
 					_okuma.Children.Add(satir);
@@ -237,14 +237,14 @@ public sealed class YardimPenceresi : Window
 						BorderThickness = new Thickness(3, 0, 0, 0),
 						Padding = new Thickness(12, 6, 8, 6),
 						Margin = new Thickness(0, 6, 0, 6),
-						Child = Ui.Metin(Temiz(b.Metin), 12.5, "Metin2", fit: true),
+						Child = Ui.Metin(Temiz(b.Metin), 12.5, "Metin2", sar: true),
 					};
 					kutu.SetResourceReference(Border.BorderBrushProperty, "Vurgu");
 					_okuma.Children.Add(kutu);
 					break;
 				}
 				default:
-					_okuma.Children.Add(Ui.Metin(Temiz(b.Metin), 13, "Metin", fit: true));
+					_okuma.Children.Add(Ui.Metin(Temiz(b.Metin), 13, "Metin", sar: true));
 					_okuma.Children.Add(Ui.Bosluk(6));
 					break;
 			}

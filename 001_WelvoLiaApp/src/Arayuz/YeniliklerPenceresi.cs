@@ -39,7 +39,7 @@ public sealed class YeniliklerPenceresi : Window
             icerik.Children.Add(Ui.Metin("Sürüm " + n.Surum, 14, "Metin", FontWeights.SemiBold));
             foreach (var m in n.Maddeler)
             {
-                var satir = Ui.Metin("• " + m, 12.5, "Metin2", fit: true);
+                var satir = Ui.Metin("• " + m, 12.5, "Metin2", sar: true);
                 satir.Margin = new Thickness(8, 4, 0, 0);
                 icerik.Children.Add(satir);
             }

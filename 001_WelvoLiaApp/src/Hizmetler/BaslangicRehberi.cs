@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using WelvoLia.App.Hizmetler;
 using WelvoLia.Core.Altyapi;
 using WelvoLia.Core.Platform;
 
@@ -26,7 +27,7 @@ namespace WelvoLia.App.Arayuz
     {
         private readonly AnaPencere _p;
         private int _i;
-        private EsitlemeModu _secim = EsitlemeModu.YerelKapali;
+        private EsitlemeModu _secim = EsitlemeModu.Yerel;
         private bool _esitlemeSoruldu, _onay;
         private CheckBox? _onayKutu;
         private readonly ContentControl _ic = new();
@@ -127,7 +128,7 @@ namespace WelvoLia.App.Arayuz
         private void Ileri()
         {
             // Veri tercihi adımı onaysız bitmez: kutucuğu dikkatsizce geçip başka bilgisayardan kaynak aktarımı tetiklemesin.
-            if (_i == _veriAdim && _secim != EsitlemeModu.YerelKapali && !_onay)
+            if (_i == _veriAdim && _secim != EsitlemeModu.Yerel && !_onay)
             {
                 Bildirim.Goster("Eşitlemeyi açmak için firma ve hesabı onaylayın (ya da \"Yalnızca bu cihazda\"yı seçin).",
                     BildirimTuru.Uyari);
@@ -164,11 +165,11 @@ namespace WelvoLia.App.Arayuz
             if (!_esitlemeSoruldu) return;    // kullanıcı veri sorusunu görmedi; tercihe dokunma.
             // Sync is stored only when a non-local mode is chosen and also confirmed. An
             // unconfirmed Manuel or Otomatik choice, for example after skipping with "Şimdilik
-            // geç", is saved as YerelKapali.
-            var tercih = _secim != EsitlemeModu.YerelKapali && _onay ? _secim : EsitlemeModu.YerelKapali;
+            // geç", is saved as Yerel.
+            var tercih = _secim != EsitlemeModu.Yerel && _onay ? _secim : EsitlemeModu.Yerel;
             U.EsitlemeTercihiYaz(tercih);
             _p.EsDurumYenile();
-            if (tercih != EsitlemeModu.YerelKapali)
+            if (tercih != EsitlemeModu.Yerel)
             {
                 // The backup and re-login are queued on the main window's dispatcher so they run
                 // after this dialog's Close and ShowDialog have returned, not inside the closing
@@ -188,7 +189,7 @@ namespace WelvoLia.App.Arayuz
 
         // — Adımlar
         private static StackPanel Baslik(string b, string a) => Ui.Dikey(
-            Ui.Metin(b, 22, "Metin", FontWeights.SemiBold, true), Ui.Metin(a, 13, "Metin2", wrap: true), Ui.Bosluk(18));
+            Ui.Metin(b, 22, "Metin", FontWeights.SemiBold, true), Ui.Metin(a, 13, "Metin2", sar: true), Ui.Bosluk(18));
 
         private UIElement Hosgeldin()
         {
@@ -218,7 +219,7 @@ namespace WelvoLia.App.Arayuz
                 satir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
                 satir.ColumnDefinitions.Add(new ColumnDefinition());
                 satir.Children.Add(Ui.Metin(baslik, 13, "Metin", FontWeights.SemiBold, true));
-                var m = Ui.Metin(aciklama, 12.5, "Metin2", wrap: true); Grid.SetColumn(m, 1);
+                var m = Ui.Metin(aciklama, 12.5, "Metin2", sar: true); Grid.SetColumn(m, 1);
                 satir.Children.Add(m);
                 s.Children.Add(satir);
             }
@@ -231,7 +232,7 @@ namespace WelvoLia.App.Arayuz
                 "Bu tercih bu bilgisayar ve bu firma içindir; istediğiniz zaman Ayarlar › Veri ve eşitleme'den değiştirebilirsiniz.");
             (EsitlemeModu Mod, string Baslik, string Aciklama)[] secenekler =
             {
-                (EsitlemeModu.YerelKapali, "Yalnızca bu cihazda (önerilen başlangıç)",
+                (EsitlemeModu.Yerel, "Yalnızca bu cihazda (önerilen başlangıç)",
                     "Kayıtlar bu bilgisayarda kalır, sunucuya iş verisi gönderilmez. İnternet olmadan çalışır. Yedeği Ayarlar › Yedekleme'den siz alırsınız."),
                 (EsitlemeModu.Manuel, "Manuel eşitleme",
                     "Kayıtlar bu bilgisayara yazılır; yalnız \"Şimdi eşitle\" dediğinizde ortak deftere gönderilir, diğer bilgisayarların değişiklikleri alınır."),
@@ -242,7 +243,7 @@ namespace WelvoLia.App.Arayuz
             void OnayGoster()
             {
                 onayAlan.Children.Clear();
-                if (_secim == EsitlemeModu.YerelKapali) return;
+                if (_secim == EsitlemeModu.Yerel) return;
                 onayAlan.Children.Add(Ui.Uyari(
                     $"Firma: {U.FirmaAdi}\nHesap: {U.O!.Kullanici.Eposta}\n" +
                     "Bu bilgisayardaki kayıtlar bu firmanın bulut.example'daki ortak defterine firma anahtarıyla şifreli gönderilecek. " +
@@ -260,7 +261,7 @@ namespace WelvoLia.App.Arayuz
                 var r = new RadioButton { GroupName = "rehber-es", IsChecked = _secim == mod, Margin = new Thickness(0, 0, 0, 12) };
                 r.Content = Ui.Dikey(
                     Ui.Metin(baslik, 14, "Metin", FontWeights.SemiBold, true),
-                    Ui.Metin(aciklama, 12.5, "Metin2", wrap: true));
+                    Ui.Metin(aciklama, 12.5, "Metin2", sar: true));
                 Ui.AutomationAdi(r, baslik);
                 // The confirmation belongs to one specific mode. Switching options clears _onay
                 // and rebuilds the checkbox unticked, so a tick given for Manuel never carries
@@ -274,7 +275,7 @@ namespace WelvoLia.App.Arayuz
             s.Children.Add(onayAlan);
             s.Children.Add(Ui.Bosluk(10));
             s.Children.Add(Ui.Metin("Aynı hesapla başka cihazda giriş yapmak veriyi kendiliğinden taşımaz. " +
-                "Program güncellemeleri ve lisans doğrulaması bu tercihten ayrıdır ve iş kaydı göndermez.", 11.5, "Metin3", wrap: true));
+                "Program güncellemeleri ve lisans doğrulaması bu tercihten ayrıdır ve iş kaydı göndermez.", 11.5, "Metin3", sar: true));
             return s;
         }
 
@@ -302,7 +303,7 @@ namespace WelvoLia.App.Arayuz
                 var btn = Ui.Dugme("", () =>
                 {
                     // Eşitleme açıldıysa yeniden giriş istenir; o durumda işlem açılmaz.
-                    var basarili = _esitlemeSoruldu && _secim != EsitlemeModu.YerelKapali && _onay;
+                    var basarili = _esitlemeSoruldu && _secim != EsitlemeModu.Yerel && _onay;
                     Bitir();
                     // The task is started through BeginInvoke so it opens after the dialog has
                     // closed.

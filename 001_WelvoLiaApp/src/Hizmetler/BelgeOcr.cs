@@ -1,3 +1,4 @@
+using System.IO;
 using WelvoLia.App.Arayuz;
 using WelvoLia.Core.Ortak;
 using Windows.Data.Pdf;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Speech.Synthesis;
 using System.Text.Json;
 using WelvoLia.App.Arayuz;

@@ -35,6 +35,9 @@ public sealed class Uygulama
 
     public FirmaDb Db => Firma?.Db ?? throw new IsKuraliHatasi("Firma açık değil.");
     public Oturum O => Firma?.Oturum ?? throw new IsKuraliHatasi("Oturum açık değil.");
+    /// <summary>Açık firmanın web sitesi sunucusu (MIVODOR merkezi); jeton o firmanınkidir.</summary>
+    public IWebSiteSunucu WebSitesi => Firma is { } f
+        ? new MerkezSite(Merkez.Taban, () => Depo.JetonOku(f.FirmaId), Depo.CihazId()) : throw new IsKuraliHatasi("Firma açık değil.");
     public string FirmaAdi => Firma?.Db.Firma.Select(f => f.Unvan != "" ? f.Unvan : f.Ad).FirstOrDefault() ?? "";
     public string FirmaGorunenAd => Firma?.Db.Firma
         .Select(f => new { f.Ad, f.Unvan })
@@ -98,8 +101,8 @@ public sealed class Uygulama
     public EsitlemeModu? EsitlemeTercihi(string firmaId) =>
         Ayar.EsitlemeTercih.TryGetValue(firmaId, out var s) && Enum.TryParse<EsitlemeModu>(s, out var m) ? m : null;
 
-    /// <summary>Bu cihazda etkin eşitleme modu; eşitleme yokken Kapali.</summary>
-    public EsitlemeModu EsitlemeModuEtkin => Esitleme?.Mod ?? EsitlemeModu.Kapali;
+    /// <summary>Bu cihazda etkin eşitleme modu; eşitleme yokken Yerel.</summary>
+    public EsitlemeModu EsitlemeModuEtkin => Esitleme?.Mod ?? EsitlemeModu.Yerel;
 
     public bool EsitlemeTercihiYaz(EsitlemeModu m)
     {
@@ -111,11 +114,11 @@ public sealed class Uygulama
             es.Mod = m;
             EsitlemeDegisti?.Invoke();
             // If sync is already running, the mode is applied at once and false is returned. True
-            // means a new mode other than Kapali was set while no sync was running.
+            // means a new mode other than Yerel was set while no sync was running.
             return false;
         }
         EsitlemeDegisti?.Invoke();
-        return m != EsitlemeModu.Kapali;
+        return m != EsitlemeModu.Yerel;
     }
 
     public ISaat Saat { get; } = new SistemSaati();
@@ -704,7 +707,7 @@ public sealed class Uygulama
             Sistemler = lisans.Sistemler.ToList(),
             Gecerlilik = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds()
         };
-        var sonuc = new LisansSonuc(LisansDurumu.Tam, sahte, "");
+        var sonuc = new LisansSonuc(LisansDurumu.Gecerli, sahte, "");
         var oturum = new Oturum
         {
             Kullanici = k, Yetkiler = YerelKimlik.Yetkiler(db, k), Lisans = sonuc,
@@ -737,7 +740,7 @@ public sealed class Uygulama
             var sonuc = await Acici.Yenile(Firma.FirmaId);
             // The user may have logged out while the refresh was awaited.
             if (Firma is null) return; // yenileme sırasında çıkış
-            if (sonuc.Durum == LisansDurumu.Inaktif) { OturumuKapat(sonuc.Mesaj); return; }
+            if (sonuc.Durum == LisansDurumu.Askida) { OturumuKapat(sonuc.Mesaj); return; }
             Firma.Oturum.Lisans = sonuc;
 
             if (!sessiz)
@@ -813,9 +816,9 @@ public sealed class Uygulama
 
             try
             {
-                // The queue is pushed on exit only in Timita mode, and only when it is not empty.
+                // The queue is pushed on exit only in Otomatik mode, and only when it is not empty.
                 // Other modes leave the queue as it is.
-                if (Firma.Db.Esitleme is { KuyrukSayisi: > 0 } es && es.Mod == EsitlemeModu.Timita)
+                if (Firma.Db.Esitleme is { KuyrukSayisi: > 0 } es && es.Mod == EsitlemeModu.Otomatik)
                     es.KuyrukGonder();
             }
             catch (Exception e)

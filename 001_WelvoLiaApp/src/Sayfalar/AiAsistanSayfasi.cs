@@ -249,9 +249,8 @@ public sealed class AiAsistanSayfasi : Sayfa
         // The wake-word listener holds the microphone, so it is stopped first and restarted after
         // this turn if it was running.
         if (dinliyordu) Uyandirma.Durdur();        // mikrofonu bırak (iki kayıt aynı anda olmaz)
-        // Stops after 1.2 s of silence, at most 15 s; MinSn keeps it from stopping on silence
-        // before 6 s.
-        _kayit = new Mikrofon(otomatikDurdur: true, bitisKurali: new KonusmaBitisi(SilenceSn: 1.2, MaxSn: 15, MinSn: 6));
+        // Stops after 1.2 s of silence, at most 15 s; with no speech at all it stops after 6 s.
+        _kayit = new Mikrofon(kaydet: true, bitis: new KonusmaBitisi(sessizlikSn: 1.2, enUzunSn: 15, beklemeEnCokSn: 6));
         _kayit.Seviye += sv => Dispatcher.BeginInvoke(() =>
         {
             // The level is scaled by 60 and clamped to 0–12 bars, e.g. 0.1 gives 6 bars; the check
@@ -371,7 +370,7 @@ public sealed class AiAsistanSayfasi : Sayfa
                     return;
                 // Progress reports a fraction 0–1, shown as a percentage, e.g. 0.42 gives "%42".
                 var p = new Progress<double>(x => model.Text = $"İndiriliyor… %{x * 100:0}");
-                await YerelSes.IndirAsync(m, p);
+                await YerelSes.IndirAsync(m, p, CancellationToken.None);
                 Bildirim.Goster("Yerel ses modeli kuruldu.", BildirimTuru.Olumlu);
                 // Rebuilding switches the page to the installed-model state and enables the
                 // wake-word option.
@@ -382,7 +381,7 @@ public sealed class AiAsistanSayfasi : Sayfa
         {
             dugme = Ui.Dugme("Yerel modeli kaldır", () => Ui.Guvenli(() =>
             {
-                if (!Ui.Onayla("Yerel ses modeli", "Model bu bilgisayardan silinsin mi? \"Hey Mivodor\" kapanır.", "Kaldır", tehlikeli: true))
+                if (!Ui.Onayla("Yerel ses modeli", "Model bu bilgisayardan silinsin mi? \"Hey Mivodor\" kapanır.", "Kaldır", tehlike: true))
                     return;
                 // The wake word is turned off and saved before the model is removed, since it
                 // cannot run without the model.

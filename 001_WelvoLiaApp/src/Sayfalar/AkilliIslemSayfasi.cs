@@ -58,9 +58,9 @@ public sealed class AkilliIslemSayfasi : Sayfa
                 // The table is added even when there are no findings, so an empty grid shows under
                 // the positive notice.
                 var dt = new Tablo()
-                    .Kolon<DenetimBulgusu>("Alan", x => x.Alan, KolonTuru.Metin, oran: 0.7)
-                    .Kolon<DenetimBulgusu>("Önem", x => x.Seviye == "kritik" ? "Kritik" : x.Seviye == "uyari" ? "Uyarı" : "Bilgi", KolonTuru.Rozet, oran: 0.6, satirRenk: x => x.Seviye == "kritik" ? "#33EF5F57" : x.Seviye == "uyari" ? "#33FFC83D" : null)
-                    .Kolon<DenetimBulgusu>("Bulgu", x => x.Metin, KolonTuru.Metin, oran: 4);
+                    .Kolon<DenetimBulgusu>("Alan", x => x.Alan, KolonTuru.Metin, genislik: 0.7)
+                    .Kolon<DenetimBulgusu>("Önem", x => x.Seviye == "kritik" ? "Kritik" : x.Seviye == "uyari" ? "Uyarı" : "Bilgi", KolonTuru.Rozet, genislik: 0.6, renk: x => x.Seviye == "kritik" ? "#33EF5F57" : x.Seviye == "uyari" ? "#33FFC83D" : null)
+                    .Kolon<DenetimBulgusu>("Bulgu", x => x.Metin, KolonTuru.Metin, genislik: 4);
                 dt.Doldur(bulgular);
                 // The Ekran and KayitId of a finding pick the page and the record to open on
                 // double click.

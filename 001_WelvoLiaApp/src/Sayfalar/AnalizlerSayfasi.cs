@@ -35,7 +35,7 @@ public sealed class AnalizlerSayfasi : Sayfa
         AnalizSatirTuru.Iscilik => "İşçilik",
         AnalizSatirTuru.Makine => "Makine",
         AnalizSatirTuru.Nakliye => "Nakliye",
-        AnalizSatirTuru.AltAnalizToplam => "Alt analiz",
+        AnalizSatirTuru.AltAnaliz => "Alt analiz",
         _ => "Diğer",
     };
 
@@ -48,7 +48,7 @@ public sealed class AnalizlerSayfasi : Sayfa
           .Kolon<AnalizOzeti>("İşçilik", x => x.Tur(AnalizSatirTuru.Iscilik), KolonTuru.Para, 0.8)
           .Kolon<AnalizOzeti>("Makine", x => x.Tur(AnalizSatirTuru.Makine), KolonTuru.Para, 0.8)
           .Kolon<AnalizOzeti>("Nakliye + diğer", x => x.Tur(AnalizSatirTuru.Nakliye) + x.Tur(AnalizSatirTuru.Diger), KolonTuru.Para, 0.8)
-          .Kolon<AnalizOzeti>("Alt analiz", x => x.Tur(AnalizSatirTuru.AltAnalizToplam), KolonTuru.Para, 0.8)
+          .Kolon<AnalizOzeti>("Alt analiz", x => x.Tur(AnalizSatirTuru.AltAnaliz), KolonTuru.Para, 0.8)
           .Kolon<AnalizOzeti>("GG + kâr", x => IhaleOrtak.Yuzde(x.Analiz.GenelGiderKarOrani), KolonTuru.Metin, 0.5)
           .Kolon<AnalizOzeti>("Birim fiyat", x => x.Sonuc?.BirimFiyat, KolonTuru.Para, 1)
           .Kolon<AnalizOzeti>("Durum", x => x.DurumAd, KolonTuru.Rozet, 0.9,
@@ -198,7 +198,7 @@ public sealed class AnalizlerSayfasi : Sayfa
         if (oz.Sonuc is { } hs)
         {
             var ozet = new StackPanel();
-            foreach (var tur in new[] { AnalizSatirTuru.Malzeme, AnalizSatirTuru.Iscilik, AnalizSatirTuru.Makine, AnalizSatirTuru.Nakliye, AnalizSatirTuru.Diger, AnalizSatirTuru.AltAnalizToplam })
+            foreach (var tur in new[] { AnalizSatirTuru.Malzeme, AnalizSatirTuru.Iscilik, AnalizSatirTuru.Makine, AnalizSatirTuru.Nakliye, AnalizSatirTuru.Diger, AnalizSatirTuru.AltAnaliz })
                 if (hs.Turler.TryGetValue(tur, out var t)) ozet.Children.Add(Satir(TurAd(tur), Para.Yaz(t)));
             ozet.Children.Add(Satir("Toplam (Σ miktar × birim fiyat)", Para.Yaz(hs.Toplam), true));
             ozet.Children.Add(Satir($"Genel gider + yüklenici kârı (%{a.GenelGiderKarOrani:0.##})", "+ " + Para.Yaz(hs.GenelGiderKar)));
@@ -219,7 +219,7 @@ public sealed class AnalizlerSayfasi : Sayfa
         var sg = new Tablo()
             .Kolon<AnalizSatirDurum>("Tür", x => TurAd(x.Satir.Tur), KolonTuru.Metin, 0.6)
             .Kolon<AnalizSatirDurum>("Poz", x => x.Satir.PozNo, KolonTuru.Metin, 0.8)
-            .Kolon<AnalizSatirDurum>("Tanım", x => x.Satir.Tur == AnalizSatirTuru.AltAnalizToplam && x.Satir.AltAnalizId is { } ak
+            .Kolon<AnalizSatirDurum>("Tanım", x => x.Satir.Tur == AnalizSatirTuru.AltAnaliz && x.Satir.AltAnalizId is { } ak
                 ? alt.GetValueOrDefault(ak, "?") : x.Satir.Tanim, KolonTuru.Metin, 2.2)
             .Kolon<AnalizSatirDurum>("Birim", x => x.Satir.Birim, KolonTuru.Metin, 0.45)
             .Kolon<AnalizSatirDurum>("Miktar", x => x.Satir.Miktar, KolonTuru.Miktar, 0.6)
@@ -235,7 +235,7 @@ public sealed class AnalizlerSayfasi : Sayfa
         sg.Acildi += o =>
         {
             var x = (AnalizSatirDurum)o;
-            if (x.Satir.Tur == AnalizSatirTuru.AltAnalizToplam && x.Satir.AltAnalizId is { } ak) Ac(ak);
+            if (x.Satir.Tur == AnalizSatirTuru.AltAnaliz && x.Satir.AltAnalizId is { } ak) Ac(ak);
         };
         govde.Children.Add(Ui.Metin("Kalemler", 13.5, "Metin", FontWeights.SemiBold));
         govde.Children.Add(sg.Grid);
@@ -406,7 +406,7 @@ public sealed class AnalizlerSayfasi : Sayfa
     {
         var a = A.Liste().First(x => x.Id == id);
         var ihaleler = new IhaleServisi(Db, O).Liste()
-            .Where(i => !(i.Durum is IhaleDurumu.Iptal or IhaleDurumu.Arsiv)).ToList();
+            .Where(i => !(i.Durum is IhaleDurumu.Iptal or IhaleDurumu.Kaybedildi)).ToList();
         if (ihaleler.Count == 0) throw new IsKuraliHatasi("Önce bir ihale ya da keşif açın (İhale › İhalelerim ya da Poz kütüphanesi › Yeni keşif).");
         // The tender selection is required. The mode defaults to writing the estimated cost of an
         // existing item.
@@ -450,7 +450,7 @@ public sealed class AnalizlerSayfasi : Sayfa
         // An empty or cancelled prompt ends quietly without creating anything.
         if (string.IsNullOrWhiteSpace(s)) return;
         // Only the first 50 search hits are checked for an exact poz-number match.
-        var poz = new PozServisi(Db, O).AraToplam(s, limit: 50).sonuc
+        var poz = new PozServisi(Db, O).AraToplam(s, adet: 50).Pozlar
             .FirstOrDefault(x => PozServisi.PozNorm(x.Poz.PozNo) == PozServisi.PozNorm(s)).Poz
             ?? throw new IsKuraliHatasi("Kütüphanede \"" + s + "\" poz numarası yok.");
         var a = M.PozdanAnaliz(poz.Id);
@@ -495,21 +495,21 @@ public sealed class AnalizlerSayfasi : Sayfa
         var t = new Tablo()
             .Kolon<AnalizSatir>("Tür", x => TurAd(x.Tur), KolonTuru.Metin, 0.7)
             .Kolon<AnalizSatir>("Poz", x => x.PozNo, KolonTuru.Metin, 0.8)
-            .Kolon<AnalizSatir>("Tanım", x => x.Tur == AnalizSatirTuru.AltAnalizToplam
+            .Kolon<AnalizSatir>("Tanım", x => x.Tur == AnalizSatirTuru.AltAnaliz
                 ? digerleri.FirstOrDefault(d => d.Id == x.AltAnalizId)?.Ad : x.Tanim, KolonTuru.Metin, 2)
             .Kolon<AnalizSatir>("Miktar", x => x.Miktar, KolonTuru.Miktar, 1)
             .Kolon<AnalizSatir>("Birim", x => x.Birim, KolonTuru.Metin, 0.5)
-            .Kolon<AnalizSatir>("B. fiyat", x => x.Tur == AnalizSatirTuru.AltAnalizToplam ? null : x.BirimFiyatKurus, KolonTuru.Para, 1)
-            .Kolon<AnalizSatir>("Tutar", x => x.Tur == AnalizSatirTuru.AltAnalizToplam ? null : IhaleHesap.Tutar(x.Miktar, x.BirimFiyatKurus), KolonTuru.Para, 1);
+            .Kolon<AnalizSatir>("B. fiyat", x => x.Tur == AnalizSatirTuru.AltAnaliz ? null : x.BirimFiyatKurus, KolonTuru.Para, 1)
+            .Kolon<AnalizSatir>("Tutar", x => x.Tur == AnalizSatirTuru.AltAnaliz ? null : IhaleHesap.Tutar(x.Miktar, x.BirimFiyatKurus), KolonTuru.Para, 1);
         var araToplam = Ui.Metin("", 12.5, "Metin2");
         void Tablo_Doldur()
         {
             t.Doldur(satirlar.ToList());
             // Sub-analysis rows are left out of the subtotal because their price is computed only
             // when the analysis is saved.
-            long top = satirlar.Where(x => x.Tur != AnalizSatirTuru.AltAnalizToplam)
+            long top = satirlar.Where(x => x.Tur != AnalizSatirTuru.AltAnaliz)
                 .Sum(x => IhaleHesap.Tutar(x.Miktar, x.BirimFiyatKurus));
-            var altAnaliz = satirlar.Count(x => x.Tur == AnalizSatirTuru.AltAnalizToplam);
+            var altAnaliz = satirlar.Count(x => x.Tur == AnalizSatirTuru.AltAnaliz);
             araToplam.Text = $"{satirlar.Count} satır · alt analizler hariç ara toplam {Para.Yaz(top)}"
                 + (altAnaliz > 0 ? $" · {altAnaliz} alt analiz kayıtta hesaplanır" : "")
                 + " · birim fiyat kaydedince hesaplanır.";
@@ -532,7 +532,7 @@ public sealed class AnalizlerSayfasi : Sayfa
         {
             string s = Ui.Sor("Kütüphaneden poz", "Poz numarası (ör. 10.100.1001) ya da tanımdan kelimeler:");
             if (string.IsNullOrWhiteSpace(s)) return;
-            var (sonuc, toplam) = new PozServisi(Db, O).AraToplam(s, limit: 20);
+            var (sonuc, toplam) = new PozServisi(Db, O).AraToplam(s, adet: 20);
             // An exact poz-number match is preferred over a text match. `toplam` counts every hit,
             // not only the 20 returned.
             var poz = sonuc.Where(x => PozServisi.PozNorm(x.Poz.PozNo) == PozServisi.PozNorm(s)).ToList();   // tam numara isabet ederse onu al
@@ -560,7 +560,7 @@ public sealed class AnalizlerSayfasi : Sayfa
                 Birim = sf.Metin("birim"),
                 Miktar = sf.Miktar("miktar"),
                 BirimFiyatKurus = sf.Para("fiyat"),
-                AltAnalizId = tur == AnalizSatirTuru.AltAnalizToplam ? sf.SeciliId("alt") : null,
+                AltAnalizId = tur == AnalizSatirTuru.AltAnaliz ? sf.SeciliId("alt") : null,
                 Sira = satirlar.Count + 1,
             });
             // Cleared after each add, so a following row typed by hand is not linked to the

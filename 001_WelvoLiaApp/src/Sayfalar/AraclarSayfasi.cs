@@ -22,13 +22,13 @@ public sealed class AraclarSayfasi:Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon("Plaka",x=>x.Plaka,KolonTuru.Metin,1)
-          .Kolon("Müşteri",x=>_cari.GetValueOrDefault(x.CariId,""),KolonTuru.Metin,1.6)
-          .Kolon("Marka",x=>x.Marka,KolonTuru.Metin,1)
-          .Kolon("Model",x=>x.Model,KolonTuru.Metin,1)
-          .Kolon("Renk",x=>x.Renk,KolonTuru.Metin,1)
-          .Kolon("Yıl",x=>x.Yil,KolonTuru.Sayi,1)
-          .Kolon("Not",x=>x.Not,KolonTuru.Metin,1.6);
+        _t.Kolon<MusteriArac>("Plaka",x=>x.Plaka,KolonTuru.Metin,1)
+          .Kolon<MusteriArac>("Müşteri",x=>_cari.GetValueOrDefault(x.CariId,""),KolonTuru.Metin,1.6)
+          .Kolon<MusteriArac>("Marka",x=>x.Marka,KolonTuru.Metin,1)
+          .Kolon<MusteriArac>("Model",x=>x.Model,KolonTuru.Metin,1)
+          .Kolon<MusteriArac>("Renk",x=>x.Renk,KolonTuru.Metin,1)
+          .Kolon<MusteriArac>("Yıl",x=>x.Yil,KolonTuru.Sayi,1)
+          .Kolon<MusteriArac>("Not",x=>x.Not,KolonTuru.Metin,1.6);
         // Opening a row shows the vehicle's detail panel and history, not the edit form.
         _t.Acildi+=o=>Ac((MusteriArac)o);
         if(RYaz)Eylem("+ Araç",()=>Formu(new MusteriArac()));
@@ -62,18 +62,18 @@ public sealed class AraclarSayfasi:Sayfa
 
     private void Ac(MusteriArac a)
     {
-        // The total counts only appointments in Teslim status, but the count covers every status.
+        // The total counts only appointments in Tamamlandi status, but the count covers every status.
         // For example, 3 appointments with 1 delivered at 500,00 shows "3 işlem" and the 500,00
         // total.
         var gecmis=S.AracGecmisi(a.Id);
         var d=Ui.Dikey(
-            Ui.Metin($"{a.Marka} {a.Model} {a.Renk} {a.Yil}".Trim(),13,vurgu:true),
-            Ui.Metin($"{_cari.GetValueOrDefault(a.CariId)} · {gecmis.Count} işlem · {Para.Yaz(gecmis.Where(x=>x.Durum==RandevuDurumu.Teslim).Sum(x=>x.ToplamKurus))}",12.5,"Metin2",vurgu:true),
+            Ui.Metin($"{a.Marka} {a.Model} {a.Renk} {a.Yil}".Trim(),13,kalinlik:FontWeights.SemiBold),
+            Ui.Metin($"{_cari.GetValueOrDefault(a.CariId)} · {gecmis.Count} işlem · {Para.Yaz(gecmis.Where(x=>x.Durum==RandevuDurumu.Tamamlandi).Sum(x=>x.ToplamKurus))}",12.5,"Metin2",kalinlik:FontWeights.SemiBold),
             Ui.Bosluk(8));
         // Only the first 30 entries are listed, in the order the service returns them; the header
         // count and total still cover all of them.
         foreach(var x in gecmis.Take(30))
-            d.Children.Add(Ui.Metin($"{x.Baslangic:dd.MM.yyyy HH:mm} · {x.No} · {RandevuServisi.DurumAd(x.Durum)} · {Para.Yaz(x.ToplamKurus)}",12,"Metin2",vurgu:true));
+            d.Children.Add(Ui.Metin($"{x.Baslangic:dd.MM.yyyy HH:mm} · {x.No} · {RandevuServisi.DurumAd(x.Durum)} · {Para.Yaz(x.ToplamKurus)}",12,"Metin2",kalinlik:FontWeights.SemiBold));
         // Without write permission the panel opens with no buttons, so the view is read-only.
         PanelAc(a.Plaka,new System.Windows.Controls.ScrollViewer{Content=d,VerticalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Auto},
             RYaz?new[]{Ui.Dugme("Düzenle",()=>Formu(a))}:System.Array.Empty<System.Windows.Controls.Button>());

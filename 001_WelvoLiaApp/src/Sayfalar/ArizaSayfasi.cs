@@ -29,17 +29,17 @@ public sealed class ArizaSayfasi : KonaklamaSayfa
         _t.Kolon<BakimAriza>("Birim", x => _no.GetValueOrDefault(x.BirimId, "?"), genislik: 0.6)
           .Kolon<BakimAriza>("Arıza", x => x.Baslik, genislik: 2)
           .Kolon<BakimAriza>("Öncelik", x => x.Oncelik == 1 ? "Acil" : x.Oncelik == 3 ? "Düşük" : "Normal",
-            KolonTuru.Rozet, genislik: 0.6, satirRenk: x => x.Oncelik == 1 && x.Durum == ArizaDurumu.Acik ? "#33EF5F57" : null)
+            KolonTuru.Rozet, genislik: 0.6, renk: x => x.Oncelik == 1 && x.Durum == ArizaDurumu.Acik ? "#33EF5F57" : null)
           .Kolon<BakimAriza>("Durum", x => x.Durum == ArizaDurumu.Acik
                 ? (x.BirimKapatildi ? "Açık · satışa kapalı" : "Açık") : "Kapandı", KolonTuru.Rozet, genislik: 0.9,
-            satirRenk: x => x.Durum == ArizaDurumu.Acik ? "#33E8B339" : "#223FBF7F")
+            renk: x => x.Durum == ArizaDurumu.Acik ? "#33E8B339" : "#223FBF7F")
           .Kolon<BakimAriza>("Açılış", x => x.Acilis, KolonTuru.Tarih)
           .Kolon<BakimAriza>("Bildiren", x => x.Bildiren)
           .Kolon<BakimAriza>("Maliyet", x => x.MaliyetKurus == 0 ? null : x.MaliyetKurus, KolonTuru.Para);
         _t.Acildi += o => Ac((BakimAriza)o);
         if (Yazabilir("konaklama", "kat.hizmet"))
-            Eylem("+ Arıza / bakım", Yeni, vurgu: "BirincilDugme");
-        DisaAktarEylemleri(k => _t.RaporTablosu(Baslik, disa: k), _t);
+            Eylem("+ Arıza / bakım", Yeni, stil: "BirincilDugme");
+        DisaAktarEylemleri(k => _t.RaporTablosu(Baslik, "", k), _t);
         Icerik(ListeDuzeni(_t));
     }
 
@@ -58,9 +58,9 @@ public sealed class ArizaSayfasi : KonaklamaSayfa
         if (!Yazabilir("konaklama", "kat.hizmet")) return;
         var f = new Form()
             .Secim("birim", "Birim", BirimSecenek(), null, true, true, "", true, false)
-            .Metin("baslik", "Arıza / iş", zorunlu: true, yer: "ör. Klima su damlatıyor")
+            .Metin("baslik", "Arıza / iş", zorunlu: true, ipucu: "ör. Klima su damlatıyor")
             .CokSatir("aciklama", "Açıklama")
-            .Secim("oncelik", "Öncelik", new[] { new Secenek(1, "Acil"), new Secenek(2, "Normal"), new Secenek(3, "Düşük") }, degerim: 2)
+            .Secim("oncelik", "Öncelik", new[] { new Secenek(1, "Acil"), new Secenek(2, "Normal"), new Secenek(3, "Düşük") }, deger: 2)
             .Onay("kapat", "Birimi satıştan kaldır (Bakımda)");
         FormPaneli("Yeni arıza / bakım kaydı", f, () =>
         {
@@ -76,13 +76,13 @@ public sealed class ArizaSayfasi : KonaklamaSayfa
         var f = new Form()
             .SaltOkunur("Birim", _no.GetValueOrDefault(a.BirimId, "?"))
             .SaltOkunur("Arıza", a.Baslik)
-            .SaltOkunur("Açıklama", a.Aciklama, cokSatir: true)
+            .SaltOkunur("Açıklama", a.Aciklama, genis: true)
             .SaltOkunur("Açılış", $"{Tarih.Yaz(a.Acilis)} · {a.Bildiren}");
         // A closed record only shows what was done and when, with no editable fields, whatever the
         // user's rights.
         if (a.Durum == ArizaDurumu.Kapandi)
         {
-            f.SaltOkunur("Kapanış", a.Kapanis is { } k ? Tarih.Yaz(k) : "").SaltOkunur("Yapılan", a.Cozum, cokSatir: true);
+            f.SaltOkunur("Kapanış", a.Kapanis is { } k ? Tarih.Yaz(k) : "").SaltOkunur("Yapılan", a.Cozum, genis: true);
             PanelAc(a.Baslik, f.Ciz(2));
             return;
         }

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using WelvoLia.App.Arayuz;
-using WelvoLia.App.Ogreniyor;
-using WelvoLia.Core.Araclar;
 using WelvoLia.Core.Altyapi;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;

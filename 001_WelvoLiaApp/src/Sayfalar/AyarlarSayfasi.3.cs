@@ -6,12 +6,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using WelvoLia.App.Arayuz;
 using WelvoLia.Core.Entegrasyon;
-using WelvoLia.Core.Lisans;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;
-using WelvoLia.Core.Sihirbaz;
 using WelvoLia.Core.Veri;
-using static WelvoLia.Core.Ortak.IsKurali;
 
 namespace WelvoLia.App.Sayfalar
 {

@@ -133,55 +133,6 @@ public sealed partial class AyarlarSayfasi : Sayfa
         return aktif is null ? "Bekliyor" : $"Bekliyor · {aktif.Sira}/{adimlar.Count} · {ko.AdimMetni(aktif)}";
     }
 
-    private void ZincirFormu(KritikOnayServisi ko, OnayZinciri? z, List<OnayZinciriAdimi> adimlar)
-    {
-        var islemler = new List<Secenek> { new("*", "Tüm kritik işlemler") };
-        islemler.AddRange(KritikOnayServisi.Islemler.Select(x => new Secenek(x.Key, x.Value.Ad)));
-        var hedefler = new List<Secenek>();
-        hedefler.AddRange(Db.Roller.OrderBy(r => r.Ad).ToList().Select(r => new Secenek("r" + r.Id, "Rol: " + r.Ad)));
-        hedefler.AddRange(Db.Kullanicilar.Where(k => k.Aktif).OrderBy(k => k.AdSoyad).ToList().Select(k => new Secenek("k" + k.Id, "Kişi: " + k.AdSoyad)));
-
-        var f = new Form()
-            .Metin("ad", "Zincir adı", z?.Ad ?? "", true, isteğeBağlı: "ör. Büyük ödemeler")
-            .Secim("islem", "İşlem", islemler, z?.Islem ?? "odeme.esik", true, false, "", false, false)
-            .Para("tutar", "Bu tutar ve üstü (boş = her tutar)", z?.EnAzTutar > 0 ? z.EnAzTutar : null)
-            .Onay("aktif", "Etkin", z?.Aktif ?? true);
-        // The form offers at most six approvers, and only the first is required. Stored steps
-        // beyond the sixth are not shown.
-        for (var i = 0; i < 6; i++)
-        {
-            var a = i < adimlar.Count ? adimlar[i] : null;
-            f.Secim("o" + i, $"{i + 1}. onaylayan",
-                    hedefler, a?.KullaniciId is { } k ? "k" + k : a?.RolId is { } r ? "r" + r : null, i == 0, true, "", true, false)
-             .Metin("a" + i, $"{i + 1}. adım adı (isteğe bağlı)", a?.Ad ?? "", isteğeBağlı: "");
-            // Step 0 has no parallel option because it has nothing before it. A step shows as
-            // parallel only when its stored group is nonzero and equals the previous step's group.
-            if (i > 0) f.Onay("p" + i, $"{i + 1}. adım bir öncekiyle AYNI ANDA (paralel) onaylasın",
-                a is not null && a.Grup != 0 && i > 0 && adimlar[i - 1].Grup == a.Grup);
-        }
-        var yuk = z is null ? null : ko.Yukseltme(z.Id);
-        f.Sayi("yksaat", "Yükseltme: bir adım bu kadar saat karar almazsa (boş = yükseltme yok)", yuk?.Saat)
-         .Secim("ykhedef", "Yükseltme yetkilisi (o adıma karar verebilir)", hedefler,
-                yuk?.KullaniciId is { } yk ? "k" + yk : yuk?.RolId is { } yr ? "r" + yr : null, false, true, "", true, false);
-
-        FormPaneli(z is null ? "Yeni onay zinciri" : "Onay zinciri", f,
-            () => Kaydet(() => ko.ZincirKaydet(f.Deger("ad"), f.Secim("islem")!, f.Sayi("tutar") ?? 0L, Oturum.KullaniciId,
-                               f.Onay("aktif"),
-                               [.. Enumerable.Range(0, 6).Select(i => new OnayZinciriAdimi
-                               {
-                                   Ad = f.Deger("a" + i), RolId = f.Secim("o" + i) is not null && f.Secim("o" + i)![0] == 'r' ? int.Parse(f.Secim("o" + i)![1..]) : null,
-                                   KullaniciId = f.Secim("o" + i) is not null && f.Secim("o" + i)![0] == 'k' ? int.Parse(f.Secim("o" + i)![1..]) : null,
-                                   Grup = f.Onay("p" + i) ? i : 0,
-                               })],
-                               f.Sayi("yksaat") is null ? null : new OnayYukseltme { Saat = f.Sayi("yksaat") ?? 0,
-                                                    RolId = f.Secim("ykhedef") is not null && f.Secim("ykhedef")![0] == 'r' ? int.Parse(f.Secim("ykhedef")![1..]) : null,
-                                                    KullaniciId = f.Secim("ykhedef") is not null && f.Secim("ykhedef")![0] == 'k' ? int.Parse(f.Secim("ykhedef")![1..]) : null },
-                               z?.Id),
-                               "Onay zinciri kaydedildi."),
-            "Kaydet", null, null,
-            z is null ? [] : [Ui.Dugme("Sil", () => Onayla("Bu onay zinciri silinsin mi? Bekleyen talepler korunur.", () => Kaydet(() => ko.ZincirSil(z.Id), "Silindi.")), stilAnahtari: "TehlikeDugme")]);
-    }
-
     private UIElement Firma()
     {
         // The form is read without tracking. The save path below loads a tracked row again so that

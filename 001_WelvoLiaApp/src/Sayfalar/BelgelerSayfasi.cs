@@ -40,11 +40,11 @@ public sealed class BelgelerSayfasi : Sayfa
           .Kolon<BelgeOzet>("No", x => x.Belge.No)
           .Kolon<BelgeOzet>("Tür", x => MuhasebeServisi.TurAd(x.Belge.Tur))
           .Kolon<BelgeOzet>("Belge no", x => x.Belge.BelgeNo)
-          .Kolon<BelgeOzet>("Cari / açıklama", x => x.Belge.CariId is int c ? CariAd(c) : x.Belge.Aciklama, w: 2.2)
+          .Kolon<BelgeOzet>("Cari / açıklama", x => x.Belge.CariId is int c ? CariAd(c) : x.Belge.Aciklama, genislik: 2.2)
           .Kolon<BelgeOzet>("Toplam", x => x.Belge.GenelKurus, KolonTuru.Para)
-          .Kolon<BelgeOzet>("Kalan", x => x.Belge.Durum == BelgeDurumu.Onayli ? x.Kalan : null, KolonTuru.Para)
+          .Kolon<BelgeOzet>("Kalan", x => x.Belge.Durum == BelgeDurumu.Kesin ? x.Kalan : null, KolonTuru.Para)
           .Kolon<BelgeOzet>("Vade", x => x.Belge.Vade, KolonTuru.Tarih)
-          .Kolon<BelgeOzet>("Durum", x => x.OdemeDurumu, KolonTuru.Rozet, ton: x => MuhasebeOrtak.Ton(x.OdemeDurumu))
+          .Kolon<BelgeOzet>("Durum", x => x.OdemeDurumu, KolonTuru.Rozet, renk: x => MuhasebeOrtak.Ton(x.OdemeDurumu))
           ;
         _t.Acildi += o => Ac(((BelgeOzet)o).Belge.Id);
         _tur.ItemsSource = new[] { new Secenek(null, "Bütün türler") }.Concat(EnumSec<BelgeTuru>(MuhasebeServisi.TurAd)).ToList();
@@ -109,7 +109,7 @@ public sealed class BelgelerSayfasi : Sayfa
         p.Children.Add(bilgi.Ciz(2));
 
         Tablo kalem = new Tablo()
-            .Kolon<BelgeKalem>("Açıklama", x => x.Aciklama, w: 2.4)
+            .Kolon<BelgeKalem>("Açıklama", x => x.Aciklama, genislik: 2.4)
             .Kolon<BelgeKalem>("Miktar", x => x.Miktar, KolonTuru.Miktar)
             .Kolon<BelgeKalem>("Birim", x => x.Birim)
             .Kolon<BelgeKalem>("Birim fiyat", x => x.BirimFiyatKurus, KolonTuru.Para)
@@ -142,7 +142,7 @@ public sealed class BelgelerSayfasi : Sayfa
         List<Button> d = new();
         // Payment buttons appear only for approved documents that still have an open amount above
         // zero.
-        if (b.Durum == BelgeDurumu.Onayli && oz.Kalan > 0 && Yazabilir("muhasebe", "muhasebe.yaz"))
+        if (b.Durum == BelgeDurumu.Kesin && oz.Kalan > 0 && Yazabilir("muhasebe", "muhasebe.yaz"))
         {
             string baslik = MuhasebeServisi.Giris(b.Tur) ? "Tahsilat ekle" : "Ödeme ekle";
             d.Add(Ui.Dugme(baslik, () => OdemeFormu(b, oz.Kalan), "BirincilDugme", "Tam ya da kısmi ödeme"));
@@ -191,7 +191,7 @@ public sealed class BelgelerSayfasi : Sayfa
             {
                 if (Ui.Onayla("Taslağı sil", "Taslak belge silinsin mi?", "Sil", tehlike: true)) { M.TaslakSil(b.Id); PanelKapat(); Yenile(); }
             }, "TehlikeDugme"));
-        if (b.Durum == BelgeDurumu.Onayli && Yazabilir("muhasebe", "muhasebe.iptal"))
+        if (b.Durum == BelgeDurumu.Kesin && Yazabilir("muhasebe", "muhasebe.iptal"))
             d.Add(Ui.Dugme("İptal et", () =>
             {
                 // A null or blank reason cancels the action. Nothing is changed without a reason.
@@ -411,11 +411,11 @@ public sealed class BelgelerSayfasi : Sayfa
         bool stoklu = (b.Tur is BelgeTuru.Satis or BelgeTuru.Alis) && O.ModulAcik("stok");
         Form f = new Form().Tarih("tarih", "Belge tarihi", b.Tarih, true).Tarih("vade", "Vade", b.Vade)
             .Secim("cari", b.Tur == BelgeTuru.Alis ? "Tedarikçi" : "Cari (müşteri / tedarikçi)", Sayfa.Cariler(true),
-                   b.CariId, zorunlu: b.Tur is BelgeTuru.Satis or BelgeTuru.Alis, yenile: true)
+                   b.CariId, zorunlu: b.Tur is BelgeTuru.Satis or BelgeTuru.Alis, aranabilir: true)
             .Metin("belgeNo", "Belge / fatura no", b.BelgeNo, ipucu: "Karşı tarafın ya da resmî belgenin numarası")
             .Secim("kategori", "Kategori / alt kategori", Sayfa.Kategoriler(giris ? KategoriTuru.Gelir : KategoriTuru.Gider, b.KategoriId),
-                   b.KategoriId, ipucu: "Yazarak arayın; sık kullanılanlar önce", yenile: true)
-            .Secim("hazir", "Hazır açıklama", [], null, ipucu: "Seçince açıklamaya yazılır (Ayarlar › Kategoriler ve hazır açıklamalar)", yenile: true)
+                   b.KategoriId, ipucu: "Yazarak arayın; sık kullanılanlar önce", aranabilir: true)
+            .Secim("hazir", "Hazır açıklama", [], null, ipucu: "Seçince açıklamaya yazılır (Ayarlar › Kategoriler ve hazır açıklamalar)", aranabilir: true)
             .Secim("santiye", "Şantiye (isteğe bağlı)", O.ModulAcik("santiye") ? Sayfa.Santiyeler() : new(), b.SantiyeId)
             .CokSatir("aciklama", "Özel açıklama", b.Aciklama)
             .Onay("hazirKaydet", "Bu açıklamayı hazır açıklamalara ekle")
@@ -428,13 +428,13 @@ public sealed class BelgelerSayfasi : Sayfa
         // Personel — masraf / maaş / avans / ödeme fişinin kime ait olduğu.
         if (O.ModulAcik("personel"))
             f.Secim("personel", "İlgili personel (isteğe bağlı)",
-                    Sayfa.Personeller(), b.PersonelId, yenile: true);
+                    Sayfa.Personeller(), b.PersonelId, aranabilir: true);
         // Proje — bu fişi bir projeye bağlamak için.
         if (O.ModulAcik("proje"))
             f.Secim("proje", "İlgili proje (isteğe bağlı)",
                     Db.Projeler.AsNoTracking().Where(x => x.Durum != ProjeDurumu.Iptal || x.Id == b.ProjeId).OrderBy(x => x.Kod)
                       .Select(x => new Secenek(x.Id, x.Kod + " · " + x.Ad)).ToList(),
-                    b.ProjeId, yenile: true);
+                    b.ProjeId, aranabilir: true);
         // Refills the ready-made descriptions for the chosen category, at most 80.
         void KatKutusu()
         {

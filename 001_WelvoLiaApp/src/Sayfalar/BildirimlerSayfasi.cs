@@ -17,9 +17,9 @@ public sealed class BildirimlerSayfasi : Sayfa
     {
         _t.Kolon<Bildirim2>("Zaman", x => x.Zaman, KolonTuru.TarihSaat)
           .Kolon<Bildirim2>("Tür", x => x.Tur, KolonTuru.Rozet, renk: x => x.Tur == "uyari" ? "#33E8B339" : x.Tur == "hata" ? "#33EF5F57" : null)
-          .Kolon<Bildirim2>("Başlık", x => x.Baslik, KolonTuru.Metin, w: 1.6)
-          .Kolon<Bildirim2>("Açıklama", x => x.Metin, w: 3)
-          .Kolon<Bildirim2>("", x => x.Okundu ? "" : "●", KolonTuru.Metin, w: 0.3);
+          .Kolon<Bildirim2>("Başlık", x => x.Baslik, KolonTuru.Metin, genislik: 1.6)
+          .Kolon<Bildirim2>("Açıklama", x => x.Metin, genislik: 3)
+          .Kolon<Bildirim2>("", x => x.Okundu ? "" : "●", KolonTuru.Metin, genislik: 0.3);
         _t.Acildi += o =>
         {
             // Rows are detached copies; the tracked entity is fetched by Id so SaveChanges

@@ -29,6 +29,8 @@ public sealed class CalismaAlaniSayfasi : Sayfa
     private static string Alt(string a) => Mevcut?.Alan(a)?.Hedef!.AltBaslik ?? KabukDuzeni.Hedef(a).AltBaslik;
     private static readonly System.Windows.Media.FontFamily Ikon = new("Segoe Fluent Icons, Segoe MDL2 Assets");
 
+    public CalismaAlaniSayfasi(string alanAnahtari) : base(Ad(alanAnahtari), Alt(alanAnahtari)) => AlanAnahtari = alanAnahtari;
+
     protected override void Kur()
     {
         var dis = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto , HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
@@ -179,7 +181,7 @@ public sealed class CalismaAlaniSayfasi : Sayfa
             sp.Children.Add(d);
             if (k.Alt != "")
             {
-                var a = Ui.Metin(k.Alt, 12, "Metin3", null, yardimci: true);
+                var a = Ui.Metin(k.Alt, 12, "Metin3", null, sar: true);
                 a.Margin = new Thickness(0, 4, 0, 0);
                 sp.Children.Add(a);
             }
@@ -266,10 +268,10 @@ public sealed class CalismaAlaniSayfasi : Sayfa
 
         // Başlık + açıklama (açıklama yalnız büyük karoda).
         var baslikKisim = new StackPanel();
-        baslikKisim.Children.Add(Ui.Metin(ad, buyuk ? 14 : 13, "Metin", FontWeights.SemiBold, yardimci: true));
+        baslikKisim.Children.Add(Ui.Metin(ad, buyuk ? 14 : 13, "Metin", FontWeights.SemiBold, sar: true));
         if (buyuk && bilgi?.Aciklama is { Length: > 0 } ay)
         {
-            var ac = Ui.Metin(ay, 12, "Metin3", yardimci: true);
+            var ac = Ui.Metin(ay, 12, "Metin3", sar: true);
             ac.Margin = new Thickness(0, 3, 0, 0);
             baslikKisim.Children.Add(ac);
         }

@@ -159,7 +159,7 @@ public sealed class CalismaKayitlariSayfasi : Sayfa
             // Bir ya da birden fazla personel; türleri karışık olabilir — her kişinin
             // seçilen tarihte etkin ücret türü gösterilir.
             f.CokluSecim("personel", "Personel (birden fazla seçilebilir; türleri karışık olabilir)",
-                Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurumu.Cikis)
+                Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurumu.Ayrildi)
                   .OrderBy(x => x.AdSoyad).ToList()
                   .Select(x => new Secenek(x.Id, x.AdSoyad + " · "
                       + PersonelServisi.UcretTuruAdi(PersonelServisi.UcretTuruTarihte(x, tarih)))).ToList(),
@@ -260,7 +260,7 @@ public sealed class CalismaKayitlariSayfasi : Sayfa
             Bildirim.Goster(sonuclar2.Count(x => x.Basarili) + " çalışma kaydı yazıldı.", BildirimTuru.Olumlu);
             // Hiçbiri yazılamadıysa formda kalınır — doldurulanlar kaybolmasın.
             return hatali.Count < sonuclar2.Count;
-        }, "Kaydet", extra: sil is null ? Array.Empty<Button>() : new[] { sil });
+        }, "Kaydet", ek: sil is null ? Array.Empty<Button>() : new[] { sil });
     }
 
     /// <summary>Saat aralıklı kayıt: başlangıç–bitiş saatleri ve mola ile.</summary>
@@ -345,6 +345,6 @@ public sealed class CalismaKayitlariSayfasi : Sayfa
             }
             Bildirim.Goster((kisiler.Count - sonuclar.Count) + " kayıt kaydedildi.", BildirimTuru.Olumlu);
             return true;
-        }, "Kaydet", extra: sil is null ? Array.Empty<Button>() : new[] { sil });
+        }, "Kaydet", ek: sil is null ? Array.Empty<Button>() : new[] { sil });
     }
 }

@@ -22,9 +22,9 @@ public sealed class CarilerSayfasi : Sayfa, IEylemSayfasi
         // tuple shape.
         _t.Acildi += o => Ac((((Cari c, long b))o!).c);
         if (Yazabilir("muhasebe", "muhasebe.yaz")) Eylem("+ Cari", Yeni, "BirincilDugme", "Yeni cari (Ctrl+N)");
-        IceAktarEylemi(AktarimTuru.Cariler);
-        IceAktarEylemi(AktarimTuru.AcilisBakiyeleri, "Açılış bakiyelerini aktar…");
-        IceAktarEylemi(AktarimTuru.TahsilatlarOdemeler, "Tahsilat/ödeme geçmişini aktar…");
+        IceAktarEylemi(AktarimTuru.Cari);
+        IceAktarEylemi(AktarimTuru.CariBakiye, "Açılış bakiyelerini aktar…");
+        IceAktarEylemi(AktarimTuru.CariHareket, "Tahsilat/ödeme geçmişini aktar…");
         DisaAktarEylemleri(() => new Core.Rapor.RaporServisi(Db, O).Olustur("cari-bakiye", new Core.Rapor.RaporFiltre()));
         Icerik(ListeDuzeni(_t));
     }
@@ -83,7 +83,7 @@ public sealed class CarilerSayfasi : Sayfa, IEylemSayfasi
         t.Kolon<Core.Servisler.EkstreSatir>("Tarih", x => x.No != "" ? x.Tarih : null, KolonTuru.Tarih)
          .Kolon<Core.Servisler.EkstreSatir>("No", x => x.No)
          .Kolon<Core.Servisler.EkstreSatir>("İşlem", x => x.Tur)
-         .Kolon<Core.Servisler.EkstreSatir>("Açıklama", x => x.Aciklama, ag: 2)
+         .Kolon<Core.Servisler.EkstreSatir>("Açıklama", x => x.Aciklama, genislik: 2)
          .Kolon<Core.Servisler.EkstreSatir>("Borç", x => x.Borc != 0 ? x.Borc : null, KolonTuru.Para)
          .Kolon<Core.Servisler.EkstreSatir>("Alacak", x => x.Alacak != 0 ? x.Alacak : null, KolonTuru.Para)
          .Kolon<Core.Servisler.EkstreSatir>("Bakiye", x => x.Bakiye, KolonTuru.Para);
@@ -107,12 +107,12 @@ public sealed class CarilerSayfasi : Sayfa, IEylemSayfasi
                 if (string.IsNullOrWhiteSpace(doviz)) return;
                 Kaydet(new Core.Servisler.DovizServisi(Db, O).CariDovizEkstre(c.Id, doviz), "xlsx");
             }));
-        eylemler.Add(Ui.Dugme("Görev ekle", () => GorevlerSayfasi.BagliGorev("cari", c.Id, c.Ad + ": "), aciklama: "Bu cariye bağlı görev (arama, tahsilat takibi, ziyaret …)"));
-        eylemler.Add(Ui.Dugme("Müşteri 360", () => CrmSayfasi.Musteri360Ac(c.Id), aciklama: "Bakiye, fırsatlar, aktiviteler, ödeme davranışı, risk, garanti ve servis tek pencerede"));
+        eylemler.Add(Ui.Dugme("Görev ekle", () => GorevlerSayfasi.BagliGorev("cari", c.Id, c.Ad + ": "), ipucu: "Bu cariye bağlı görev (arama, tahsilat takibi, ziyaret …)"));
+        eylemler.Add(Ui.Dugme("Müşteri 360", () => CrmSayfasi.Musteri360Ac(c.Id), ipucu: "Bakiye, fırsatlar, aktiviteler, ödeme davranışı, risk, garanti ve servis tek pencerede"));
         if (Var("disa.aktar"))
             eylemler.Add(Ui.Dugme("Mutabakat mektubu", () => BelgeAktar(() =>
                 new Core.Servisler.FinansAnalizServisi(Db, O).MutabakatMektubu(c.Id, Bugun), "Mutabakat " + c.Ad, "docx"),
-                aciklama: "Bugün itibarıyla bakiye + açık belgeler; gönderim mutabakat takibine yazılır"));
+                ipucu: "Bugün itibarıyla bakiye + açık belgeler; gönderim mutabakat takibine yazılır"));
         if (Yazabilir("muhasebe", "muhasebe.yaz"))
             eylemler.Add(Ui.Dugme("Risk limiti", () =>
             {
@@ -147,7 +147,7 @@ public sealed class CarilerSayfasi : Sayfa, IEylemSayfasi
                     Core.Veri.MutabakatDurumu.Itiraz => "İtiraz (" + Para.Yaz(x.KarsiBakiyeKurus ?? 0) + ")",
                     _ => "Gönderildi"
                 }, KolonTuru.Rozet, 1.3)
-                .Kolon<Core.Veri.MutabakatKaydi>("Not", x => x.Not, ag: 1.6);
+                .Kolon<Core.Veri.MutabakatKaydi>("Not", x => x.Not, genislik: 1.6);
             mt.Doldur(muts);
             // A height cap keeps a long reconciliation history from pushing the statement out of
             // view.

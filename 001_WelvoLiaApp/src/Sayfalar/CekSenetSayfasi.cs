@@ -25,10 +25,10 @@ public sealed class CekSenetSayfasi : Sayfa
     {
         _t.Kolon<CekSenet>("No", x => x.No).Kolon<CekSenet>("Tür", x => CekSenetServisi.TurAd(x.Tur), KolonTuru.Rozet,
                 renk: x => CekSenetServisi.Alinan(x.Tur) ? "#223FBF7F" : "#22F0782F")
-            .Kolon<CekSenet>("Seri no", x => x.SeriNo).Kolon<CekSenet>("Banka", x => x.Banka).Kolon<CekSenet>("Cari", x => _c.GetValueOrDefault(x.CariId, ""), w: 1.8)
+            .Kolon<CekSenet>("Seri no", x => x.SeriNo).Kolon<CekSenet>("Banka", x => x.Banka).Kolon<CekSenet>("Cari", x => _c.GetValueOrDefault(x.CariId, ""), genislik: 1.8)
             .Kolon<CekSenet>("Vade", x => x.Vade, KolonTuru.Tarih, renk: x => x.Vade < Bugun &&
             (x.Durum == CekSenetDurumu.Portfoyde || x.Durum == CekSenetDurumu.Bankada || x.Durum == CekSenetDurumu.Verildi) ? "#33EF5F57" : null)
-            .Kolon<CekSenet>("Durum", x => CekSenetServisi.DurumAd(x.Durum), KolonTuru.Rozet, w: 1.2)
+            .Kolon<CekSenet>("Durum", x => CekSenetServisi.DurumAd(x.Durum), KolonTuru.Rozet, genislik: 1.2)
             .Kolon<CekSenet>("Tutar", x => x.TutarKurus, KolonTuru.Para);
         _t.Acildi += o => Ac((CekSenet)o);
         if (Yazabilir("muhasebe", "muhasebe.yaz"))
@@ -96,7 +96,7 @@ public sealed class CekSenetSayfasi : Sayfa
     {
         // Kredi accounts are never offered; with yalnizBanka only Banka accounts remain. Ordering
         // by Id keeps the numbers shown in the prompt stable between calls.
-        var h = Db.Hesaplar.AsNoTracking().Where(h => h.Aktif && h.Tur != HesapTuru.Kredi && (!yalnizBanka || h.Tur == HesapTuru.Banka)).OrderBy(h => h.Id).ToList();
+        var h = Db.Hesaplar.AsNoTracking().Where(h => h.Aktif && h.Tur != HesapTuru.KrediKarti && (!yalnizBanka || h.Tur == HesapTuru.Banka)).OrderBy(h => h.Id).ToList();
         if (h.Count == 0) { throw new IsKuraliHatasi(yalnizBanka ? "Önce bir banka hesabı tanımlayın." : "Önce kasa / banka hesabı tanımlayın."); }
         // The choice is a 1-based position in the list, not an account id: typing 2 with accounts
         // [7, 9] returns 9. Cancel, non-numeric or out-of-range input returns null and the action
@@ -110,7 +110,7 @@ public sealed class CekSenetSayfasi : Sayfa
         p.Children.Add(T.Metin($"{CekSenetServisi.TurAd(c.Tur)} · {c.SeriNo} · {c.Banka} {c.Sube}", 14, "Metin", FontWeights.SemiBold));
         p.Children.Add(T.Metin($"{_c.GetValueOrDefault(c.CariId)} · {Para.Yaz(c.TutarKurus)} · vade {Tarih.Yaz(c.Vade)} · {CekSenetServisi.DurumAd(c.Durum)}" + (c.Borclu != "" ? " · keşideci " + c.Borclu : ""), 12.5, "Metin2"));
         var tg = new Tablo().Kolon<CekSenetHareket>("Tarih", x => x.Tarih, KolonTuru.Tarih)
-            .Kolon<CekSenetHareket>("Durum", x => CekSenetServisi.DurumAd(x.Durum)).Kolon<CekSenetHareket>("Açıklama", x => x.Aciklama, w: 2)
+            .Kolon<CekSenetHareket>("Durum", x => CekSenetServisi.DurumAd(x.Durum)).Kolon<CekSenetHareket>("Açıklama", x => x.Aciklama, genislik: 2)
             .Kolon<CekSenetHareket>("Kişi", x => x.Kullanici);
         // A fixed maximum height lets a long history scroll inside the panel.
         tg.Doldur(S.Gecmis(c.Id)); tg.Grid.MaxHeight = 220; // pano küçükse kendi içinde kayar; kasmaz

@@ -258,7 +258,7 @@ public sealed class CrmSayfasi : Sayfa
             butonlar.Add(Ui.Dugme("Teklif bağla…", () =>
             {
                 // yalnız bu carinin henüz teklif olarak bağlanmamış taslak satış belgeleri
-                var t = Db.Belgeler.AsNoTracking().Where(x => x.Tur == BelgeTuru.SatisFaturasi && x.Durum == BelgeDurumu.Taslak && x.CariId == fr.CariId).OrderByDescending(x => x.Id).ToList()
+                var t = Db.Belgeler.AsNoTracking().Where(x => x.Tur == BelgeTuru.Satis && x.Durum == BelgeDurumu.Taslak && x.CariId == fr.CariId).OrderByDescending(x => x.Id).ToList()
                     .Where(x => !Db.TeklifSurumleri.Any(s => s.BelgeId == x.Id)).ToList();
                 if (t.Count == 0) throw new IsKuraliHatasi("Bu carinin bağlanmamış taslak satış belgesi yok. Belgeler › Yeni satış faturası › \"Taslak olarak kaydet\" ile teklifi hazırlayın.");
                 // The list shows at most the first 10 drafts, so the accepted number is capped at

@@ -25,12 +25,12 @@ public sealed class DepolarSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _depo.Kolon<StokDepo>("Stok deposu", d => d.Ad, oran: 2).Kolon<StokDepo>("Tür", d => d.Tur, oran: 1).Kolon<StokDepo>("Durum", d => d.Aktif ? "Aktif" : "Pasif", oran: 1);
-        _konum.Kolon<MakineKonum>("Makine konumu", k => k.Ad, oran: 2).Kolon<MakineKonum>("Tür", k => k.Tur switch
+        _depo.Kolon<StokDepo>("Stok deposu", d => d.Ad, genislik: 2).Kolon<StokDepo>("Tür", d => d.Tur, genislik: 1).Kolon<StokDepo>("Durum", d => d.Aktif ? "Aktif" : "Pasif", genislik: 1);
+        _konum.Kolon<MakineKonum>("Makine konumu", k => k.Ad, genislik: 2).Kolon<MakineKonum>("Tür", k => k.Tur switch
         {
-            KonumTuru.MakineDeposu => "Makine deposu", KonumTuru.Atolye => "Atölye", KonumTuru.Santiye => "Şantiye", KonumTuru.Servis => "Servis", _ => "Diğer"
-        }, oran: 1).Kolon<MakineKonum>("Durum", k => k.Aktif ? "Aktif" : "Pasif", oran: 1);
-        _atolye.Kolon<Atolye>("Atölye", a => a.Ad, oran: 2).Kolon<Atolye>("Açıklama", a => a.Aciklama, oran: 2);
+            KonumTuru.Depo => "Makine deposu", KonumTuru.Atolye => "Atölye", KonumTuru.Santiye => "Şantiye", KonumTuru.Servis => "Servis", _ => "Diğer"
+        }, genislik: 1).Kolon<MakineKonum>("Durum", k => k.Aktif ? "Aktif" : "Pasif", genislik: 1);
+        _atolye.Kolon<Atolye>("Atölye", a => a.Ad, genislik: 2).Kolon<Atolye>("Açıklama", a => a.Aciklama, genislik: 2);
 
         // A row-open event hands back the row object, so each cast must match the type that table
         // is filled with in Yenile.
@@ -69,7 +69,7 @@ public sealed class DepolarSayfasi : Sayfa
     {
         // The labels here must stay in step with the table column text in Kur, or the list and the
         // form will name the same type differently.
-        var f = new Form().Metin("ad", "Konum adı", k.Ad, true).Secim("tur", "Tür", EnumSec<KonumTuru>(t => t switch { KonumTuru.MakineDeposu => "Makine deposu", KonumTuru.Atolye => "Atölye", KonumTuru.Santiye => "Şantiye", KonumTuru.Servis => "Servis", _ => "Diğer" }), k.Tur, true, true).Onay("aktif", "Aktif", k.Id == 0 || k.Aktif);
+        var f = new Form().Metin("ad", "Konum adı", k.Ad, true).Secim("tur", "Tür", EnumSec<KonumTuru>(t => t switch { KonumTuru.Depo => "Makine deposu", KonumTuru.Atolye => "Atölye", KonumTuru.Santiye => "Şantiye", KonumTuru.Servis => "Servis", _ => "Diğer" }), k.Tur, true, true).Onay("aktif", "Aktif", k.Id == 0 || k.Aktif);
         FormPaneli(k.Id == 0 ? "Yeni makine konumu" : "Makine konumu", f, () => { new MakineServisi(Db, O).KonumKaydet(new MakineKonum { Id = k.Id, Ad = f.Metin("ad"), Tur = f.Secili<KonumTuru>("tur"), Aktif = f.Onay("aktif") }); return true; });
     }
 

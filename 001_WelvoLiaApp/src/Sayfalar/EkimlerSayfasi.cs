@@ -186,7 +186,7 @@ public sealed class EkimlerSayfasi : Sayfa
         var butonlar = new List<Button>();
         // Operation, harvest, edit and cancel are offered only for open plantings and only to
         // users with write access. A closed or cancelled planting is read-only here.
-        if (TYaz && e.Durum == EkimDurumu.Acik)
+        if (TYaz && e.Durum == EkimDurumu.Ekili)
         {
             butonlar.Add(Ui.Dugme("+ İşlem", () => IslemFormu(e), "BirincilDugme"));
             butonlar.Add(Ui.Dugme("Hasat", () =>

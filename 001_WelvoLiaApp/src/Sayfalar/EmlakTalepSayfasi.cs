@@ -25,11 +25,11 @@ public sealed class EmlakTalepSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<EmlakTalep>("No", t => t.No, width: .7)
-          .Kolon<EmlakTalep>("Müşteri", t => _c.GetValueOrDefault(t.CariId, ""), width: 1.4)
+        _t.Kolon<EmlakTalep>("No", t => t.No, genislik: .7)
+          .Kolon<EmlakTalep>("Müşteri", t => _c.GetValueOrDefault(t.CariId, ""), genislik: 1.4)
           .Kolon<EmlakTalep>("İlan", t => EmlakServisi.IlanAd(t.Ilan), KolonTuru.Rozet)
           .Kolon<EmlakTalep>("Tür", t => t.Turler == "" ? "hepsi" : t.Turler)
-          .Kolon<EmlakTalep>("Bölge", t => t.Bolgeler == "" ? "hepsi" : t.Bolgeler, width: 1.4)
+          .Kolon<EmlakTalep>("Bölge", t => t.Bolgeler == "" ? "hepsi" : t.Bolgeler, genislik: 1.4)
           .Kolon<EmlakTalep>("En çok", t => t.EnCokKurus, KolonTuru.Para)
           .Kolon<EmlakTalep>("Eşleşen", t => _say.GetValueOrDefault(t.Id), KolonTuru.Sayi)
           .Kolon<EmlakTalep>("Durum", t => EmlakServisi.TalepAd(t.Durum), KolonTuru.Rozet);
@@ -48,7 +48,7 @@ public sealed class EmlakTalepSayfasi : Sayfa
         // Counts matches per request id once per refresh so the "Eşleşen" column reads from the
         // dictionary; requests with no match are absent and show 0 through GetValueOrDefault.
         _say = s.Eslesmeler().GroupBy(x => x.Talep.Id).ToDictionary(x => x.Key, x => x.Count());
-        _t.Doldur(s.Talepler(hepsi: false));
+        _t.Doldur(s.Talepler(acik: true));
     }
 
     public override void Yeni()
@@ -68,15 +68,15 @@ public sealed class EmlakTalepSayfasi : Sayfa
             .CokluSecim("tur", "Mülk türü (boş = hepsi)", EmlakServisi.Turler.Select(x => new Secenek(x, x)),
                 t.Turler.Split(',', StringSplitOptions.RemoveEmptyEntries))
             .Metin("bolge", "Bölgeler (ilçe / mahalle, virgülle)", t.Bolgeler)
-            .Para("enaz", "En az fiyat", t.EnAzKurus, gerekli: false)
-            .Para("encok", "En çok fiyat", t.EnCokKurus, gerekli: false)
-            .Miktar("m2", "En az m²", t.EnAzM2, gerekli: false)
+            .Para("enaz", "En az fiyat", t.EnAzKurus, zorunlu: false)
+            .Para("encok", "En çok fiyat", t.EnCokKurus, zorunlu: false)
+            .Miktar("m2", "En az m²", t.EnAzM2, zorunlu: false)
             .Metin("oda", "Oda (virgülle, ör. 2+1, 3+1)", t.Odalar)
             .Secim("durum", "Durum", new[]
             {
-                new Secenek(EmlakTalepDurumu.Aktif, EmlakServisi.TalepAd(EmlakTalepDurumu.Aktif)),
-                new Secenek(EmlakTalepDurumu.Gecici, EmlakServisi.TalepAd(EmlakTalepDurumu.Gecici)),
-                new Secenek(EmlakTalepDurumu.Pasif, EmlakServisi.TalepAd(EmlakTalepDurumu.Pasif)),
+                new Secenek(EmlakTalepDurumu.Acik, EmlakServisi.TalepAd(EmlakTalepDurumu.Acik)),
+                new Secenek(EmlakTalepDurumu.Kapandi, EmlakServisi.TalepAd(EmlakTalepDurumu.Kapandi)),
+                new Secenek(EmlakTalepDurumu.Vazgecti, EmlakServisi.TalepAd(EmlakTalepDurumu.Vazgecti)),
             }, t.Durum)
             .CokSatir("not", "Not", t.Not);
 
@@ -132,6 +132,6 @@ public sealed class EmlakTalepSayfasi : Sayfa
 
         PanelGenislik = 620;
         PanelAc(t.No, new System.Windows.Controls.ScrollViewer { Content = alt, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto },
-            alanlar: EYaz ? [Ui.Dugme("Düzenle", () => Formu(t))] : []);
+            dugmeler: EYaz ? [Ui.Dugme("Düzenle", () => Formu(t))] : []);
     }
 }

@@ -41,7 +41,7 @@ public sealed class EtSiparisSayfasi : Sayfa
           .Kolon<EtSiparis>("Tutar", x => x.ToplamKurus, KolonTuru.Para)
           .Kolon<EtSiparis>("Kargo", x => x.TakipNo == "" ? "" : x.KargoFirma + " " + x.TakipNo)
           .Kolon<EtSiparis>("Durum", x => EticaretServisi.DurumAd(x.Durum), KolonTuru.Rozet,
-              renk: x => x.Durum == EtSiparisDurumu.Bekliyor && x.Tarih < O.Saat.Bugun.AddDays(-1) ? "#33EF5F57" : null);
+              renk: x => x.Durum == EtSiparisDurumu.Yeni && x.Tarih < O.Saat.Bugun.AddDays(-1) ? "#33EF5F57" : null);
         _t.Acildi += o => Ac((EtSiparis)o);
         if (EYaz) Eylem("+ Sipariş", SiparisFormu, "BirincilDugme");
         Eylem("Kanallar", Kanallar);
@@ -81,8 +81,8 @@ public sealed class EtSiparisSayfasi : Sayfa
         var l = S.Siparisler(_hepsi, null);
         // The "passed 1 day" count uses the same rule as the red badge in the Durum column: a
         // pending order whose date is before yesterday. Both must change together.
-        _ozet.Text = $"{l.Count(x => x.Durum == EtSiparisDurumu.Bekliyor)} yeni · {l.Count(x => x.Durum == EtSiparisDurumu.Hazirlaniyor)} hazırlanıyor · {l.Count(x => x.Durum == EtSiparisDurumu.Kargoda)} kargoda"
-            + (l.Count(x => x.Durum == EtSiparisDurumu.Bekliyor && x.Tarih < O.Saat.Bugun.AddDays(-1)) is var u && u > 0 ? $" · {u} sipariş 1 günü geçti" : "");
+        _ozet.Text = $"{l.Count(x => x.Durum == EtSiparisDurumu.Yeni)} yeni · {l.Count(x => x.Durum == EtSiparisDurumu.Hazirlaniyor)} hazırlanıyor · {l.Count(x => x.Durum == EtSiparisDurumu.Kargoda)} kargoda"
+            + (l.Count(x => x.Durum == EtSiparisDurumu.Yeni && x.Tarih < O.Saat.Bugun.AddDays(-1)) is var u && u > 0 ? $" · {u} sipariş 1 günü geçti" : "");
         _t.Doldur(l);
     }
 
@@ -94,7 +94,7 @@ public sealed class EtSiparisSayfasi : Sayfa
         // The channel picker needs a default of kanallar[0], so an empty channel list stops here.
         if (kanallar.Count == 0) { Ui.Onayla("Kanal yok", "Önce “Kanallar” bölümünden kanal tanımlayın.", "Tamam"); return; }
         var f = new Form().Secim("kanal", "Kanal", kanallar, kanallar[0].Deger)
-            .Metin("dosya", "CSV dosyası", "", zorunlu: true, salt: true);
+            .Metin("dosya", "CSV dosyası", "", zorunlu: true);
         var dugme = Ui.Dugme("Dosya seç…", () =>
         {
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "CSV|*.csv;*.txt" };
@@ -128,7 +128,7 @@ public sealed class EtSiparisSayfasi : Sayfa
         // The form has a fixed set of Satir product rows. Only the first row is required, so at
         // least one line always exists.
         for (var i = 1; i <= Satir; i++)
-            f.Secim($"u{i}", $"{i}. ürün", urunler, null, zorunlu: i == 1, filtreli: true, aramali: true)
+            f.Secim($"u{i}", $"{i}. ürün", urunler, null, zorunlu: i == 1, aranabilir: true)
              .Miktar($"m{i}", $"{i}. miktar", zorunlu: i == 1)
              .Para($"f{i}", $"{i}. birim fiyat (KDV dahil)", zorunlu: i == 1);
         FormPaneli("Yeni e-ticaret siparişi", f, () =>
@@ -158,16 +158,16 @@ public sealed class EtSiparisSayfasi : Sayfa
         var dugme = new List<System.Windows.Controls.Button>();
         if (EYaz)
         {
-            if (s.Durum == EtSiparisDurumu.Bekliyor)
+            if (s.Durum == EtSiparisDurumu.Yeni)
                 dugme.Add(Ui.Dugme("Hazırla", () => { S.Hazirla(s.Id); PanelKapat(); Yenile(); }));
-            // The pattern binds first, so this reads as (Bekliyor or Hazirlaniyor) && accounting
+            // The pattern binds first, so this reads as (Yeni or Hazirlaniyor) && accounting
             // permission. Shipping issues a sales invoice, which is why accounting write is
             // required.
-            if (s.Durum is EtSiparisDurumu.Bekliyor or EtSiparisDurumu.Hazirlaniyor && O.Var("muhasebe.yaz"))
+            if (s.Durum is EtSiparisDurumu.Yeni or EtSiparisDurumu.Hazirlaniyor && O.Var("muhasebe.yaz"))
                 dugme.Add(Ui.Dugme("Kargoya ver", () =>
                 {
                     var f = new Form()
-                        .Secim("firma", "Kargo firması", EticaretServisi.KargoFirmalari.Select(x => new Secenek(x, x)), null, filtreli: true)
+                        .Secim("firma", "Kargo firması", EticaretServisi.KargoFirmalari.Select(x => new Secenek(x, x)), null, aranabilir: true)
                         .Metin("takip", "Takip no", "", zorunlu: true);
                     FormPaneli("Kargo · " + s.KanalNo, f, () =>
                     {
@@ -199,7 +199,7 @@ public sealed class EtSiparisSayfasi : Sayfa
                         return true;
                     });
                 }));
-            if (s.Durum is EtSiparisDurumu.Bekliyor or EtSiparisDurumu.Hazirlaniyor)
+            if (s.Durum is EtSiparisDurumu.Yeni or EtSiparisDurumu.Hazirlaniyor)
                 dugme.Add(Ui.Dugme("İptal", () =>
                 {
                     var n = Ui.Sor("Sipariş iptali", "Neden:", "");
@@ -235,8 +235,8 @@ public sealed class EtSiparisSayfasi : Sayfa
     private void KanalFormu(EtKanal k)
     {
         var f = new Form()
-            .Metin("ad", "Kanal adı", k.Ad, zorunlu: true, yer: "ör. pazaryeri adı ya da 'Kendi sitem'")
-            .Secim("cari", "Kanal carisi (hakedişi öder)", HizmetOrtak.Cariler(), k.CariId == 0 ? null : k.CariId, zorunlu: true, filtreli: true, aramali: true)
+            .Metin("ad", "Kanal adı", k.Ad, zorunlu: true, ipucu: "ör. pazaryeri adı ya da 'Kendi sitem'")
+            .Secim("cari", "Kanal carisi (hakedişi öder)", HizmetOrtak.Cariler(), k.CariId == 0 ? null : k.CariId, zorunlu: true, aranabilir: true)
             .Miktar("kom", "Komisyon % (KDV dahil satış üzerinden)", k.KomisyonYuzde)
             .Para("kargo", "Sipariş başı kargo kesintisi (KDV dahil)", k.KargoKurus == 0 ? null : k.KargoKurus)
             .Onay("aktif", "Aktif", k.Id == 0 || k.Aktif);
@@ -260,7 +260,7 @@ public sealed class EtSiparisSayfasi : Sayfa
         var f = new Form()
             .Secim("kanal", "Kanal", kanallar.Select(x => new Secenek(x.Id, x.Ad)), kanallar[0].Id)
             .Para("tutar", "Yatan net tutar", zorunlu: true)
-            .Secim("hesap", "Banka hesabı", HizmetOrtak.Hesaplar(), null, filtreli: true)
+            .Secim("hesap", "Banka hesabı", HizmetOrtak.Hesaplar(), null, aranabilir: true)
             .Tarih("t", "Tarih", O.Saat.Bugun).Metin("acik", "Açıklama (dönem)", "");
         FormPaneli("Kanal hakedişi", f, () =>
         {

@@ -27,8 +27,8 @@ public sealed class EtkinlikSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<Etkinlik>("No", x => x.No, w: 0.7).Kolon<Etkinlik>("Tarih", x => x.Baslangic, KolonTuru.TarihSaat)
-          .Kolon<Etkinlik>("Etkinlik", x => x.Ad, w: 1.4).Kolon<Etkinlik>("Müşteri", x => _c.GetValueOrDefault(x.CariId, ""), w: 1.3)
+        _t.Kolon<Etkinlik>("No", x => x.No, genislik: 0.7).Kolon<Etkinlik>("Tarih", x => x.Baslangic, KolonTuru.TarihSaat)
+          .Kolon<Etkinlik>("Etkinlik", x => x.Ad, genislik: 1.4).Kolon<Etkinlik>("Müşteri", x => _c.GetValueOrDefault(x.CariId, ""), genislik: 1.3)
           .Kolon<Etkinlik>("Tür", x => x.Tur).Kolon<Etkinlik>("Mekân", x => x.Mekan)
           .Kolon<Etkinlik>("Kişi", x => x.KisiSayisi, KolonTuru.Sayi).Kolon<Etkinlik>("Durum", x => EtkinlikServisi.DurumAd(x.Durum), KolonTuru.Rozet);
         _t.Acildi += o => Ac((Etkinlik)o);

@@ -75,7 +75,7 @@ public sealed class FinansAnalizSayfasi : Sayfa
                 };
                 if (tablo == null) Bildirim.Goster("Bu görünüm için dışa aktarma: listeyi Excel'e almak için nakit akışı ya da bütçe görünümünü seçin.", BildirimTuru.Bilgi);
                 else Kaydet(tablo, "xlsx");
-            }), aciklama: "Görünen tabloyu Excel, Word, PDF ya da CSV olarak");
+            }), ipucu: "Görünen tabloyu Excel, Word, PDF ya da CSV olarak");
         }
 
         var kap = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = Ui.Dikey(_gor, Ui.Bosluk(10), _ic) };
@@ -485,7 +485,7 @@ public sealed class FinansAnalizSayfasi : Sayfa
                         var (bas, _) = (new DateOnly(Bugun.Year, Bugun.Month, 1), Bugun);
                         var oneri = fi.OrtakGiderDagit(tutar, bas, Bugun, anahtar);
                         var sp = new StackPanel();
-                        sp.Children.Add(Ui.Metin($"{Para.Yaz(tutar)} · {(anahtar == "gelir" ? "gelir oranında" : "eşit")} · ÖNERİ (kayıt oluşturulmaz; gider belgelerini şantiye seçerek bu tutarlarla girin)", stil: "Metin3", kontrast: true));
+                        sp.Children.Add(Ui.Metin($"{Para.Yaz(tutar)} · {(anahtar == "gelir" ? "gelir oranında" : "eşit")} · ÖNERİ (kayıt oluşturulmaz; gider belgelerini şantiye seçerek bu tutarlarla girin)", renk: "Metin3"));
                         foreach (var (sId, sAd, oran, on) in oneri)
                             sp.Children.Add(Ui.Metin($"{sAd}: %{oran} → {Para.Yaz(on)}"));
                         PanelAc("Ortak gider dağıtım önerisi", sp);

@@ -25,13 +25,13 @@ public static class FinansEkleri
         var l = F.Ekler(belgeId, hareketId);
         // This hint lists the accepted types and size limit; the checks themselves are left to
         // EkEkle.
-        if (l.Count == 0) p.Children.Add(Ui.Metin("Ek yok. PDF, JPG, PNG, WEBP ya da HEIC (en çok 10 MB).", 11.5, "Metin3", kaydir: true));
+        if (l.Count == 0) p.Children.Add(Ui.Metin("Ek yok. PDF, JPG, PNG, WEBP ya da HEIC (en çok 10 MB).", 11.5, "Metin3", sar: true));
         foreach (var e in l)
         {
             // Copied into a local so each button's handler opens or removes its own attachment.
             var id = e.Id;
             var satir = Ui.Yatay(
-                Ui.Metin($"{e.Ad} · {e.Boyut / 1024.0:0} KB · {e.Yukleyen} · {Tarih.Yaz(e.Yukleme)}", 12, "Metin2", kaydir: true),
+                Ui.Metin($"{e.Ad} · {e.Boyut / 1024.0:0} KB · {e.Yukleyen} · {Tarih.Yaz(e.Yukleme)}", 12, "Metin2", sar: true),
                 new Border { Width = 8 },
                 Ui.Dugme("Aç", () => Ac(id), "HayaletDugme"));
             // Remove is offered only with "muhasebe.iptal" and adding only with "muhasebe.yaz";

@@ -63,7 +63,7 @@ public sealed class GorevAtamalariSayfasi : Sayfa
 
         var f = new Form()
             .Secim("personel", "Personel", personeller, a.PersonelId == 0 ? null : a.PersonelId, true, true)
-            .Secim("birim", "Birim", birimler, a.BirimId, false, true, nedenYok: birimler.Count == 0 ? "Önce Organizasyon ekranında birim açın" : "");
+            .Secim("birim", "Birim", birimler, a.BirimId, false, true, ipucu: birimler.Count == 0 ? "Önce Organizasyon ekranında birim açın" : "");
         if (projeler.Count > 0) f.Secim("proje", "Proje / şantiye", projeler, a.SantiyeId);
         f.Metin("gorev", "Görev", a.Gorev, false, "ör. Şantiye şefi, resepsiyon, muhasebe")
          .Tarih("bas", "Başlangıç", a.Baslangic, true)
@@ -91,6 +91,6 @@ public sealed class GorevAtamalariSayfasi : Sayfa
             Bildirim.Goster("Atama kaydedildi.", BildirimTuru.Olumlu);
             // Returning true lets the panel treat the save as completed.
             return true;
-        }, "Kaydet", altEylemler: alt);
+        }, "Kaydet", ek: alt);
     }
 }

@@ -71,7 +71,7 @@ public sealed class GorevlerSayfasi : Sayfa
         }
         else if (_gor.SelectedIndex == 6)
         {
-            var t = new Tablo().Kolon<GorevOzetSatir>("Kişi", x => x.Kullanici, oran: 1.6)
+            var t = new Tablo().Kolon<GorevOzetSatir>("Kişi", x => x.Kullanici, genislik: 1.6)
                 .Kolon<GorevOzetSatir>("Açık", x => x.Acik, KolonTuru.Sayi)
                 .Kolon<GorevOzetSatir>("Geciken", x => x.Geciken, KolonTuru.Sayi, renk: x => x.Geciken > 0 ? "#33EF5F57" : null)
                 .Kolon<GorevOzetSatir>("Bugün biten", x => x.BugunBiten, KolonTuru.Sayi)
@@ -87,7 +87,7 @@ public sealed class GorevlerSayfasi : Sayfa
             if (benim.Count > 0) panel.Children.Add(Ui.Uyari($"Onayınızı bekleyen {benim.Count} iş devri var — \"İş devirleri\" görünümünden açın.", "bilgi"));
             var t = new Tablo().Kolon<Gorev>("No", x => x.No)
                 .Kolon<Gorev>("Öncelik", x => GorevServisi.OncelikAd(x.Oncelik), KolonTuru.Rozet, 0.7, x => x.Oncelik == GorevOnceligi.Acil ? "#33EF5F57" : x.Oncelik == GorevOnceligi.Yuksek ? "#33FF861A" : null)
-                .Kolon<Gorev>("Başlık", x => x.Baslik, oran: 2.4)
+                .Kolon<Gorev>("Başlık", x => x.Baslik, genislik: 2.4)
                 .Kolon<Gorev>("Durum", x => GorevServisi.DurumAd(x.Durum), KolonTuru.Rozet, 1, x => x.Durum == GorevDurumu.Bekliyor ? "#33FFC83D" : x.Durum == GorevDurumu.Tamamlandi ? "#223FBF7F" : null)
                 .Kolon<Gorev>("Atanan", x => x.AtananId is int a ? _kul.GetValueOrDefault(a, "") : "—")
                 .Kolon<Gorev>("Son", x => x.Son, KolonTuru.TarihSaat, renk: x => x.Son < simdi && x.Durum is not GorevDurumu.Tamamlandi and not GorevDurumu.Iptal ? "#33EF5F57" : null)
@@ -178,7 +178,7 @@ public sealed class GorevlerSayfasi : Sayfa
         var dugmeler = new List<Button>();
         if (!kapali)
         {
-            if (gr.Durum != GorevDurumu.Devam) dugmeler.Add(Ui.Dugme("Başladım", () => DurumDegistir(GorevDurumu.Devam)));
+            if (gr.Durum != GorevDurumu.Yapiliyor) dugmeler.Add(Ui.Dugme("Başladım", () => DurumDegistir(GorevDurumu.Yapiliyor)));
             dugmeler.Add(Ui.Dugme("Tamamlandı", () =>
             {
                 // Open steps are counted again at click time, not from the list loaded when the

@@ -31,14 +31,14 @@ public sealed class GunSonuSayfasi : KonaklamaSayfa
           .Kolon<GunSonu>("Kapatan", x => x.Kapatan);
         // Closing the day is offered only to users who can write reservations; the closing list
         // itself stays visible to everyone.
-        if (RezYaz) Eylem("Bugünü kapat…", Kapat, vurgu: "BirincilDugme");
+        if (RezYaz) Eylem("Bugünü kapat…", Kapat, stil: "BirincilDugme");
         if (Var("disa.aktar"))
         {
             // Opening a closed-day row exports its PDF record, so it is wired only when export
             // rights exist.
             _t.Acildi += o => BelgeAktar(() => new CiktiServisi(Db, O).GunSonuTutanagi(((GunSonu)o).Id),
                 "Gün sonu tutanağı", "pdf");
-            DisaAktarEylemleri(k => _t.RaporTablosu("Gün sonu kayıtları", disa: k), _t);
+            DisaAktarEylemleri(k => _t.RaporTablosu("Gün sonu kayıtları", "", k), _t);
         }
         if (Var("disa.aktar"))
             Eylem("Konaklayan listesi…", () =>
@@ -53,7 +53,7 @@ public sealed class GunSonuSayfasi : KonaklamaSayfa
                 { Bildirim.Goster("Tarihi gg.aa.yyyy biçiminde yazın.", BildirimTuru.Uyari); return; }
                 BelgeAktar(() => new SektorBelgeleri(Db, O).KonaklayanListesi(gece),
                     "Konaklayan listesi " + Tarih.Yaz(gece), "pdf");
-            }, gorev: "Seçilen gecede konaklayanlar (kimlik no yazılmaz; KBS bildirimi yerine geçmez)");
+            }, ipucu: "Seçilen gecede konaklayanlar (kimlik no yazılmaz; KBS bildirimi yerine geçmez)");
         Icerik(Ui.Dikey(_ozet, Ui.Bosluk(10), Ui.Metin("KAPATILAN GÜNLER", 11.5, "Metin3", FontWeights.SemiBold, true), _t.Grid));
     }
 

@@ -48,7 +48,7 @@ public sealed class HakedislerSayfasi : Sayfa
         var S = new IhaleServisi(Db, O);
         var ihaleler = S.Liste();
         var f = new Form().Secim("ihale", "İhale",
-            ihaleler.Select(i => new Secenek(i.Id, $"{i.No} · {i.Ad}")), ihaleler.FirstOrDefault(i => i.Durum == IhaleDurumu.Sonuclandi)?.Id ?? ihaleler.FirstOrDefault()?.Id);
+            ihaleler.Select(i => new Secenek(i.Id, $"{i.No} · {i.Ad}")), ihaleler.FirstOrDefault(i => i.Durum == IhaleDurumu.Kazanildi)?.Id ?? ihaleler.FirstOrDefault()?.Id);
         FormPaneli("İhaleden sözleşme", f, () =>
         {
             // The form's selection is assumed non-null; with no tenders in the list the dropdown
@@ -120,8 +120,8 @@ public sealed class HakedislerSayfasi : Sayfa
         var t = new Tablo()
             .Kolon<Hakedis>("No", x => x.No + (x.Revizyon > 0 ? " / R" + x.Revizyon : ""), KolonTuru.Metin, 0.5)
             .Kolon<Hakedis>("Dönem", x => Tarih.Yaz(x.DonemBas) + " – " + Tarih.Yaz(x.DonemBit), KolonTuru.Metin, 1.4)
-            .Kolon<Hakedis>("Durum", x => x.Durum switch { HakedisDurumu.Taslak => "Taslak", HakedisDurumu.Onayli => "Onaylandı", _ => "Geçersiz (revize edildi)" }, KolonTuru.Rozet, 1,
-                x => x.Durum == HakedisDurumu.Onayli ? "#183FBF7F" : x.Durum == HakedisDurumu.Taslak ? "#22F0782F" : null)
+            .Kolon<Hakedis>("Durum", x => x.Durum switch { HakedisDurumu.Taslak => "Taslak", HakedisDurumu.Onaylandi => "Onaylandı", _ => "Geçersiz (revize edildi)" }, KolonTuru.Rozet, 1,
+                x => x.Durum == HakedisDurumu.Onaylandi ? "#183FBF7F" : x.Durum == HakedisDurumu.Taslak ? "#22F0782F" : null)
             .Kolon<Hakedis>("Fiyat farkı", x => x.FiyatFarkiKurus, KolonTuru.Para);
         t.Doldur(hl);
         t.Acildi += o => HakedisAc((Hakedis)o);
@@ -131,7 +131,7 @@ public sealed class HakedislerSayfasi : Sayfa
         var alt = new List<Button>();
         if (yazar) alt.Add(Ui.Dugme("+ Yeni hakediş", () =>
         {
-            var son = hl.Where(x => x.Durum == HakedisDurumu.Onayli).OrderByDescending(x => x.DonemBit).FirstOrDefault();
+            var son = hl.Where(x => x.Durum == HakedisDurumu.Onaylandi).OrderByDescending(x => x.DonemBit).FirstOrDefault();
             // The next period starts the day after the latest approved period ends; drafts are
             // ignored, so opening two drafts in a row gives both the same start. With no approved
             // payment the contract date is used, or today when it has none.
@@ -242,7 +242,7 @@ public sealed class HakedislerSayfasi : Sayfa
         }));
         // Revision needs only write permission on an approved payment; the revision opens as a new
         // draft and the approved record stays.
-        if (h.Durum == HakedisDurumu.Onayli && Yazabilir("ihale", "hakedis.yaz")) alt.Add(Ui.Dugme("Revize et", () =>
+        if (h.Durum == HakedisDurumu.Onaylandi && Yazabilir("ihale", "hakedis.yaz")) alt.Add(Ui.Dugme("Revize et", () =>
         {
             if (!Ui.Onayla("Revizyon", "Bu hakedişin revizyon taslağı açılacak. Mevcut onaylı kayıt geçmişte kalır.", "Revize et")) return;
             HakedisAc(H.Revize(h.Id));
@@ -264,13 +264,13 @@ public sealed class HakedislerSayfasi : Sayfa
         var r = new RaporTablo
         {
             Baslik = $"Hakediş {h.No}" + (h.Revizyon > 0 ? " / R" + h.Revizyon : "") + " — " + sz.Ad,
-            AltBaslik = $"{sz.Idare} · dönem {Tarih.Yaz(h.DonemBas)} – {Tarih.Yaz(h.DonemBit)} · {(h.Durum == HakedisDurumu.Onayli ? "onaylı" : "TASLAK")}",
+            AltBaslik = $"{sz.Idare} · dönem {Tarih.Yaz(h.DonemBas)} – {Tarih.Yaz(h.DonemBit)} · {(h.Durum == HakedisDurumu.Onaylandi ? "onaylı" : "TASLAK")}",
             Yatay = true,
             Sutunlar =
             [
                 new("Poz no"), new("Açıklama", SutunTuru.Metin, 3), new("Birim"),
                 new("Sözleşme", SutunTuru.Miktar), new("Önceki", SutunTuru.Miktar), new("Bu dönem", SutunTuru.Miktar), new("Kümülatif", SutunTuru.Miktar),
-                new("B. fiyat", SutunTuru.Para), new("Bu dönem tutar", SutunTuru.Para, onemli: true),
+                new("B. fiyat", SutunTuru.Para), new("Bu dönem tutar", SutunTuru.Para, Toplanir: true),
             ],
             Not = $"Bu dönem iş {Para.Yaz(hs.BuDonemTutar)} · fiyat farkı {Para.Yaz(hs.FiyatFarki)} · KDV {Para.Yaz(hs.Kdv)} · avans mahsubu {Para.Yaz(hs.AvansMahsup)} · teminat {Para.Yaz(hs.TeminatKesinti)} · diğer {Para.Yaz(hs.DigerKesinti)} · ÖDENECEK {Para.Yaz(hs.Odenecek)}. "
                     + (h.FfAciklama != "" ? "Fiyat farkı: " + h.FfAciklama + " " : "")

@@ -49,7 +49,7 @@ public sealed class HareketlerSayfasi : Sayfa, IEylemSayfasi
         if (Yazabilir("muhasebe", "muhasebe.yaz"))
         {
             Eylem("+ Tahsilat", () => Form(HareketTuru.Tahsilat), "BirincilDugme", "Yeni tahsilat (Ctrl+N)");
-            Eylem("+ Ödeme", () => Form(HareketTuru.Tediye));
+            Eylem("+ Ödeme", () => Form(HareketTuru.Odeme));
             Eylem("Virman", () => Form(HareketTuru.Virman), "", "Hesaplar arası transfer");
         }
         DisaAktarEylemleri(k => _t.RaporTablosu("Tahsilat ve ödemeler", "", k), _t);
@@ -76,7 +76,7 @@ public sealed class HareketlerSayfasi : Sayfa, IEylemSayfasi
     {
         // Unknown codes return false so the caller can try another handler; known codes return
         // true even when the user lacks write permission and no form opens.
-        var tur = kod switch { "tahsilat" => HareketTuru.Tahsilat, "odeme" => HareketTuru.Tediye, "virman" => HareketTuru.Virman, _ => (HareketTuru?)null };
+        var tur = kod switch { "tahsilat" => HareketTuru.Tahsilat, "odeme" => HareketTuru.Odeme, "virman" => HareketTuru.Virman, _ => (HareketTuru?)null };
         if (tur is null) return false;
         if (Yazabilir("muhasebe", "muhasebe.yaz")) Form(tur.Value);
         return true;

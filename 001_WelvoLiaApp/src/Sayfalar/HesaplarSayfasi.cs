@@ -22,7 +22,7 @@ public sealed class HesaplarSayfasi : Sayfa
     protected override void Kur()
     {
         _t.Kolon<Hesap>("Hesap", h => h.Ad, KolonTuru.Metin, 2)
-          .Kolon<Hesap>("Tür", h => h.Tur switch { HesapTuru.Kasa => "Kasa", HesapTuru.Banka => "Banka", HesapTuru.KrediKart\u0131 => "Kredi kart\u0131", HesapTuru.SanalPos => "Sanal POS", _ => "Di\u011fer" }, KolonTuru.Metin, 1)
+          .Kolon<Hesap>("Tür", h => h.Tur switch { HesapTuru.Kasa => "Kasa", HesapTuru.Banka => "Banka", HesapTuru.KrediKarti => "Kredi kart\u0131", HesapTuru.SanalPos => "Sanal POS", _ => "Di\u011fer" }, KolonTuru.Metin, 1)
           .Kolon<Hesap>("IBAN", h => h.Iban, KolonTuru.Metin, 2)
           .Kolon<Hesap>("Bakiye", h => M.HesapBakiye(h.Id), KolonTuru.Para, 1)
           .Kolon<Hesap>("Durum", h => h.Aktif ? "Aktif" : "Pasif", KolonTuru.Metin, 1);
@@ -43,7 +43,7 @@ public sealed class HesaplarSayfasi : Sayfa
     {
         var f = new Form()
             .Metin("ad", "Hesap ad\u0131", h.Ad)
-            .Secim("tur", "Tür", EnumSec<HesapTuru>(t => t switch { HesapTuru.Kasa => "Kasa", HesapTuru.Banka => "Banka", HesapTuru.KrediKart\u0131 => "Kredi kart\u0131", HesapTuru.SanalPos => "Sanal POS / ödeme kurulu\u015fu", _ => "Di\u011fer" }), h.Tur)
+            .Secim("tur", "Tür", EnumSec<HesapTuru>(t => t switch { HesapTuru.Kasa => "Kasa", HesapTuru.Banka => "Banka", HesapTuru.KrediKarti => "Kredi kart\u0131", HesapTuru.SanalPos => "Sanal POS / ödeme kurulu\u015fu", _ => "Di\u011fer" }), h.Tur)
             .Metin("iban", "IBAN", h.Iban, false, "TR ile ba\u015flayan 26 karakter (iste\u011fe ba\u011fl\u0131)", true)
             .Para("acilis", "Açılış bakiyesi", h.AcilisKurus, false, "TL")
             .Tarih("acilisTarih", "Açılış tarihi", h.AcilisTarihi, false)

@@ -119,7 +119,7 @@ public sealed class HizmetKaynakSayfasi : Sayfa
         var gunler = k.CalismaGunleri.Split(',', System.StringSplitOptions.RemoveEmptyEntries)
             .Select(x => (object)x.Trim()).ToList();
         var per = O.ModulAcik("personel")
-            ? Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurum.Pasif).OrderBy(x => x.AdSoyad)
+            ? Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurumu.Ayrildi).OrderBy(x => x.AdSoyad)
                 .Select(x => new Secenek(x.Id, x.AdSoyad)).ToList()
             : new List<Secenek>();
         var f = new Form()
@@ -137,7 +137,7 @@ public sealed class HizmetKaynakSayfasi : Sayfa
         // save step relies on the same count to decide whether to read it.
         if (per.Count > 0)
         {
-            f.Secim("per", "Bağlı personel", per, k.PersonelId, bosSecenek: true);
+            f.Secim("per", "Bağlı personel", per, k.PersonelId, bos: true);
         }
         FormPaneli(k.Id == 0 ? "Yeni kaynak" : k.Ad, f, () =>
         {

@@ -32,8 +32,8 @@ internal static class HizmetOrtak
     /// <summary>Randevu durumu renkleri.</summary>
     public static string RandevuRenk(RandevuDurumu d) => d switch
     {
-        RandevuDurumu.Uyari => "#3322C55E", RandevuDurumu.Gecikti => "#33EF5F57",
-        RandevuDurumu.Tamam => "#33888888", RandevuDurumu.Bugun => "#333B82F6",
+        RandevuDurumu.Geldi => "#3322C55E", RandevuDurumu.Gelmedi => "#33EF5F57",
+        RandevuDurumu.Tamamlandi => "#33888888", RandevuDurumu.Planlandi => "#333B82F6",
         _ => null
     };
 
@@ -41,8 +41,7 @@ internal static class HizmetOrtak
     public static string UyelikRenk(WelvoLia.Core.Veri.UyelikDurumu d) => d switch
     {
         WelvoLia.Core.Veri.UyelikDurumu.Aktif => "#3322C55E",
-        WelvoLia.Core.Veri.UyelikDurumu.Bugun => "#333B82F6",
-        WelvoLia.Core.Veri.UyelikDurumu.Yaklasan => "#33FFC83D", _ => "#33888888"
+        WelvoLia.Core.Veri.UyelikDurumu.Donduruldu => "#33FFC83D", _ => "#33888888"
     };
 
     /// <summary>

@@ -19,13 +19,13 @@ internal static class IhaleOrtak
     public static string TurAd(IhaleTeklifTuru t)=>t switch{IhaleTeklifTuru.BirimFiyat=>"Birim fiyat",IhaleTeklifTuru.AnahtarTeslim=>"Anahtar teslim götürü",_=>"Karma"};
     public static string KalemDurumAd(KalemDurumu d)=>d switch
     {
-        KalemDurumu.Tamam=>"Tamam",KalemDurumu.Kontrol=>"Kontrol et",KalemDurumu.MiktarEksik=>"Miktar eksik",
-        KalemDurumu.BirimEksik=>"Birim eksik",_=>"Başlık"
+        KalemDurumu.Tamam=>"Tamam",KalemDurumu.Belirsiz=>"Kontrol et",KalemDurumu.EksikMiktar=>"Miktar eksik",
+        KalemDurumu.EksikBirim=>"Birim eksik",KalemDurumu.Iptal=>"İptal (miktar sıfır)",_=>"Başlık"
     };
     public static string? KalemRenk(KalemDurumu d)=>d switch{KalemDurumu.Tamam=>"#183FBF7F",KalemDurumu.Baslik=>null,_=>"#22F0B42F"};
     public static string LisansAd(KaynakLisans l)=>l switch
     {
-        KaynakLisans.KullaniciAktardi=>"Kullanıcı aktardı",KaynakLisans.KullanimIzni=>"Kullanım izni var",
+        KaynakLisans.KullaniciAktardi=>"Kullanıcı aktardı",KaynakLisans.Izinli=>"Kullanım izni var",
         KaynakLisans.Belirsiz=>"Lisans durumu belirsiz",_=>"Firmaya özel"
     };
     /// <summary>

@@ -31,7 +31,7 @@ public sealed class IsEmirleriSayfasi : Sayfa
           .Kolon<IsEmri>("Ölçü / miktar", x => (x.Uzunluk is { } u ? Miktar.Yaz(u) + "×" + Miktar.Yaz(x.Genislik ?? 0) + " m · " : "") + Miktar.Yaz(x.Miktar) + " " + x.Birim, KolonTuru.Metin, 1.4)
           .Kolon<IsEmri>("Atölye", x => x.AtolyeId is { } at ? _a.GetValueOrDefault(at) : "")
           .Kolon<IsEmri>("Sorumlu", x => x.SorumluPersonelId is { } s ? _p.GetValueOrDefault(s) : "")
-          .Kolon<IsEmri>("Hedef", x => x.HedefTeslim, KolonTuru.Tarih, 1, x => x.HedefTeslim is { } h && h < Bugun && x.Durum is not (IsEmriDurumu.Kontrolde or IsEmriDurumu.Bitti or IsEmriDurumu.Iptal) ? "#33EF5F57" : null)
+          .Kolon<IsEmri>("Hedef", x => x.HedefTeslim, KolonTuru.Tarih, 1, x => x.HedefTeslim is { } h && h < Bugun && x.Durum is not (IsEmriDurumu.Kontrolde or IsEmriDurumu.TeslimEdildi or IsEmriDurumu.Iptal) ? "#33EF5F57" : null)
           .Kolon<IsEmri>("Durum", x => AtolyeServisi.DurumAd(x.Durum), KolonTuru.Rozet, 1, x => x.Durum switch { IsEmriDurumu.Bekliyor => "#22F0782F", IsEmriDurumu.Kontrolde => "#263FBF7F", IsEmriDurumu.Iptal => "#22EF5F57", _ => null });
         _t.Acildi += o => Ac(((IsEmri)o).Id);
         _kapanan.Click += (_, _) => Yenile();
@@ -92,10 +92,10 @@ public sealed class IsEmirleriSayfasi : Sayfa
                 // The remove button appears only for rows with nothing consumed yet, so a line
                 // whose stock has already been deducted cannot be dropped from the draft list.
                 if (m.Item5 == 0) { var sil = Ui.Dugme("✕", () => { mal.Remove(m); Ciz(); }, "HayaletDugme"); sil.Margin = new Thickness(0); DockPanel.SetDock(sil, Dock.Right); satir.Children.Add(sil); }
-                satir.Children.Add(Ui.Metin($"• {urunler.GetValueOrDefault(m.Item2)?.Ad} — {Miktar.Yaz(m.Item4)} {urunler.GetValueOrDefault(m.Item2)?.Birim} ({depolar.GetValueOrDefault(m.Item3)}){(m.Item5 > 0 ? " · tüketilen " + Miktar.Yaz(m.Item5) : "")}", 12.5, role: "Metin"));
+                satir.Children.Add(Ui.Metin($"• {urunler.GetValueOrDefault(m.Item2)?.Ad} — {Miktar.Yaz(m.Item4)} {urunler.GetValueOrDefault(m.Item2)?.Birim} ({depolar.GetValueOrDefault(m.Item3)}){(m.Item5 > 0 ? " · tüketilen " + Miktar.Yaz(m.Item5) : "")}", 12.5, renk: "Metin"));
                 mp.Children.Add(satir);
             }
-            if (mal.Count == 0) mp.Children.Add(Ui.Metin("Malzeme eklenmedi.", 12.5, role: "Metin3"));
+            if (mal.Count == 0) mp.Children.Add(Ui.Metin("Malzeme eklenmedi.", 12.5, renk: "Metin3"));
         }
         Ciz();
         // The depot defaults to the first depot in the database, or none when there are no depots.
@@ -175,7 +175,7 @@ public sealed class IsEmirleriSayfasi : Sayfa
             var mals = A.MalzemeIhtiyaci(id);
             mt.Doldur(mals); mt.Grid.MaxHeight = 240;
             // 1.17.1: malzeme satırına çift tık → tüketim / fire kaydı (stoktan düşer)
-            if (Yazabilir("atolye", "atolye.yaz") && e.Durum is not (IsEmriDurumu.Bitti or IsEmriDurumu.Iptal))
+            if (Yazabilir("atolye", "atolye.yaz") && e.Durum is not (IsEmriDurumu.TeslimEdildi or IsEmriDurumu.Iptal))
                 mt.Acildi += o =>
                 {
                     var m = (MalzemeIhtiyac)o;
@@ -195,10 +195,10 @@ public sealed class IsEmirleriSayfasi : Sayfa
                     }, "Stoktan düş");
                 };
             panel.Children.Add(mt.Grid);
-            panel.Children.Add(Ui.Metin("Tüketim / fire girmek için malzeme satırına çift tıklayın.", 11.5, role: "Metin3"));
+            panel.Children.Add(Ui.Metin("Tüketim / fire girmek için malzeme satırına çift tıklayın.", 11.5, renk: "Metin3"));
         }
         var b = new List<System.Windows.Controls.Button>();
-        if (Yazabilir("atolye", "atolye.yaz") && e.Durum is not (IsEmriDurumu.Bitti or IsEmriDurumu.Iptal))
+        if (Yazabilir("atolye", "atolye.yaz") && e.Durum is not (IsEmriDurumu.TeslimEdildi or IsEmriDurumu.Iptal))
         {
             // Reloads the order from the database instead of reusing e, so edits start from the
             // latest materials and consumed amounts after any consumption made in this panel.
@@ -215,7 +215,7 @@ public sealed class IsEmirleriSayfasi : Sayfa
                     // Confirmation is required because completing deducts the remaining materials
                     // and books the product into stock in one step that is not repeated.
                     if (!Ui.Onayla("Üretimi tamamla", "Kalan gerekli malzeme stoktan düşülür ve (varsa) mamul giriş deposuna alınır. Bu işlem bir kez yapılır.", "Tamamla")) return;
-                    A.UretimiTamamla(id, degerli: true); Bildirim.Goster("Üretim tamamlandı.", BildirimTuru.Olumlu); PanelKapat(); Yenile();
+                    A.UretimiTamamla(id, kalaniTuket: true); Bildirim.Goster("Üretim tamamlandı.", BildirimTuru.Olumlu); PanelKapat(); Yenile();
                 }, "BirincilDugme"));
             // 1.17.4: eksik malzemeler için tek tıkla satın alma talebi (açık talebi olanlar atlanır)
             if (Yazabilir("stok", "stok.yaz") && e.Malzemeler.Count > 0)
@@ -225,7 +225,7 @@ public sealed class IsEmirleriSayfasi : Sayfa
                     // an open request.
                     var adet = new SatinAlmaServisi(Db, O).IsEmrindenTalep(id);
                     Bildirim.Goster(adet == 0 ? "Eksik malzemelerin hepsi için zaten açık talep var." : $"{adet} satın alma talebi açıldı (Stok › Satın alma talepleri).",
-                        adet == 0 ? BildirimTuru.Bilgi : BildirimTuru.Uyarı);
+                        adet == 0 ? BildirimTuru.Bilgi : BildirimTuru.Uyari);
                 }));
             b.Add(Ui.Dugme("Aşamalar", () => Asamalar(id)));
             b.Add(Ui.Dugme("Durum…", () =>
@@ -238,7 +238,7 @@ public sealed class IsEmirleriSayfasi : Sayfa
         var asamalar = new UretimAsamaServisi(Db, O).Asamalar(id);
         if (asamalar.Count > 0)
             panel.Children.Insert(1, Ui.Metin($"Üretim aşamaları: {asamalar.Count(a => a.Durum == AsamaDurumu.Bitti)}/{asamalar.Count} bitti"
-                + (asamalar.FirstOrDefault(a => a.Durum == AsamaDurumu.Surdu) is { } suren ? " · şu an: " + suren.Ad : ""), 12.5, role: "Metin2"));
+                + (asamalar.FirstOrDefault(a => a.Durum == AsamaDurumu.Surdu) is { } suren ? " · şu an: " + suren.Ad : ""), 12.5, renk: "Metin2"));
         if (Var("disa.aktar"))
             b.Add(Ui.Dugme("İş emri formu…", () => BelgeAktar(() => new MC.CiktiServisi(Db, O).IsEmriFormu(e.Id), "İş emri " + e.No, "pdf")));
         if (Var("disa.aktar"))
@@ -258,7 +258,7 @@ public sealed class IsEmirleriSayfasi : Sayfa
         {
             // With no stages, the company template is listed joined by arrows so the user sees
             // what would be added.
-            panel.Children.Add(Ui.Metin("Bu iş emrinin aşaması yok. Firma şablonundan ekleyebilirsiniz: " + string.Join(" → ", uas.Sablon), 12.5, role: "Metin2"));
+            panel.Children.Add(Ui.Metin("Bu iş emrinin aşaması yok. Firma şablonundan ekleyebilirsiniz: " + string.Join(" → ", uas.Sablon), 12.5, renk: "Metin2"));
             if (yazan) panel.Children.Add(Ui.Dugme("Şablondan aşamaları ekle", () => { uas.SablondanEkle(id); Asamalar(id); }, "BirincilDugme"));
         }
         foreach (var a in liste)
@@ -279,11 +279,11 @@ public sealed class IsEmirleriSayfasi : Sayfa
                 satir.Children.Add(dugmeler);
             }
             var durum = a.Durum == AsamaDurumu.Surdu ? "● sürüyor" + (a.Baslangic is { } b ? " (" + Tarih.Yaz(b) + ")" : "") : a.Durum == AsamaDurumu.Bitti ? "✓ bitti" + (a.Bitis is { } bi ? " " + Tarih.Yaz(bi) : "") : "○ bekliyor";
-            satir.Children.Add(Ui.Metin($"{a.Sira}. {a.Ad}   {durum}{(a.Sorumlu != "" ? " · " + a.Sorumlu : "")}", 13, role: a.Durum == AsamaDurumu.Bitti ? "Metin3" : "Metin"));
+            satir.Children.Add(Ui.Metin($"{a.Sira}. {a.Ad}   {durum}{(a.Sorumlu != "" ? " · " + a.Sorumlu : "")}", 13, renk: a.Durum == AsamaDurumu.Bitti ? "Metin3" : "Metin"));
             panel.Children.Add(satir);
         }
         panel.Children.Add(Ui.Bosluk(8));
-        panel.Children.Add(Ui.Metin("Önceki aşama bitmeden sonraki bitirilemez. İlk aşama başlayınca iş emri \"Üretimde\", hepsi bitince \"Kontrolde\" olur. Şablon: Ayarlar › Tanımlar.", 11.5, role: "Metin3"));
+        panel.Children.Add(Ui.Metin("Önceki aşama bitmeden sonraki bitirilemez. İlk aşama başlayınca iş emri \"Üretimde\", hepsi bitince \"Kontrolde\" olur. Şablon: Ayarlar › Tanımlar.", 11.5, renk: "Metin3"));
         PanelAc("Üretim aşamaları", panel, Ui.Dugme("İş emrine dön", () => Ac(id), "HayaletDugme"));
     }
 }

@@ -35,8 +35,8 @@ public sealed class IslemGecmisiSayfasi : Sayfa
         _t.Kolon<IslemKaydi>("Zaman", x => x.Zaman, KolonTuru.TarihSaat)
           .Kolon<IslemKaydi>("Kullanıcı", x => x.KullaniciAd)
           .Kolon<IslemKaydi>("İşlem", x => x.Islem)
-          .Kolon<IslemKaydi>("Kayıt", x => x.Varlik + " #" + x.KayitId, w: 1.3)
-          .Kolon<IslemKaydi>("Açıklama", x => x.Aciklama, w: 2.6);
+          .Kolon<IslemKaydi>("Kayıt", x => x.Varlik + " #" + x.KayitId, genislik: 1.3)
+          .Kolon<IslemKaydi>("Açıklama", x => x.Aciklama, genislik: 2.6);
 
         _t.Acildi += o =>
         {

@@ -3,7 +3,6 @@ using WelvoLia.App.Arayuz;
 using WelvoLia.Core.Cikti;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
-using WelvoLia.Core.Yardimcilar;
 using Microsoft.EntityFrameworkCore;
 
 namespace WelvoLia.App.Sayfalar;
@@ -22,14 +21,14 @@ public sealed class IzinlerSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<PersonelIzin>("Personel", x => _p.GetValueOrDefault(x.PersonelId), width: 2);
+        _t.Kolon<PersonelIzin>("Personel", x => _p.GetValueOrDefault(x.PersonelId), genislik: 2);
         _t.Kolon<PersonelIzin>("Tür", x => x.Tur);
         _t.Kolon<PersonelIzin>("Başlangıç", x => x.Baslangic, KolonTuru.Tarih);
         _t.Kolon<PersonelIzin>("Bitiş", x => x.Bitis, KolonTuru.Tarih);
         // Both ends count as leave days, so a record starting and ending on the same date shows 1,
         // and 3 to 5 of a month shows 3.
         _t.Kolon<PersonelIzin>("Gün", x => x.Bitis.DayNumber - x.Baslangic.DayNumber + 1, KolonTuru.Sayi);
-        _t.Kolon<PersonelIzin>("Açıklama", x => x.Aciklama, width: 2);
+        _t.Kolon<PersonelIzin>("Açıklama", x => x.Aciklama, genislik: 2);
         // Opening a row goes straight to the edit form, even for users without write rights.
         _t.Acildi += o => Duzenle((PersonelIzin)o);
         if (Yazabilir("personel", "personel.yaz")) Eylem("+ İzin", Yeni);
@@ -55,7 +54,7 @@ public sealed class IzinlerSayfasi : Sayfa
     private void Duzenle(PersonelIzin i)
     {
         var f = new Form()
-            .Secim("personel", "Personel", Personeller(), i.PersonelId == 0 ? null : i.PersonelId, true, true, search: true)
+            .Secim("personel", "Personel", Personeller(), i.PersonelId == 0 ? null : i.PersonelId, true, true, aranabilir: true)
             .Secim("tur", "Tür", Metinler("Yıllık izin", "Mazeret izni", "Ücretsiz izin", "Rapor", "Doğum izni", "Diğer"), i.Tur)
             .Tarih("bas", "Başlangıç", i.Baslangic, true)
             .Tarih("bit", "Bitiş", i.Bitis, true)
@@ -75,6 +74,6 @@ public sealed class IzinlerSayfasi : Sayfa
             });
             Bildirim.Goster("İzin kaydedildi ve puantaja işlendi.", BildirimTuru.Olumlu);
             return true;
-        }, extra: extra);
+        }, ek: extra);
     }
 }

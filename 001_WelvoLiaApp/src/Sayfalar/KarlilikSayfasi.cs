@@ -89,17 +89,17 @@ public sealed class KarlilikSayfasi : Sayfa
             + (_son.Sum(x => x.MaliyetsizGelir) > 0 ? $" · maliyeti bilinmeyen gelir {Para.Yaz(_son.Sum(x => x.MaliyetsizGelir))}" : ""), 13,
             "Metin", System.Windows.FontWeights.SemiBold));
         var t = new Tablo()
-            .Kolon(_gor.SelectedIndex switch { 0 => "Müşteri", 1 => "Ürün", 2 => "İş emri", _ => "Proje" }, x => x.Ad, bosluk: 2.2)
-            .Kolon("Gelir", x => x.Gelir, KolonTuru.Para)
-            .Kolon("Maliyet", x => x.Maliyet, KolonTuru.Para)
-            .Kolon("Brüt kâr", x => x.BrutKar, KolonTuru.Para, renk: x => x.BrutKar < 0 ? "#33EF5F57" : null)
-            .Kolon("Marj %", x => x.Marj, KolonTuru.Miktar);
+            .Kolon<KarSatir>(_gor.SelectedIndex switch { 0 => "Müşteri", 1 => "Ürün", 2 => "İş emri", _ => "Proje" }, x => x.Ad, genislik: 2.2)
+            .Kolon<KarSatir>("Gelir", x => x.Gelir, KolonTuru.Para)
+            .Kolon<KarSatir>("Maliyet", x => x.Maliyet, KolonTuru.Para)
+            .Kolon<KarSatir>("Brüt kâr", x => x.BrutKar, KolonTuru.Para, renk: x => x.BrutKar < 0 ? "#33EF5F57" : null)
+            .Kolon<KarSatir>("Marj %", x => x.Marj, KolonTuru.Miktar);
         // Financing and net profit are only filled for the customer view; the null-forgiving
         // access relies on that.
         if (_gor.SelectedIndex == 0)
-            t.Kolon("Finansman", x => x.FinansmanMaliyeti!, KolonTuru.Para).Kolon("Net kâr", x => x.NetKar!, KolonTuru.Para,
+            t.Kolon<KarSatir>("Finansman", x => x.FinansmanMaliyeti!, KolonTuru.Para).Kolon<KarSatir>("Net kâr", x => x.NetKar!, KolonTuru.Para,
                 renk: x => x.NetKar < 0 ? "#33EF5F57" : null);
-        t.Kolon("Not", x => x.Not, bosluk: 2);
+        t.Kolon<KarSatir>("Not", x => x.Not, genislik: 2);
         t.Doldur(_son);
         panel.Children.Add(t.Grid);
         panel.Children.Add(Ui.Metin(

@@ -31,7 +31,7 @@ public sealed class KasaSayfasi : Sayfa
     protected override void Kur()
     {
         _t.Kolon<SepetVm>("Ürün", x => x.Ad, KolonTuru.Metin, 2.4)
-          .Kolon<SepetVm>("Miktar", x => x.Miktar, KolonTuru.Miktar, oran: 1).Kolon<SepetVm>("Fiyat", x => x.Fiyat, KolonTuru.Para)
+          .Kolon<SepetVm>("Miktar", x => x.Miktar, KolonTuru.Miktar, genislik: 1).Kolon<SepetVm>("Fiyat", x => x.Fiyat, KolonTuru.Para)
           .Kolon<SepetVm>("Tutar", x => x.Tutar, KolonTuru.Para);
         _t.Acildi += o =>
         {
@@ -50,8 +50,8 @@ public sealed class KasaSayfasi : Sayfa
                 Yaz();
             }
         };
-        _bugun.Kolon<PosSatis>("Saat", x => x.Zaman.ToString("HH:mm"), oran: 1).Kolon<PosSatis>("No", x => x.No, oran: 1)
-              .Kolon<PosSatis>("Tutar", x => x.ToplamKurus, KolonTuru.Para).Kolon<PosSatis>("Kasiyer", x => x.Kasiyer, oran: 1.4);
+        _bugun.Kolon<PosSatis>("Saat", x => x.Zaman.ToString("HH:mm"), genislik: 1).Kolon<PosSatis>("No", x => x.No, genislik: 1)
+              .Kolon<PosSatis>("Tutar", x => x.ToplamKurus, KolonTuru.Para).Kolon<PosSatis>("Kasiyer", x => x.Kasiyer, genislik: 1.4);
         _bugun.Acildi += o => SatisAc((PosSatis)o);
 
         // Okut runs through Ui.Guvenli, so a product that isn't found or has no price appears as a
@@ -164,9 +164,9 @@ public sealed class KasaSayfasi : Sayfa
     {
         var urun = Db.Urunler.AsNoTracking().ToDictionary(x => x.Id, x => x.Ad);
         var t = new Tablo()
-            .Kolon<Kampanya>("Kampanya", x => x.Ad, oran: 1.4)
+            .Kolon<Kampanya>("Kampanya", x => x.Ad, genislik: 1.4)
             .Kolon<Kampanya>("Tür", x => PerakendeServisi.KampanyaTurAd(x.Tur))
-            .Kolon<Kampanya>("Kapsam", x => x.UrunId is { } id ? urun.GetValueOrDefault(id, "") : (x.Kategori != "" ? "Kategori: " + x.Kategori : "Bütün ürünler"), oran: 1.4)
+            .Kolon<Kampanya>("Kapsam", x => x.UrunId is { } id ? urun.GetValueOrDefault(id, "") : (x.Kategori != "" ? "Kategori: " + x.Kategori : "Bütün ürünler"), genislik: 1.4)
             .Kolon<Kampanya>("Koşul", x => x.Tur == KampanyaTuru.Yuzde ? $"%{x.Yuzde}" : $"{x.AlAdet} al {x.OdeAdet} öde")
             .Kolon<Kampanya>("Başlangıç", x => x.Baslangic, KolonTuru.Tarih).Kolon<Kampanya>("Bitiş", x => x.Bitis, KolonTuru.Tarih)
             .Kolon<Kampanya>("Durum", x => !x.Aktif ? "Kapalı" : x.Bitis < Bugun ? "Bitti" : x.Baslangic > Bugun ? "Başlamadı" : "Geçerli", KolonTuru.Rozet);
@@ -177,7 +177,7 @@ public sealed class KasaSayfasi : Sayfa
 
         var (oran, deger) = S.SadakatAyari();
         var puan = new Tablo()
-            .Kolon<(int Id, string Ad, long Puan)>("Müşteri", x => x.Ad, oran: 1.6)
+            .Kolon<(int Id, string Ad, long Puan)>("Müşteri", x => x.Ad, genislik: 1.6)
             .Kolon<(int Id, string Ad, long Puan)>("Puan", x => x.Puan, KolonTuru.Sayi)
             .Kolon<(int Id, string Ad, long Puan)>("Değeri", x => x.Puan * deger, KolonTuru.Para);
         puan.Doldur(S.PuanListesi());

@@ -33,7 +33,7 @@ public sealed class KiraSozlesmeleriSayfasi : Sayfa
           .Kolon<KiraSozlesme>("Müşteri", x => _c.GetValueOrDefault(x.CariId, ""), KolonTuru.Metin, 1.4)
           .Kolon<KiraSozlesme>("Başlangıç", x => x.Baslangic, KolonTuru.TarihSaat)
           .Kolon<KiraSozlesme>("Dönüş", x => x.Donus ?? x.PlanlananBitis, KolonTuru.TarihSaat,
-              stil: x => x.Durum == KiraDurumu.Cikti && x.PlanlananBitis < O.Saat.Simdi ? "#33EF5F57" : null)
+              renk: x => x.Durum == KiraDurumu.Aktif && x.PlanlananBitis < O.Saat.Simdi ? "#33EF5F57" : null)
           .Kolon<KiraSozlesme>("Gün", x => x.Gun, KolonTuru.Sayi)
           .Kolon<KiraSozlesme>("Tutar", x => x.ToplamKurus, KolonTuru.Para)
           .Kolon<KiraSozlesme>("Durum", x => KiralamaServisi.DurumAd(x.Durum), KolonTuru.Rozet);
@@ -58,7 +58,7 @@ public sealed class KiraSozlesmeleriSayfasi : Sayfa
             PanelAc("Bu ay doluluk", d.Grid);
         });
 
-        Icerik(Sayfa.ListeDuzeni(_t, _ozet));
+        Icerik(ListeDuzeni(_t, _ozet));
     }
 
     public override void Yenile()
@@ -86,7 +86,7 @@ public sealed class KiraSozlesmeleriSayfasi : Sayfa
     private void Formu(KiraSozlesme k)
     {
         // Retired units cannot be reserved.
-        List<KiralikBirim> birimler = S.Birimler(false).Where(x => x.Durum != KiralikDurumu.Emekli).ToList();
+        List<KiralikBirim> birimler = S.Birimler(false).Where(x => x.Durum != KiralikDurumu.Pasif).ToList();
         // With no usable unit, the birimler[0] fallback below would fail, so the form is not
         // opened.
         if (birimler.Count == 0) { Ui.Onayla("Birim yok", "Önce kiralık birim (araç / ekipman) tanımlayın: Birimler.", "Tamam", false); return; }
@@ -126,7 +126,7 @@ public sealed class KiraSozlesmeleriSayfasi : Sayfa
             .Kolon<KiraSurucu>("Ehliyet no", x => KiralamaServisi.Maske(x.EhliyetNo), KolonTuru.Metin)
             .Kolon<KiraSurucu>("Telefon", x => x.Telefon, KolonTuru.Metin)
             .Kolon<KiraSurucu>("Durum", x => x.KaraListe ? "Kara liste" : "", KolonTuru.Rozet, .8,
-                stil: x => x.KaraListe ? "#33EF5F57" : null);
+                renk: x => x.KaraListe ? "#33EF5F57" : null);
         t.Doldur(S.Suruculer());
         t.Grid.MaxHeight = 440;
         t.Acildi += o => SurucuFormu((KiraSurucu)o);
@@ -183,7 +183,7 @@ public sealed class KiraSozlesmeleriSayfasi : Sayfa
             // An empty or blank reason leaves the reservation untouched.
             dugmeler.Add(Ui.Dugme("İptal", () => { string n = Ui.Sor("Rezervasyon iptali", "Neden:"); if (!string.IsNullOrWhiteSpace(n)) { S.Iptal(k.Id, n); PanelKapat(); Yenile(); } }));
         }
-        if (KYaz && k.Durum == KiraDurumu.Cikti)
+        if (KYaz && k.Durum == KiraDurumu.Aktif)
         {
             dugmeler.Add(Ui.Dugme("Dönüş", () =>
             {
@@ -242,7 +242,7 @@ public sealed class KiraSozlesmeleriSayfasi : Sayfa
             .Para("depozito", "Depozito", b.DepozitoKurus == 0 ? null : b.DepozitoKurus, false)
             .Sayi("km", "Günlük km sınırı (0 = sınırsız)", b.GunlukKmSiniri).Para("fazla", "Fazla km ücreti (km başı)", b.FazlaKmKurus == 0 ? null : b.FazlaKmKurus)
             .Sayi("kdv", "KDV %", b.KdvOran, true).Sayi("sayac", "Sayaç", b.Sayac)
-            .Secim("durum", "Durum", new[] { KiralikDurumu.Musait, KiralikDurumu.Bakimda, KiralikDurumu.Emekli }.Select(x => new Secenek(x, KiralamaServisi.BirimDurumAd(x))), b.Durum == KiralikDurumu.Kirada ? KiralikDurumu.Musait : b.Durum, true, false, "", false, false);
+            .Secim("durum", "Durum", new[] { KiralikDurumu.Musait, KiralikDurumu.Bakimda, KiralikDurumu.Pasif }.Select(x => new Secenek(x, KiralamaServisi.BirimDurumAd(x))), b.Durum == KiralikDurumu.Kirada ? KiralikDurumu.Musait : b.Durum, true, false, "", false, false);
         FormPaneli(b.Id == 0 ? "Yeni birim" : b.Kod, f, () =>
         {
             S.BirimKaydet(new KiralikBirim

@@ -32,8 +32,8 @@ public sealed class RezervasyonlarSayfasi : KonaklamaSayfa
         _durum.SelectionChanged += (_, _) => Yenile();
         _donem.SelectionChanged += (_, _) => Yenile();
         _t.Kolon<RezSatir>("No", x => x.Rez.No)
-          .Kolon<RezSatir>("Birim", x => x.Birim, w: .6)
-          .Kolon<RezSatir>("Misafir", x => x.Misafir, w: 1.8)
+          .Kolon<RezSatir>("Birim", x => x.Birim, genislik: .6)
+          .Kolon<RezSatir>("Misafir", x => x.Misafir, genislik: 1.8)
           .Kolon<RezSatir>("Giriş", x => x.Rez.Giris, KolonTuru.Tarih)
           .Kolon<RezSatir>("Çıkış", x => x.Rez.Cikis, KolonTuru.Tarih)
           .Kolon<RezSatir>("Gece", x => x.Rez.Gece, KolonTuru.Sayi, .5)
@@ -41,7 +41,7 @@ public sealed class RezervasyonlarSayfasi : KonaklamaSayfa
           .Kolon<RezSatir>("Durum", x => KonaklamaServisi.DurumAd(x.Rez.Durum), KolonTuru.Rozet, renk: x => KonaklamaOrtak.Renk(x.Rez.Durum))
           .Kolon<RezSatir>("Toplam", x => x.Toplam, KolonTuru.Para)
           .Kolon<RezSatir>("Bakiye", x => x.Bakiye, KolonTuru.Para,
-              renk: x => x.Bakiye > 0 && x.Rez.Durum == RezervasyonDurumu.CheckedOut ? "#33EF5F57" : x.Bakiye > 0 ? "#22E8B339" : null);
+              renk: x => x.Bakiye > 0 && x.Rez.Durum == RezervasyonDurumu.CikisYapildi ? "#33EF5F57" : x.Bakiye > 0 ? "#22E8B339" : null);
         _t.Acildi += o => FolyoAc(((RezSatir)o).Rez.Id);
         // The add action exists only for users with write rights; Yeni checks the same right again
         // because it can be called directly.
@@ -61,7 +61,7 @@ public sealed class RezervasyonlarSayfasi : KonaklamaSayfa
         var liste = donem switch
         {
             "yakin" => K.Rezervasyonlar(Bugun.AddDays(-30), Bugun.AddDays(90), d),
-            "bugun" => K.Rezervasyonlar(Bugun, Bugun, d).Where(x => x.Rez.Durum == RezervasyonDurumu.CheckedIn || x.Rez.Giris == Bugun).ToList(),
+            "bugun" => K.Rezervasyonlar(Bugun, Bugun, d).Where(x => x.Rez.Durum == RezervasyonDurumu.GirisYapildi || x.Rez.Giris == Bugun).ToList(),
             "bakiye" => K.Rezervasyonlar(null, null, d).Where(x => x.Bakiye != 0).ToList(),
             _ => K.Rezervasyonlar(null, null, d)
         };
@@ -87,12 +87,12 @@ public sealed class MisafirlerSayfasi : KonaklamaSayfa
 
     protected override void Kur()
     {
-        _t.Kolon<Misafir>("Ad soyad", x => x.AdSoyad, w: 2)
+        _t.Kolon<Misafir>("Ad soyad", x => x.AdSoyad, genislik: 2)
           .Kolon<Misafir>("Uyruk", x => x.Uyruk)
           .Kolon<Misafir>("Telefon", x => x.Telefon)
-          .Kolon<Misafir>("E-posta", x => x.Eposta, w: 1.6)
+          .Kolon<Misafir>("E-posta", x => x.Eposta, genislik: 1.6)
           .Kolon<Misafir>("Kara liste", x => x.KaraListe ? "Kara liste" : "", KolonTuru.Rozet, renk: x => x.KaraListe ? "#33EF5F57" : null)
-          .Kolon<Misafir>("Not", x => x.Not, w: 2);
+          .Kolon<Misafir>("Not", x => x.Not, genislik: 2);
         _t.Acildi += o => Duzenle((Misafir)o);
         if (RezYaz) Eylem("+ Misafir", Yeni);
         DisaAktarEylemleri(() => new WelvoLia.Core.Rapor.RaporServisi(Db, O).Olustur("konaklama-misafir",

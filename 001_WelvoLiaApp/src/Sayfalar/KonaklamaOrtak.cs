@@ -14,9 +14,9 @@ public static class KonaklamaOrtak
     /// <summary>Rezervasyon durumuna göre renk (hex).</summary>
     public static string Renk(RezervasyonDurumu d) => d switch
     {
-        RezervasyonDurumu.Bekliyor => "#33E8B339",
+        RezervasyonDurumu.Opsiyon => "#33E8B339",
         RezervasyonDurumu.Onayli => "#33F0782F",
-        RezervasyonDurumu.Tamamlandi => "#333FBF7F",
+        RezervasyonDurumu.CikisYapildi => "#333FBF7F",
         RezervasyonDurumu.Iptal => "#22808080",
         _ => "#22EF5F57",
     };
@@ -24,9 +24,8 @@ public static class KonaklamaOrtak
     /// <summary>Oda/bölüm durumuna göre renk (hex).</summary>
     public static string BirimRenk(BirimDurumu d) => d switch
     {
-        BirimDurumu.Serbest => "#223FBF7F",
-        BirimDurumu.Dolu => "#33E8B339",
-        BirimDurumu.Temizlik => "#33EF5F57",
+        BirimDurumu.Temiz => "#223FBF7F",
+        BirimDurumu.Kirli => "#33EF5F57",
         _ => "#22808080",
     };
 }

@@ -57,9 +57,9 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
         f.CokSatir("not", "Not", r.Not);
         // After check-in, the arrival date and the room are locked here; a room change goes
         // through the separate room-change flow instead.
-        if (r.Durum == RezervasyonDurumu.GirisYapti) { f.Etkin("giris", false); f.Etkin("birim", false); }
+        if (r.Durum == RezervasyonDurumu.GirisYapildi) { f.Etkin("giris", false); f.Etkin("birim", false); }
 
-        var on = Arayuz.Ui.Metin("", 12.5, "Metin2", coksatir: true);
+        var on = Arayuz.Ui.Metin("", 12.5, "Metin2", sar: true);
         on.Margin = new Thickness(0, 4, 0, 8);
         void Hesapla()
         {
@@ -118,7 +118,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
             // Returning false after opening the folio keeps the form from running its own
             // follow-up, because the folio panel replaces it.
             return false;
-        }, altBant: on);
+        }, alt: on);
     }
 
     // ==================== folyo ====================
@@ -128,7 +128,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
         var r = fo.Rez;
         var ic = new StackPanel();
         ic.Children.Add(Arayuz.Ui.Yatay(
-            Arayuz.Ui.Rozet(KonaklamaServisi.DurumAd(r.Durum), r.Durum switch { RezervasyonDurumu.GirisYapti => "olumlu", RezervasyonDurumu.Opsiyon => "uyari", RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmedI => "hata", _ => "vurgu" }),
+            Arayuz.Ui.Rozet(KonaklamaServisi.DurumAd(r.Durum), r.Durum switch { RezervasyonDurumu.GirisYapildi => "olumlu", RezervasyonDurumu.Opsiyon => "uyari", RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi => "hata", _ => "vurgu" }),
             Arayuz.Ui.Metin("  " + r.Kanal, 12, "Metin3")));
         ic.Children.Add(Arayuz.Ui.Bosluk(8));
         var misafir = new Form()
@@ -138,8 +138,8 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
             .SaltOkunur("Kişi", $"{r.Yetiskin} yetişkin" + (r.Cocuk > 0 ? $", {r.Cocuk} çocuk" : ""));
         if (r.GirisZamani is { } gz) misafir.SaltOkunur("Giriş yapıldı", Tarih.Yaz(gz));
         if (r.CikisZamani is { } cz) misafir.SaltOkunur("Çıkış yapıldı", Tarih.Yaz(cz));
-        if (r.IptalNedeni != "") misafir.SaltOkunur("İptal nedeni", r.IptalNedeni, coksatir: true);
-        if (r.Not != "") misafir.SaltOkunur("Not", r.Not, coksatir: true);
+        if (r.IptalNedeni != "") misafir.SaltOkunur("İptal nedeni", r.IptalNedeni, genis: true);
+        if (r.Not != "") misafir.SaltOkunur("Not", r.Not, genis: true);
         ic.Children.Add(misafir.Ciz(2));
 
         var muhasebeAcik = O.ModulAcik("muhasebe");
@@ -168,7 +168,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
                 // The cancel button appears only on rows that are not already cancelled, and only
                 // when the user may write to the folio.
                 if (!Iptal && yazilir) { var b = Arayuz.Ui.Dugme("İptal", Eylem!, "HayaletDugme"); DockPanel.SetDock(b, Dock.Right); satir.Children.Add(b); }
-                var m = Arayuz.Ui.Metin(Metin + (Iptal ? "  (iptal)" : ""), 12.5, Iptal ? "Metin3" : "Metin", coksatir: true);
+                var m = Arayuz.Ui.Metin(Metin + (Iptal ? "  (iptal)" : ""), 12.5, Iptal ? "Metin3" : "Metin", sar: true);
                 if (Iptal) m.TextDecorations = TextDecorations.Strikethrough;
                 satir.Children.Add(m);
                 ic.Children.Add(satir);
@@ -194,7 +194,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
         if (grup > 0)
         {
             var g = Db.RezervasyonGruplari.AsNoTracking().FirstOrDefault(x => x.Id == grup);
-            if (g is not null) { ic.Children.Add(Arayuz.Ui.Bosluk(6)); ic.Children.Add(Arayuz.Ui.Metin($"Grup rezervasyonu: {g.No} · {g.Ad}", 12, "Metin3", coksatir: true)); }
+            if (g is not null) { ic.Children.Add(Arayuz.Ui.Bosluk(6)); ic.Children.Add(Arayuz.Ui.Metin($"Grup rezervasyonu: {g.No} · {g.Ad}", 12, "Metin3", sar: true)); }
         }
 
         // ön muhasebeye aktarım
@@ -204,7 +204,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
             // count reflects what was transferred up to the moment the folio was drawn.
             var bekleyen = fo.Tahsilatlar.Count(x => !x.Iptal && !KO.Aktarildi(x.Id));
             ic.Children.Add(Arayuz.Ui.Bosluk(6));
-            ic.Children.Add(Arayuz.Ui.Metin(bekleyen == 0 ? "Tahsilatların hepsi ön muhasebeye (kasa / banka) aktarıldı." : $"{bekleyen} tahsilat ön muhasebeye aktarılmadı.", 12, bekleyen == 0 ? "Olumlu" : "Metin3", coksatir: true));
+            ic.Children.Add(Arayuz.Ui.Metin(bekleyen == 0 ? "Tahsilatların hepsi ön muhasebeye (kasa / banka) aktarıldı." : $"{bekleyen} tahsilat ön muhasebeye aktarılmadı.", 12, bekleyen == 0 ? "Olumlu" : "Metin3", sar: true));
             if (bekleyen > 0 && yazilir && Var("muhasebe.yaz"))
                 ic.Children.Add(Arayuz.Ui.Dugme("Ön muhasebeye aktar…", () => MuhasebeAktar(id, fo.Tahsilatlar.Where(x => !x.Iptal && !KO.Aktarildi(x.Id)).Select(x => x.Id).ToList()), "HayaletDugme"));
         }
@@ -244,7 +244,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
                         Yenile(); FolyoAc(id);
                     }, "HayaletDugme"));
             }
-            if (r.Durum == RezervasyonDurumu.GirisYapti)
+            if (r.Durum == RezervasyonDurumu.GirisYapildi)
                 alt.Add(Arayuz.Ui.Dugme("Çıkış yap", () =>
                 {
                     // The balance is read again from the service at click time instead of using
@@ -268,12 +268,12 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
         }
         // Cancelled and no-show reservations take no new charges, payments or deposits. After
         // check-out, charges and payments are still allowed so an open balance can be settled.
-        if (yazilir && r.Durum is not (RezervasyonDurumu.Iptal or RezervasyonDurumu.GelmedI))
+        if (yazilir && r.Durum is not (RezervasyonDurumu.Iptal or RezervasyonDurumu.Gelmedi))
         {
             alt.Add(Arayuz.Ui.Dugme("+ Ek hizmet", () => EkstraFormu(id)));
             alt.Add(Arayuz.Ui.Dugme("+ Tahsilat", () => TahsilatFormu(id, fo.Bakiye),
-                r.Durum == RezervasyonDurumu.CikisYapti && fo.Bakiye > 0 ? "BirincilDugme" : ""));
-            if (r.Durum != RezervasyonDurumu.CikisYapti)
+                r.Durum == RezervasyonDurumu.CikisYapildi && fo.Bakiye > 0 ? "BirincilDugme" : ""));
+            if (r.Durum != RezervasyonDurumu.CikisYapildi)
             {
                 alt.Add(Arayuz.Ui.Dugme("+ Depozito", () => DepozitoFormu(id, false, 0)));
                 alt.Add(Arayuz.Ui.Dugme("Erken giriş / geç çıkış", () => ErkenGecFormu(id)));
@@ -281,7 +281,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
             // Returning a deposit is offered only while some deposit is still held, and the form
             // opens with the full held amount filled in.
             if (dep.Kalan > 0) alt.Add(Arayuz.Ui.Dugme("Depozito iade / mahsup", () => DepozitoFormu(id, true, dep.Kalan),
-                r.Durum == RezervasyonDurumu.CikisYapti ? "BirincilDugme" : ""));
+                r.Durum == RezervasyonDurumu.CikisYapildi ? "BirincilDugme" : ""));
         }
         if (Var("disa.aktar"))
         {
@@ -296,7 +296,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
         // For a guest already in the house, the vacancy search starts today rather than at the
         // original arrival, so nights already spent do not block the move. Before arrival, or on
         // the arrival day, the whole stay is checked.
-        var donem = r.Durum == RezervasyonDurumu.GirisYapti && Bugun > r.Giris ? Bugun : r.Giris;
+        var donem = r.Durum == RezervasyonDurumu.GirisYapildi && Bugun > r.Giris ? Bugun : r.Giris;
         // Capacity is asked for adults plus children together, and the current room is dropped
         // from the choices so the move always goes to a different unit.
         var bosBirimler = K.BosBirimler(donem, r.Cikis, r.Yetiskin + r.Cocuk)
@@ -347,7 +347,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
             Bildirim.Goster("Depozito kaydedildi.", BildirimTuru.Olumlu);
             Yenile(); FolyoAc(id);
             return false;
-        }, altBant: Arayuz.Ui.Metin("Depozito folyo bakiyesine katılmaz; ayrı izlenir. İade edilen tutar elde kalan depozitoyu aşamaz.", 12, "Metin3", coksatir: true));
+        }, alt: Arayuz.Ui.Metin("Depozito folyo bakiyesine katılmaz; ayrı izlenir. İade edilen tutar elde kalan depozitoyu aşamaz.", 12, "Metin3", sar: true));
     }
 
     private void ErkenGecFormu(int id)
@@ -380,7 +380,7 @@ public abstract class KonaklamaSayfa : Arayuz.Sayfa
             Bildirim.Goster($"{tahsilatlar.Count} tahsilat \"Konaklama misafirleri\" carisi üzerinden kasa / banka hareketi olarak yazıldı.", BildirimTuru.Olumlu);
             FolyoAc(id);
             return false;
-        }, altBant: Arayuz.Ui.Metin("Her tahsilat seçilen hesaba ayrı tahsilat hareketi olarak yazılır ve bir daha aktarılmaz. Hareket iptal edilmek istenirse Tahsilat ve ödemeler ekranından iptal edilir.", 12, "Metin3", coksatir: true));
+        }, alt: Arayuz.Ui.Metin("Her tahsilat seçilen hesaba ayrı tahsilat hareketi olarak yazılır ve bir daha aktarılmaz. Hareket iptal edilmek istenirse Tahsilat ve ödemeler ekranından iptal edilir.", 12, "Metin3", sar: true));
     }
 
     private void TahsilatFormu(int id, long bakiye)

@@ -55,7 +55,7 @@ namespace WelvoLia.App.Sayfalar
 			ust.Children.Add(Ui.Metin("    ", 12, "Metin", null, true));
 			ust.Children.Add(_gun);
 			// Durum açıklamaları
-			foreach ((string ad, RezervasyonDurumu d2) in new[] { ("Opsiyon", RezervasyonDurumu.Opsiyon), ("Onaylı", RezervasyonDurumu.Onayli), ("Konaklıyor", RezervasyonDurumu.Konaklıyor), ("Ayrıldı", RezervasyonDurumu.Ayrıldı) })
+			foreach ((string ad, RezervasyonDurumu d2) in new[] { ("Opsiyon", RezervasyonDurumu.Opsiyon), ("Onaylı", RezervasyonDurumu.Onayli), ("Konaklıyor", RezervasyonDurumu.GirisYapildi), ("Ayrıldı", RezervasyonDurumu.CikisYapildi) })
 			{
 				Border ip = new() { Background = Firca(KonaklamaOrtak.Renk(d2)), CornerRadius = new CornerRadius(4), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(12, 0, 0, 0) };
 				ip.Child = Ui.Metin(ad, 11.5, "Metin", null, false);
@@ -206,8 +206,8 @@ namespace WelvoLia.App.Sayfalar
 					Grid.SetColumn(hucre, i + 1);
 					g.Children.Add(hucre);
 					// A new booking can start only on a free night, when the user has booking
-					// rights, and when the unit is not set to Devre.
-					if (!dolu[i] && RezYaz && b.Durum != BirimDurumu.Devre)
+					// rights, and when the unit is not set to Kapali.
+					if (!dolu[i] && RezYaz && b.Durum != BirimDurumu.Kapali)
 					{
 						DateOnly gece = bas.AddDays(i);
 						int bid = b.Id;

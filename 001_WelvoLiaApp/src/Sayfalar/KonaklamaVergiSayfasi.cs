@@ -29,10 +29,10 @@ public sealed class KonaklamaVergiSayfasi : KonaklamaSayfa
                 // The current rate is shown in invariant culture so the decimal point round-trips
                 // through the parse below.
                 var f = new Form().Metin("oran", "Oran (%)", KO.VergiOrani.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    zorunlu: true, yer: "Güncel oranı mali müşavirinizden teyit edin; 0 = hesaplanmaz");
+                    zorunlu: true, ipucu: "Güncel oranı mali müşavirinizden teyit edin; 0 = hesaplanmaz");
                 FormPaneli("Konaklama vergisi oranı", f, () =>
                 { KO.VergiOraniYaz(decimal.Parse(f.Metin("oran").Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture)); Bildirim.Goster("Oran kaydedildi."); return true; });
-            }, vurgu: "BirincilDugme");
+            }, stil: "BirincilDugme");
         DisaAktarEylemleri(k => _t.RaporTablosu("Konaklama vergisi", $"Oran %{KO.VergiOrani}", k), _t);
         Icerik(Ui.Dikey(_bilgi, Ui.Bosluk(8), _t.Grid));
     }

@@ -52,7 +52,7 @@ public sealed class KonaklamaGiderSayfasi : KonaklamaSayfa
             K.GiderKaydet(new KonaklamaGider { Id = g.Id, Tarih = f.TarihZorunlu("tarih"), Kategori = f.SeciliMetin("kat"), TutarKurus = f.Para("tutar"), Aciklama = f.Metin("aciklama") });
             Bildirim.Goster("Gider kaydedildi.", BildirimTuru.Olumlu);
             return true;
-        }, eylem: eylem);
+        }, ek: eylem);
     }
 }
 

@@ -47,7 +47,7 @@ public sealed class KrErisimSayfasi : Sayfa
         // Resource linking is offered even without user management rights, so it sits outside the
         // management block.
         if (Yazabilir("kurumsal", "kurumsal.yonet"))
-            Eylem("Kasa / depo / cari → birim", KaynakFormu, aciklama: "Kapsamlı kullanıcılar yalnız kendi birimine bağlı kasa, banka, depo ve carileri görür");
+            Eylem("Kasa / depo / cari → birim", KaynakFormu, ipucu: "Kapsamlı kullanıcılar yalnız kendi birimine bağlı kasa, banka, depo ve carileri görür");
         Icerik(ListeDuzeni(_t));
     }
 
@@ -81,7 +81,7 @@ public sealed class KrErisimSayfasi : Sayfa
             });
             Bildirim.Goster("Kaydedildi. Ekran yetkileri ayrıca rol / yetki ayarlarından verilir.", BildirimTuru.Olumlu);
             return true;
-        }, bilgi: Ui.Metin("Kapsam yalnız hangi birimin verisini göreceğini belirler; ekran ve işlem yetkileri kullanıcı rolünden gelir.", 12, "Metin3"));
+        }, ust: Ui.Metin("Kapsam yalnız hangi birimin verisini göreceğini belirler; ekran ve işlem yetkileri kullanıcı rolünden gelir.", 12, "Metin3"));
     }
 
     private void Ac(KurumsalKapsam k)
@@ -113,7 +113,7 @@ public sealed class KrErisimSayfasi : Sayfa
             // sitting; the count in the info text is taken once when the form opens and is not
             // refreshed.
             return false;
-        }, bilgi: Ui.Metin($"Şu an {mevcut.Count} kaynak bir birime bağlı. Birime bağlı olmayan kasa / depo / cari kapsamlı kullanıcılara görünmez (cari, birimin belgelerinde geçiyorsa görünür).", 12, "Metin3"));
+        }, ust: Ui.Metin($"Şu an {mevcut.Count} kaynak bir birime bağlı. Birime bağlı olmayan kasa / depo / cari kapsamlı kullanıcılara görünmez (cari, birimin belgelerinde geçiyorsa görünür).", 12, "Metin3"));
     }
 
     private void Gozden()
@@ -136,6 +136,6 @@ public sealed class KrErisimSayfasi : Sayfa
             var sonuc = S.GozdenGecir(kaldir, f.Metin("not"));
             Bildirim.Goster($"Gözden geçirme kaydedildi: {sonuc.Onaylanan} onaylandı, {sonuc.Kaldirilan} kaldırıldı.", BildirimTuru.Olumlu);
             return true;
-        }, bilgi: Ui.Metin("İşaretini kaldırdığınız erişimler bugün kapanır. Gözden geçirme işlem geçmişine yazılır.", 12, "Metin3"));
+        }, ust: Ui.Metin("İşaretini kaldırdığınız erişimler bugün kapanır. Gözden geçirme işlem geçmişine yazılır.", 12, "Metin3"));
     }
 }

@@ -43,7 +43,7 @@ public sealed class KrKonsolideSayfasi : Sayfa
         if (g is null) { Bildirim.Goster("Grup şirketlerini listelemek için mivodor.com hesabınızla çevrimiçi giriş gerekir.", BildirimTuru.Uyari); return; }
         Form f = new Form()
             .Secim("cari", "Bu firmadaki cari", Cariler(true), null, true, true, "", true)
-            .Secim("firma", "Hangi grup şirketi", g.Firmalar.Where(x => x.Id != Uygulama.Mevcut.Firma?.FirmaId).Select(x => new Secenek(x.Id, x.Ad)), ara: true, zorunlu: true);
+            .Secim("firma", "Hangi grup şirketi", g.Firmalar.Where(x => x.Id != Uygulama.Mevcut.Firma?.FirmaId).Select(x => new Secenek(x.Id, x.Ad)), aranabilir: true, zorunlu: true);
         var firmalar = g.Firmalar.Select(x => (x.Id, x.Ad)).ToList();
         FormPaneli("Grup şirketi carisi", f, () =>
         {

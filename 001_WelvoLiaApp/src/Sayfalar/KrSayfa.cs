@@ -103,11 +103,11 @@ public sealed class KrBirimSayfasi : Sayfa
         Eylem("Maliyet merkezleri", MaliyetMerkezleri);
         Eylem("Dışa aktar", () =>
         {
-            var rp = new RaporTablo { Baslik = "Birim raporu", Sutunlar = [new Sutun("Birim", SutunTuru.Metin, 2, false), new Sutun("Gelir", SutunTuru.Tutar, 1, true), new Sutun("Gider", SutunTuru.Tutar, 1, true), new Sutun("Fark", SutunTuru.Tutar, 1, true), new Sutun("Personel", SutunTuru.Sayi, 1, false)] };
+            var rp = new RaporTablo { Baslik = "Birim raporu", Sutunlar = [new Sutun("Birim", SutunTuru.Metin, 2, false), new Sutun("Gelir", SutunTuru.Para, 1, true), new Sutun("Gider", SutunTuru.Para, 1, true), new Sutun("Fark", SutunTuru.Para, 1, true), new Sutun("Personel", SutunTuru.Sayi, 1, false)] };
             // Exports _son, the rows of the last refresh, so the file matches the table on screen
             // and not a fresh query.
             foreach (var r in _son) rp.Satirlar.Add([r.Yol, r.Gelir, r.Gider, r.Fark, r.Personel]);
-            Kaydet(rp);
+            Kaydet(rp, "xlsx");
         });
         Icerik(ListeDuzeni(_t, _bas, _bit, _tur));
     }
@@ -128,7 +128,7 @@ public sealed class KrBirimSayfasi : Sayfa
 
     private void Karsilastir()
     {
-        var f = Form().CokluSecim("b", "Birimler", Kr.Birimler(Db, S));
+        var f = new Form().CokluSecim("b", "Birimler", Kr.Birimler(Db, S));
         FormPaneli("Birim karşılaştırma", f, () =>
         {
             var (b, e) = Aralik();
@@ -156,7 +156,7 @@ public sealed class KrBirimSayfasi : Sayfa
             {
                 // Only cost-centre units the user can see are offered. Leaving the choice empty
                 // removes the document's cost centre.
-                var f = Form().Metin("no", "Belge no").Secim("mm", "Maliyet merkezi (boş = kaldır)", Kr.Birimler(Db, S, OrgTuru.MaliyetMerkezi));
+                var f = new Form().Metin("no", "Belge no").Secim("mm", "Maliyet merkezi (boş = kaldır)", Kr.Birimler(Db, S, OrgTuru.MaliyetMerkezi));
                 FormPaneli("Belge → maliyet merkezi", f, () =>
                 {
                     var no = f.Metin("no");

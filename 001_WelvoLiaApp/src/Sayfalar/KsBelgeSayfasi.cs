@@ -20,7 +20,7 @@ public sealed class KsBelgeSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<KsBelge>("Belge", x => x.Ad, esnek: 1.5);
+        _t.Kolon<KsBelge>("Belge", x => x.Ad, genislik: 1.5);
         _t.Kolon<KsBelge>("Kategori", x => x.Kategori);
         _t.Kolon<KsBelge>("Etiketler", x => x.Etiketler);
         _t.Kolon<KsBelge>("Bitiş", x => x.BitisTarihi is { } d ? Tarih.Yaz(d) : "—",
@@ -51,7 +51,7 @@ public sealed class KsBelgeSayfasi : Sayfa
         if (fi.Length > 20 * 1024 * 1024) { Bildirim.Goster("Dosya 20 MB'den büyük.", BildirimTuru.Uyari); return; }
         var f = new Form()
             .Metin("ad", "Belge adı", Path.GetFileNameWithoutExtension(fi.Name), zorunlu: true)
-            .Metin("kat", "Kategori", "", yardim: "Garanti, sigorta, sözleşme, kimlik dışı resmî belge…")
+            .Metin("kat", "Kategori", "", ipucu: "Garanti, sigorta, sözleşme, kimlik dışı resmî belge…")
             .Metin("et", "Etiketler")
             .Tarih("bit", "Bitiş / yenileme tarihi")
             .Sayi("hg", "Kaç gün önce hatırlat", 30, false)

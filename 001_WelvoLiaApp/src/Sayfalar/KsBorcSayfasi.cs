@@ -108,7 +108,7 @@ namespace WelvoLia.App.Sayfalar
             var s = S;
             var b = d.Borc;
             var kutu = Ui.Dikey(
-                Ui.Metin((b.Yon == KsBorcYonu.Borcum ? "Borcum" : "Alacağım") + " · " + b.Karsi, 14, taban: FontWeights.SemiBold),
+                Ui.Metin((b.Yon == KsBorcYonu.Borcum ? "Borcum" : "Alacağım") + " · " + b.Karsi, 14, kalinlik: FontWeights.SemiBold),
                 Ui.Metin($"Toplam {Ks.Tutar(b.TutarKurus, b.ParaBirimi)} · ödenen {Ks.Tutar(d.Odenen, b.ParaBirimi)} · kalan {Ks.Tutar(d.Kalan, b.ParaBirimi)} · {d.Durum}", 12.5, "Metin2"));
             var taksitler = s.Taksitler(b.Id);
             if (taksitler.Count > 0)
@@ -145,7 +145,7 @@ namespace WelvoLia.App.Sayfalar
                     var f = new Form()
                         .Para("tutar", "Tutar", d.SonrakiTaksit?.TutarKurus ?? d.Kalan)
                         .Tarih("t", "Tarih", O.Saat.Bugun, true)
-                        .Secim("h", "Hesap (boş = hareket yazılmaz)", Ks.Hesaplar(S), null, id: false, bos: true)
+                        .Secim("h", "Hesap (boş = hareket yazılmaz)", Ks.Hesaplar(S), null, zorunlu: false, bos: true)
                         .Metin("n", "Not", "", false);
                     FormPaneli("Ödeme · " + b.Karsi, f, () =>
                     {

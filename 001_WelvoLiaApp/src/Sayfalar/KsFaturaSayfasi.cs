@@ -23,7 +23,7 @@ public sealed class KsFaturaSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<KsFatura>("Ad", x => x.Ad, esnek: 1.4);
+        _t.Kolon<KsFatura>("Ad", x => x.Ad, genislik: 1.4);
         _t.Kolon<KsFatura>("Tür", x => x.Tur == KsFaturaTuru.Abonelik ? "Abonelik" : "Fatura", KolonTuru.Rozet);
         _t.Kolon<KsFatura>("Periyot", x => KisiselServisi.PeriyotAd(x.Periyot));
         // A row is tinted only when its next payment date is before today and it is not cancelled,
@@ -57,11 +57,11 @@ public sealed class KsFaturaSayfasi : Sayfa
     {
         var k = S;
         var f = new Form()
-            .Metin("ad", "Ad", x.Ad, zorunlu: true, yardim: "ör. Elektrik, internet, yayın aboneliği")
+            .Metin("ad", "Ad", x.Ad, zorunlu: true, ipucu: "ör. Elektrik, internet, yayın aboneliği")
             .Secim("tur", "Tür", Sayfa.EnumSec<KsFaturaTuru>(t => t == KsFaturaTuru.Abonelik ? "Abonelik" : "Fatura"), x.Tur)
             .Secim("p", "Periyot", Sayfa.EnumSec<KsPeriyot>(KisiselServisi.PeriyotAd), x.Periyot)
             .Tarih("t", "Sonraki ödeme tarihi", x.SonrakiTarih, zorunlu: true)
-            .Para("tutar", "Beklenen tutar", x.BeklenenKurus == 0 ? null : x.BeklenenKurus, zorunlu: true, ek: "TL")
+            .Para("tutar", "Beklenen tutar", x.BeklenenKurus == 0 ? null : x.BeklenenKurus, zorunlu: true, ipucu: "TL")
             .Metin("pb", "Para birimi", x.ParaBirimi, zorunlu: true)
             .Secim("h", "Ödendiği hesap", Ks.Hesaplar(k), x.HesapId, false, true)
             .Secim("k", "Kategori", Ks.Kategoriler(k, false), x.KategoriId, false, true, "", true)
@@ -104,7 +104,7 @@ public sealed class KsFaturaSayfasi : Sayfa
         {
             eylemler.Add(Ui.Dugme("Ödendi işaretle", () =>
             {
-                var f = new Form().Para("tutar", "Ödenen tutar", x.BeklenenKurus, zorunlu: true, ek: "TL")
+                var f = new Form().Para("tutar", "Ödenen tutar", x.BeklenenKurus, zorunlu: true, ipucu: "TL")
                     .Tarih("t", "Ödeme tarihi", O.Saat.Bugun, zorunlu: true)
                     .Onay("gider", "Gider hareketi de yazılsın", x.HesapId != null);
                 FormPaneli(x.Ad + " · " + Tarih.Yaz(x.SonrakiTarih) + " dönemi", f, () =>

@@ -47,7 +47,7 @@ namespace WelvoLia.App.Sayfalar
         {
             var f = new Form()
                 .Metin("ad", "Hedef", h.Ad, true)
-                .Metin("tur", "Tür", h.Tur, false, yer: "Tatil, araç, ev, eğitim, acil durum…")
+                .Metin("tur", "Tür", h.Tur, false, ipucu: "Tatil, araç, ev, eğitim, acil durum…")
                 .Para("tutar", "Hedef tutar", h.HedefKurus == 0 ? null : h.HedefKurus)
                 .Metin("pb", "Para birimi", h.ParaBirimi, true)
                 .Tarih("t", "Hedef tarih", h.HedefTarih, false)
@@ -68,7 +68,7 @@ namespace WelvoLia.App.Sayfalar
             // Hesaplar(true) adds. A missing id yields null, which shows as empty text.
             var ad = s.Hesaplar(true).ToDictionary(x => x.Hesap.Id, x => x.Hesap.Ad);
             var kutu = Ui.Dikey(
-                Ui.Metin($"{d.Hedef.Ad} · %{d.Yuzde:0}", 14, taban: FontWeights.SemiBold),
+                Ui.Metin($"{d.Hedef.Ad} · %{d.Yuzde:0}", 14, kalinlik: FontWeights.SemiBold),
                 Ui.Metin($"Ayrılan {Ks.Tutar(d.Ayrilan, d.Hedef.ParaBirimi)} · kalan {Ks.Tutar(d.Kalan, d.Hedef.ParaBirimi)} · {d.TahminNotu}", 12.5, "Metin2"),
                 Ui.Metin("KATKILAR", 11, "Metin3", FontWeights.SemiBold));
             foreach (var k in s.Katkilar(d.Hedef.Id))
@@ -80,7 +80,7 @@ namespace WelvoLia.App.Sayfalar
                 {
                     var f = new Form()
                         .Secim("h", "Hesap", Ks.Hesaplar(S), null, bos: true)
-                        .Para("tutar", "Tutar", null, yer: "eksi = hedeften geri al")
+                        .Para("tutar", "Tutar", null, ipucu: "eksi = hedeften geri al")
                         .Tarih("t", "Tarih", O.Saat.Bugun, true)
                         .Metin("n", "Not", "", false);
                     FormPaneli("Katkı · " + d.Hedef.Ad, f, () =>

@@ -20,10 +20,10 @@ public sealed class KsHesapSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<KsHesapDurum>("Hesap", x => x.Hesap.Ad, o: 1.4)
+        _t.Kolon<KsHesapDurum>("Hesap", x => x.Hesap.Ad, genislik: 1.4)
           .Kolon<KsHesapDurum>("Tür", x => KisiselServisi.TurAd(x.Hesap.Tur))
           .Kolon<KsHesapDurum>("Kurum", x => x.Hesap.Kurum)
-          .Kolon<KsHesapDurum>("Para", x => x.Hesap.ParaBirimi, o: 0.5)
+          .Kolon<KsHesapDurum>("Para", x => x.Hesap.ParaBirimi, genislik: 0.5)
           .Kolon<KsHesapDurum>("Bakiye", x => Ks.Tutar(x.Bakiye, x.Hesap.ParaBirimi))
           .Kolon<KsHesapDurum>("Hedefe ayrılan", x => Ks.Tutar(x.Ayrilan, x.Hesap.ParaBirimi))
           .Kolon<KsHesapDurum>("Serbest", x => Ks.Tutar(x.Serbest, x.Hesap.ParaBirimi));
@@ -65,7 +65,7 @@ public sealed class KsHesapSayfasi : Sayfa
             S.HesapKaydet(new KsHesap { Id = h.Id, Ad = f.Metin("ad"), Tur = f.Secili<KsHesapTuru>("tur"),
                 ParaBirimi = f.Metin("pb"), AcilisKurus = f.Para("ac"), Kurum = f.Metin("kurum"), Not = f.Metin("not"), Aktif = f.Onay("aktif") });
             Bildirim.Goster("Kaydedildi.", BildirimTuru.Olumlu); return true;
-        }, ipucu: Ui.Metin("Hesap numarası / kart numarası yazmayın; program bunları istemez.", 12, "Metin3"));
+        }, ust: Ui.Metin("Hesap numarası / kart numarası yazmayın; program bunları istemez.", 12, "Metin3"));
     }
 }
 
@@ -78,9 +78,9 @@ public sealed class KsButceSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<KsButceDurum>("Bütçe", x => x.Butce.Ad, o: 1.3)
+        _t.Kolon<KsButceDurum>("Bütçe", x => x.Butce.Ad, genislik: 1.3)
           .Kolon<KsButceDurum>("Kategori", x => x.Butce.KategoriId is { } i ? _k.GetValueOrDefault(i, "") : "Tümü")
-          .Kolon<KsButceDurum>("Dönem", x => Tarih.Yaz(x.Bas) + " – " + Tarih.Yaz(x.Bit), o: 1.3)
+          .Kolon<KsButceDurum>("Dönem", x => Tarih.Yaz(x.Bas) + " – " + Tarih.Yaz(x.Bit), genislik: 1.3)
           .Kolon<KsButceDurum>("Plan", x => (object)x.Plan, KolonTuru.Para)
           .Kolon<KsButceDurum>("Harcanan", x => (object)x.Gercek, KolonTuru.Para)
           .Kolon<KsButceDurum>("Kalan", x => (object)x.Kalan, KolonTuru.Para)
@@ -131,6 +131,6 @@ public sealed class KsButceSayfasi : Sayfa
                 Bit = f.Tarih("bit") ?? (ayl ? bas.AddMonths(1).AddDays(-1) : bas),
                 UyariYuzde = f.Sayi("u") ?? 80, Aktif = f.Onay("aktif") });
             Bildirim.Goster("Kaydedildi.", BildirimTuru.Olumlu); return true;
-        }, ipucu: oneri is { } o ? Ui.Metin("Son 3 ayın ortalamasına göre öneri: " + Para.Yaz(o) + " (yalnız bilgi).", 12, "Metin3") : null);
+        }, ust: oneri is { } o ? Ui.Metin("Son 3 ayın ortalamasına göre öneri: " + Para.Yaz(o) + " (yalnız bilgi).", 12, "Metin3") : null);
     }
 }

@@ -87,8 +87,8 @@ public sealed class KsIslemSayfasi : Sayfa
     internal static void Formu(KsIslem i, Action sonra, Sayfa sayfa)
     {
         var s = Ks.S(Db, O);
-        // Duzeltme is grouped with Gelir, so correction entries pick from income categories.
-        bool tr = i.Tur == Transfer, gelirMi = i.Tur is Gelir or Duzeltme;
+        // BorcGiris (money in) is grouped with Gelir, so its entries pick from income categories.
+        bool tr = i.Tur == Transfer, gelirMi = i.Tur is Gelir or BorcGiris;
         var f = new Form()
             .Tarih("t", "Tarih", i.Tarih)
             .Secim("h", tr ? "Çıkan hesap" : "Hesap", Ks.Hesaplar(s), i.HesapId == 0 ? s.Hesaplar(false).FirstOrDefault()?.Hesap.Id : i.HesapId)
@@ -195,7 +195,7 @@ public sealed class KsIslemSayfasi : Sayfa
             .Metin("ad", "Ad", t.Ad, true, "ör. Kira, maaş")
             .Secim("tur", "Tür", new[] { Gelir, Gider }.Select(x => new Secenek(x, TurAd(x))), t.Tur, true, false)
             .Secim("h", "Hesap", Ks.Hesaplar(s), t.HesapId == 0 ? null : t.HesapId)
-            .Secim("k", "Kategori", Ks.Kategoriler(s), t.KategoriId, false, true, "", true)
+            .Secim("k", "Kategori", Ks.Kategoriler(s, null), t.KategoriId, false, true, "", true)
             .Para("tutar", "Tutar", t.TutarKurus == 0 ? null : t.TutarKurus)
             .Secim("p", "Periyot", EnumSec<KsPeriyot>(PeriyotAd), t.Periyot, true, false)
             .Tarih("s", "Sonraki tarih", t.Sonraki)

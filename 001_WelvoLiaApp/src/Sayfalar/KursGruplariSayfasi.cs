@@ -34,14 +34,14 @@ public sealed class KursGruplariSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<KursGrupOzet>("Kod", x => x.Grup.Kod, width: .7)
-          .Kolon<KursGrupOzet>("Grup", x => x.Grup.Ad, width: 1.8)
-          .Kolon<KursGrupOzet>("Eğitmen", x => x.Grup.Egitmen, width: 1.0)
-          .Kolon<KursGrupOzet>("Program", x => $"{Gunler(x.Grup.Gunler)} {x.Grup.DersSaati:HH\\:mm}", width: 1.2)
-          .Kolon<KursGrupOzet>("Tarih", x => Tarih.Yaz(x.Grup.Baslangic) + " – " + Tarih.Yaz(x.Grup.Bitis), width: 1.4)
-          .Kolon<KursGrupOzet>("Öğrenci", x => $"{x.Kayitli}/{x.Grup.Kapasite}", width: 1.0,
-              fg: x => x.Kayitli >= x.Grup.Kapasite ? "#33FFC83D" : null)
-          .Kolon<KursGrupOzet>("Ders", x => $"{x.YapilanDers}/{x.Ders}", width: 1.0)
+        _t.Kolon<KursGrupOzet>("Kod", x => x.Grup.Kod, genislik: .7)
+          .Kolon<KursGrupOzet>("Grup", x => x.Grup.Ad, genislik: 1.8)
+          .Kolon<KursGrupOzet>("Eğitmen", x => x.Grup.Egitmen, genislik: 1.0)
+          .Kolon<KursGrupOzet>("Program", x => $"{Gunler(x.Grup.Gunler)} {x.Grup.DersSaati:HH\\:mm}", genislik: 1.2)
+          .Kolon<KursGrupOzet>("Tarih", x => Tarih.Yaz(x.Grup.Baslangic) + " – " + Tarih.Yaz(x.Grup.Bitis), genislik: 1.4)
+          .Kolon<KursGrupOzet>("Öğrenci", x => $"{x.Kayitli}/{x.Grup.Kapasite}", genislik: 1.0,
+              renk: x => x.Kayitli >= x.Grup.Kapasite ? "#33FFC83D" : null)
+          .Kolon<KursGrupOzet>("Ders", x => $"{x.YapilanDers}/{x.Ders}", genislik: 1.0)
           .Kolon<KursGrupOzet>("Tahakkuk", x => x.Tahakkuk, KolonTuru.Para)
           .Kolon<KursGrupOzet>("Tahsil", x => x.Tahsil, KolonTuru.Para);
         _t.Acildi += o => Ac(((KursGrupOzet)o).Grup.Id);
@@ -54,7 +54,7 @@ public sealed class KursGruplariSayfasi : Sayfa
     private void Formu(KursGrup g)
     {
         var per = O.ModulAcik("personel")
-            ? Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurumu.Istenmiyor).OrderBy(x => x.AdSoyad).Select(x => new Secenek(x.Id, x.AdSoyad)).ToList()
+            ? Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurumu.Ayrildi).OrderBy(x => x.AdSoyad).Select(x => new Secenek(x.Id, x.AdSoyad)).ToList()
             : new List<Secenek>();
         var f = new Form()
             .Metin("ad", "Grup / sınıf adı", g.Ad, zorunlu: true).Metin("brans", "Branş / kurs", g.Brans).Metin("egitmen", "Eğitmen", g.Egitmen).Metin("derslik", "Derslik", g.Derslik)
@@ -62,7 +62,7 @@ public sealed class KursGruplariSayfasi : Sayfa
             .CokluSecim("gun", "Ders günleri", GunAd.Select((x, i) => new Secenek((i + 1).ToString(), x)), g.Gunler.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => (object)x.Trim()))
             .Saat("saat", "Ders saati", g.DersSaati, true).Sayi("sure", "Ders süresi (dk)", g.DersSureDk, true).Sayi("kap", "Kapasite", g.Kapasite, true)
             .Para("ucret", "Kişi başı ücret (KDV dahil)", g.UcretKurus).Sayi("kdv", "KDV %", g.KdvOran, true).Sayi("taksit", "Taksit sayısı", g.TaksitSayisi, true)
-            .Sayi("devamsiz", "Devamsızlık uyarı sınırı (ders)", g.DevamsizlikSiniri == 0 ? null : g.DevamsizlikSiniri, aciklama: "Boş = uyarı yok")
+            .Sayi("devamsiz", "Devamsızlık uyarı sınırı (ders)", g.DevamsizlikSiniri == 0 ? null : g.DevamsizlikSiniri, ipucu: "Boş = uyarı yok")
             .Onay("aktif", "Kayda açık", g.Id == 0 || g.Aktif);
         // The personnel picker is added only when the personel module is on and has staff to list.
         // Otherwise the save keeps the group's existing PersonelId rather than clearing it.
@@ -120,7 +120,7 @@ public sealed class KursGruplariSayfasi : Sayfa
         if (KYaz && g.Aktif) butonlar.Add(Ui.Dugme("Grubu bitir", () => { if (Ui.Onayla("Grubu bitir", g.Ad + ": aktif öğrenciler 'Tamamladı' olur ve grup kayda kapanır.", "Bitir", false)) { S.Tamamla(g.Id); PanelKapat(); Yenile(); } }));
         butonlar.Add(Ui.Dugme("Devam raporu", () =>
         {
-            var t = new Tablo().Kolon<DevamSatir>("Öğrenci", x => x.Ogrenci, width: 1.8).Kolon<DevamSatir>("Ders", x => x.Ders, KolonTuru.Sayi).Kolon<DevamSatir>("Var", x => x.Var, KolonTuru.Sayi)
+            var t = new Tablo().Kolon<DevamSatir>("Öğrenci", x => x.Ogrenci, genislik: 1.8).Kolon<DevamSatir>("Ders", x => x.Ders, KolonTuru.Sayi).Kolon<DevamSatir>("Var", x => x.Var, KolonTuru.Sayi)
                 .Kolon<DevamSatir>("Yok", x => x.Yok, KolonTuru.Sayi).Kolon<DevamSatir>("İzinli", x => x.Izinli, KolonTuru.Sayi).Kolon<DevamSatir>("Geç", x => x.Gec, KolonTuru.Sayi)
                 .Kolon<DevamSatir>("Devam %", x => x.DevamYuzde, KolonTuru.Sayi);
             // The report runs its own Devam query when the button is clicked, so it can show
@@ -135,8 +135,8 @@ public sealed class KursGruplariSayfasi : Sayfa
     private void Kayit(KursGrup g)
     {
         var ogr = Db.Cariler.AsNoTracking().Where(x => x.Aktif).OrderBy(x => x.Ad).Select(x => new Secenek(x.Id, x.Ad)).ToList();
-        var f = new Form().Secim("cari", "Ödeyen (veli / öğrenci / kurum)", ogr, buyukVeri: true)
-            .Metin("ad", "Öğrenci adı", aciklama: "Boşsa ödeyenin adı").Metin("tel", "Öğrenci telefonu").Tarih("vade", "İlk taksit vadesi", Bugun, true)
+        var f = new Form().Secim("cari", "Ödeyen (veli / öğrenci / kurum)", ogr, aranabilir: true)
+            .Metin("ad", "Öğrenci adı", ipucu: "Boşsa ödeyenin adı").Metin("tel", "Öğrenci telefonu").Tarih("vade", "İlk taksit vadesi", Bugun, true)
             .Para("indirim", "İndirim").Sayi("taksit", "Taksit sayısı", g.TaksitSayisi).CokSatir("not", "Not");
         FormPaneli("Kayıt · " + g.Ad, f, () =>
         {
@@ -179,8 +179,8 @@ public sealed class KursGruplariSayfasi : Sayfa
                 Bildirim.Goster(S.Ayril(k.Id, Bugun, neden, sil), BildirimTuru.Olumlu); PanelKapat(); Yenile();
             }));
         if (Var("disa.aktar")) butonlar.Add(Ui.Dugme("Kayıt formu…", () => BelgeAktar(() => new SektorBelgeleri(Db, O).KursKayitFormu(k.Id), "Kurs kaydı " + k.No)));
-        // A participation certificate is not offered to students who dropped out (Birakti).
-        if (Var("disa.aktar") && k.Durum != KursKayitDurumu.Birakti)
+        // A participation certificate is not offered to students who dropped out (Ayrildi).
+        if (Var("disa.aktar") && k.Durum != KursKayitDurumu.Ayrildi)
             butonlar.Add(Ui.Dugme("Katılım belgesi…", () => BelgeAktar(() => new SektorBelgeleri(Db, O).KatilimBelgesi(k.Id), "Katılım belgesi " + k.OgrenciAd)));
         var scroll = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         PanelAc(k.OgrenciAd, scroll, butonlar.ToArray());

@@ -80,7 +80,7 @@ public sealed class LotSayfasi : Sayfa
             .Secim("urun", "Ürün", Urunler(), null, true, true, "", true)
             .Secim("depo", "Depo", Depolar())
             .Miktar("miktar", "Miktar")
-            .Secim("tur", "Çıkış türü", new[] { new Secenek(StokHareketTuru.Cikis, "Satış / sevk"), new Secenek(StokHareketTuru.Fire, "Fire / imha"), new Secenek(StokHareketTuru.SantiyeTuketim, "Şantiyede tüketim") }, StokHareketTuru.Cikis)
+            .Secim("tur", "Çıkış türü", new[] { new Secenek(StokHareketTuru.SatisCikis, "Satış / sevk"), new Secenek(StokHareketTuru.Fire, "Fire / imha"), new Secenek(StokHareketTuru.SantiyeTuketim, "Şantiyede tüketim") }, StokHareketTuru.SatisCikis)
             .Metin("lot", "Lot no (boş = FEFO)")
             .Metin("seri", "Seri no")
             .Metin("aciklama", "Açıklama", "", false, "", true);

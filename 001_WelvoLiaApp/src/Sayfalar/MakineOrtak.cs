@@ -27,10 +27,10 @@ internal static class MakineOrtak
     /// </summary>
     public static string DurumRenk(MakineDurumu d) => d switch
     {
-        MakineDurumu.KullaniliyorSaglam or MakineDurumu.KullaniliyorSaglamAksesuarEksik => "#22F0782F",
-        MakineDurumu.Arizali or MakineDurumu.Hasarli => "#33EF5F57",
-        MakineDurumu.ServisteTamir => "#33E8B339",
-        MakineDurumu.ElkoyulmusIhtilaf => "#22808080",
+        MakineDurumu.Personelde or MakineDurumu.Santiyede => "#22F0782F",
+        MakineDurumu.Arizali => "#33EF5F57",
+        MakineDurumu.Bakimda => "#33E8B339",
+        MakineDurumu.Kayip => "#22808080",
         _ => "#183FBF7F",
     };
 

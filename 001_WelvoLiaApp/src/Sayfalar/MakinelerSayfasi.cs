@@ -96,7 +96,7 @@ public sealed class MakinelerSayfasi : Sayfa
     private void Duzenle(Makine m)
     {
         var f = new Form()
-            .Metin("ad", "Makine / demirbaş adı", m.Ad, true, gen: true)
+            .Metin("ad", "Makine / demirbaş adı", m.Ad, true, genis: true)
             .Metin("env", "Envanter no", m.EnvanterNo, false, ipucu: "Boşsa otomatik (MK-000001)")
             .Metin("kategori", "Kategori", m.Kategori).Metin("marka", "Marka", m.Marka).Metin("model", "Model", m.Model)
             .Metin("seri", "Seri no", m.SeriNo)
@@ -216,27 +216,27 @@ public sealed class MakinelerSayfasi : Sayfa
             zaman.Width = 118;
             DockPanel.SetDock(zaman, Dock.Left);
             satir.Children.Add(zaman);
-            satir.Children.Add(Ui.Dikey(Ui.Metin(z.Tur, 12.5, "Metin", FontWeights.SemiBold, true), Ui.Metin(z.Metin + (z.Olusturan != "" ? " · " + z.Olusturan : ""), 12, "Metin2", wrap: true)));
+            satir.Children.Add(Ui.Dikey(Ui.Metin(z.Tur, 12.5, "Metin", FontWeights.SemiBold, true), Ui.Metin(z.Metin + (z.Olusturan != "" ? " · " + z.Olusturan : ""), 12, "Metin2", sar: true)));
             yigin.Children.Add(satir);
         }
         var eylemler = new List<Button>();
         if (Yazabilir("makine", "makine.yaz"))
         {
             eylemler.Add(Ui.Dugme("Düzenle", () => Duzenle(m)));
-            if (m.Durum is MakineDurumu.ZimmetliSantiyede or MakineDurumu.ZimmetliKiside)
+            if (m.Durum is MakineDurumu.Santiyede or MakineDurumu.Personelde)
             {
                 // A negative id sends the handover desk into return mode for this machine, and a
                 // positive id sends it into handover mode; the desk tells the two apart by sign.
                 eylemler.Add(Ui.Dugme("İade al", () => AnaPencere.Git("makine/teslim", -id), "BirincilDugme"));
                 eylemler.Add(Ui.Dugme("Devret", () => DevirFormu(m)));
             }
-            else if (m.Durum is MakineDurumu.Bosta or MakineDurumu.TeslimHazir)
+            else if (m.Durum is MakineDurumu.Depoda or MakineDurumu.Atolyede)
             {
                 eylemler.Add(Ui.Dugme("Teslim et", () => AnaPencere.Git("makine/teslim", id), "BirincilDugme"));
             }
             // Machines that are assigned or already in service cannot be sent for maintenance from
             // here, because they must be returned first.
-            if (m.Durum is not (MakineDurumu.ZimmetliSantiyede or MakineDurumu.ZimmetliKiside or MakineDurumu.Servisde))
+            if (m.Durum is not (MakineDurumu.Santiyede or MakineDurumu.Personelde or MakineDurumu.Bakimda))
             {
                 eylemler.Add(Ui.Dugme("Bakıma gönder", () =>
                 {
@@ -254,7 +254,7 @@ public sealed class MakinelerSayfasi : Sayfa
             {
                 // Manual status changes are limited to these five states; assignment and service
                 // states come only from handover, transfer and maintenance.
-                var df = new Form().Secim("d", "Yeni durum", EnumSec<MakineDurumu>(MakineServisi.DurumAd).Where(x => x.Deger is MakineDurumu.Bosta or MakineDurumu.TeslimHazir or MakineDurumu.Arizali or MakineDurumu.Kayip or MakineDurumu.Hurda), null, true, true).CokSatir("g", "Gerekçe (zorunlu)");
+                var df = new Form().Secim("d", "Yeni durum", EnumSec<MakineDurumu>(MakineServisi.DurumAd).Where(x => x.Deger is MakineDurumu.Depoda or MakineDurumu.Atolyede or MakineDurumu.Arizali or MakineDurumu.Kayip or MakineDurumu.Hurda), null, true, true).CokSatir("g", "Gerekçe (zorunlu)");
                 FormPaneli("Durum değiştir", df, () =>
                 {
                     var g = df.Metin("g");
@@ -298,7 +298,7 @@ public sealed class MakinelerSayfasi : Sayfa
     {
         var f = new Form().SaltOkunur("Makine", m.EnvanterNo + " · " + m.Ad)
             .SaltOkunur("Şu an kimde", m.SorumluPersonelId is { } p ? _p.GetValueOrDefault(p, "") : "—")
-            .Secim("kisi", "Yeni teslim alan personel", Personeller(), null, true, true, gen: true)
+            .Secim("kisi", "Yeni teslim alan personel", Personeller(), null, true, true, genis: true)
             .Secim("santiye", "Şantiye", O.ModulAcik("santiye") ? Santiyeler() : new(), null, false, true)
             .Secim("konum", "Hedef konum", Konumlar(), null, false, true)
             .Tarih("iade", "Beklenen iade")

@@ -31,7 +31,7 @@ public sealed partial class MasaPlaniSayfasi
         govde.Children.Add(Metin(
             $"{AdisyonServisi.TurAd(a.Tur)} · {a.KisiSayisi} kişi · açılış {a.Acilis:HH\\:mm} · {a.Acan}" +
             (a.Adres != "" ? $"\n{a.MusteriAd} {a.Telefon}\n{a.Adres}" : a.MusteriAd != "" ? $" · {a.MusteriAd}" : ""),
-            metinRengi: "Metin2"));
+            renk: "Metin2"));
         govde.Children.Add(Bosluk(8));
 
         foreach (var k in svc.Kalemler(id))
@@ -64,7 +64,7 @@ public sealed partial class MasaPlaniSayfasi
         govde.Children.Add(Metin($"Ara toplam {Para.Yaz(top.Ara)}" +
             (top.Ikram > 0 ? $" · ikram {Para.Yaz(top.Ikram)}" : "") +
             (top.Indirim > 0 ? $" · indirim {Para.Yaz(top.Indirim)}" : "") +
-            (top.Servis > 0 ? $" · servis {Para.Yaz(top.Servis)}" : ""), metinRengi: "Metin2"));
+            (top.Servis > 0 ? $" · servis {Para.Yaz(top.Servis)}" : ""), renk: "Metin2"));
         govde.Children.Add(Metin($"TOPLAM {Para.Yaz(top.Genel)} · ödenen {Para.Yaz(top.Odenen)} · KALAN {Para.Yaz(top.Kalan)}",
             15, "Metin", System.Windows.FontWeights.SemiBold));
 
@@ -146,7 +146,7 @@ public sealed partial class MasaPlaniSayfasi
         var (a, uyari) = S.Kapat(id);
         // Closing can still succeed with warnings; these are joined into one message and shown as
         // a warning instead of success.
-        Bildirim.Goster(a.No + " kapandı." + (uyari.Count > 0 ? " " + string.Join(" · ", uyari) : ""), uyari.Count > 0 ? BildirimTuru.Uyari : BildirimTuru.Basari);
+        Bildirim.Goster(a.No + " kapandı." + (uyari.Count > 0 ? " " + string.Join(" · ", uyari) : ""), uyari.Count > 0 ? BildirimTuru.Uyari : BildirimTuru.Olumlu);
         PanelKapat(); Yenile();
     }
 
@@ -162,7 +162,7 @@ public sealed partial class MasaPlaniSayfasi
         // Only empty tables are valid targets, taken from the current table plan.
         var bos = S.MasaPlani().Where(x => x.Adisyon == null).Select(x => new Secenek(x.Masa.Id, x.Masa.Ad)).ToList();
         if (bos.Count == 0) { Ui.Onayla("Masa taşı", "Boş masa yok.", "Tamam", false); return; }
-        var f = new Form().Secim("masa", "Yeni masa", bos, null, siraliMi: true);
+        var f = new Form().Secim("masa", "Yeni masa", bos, null, zorunlu: true);
         FormPaneliAc("Masa taşı", f, () => { S.MasaTasi(id, f.SeciliId("masa")!.Value); Dispatcher.BeginInvoke(() => AdisyonAc(id)); return true; }, "Taşı");
     }
 
@@ -173,7 +173,7 @@ public sealed partial class MasaPlaniSayfasi
         var acik = S.AcikAdisyonlar().Where(x => x.Id != id)
             .Select(x => new Secenek(x.Id, x.No + (x.MasaId is int m ? " · " + Db.Masalar.AsNoTracking().Where(y => y.Id == m).Select(y => y.Ad).FirstOrDefault() : $" · {AdisyonServisi.TurAd(x.Tur)}"))).ToList();
         if (acik.Count == 0) { Ui.Onayla("Birleştir", "Başka açık adisyon yok.", "Tamam", false); return; }
-        var f = new Form().Secim("hedef", "Bu adisyonu şuraya ekle", acik, siraliMi: true);
+        var f = new Form().Secim("hedef", "Bu adisyonu şuraya ekle", acik, zorunlu: true);
         // This bill is merged into the selected one, so the panel then opens the target bill.
         FormPaneliAc("Birleştir", f, () => { int h = (int)f.SeciliId("hedef")!; S.Birlestir(id, h); Dispatcher.BeginInvoke(() => AdisyonAc(h)); return true; }, "Birleştir");
     }

@@ -63,7 +63,7 @@ public sealed partial class MasaPlaniSayfasi : Sayfa
         }
         // With no tables defined the panel would be blank, so a hint is shown instead.
         if (_masalar.Children.Count == 0)
-            _masalar.Children.Add(Metin("Masa tanımlı değil: Menü ve masalar ekranından ekleyin.", metinRengi: "Metin3"));
+            _masalar.Children.Add(Metin("Masa tanımlı değil: Menü ve masalar ekranından ekleyin.", renk: "Metin3"));
 
         _diger.Children.Clear();
         // Only open bills without a table are listed here; table bills already appear on the plan
@@ -78,7 +78,7 @@ public sealed partial class MasaPlaniSayfasi : Sayfa
             d.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             _diger.Children.Add(d);
         }
-        if (_diger.Children.Count == 0) _diger.Children.Add(Metin("Açık paket / gel-al sipariş yok.", metinRengi: "Metin3"));
+        if (_diger.Children.Count == 0) _diger.Children.Add(Metin("Açık paket / gel-al sipariş yok.", renk: "Metin3"));
     }
 
     private void MasaAc(MasaDurum md)

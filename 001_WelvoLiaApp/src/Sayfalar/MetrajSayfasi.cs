@@ -100,7 +100,7 @@ public sealed class MetrajSayfasi : Sayfa
     private void Duzenle(MetrajSatir m)
     {
         var f = new Form()
-            .Secim("kalem", "İş kalemi", _k.Values.Where(x => x.Durum != KalemDurumu.AsanIs)
+            .Secim("kalem", "İş kalemi", _k.Values.Where(x => x.Durum != KalemDurumu.Baslik)
                 .Select(x => new Secenek(x.Id, $"{x.PozNo} · {x.Aciklama} ({x.Birim})")).ToList(),
                 m.KalemId, false, true, "", true, false)
             .Metin("blok", "Blok", m.Blok, false, "", false)

@@ -29,8 +29,8 @@ public sealed class ModelEmirSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<Mv.ModelEmir>("No", x => x.No, width: .7).Kolon<Mv.ModelEmir>("Model", x => _m.GetValueOrDefault(x.ModelId, ""), width: 1.6)
-            .Kolon<Mv.ModelEmir>("Tarih", x => x.Tarih, KolonTuru.Tarih).Kolon<Mv.ModelEmir>("Termin", x => x.Termin, KolonTuru.Tarih, zemin: x => x.Termin is { } d && d < O.Saat.Bugun && x.Durum <= Mv.ModelEmirDurumu.Uretimde ? "#33EF5F57" : null)
+        _t.Kolon<Mv.ModelEmir>("No", x => x.No, genislik: .7).Kolon<Mv.ModelEmir>("Model", x => _m.GetValueOrDefault(x.ModelId, ""), genislik: 1.6)
+            .Kolon<Mv.ModelEmir>("Tarih", x => x.Tarih, KolonTuru.Tarih).Kolon<Mv.ModelEmir>("Termin", x => x.Termin, KolonTuru.Tarih, renk: x => x.Termin is { } d && d < O.Saat.Bugun && x.Durum <= Mv.ModelEmirDurumu.Uretimde ? "#33EF5F57" : null)
             .Kolon<Mv.ModelEmir>("Durum", x => M.DurumAd(x.Durum), KolonTuru.Rozet);
         _t.Acildi += o => Ac((Mv.ModelEmir)o);
 
@@ -49,7 +49,7 @@ public sealed class ModelEmirSayfasi : Sayfa
         _m = Db.UretimModelleri.AsNoTracking().ToDictionary(x => x.Id, x => x.Kod + " " + x.Ad);
         var liste = s.Emirler(_hepsi);
         // The overdue count is bound by pattern to g, so the suffix is added only when g > 0.
-        _ozet.Text = $"{liste.Count(x => x.Durum == Mv.ModelEmirDurumu.Planli)} planlı · {liste.Count(x => x.Durum == Mv.ModelEmirDurumu.Uretimde)} üretimde" +
+        _ozet.Text = $"{liste.Count(x => x.Durum == Mv.ModelEmirDurumu.Planlandi)} planlı · {liste.Count(x => x.Durum == Mv.ModelEmirDurumu.Uretimde)} üretimde" +
                     (liste.Count(x => x.Termin is { } d && d < O.Saat.Bugun && x.Durum <= Mv.ModelEmirDurumu.Uretimde) is var g && g > 0 ? $" · {g} termini geçti" : "");
         _t.Doldur(liste);
     }
@@ -134,7 +134,7 @@ public sealed class ModelEmirSayfasi : Sayfa
         }
         // Material need is shown only while the order is still Planli, before any cutting has
         // drawn from stock.
-        if (e.Durum == Mv.ModelEmirDurumu.Planli)
+        if (e.Durum == Mv.ModelEmirDurumu.Planlandi)
         {
             icerik.Children.Add(Ui.Metin("MALZEME İHTİYACI", 11, "Metin3", FontWeights.SemiBold));
             foreach (var m in s.MalzemeIhtiyaci(e.Id))
@@ -211,9 +211,9 @@ public sealed class ModelEmirSayfasi : Sayfa
     private void Modeller()
     {
         var t = new Tablo()
-            .Kolon<Mv.UretimModel>("Kod", x => x.Kod, width: 1)
-            .Kolon<Mv.UretimModel>("Model", x => x.Ad, width: 1.6)
-            .Kolon<Mv.UretimModel>("Sezon", x => x.Sezon, width: 1)
+            .Kolon<Mv.UretimModel>("Kod", x => x.Kod, genislik: 1)
+            .Kolon<Mv.UretimModel>("Model", x => x.Ad, genislik: 1.6)
+            .Kolon<Mv.UretimModel>("Sezon", x => x.Sezon, genislik: 1)
             .Kolon<Mv.UretimModel>("Hedef maliyet", x => O.Var("model.maliyet") ? x.HedefMaliyetKurus : null, KolonTuru.Para);
         t.Doldur(S.Modeller());
         if (MYaz) t.Acildi += o => ModelFormu((Mv.UretimModel)o);

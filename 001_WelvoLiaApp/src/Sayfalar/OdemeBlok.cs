@@ -36,12 +36,12 @@ public sealed class OdemeBlok
         // With no method given, collections start on "nakit" and payments on "havale"; the default
         // must be among the listed codes, so a vadeli default needs vadeliDahil.
         f.Secim(onek + "yontem", "Ödeme yöntemi", y, yontem ?? (tahsilat ? "nakit" : "havale"),
-            zorunlu: true, noneGoster: false)
+            zorunlu: true, bos: false)
          .Secim(onek + "hesap", tahsilat ? "Paranın girdiği hesap (kasa / banka / POS)" : "Paranın çıktığı hesap (kasa / banka / kart)",
             HesapSec(null), zorunlu: true)
-         .Metin(onek + "banka", "Banka / POS adı", yer: "Kart numarası ya da şifre yazmayın")
-         .Sayi(onek + "taksit", "Taksit sayısı", yer: "Peşin için boş bırakın")
-         .Para(onek + "komisyon", "Kart / POS komisyonu (varsa)", yer: "TL")
+         .Metin(onek + "banka", "Banka / POS adı", ipucu: "Kart numarası ya da şifre yazmayın")
+         .Sayi(onek + "taksit", "Taksit sayısı", ipucu: "Peşin için boş bırakın")
+         .Para(onek + "komisyon", "Kart / POS komisyonu (varsa)", ipucu: "TL")
          .Metin(onek + "ref", "İşlem / dekont referansı")
          .Metin(onek + "iban", "Karşı tarafın IBAN'ı (isteğe bağlı)")
          .Metin(onek + "evrak", "Çek / senet numarası")
@@ -72,7 +72,7 @@ public sealed class OdemeBlok
     }
 
     internal static string Tur(HesapTuru t) => t switch
-    { HesapTuru.Nakit => "Kasa", HesapTuru.Banka => "Banka", HesapTuru.Kredi => "Kredi kartı", HesapTuru.Pos => "POS", _ => "Diğer" };
+    { HesapTuru.Kasa => "Kasa", HesapTuru.Banka => "Banka", HesapTuru.KrediKarti => "Kredi kartı", HesapTuru.SanalPos => "POS", _ => "Diğer" };
 
     /// <summary>Bloğu bütünüyle gösterir ya da gizler.</summary>
     public void Gorunur(bool g)

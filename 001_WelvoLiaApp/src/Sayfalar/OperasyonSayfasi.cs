@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using WelvoLia.App.Arayuz;
-using WelvoLia.Core.Mali;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;
 
@@ -87,7 +86,7 @@ public sealed class OperasyonSayfasi() : Sayfa("Operasyon merkezi",
                     .Kolon<YaslandirmaSatir>("31–90", x => x.G31_90, KolonTuru.Miktar)
                     .Kolon<YaslandirmaSatir>("91–180", x => x.G91_180, KolonTuru.Miktar)
                     .Kolon<YaslandirmaSatir>("181–365", x => x.G181_365, KolonTuru.Miktar)
-                    .Kolon<YaslandirmaSatir>("365+", x => x.G365Ustu, KolonTuru.Miktar, vurgu: x => x.G365Ustu > 0 ? "#33EF5F57" : null)
+                    .Kolon<YaslandirmaSatir>("365+", x => x.G365Ustu, KolonTuru.Miktar, renk: x => x.G365Ustu > 0 ? "#33EF5F57" : null)
                     .Kolon<YaslandirmaSatir>("Değer", x => x.DegerKurus, KolonTuru.Para)
                     .Kolon<YaslandirmaSatir>("En eski (gün)", x => x.EnEskiGun, KolonTuru.Sayi);
                 var yaslar = op.StokYaslandirma();
@@ -192,7 +191,7 @@ public sealed class OperasyonSayfasi() : Sayfa("Operasyon merkezi",
                     .Kolon<FireSatir>("Birim", x => x.Birim, KolonTuru.Metin, 0.6)
                     .Kolon<FireSatir>("Tüketim", x => x.Tuketim, KolonTuru.Miktar)
                     .Kolon<FireSatir>("Fire", x => x.Fire, KolonTuru.Miktar)
-                    .Kolon<FireSatir>("Fire %", x => x.FireOrani, KolonTuru.Miktar, vurgu: x => x.FireOrani >= 10 ? "#33EF5F57" : null)
+                    .Kolon<FireSatir>("Fire %", x => x.FireOrani, KolonTuru.Miktar, renk: x => x.FireOrani >= 10 ? "#33EF5F57" : null)
                     .Kolon<FireSatir>("Fire maliyeti", x => x.FireMaliyetKurus, KolonTuru.Para);
                 ftablo.Doldur(fire);
                 s.Children.Add(Ui.Metin($"Son 90 gün fire maliyeti {Para.Yaz(fire.Sum(x => x.FireMaliyetKurus))}. Kaynak: stok fire çıkışları + iş emri malzeme fireleri.", 12.5, "Metin2"));
@@ -210,7 +209,7 @@ public sealed class OperasyonSayfasi() : Sayfa("Operasyon merkezi",
                     .Kolon<KapasiteHafta>("Açık iş", x => x.Yuk, KolonTuru.Sayi)
                     .Kolon<KapasiteHafta>("Kapasite", x => x.Kapasite == 0 ? "tanımsız" : x.Kapasite.ToString(), KolonTuru.Metin)
                     .Kolon<KapasiteHafta>("Doluluk %", x => x.Kapasite == 0 ? null : x.Doluluk, KolonTuru.Miktar,
-                        vurgu: x => x.Doluluk > 100 ? "#33EF5F57" : x.Doluluk >= 85 ? "#33FFC83D" : null);
+                        renk: x => x.Doluluk > 100 ? "#33EF5F57" : x.Doluluk >= 85 ? "#33FFC83D" : null);
                 ktablo.Doldur(doluluk);
                 if (Var("atolye", "atolye.yaz"))
                     s.Children.Add(Ui.Dugme("Atölye kapasitesi gir…", () =>

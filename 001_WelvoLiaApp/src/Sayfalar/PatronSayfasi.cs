@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using WelvoLia.App.Arayuz;
 using WelvoLia.App.Hizmetler;
-using WelvoLia.App.Pencereler;
 using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
@@ -82,8 +81,8 @@ public sealed class PatronSayfasi : Sayfa
 
         var k = Konsolide.Birlestir(firmalar);
         var usttablo = new Tablo()
-            .Kolon<KonsolideFirma>("Firma", x => x.Ad, width: 1.6)
-            .Kolon<KonsolideFirma>("Durum", x => x.Ozet is null ? x.Hata : "Hesaplandı", width: 2)
+            .Kolon<KonsolideFirma>("Firma", x => x.Ad, genislik: 1.6)
+            .Kolon<KonsolideFirma>("Durum", x => x.Ozet is null ? x.Hata : "Hesaplandı", genislik: 2)
             .Kolon<KonsolideFirma>("Yüksek risk", x => x.Ozet is null ? null : x.YuksekRisk, KolonTuru.Sayi)
             .Kolon<KonsolideFirma>("Onay bekleyen", x => x.Ozet is null ? null : x.Onay, KolonTuru.Sayi);
         // Bu bilgisayarda hesaplanamayan şirketleri göstergelere dahil etmiyoruz (toplam aldatırdı).
@@ -93,8 +92,8 @@ public sealed class PatronSayfasi : Sayfa
         usttablo.Doldur(k.Firmalar);
 
         var tablo = new Tablo()
-            .Kolon<KonsolideSatir>("Dönem", x => x.Grup, width: 0.7)
-            .Kolon<KonsolideSatir>("Gösterge", x => x.Ad, width: 1.6);
+            .Kolon<KonsolideSatir>("Dönem", x => x.Grup, genislik: 0.7)
+            .Kolon<KonsolideSatir>("Gösterge", x => x.Ad, genislik: 1.6);
         // Only computed companies get a column, so the totals never mix in blanks; the id is
         // copied to a local so each column reads its own company.
         foreach (var f in hesaplanan)
@@ -103,7 +102,7 @@ public sealed class PatronSayfasi : Sayfa
             tablo.Kolon<KonsolideSatir>(f.Ad, x => x.Firma.GetValueOrDefault(id), KolonTuru.Para);
         }
         tablo.Kolon<KonsolideSatir>("Toplam", x => x.Toplam, KolonTuru.Para)
-             .Kolon<KonsolideSatir>("Hesaplanamayan", x => x.Eksik > 0 ? $"{x.Eksik} firma" : "", width: 0.8);
+             .Kolon<KonsolideSatir>("Hesaplanamayan", x => x.Eksik > 0 ? $"{x.Eksik} firma" : "", genislik: 0.8);
         tablo.Doldur(k.Satirlar);
 
         var icerik = Ui.Dikey([Ui.Metin(k.Not, 11.5, "Metin3"), Ui.Bosluk(8), usttablo.Grid, Ui.Bosluk(12), tablo.Grid]);
@@ -193,7 +192,7 @@ public sealed class PatronSayfasi : Sayfa
         if (o.Birimler.Count > 0)
         {
             var tablo = new Tablo();
-            tablo.Kolon<PatronBirim>("Birim", x => x.Birim, width: 2);
+            tablo.Kolon<PatronBirim>("Birim", x => x.Birim, genislik: 2);
             tablo.Kolon<PatronBirim>("Gelir", x => x.Gelir, KolonTuru.Para);
             tablo.Kolon<PatronBirim>("Gider", x => x.Gider, KolonTuru.Para);
             tablo.Kolon<PatronBirim>("Fark", x => x.Fark, KolonTuru.Para);

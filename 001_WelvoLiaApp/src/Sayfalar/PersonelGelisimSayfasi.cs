@@ -52,7 +52,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
         Icerik(ku);
     }
 
-    List<Secenek> Kisiler() => [.. Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurum.Ayrildi).OrderBy(x => x.AdSoyad)
+    List<Secenek> Kisiler() => [.. Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurumu.Ayrildi).OrderBy(x => x.AdSoyad)
         .Select(x => new Secenek(x.Id, x.AdSoyad))];
     public override void Yenile()
     {
@@ -82,7 +82,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
                 if (Yaz) { t.Acildi += o => SeviyeFormu(((MatrisSatir)o).PersonelId, yet); kok.Children.Add(new WrapPanel().Ogeler(Ui.Dugme("+ Yetkinlik", () =>
                 {
                     var f = new Form().Metin("ad", "Yetkinlik", zorunlu: true).Metin("kat", "Kategori").CokSatir("aciklama", "Açıklama");
-                    FormPaneli("Yetkinlik", f, () => { S.YetkinlikKaydet(new Yetkinlik { Ad = f.Metin("ad"), Kategori = f.Metin("kat"), Aciklama = f.Metin("aciklama") }); return true; }, birincil: "Kaydet");
+                    FormPaneli("Yetkinlik", f, () => { S.YetkinlikKaydet(new Yetkinlik { Ad = f.Metin("ad"), Kategori = f.Metin("kat"), Aciklama = f.Metin("aciklama") }); return true; }, kaydetMetni: "Kaydet");
                 }, "BirincilDugme"))); }
                 // eksik[0] is read only when sev is not 0, so the service is expected to return at
                 // least one name whenever somebody holds the skill independently.
@@ -111,7 +111,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
                         S.SertifikaKaydet(new Sertifika { PersonelId = f.SeciliId("p")!.Value, Ad = f.Metin("ad"), VerenKurum = f.Metin("kurum"),
                             BelgeNo = f.Metin("no"), Alis = f.Tarih("alis"), Bitis = f.Tarih("bitis"), DosyaYolu = f.Metin("dosya") });
                         return true;
-                    }, birincil: "Kaydet");
+                    }, kaydetMetni: "Kaydet");
                 }, "BirincilDugme"));
                 kok.Children.Add(Ui.Metin("60 gün içinde süresi dolacak ya da dolmuş sertifikalar (yenilenmiş olanlar listelenmez).", 11.5, "Metin3"));
                 kok.Children.Add(t.Grid);
@@ -145,7 +145,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
                             S.EgitimKaydet(new Egitim { Ad = f.Metin("ad"), Tarih = f.TarihZorunlu("tarih"), Saat = f.Miktar("saat"), Egitmen = f.Metin("egitmen"), YetkinlikId = f.SeciliId("yet") },
                                 f.CokluSecili("kat").Select(x => (int)x));
                             return true;
-                        }, birincil: "Kaydet");
+                        }, kaydetMetni: "Kaydet");
                     }, "BirincilDugme"));
                 }
                 kok.Children.Add(t.Grid);
@@ -155,7 +155,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
             {
                 var tanim = Db.VardiyaTanimlari.AsNoTracking().Where(x => x.Aktif).OrderBy(x => x.Baslangic).ToList();
                 var plan = s.VardiyaPlani(_hafta, _hafta.AddDays(6));
-                var satirlar = Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurum.Ayrildi).OrderBy(x => x.AdSoyad).ToList()
+                var satirlar = Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurumu.Ayrildi).OrderBy(x => x.AdSoyad).ToList()
                     .Select(x => new VardiyaSatir(x.Id, x.AdSoyad,
                         Enumerable.Range(0, 7).Select(i => plan.FirstOrDefault(v => v.PersonelId == x.Id && v.Tarih == _hafta.AddDays(i))
                             is { } g ? g.Vardiya + (g.IzinCakisiyor ? " (İZİN!)" : "") : "").ToArray())).ToList();
@@ -179,7 +179,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
                         // The "gun" choice holds an offset from 0 to 6 from _hafta. An empty shift
                         // choice is passed as null, which the form label presents as removing the
                         // shift.
-                        FormPaneli(vs.Personel + " · vardiya", f, () => { S.VardiyaAta(vs.PersonelId, _hafta.AddDays((int)f.Secili<object>("gun")), f.SeciliId("v")); return true; }, birincil: "Kaydet");
+                        FormPaneli(vs.Personel + " · vardiya", f, () => { S.VardiyaAta(vs.PersonelId, _hafta.AddDays((int)f.Secili<object>("gun")), f.SeciliId("v")); return true; }, kaydetMetni: "Kaydet");
                     };
                     kok.Children.Add(new WrapPanel().Ogeler(Ui.Dugme("+ Vardiya tanımı", () =>
                     {
@@ -188,7 +188,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
                         {
                             S.VardiyaKaydet(new VardiyaTanimi { Ad = f.Metin("ad"), Baslangic = f.Saat("bas")!.Value, Bitis = f.Saat("bit")!.Value, Aktif = true });
                             return true;
-                        }, birincil: "Kaydet");
+                        }, kaydetMetni: "Kaydet");
                     }), Ui.Dugme("Bu haftayı sonraki 4 haftaya kopyala", () =>
                     {
                         // The copy starts from the week being viewed, not from today.
@@ -223,7 +223,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
                                 S.SablonYaz(SurecTuru.IseGiris, f.Metin("g").Split('\n'));
                                 S.SablonYaz(SurecTuru.Ayrilis, f.Metin("a").Split('\n'));
                                 return true;
-                            }, birincil: "Kaydet");
+                            }, kaydetMetni: "Kaydet");
                         })));
                 }
                 kok.Children.Add(Ui.Metin("Ayrılışta \"zimmet iadesi\" açık zimmet kalmayınca, \"erişim kapatıldı\" ise personelin program kullanıcısı pasif yapılarak işaretlenir (kullanıcı yönetimi yetkisi ister).", 11.5, "Metin3"));
@@ -273,7 +273,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
             // written, so an unchanged form causes no writes.
             foreach (var e in y) { var v = (int)f.Secili<object>("y" + e.Id); if (v != mev.GetValueOrDefault(e.Id, 0)) S.SeviyeYaz(personelId, e.Id, v); }
             return true;
-        }, birincil: "Kaydet");
+        }, kaydetMetni: "Kaydet");
     }
     private void KatilimFormu(Egitim e)
     {
@@ -289,7 +289,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
             // Every listed participant is written back, whether or not the box changed.
             foreach (var k in kat) S.KatilimYaz(e.Id, k.PersonelId, f.Onay("k" + k.PersonelId));
             return true;
-        }, birincil: "Kaydet");
+        }, kaydetMetni: "Kaydet");
     }
     private void SurecSec(SurecTuru tur)
     {
@@ -306,7 +306,7 @@ public sealed class PersonelGelisimSayfasi : Sayfa
             // would be overtaken by that close.
             Dispatcher.BeginInvoke(() => SurecAc(id, tur));
             return true;
-        }, birincil: "Başlat");
+        }, kaydetMetni: "Başlat");
     }
     private void SurecAc(int personelId, SurecTuru tur)
     {
@@ -330,4 +330,11 @@ public sealed class PersonelGelisimSayfasi : Sayfa
     }
 
     private Secenek Gun(int i) => new(i, $"{_hafta.AddDays(i):dd.MM dddd}");
+}
+
+static class PanelUzantisi
+{
+    /// <summary>Öğeleri panele ekler; zincirleme kullanım için paneli döndürür.</summary>
+    public static T Ogeler<T>(this T p, params System.Windows.UIElement[] l) where T : Panel
+    { foreach (var x in l) p.Children.Add(x); return p; }
 }

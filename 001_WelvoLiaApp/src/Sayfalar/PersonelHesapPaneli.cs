@@ -42,10 +42,10 @@ public static class PersonelHesapPaneli
 
     /// <summary>
     /// An empty list when the site module is closed, so site fields stay empty without a query.
-    /// Sites with status TeslimEdildi are never offered.
+    /// Completed sites (Tamamlandi) are never offered.
     /// </summary>
     static List<Secenek> Santiyeler() => O.ModulAcik("santiye")
-        ? Db.Santiyeler.AsNoTracking().Where(s => s.Durum != SantiyeDurum.TeslimEdildi).OrderBy(s => s.Kod)
+        ? Db.Santiyeler.AsNoTracking().Where(s => s.Durum != SantiyeDurumu.Tamamlandi).OrderBy(s => s.Kod)
             .Select(s => new Secenek(s.Id, s.Kod + " · " + s.Ad)).ToList()
         : new();
     static List<Secenek> Subeler() => Db.Subeler.AsNoTracking().Where(s => s.Aktif).OrderBy(s => s.Ad)
@@ -117,7 +117,7 @@ public static class PersonelHesapPaneli
         {
             bilgi += " · ücret: " + (p.UcretTuru is UcretTuru.Aylik ? "aylık" : p.UcretTuru is UcretTuru.Gunluk ? "günlük" : "saatlik");
         }
-        if (p.Durum is PersonelDurumu.Pasif)
+        if (p.Durum is PersonelDurumu.Ayrildi)
         {
             bilgi += " · " + Tarih.Yaz(p.CikisTarihi) + " tarihinde ayrıldı";
         }
@@ -269,7 +269,7 @@ public static class PersonelHesapPaneli
         // button is left out.
         if (y.Yerinde)
         {
-            if (kendi) butonlar.Add(Ui.Dugme("Masraf ekle", () => MasrafFormu(y, new PersonelMasraf { PersonelId = pid, Tarih = Bugun, Kaynak = MasrafKaynak.CalisanCebinden }), "BirincilDugme"));
+            if (kendi) butonlar.Add(Ui.Dugme("Masraf ekle", () => MasrafFormu(y, new PersonelMasraf { PersonelId = pid, Tarih = Bugun, Kaynak = MasrafKaynak.Cebinden }), "BirincilDugme"));
             if (O.Var("disa.aktar")) butonlar.Add(Ui.Dugme("Ekstre…", () => EkstreBelgesi(pid, bas, bit)));
             return (k, butonlar);
         }
@@ -280,9 +280,9 @@ public static class PersonelHesapPaneli
         }
         // "Give advance" is offered only to active employees. It becomes the primary button when
         // no wage-payment button exists.
-        if (Yaz && p.Durum != PersonelDurumu.Pasif) butonlar.Add(Ui.Dugme("Avans ver", () => AvansFormu(y), u is { Donemler.Count: > 0 } ? "" : "BirincilDugme"));
+        if (Yaz && p.Durum != PersonelDurumu.Ayrildi) butonlar.Add(Ui.Dugme("Avans ver", () => AvansFormu(y), u is { Donemler.Count: > 0 } ? "" : "BirincilDugme"));
         if (Yaz) butonlar.Add(Ui.Dugme("Ödeme kaydet", () => OdemeFormu(y), "", "Masraf iadesi ya da dönemsiz maaş ödemesi"));
-        if (Yaz || kendi) butonlar.Add(Ui.Dugme("Masraf ekle", () => MasrafFormu(y, new PersonelMasraf { PersonelId = pid, Tarih = Bugun, Kaynak = MasrafKaynak.CalisanCebinden })));
+        if (Yaz || kendi) butonlar.Add(Ui.Dugme("Masraf ekle", () => MasrafFormu(y, new PersonelMasraf { PersonelId = pid, Tarih = Bugun, Kaynak = MasrafKaynak.Cebinden })));
         // Approvers never see the approve button on their own account.
         if (Onay && !kendi && oz.BekleyenMasrafSayisi > 0) butonlar.Add(Ui.Dugme($"Masraf onayla ({oz.BekleyenMasrafSayisi})", () => BekleyenMasraflar(y)));
         if (Yaz && oz.AcikAvans > 0) butonlar.Add(Ui.Dugme("Avans mahsuplaştır", () => MahsupFormu(y)));
@@ -519,9 +519,9 @@ public static class PersonelHesapPaneli
     {
         var turler = new List<Secenek>
         {
-            new(PfTur.IsAvansi, PersonelFinansServisi.TurAd(PfTur.IsAvansi)),
+            new(PfTur.DigerAvans, PersonelFinansServisi.TurAd(PfTur.DigerAvans)),
             new(PfTur.MasrafAvansi, PersonelFinansServisi.TurAd(PfTur.MasrafAvansi)),
-            new(PfTur.Harcirah, PersonelFinansServisi.TurAd(PfTur.Harcirah)),
+            new(PfTur.HarcirahAvansi, PersonelFinansServisi.TurAd(PfTur.HarcirahAvansi)),
         };
         // Salary advance comes first and is the default only for users who have the wage
         // permission.
@@ -793,7 +793,7 @@ public static class PersonelHesapPaneli
     static void BekleyenMasraflar(Yer y)
     {
         var svc = F;
-        var liste = svc.Masraflar(y.Pid, MasrafDurum.OnayBekliyor, null, null);
+        var liste = svc.Masraflar(y.Pid, MasrafDurum.Bekliyor, null, null);
         var t = new Tablo()
             .Kolon<PersonelMasraf>("Tarih", x => x.Tarih, KolonTuru.Tarih, 1.0)
             .Kolon<PersonelMasraf>("No", x => x.No, KolonTuru.Metin, 1.0)
@@ -826,16 +826,16 @@ public static class PersonelHesapPaneli
             .SaltOkunur("Kim ödedi", PersonelFinansServisi.KaynakAd(m.Kaynak) + (m.HesapId is { } a ? " · " + hesaplar.GetValueOrDefault(a, "") : ""))
             .SaltOkunur("Satıcı", m.Satici).SaltOkunur("Fiş / fatura no", m.BelgeNo)
             .SaltOkunur("Şantiye", m.SantiyeId is { } sid ? Db.Santiyeler.AsNoTracking().Where(x => x.Id == sid).Select(x => x.Kod + " " + x.Ad).FirstOrDefault() ?? "" : "")
-            .SaltOkunur("Proje", m.Proje).SaltOkunur("Açıklama", m.Aciklama, uzun: true)
+            .SaltOkunur("Proje", m.Proje).SaltOkunur("Açıklama", m.Aciklama, genis: true)
             .SaltOkunur("Giren", m.Olusturan + " · " + Tarih.Yaz(m.OlusturmaZamani) + (m.KendiGirdi ? " (personelin kendisi)" : ""));
-        if (m.Onaylayan != "") f.SaltOkunur(m.Durum == MasrafDurum.Red ? "Reddeden" : "Onaylayan", m.Onaylayan + " · " + Tarih.Yaz(m.OnayZamani));
-        if (m.RedNedeni != "") f.SaltOkunur(m.Durum == MasrafDurum.Iptal ? "İptal nedeni" : "Ret nedeni", m.RedNedeni, uzun: true);
+        if (m.Onaylayan != "") f.SaltOkunur(m.Durum == MasrafDurum.Reddedildi ? "Reddeden" : "Onaylayan", m.Onaylayan + " · " + Tarih.Yaz(m.OnayZamani));
+        if (m.RedNedeni != "") f.SaltOkunur(m.Durum == MasrafDurum.Iptal ? "İptal nedeni" : "Ret nedeni", m.RedNedeni, genis: true);
         if (m.GiderBelgeId is { } gb) f.SaltOkunur("Ön Muhasebe gider belgesi", Db.Belgeler.AsNoTracking().Where(x => x.Id == gb).Select(x => x.No).FirstOrDefault() ?? "");
 
         var icerik = Ui.Dikey(f.Ciz(2));
         icerik.Children.Add(Ui.Stil("Fiş / fatura", "BolumBaslik"));
         var ekler = svc.Ekler(m.Id);
-        if (ekler.Count == 0) icerik.Children.Add(Ui.Metin("Belge eklenmemiş.", 12.5, m.Durum == MasrafDurum.OnayBekliyor ? "Uyari" : "Metin3"));
+        if (ekler.Count == 0) icerik.Children.Add(Ui.Metin("Belge eklenmemiş.", 12.5, m.Durum == MasrafDurum.Bekliyor ? "Uyari" : "Metin3"));
         foreach (var ek in ekler)
         {
             icerik.Children.Add(Ui.Yatay(Ui.Dugme("Aç", () => EkAc(ek.Id)), Ui.Metin($"{ek.Ad} · {ek.Boyut / 1024} KB · {Tarih.Yaz(ek.Yukleme)}")));
@@ -846,7 +846,7 @@ public static class PersonelHesapPaneli
         // Editing, attaching files and cancelling a pending entry are allowed for one's own
         // expense only if the user also entered it.
         var kendiGirdi = m.OlusturanKullaniciId == O.Kullanici.Id;
-        if (m.Durum == MasrafDurum.OnayBekliyor)
+        if (m.Durum == MasrafDurum.Bekliyor)
         {
             if (Onay && !kendi) butonlar.Add(Ui.Dugme("Onayla", () => MasrafOnayla(y, m), "BirincilDugme"));
             if (Onay && !kendi) butonlar.Add(Ui.Dugme("Reddet", () =>
@@ -859,7 +859,7 @@ public static class PersonelHesapPaneli
             }, "TehlikeDugme"));
             if (Yaz || (kendi && kendiGirdi)) butonlar.Add(Ui.Dugme("Düzenle", () => MasrafFormu(y, m)));
         }
-        if (m.Durum is MasrafDurum.OnayBekliyor or MasrafDurum.OnayliDurum)
+        if (m.Durum is MasrafDurum.Bekliyor or MasrafDurum.Onaylandi)
         {
             if (Yaz || (kendi && kendiGirdi)) butonlar.Add(Ui.Dugme("Belge ekle", () =>
             {
@@ -874,10 +874,10 @@ public static class PersonelHesapPaneli
         }
         // A pending expense can be cancelled by writers or its own author. An approved one can be
         // cancelled only by approvers.
-        if ((m.Durum == MasrafDurum.OnayBekliyor && (Yaz || (kendi && kendiGirdi))) || (m.Durum == MasrafDurum.OnayliDurum && Onay))
+        if ((m.Durum == MasrafDurum.Bekliyor && (Yaz || (kendi && kendiGirdi))) || (m.Durum == MasrafDurum.Onaylandi && Onay))
             butonlar.Add(Ui.Dugme("İptal et", () =>
             {
-                var neden = Ui.Sor("Masrafı iptal et", m.Durum == MasrafDurum.OnayliDurum ? "İptal nedeni (gider belgesi ve ödemesi de iptal edilir):" : "İptal nedeni:");
+                var neden = Ui.Sor("Masrafı iptal et", m.Durum == MasrafDurum.Onaylandi ? "İptal nedeni (gider belgesi ve ödemesi de iptal edilir):" : "İptal nedeni:");
                 if (string.IsNullOrWhiteSpace(neden)) return;
                 svc.MasrafIptal(m.Id, neden);
                 Bildirim.Goster("Masraf iptal edildi.", BildirimTuru.Olumlu);
@@ -892,7 +892,7 @@ public static class PersonelHesapPaneli
     {
         // A company-paid expense with no account needs one chosen before approval, so the payment
         // can be posted when accounting is on.
-        if (m.Kaynak == MasrafKaynak.SirketOdedi && Muh && m.HesapId == null)
+        if (m.Kaynak == MasrafKaynak.Sirket && Muh && m.HesapId == null)
         {
             Form f = new Form().Secim("hesap", "Şirketin ödediği kasa / banka / kart", KasaBanka(), KasaBanka().FirstOrDefault()?.Deger, true, true, "", false, false);
             FormAc(y, "Masrafı onayla — " + m.No, f, () =>
@@ -907,8 +907,8 @@ public static class PersonelHesapPaneli
         var aciklama = $"{m.No} · {PersonelFinansServisi.KategoriAd(m.Kategori)} · {Para.Yaz(m.TutarKurus)} · {PersonelFinansServisi.KaynakAd(m.Kaynak)}.";
         var not = !Muh ? "" : m.Kaynak switch
         {
-            MasrafKaynak.CalisanCebinden => "\n\nGider belgesi personel carisine yazılır; şirketin çalışana masraf borcu olur (\"Ödeme kaydet → Masraf iadesi\").",
-            MasrafKaynak.MasrafAvanstan => "\n\nGider belgesi yazılır; ödeme \"Personel iş avansları\" hesabından düşer (yeni nakit çıkışı yok).",
+            MasrafKaynak.Cebinden => "\n\nGider belgesi personel carisine yazılır; şirketin çalışana masraf borcu olur (\"Ödeme kaydet → Masraf iadesi\").",
+            MasrafKaynak.Avanstan => "\n\nGider belgesi yazılır; ödeme \"Personel iş avansları\" hesabından düşer (yeni nakit çıkışı yok).",
             _ => "\n\nGider belgesi ve ödemesi yazılır."
         };
         if (!Ui.Onayla("Masrafı onayla", aciklama + not, "Onayla", false)) return;
@@ -948,10 +948,10 @@ public static class PersonelHesapPaneli
         if (h.Odeyen != "") form.SaltOkunur("Ödemeyi yapan", h.Odeyen);
         if (h.SantiyeId is { } s) form.SaltOkunur("Şantiye", Db.Santiyeler.AsNoTracking().Where(x => x.Id == s).Select(x => x.Kod + " " + x.Ad).FirstOrDefault() ?? "");
         if (h.Proje != "") form.SaltOkunur("Proje", h.Proje);
-        if (h.Dayanak != "") form.SaltOkunur("Dayanak", h.Dayanak + (h.AvansaMahsup ? " (açık avansı kapattı)" : ""), uzun: true);
-        if (h.Aciklama != "") form.SaltOkunur("Açıklama", h.Aciklama, uzun: true);
+        if (h.Dayanak != "") form.SaltOkunur("Dayanak", h.Dayanak + (h.AvansaMahsup ? " (açık avansı kapattı)" : ""), genis: true);
+        if (h.Aciklama != "") form.SaltOkunur("Açıklama", h.Aciklama, genis: true);
         form.SaltOkunur("Kaydeden", h.Olusturan + " · " + Tarih.Yaz(h.OlusturmaZamani));
-        if (h.Iptal) form.SaltOkunur("İPTAL", h.IptalNedeni, uzun: true);
+        if (h.Iptal) form.SaltOkunur("İPTAL", h.IptalNedeni, genis: true);
 
         var icerik = Ui.Dikey(form.Ciz(2));
         if (h.Hesaplama != "")

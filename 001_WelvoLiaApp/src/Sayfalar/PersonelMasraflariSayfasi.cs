@@ -22,7 +22,7 @@ public sealed class PersonelMasraflariSayfasi : Sayfa
     protected override void Kur()
     {
         // The null value of the first option means no status filter.
-        _durum.ItemsSource = new List<Secenek> { new(null, "Bütün masraflar"), new(MasrafDurum.BekliyorOnay, "Onay bekleyen"), new(MasrafDurum.Onaylandi, "Onaylanan"), new(MasrafDurum.Reddedildi, "Reddedilen"), new(MasrafDurum.Iptal, "İptal") };
+        _durum.ItemsSource = new List<Secenek> { new(null, "Bütün masraflar"), new(MasrafDurum.Bekliyor, "Onay bekleyen"), new(MasrafDurum.Onaylandi, "Onaylanan"), new(MasrafDurum.Reddedildi, "Reddedilen"), new(MasrafDurum.Iptal, "İptal") };
         // Users holding "personel.masraf.onay" start on the pending-approval filter; everyone else
         // starts on all claims.
         _durum.SelectedIndex = Var("personel.masraf.onay") ? 1 : 0;
@@ -34,7 +34,7 @@ public sealed class PersonelMasraflariSayfasi : Sayfa
           .Kolon<PersonelMasraf>("Kim ödedi", x => PersonelFinansServisi.KaynakAd(x.Kaynak), KolonTuru.Metin, 1)
           .Kolon<PersonelMasraf>("Şantiye", x => x.SantiyeId is int s ? _s.GetValueOrDefault(s) : "", KolonTuru.Metin, 1.2)
           .Kolon<PersonelMasraf>("Satıcı / açıklama", x => (x.Satici + " " + x.Aciklama).Trim(), KolonTuru.Metin, 1.8)
-          .Kolon<PersonelMasraf>("Durum", x => PersonelFinansServisi.DurumAd(x.Durum), KolonTuru.Rozet, 0.9, x => x.Durum switch { MasrafDurum.BekliyorOnay => "#33E0A33A", MasrafDurum.Onaylandi => "#2245B36B", _ => "#22EF5F57" })
+          .Kolon<PersonelMasraf>("Durum", x => PersonelFinansServisi.DurumAd(x.Durum), KolonTuru.Rozet, 0.9, x => x.Durum switch { MasrafDurum.Bekliyor => "#33E0A33A", MasrafDurum.Onaylandi => "#2245B36B", _ => "#22EF5F57" })
           .Kolon<PersonelMasraf>("Tutar", x => x.TutarKurus, KolonTuru.Para, 0.9);
         _t.Acildi += o => { var m = (PersonelMasraf)o; PersonelHesapPaneli.MasrafDetay(this, m.Id, m.PersonelId); };
         if (Yazabilir("personel", "personel.finans.yaz")) Eylem("+ Masraf", Yeni, "BirincilDugme", "Bir personel adına masraf (Ctrl+N)");

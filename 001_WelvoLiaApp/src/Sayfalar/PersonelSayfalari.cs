@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using WelvoLia.App.Arayuz;
-using WelvoLia.Core.Abonelik;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;

@@ -35,8 +35,8 @@ public sealed class PersonelSayfasi : Sayfa
           .Kolon<Personel>("İşe giriş",p=>p.GirisTarihi,KolonTuru.Tarih)
           .Kolon<Personel>("Telefon",p=>p.Telefon,KolonTuru.Metin,1)
           .Kolon<Personel>("Durum",p=>p.Durum switch{PersonelDurumu.Aktif=>"Aktif",PersonelDurumu.Izinde=>"İzinde",_=>"Ayrıldı"},KolonTuru.Rozet,1,p=>p.Durum==PersonelDurumu.Ayrildi?"#22EF5F57":null)
-          // Sigorta durumu rozetlenir — aktif yeşil, ücretsiz izinli sarı, diğerleri düz
-          .Kolon<Personel>("Sigorta durumu",p=>PersonelServisi.SigortaMetni(p.SigortaDurumu),KolonTuru.Rozet,1.5,p=>p.SigortaDurumu switch{SigortaDurumu.Aktif=>"#2233C27A",SigortaDurumu.UcretsizIzin=>"#33E2B04A",_=>null});
+          // Sigorta durumu rozetlenir — girişi yapılan yeşil, yapılmayan sarı, belirtilmeyen düz
+          .Kolon<Personel>("Sigorta durumu",p=>PersonelServisi.SigortaMetni(p.SigortaDurumu),KolonTuru.Rozet,1.5,p=>p.SigortaDurumu switch{SigortaDurumu.Yapildi=>"#2233C27A",SigortaDurumu.Yapilmadi=>"#33E2B04A",_=>null});
         _t.Acildi+=o=>Ac((Personel)o);
         _ayrilan.Click+=(_,_)=>Yenile();
         // The null-valued "all" entry is prepended so that index 0 means no filter.
@@ -99,7 +99,7 @@ public sealed class PersonelSayfasi : Sayfa
             var sigDeger=f.Secili<SigortaDurumu>("sigorta");
             // The SGK entry date is kept only while insurance is active; choosing any other status
             // passes null, so the stored date is cleared.
-            var sigSgk=sigDeger==SigortaDurumu.Aktif?f.Tarih("sgkGiris"):null;
+            var sigSgk=sigDeger==SigortaDurumu.Yapildi?f.Tarih("sgkGiris"):null;
             var sigAcik=f.Metin("sigortaAciklama");
             // The comparison is against the saved record k, not the record the form opened with,
             // so an unchanged form triggers no insurance write.
@@ -135,14 +135,14 @@ public sealed class PersonelSayfasi : Sayfa
     private void Ac(Personel p)
     {
         var f=new Form().SaltOkunur("No",p.No).SaltOkunur("Görev",$"{p.Departman} {p.Gorev}".Trim())
-            .SaltOkunur("İşe giriş",p.GirisTarihi.Yaz()).SaltOkunur("Çıkış",p.CikisTarihi.Yaz())
+            .SaltOkunur("İşe giriş",Tarih.Yaz(p.GirisTarihi)).SaltOkunur("Çıkış",Tarih.Yaz(p.CikisTarihi))
             .SaltOkunur("Telefon",p.Telefon).SaltOkunur("E-posta",p.Eposta)
             .SaltOkunur("Sigorta durumu",
                 $"{PersonelServisi.SigortaMetni(p.SigortaDurumu)}"
-                +(p.SgkGirisTarihi!=null?$" · SGK giriş {p.SgkGirisTarihi.Yaz()}":"")
+                +(p.SgkGirisTarihi!=null?$" · SGK giriş {Tarih.Yaz(p.SgkGirisTarihi)}":"")
                 +(p.SigortaAciklama!=""?$" · {p.SigortaAciklama}":""),true);
         if(Var("personel.ucret"))
-            f.SaltOkunur("Ücret",$"{P.Ucret(p).GetValueOrDefault().Yaz()} ({PersonelServisi.UcretTuruAdi(p.UcretTuru)})");
+            f.SaltOkunur("Ücret",$"{Para.Yaz(P.Ucret(p).GetValueOrDefault())} ({PersonelServisi.UcretTuruAdi(p.UcretTuru)})");
         var ust=Ui.Dikey(f.Ciz(2));
         // Sigorta durumu yalnız iç takip içindir; SGK'ya giriş / bildirim yapılmaz.
         // Bilgi resmî uyarı penceresi değil, küçük bir notla verilir.
@@ -161,7 +161,7 @@ public sealed class PersonelSayfasi : Sayfa
                 // marks the starting amount, which has no effective date. A null amount prints as
                 // a dash.
                 foreach(var (tarih,tur,tutar) in gecmis.AsEnumerable().Reverse())
-                    ust.Children.Add(Ui.Metin($"{(tarih==DateOnly.MinValue?"Başlangıç":Tarih.Yaz(tarih)+" itibarıyla")} · {PersonelServisi.UcretTuruAdi(tur)} · {tutar?.Yaz()??"—"}",12.5,"Metin2",null,true));
+                    ust.Children.Add(Ui.Metin($"{(tarih==DateOnly.MinValue?"Başlangıç":Tarih.Yaz(tarih)+" itibarıyla")} · {PersonelServisi.UcretTuruAdi(tur)} · {(tutar is {} tt?Para.Yaz(tt):"—")}",12.5,"Metin2",null,true));
             }
         }
         // Makine modülü açıksa üzerindeki zimmetler (gecikenler hata renginde).
@@ -196,11 +196,11 @@ public sealed class PersonelSayfasi : Sayfa
             ust.Children.Add(Ui.Stil("Finansal hareketler","BolumBaslik"));
             // Ücret ödeme bakiyesi yalnız hesabı görebilen yetkiliye (maaş ayrıntısı).
             if(o.UcretGorunur)
-                ust.Children.Add(Ui.Metin($"Kalan ücret alacağı: {o.KalanUcret.Yaz()}",12.5,o.KalanUcret>0?"Uyari":"Metin2",null,true));
-            ust.Children.Add(Ui.Metin($"Açık masraf avansı: {o.AcikAvans.Yaz()}",12.5,o.AcikAvans>0?"Uyari":"Metin2",null,true));
-            ust.Children.Add(Ui.Metin($"Ödenmemiş masraf: {o.MasrafAlacagi.Yaz()}",12.5,o.MasrafAlacagi>0?"Uyari":"Metin2",null,true));
+                ust.Children.Add(Ui.Metin($"Kalan ücret alacağı: {Para.Yaz(o.KalanUcret)}",12.5,o.KalanUcret>0?"Uyari":"Metin2",null,true));
+            ust.Children.Add(Ui.Metin($"Açık masraf avansı: {Para.Yaz(o.AcikAvans)}",12.5,o.AcikAvans>0?"Uyari":"Metin2",null,true));
+            ust.Children.Add(Ui.Metin($"Ödenmemiş masraf: {Para.Yaz(o.MasrafAlacagi)}",12.5,o.MasrafAlacagi>0?"Uyari":"Metin2",null,true));
             if(o.BekleyenMasrafSayisi>0)
-                ust.Children.Add(Ui.Metin($"Onay bekleyen masraf: {o.BekleyenMasrafSayisi} ({o.BekleyenMasraf.Yaz()})",12.5,"Uyari",null,true));
+                ust.Children.Add(Ui.Metin($"Onay bekleyen masraf: {o.BekleyenMasrafSayisi} ({Para.Yaz(o.BekleyenMasraf)})",12.5,"Uyari",null,true));
         }
         var dugmeler=new List<System.Windows.Controls.Button>();
         // Finansal hareket kaydı "personel.yaz" yetkisine BAĞLI DEĞİLDİR:
@@ -212,7 +212,7 @@ public sealed class PersonelSayfasi : Sayfa
             dugmeler.Add(Ui.Dugme("Düzenle",()=>Duzenle(p),finansGor?"":"BirincilDugme"));
         // The machine-assignment report needs both the report permission and the machine module.
         if(Var("rapor.gor")&&O.ModulAcik("makine"))
-            dugmeler.Add(Ui.Dugme("Zimmet listesi (Excel)",()=>Kaydet(new RaporServisi(Db,O).Olustur("personel-zimmet",new RaporFiltre(Personel:p.Id)),"xlsx")));
+            dugmeler.Add(Ui.Dugme("Zimmet listesi (Excel)",()=>Kaydet(new RaporServisi(Db,O).Olustur("personel-zimmet",new RaporFiltre(PersonelId:p.Id)),"xlsx")));
         // İlgili kişi bilgi talebi — tutulan alanlar ve kayıt sayıları (disa.aktar yetkisi).
         if(Var("disa.aktar"))
             dugmeler.Add(Ui.Dugme("KVKK bilgi raporu",()=>Kaydet(new KvkkServisi(Db,O).PersonelRaporu(p.Id),"pdf"),

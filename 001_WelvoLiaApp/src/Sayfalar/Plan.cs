@@ -19,6 +19,10 @@ public sealed class BirimlerSayfasi : KonaklamaSayfa
     readonly bool _kat;
     Dictionary<int, string> _icerde = new();
 
+    public BirimlerSayfasi(bool kat) : base(kat ? "Kat hizmetleri" : "Odalar ve birimler",
+        kat ? "Temizlenecek odalar, bakımdakiler ve temizlik geçmişi." : "Oda ve birim tanımları: kapasite, taban gecelik fiyat ve satış durumu.")
+    { _kat = kat; _t = new(); }
+
     protected override void Kur()
     {
         _t.Kolon<KonaklamaBirim>("No", x => x.No, KolonTuru.Metin, 0.6)
@@ -62,15 +66,15 @@ public sealed class BirimlerSayfasi : KonaklamaSayfa
         // Maps each unit id to the guest who is checked in today, for the "Şu an" column and the
         // housekeeping panel. Grouping by unit keeps only the first stay per unit, so ToDictionary
         // cannot fail on duplicate keys. Units missing from the map show "Boş".
-        _icerde = KonaklamaSayfa.K.Rezervasyonlar(Bugun, Bugun, RezervasyonDurumu.Inildi)
+        _icerde = KonaklamaSayfa.K.Rezervasyonlar(Bugun, Bugun, RezervasyonDurumu.GirisYapildi)
             .GroupBy(x => x.Rez.BirimId).ToDictionary(g => g.Key, g => g.First().Misafir + " · çıkış " + Tarih.Yaz(g.First().Rez.Cikis));
-        // In housekeeping mode only the default unit set is loaded. Otherwise tumu is true and all
+        // In housekeeping mode only the default unit set is loaded. Otherwise hepsi is true and all
         // units are listed.
-        var veri = KonaklamaSayfa.K.Birimler(tumu: !_kat);
+        var veri = KonaklamaSayfa.K.Birimler(hepsi: !_kat);
         // Rooms needing cleaning come first, then those under maintenance, then clean ones, and
         // any other status last. Ties are ordered by room number, so the housekeeping list follows
         // the work to be done.
-        if (_kat) veri = veri.OrderBy(x => x.Durum switch { BirimDurumu.Temizlenecek => 0, BirimDurumu.Bakimda => 1, BirimDurumu.Temiz => 2, _ => 3 }).ThenBy(x => x.No).ToList();
+        if (_kat) veri = veri.OrderBy(x => x.Durum switch { BirimDurumu.Kirli => 0, BirimDurumu.Bakimda => 1, BirimDurumu.Temiz => 2, _ => 3 }).ThenBy(x => x.No).ToList();
         _t.Doldur(veri);
     }
 
@@ -97,7 +101,7 @@ public sealed class BirimlerSayfasi : KonaklamaSayfa
         {
             // Only transitions to a status other than the current one get a button, so a room
             // cannot be marked with the status it already has.
-            foreach (var (ad, durum) in new[] { ("Temizlendi", BirimDurumu.Temiz), ("Temizlenecek", BirimDurumu.Temizlenecek), ("Bakıma al", BirimDurumu.Bakimda) })
+            foreach (var (ad, durum) in new[] { ("Temizlendi", BirimDurumu.Temiz), ("Temizlenecek", BirimDurumu.Kirli), ("Bakıma al", BirimDurumu.Bakimda) })
                 if (durum != b.Durum)
                     eylemler.Add(Dugme(ad, () =>
                     {

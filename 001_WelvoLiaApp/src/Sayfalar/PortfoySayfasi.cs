@@ -30,12 +30,12 @@ public sealed class PortfoySayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<Portfoy>("No", x => x.No, width: .7)
+        _t.Kolon<Portfoy>("No", x => x.No, genislik: .7)
           .Kolon<Portfoy>("İlan", x => EmlakServisi.IlanAd(x.Ilan), KolonTuru.Rozet)
-          .Kolon<Portfoy>("Başlık", x => x.Baslik, width: 1.8)
+          .Kolon<Portfoy>("Başlık", x => x.Baslik, genislik: 1.8)
           .Kolon<Portfoy>("Bölge", x => (x.Ilce + " " + x.Mahalle).Trim())
           .Kolon<Portfoy>("m²", x => x.M2, KolonTuru.Sayi)
-          .Kolon<Portfoy>("Oda", x => x.Oda, width: .5)
+          .Kolon<Portfoy>("Oda", x => x.Oda, genislik: .5)
           .Kolon<Portfoy>("Fiyat", x => x.FiyatKurus, KolonTuru.Para)
           .Kolon<Portfoy>("Mal sahibi", x => x.SahipCariId is int s ? _c.GetValueOrDefault(s, "") : "")
           .Kolon<Portfoy>("Yetki bitişi", x => x.YetkiBitis, KolonTuru.Tarih,
@@ -52,14 +52,14 @@ public sealed class PortfoySayfasi : Sayfa
     private void KiraTakibi()
     {
         var t = new Tablo()
-            .Kolon<KiraTakipSatir>("Mülk", x => x.Portfoy, width: 1.6)
-            .Kolon<KiraTakipSatir>("Kiracı", x => x.Kiraci, width: 1.2)
+            .Kolon<KiraTakipSatir>("Mülk", x => x.Portfoy, genislik: 1.6)
+            .Kolon<KiraTakipSatir>("Kiracı", x => x.Kiraci, genislik: 1.2)
             .Kolon<KiraTakipSatir>("Aylık", x => x.Takip.AylikKurus, KolonTuru.Para)
-            .Kolon<KiraTakipSatir>("Gün", x => x.Takip.OdemeGunu, KolonTuru.Sayi, width: .4)
-            .Kolon<KiraTakipSatir>("Geciken ay", x => x.GecikenAy, KolonTuru.Sayi, width: .6,
+            .Kolon<KiraTakipSatir>("Gün", x => x.Takip.OdemeGunu, KolonTuru.Sayi, genislik: .4)
+            .Kolon<KiraTakipSatir>("Geciken ay", x => x.GecikenAy, KolonTuru.Sayi, genislik: .6,
                 renk: x => x.GecikenAy > 0 ? "#33EF5F57" : null)
             .Kolon<KiraTakipSatir>("Borç", x => x.Borc, KolonTuru.Para)
-            .Kolon<KiraTakipSatir>("Uyarı", x => x.Uyari, width: 1.6, renk: x => x.Uyari != "" ? "#33F5A524" : null);
+            .Kolon<KiraTakipSatir>("Uyarı", x => x.Uyari, genislik: 1.6, renk: x => x.Uyari != "" ? "#33F5A524" : null);
         t.Doldur(S.KiraTakipleri());
         t.Grid.MaxHeight = 440;
         t.Acildi += o => KiraDetay(((KiraTakipSatir)o).Takip);
@@ -112,7 +112,7 @@ public sealed class PortfoySayfasi : Sayfa
             .Kolon<KiraDonem>("Beklenen", x => x.Beklenen, KolonTuru.Para)
             .Kolon<KiraDonem>("Ödenen", x => x.Odenen, KolonTuru.Para)
             .Kolon<KiraDonem>("Durum", x => x.Odenen >= x.Beklenen ? "Ödendi" : x.Gecikti ? "GECİKTİ" : "Bekliyor",
-                KolonTuru.Rozet, width: .8, renk: x => x.Gecikti ? "#33EF5F57" : null);
+                KolonTuru.Rozet, genislik: .8, renk: x => x.Gecikti ? "#33EF5F57" : null);
         var d = S.KiraDonemleri(k.Id);
         // The service list is reversed so the newest period is shown at the top of the grid.
         d.Reverse();
@@ -181,7 +181,7 @@ public sealed class PortfoySayfasi : Sayfa
             .Secim("sahip", "Mal sahibi", HizmetOrtak.Cariler(), p.SahipCariId, false, true, "", true, false)
             .Tarih("yetki", "Yetki sözleşmesi bitişi", p.YetkiBitis)
             .Miktar("kom", "Komisyon % (satışta taraf başına; boş = %2)", p.KomisyonYuzde == 0 ? null : p.KomisyonYuzde)
-            .Secim("durum", "Durum", new[] { PortfoyDurumu.Aktif, PortfoyDurumu.Rezerve, PortfoyDurumu.Pasif }.Select(x => new Secenek(x, EmlakServisi.DurumAd(x))), p.Durum == PortfoyDurumu.Kapandi ? PortfoyDurumu.Aktif : p.Durum, true, false, "", false, false)
+            .Secim("durum", "Durum", new[] { PortfoyDurumu.Aktif, PortfoyDurumu.Opsiyonlu, PortfoyDurumu.Pasif }.Select(x => new Secenek(x, EmlakServisi.DurumAd(x))), p.Durum == PortfoyDurumu.Kapandi ? PortfoyDurumu.Aktif : p.Durum, true, false, "", false, false)
             .CokSatir("not", "Not", p.Not);
 
         FormPaneli(p.Id == 0 ? "Yeni portföy" : p.No, f, () =>
@@ -249,7 +249,7 @@ public sealed class PortfoySayfasi : Sayfa
         var dugmeler = new List<Button>();
         // Viewings, closing and editing are offered only for active or reserved listings when the
         // user has write permission. Photos stay reachable in every state.
-        if (EYaz && p.Durum is PortfoyDurumu.Aktif or PortfoyDurumu.Rezerve)
+        if (EYaz && p.Durum is PortfoyDurumu.Aktif or PortfoyDurumu.Opsiyonlu)
         {
             dugmeler.Add(Ui.Dugme("+ Gösterim", () =>
             {
@@ -293,8 +293,8 @@ public sealed class PortfoySayfasi : Sayfa
     private void Gorseller(Portfoy p)
     {
         var t = new Tablo()
-            .Kolon<PortfoyGorsel>("Sıra", x => x.Sira, KolonTuru.Sayi, width: .4)
-            .Kolon<PortfoyGorsel>("Dosya", x => Path.GetFileName(x.Yol), width: 1.6)
+            .Kolon<PortfoyGorsel>("Sıra", x => x.Sira, KolonTuru.Sayi, genislik: .4)
+            .Kolon<PortfoyGorsel>("Dosya", x => Path.GetFileName(x.Yol), genislik: 1.6)
             .Kolon<PortfoyGorsel>("Durum", x => File.Exists(x.Yol) ? "" : "Bu bilgisayarda yok",
                 KolonTuru.Rozet, renk: x => !File.Exists(x.Yol) ? "#33F5A524" : null);
         t.Doldur(S.Gorseller(p.Id));
@@ -318,7 +318,7 @@ public sealed class PortfoySayfasi : Sayfa
                 d.Add(Ui.Dugme("Kapak yap", () => { S.GorselKapak(g.Id); Gorseller(p); }));
                 d.Add(Ui.Dugme("Kaldır", () =>
                 {
-                    if (!Ui.Onayla("Görsel kaldırılsın mı?", "Dosyanın kendisi silinmez, yalnız listeden çıkar.", onayEtiketi: "Kaldır"))
+                    if (!Ui.Onayla("Görsel kaldırılsın mı?", "Dosyanın kendisi silinmez, yalnız listeden çıkar.", evet: "Kaldır"))
                         return;
                     S.GorselSil(g.Id);
                     Gorseller(p);
@@ -344,7 +344,7 @@ public sealed class PortfoySayfasi : Sayfa
         var f = new Form()
             .Secim("alici", p.Ilan == IlanTuru.Satilik ? "Alıcı" : "Kiracı", HizmetOrtak.Cariler(), null, true, true, "", true, false)
             .Para("bedel", p.Ilan == IlanTuru.Satilik ? "Satış bedeli" : "Aylık kira", p.FiyatKurus, zorunlu: true)
-            .Para("ak", (p.Ilan == IlanTuru.Satilik ? "Alıcı" : "Kiracı") + " komisyonu (KDV hariç)", o.Alici, aciklama: o.Aciklama)
+            .Para("ak", (p.Ilan == IlanTuru.Satilik ? "Alıcı" : "Kiracı") + " komisyonu (KDV hariç)", o.Alici, ipucu: o.Aciklama)
             .Para("sk", "Mal sahibi komisyonu (KDV hariç)", o.Satici == 0 ? null : o.Satici)
             .Sayi("kdv", "KDV %", 20, zorunlu: true)
             .CokSatir("not", "Not");
@@ -359,7 +359,7 @@ public sealed class PortfoySayfasi : Sayfa
             var uyari = EmlakServisi.KomisyonOner(p, bedel, ak, sk).Uyari;
             // Returning false keeps the form open with its values, so the user can correct the
             // commission instead of losing the entry.
-            if (uyari != null && !Ui.Onayla("Komisyon", uyari + " Yine de kaydedilsin mi?", onayEtiketi: "Kaydet"))
+            if (uyari != null && !Ui.Onayla("Komisyon", uyari + " Yine de kaydedilsin mi?", evet: "Kaydet"))
                 return false;
             // The VAT percent defaults to 20 when the field comes back empty, the same value the
             // form pre-fills.

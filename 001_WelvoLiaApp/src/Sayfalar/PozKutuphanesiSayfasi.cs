@@ -68,12 +68,12 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<(Poz p, PozKaynak k)>("Poz no", x => x.p.PozNo, width: 1).Kolon<(Poz p, PozKaynak k)>("Tanım", x => x.p.Tanim, width: 3)
-          .Kolon<(Poz p, PozKaynak k)>("Birim", x => x.p.Birim, width: .5).Kolon<(Poz p, PozKaynak k)>("Birim fiyat", x => (object)x.p.BirimFiyatKurus, KolonTuru.Para)
-          .Kolon<(Poz p, PozKaynak k)>("Kurum", x => x.k.Kurum, width: 1.1).Kolon<(Poz p, PozKaynak k)>("Liste", x => x.k.Ad, width: 1.2)
-          .Kolon<(Poz p, PozKaynak k)>("Yıl / dönem", x => $"{x.k.Yil} {x.k.Donem}".Trim(), width: .7)
-          .Kolon<(Poz p, PozKaynak k)>("Lisans", x => IhaleOrtak.LisansAd(x.k.Lisans), width: .9)
-          .Kolon<(Poz p, PozKaynak k)>("Uyarı", x => Not(x), width: 1, boya: x => Not(x) != "" ? "#22F0B42F" : null);
+        _t.Kolon<(Poz p, PozKaynak k)>("Poz no", x => x.p.PozNo, genislik: 1).Kolon<(Poz p, PozKaynak k)>("Tanım", x => x.p.Tanim, genislik: 3)
+          .Kolon<(Poz p, PozKaynak k)>("Birim", x => x.p.Birim, genislik: .5).Kolon<(Poz p, PozKaynak k)>("Birim fiyat", x => (object)x.p.BirimFiyatKurus, KolonTuru.Para)
+          .Kolon<(Poz p, PozKaynak k)>("Kurum", x => x.k.Kurum, genislik: 1.1).Kolon<(Poz p, PozKaynak k)>("Liste", x => x.k.Ad, genislik: 1.2)
+          .Kolon<(Poz p, PozKaynak k)>("Yıl / dönem", x => $"{x.k.Yil} {x.k.Donem}".Trim(), genislik: .7)
+          .Kolon<(Poz p, PozKaynak k)>("Lisans", x => IhaleOrtak.LisansAd(x.k.Lisans), genislik: .9)
+          .Kolon<(Poz p, PozKaynak k)>("Uyarı", x => Not(x), genislik: 1, renk: x => Not(x) != "" ? "#22F0B42F" : null);
         _t.Acildi += o => PozAc(((Poz p, PozKaynak k))o);
         bool af = Yazabilir("ihale", "poz.yonet");
         Eylem("Güncel listeyi bul…", GuncelBul, "BirincilDugme");
@@ -187,14 +187,14 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
         govde.Children.Add(form.Ciz(2));
         // The open record itself is left out, so the history table lists only the same item number
         // in other lists, years or periods.
-        var gecmis = P.Gecmis(p.PozNo).Where(y => y.p.Id != p.Id).ToList();
+        var gecmis = P.Gecmis(p.PozNo).Where(y => y.Poz.Id != p.Id).ToList();
         if (gecmis.Count > 0)
         {
-            var gt = new Tablo().Kolon<(Poz p, PozKaynak k)>("Kurum · liste", y => y.k.Kurum + " · " + y.k.Ad, width: 2)
-                .Kolon<(Poz p, PozKaynak k)>("Yıl / dönem", y => $"{y.k.Yil} {y.k.Donem}".Trim(), width: 1)
-                .Kolon<(Poz p, PozKaynak k)>("Birim", y => y.p.Birim, width: .5)
+            var gt = new Tablo().Kolon<(Poz p, PozKaynak k)>("Kurum · liste", y => y.k.Kurum + " · " + y.k.Ad, genislik: 2)
+                .Kolon<(Poz p, PozKaynak k)>("Yıl / dönem", y => $"{y.k.Yil} {y.k.Donem}".Trim(), genislik: 1)
+                .Kolon<(Poz p, PozKaynak k)>("Birim", y => y.p.Birim, genislik: .5)
                 .Kolon<(Poz p, PozKaynak k)>("Birim fiyat", y => (object)y.p.BirimFiyatKurus, KolonTuru.Para)
-                .Kolon<(Poz p, PozKaynak k)>("Bu kayda göre", y => p.BirimFiyatKurus > 0 ? $"{(y.p.BirimFiyatKurus - p.BirimFiyatKurus) * 100m / p.BirimFiyatKurus:+0.0;-0.0;0}%" : "—", width: .8);
+                .Kolon<(Poz p, PozKaynak k)>("Bu kayda göre", y => p.BirimFiyatKurus > 0 ? $"{(y.p.BirimFiyatKurus - p.BirimFiyatKurus) * 100m / p.BirimFiyatKurus:+0.0;-0.0;0}%" : "—", genislik: .8);
             gt.Doldur(gecmis); gt.Grid.MaxHeight = 260;
             govde.Children.Add(Ui.Bosluk(10));
             govde.Children.Add(Ui.Metin("Aynı poz numarasının diğer kayıtları (farklı kurum / yıl / dönem ayrı tutulur)", 13, "Metin", FontWeights.SemiBold));
@@ -204,7 +204,7 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
         if (Yazabilir("ihale", "ihale.yaz")) butonlar.Add(Ui.Dugme("Keşfe / ihaleye ekle…", () => KesifeEkle(p), "BirincilDugme"));
         // Only company-specific items can be edited or deleted here. Items imported from official
         // lists are shown read-only.
-        if (k.Lisans == KaynakLisans.FirmaIci && Yazabilir("ihale", "poz.yonet"))
+        if (k.Lisans == KaynakLisans.Ozel && Yazabilir("ihale", "poz.yonet"))
         {
             butonlar.Add(Ui.Dugme("Düzenle", () => OzelPoz(p)));
             butonlar.Add(Ui.Dugme("Sil", () => { if (Ui.Onayla("Özel poz", p.PozNo + " silinsin mi?", "Sil", true)) { P.OzelPozSil(p.Id); PanelKapat(); Yenile(); } }, "TehlikeDugme"));
@@ -219,16 +219,16 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
     {
         // Only tenders in these states can receive new items, so closed or finished tenders are
         // left out of the list.
-        var acik = new IhaleServisi(Db, O).Liste().Where(i => i.Durum is IhaleDurumu.Taslak or IhaleDurumu.Hazir or IhaleDurumu.GirildiGirilecek).ToList();
+        var acik = new IhaleServisi(Db, O).Liste().Where(i => i.Durum is IhaleDurumu.Hazirlik or IhaleDurumu.TeklifHazir or IhaleDurumu.TeklifVerildi).ToList();
         // -1 cannot clash with a real estimate id. It stands for "create new" and is read back as
         // the fallback in the save callback.
         var secenekler = new List<Secenek> { new(-1, "➕ Yeni keşif aç") };
         secenekler.AddRange(acik.Select(i => new Secenek(i.Id, $"{i.No} · {i.Ad}")));
         var form = new Form()
-            .Secim("ihale", "Keşif / ihale", secenekler, acik.FirstOrDefault()?.Id ?? -1, true, validasyon: "", secimKanali: true)
-            .Metin("ad", "Yeni keşfin adı", "", validasyon: "ör. Okul onarımı keşfi (yalnız yeni keşifte)", odak: true)
+            .Secim("ihale", "Keşif / ihale", secenekler, acik.FirstOrDefault()?.Id ?? -1, true, ipucu: "", aranabilir: true)
+            .Metin("ad", "Yeni keşfin adı", "", ipucu: "ör. Okul onarımı keşfi (yalnız yeni keşifte)", genis: true)
             .Metin("idare", "İdare / müşteri", "");
-        if (p is not null) form.Miktar("miktar", "Miktar (" + (p.Birim == "" ? "birim yok" : p.Birim) + ")", null, true, validasyon: "");
+        if (p is not null) form.Miktar("miktar", "Miktar (" + (p.Birim == "" ? "birim yok" : p.Birim) + ")", null, true, ipucu: "");
         string baglam = p is null ? "Yeni keşif" : p.PozNo + " → keşfe ekle";
         FormPaneli(baglam, form, () =>
         {
@@ -236,7 +236,7 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
             // and its new id is used when the item is added.
             int id = form.SeciliId("ihale") ?? -1;
             var ks = new KesifServisi(Db, O);
-            if (id == -1) { if (form.Metin("ad") == "") throw new Muhasebe.Core.Ortak.IsKuraliHatasi("Yeni keşfin adını yazın."); id = ks.YeniKesif(form.Metin("ad"), form.Metin("idare"), "").Id; }
+            if (id == -1) { if (form.Metin("ad") == "") throw new WelvoLia.Core.Ortak.IsKuraliHatasi("Yeni keşfin adını yazın."); id = ks.YeniKesif(form.Metin("ad"), form.Metin("idare"), "").Id; }
             if (p is not null) { ks.PozlariEkle(id, [(p.Id, form.Miktar("miktar"))]); Bildirim.Goster(p.PozNo + " keşfe eklendi. Metraj, yaklaşık maliyet ve hakediş İhale menüsünden.", BildirimTuru.Olumlu); }
             else Bildirim.Goster("Keşif açıldı. Pozları kütüphaneden \"Keşfe / ihaleye ekle\" ile ekleyin; miktarları Metraj ekranından da hesaplayabilirsiniz.", BildirimTuru.Olumlu);
             return true;
@@ -256,7 +256,7 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
         var fi = new System.IO.FileInfo(dialog.FileName);
         // The size is checked before ReadAllBytes, so a file over 64 MB is refused without being
         // loaded into memory.
-        if (fi.Length > 64L * 1024 * 1024) throw new Muhasebe.Core.Ortak.IsKuraliHatasi("Dosya en fazla 64 MB olabilir.");
+        if (fi.Length > 64L * 1024 * 1024) throw new WelvoLia.Core.Ortak.IsKuraliHatasi("Dosya en fazla 64 MB olabilir.");
         byte[] veri = System.IO.File.ReadAllBytes(dialog.FileName);
         string ad = fi.Name;
         // Dosya arka planda okunur; önizleme sihirbazı okuma bitince açılır.
@@ -293,21 +293,21 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
         // existing list. If no hash matches, the match falls back to the same institution, name,
         // year and period. With no match, the target is 0, meaning a new list.
         var benzer = kaynaklar.FirstOrDefault(k => k.DosyaSha == o.Sha) ?? kaynaklar.FirstOrDefault(k => k.Kurum == kurum && k.Ad == ad && k.Yil == yil && k.Donem == donem);
-        var form = new Form().Secim("hedef", "Kaydedileceği liste", hedefler, benzer?.Id ?? 0, true, validasyon: "")
+        var form = new Form().Secim("hedef", "Kaydedileceği liste", hedefler, benzer?.Id ?? 0, true, ipucu: "")
             .Metin("kurum", "Kurum", kurum, true, "ör. ÇŞB — Yüksek Fen Kurulu")
-            .Metin("ad", "Liste adı", ad, true, odak: true)
+            .Metin("ad", "Liste adı", ad, true, genis: true)
             .Sayi("yil", "Yıl", yil, true)
-            .Metin("donem", "Dönem", donem, validasyon: "ör. Ekim / 2. dönem")
+            .Metin("donem", "Dönem", donem, ipucu: "ör. Ekim / 2. dönem")
             .Tarih("gecerlilik", "Geçerlilik başlangıcı", null, false)
-            .Metin("url", "Resmî kaynak bağlantısı", y?.Url ?? "", validasyon: "", odak: true);
+            .Metin("url", "Resmî kaynak bağlantısı", y?.Url ?? "", ipucu: "", genis: true);
         // Satir == 0 marks warnings about the whole file rather than a single row. Only these go
         // into the banners, and at most six are shown.
         var uyarilar = o.Uyarilar.Where(x => x.Satir == 0).ToList();
         string ozet = $"{o.Bicim.ToUpperInvariant()}{(o.SayfaSayisi > 0 ? $" · {o.SayfaSayisi} sayfa" : "")} · {o.Satirlar.Count:N0} satır okundu · {o.Alinacak:N0} poz alınacak · {o.Alinmayan:N0} satır alınmayacak · {o.UyariSayisi:N0} uyarı";
-        var t = new Tablo().Kolon<PozAday>("Yer", x => x.Yer, width: .5).Kolon<PozAday>("Poz no", x => x.PozNo, width: .9).Kolon<PozAday>("Tanım", x => x.Tanim, width: 2.6).Kolon<PozAday>("Birim", x => x.Birim, width: .5)
+        var t = new Tablo().Kolon<PozAday>("Yer", x => x.Yer, genislik: .5).Kolon<PozAday>("Poz no", x => x.PozNo, genislik: .9).Kolon<PozAday>("Tanım", x => x.Tanim, genislik: 2.6).Kolon<PozAday>("Birim", x => x.Birim, genislik: .5)
             .Kolon<PozAday>("Birim fiyat", x => (object)x.Fiyat, KolonTuru.Para)
-            .Kolon<PozAday>("Durum", x => x.Alinir ? (x.Notlar.Count > 0 ? "Alınır · uyarı" : "Alınır") : "ALINMAZ", width: .7, boya: x => x.Alinir ? (x.Notlar.Count > 0 ? "#22F0B42F" : null) : "#33EF5F57")
-            .Kolon<PozAday>("Not", x => x.NotMetni, width: 1.8);
+            .Kolon<PozAday>("Durum", x => x.Alinir ? (x.Notlar.Count > 0 ? "Alınır · uyarı" : "Alınır") : "ALINMAZ", genislik: .7, renk: x => x.Alinir ? (x.Notlar.Count > 0 ? "#22F0B42F" : null) : "#33EF5F57")
+            .Kolon<PozAday>("Not", x => x.NotMetni, genislik: 1.8);
         var onay = new CheckBox { Content = "Yalnız sorunlu satırları göster", Margin = new Thickness(0, 6, 0, 6) };
         onay.Checked += (_, _) => Uygula();
         onay.Unchecked += (_, _) => Uygula();
@@ -327,7 +327,7 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
         {
             // Nothing is written when the file yields no importable items, even if the form is
             // otherwise filled in.
-            if (o.Alinacak == 0) throw new Muhasebe.Core.Ortak.IsKuraliHatasi("Bu dosyadan alınabilecek poz yok. Dosyanın birim fiyat listesi olduğunu kontrol edin.");
+            if (o.Alinacak == 0) throw new WelvoLia.Core.Ortak.IsKuraliHatasi("Bu dosyadan alınabilecek poz yok. Dosyanın birim fiyat listesi olduğunu kontrol edin.");
             var a = P.IceAktar(o, new PozKaynak
             {
                 Id = form.SeciliId("hedef") ?? 0, Kurum = form.Metin("kurum"), Ad = form.Metin("ad"),
@@ -463,7 +463,7 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
                         // A central download needs the stored license token for the company.
                         // Without one, the user is told to sign in again instead of sending an
                         // empty token.
-                        string jeton = U.Depo.JetonOku(U.Firma!.FirmaId) ?? throw new Muhasebe.Core.Ortak.IsKuraliHatasi("Lisans jetonu bulunamadı; internete bağlanıp yeniden giriş yapın.");
+                        string jeton = U.Depo.JetonOku(U.Firma!.FirmaId) ?? throw new WelvoLia.Core.Ortak.IsKuraliHatasi("Lisans jetonu bulunamadı; internete bağlanıp yeniden giriş yapın.");
                         var liste = await U.Merkez.PozIndir(jeton, cb.Id);
                         var (mk, mea, mgu) = P.MerkezdenKaydet(liste, ca.Sayfa);
                         Bildirim.Goster($"{mk.Kurum} {mk.Yil}: {mea} poz eklendi, {mgu} güncellendi.", BildirimTuru.Olumlu);
@@ -490,22 +490,22 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
         var kaynaklar = P.Kaynaklar();
         var sayi = P.PozSayilari();
         bool yon = Yazabilir("ihale", "poz.yonet");
-        var t = new Tablo().Kolon<PozKaynak>("Kurum", x => x.Kurum, width: 1.3).Kolon<PozKaynak>("Liste", x => x.Ad, width: 1.6)
-            .Kolon<PozKaynak>("Yıl / dönem", x => $"{x.Yil} {x.Donem}".Trim(), width: .7)
+        var t = new Tablo().Kolon<PozKaynak>("Kurum", x => x.Kurum, genislik: 1.3).Kolon<PozKaynak>("Liste", x => x.Ad, genislik: 1.6)
+            .Kolon<PozKaynak>("Yıl / dönem", x => $"{x.Yil} {x.Donem}".Trim(), genislik: .7)
             .Kolon<PozKaynak>("Poz", x => (object)sayi.GetValueOrDefault(x.Id), KolonTuru.Sayi, .5)
-            .Kolon<PozKaynak>("Lisans", x => IhaleOrtak.LisansAd(x.Lisans), width: 1)
-            .Kolon<PozKaynak>("Dosya", x => x.DosyaAd, width: 1.2)
+            .Kolon<PozKaynak>("Lisans", x => IhaleOrtak.LisansAd(x.Lisans), genislik: 1)
+            .Kolon<PozKaynak>("Dosya", x => x.DosyaAd, genislik: 1.2)
             .Kolon<PozKaynak>("Son içe aktarım", x => (object?)x.IceAktarim, KolonTuru.TarihSaat);
         t.Doldur(kaynaklar); t.Grid.MaxHeight = 360;
         t.Acildi += o => { if (yon) KaynakDuzenle((PozKaynak)o); };
         var gecmis = P.IceAktarimlar();
         var gt = new Tablo().Kolon<PozIceAktarim>("Zaman", x => (object?)x.Zaman, KolonTuru.TarihSaat)
-            .Kolon<PozIceAktarim>("Dosya", x => x.DosyaAd, width: 1.5).Kolon<PozIceAktarim>("Biçim", x => x.Bicim, width: .4)
+            .Kolon<PozIceAktarim>("Dosya", x => x.DosyaAd, genislik: 1.5).Kolon<PozIceAktarim>("Biçim", x => x.Bicim, genislik: .4)
             .Kolon<PozIceAktarim>("Okunan", x => (object)x.Okunan, KolonTuru.Sayi, .5).Kolon<PozIceAktarim>("Eklenen", x => (object)x.Eklenen, KolonTuru.Sayi, .5)
             .Kolon<PozIceAktarim>("Güncellenen", x => (object)x.Guncellenen, KolonTuru.Sayi, .6)
             .Kolon<PozIceAktarim>("Alınmayan", x => (object)x.Atlanan, KolonTuru.Sayi, .6)
             .Kolon<PozIceAktarim>("Uyarı", x => (object)x.UyariSayisi, KolonTuru.Sayi, .5)
-            .Kolon<PozIceAktarim>("Kim", x => x.Kullanici, width: 1);
+            .Kolon<PozIceAktarim>("Kim", x => x.Kullanici, genislik: 1);
         gt.Doldur(gecmis); gt.Grid.MaxHeight = 260;
         // Only the first 16 characters of the hash are shown. Math.Min guards against a shorter or
         // empty stored value.
@@ -523,7 +523,7 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
             .Metin("ad", "Liste adı", k.Ad, true, "ör. 2026 inşaat birim fiyatları")
             .Sayi("yil", "Yıl", k.Yil, true).Metin("donem", "Dönem", k.Donem)
             .Tarih("gecerlilik", "Geçerlilik tarihi", k.Gecerlilik, false)
-            .Metin("url", "Resmî kaynak bağlantısı", k.Url, false, odak: true)
+            .Metin("url", "Resmî kaynak bağlantısı", k.Url, false, genis: true)
             .Secim("lisans", "Lisans / kullanım durumu", EnumSec<KaynakLisans>(IhaleOrtak.LisansAd), k.Lisans, true, true)
             .CokSatir("not", "Not", k.Not);
         var butonlar = new List<Button>();
@@ -546,7 +546,7 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
         var form = new Form()
             .Metin("no", "Poz no (kendi kodunuz)", p?.PozNo ?? "", true, "ör. ÖZ.001")
             .Metin("birim", "Birim", p?.Birim ?? "", true, "m², m³, Ad, Kg …")
-            .Metin("tanim", "Tanım", p?.Tanim ?? "", true, validasyon: "", odak: true)
+            .Metin("tanim", "Tanım", p?.Tanim ?? "", true, ipucu: "", genis: true)
             .Para("fiyat", "Birim fiyat", p?.BirimFiyatKurus, true, "TL")
             .CokSatir("aciklama", "Açıklama", p?.Aciklama ?? "");
         FormPaneli(p is null ? "Firmaya özel poz" : "Özel poz " + p.PozNo, form, () =>
@@ -566,7 +566,7 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
     private void Karsilastir()
     {
         var kaynaklar = P.Kaynaklar();
-        if (kaynaklar.Count < 2) throw new Muhasebe.Core.Ortak.IsKuraliHatasi("Karşılaştırma için en az iki liste (ör. iki yılın ya da iki ayın birim fiyatları) gerekli.");
+        if (kaynaklar.Count < 2) throw new WelvoLia.Core.Ortak.IsKuraliHatasi("Karşılaştırma için en az iki liste (ör. iki yılın ya da iki ayın birim fiyatları) gerekli.");
         var secenekler = kaynaklar.Select(k => new Secenek(k.Id, $"{k.Kurum} · {k.Ad} ({k.Yil}{(k.Donem != "" ? " " + k.Donem : "")})")).ToList();
         // The defaults assume the lists come newest first, so the second entry is offered as "old"
         // and the first as "new". Fewer than two lists was already rejected above.
@@ -575,15 +575,15 @@ public sealed class PozKutuphanesiSayfasi : Sayfa
         FormPaneli("Yıl / dönem karşılaştırması", form, () =>
         {
             var k = P.Karsilastir(form.SeciliId("a")!.Value, form.SeciliId("b")!.Value);
-            var t = new Tablo().Kolon<PozFark>("Poz no", x => x.Yeni.PozNo, width: 1).Kolon<PozFark>("Tanım", x => x.Yeni.Tanim, width: 2.5)
+            var t = new Tablo().Kolon<PozFark>("Poz no", x => x.Yeni.PozNo, genislik: 1).Kolon<PozFark>("Tanım", x => x.Yeni.Tanim, genislik: 2.5)
                 .Kolon<PozFark>("Eski fiyat", x => (object)x.Eski.BirimFiyatKurus, KolonTuru.Para)
                 .Kolon<PozFark>("Yeni fiyat", x => (object)x.Yeni.BirimFiyatKurus, KolonTuru.Para)
                 .Kolon<PozFark>("Değişim %", x => (object?)x.OranYuzde, KolonTuru.Sayi, .6);
             t.Doldur(k.Degisen); t.Grid.MaxHeight = 420;
-            var a = new Tablo().Kolon<Poz>("Poz no", x => x.PozNo, width: 1).Kolon<Poz>("Tanım", x => x.Tanim, width: 3)
+            var a = new Tablo().Kolon<Poz>("Poz no", x => x.PozNo, genislik: 1).Kolon<Poz>("Tanım", x => x.Tanim, genislik: 3)
                 .Kolon<Poz>("Birim fiyat", x => (object)x.BirimFiyatKurus, KolonTuru.Para);
             a.Doldur(k.Eklenen); a.Grid.MaxHeight = 200;
-            var r = new Tablo().Kolon<Poz>("Poz no", x => x.PozNo, width: 1).Kolon<Poz>("Tanım", x => x.Tanim, width: 3)
+            var r = new Tablo().Kolon<Poz>("Poz no", x => x.PozNo, genislik: 1).Kolon<Poz>("Tanım", x => x.Tanim, genislik: 3)
                 .Kolon<Poz>("Birim fiyat", x => (object)x.BirimFiyatKurus, KolonTuru.Para);
             r.Doldur(k.Kaldirilan); r.Grid.MaxHeight = 200;
             // Rows with no percentage are left out of the average. If no row has a percentage, the

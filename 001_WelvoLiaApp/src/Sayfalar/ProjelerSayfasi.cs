@@ -24,9 +24,9 @@ public sealed class ProjelerSayfasi : Arayuz.Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<ProjeOzet>("Kod", x => x.Proje.Kod, width: 0.7)
-          .Kolon<ProjeOzet>("Proje", x => x.Proje.Ad, width: 1.8)
-          .Kolon<ProjeOzet>("Müşteri", x => x.Cari, width: 1.4)
+        _t.Kolon<ProjeOzet>("Kod", x => x.Proje.Kod, genislik: 0.7)
+          .Kolon<ProjeOzet>("Proje", x => x.Proje.Ad, genislik: 1.8)
+          .Kolon<ProjeOzet>("Müşteri", x => x.Cari, genislik: 1.4)
           .Kolon<ProjeOzet>("Durum", x => ProjeServisi.DurumAd(x.Proje.Durum), KolonTuru.Rozet)
           .Kolon<ProjeOzet>("Ücret", x => x.Proje.UcretTuru == ProjeUcretTuru.Sabit ? "Sabit" : "Saatlik")
           .Kolon<ProjeOzet>("Saat", x => ProjeServisi.Saat(x.ToplamDk))
@@ -38,7 +38,7 @@ public sealed class ProjelerSayfasi : Arayuz.Sayfa
           .Kolon<ProjeOzet>("Kâr", x => x.Kar, KolonTuru.Para, renk: x => x.Kar < 0 ? "#33EF5F57" : null);
         _t.Acildi += o => Ac(((ProjeOzet)o).Proje);
         // New projects start today with a 20% VAT rate, matching Yeni below.
-        if (PYon) Eylem("+ Proje", () => Formu(new Proje { Baslangic = Bugun, KdvOran = 20 }), dugme: "BirincilDugme");
+        if (PYon) Eylem("+ Proje", () => Formu(new Proje { Baslangic = Bugun, KdvOran = 20 }), stil: "BirincilDugme");
         DisaAktarEylemleri(() => S.Rapor());
         Icerik(ListeDuzeni(_t));
     }
@@ -57,7 +57,7 @@ public sealed class ProjelerSayfasi : Arayuz.Sayfa
             .Secim("tur", "Ücret türü", new[] { new Secenek(ProjeUcretTuru.Saatlik, "Saatlik (saat faturalanır)"), new Secenek(ProjeUcretTuru.Sabit, "Sabit bedel (aşama faturası)") }, p.UcretTuru)
             .Para("ucret", "Saat ücreti (KDV hariç)", p.SaatUcretKurus == 0 ? null : p.SaatUcretKurus)
             .Para("bedel", "Sözleşme bedeli (sabitte, KDV hariç)", p.ButceKurus == 0 ? null : p.ButceKurus)
-            .Miktar("butce", "Saat bütçesi", p.ButceSaat == 0 ? null : p.ButceSaat, hint: "%80 ve aşımda bildirim")
+            .Miktar("butce", "Saat bütçesi", p.ButceSaat == 0 ? null : p.ButceSaat, ipucu: "%80 ve aşımda bildirim")
             .Sayi("kdv", "KDV %", p.KdvOran, true)
             .Tarih("bas", "Başlangıç", p.Baslangic, true).Tarih("bit", "Bitiş", p.Bitis)
             .Secim("durum", "Durum", Enum.GetValues<ProjeDurumu>().Select(x => new Secenek(x, ProjeServisi.DurumAd(x))), p.Durum)
@@ -154,7 +154,7 @@ public sealed class ProjelerSayfasi : Arayuz.Sayfa
     private void Ekip(Proje p)
     {
         var f = new Form()
-            .Secim("kisi", "Kişi", Kullanicilar(), sec: true)
+            .Secim("kisi", "Kişi", Kullanicilar(), zorunlu: true)
             .Para("ucret", "Saat ücreti (boş = proje ücreti)").Para("maliyet", "Saat iç maliyeti");
         FormPaneli("Ekip · " + p.Kod, f,
             () => { S.EkipKaydet(p.Id, f.SeciliId("kisi")!.Value, f.Para("ucret"), f.Para("maliyet")); Bildirim.Goster("Ekip güncellendi.", BildirimTuru.Olumlu); return true; });

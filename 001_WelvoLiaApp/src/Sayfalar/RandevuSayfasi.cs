@@ -13,7 +13,7 @@ public sealed class RandevuSayfasi : Sayfa
 {
     private DateOnly _gun;
     private readonly Tablo _t = new();
-    private readonly TextBlock _baslik = Ui.Metin("", 15, fontWeight: FontWeights.SemiBold);
+    private readonly TextBlock _baslik = Ui.Metin("", 15, kalinlik: FontWeights.SemiBold);
     private Dictionary<int, string> _kaynak = new();
 
     public RandevuSayfasi() : base("Randevular",
@@ -30,13 +30,13 @@ public sealed class RandevuSayfasi : Sayfa
     protected override void Kur()
     {
         _gun = Bugun;
-        _t.Kolon<Randevu>("Saat", x => $"{x.Baslangic:HH\\:mm}–{x.Bitis:HH\\:mm}", w: 0.9)
-            .Kolon<Randevu>("Kaynak", x => _kaynak.GetValueOrDefault(x.KaynakId, ""), w: 1)
-            .Kolon<Randevu>("Müşteri", x => x.MusteriAd, w: 1.6)
-            .Kolon<Randevu>("Telefon", x => x.Telefon, w: 1)
+        _t.Kolon<Randevu>("Saat", x => $"{x.Baslangic:HH\\:mm}–{x.Bitis:HH\\:mm}", genislik: 0.9)
+            .Kolon<Randevu>("Kaynak", x => _kaynak.GetValueOrDefault(x.KaynakId, ""), genislik: 1)
+            .Kolon<Randevu>("Müşteri", x => x.MusteriAd, genislik: 1.6)
+            .Kolon<Randevu>("Telefon", x => x.Telefon, genislik: 1)
             .Kolon<Randevu>("Tutar", x => x.ToplamKurus, WelvoLia.App.Arayuz.KolonTuru.Para)
             .Kolon<Randevu>("Durum", x => RandevuServisi.DurumAd(x.Durum), WelvoLia.App.Arayuz.KolonTuru.Rozet, renk: x => HizmetOrtak.RandevuRenk(x.Durum))
-            .Kolon<Randevu>("No", x => x.No, w: 0.8);
+            .Kolon<Randevu>("No", x => x.No, genislik: 0.8);
         // Opening a row casts it to Randevu, since this table is only ever filled with Randevu
         // items.
         _t.Acildi += o => Ac((Randevu)o);
@@ -98,7 +98,7 @@ public sealed class RandevuSayfasi : Sayfa
         var uyelikler = O.ModulAcik("uyelik") && O.Var("uyelik.gor") ? new Core.Servisler.UyelikServisi(Db, O).Liste().Where(x => x.Durum == UyelikDurumu.Aktif).ToList() : [];
         var cad = Db.Cariler.AsNoTracking().ToDictionary(x => x.Id, x => x.Ad);
         var f = new Form()
-            .Secim("cari", "Kayıtlı müşteri", HizmetOrtak.Cariler(), r.CariId, ekle: true, serbest: true, serbestYer: "Boşsa aşağıdaki ad yazılır")
+            .Secim("cari", "Kayıtlı müşteri", HizmetOrtak.Cariler(), r.CariId, aranabilir: true, bos: true, ipucu: "Boşsa aşağıdaki ad yazılır")
             .Metin("ad", "Müşteri adı", r.MusteriAd)
             .Metin("tel", "Telefon", r.Telefon)
             .Secim("kaynak", "Personel / oda", kaynaklar.Select(x => new Secenek(x.Id, x.Ad)), r.KaynakId == 0 ? kaynaklar[0].Id : r.KaynakId, true)
@@ -108,11 +108,11 @@ public sealed class RandevuSayfasi : Sayfa
             .Para("indirim", "İndirim", r.IndirimKurus == 0 ? null : r.IndirimKurus);
         if (uyelikler.Count > 0)
             f.Secim("uyelik", "Üyelikten kullan", uyelikler.Select(x => new Secenek(x.Id, $"{cad.GetValueOrDefault(x.CariId)} · {x.PaketAd} ({x.No})")),
-                r.UyelikId, serbest: true, serbestYer: "Seçilirse fatura kesilmez, seans düşer");
+                r.UyelikId, bos: true, ipucu: "Seçilirse fatura kesilmez, seans düşer");
         f.CokSatir("not", "Not", r.Not);
         if (r.Id == 0)
-            f.Sayi("tekrarGun", "Tekrarla: kaç günde bir", null, serbestYer: "Boş = tek seferlik (ör. haftalık temizlik için 7)")
-             .Sayi("tekrarAdet", "Tekrar sayısı", null, serbestYer: "2–52");
+            f.Sayi("tekrarGun", "Tekrarla: kaç günde bir", null, ipucu: "Boş = tek seferlik (ör. haftalık temizlik için 7)")
+             .Sayi("tekrarAdet", "Tekrar sayısı", null, ipucu: "2–52");
         FormPaneli(r.Id == 0 ? "Yeni randevu" : r.No, f, () =>
         {
             var cariId = f.SeciliId("cari"); var ad = f.Metin("ad");
@@ -158,7 +158,7 @@ public sealed class RandevuSayfasi : Sayfa
             Ui.Metin((r.MusteriAd + " " + r.Telefon).Trim()),
             Ui.Bosluk(6),
             Ui.Metin(string.Join("\n", servis.Kalemler(r.Id).Select(x => $"• {x.Ad} · {x.SureDk} dk · {Core.Ortak.Para.Yaz(x.FiyatKurus)}")), 12.5, "Metin2"),
-            Ui.Metin("Tutar: " + Core.Ortak.Para.Yaz(r.ToplamKurus) + (r.IndirimKurus > 0 ? " (indirim " + Core.Ortak.Para.Yaz(r.IndirimKurus) + ")" : "") + (r.UyelikId != null ? " · üyelikten" : ""), fontWeight: FontWeights.SemiBold),
+            Ui.Metin("Tutar: " + Core.Ortak.Para.Yaz(r.ToplamKurus) + (r.IndirimKurus > 0 ? " (indirim " + Core.Ortak.Para.Yaz(r.IndirimKurus) + ")" : "") + (r.UyelikId != null ? " · üyelikten" : ""), kalinlik: FontWeights.SemiBold),
             Ui.Metin("Durum: " + RandevuServisi.DurumAd(r.Durum) + (r.IptalNedeni != "" ? " — " + r.IptalNedeni : ""), 12.5, "Metin2"),
             Ui.Metin(r.Not, 12, "Metin3"));
         if (r.CariId != null || r.Telefon != "")
@@ -170,14 +170,14 @@ public sealed class RandevuSayfasi : Sayfa
         var d = new List<Button>();
         // Status actions appear only for planned or arrived bookings and only with write rights.
         // Completed, cancelled and no-show bookings get just the export buttons.
-        if (RYaz && r.Durum is RandevuDurumu.Planli or RandevuDurumu.Geldi)
+        if (RYaz && r.Durum is RandevuDurumu.Planlandi or RandevuDurumu.Geldi)
         {
-            if (r.Durum == RandevuDurumu.Planli) d.Add(Ui.Dugme("Geldi", () => Islem(() => servis.Geldi(r.Id), "Geldi işaretlendi.")));
+            if (r.Durum == RandevuDurumu.Planlandi) d.Add(Ui.Dugme("Geldi", () => Islem(() => servis.Geldi(r.Id), "Geldi işaretlendi.")));
             d.Add(Ui.Dugme("Tamamla", () => Tamamla(r), "BirincilDugme"));
             d.Add(Ui.Dugme("Taşı / düzenle", () => Formu(r)));
             // "Did not come" is offered only for planned bookings whose start time has already
             // passed by the clock on O.
-            if (r.Durum == RandevuDurumu.Planli && r.Baslangic <= O.Saat.Simdi) d.Add(Ui.Dugme("Gelmedi", () => Islem(() => servis.Gelmedi(r.Id), "Gelmedi işaretlendi.")));
+            if (r.Durum == RandevuDurumu.Planlandi && r.Baslangic <= O.Saat.Simdi) d.Add(Ui.Dugme("Gelmedi", () => Islem(() => servis.Gelmedi(r.Id), "Gelmedi işaretlendi.")));
             // An empty or blank cancellation reason aborts the cancel, so every cancellation
             // carries a reason.
             d.Add(Ui.Dugme("İptal", () => { var n = Ui.Sor("Randevu iptali", "İptal nedeni:", "", false); if (!string.IsNullOrWhiteSpace(n)) Islem(() => servis.Iptal(r.Id, n), "İptal edildi."); }));
@@ -207,8 +207,8 @@ public sealed class RandevuSayfasi : Sayfa
         // Up to three product lines are added, and only when stock is visible and at least one
         // active product exists. Otherwise the loop runs zero times.
         for (var i = 1; i <= (urunler.Count > 0 ? 3 : 0); i++)
-            f.Secim("u" + i, "Satılan ürün " + i, urunler, ekle: true, serbest: true, serbestYer: "").Miktar("m" + i, "Miktar").Para("f" + i, "Birim fiyat (KDV dahil; boş = kart fiyatı)");
-        f.Secim("hesap", "Tahsil edilen kasa / banka", HizmetOrtak.Hesaplar(), serbest: true, serbestYer: "Boşsa yalnız satış belgesi kesilir (veresiye)")
+            f.Secim("u" + i, "Satılan ürün " + i, urunler, aranabilir: true, bos: true, ipucu: "").Miktar("m" + i, "Miktar").Para("f" + i, "Birim fiyat (KDV dahil; boş = kart fiyatı)");
+        f.Secim("hesap", "Tahsil edilen kasa / banka", HizmetOrtak.Hesaplar(), bos: true, ipucu: "Boşsa yalnız satış belgesi kesilir (veresiye)")
             .Secim("yontem", "Yöntem", [new("Nakit", "Nakit"), new("Kart", "Kredi kartı"), new("Havale", "Havale / EFT")], "Nakit");
         FormPaneli("Tamamla · " + r.No, f, () =>
         {
@@ -238,7 +238,7 @@ public sealed class RandevuSayfasi : Sayfa
         foreach (var h in hat)
         {
             liste.Children.Add(Ui.Bosluk(8));
-            liste.Children.Add(Ui.Metin($"{h.Randevu.Baslangic:HH\\:mm} · {h.Randevu.MusteriAd} · {h.Randevu.Telefon}", fontWeight: FontWeights.SemiBold));
+            liste.Children.Add(Ui.Metin($"{h.Randevu.Baslangic:HH\\:mm} · {h.Randevu.MusteriAd} · {h.Randevu.Telefon}", kalinlik: FontWeights.SemiBold));
             liste.Children.Add(Ui.Metin(h.Mesaj, 12, "Metin2"));
             var satir = Ui.Yatay(Ui.Dugme("Kopyala", () => { Clipboard.SetText(h.Mesaj); Arayuz.Bildirim.Goster("Mesaj kopyalandı.", BildirimTuru.Olumlu); }, "HayaletDugme"));
             // The WhatsApp link is opened through the shell. Any failure to start it is caught and
@@ -254,7 +254,7 @@ public sealed class RandevuSayfasi : Sayfa
         // calendar.
         var ay = new DateOnly(Bugun.Year, Bugun.Month, 1);
         var t = new Tablo()
-            .Kolon<PrimSatir>("Personel", x => x.Kaynak, w: 1.6)
+            .Kolon<PrimSatir>("Personel", x => x.Kaynak, genislik: 1.6)
             .Kolon<PrimSatir>("Randevu", x => x.Randevu, WelvoLia.App.Arayuz.KolonTuru.Sayi)
             .Kolon<PrimSatir>("Hizmet", x => x.HizmetCiro, WelvoLia.App.Arayuz.KolonTuru.Para)
             .Kolon<PrimSatir>("Ürün", x => x.UrunCiro, WelvoLia.App.Arayuz.KolonTuru.Para)
@@ -274,11 +274,11 @@ public sealed class RandevuSayfasi : Sayfa
         var f = new Form();
         // The plate picker appears only when vehicles exist. The submit code below checks the same
         // count, so it never reads a field that was not added.
-        if (plakalar.Count > 0) f.Secim("arac", "Plaka", plakalar.Select(x => new Secenek(x.Id, $"{x.Plaka} {x.Marka} {x.Model}".Trim())), ekle: true, serbest: true, serbestYer: "Kayıtlı araç; boşsa müşteri / ad");
-        f.Secim("cari", "Kayıtlı müşteri", HizmetOrtak.Cariler(), ekle: true, serbest: true, serbestYer: "")
+        if (plakalar.Count > 0) f.Secim("arac", "Plaka", plakalar.Select(x => new Secenek(x.Id, $"{x.Plaka} {x.Marka} {x.Model}".Trim())), aranabilir: true, bos: true, ipucu: "Kayıtlı araç; boşsa müşteri / ad");
+        f.Secim("cari", "Kayıtlı müşteri", HizmetOrtak.Cariler(), aranabilir: true, bos: true, ipucu: "")
             .Metin("ad", "Müşteri adı").Secim("kaynak", "Personel / hat", kaynaklar.Select(x => new Secenek(x.Id, x.Ad)), kaynaklar[0].Id, true)
             .CokluSecim("hizmet", "Hizmetler", hizmetler.Select(x => new Secenek(x.Id, x.Ad + " · " + Core.Ortak.Para.Yaz(x.FiyatKurus))))
-            .Secim("hesap", "Tahsil edilen kasa / banka", Yazabilir("muhasebe", "muhasebe.yaz") ? HizmetOrtak.Hesaplar() : [], serbest: true, serbestYer: "Boşsa veresiye");
+            .Secim("hesap", "Tahsil edilen kasa / banka", Yazabilir("muhasebe", "muhasebe.yaz") ? HizmetOrtak.Hesaplar() : [], bos: true, ipucu: "Boşsa veresiye");
         FormPaneli("Kapıdan gelen · şimdi", f, () =>
         {
             var yeni = S.HemenIslem(new Randevu { AracId = plakalar.Count > 0 ? f.SeciliId("arac") : null, CariId = f.SeciliId("cari"), MusteriAd = f.Metin("ad"), KaynakId = f.SeciliId("kaynak").Value },
@@ -292,7 +292,7 @@ public sealed class RandevuSayfasi : Sayfa
         var servis = S;
         // Duration defaults to 30 minutes, and the search code also falls back to 30 when the
         // field reads empty. An empty resource means all resources are searched.
-        var f = new Form().Tarih("tarih", "Tarih", _gun).Sayi("sure", "Süre (dk)", 30, true).Secim("kaynak", "Personel / oda", servis.Kaynaklar(false).Select(x => new Secenek(x.Id, x.Ad)), serbest: true, serbestYer: "Boş = hepsi");
+        var f = new Form().Tarih("tarih", "Tarih", _gun).Sayi("sure", "Süre (dk)", 30, true).Secim("kaynak", "Personel / oda", servis.Kaynaklar(false).Select(x => new Secenek(x.Id, x.Ad)), bos: true, ipucu: "Boş = hepsi");
         FormPaneli("Boş saat ara", f, () =>
         {
             var bos = servis.BosSaatler(f.TarihZorunlu("tarih"), f.Sayi("sure") ?? 30, f.SeciliId("kaynak"));
@@ -311,7 +311,7 @@ public sealed class RandevuSayfasi : Sayfa
         // displayed.
         var ay = new DateOnly(Bugun.Year, Bugun.Month, 1);
         var t = new Tablo()
-            .Kolon<KaynakPerformans>("Kaynak", x => x.Kaynak, w: 1.6)
+            .Kolon<KaynakPerformans>("Kaynak", x => x.Kaynak, genislik: 1.6)
             .Kolon<KaynakPerformans>("Tamamlanan", x => x.Tamamlanan, WelvoLia.App.Arayuz.KolonTuru.Sayi)
             .Kolon<KaynakPerformans>("Gelmedi", x => x.Gelmedi, WelvoLia.App.Arayuz.KolonTuru.Sayi)
             .Kolon<KaynakPerformans>("İptal", x => x.Iptal, WelvoLia.App.Arayuz.KolonTuru.Sayi)

@@ -89,7 +89,7 @@ public sealed class MenuSayfasi : Sayfa
         // A new item (Id 0) has no saved recipe to load, so the service is not queried.
         var mevcutRecete = k.Id == 0 ? new List<ReceteSatir>() : S.Recete(k.Id);
         var f = new Form()
-            .Metin("ad", "Ürün adı", k.Ad, gerekli: true)
+            .Metin("ad", "Ürün adı", k.Ad, zorunlu: true)
             .Metin("kat", "Kategori", k.Kategori)
             .Para("fiyat", "Satış fiyatı (KDV dahil)", k.FiyatKurus, true)
             .Sayi("kdv", "KDV %", k.KdvOran, true)

@@ -81,7 +81,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
     /// </summary>
     private void Ciz() => Ui.Guvenli(() =>
     {
-        if (Sid is not int id) { _ic.Content = Ui.Metin("Önce Şantiyeler ekranından bir şantiye açın.", secondary: true); return; }
+        if (Sid is not int id) { _ic.Content = Ui.Metin("Önce Şantiyeler ekranından bir şantiye açın.", renk: "Metin3"); return; }
         // Any unknown tab name falls back to the work schedule, which is also the initial value of
         // _aktif.
         _ic.Content = _aktif switch
@@ -96,7 +96,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
     });
 
     /// <summary>Sekmenin özeti, altında eylem düğmeleri ve tablosu.</summary>
-    private UIElement Liste(Tablo t, string ozet, params Button[] d) => Ui.Dikey(Ui.Metin(ozet, 12.5, secondary: true),
+    private UIElement Liste(Tablo t, string ozet, params Button[] d) => Ui.Dikey(Ui.Metin(ozet, 12.5, "Metin3"),
         Ui.Bosluk(6), d.Length == 0 ? new Border() : Ui.Yatay(d), Ui.Bosluk(6), t.Grid);
 
     private void Yeniden() => Ciz();
@@ -142,7 +142,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
         // The week count is the largest BitHafta of the rows, and the date range takes the
         // earliest start and latest finish; this method is only reached when the list is
         // non-empty, so Min and Max have input.
-        panel.Children.Add(Ui.Metin($"{Tarih.Yaz(l.Min(x => x.PlanBaslangic))} – {Tarih.Yaz(l.Max(x => x.PlanBitis))} · {satirlar.Max(x => x.BitHafta)} hafta. Koyu kısım ilerlemedir; geciken kalem kırmızıdır.", 12, "Metin3", secondary: true));
+        panel.Children.Add(Ui.Metin($"{Tarih.Yaz(l.Min(x => x.PlanBaslangic))} – {Tarih.Yaz(l.Max(x => x.PlanBitis))} · {satirlar.Max(x => x.BitHafta)} hafta. Koyu kısım ilerlemedir; geciken kalem kırmızıdır.", 12, "Metin3"));
         panel.Children.Add(Ui.Bosluk(8));
         foreach (var s in satirlar)
         {
@@ -213,7 +213,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
             // weighted progress.
             S.KalemKaydet(new IsProgramiKalemi { Id = k.Id, SantiyeId = sid, Ad = f.Metin("ad"), PlanBaslangic = f.TarihZorunlu("bas"), PlanBitis = f.TarihZorunlu("bit"), Agirlik = f.MiktarBos("agirlik") ?? 1, Ilerleme = f.Miktar("ilerleme"), Sorumlu = f.Metin("sorumlu"), TaseronId = f.SeciliId("taseron"), Not = f.Metin("not") });
             Yeniden(); return true;
-        }, sil: d);
+        }, ek: d);
     }
 
     // ---------- Günlük rapor ----------
@@ -263,7 +263,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
         {
             S.GunlukKaydet(new GunlukRapor { Id = r.Id, SantiyeId = sid, Tarih = f.TarihZorunlu("tarih"), Hava = f.Metin("hava"), CalisanSayisi = f.Sayi("calisan") ?? 0, YapilanIsler = f.Metin("isler"), Sorunlar = f.Metin("sorun"), Ziyaretciler = f.Metin("ziyaret"), Fotograflar = f.Metin("foto") });
             Yeniden(); return true;
-        }, sag: fotoEkle, sil: c);
+        }, alt: fotoEkle, ek: c);
     }
 
     // ---------- Taşeron ----------
@@ -309,7 +309,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
             // refusing to save without it.
             S.TaseronKaydet(new TaseronSozlesme { Id = s.Id, SantiyeId = sid, CariId = f.SeciliId("cari")!.Value, Kapsam = f.Metin("kapsam"), TutarKurus = f.Para("tutar"), Baslangic = f.Tarih("bas"), Bitis = f.Tarih("bit"), Durum = f.Secili<TaseronDurumu>("durum"), Not = f.Metin("not") });
             Yeniden(); return true;
-        }, "Kaydet", cariler.Count == 0 ? Ui.Metin("Önce taşeronu Cari hesaplar ekranında tedarikçi olarak açın.", 12, "Metin3", secondary: true) : null, sil: c);
+        }, "Kaydet", cariler.Count == 0 ? Ui.Metin("Önce taşeronu Cari hesaplar ekranında tedarikçi olarak açın.", 12, "Metin3") : null, ek: c);
     }
 
     // ---------- İSG ----------
@@ -350,7 +350,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
                 // no path here back to an open state.
                 S.IsgKapat(k.Id, f.Metin("onlem"));
                 Yeniden(); return true;
-            }, "Kapat", sil: c);
+            }, "Kapat", ek: c);
         };
         return Liste(t, $"{l.Count(x => !x.Kapandi)} açık kayıt. Kayıtlar silinmez; önlem yazılarak kapatılır.", Yaz
             ? new[] { Ui.Dugme("+ İSG kaydı", () =>
@@ -365,7 +365,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
                 {
                     S.IsgKaydet(new IsgKaydi { SantiyeId = id, Tarih = f.TarihZorunlu("tarih"), Tur = f.Secili<IsgTuru>("tur"), Aciklama = f.Metin("aciklama"), Onlem = f.Metin("onlem"), Sorumlu = f.Metin("sorumlu") });
                     Yeniden(); return true;
-                }, "Kaydet", Ui.Metin("İş kazası resmî bildirimi (SGK) program tarafından YAPILMAZ; yasal süre içinde ayrıca bildirin.", 12, "Metin3", secondary: true));
+                }, "Kaydet", Ui.Metin("İş kazası resmî bildirimi (SGK) program tarafından YAPILMAZ; yasal süre içinde ayrıca bildirin.", 12, "Metin3"));
             }) }
             : Array.Empty<Button>());
     }
@@ -438,7 +438,7 @@ public sealed class SantiyeOperasyonSayfasi : Sayfa
     private void BudceFormu(int sid, int? kat, long plan)
     {
         // Only active expense categories are offered, in their configured order.
-        var kategoriler = Db.Kategoriler.Where(k => k.Tur == Tur.Gider && k.Aktif).OrderBy(k => k.Sira).AsNoTracking().ToList()
+        var kategoriler = Db.Kategoriler.Where(k => k.Tur == KategoriTuru.Gider && k.Aktif).OrderBy(k => k.Sira).AsNoTracking().ToList()
             .Select(k => new Secenek(k.Id, k.Ad)).ToList();
         var f = new Form()
             .Secim("kat", "Gider kategorisi", kategoriler, kat, true, true)

@@ -27,7 +27,7 @@ public sealed class SantiyelerSayfasi : Sayfa
           .Kolon<Santiye>("Başlangıç", s => (object?)s.Baslangic, KolonTuru.Tarih, 1)
           .Kolon<Santiye>("Plan. bitiş", s => (object?)s.PlanlananBitis, KolonTuru.Tarih, 1)
           .Kolon<Santiye>("Durum", s => SantiyeServisi.DurumAd(s.Durum), KolonTuru.Rozet, 1,
-                          s => s.Durum switch { SantiyeDurumu.Calisiyor => "#22F0782F", SantiyeDurumu.Tamamlandi => "#183FBF7F", SantiyeDurumu.Iptal => "#22EF5F57", _ => null });
+                          s => s.Durum switch { SantiyeDurumu.Aktif => "#22F0782F", SantiyeDurumu.Tamamlandi => "#183FBF7F", SantiyeDurumu.Iptal => "#22EF5F57", _ => null });
         // The contract value column and the profit and loss export are added only for users with
         // the santiye.maliyet right.
         if (O.Var("santiye.maliyet")) _t.Kolon<Santiye>("Sözleşme", s => (object?)s.SozlesmeKurus, KolonTuru.Para);
@@ -43,29 +43,29 @@ public sealed class SantiyelerSayfasi : Sayfa
         // Customer names are reloaded before the rows are filled, because the customer column
         // reads names from this map during filling.
         _c = Db.Cariler.AsNoTracking().ToDictionary(x => x.Id, x => x.Ad);
-        _t.Doldur(S.Liste(tumu: true));
+        _t.Doldur(S.Liste(kapananlarDahil: true));
     }
 
     public override void Yeni()
     {
         // A new site starts today with the working status; Id stays 0, which Duzenle uses to title
         // the panel "Yeni şantiye".
-        if (Yazabilir("santiye", "santiye.yaz")) Duzenle(new Santiye { Baslangic = Bugun, Durum = SantiyeDurumu.Calisiyor });
+        if (Yazabilir("santiye", "santiye.yaz")) Duzenle(new Santiye { Baslangic = Bugun, Durum = SantiyeDurumu.Aktif });
     }
 
     private void Duzenle(Santiye s)
     {
         var f = new Form()
-            .Metin("ad", "Şantiye adı", s.Ad, zorunlu: true, buyuk: true)
-            .Metin("kod", "Kod", s.Kod, placeholder: "Boşsa otomatik")
-            .Secim("cari", "Müşteri / işveren", Cariler(), s.CariId, arama: true)
+            .Metin("ad", "Şantiye adı", s.Ad, zorunlu: true, genis: true)
+            .Metin("kod", "Kod", s.Kod, ipucu: "Boşsa otomatik")
+            .Secim("cari", "Müşteri / işveren", Cariler(), s.CariId, aranabilir: true)
             .CokSatir("adres", "Adres", s.Adres)
             .Tarih("bas", "Başlangıç", s.Baslangic)
             .Tarih("plan", "Planlanan bitiş", s.PlanlananBitis)
             .Tarih("bitis", "Gerçek bitiş", s.GercekBitis)
             .Secim("sorumlu", "Sorumlu", O.ModulAcik("personel") ? Personeller() : new(), s.SorumluPersonelId);
         if (O.Var("santiye.maliyet"))
-            f.Para("sozlesme", "Sözleşme bedeli (KDV hariç)", s.SozlesmeKurus, birim: "TL")
+            f.Para("sozlesme", "Sözleşme bedeli (KDV hariç)", s.SozlesmeKurus, ipucu: "TL")
              .Secim("kdv", "Sözleşme KDV", KdvOranlari(), s.SozlesmeKdvOran, zorunlu: true);
         f.Secim("durum", "Durum", EnumSec<SantiyeDurumu>(SantiyeServisi.DurumAd), s.Durum, zorunlu: true)
          .CokSatir("dosya", "Dosyalar (satır başına bir yol)", s.DosyaYollari)
@@ -195,7 +195,7 @@ public sealed class SantiyelerSayfasi : Sayfa
             .Secim("kat", "Masraf kategorisi", Kategoriler(KategoriTuru.Gider), zorunlu: true)
             .Para("tutar", "Tutar", null, zorunlu: true).Onay("dahil", "Tutar KDV dahil")
             .Secim("kdv", "KDV", KdvOranlari(), 20, zorunlu: true)
-            .Secim("cari", "Tedarikçi (varsa)", Cariler(), null, arama: true)
+            .Secim("cari", "Tedarikçi (varsa)", Cariler(), null, aranabilir: true)
             .Metin("no", "Belge / fatura no").Secim("hesap", "Hemen ödendi (hesap)", Hesaplar(), null)
             .Metin("dosya", "Belge dosyası")
             .CokSatir("ac", "Açıklama");
@@ -219,7 +219,7 @@ public sealed class SantiyelerSayfasi : Sayfa
             // Returning false keeps the form open after saving, so several expenses can be entered
             // in a row; the site card is rebuilt first so its totals include the new entry.
             return false;
-        }, dugmeler: dosya);
+        }, ek: dosya);
     }
 
     private void TahsilatFormu(int id, int? cari)
@@ -227,7 +227,7 @@ public sealed class SantiyelerSayfasi : Sayfa
         // A collection is posted to the customer's account statement, so a site with no linked
         // customer stops here before the form opens.
         if (cari == null) throw new IsKuraliHatasi("Tahsilat için önce şantiyeye müşteri (cari) bağlayın.");
-        var f = new Form().Tarih("tarih", "Tarih", Bugun, zorunlu: true).Para("tutar", "Tutar", null, zorunlu: true, birim: "TL")
+        var f = new Form().Tarih("tarih", "Tarih", Bugun, zorunlu: true).Para("tutar", "Tutar", null, zorunlu: true, ipucu: "TL")
             .Secim("hesap", "Hesap", Hesaplar(), null, zorunlu: true)
             .Secim("tur", "Tür", Sayfa.Metinler("Hakediş", "Avans", "Ara ödeme", "Kesin hesap"), "Hakediş", false, false)
             .CokSatir("ac", "Açıklama");
@@ -245,7 +245,7 @@ public sealed class SantiyelerSayfasi : Sayfa
     {
         var f = new Form()
             .Secim("islem", "İşlem", Sayfa.Metinler("Şantiyeye gönder", "Şantiyede tüket", "Fire", "Şantiyeden iade"), "Şantiyeye gönder", false, false)
-            .Secim("urun", "Ürün", Urunler(), null, zorunlu: true, arama: true)
+            .Secim("urun", "Ürün", Urunler(), null, zorunlu: true, aranabilir: true)
             .Secim("depo", "Depo (gönderimde kaynak, iadede hedef)",
                    Depolar().Where(x => !Db.Depolar.Any(d => d.Id == (int)x.Deger! && d.SantiyeId != null)))
             .Miktar("miktar", "Miktar", null, zorunlu: true)

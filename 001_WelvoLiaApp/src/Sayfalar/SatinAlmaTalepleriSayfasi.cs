@@ -27,13 +27,13 @@ public sealed class SatinAlmaTalepleriSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<TalepSatir>("No", x => x.Talep.No, w: .8)
-          .Kolon<TalepSatir>("Ürün", x => x.Urun, w: 2)
+        _t.Kolon<TalepSatir>("No", x => x.Talep.No, genislik: .8)
+          .Kolon<TalepSatir>("Ürün", x => x.Urun, genislik: 2)
           .Kolon<TalepSatir>("Miktar", x => Miktar.Yaz(x.Talep.Miktar) + " " + x.Birim)
-          .Kolon<TalepSatir>("Kaynak", x => x.Talep.Kaynak, w: 1.2)
+          .Kolon<TalepSatir>("Kaynak", x => x.Talep.Kaynak, genislik: 1.2)
           .Kolon<TalepSatir>("İhtiyaç", x => x.Talep.IhtiyacTarihi, KolonTuru.Tarih)
-          .Kolon<TalepSatir>("Tedarikçi", x => x.Tedarikci, w: 1.2)
-          .Kolon<TalepSatir>("Durum", x => SatinAlmaServisi.DurumAd(x.Talep.Durum), KolonTuru.Rozet, w: .9,
+          .Kolon<TalepSatir>("Tedarikçi", x => x.Tedarikci, genislik: 1.2)
+          .Kolon<TalepSatir>("Durum", x => SatinAlmaServisi.DurumAd(x.Talep.Durum), KolonTuru.Rozet, genislik: .9,
                 renk: x => x.Talep.Durum switch
                 {
                     TalepDurumu.Bekliyor     => "#33E8B339",
@@ -81,7 +81,7 @@ public sealed class SatinAlmaTalepleriSayfasi : Sayfa
             .Secim("urun", "Ürün", ur, null, true, true, "", true, false)
             .Miktar("miktar", "Miktar", zorunlu: true)
             .Secim("depo", "Teslim deposu", dpK, null, false, true, "", false, false)
-            .Tarih("ihtiyac", "İhtiyaç tarihi", bos: false)
+            .Tarih("ihtiyac", "İhtiyaç tarihi", zorunlu: true)
             .CokSatir("not", "Not");
         FormPaneli("Yeni satın alma talebi", f, () =>
         {
@@ -102,7 +102,7 @@ public sealed class SatinAlmaTalepleriSayfasi : Sayfa
             .SaltOkunur("Durum", SatinAlmaServisi.DurumAd(t.Durum))
             .SaltOkunur("Talep eden", t.TalepEden + " · " + Tarih.Yaz(t.Zaman))
             .SaltOkunur("Onaylayan", t.Onaylayan == "" ? "—" : t.Onaylayan)
-            .SaltOkunur("Not", t.Not, cokSatir: true);
+            .SaltOkunur("Not", t.Not, genis: true);
 
         var d = new List<Button>();
         // Status changes need stock write permission. Printing the form is governed separately by
@@ -118,16 +118,16 @@ public sealed class SatinAlmaTalepleriSayfasi : Sayfa
                     {
                         // The supplier list leaves out accounts whose type is customer. The
                         // request's current supplier is preselected when it has one.
-                        var tedK = Db.Cariler.AsNoTracking().Where(c => c.Aktif && c.Tur != CariTur.Musteri).OrderBy(c => c.Ad).ToList()
+                        var tedK = Db.Cariler.AsNoTracking().Where(c => c.Aktif && c.Tur != CariTuru.Musteri).OrderBy(c => c.Ad).ToList()
                             .Select(c => new Secenek(c.Id, c.Ad)).ToList();
                         var ff = new Form().Secim("ted", "Tedarikçi", tedK, t.TedarikciCariId, true, true, "", true, false);
-                        FormPaneli("Sipariş verildi", ff, () => { S.DurumDegistir(t.Id, y, tedarikciCariId: ff.SeciliId("ted")); Bildirim.Goster("Kaydedildi.", BildirimTuru.Olumlu); Yenile(); return true; });
+                        FormPaneli("Sipariş verildi", ff, () => { S.DurumDegistir(t.Id, y, tedarikciId: ff.SeciliId("ted")); Bildirim.Goster("Kaydedildi.", BildirimTuru.Olumlu); Yenile(); return true; });
                     }
                     else if (y == TalepDurumu.TeslimAlindi)
                     {
                         // Stokun artması alış belgesi ya da stok girişiyle olur.
                         var bk = Db.Belgeler.AsNoTracking()
-                            .Where(b => b.Tur == BelgeTuru.AlisFaturasi && b.Durum == BelgeDurumu.Gecerli).OrderByDescending(b => b.Tarih).Take(200).ToList()
+                            .Where(b => b.Tur == BelgeTuru.Alis && b.Durum == BelgeDurumu.Kesin).OrderByDescending(b => b.Tarih).Take(200).ToList()
                             .Select(b => new Secenek(b.Id, b.No + " · " + Tarih.Yaz(b.Tarih))).ToList();
                         var ff = new Form().Secim("belge", "Alış belgesi (isteğe bağlı)", bk, null, false, true, "", false, false);
                         FormPaneli("Teslim alındı", ff, () =>
@@ -150,7 +150,7 @@ public sealed class SatinAlmaTalepleriSayfasi : Sayfa
                         // A null reply stops here, before any status change, notice or panel
                         // close.
                         if (neden is null) return;
-                        S.DurumDegistir(t.Id, y, notEk: neden);
+                        S.DurumDegistir(t.Id, y, not: neden);
                         Bildirim.Goster("Kaydedildi.", BildirimTuru.Olumlu);
                         PanelKapat();
                         Yenile();

@@ -64,14 +64,14 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
         if (_gor.SelectedIndex <= 1)
         {
             var tablo = new Tablo()
-                .Kolon<SatinAlmaSiparisi>("No", x => x.No, flex: 1)
-                .Kolon<SatinAlmaSiparisi>("Tedarikçi", x => _cari.GetValueOrDefault(x.CariId, ""), flex: 1.6)
+                .Kolon<SatinAlmaSiparisi>("No", x => x.No, genislik: 1)
+                .Kolon<SatinAlmaSiparisi>("Tedarikçi", x => _cari.GetValueOrDefault(x.CariId, ""), genislik: 1.6)
                 .Kolon<SatinAlmaSiparisi>("Tarih", x => x.Tarih)
                 .Kolon<SatinAlmaSiparisi>("Beklenen", x => x.BeklenenTeslim,
-                    satirRenk: x => x.BeklenenTeslim < Bugun && x.Durum is SatinAlmaSiparisDurumu.Onayli or SatinAlmaSiparisDurumu.KismenTeslim ? "#33EF5F57" : null)
+                    renk: x => x.BeklenenTeslim < Bugun && x.Durum is SatinAlmaSiparisDurumu.Onaylandi or SatinAlmaSiparisDurumu.KismenTeslim ? "#33EF5F57" : null)
                 .Kolon<SatinAlmaSiparisi>("Tutar (KDV hariç)", x => x.MatrahKurus, KolonTuru.Para)
                 .Kolon<SatinAlmaSiparisi>("Durum", x => SatinAlmaTamServisi.DurumAd(x.Durum), KolonTuru.Rozet,
-                    satirRenk: x => x.Durum == SatinAlmaSiparisDurumu.OnayBekliyor ? "#33FFC83D" : null);
+                    renk: x => x.Durum == SatinAlmaSiparisDurumu.OnayBekliyor ? "#33FFC83D" : null);
             tablo.Doldur(s.Siparisler(_gor.SelectedIndex == 1));
             tablo.Acildi += o => SiparisAc((SatinAlmaSiparisi)o);
             panel.Children.Add(tablo.Grid);
@@ -79,11 +79,11 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
         else if (_gor.SelectedIndex == 2)
         {
             var tablo = new Tablo()
-                .Kolon<TeklifIstegi>("No", x => x.No, flex: 1)
-                .Kolon<TeklifIstegi>("Başlık", x => x.Baslik, flex: 2)
+                .Kolon<TeklifIstegi>("No", x => x.No, genislik: 1)
+                .Kolon<TeklifIstegi>("Başlık", x => x.Baslik, genislik: 2)
                 .Kolon<TeklifIstegi>("Tarih", x => x.Tarih)
                 .Kolon<TeklifIstegi>("Son tarih", x => x.SonTarih)
-                .Kolon<TeklifIstegi>("Durum", x => x.Durum == TeklifIstegiDurumu.Acik ? "Açık" : x.Durum == TeklifIstegiDurumu.Kapali ? "Siparişe döndü" : "İptal", KolonTuru.Rozet);
+                .Kolon<TeklifIstegi>("Durum", x => x.Durum == TeklifIstegiDurumu.Acik ? "Açık" : x.Durum == TeklifIstegiDurumu.Kapandi ? "Siparişe döndü" : "İptal", KolonTuru.Rozet);
             tablo.Doldur(s.Istekler(true));
             tablo.Acildi += o => KarsilastirmaAc(((TeklifIstegi)o).Id);
             panel.Children.Add(tablo.Grid);
@@ -91,12 +91,12 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
         else
         {
             var tablo = new Tablo()
-                .Kolon<(string Ad, int SiparisSayisi, decimal Zamaninda, decimal IadeOran, long Tutar)>("Tedarikçi", x => x.Ad, flex: 1.8)
+                .Kolon<(string Ad, int SiparisSayisi, decimal Zamaninda, decimal IadeOran, long Tutar)>("Tedarikçi", x => x.Ad, genislik: 1.8)
                 .Kolon<(string Ad, int SiparisSayisi, decimal Zamaninda, decimal IadeOran, long Tutar)>("Sipariş", x => x.SiparisSayisi, KolonTuru.Sayi)
                 .Kolon<(string Ad, int SiparisSayisi, decimal Zamaninda, decimal IadeOran, long Tutar)>("Zamanında %", x => x.Zamaninda, KolonTuru.Miktar,
-                    satirRenk: x => x.Zamaninda < 70 ? "#33FFC83D" : null)
+                    renk: x => x.Zamaninda < 70 ? "#33FFC83D" : null)
                 .Kolon<(string Ad, int SiparisSayisi, decimal Zamaninda, decimal IadeOran, long Tutar)>("İade %", x => x.IadeOran, KolonTuru.Miktar,
-                    satirRenk: x => x.IadeOran >= 5 ? "#33EF5F57" : null)
+                    renk: x => x.IadeOran >= 5 ? "#33EF5F57" : null)
                 .Kolon<(string Ad, int SiparisSayisi, decimal Zamaninda, decimal IadeOran, long Tutar)>("Alınan tutar", x => x.Tutar, KolonTuru.Para);
             tablo.Doldur(s.TedarikciPerformansi());
             // Zamanında is computed from the last delivery document only, so a partly late order
@@ -123,9 +123,9 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
 
     private void IstekFormu()
     {
-        // Requests already turned into orders (Siparislendi) are offered as well as open ones, so
+        // Requests already turned into orders (SiparisVerildi) are offered as well as open ones, so
         // the same request can be linked to more than one quotation request.
-        var talepler = new SatinAlmaServisi(Db, O).Talepler().Where(x => x.Talep.Durum is TalepDurumu.Acik or TalepDurumu.Siparislendi).ToList();
+        var talepler = new SatinAlmaServisi(Db, O).Talepler().Where(x => x.Talep.Durum is TalepDurumu.Onaylandi or TalepDurumu.SiparisVerildi).ToList();
         var f = new Form().Metin("baslik", "Başlık", "", true, "", true)
             .Tarih("son", "Teklif son tarihi", Bugun.AddDays(3))
             .CokluSecim("talep", "Eklenecek satın alma talepleri", talepler.Select(x => new Secenek(x.Talep.Id, $"{x.Talep.No} · {x.Urun} {x.Talep.Miktar:0.##} {x.Birim}")).ToList())
@@ -162,7 +162,7 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
         foreach (var t in k.Teklifler)
             panel.Children.Add(Ui.Metin($"{t.Ad}: toplam {Para.Yaz(t.Toplam)}{(t.EksikKalem > 0 ? $" ({t.EksikKalem} kalem fiyatsız)" : "")}{(t.T.TeslimGun is { } tg ? $" · teslim {tg} gün" : "")}{(t.T.VadeGun is { } vd ? $" · vade {vd} gün" : "")}", 12.5, "Metin2"));
 
-        var tablo = new Tablo().Kolon<KarsilastirmaSatir>("Kalem", x => x.Kalem, flex: 1.8)
+        var tablo = new Tablo().Kolon<KarsilastirmaSatir>("Kalem", x => x.Kalem, genislik: 1.8)
             .Kolon<KarsilastirmaSatir>("Miktar", x => $"{x.Miktar:0.##} {x.Birim}")
             .Kolon<KarsilastirmaSatir>("Son alış", x => x.SonAlisKurus, KolonTuru.Para);
         // One price column is added per offer. The id is copied into a local so each column's
@@ -172,7 +172,7 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
         {
             var id = tt.Id;
             tablo.Kolon<KarsilastirmaSatir>(baslik, x => x.Hucreler.First(h => h.TeklifId == id).BirimFiyatKurus, KolonTuru.Para,
-                satirRenk: x => x.Hucreler.First(h => h.TeklifId == id).EnUcuz ? "#223FBF7F" : null);
+                renk: x => x.Hucreler.First(h => h.TeklifId == id).EnUcuz ? "#223FBF7F" : null);
         }
         tablo.Doldur(k.Satirlar);
         panel.Children.Add(Ui.Bosluk(6));
@@ -260,11 +260,11 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
         var panel = new StackPanel();
         panel.Children.Add(Ui.Metin($"{_cari.GetValueOrDefault(s.CariId)} · {SatinAlmaTamServisi.DurumAd(s.Durum)} · {Para.Yaz(s.MatrahKurus)} KDV hariç · açan {s.Olusturan}"
             + (s.Onaylayan != "" ? " · onay " + s.Onaylayan : ""), 13, "Metin", FontWeights.SemiBold));
-        var tablo = new Tablo().Kolon<SatinAlmaSiparisKalem>("Kalem", x => x.Aciklama, flex: 2)
+        var tablo = new Tablo().Kolon<SatinAlmaSiparisKalem>("Kalem", x => x.Aciklama, genislik: 2)
             .Kolon<SatinAlmaSiparisKalem>("Sipariş", x => x.Miktar, KolonTuru.Miktar)
             .Kolon<SatinAlmaSiparisKalem>("Alınan", x => x.TeslimAlinan, KolonTuru.Miktar)
             .Kolon<SatinAlmaSiparisKalem>("İade", x => x.Iade, KolonTuru.Miktar)
-            .Kolon<SatinAlmaSiparisKalem>("Birim", x => x.Birim, flex: .5)
+            .Kolon<SatinAlmaSiparisKalem>("Birim", x => x.Birim, genislik: .5)
             .Kolon<SatinAlmaSiparisKalem>("Birim fiyat", x => x.BirimFiyatKurus, KolonTuru.Para);
         tablo.Doldur(kal);
         panel.Children.Add(tablo.Grid);
@@ -286,7 +286,7 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
                     if (neden is not null) { S.SiparisKarar(s.Id, false, neden); PanelKapat(); Yenile(); }
                 }));
             }
-            if (s.Durum is SatinAlmaSiparisDurumu.Onayli or SatinAlmaSiparisDurumu.KismenTeslim)
+            if (s.Durum is SatinAlmaSiparisDurumu.Onaylandi or SatinAlmaSiparisDurumu.KismenTeslim)
             {
                 dugmeler.Add(Ui.Dugme("Teslim al…", () =>
                 {
@@ -329,7 +329,7 @@ public sealed class SatinAlmaTamSayfasi : Sayfa
                 }));
             // Cancelling is allowed only before any goods arrive; once partly delivered, the open
             // remainder is closed with Kalanı kapat instead.
-            if (s.Durum is SatinAlmaSiparisDurumu.OnayBekliyor or SatinAlmaSiparisDurumu.Onayli)
+            if (s.Durum is SatinAlmaSiparisDurumu.OnayBekliyor or SatinAlmaSiparisDurumu.Onaylandi)
                 dugmeler.Add(Ui.Dugme("İptal", () =>
                 {
                     var neden = Ui.Sor("İptal", "İptal nedeni:");

@@ -20,8 +20,12 @@ public sealed class SeferlerSayfasi : Sayfa
 {
 	private SeferTipi? _tip;
 	private readonly Tablo _t = new();
-	private readonly TextBlock _ozet = new() { FontSize = 12, Foreground = YaziIkinci, Margin = new(0, 6, 0, 0) };
+	private readonly TextBlock _ozet = new() { FontSize = 12, Foreground = Ui.Firca("Metin2"), Margin = new(0, 6, 0, 0) };
 	private Dictionary<int, string> _arac = new(), _per = new();
+
+	public SeferlerSayfasi(SeferTipi? tip) : base(tip == SeferTipi.Transfer ? "Transferler" : "Seferler",
+		tip == SeferTipi.Transfer ? "Transfer planı: uçuş, araç, şoför ve yolcular." : "Seferler, duraklar, navlun ve masraflar; bitince km, yakıt gideri ve navlun özeti.")
+	{ _tip = tip; }
 
 	/// <summary>
 	/// Each access builds a new service over the same context, so keeping it in a local avoids
@@ -36,13 +40,13 @@ public sealed class SeferlerSayfasi : Sayfa
 		// Rows get a red tint only while still planned and more than two hours past their planned
 		// time, so overdue trips stand out. Km stays empty until both departure and end odometer
 		// readings exist.
-		_t.Kolon<Sefer>("No", x => x.No, width: 0.8)
+		_t.Kolon<Sefer>("No", x => x.No, genislik: 0.8)
 			.Kolon<Sefer>("Plan", x => x.PlanZamani, KolonTuru.TarihSaat, 1, x =>
-				x.Durum == SeferDurumu.Planli && x.PlanZamani < O.Saat.Simdi.AddHours(-2) ? "#33EF5F57" : null)
-			.Kolon<Sefer>("Tür", x => LojistikServisi.TipAd(x.Tip), width: 0.6)
-			.Kolon<Sefer>("Güzergâh", x => x.Guzergah, width: 1.8)
-			.Kolon<Sefer>("Araç", x => x.AracId is { } id ? _arac.GetValueOrDefault(id, "") : x.Plaka, width: 1)
-			.Kolon<Sefer>("Şoför", x => x.SoforId is { } sid ? _per.GetValueOrDefault(sid, "") : x.Sofor, width: 1)
+				x.Durum == SeferDurumu.Planlandi && x.PlanZamani < O.Saat.Simdi.AddHours(-2) ? "#33EF5F57" : null)
+			.Kolon<Sefer>("Tür", x => LojistikServisi.TipAd(x.Tip), genislik: 0.6)
+			.Kolon<Sefer>("Güzergâh", x => x.Guzergah, genislik: 1.8)
+			.Kolon<Sefer>("Araç", x => x.AracId is { } id ? _arac.GetValueOrDefault(id, "") : x.Plaka, genislik: 1)
+			.Kolon<Sefer>("Şoför", x => x.SoforId is { } sid ? _per.GetValueOrDefault(sid, "") : x.Sofor, genislik: 1)
 			.Kolon<Sefer>("Km", x => x.BitisKm is { } b && x.CikisKm is { } c ? b - c : null, KolonTuru.Sayi)
 			.Kolon<Sefer>("Durum", x => LojistikServisi.DurumAd(x.Durum), KolonTuru.Rozet);
 		_t.Acildi += o => Ac(((Sefer)o).Id);
@@ -56,7 +60,7 @@ public sealed class SeferlerSayfasi : Sayfa
 
 	private Sefer Yeni0()
 	{
-		var s = new Sefer { Tip = _tip ?? SeferTipi.Karayolu };
+		var s = new Sefer { Tip = _tip ?? SeferTipi.Yuk };
 		// A new trip is planned for 08:00 tomorrow; transfers start with one passenger, other
 		// types with zero.
 		s.PlanZamani = O.Saat.Simdi.Date.AddDays(1).AddHours(8);
@@ -91,7 +95,7 @@ public sealed class SeferlerSayfasi : Sayfa
 		// one through its stored id.
 		var personel = Db.Personeller.AsNoTracking().Where(x => x.Durum != PersonelDurumu.Ayrildi).OrderBy(x => x.AdSoyad).Select(x => new Secenek(x.Id, x.AdSoyad)).ToList();
 		var f = new Arayuz.Form()
-			.Secim("tip", "Tür", new[] { SeferTipi.Karayolu, SeferTipi.Transfer }.Select(x => new Secenek(x, LojistikServisi.TipAd(x))).ToList(), s.Tip, true)
+			.Secim("tip", "Tür", new[] { SeferTipi.Yuk, SeferTipi.Transfer }.Select(x => new Secenek(x, LojistikServisi.TipAd(x))).ToList(), s.Tip, true)
 			.Tarih("t", "Tarih", DateOnly.FromDateTime(s.PlanZamani), true)
 			.Saat("st", "Saat", TimeOnly.FromDateTime(s.PlanZamani), true)
 			.Metin("guz", "Güzergâh", s.Guzergah, true, "ör. İstanbul → Ankara")
@@ -171,7 +175,7 @@ public sealed class SeferlerSayfasi : Sayfa
 					})));
 			// Stops can be edited, deleted or reordered only while the trip is still planned.
 			// Moving by -1 or +1 shifts a stop one place up or down.
-			if (LYaz && sef.Durum == SeferDurumu.Planli)
+			if (LYaz && sef.Durum == SeferDurumu.Planlandi)
 				satir.Children.Add(Ui.Yatay(
 					Ui.Dugme("Düzenle", () => DurakFormu(sef, l)),
 					Ui.Dugme("Sil", () =>
@@ -199,9 +203,9 @@ public sealed class SeferlerSayfasi : Sayfa
 			panel.Children.Add(Ui.Metin($"Navlun {Para.Yaz(d.Navlun)} (KDV hariç) · masraf {Para.Yaz(d.Masraf)} · fark {Para.Yaz(d.Navlun - d.Masraf)}", 13, "Metin", FontWeights.SemiBold));
 		panel.Children.Add(Ui.Metin(LojistikServisi.DurumAd(sef.Durum) + (sef.IptalNedeni != "" ? " — " + sef.IptalNedeni : ""), 13, "Metin", FontWeights.SemiBold));
 		var btn = new List<Button>();
-		if (LYaz && sef.Durum is SeferDurumu.Planli or SeferDurumu.Yolda)
+		if (LYaz && sef.Durum is SeferDurumu.Planlandi or SeferDurumu.Yolda)
 			btn.Add(Ui.Dugme("+ Durak", () => DurakFormu(sef, new SeferDurak { SeferId = sef.Id, KdvOran = 20 })));
-		if (LYaz && sef.Durum == SeferDurumu.Planli)
+		if (LYaz && sef.Durum == SeferDurumu.Planlandi)
 		{
 			btn.Add(Ui.Dugme("Yola çıktı", () =>
 			{
@@ -225,7 +229,7 @@ public sealed class SeferlerSayfasi : Sayfa
 		}
 		// Expenses can be recorded while the trip is under way or after it has finished, but not
 		// while it is only planned.
-		if (LYaz && sef.Durum is SeferDurumu.Yolda or SeferDurumu.Bitti)
+		if (LYaz && sef.Durum is SeferDurumu.Yolda or SeferDurumu.Tamamlandi)
 			btn.Add(Ui.Dugme("+ Masraf", () =>
 			{
 				var f = new Arayuz.Form().Secim("tur", "Tür", LojistikServisi.MasrafTurleri.Select(x => new Secenek(x, x)).ToList(), "Yakıt", true)
@@ -265,7 +269,7 @@ public sealed class SeferlerSayfasi : Sayfa
 		var f = new Arayuz.Form()
 			.Metin("adres", "Teslim / bırakış adresi", d.Adres, true)
 			.Secim("cari", "Müşteri (ücreti ödeyen)", HizmetOrtak.Cariler(), d.CariId, false, true, "", true)
-			.CokSatir("icerik", s.Tip == SeferTipi.Karayolu ? "Yük (içerik)" : "Yolcular", d.Icerik)
+			.CokSatir("icerik", s.Tip == SeferTipi.Yuk ? "Yük (içerik)" : "Yolcular", d.Icerik)
 			.Miktar("adet", "Adet / koli / palet", d.Adet == 0 ? null : d.Adet)
 			.Miktar("kg", "Ağırlık (kg)", d.Kg == 0 ? null : d.Kg);
 		// Price, VAT and vehicle-type fields appear only with price permission. Vehicle type is
@@ -314,12 +318,12 @@ public sealed class SeferlerSayfasi : Sayfa
 	{
 		var cari = Db.Cariler.AsNoTracking().ToDictionary(x => x.Id, x => x.Ad);
 		var t = new Tablo()
-			.Kolon<TransferFiyat>("Müşteri / acente", x => x.CariId is { } id ? cari.GetValueOrDefault(id, "") : "Genel", width: 1.3)
-			.Kolon<TransferFiyat>("Nereden", x => x.Nereden, width: 1.1)
-			.Kolon<TransferFiyat>("Nereye", x => x.Nereye, width: 1.1)
+			.Kolon<TransferFiyat>("Müşteri / acente", x => x.CariId is { } id ? cari.GetValueOrDefault(id, "") : "Genel", genislik: 1.3)
+			.Kolon<TransferFiyat>("Nereden", x => x.Nereden, genislik: 1.1)
+			.Kolon<TransferFiyat>("Nereye", x => x.Nereye, genislik: 1.1)
 			.Kolon<TransferFiyat>("Araç tipi", x => x.AracTipi)
 			.Kolon<TransferFiyat>("Fiyat", x => x.FiyatKurus, KolonTuru.Para)
-			.Kolon<TransferFiyat>("Birim", x => x.KisiBasi ? "kişi başı" : "araç başı", width: 0.7)
+			.Kolon<TransferFiyat>("Birim", x => x.KisiBasi ? "kişi başı" : "araç başı", genislik: 0.7)
 			.Kolon<TransferFiyat>("KDV %", x => x.KdvOran, KolonTuru.Sayi, 0.5);
 		// Passing false seems to leave inactive rows out of the listing, if the flag means that.
 		t.Doldur(S.Fiyatlar(false));
@@ -363,7 +367,7 @@ public sealed class SeferlerSayfasi : Sayfa
 		var t = new Tablo()
 			.Kolon<SeferKarlilik>("Sefer", x => x.No)
 			.Kolon<SeferKarlilik>("Araç", x => x.Arac)
-			.Kolon<SeferKarlilik>("Güzergâh", x => x.Guzergah, width: 1.6)
+			.Kolon<SeferKarlilik>("Güzergâh", x => x.Guzergah, genislik: 1.6)
 			.Kolon<SeferKarlilik>("Km", x => x.Km, KolonTuru.Sayi)
 			.Kolon<SeferKarlilik>("Navlun", x => x.Navlun, KolonTuru.Para)
 			.Kolon<SeferKarlilik>("Masraf", x => x.Masraf, KolonTuru.Para)

@@ -24,7 +24,7 @@ public sealed class SiparislerSayfasi : Sayfa
           .Kolon<SiparisOzet>("Tarih", x => x.Siparis.Tarih, KolonTuru.Tarih)
           .Kolon<SiparisOzet>("Müşteri", x => x.Cari, KolonTuru.Metin, 2)
           .Kolon<SiparisOzet>("Teslim", x => x.Siparis.TeslimTarihi, KolonTuru.Tarih)
-          .Kolon<SiparisOzet>("Durum", x => AtolyeServisi.DurumAd(x.Siparis.Durum), KolonTuru.Rozet, arkaPlan: x => x.Siparis.Durum == SiparisDurumu.Hazir ? "#263FBF7F" : null)
+          .Kolon<SiparisOzet>("Durum", x => AtolyeServisi.DurumAd(x.Siparis.Durum), KolonTuru.Rozet, renk: x => x.Siparis.Durum == SiparisDurumu.Hazir ? "#263FBF7F" : null)
           .Kolon<SiparisOzet>("İş emri", x => x.IsEmri, KolonTuru.Sayi)
           .Kolon<SiparisOzet>("Tutar", x => x.ToplamKurus, KolonTuru.Para)
           .Kolon<SiparisOzet>("Faturalanan", x => x.Faturalanan, KolonTuru.Para)
@@ -49,7 +49,7 @@ public sealed class SiparislerSayfasi : Sayfa
          .Miktar("g", "Genişlik (m)", k.Genislik, false)
          .Miktar("y", "Yükseklik / kalınlık (m)", k.Yukseklik, false)
          .Miktar("adet", "Adet", k.Adet)
-         .Miktar("miktar", "Miktar", k.Miktar, hint: "Ölçüden hesaplanabilir")
+         .Miktar("miktar", "Miktar", k.Miktar, ipucu: "Ölçüden hesaplanabilir")
          .Secim("birim", "Birim", Metinler(Birimler.Liste), k.Birim, false, false)
          .Para("fiyat", "Birim fiyat", k.BirimFiyatKurus, false)
          .Secim("kdv", "KDV", KdvOranlari(), k.KdvOran);
@@ -106,7 +106,7 @@ public sealed class SiparislerSayfasi : Sayfa
             {
                 // The work order is opened in the first workshop found, or with no workshop when
                 // none exists; the panel is then rebuilt to show the new work order number.
-                var isEmri = Ui.Dugme("İş emri aç", () => { var ie = A.SiparistenIsEmri(k.Id, Db.Atolyeler.Select(a => (int?)a.Id).FirstOrDefault()); Bildirim.Goster("İş emri açıldı: " + ie.No, BildirimTuru.Olumlu); Ac(id); });
+                var isEmri = Ui.Dugme("İş emri aç", () => { var ie = A.SiparistenIsEmri(k.Id, Db.Atolyeler.Select(a => (int?)a.Id).FirstOrDefault(), null); Bildirim.Goster("İş emri açıldı: " + ie.No, BildirimTuru.Olumlu); Ac(id); });
                 System.Windows.Controls.DockPanel.SetDock(isEmri, System.Windows.Controls.Dock.Right);
                 satir.Children.Add(isEmri);
             }
@@ -123,15 +123,15 @@ public sealed class SiparislerSayfasi : Sayfa
         }
         var butonlar = new List<System.Windows.Controls.Button>();
         // Delivered or cancelled orders can no longer be edited or have their status changed.
-        if (Yazabilir("atolye", "atolye.yaz") && s.Durum is not (SiparisDurumu.Teslim or SiparisDurumu.Iptal))
+        if (Yazabilir("atolye", "atolye.yaz") && s.Durum is not (SiparisDurumu.TeslimEdildi or SiparisDurumu.Iptal))
         {
             butonlar.Add(Ui.Dugme("Düzenle", () => Duzenle(s)));
-            butonlar.Add(Ui.Dugme("Teslim edildi", () => { A.SiparisDurum(s.Id, SiparisDurumu.Teslim); PanelKapat(); Yenile(); }, "BirincilDugme"));
-            butonlar.Add(Ui.Dugme("İptal", () => { if (Ui.Onayla("Sipariş iptali", "Sipariş iptal edilsin mi?", altEtiket: "İptal et", tehlikeli: true)) { A.SiparisDurum(s.Id, SiparisDurumu.Iptal); PanelKapat(); Yenile(); } }, "TehlikeDugme"));
+            butonlar.Add(Ui.Dugme("Teslim edildi", () => { A.SiparisDurum(s.Id, SiparisDurumu.TeslimEdildi); PanelKapat(); Yenile(); }, "BirincilDugme"));
+            butonlar.Add(Ui.Dugme("İptal", () => { if (Ui.Onayla("Sipariş iptali", "Sipariş iptal edilsin mi?", evet: "İptal et", tehlike: true)) { A.SiparisDurum(s.Id, SiparisDurumu.Iptal); PanelKapat(); Yenile(); } }, "TehlikeDugme"));
         }
         // Only one sales document that is not cancelled is allowed per order; once that document
         // is cancelled, the button appears again.
-        if (O.ModulAcik("muhasebe") && Yazabilir("muhasebe", "muhasebe.yaz") && !Db.Belgeler.Any(b => b.SiparisId == s.Id && b.Durum != EvrakDurumu.Iptal))
+        if (O.ModulAcik("muhasebe") && Yazabilir("muhasebe", "muhasebe.yaz") && !Db.Belgeler.Any(b => b.SiparisId == s.Id && b.Durum != BelgeDurumu.Iptal))
             butonlar.Add(Ui.Dugme("Satış belgesi oluştur", () =>
             {
                 // Sipariş satırları fiyatlı: taslak fatura doğal olarak dolar; siz kesinleştirin.

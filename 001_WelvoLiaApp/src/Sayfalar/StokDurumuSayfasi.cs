@@ -38,7 +38,7 @@ public sealed class StokHareketSayfasi : Sayfa
           .Kolon<StokHareket>("İşlem", h => StokServisi.TurAd(h.Tur), KolonTuru.Metin, 1.4)
           .Kolon<StokHareket>("Ürün", h => _u.GetValueOrDefault(h.UrunId)?.Ad, KolonTuru.Metin, 1.8)
           .Kolon<StokHareket>("Depo", h => _d.GetValueOrDefault(h.DepoId), KolonTuru.Metin, 1.4)
-          .Kolon<StokHareket>("Miktar", h => h.Miktar, KolonTuru.Miktar, row: h => h.Miktar < 0 ? "#18EF5F57" : "#183FBF7F")
+          .Kolon<StokHareket>("Miktar", h => h.Miktar, KolonTuru.Miktar, renk: h => h.Miktar < 0 ? "#18EF5F57" : "#183FBF7F")
           .Kolon<StokHareket>("Birim", h => _u.GetValueOrDefault(h.UrunId)?.Birim, KolonTuru.Metin, 0.6)
           .Kolon<StokHareket>("Teslim eden → alan", h => h.TeslimEden == "" && h.TeslimAlan == "" ? "" : h.TeslimEden + " → " + h.TeslimAlan, KolonTuru.Metin, 1.5)
           .Kolon<StokHareket>("Açıklama", h => h.Aciklama + (h.TersKayitId.HasValue ? " [düzeltildi]" : ""), KolonTuru.Metin, 1.8);
@@ -47,7 +47,7 @@ public sealed class StokHareketSayfasi : Sayfa
         {
             Eylem("Giriş", () => Islem("giris"), "BirincilDugme", "Satın alma / açılış / iade girişi (Ctrl+N)");
             Eylem("Çıkış", () => Islem("cikis"));
-            Eylem("Transfer", () => Islem("transfer"), toolTip: "Depolar arası (şantiyeye gönderim dahil)");
+            Eylem("Transfer", () => Islem("transfer"), ipucu: "Depolar arası (şantiyeye gönderim dahil)");
             Eylem("Sayım", () => Islem("sayim"));
         }
         DisaAktarEylemleri(k => _t.RaporTablosu("Stok hareketleri", "", k), _t);
@@ -78,10 +78,10 @@ public sealed class StokHareketSayfasi : Sayfa
             case "giris":
                 f.Secim("tur", "Giriş türü", new List<Secenek>
                     {
-                        new(StokHareketTuru.SatinAlma, "Satın alma girişi"),
+                        new(StokHareketTuru.SatinAlmaGiris, "Satın alma girişi"),
                         new(StokHareketTuru.Acilis, "Açılış stoğu"),
                         new(StokHareketTuru.Iade, "Müşteriden iade"),
-                    }, StokHareketTuru.SatinAlma, true, true, "", false, false)
+                    }, StokHareketTuru.SatinAlmaGiris, true, true, "", false, false)
                  .Secim("depo", "Depo", Depolar(), null, true, true, "", false, false)
                  .Miktar("miktar", "Miktar", null, true, "")
                  .Metin("birim", "Birim", "", false, "Boşsa ürünün stok birimi", false)
@@ -90,7 +90,7 @@ public sealed class StokHareketSayfasi : Sayfa
             case "cikis":
                 f.Secim("tur", "Çıkış türü", new List<Secenek>
                     {
-                        new(StokHareketTuru.Satis, "Satış çıkışı (belgesiz)"),
+                        new(StokHareketTuru.SatisCikis, "Satış çıkışı (belgesiz)"),
                         new(StokHareketTuru.Fire, "Fire"),
                         new(StokHareketTuru.Iade, "Tedarikçiye iade"),
                     }, StokHareketTuru.Fire, true, true, "", false, false)
@@ -178,7 +178,7 @@ public sealed class StokHareketSayfasi : Sayfa
         }
         // Transfer slips are printed only from the outgoing side of a transfer, so each transfer
         // produces one slip.
-        if (h.Tur == StokHareketTuru.TransferCikis && Var("disa.aktar"))
+        if (h.Tur == StokHareketTuru.Transfer && h.Miktar < 0 && Var("disa.aktar"))
         {
             // The slip number is copied into a local so the export lambda doesn't hold on to the
             // whole row.
@@ -199,6 +199,14 @@ public sealed class StokDurumuSayfasi : Sayfa
     readonly ComboBox _depo;
     bool Kritik;
 
+    public StokDurumuSayfasi(bool kritik) : base(kritik ? "Kritik stok" : "Stok durumu",
+        kritik ? "Minimum seviyenin altına düşen ürünler." : "Depo bazında güncel stok miktarları; değer ortalama maliyetle.")
+    {
+        Kritik = kritik;
+        _t = new();
+        _depo = new() { Width = 220 };
+    }
+
     protected override void Kur()
     {
         _depo.ItemsSource = new[] { new Secenek(null, "Bütün depolar") }.Concat(Depolar()).ToList();
@@ -208,7 +216,7 @@ public sealed class StokDurumuSayfasi : Sayfa
           .Kolon<StokSatir>("Ürün", x => x.Urun.Ad, KolonTuru.Metin, 2.2)
           .Kolon<StokSatir>("Depo", x => x.Depo, KolonTuru.Metin, 1.5)
           .Kolon<StokSatir>("Raf", x => x.Urun.Raf)
-          .Kolon<StokSatir>("Miktar", x => x.Miktar, KolonTuru.Miktar, row: x => x.Kritik ? "#33EF5F57" : null)
+          .Kolon<StokSatir>("Miktar", x => x.Miktar, KolonTuru.Miktar, renk: x => x.Kritik ? "#33EF5F57" : null)
           .Kolon<StokSatir>("Birim", x => x.Urun.Birim, KolonTuru.Metin, 0.6)
           .Kolon<StokSatir>("Min.", x => x.Urun.MinStok == 0 ? null : x.Urun.MinStok, KolonTuru.Miktar)
           .Kolon<StokSatir>("Ort. maliyet", x => x.OrtalamaMaliyet, KolonTuru.Para)
@@ -217,9 +225,9 @@ public sealed class StokDurumuSayfasi : Sayfa
         if (!Kritik && Var("disa.aktar"))
         {
             Eylem("Sayım formu…", () => BelgeAktar(() => new SektorBelgeleri(Db, O).SayimFormu(SeciliDepo()), "Stok sayım formu"),
-                toolTip: "Seçili depo için sayım formu (sistem miktarıyla)");
+                ipucu: "Seçili depo için sayım formu (sistem miktarıyla)");
             Eylem("Kör sayım formu…", () => BelgeAktar(() => new SektorBelgeleri(Db, O).SayimFormu(SeciliDepo(), true), "Kör sayım formu"),
-                toolTip: "Sistem miktarı yazılmadan sayım formu");
+                ipucu: "Sistem miktarı yazılmadan sayım formu");
         }
         DisaAktarEylemleri(RaporHazirla);
         // The below-minimum view has no warehouse picker. The combo stays on "all warehouses", so
@@ -232,5 +240,5 @@ public sealed class StokDurumuSayfasi : Sayfa
     int? SeciliDepo() => (_depo.SelectedItem as Secenek)?.Deger as int?;
 
     RaporTablo RaporHazirla()
-        => new RaporServisi(Db, O).Olustur(Kritik ? "stok-kritik" : "stok-mevcut", new(TurId: SeciliDepo()));
+        => new RaporServisi(Db, O).Olustur(Kritik ? "stok-kritik" : "stok-mevcut", new(DepoId: SeciliDepo()));
 }

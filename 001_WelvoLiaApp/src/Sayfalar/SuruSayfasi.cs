@@ -150,9 +150,9 @@ public sealed class SuruSayfasi : Sayfa
     private void OlayFormu(Hayvan h)
     {
         // For a male, every event type up to and including Dogum in enum order is dropped, along
-        // with GebelikDogrulama; this depends on the female-only events keeping the lowest enum
+        // with GebelikPozitif; this depends on the female-only events keeping the lowest enum
         // values, so reordering HayvanOlayTuru changes what males are offered.
-        var turler = Enum.GetValues<HayvanOlayTuru>().Where(x => h.Disi || !((int)x <= (int)HayvanOlayTuru.Dogum || x == HayvanOlayTuru.GebelikDogrulama));
+        var turler = Enum.GetValues<HayvanOlayTuru>().Where(x => h.Disi || !((int)x <= (int)HayvanOlayTuru.Dogum || x == HayvanOlayTuru.GebelikPozitif));
         var f = new Form()
             .Secim("tur", "Olay", turler.Select(x => new Secenek(x, HayvanServisi.OlayAd(x))), h.Disi ? HayvanOlayTuru.Tohumlama : HayvanOlayTuru.Tartim, true)
             .Tarih("t", "Tarih", O.Saat.Bugun, true)

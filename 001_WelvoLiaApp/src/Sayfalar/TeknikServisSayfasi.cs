@@ -34,30 +34,30 @@ public sealed partial class TeknikServisSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<ServisSatir>("No", x => x.Kayit.No, width: 0.8).Kolon<ServisSatir>("Kabul", x => x.Kayit.Kabul, KolonTuru.TarihSaat, width: 1)
-            .Kolon<ServisSatir>("Müşteri", x => x.Musteri, width: 1.5).Kolon<ServisSatir>("Cihaz / araç", x => x.Nesne, width: 1.8)
-            .Kolon<ServisSatir>("Durum", x => TeknikServisServisi.DurumAd(x.Kayit.Durum), KolonTuru.Rozet, width: 1, renk: x =>
-                x.Kayit.Durum == ServisDurumu.Tamamlandi ? "#3322C55E" : x.Kayit.Durum is ServisDurumu.MusteriOnayi or ServisDurumu.Beklemede ? "#33FFC83D" : null)
-            .Kolon<ServisSatir>("Teknisyen", x => x.Teknisyen, width: 1).Kolon<ServisSatir>("Gün", x => x.GunAcik, KolonTuru.Sayi, width: 1)
-            .Kolon<ServisSatir>("Söz", x => x.Kayit.SozVerilen, KolonTuru.Tarih, width: 1, renk: x => x.Kayit.SozVerilen is { } soz && soz < Bugun && x.Kayit.Durum is not (ServisDurumu.Tamamlandi or ServisDurumu.TeslimEdildi or ServisDurumu.Iptal) ? "#33EF5F57" : null)
-            .Kolon<ServisSatir>("Tutar", x => x.Tutar, KolonTuru.Para, width: 1)
-            .Kolon<ServisSatir>("Garanti", x => x.Kayit.GarantiKapsaminda ? "Garanti" : "", KolonTuru.Rozet, width: 1);
+        _t.Kolon<ServisSatir>("No", x => x.Kayit.No, genislik: 0.8).Kolon<ServisSatir>("Kabul", x => x.Kayit.Kabul, KolonTuru.TarihSaat, genislik: 1)
+            .Kolon<ServisSatir>("Müşteri", x => x.Musteri, genislik: 1.5).Kolon<ServisSatir>("Cihaz / araç", x => x.Nesne, genislik: 1.8)
+            .Kolon<ServisSatir>("Durum", x => TeknikServisServisi.DurumAd(x.Kayit.Durum), KolonTuru.Rozet, genislik: 1, renk: x =>
+                x.Kayit.Durum == ServisDurumu.Hazir ? "#3322C55E" : x.Kayit.Durum is ServisDurumu.OnayBekliyor or ServisDurumu.ParcaBekliyor ? "#33FFC83D" : null)
+            .Kolon<ServisSatir>("Teknisyen", x => x.Teknisyen, genislik: 1).Kolon<ServisSatir>("Gün", x => x.GunAcik, KolonTuru.Sayi, genislik: 1)
+            .Kolon<ServisSatir>("Söz", x => x.Kayit.SozVerilen, KolonTuru.Tarih, genislik: 1, renk: x => x.Kayit.SozVerilen is { } soz && soz < Bugun && x.Kayit.Durum is not (ServisDurumu.Hazir or ServisDurumu.TeslimEdildi or ServisDurumu.Iptal) ? "#33EF5F57" : null)
+            .Kolon<ServisSatir>("Tutar", x => x.Tutar, KolonTuru.Para, genislik: 1)
+            .Kolon<ServisSatir>("Garanti", x => x.Kayit.GarantiKapsaminda ? "Garanti" : "", KolonTuru.Rozet, genislik: 1);
         // A double-click opens the job detail by its Id.
         _t.Acildi += o => Ac(((ServisSatir)o).Kayit.Id);
 
         if (SYaz) Eylem("+ Kabul", Kabul, "BirincilDugme");
         Eylem("Açık / tümü", () => { _hepsi = !_hepsi; Yenile(); });
-        Eylem("Bakım sözleşmeleri", BakimSozlesmeleri, aciklama: "Periyodik bakım sözleşmeleri ve ziyareti gelenler (elektrik, mekanik, klima, asansör …)");
+        Eylem("Bakım sözleşmeleri", BakimSozlesmeleri, ipucu: "Periyodik bakım sözleşmeleri ve ziyareti gelenler (elektrik, mekanik, klima, asansör …)");
         // The reminders action appears only when at least one vehicle is registered, checked once
         // when the page is built.
         if (Db.MusteriAraclari.Any())
-            Eylem("Bakım hatırlatmaları", BakimHatirlatma, aciklama: "Oto servis: son teslimden sonra periyodik bakımı gelen / geçen araçlar");
+            Eylem("Bakım hatırlatmaları", BakimHatirlatma, ipucu: "Oto servis: son teslimden sonra periyodik bakımı gelen / geçen araçlar");
         Eylem("Teknisyen raporu", () =>
         {
             // The report covers the first day of the current month through today. On the 17th, for
             // example, it spans days 1 to 17.
             var (a, b) = (new DateOnly(Bugun.Year, Bugun.Month, 1), Bugun);
-            var t = new Tablo().Kolon<TeknisyenOzet>("Teknisyen", x => x.Teknisyen, width: 1.6).Kolon<TeknisyenOzet>("Teslim", x => x.Teslim, KolonTuru.Sayi)
+            var t = new Tablo().Kolon<TeknisyenOzet>("Teknisyen", x => x.Teknisyen, genislik: 1.6).Kolon<TeknisyenOzet>("Teslim", x => x.Teslim, KolonTuru.Sayi)
                 .Kolon<TeknisyenOzet>("Açık", x => x.Acik, KolonTuru.Sayi).Kolon<TeknisyenOzet>("Ort. gün", x => x.OrtalamaGun, KolonTuru.Sayi)
                 .Kolon<TeknisyenOzet>("Ciro", x => x.Ciro, KolonTuru.Para).Kolon<TeknisyenOzet>("Tekrar arıza", x => x.TekrarAriza, KolonTuru.Sayi);
             t.Doldur(S.TeknisyenRaporu(a, b));
@@ -164,20 +164,20 @@ public sealed partial class TeknikServisSayfasi : Sayfa
         // form, so the panel is rebuilt after a save.
         var (ay, km) = S.BakimAraligi();
         var t = new Tablo()
-            .Kolon<BakimHatirlatma>("Plaka", x => x.Arac.Plaka, width: 1)
-            .Kolon<BakimHatirlatma>("Müşteri", x => x.Musteri, width: 1.6)
-            .Kolon<BakimHatirlatma>("Son servis", x => x.SonServis, KolonTuru.Tarih, width: 1)
-            .Kolon<BakimHatirlatma>("Son km", x => x.SonKm, KolonTuru.Sayi, width: 1)
-            .Kolon<BakimHatirlatma>("Sonraki bakım", x => x.SonrakiTarih, KolonTuru.Tarih, width: 1)
-            .Kolon<BakimHatirlatma>("Sonraki km (yaklaşık)", x => x.SonrakiKm, KolonTuru.Sayi, width: 1)
+            .Kolon<BakimHatirlatma>("Plaka", x => x.Arac.Plaka, genislik: 1)
+            .Kolon<BakimHatirlatma>("Müşteri", x => x.Musteri, genislik: 1.6)
+            .Kolon<BakimHatirlatma>("Son servis", x => x.SonServis, KolonTuru.Tarih, genislik: 1)
+            .Kolon<BakimHatirlatma>("Son km", x => x.SonKm, KolonTuru.Sayi, genislik: 1)
+            .Kolon<BakimHatirlatma>("Sonraki bakım", x => x.SonrakiTarih, KolonTuru.Tarih, genislik: 1)
+            .Kolon<BakimHatirlatma>("Sonraki km (yaklaşık)", x => x.SonrakiKm, KolonTuru.Sayi, genislik: 1)
             .Kolon<BakimHatirlatma>("Durum", x => x.KalanGun < 0 ? $"{-x.KalanGun} gün geçti" : $"{x.KalanGun} gün kaldı",
-                KolonTuru.Rozet, width: 0.9, renk: x => x.KalanGun < 0 ? "#33EF5F57" : "#33E8B339");
+                KolonTuru.Rozet, genislik: 0.9, renk: x => x.KalanGun < 0 ? "#33EF5F57" : "#33E8B339");
         // The argument is a window in days: due within 30 days plus already overdue.
         t.Doldur(S.BakimHatirlatmalari(30));   // 30 gün içinde gelen + geçenler
 
         t.Grid.MaxHeight = 420;
         var govde = new StackPanel();
-        govde.Children.Add(Ui.Metin($"Aralık: {ay} ay / {km:N0} km. Son teslim edilen servis esas alınır; aracın güncel km'si bilinmediği için km yaklaşıktır. 30 gün içinde gelen ve geçenler listelenir.", 12, "Metin3", aksanlimi: true));
+        govde.Children.Add(Ui.Metin($"Aralık: {ay} ay / {km:N0} km. Son teslim edilen servis esas alınır; aracın güncel km'si bilinmediği için km yaklaşıktır. 30 gün içinde gelen ve geçenler listelenir.", 12, "Metin3", sar: true));
         govde.Children.Add(Ui.Bosluk(8));
         govde.Children.Add(t.Grid);
         var dugmeler = new List<Button>();
@@ -206,12 +206,12 @@ public sealed partial class TeknikServisSayfasi : Sayfa
     {
         var cariler = Db.Cariler.AsNoTracking().ToDictionary(c => c.Id, c => c.Ad);
         var t = new Tablo()
-            .Kolon<BakimZiyareti>("Sözleşme", x => x.Sozlesme.No, width: 1)
-            .Kolon<BakimZiyareti>("Müşteri", x => x.Musteri, width: 1.5)
-            .Kolon<BakimZiyareti>("Cihaz", x => x.Cihaz, width: 1.4)
-            .Kolon<BakimZiyareti>("Planlanan", x => x.Planlanan, KolonTuru.Tarih, width: 1)
+            .Kolon<BakimZiyareti>("Sözleşme", x => x.Sozlesme.No, genislik: 1)
+            .Kolon<BakimZiyareti>("Müşteri", x => x.Musteri, genislik: 1.5)
+            .Kolon<BakimZiyareti>("Cihaz", x => x.Cihaz, genislik: 1.4)
+            .Kolon<BakimZiyareti>("Planlanan", x => x.Planlanan, KolonTuru.Tarih, genislik: 1)
             .Kolon<BakimZiyareti>("Durum", x => x.KalanGun < 0 ? $"{-x.KalanGun} gün geçti" : $"{x.KalanGun} gün kaldı",
-                KolonTuru.Rozet, width: 0.9, renk: x => x.KalanGun < 0 ? "#33EF5F57" : "#33E8B339");
+                KolonTuru.Rozet, genislik: 0.9, renk: x => x.KalanGun < 0 ? "#33EF5F57" : "#33E8B339");
         t.Doldur(S.ZiyaretiGelenler(30));
         t.Grid.MaxHeight = 220;
         t.Acildi += o =>
@@ -232,12 +232,12 @@ public sealed partial class TeknikServisSayfasi : Sayfa
 
         var s = S;
         var list = new Tablo()
-            .Kolon<BakimSozlesmesi>("No", x => x.No, width: 1)
-            .Kolon<BakimSozlesmesi>("Müşteri", x => cariler.GetValueOrDefault(x.CariId, ""), width: 1.5)
-            .Kolon<BakimSozlesmesi>("Periyot", x => x.PeriyotAy + " ay", width: 1)
-            .Kolon<BakimSozlesmesi>("Başlangıç", x => x.Baslangic, KolonTuru.Tarih, width: 1)
-            .Kolon<BakimSozlesmesi>("Bitiş", x => x.Bitis, KolonTuru.Tarih, width: 1)
-            .Kolon<BakimSozlesmesi>("Sıradaki", x => TeknikServisServisi.SiradakiZiyaret(x), KolonTuru.Tarih, width: 1);
+            .Kolon<BakimSozlesmesi>("No", x => x.No, genislik: 1)
+            .Kolon<BakimSozlesmesi>("Müşteri", x => cariler.GetValueOrDefault(x.CariId, ""), genislik: 1.5)
+            .Kolon<BakimSozlesmesi>("Periyot", x => x.PeriyotAy + " ay", genislik: 1)
+            .Kolon<BakimSozlesmesi>("Başlangıç", x => x.Baslangic, KolonTuru.Tarih, genislik: 1)
+            .Kolon<BakimSozlesmesi>("Bitiş", x => x.Bitis, KolonTuru.Tarih, genislik: 1)
+            .Kolon<BakimSozlesmesi>("Sıradaki", x => TeknikServisServisi.SiradakiZiyaret(x), KolonTuru.Tarih, genislik: 1);
         list.Doldur(s.Sozlesmeler(true));
         list.Grid.MaxHeight = 260;
         list.Acildi += o => SozlesmeFormu((BakimSozlesmesi)o);
@@ -245,7 +245,7 @@ public sealed partial class TeknikServisSayfasi : Sayfa
         // Tek panelde iki görünüm: ziyareti gelenler + aktif sözleşmeler.
         var govde = new StackPanel();
         govde.Children.Add(Ui.Stil("Ziyareti gelenler (30 gün)", "BolumBaslik"));
-        govde.Children.Add(Ui.Metin("Satıra çift tıklayınca o ziyaret için servis kaydı açılır.", 12, "Metin3", aksanlimi: true));
+        govde.Children.Add(Ui.Metin("Satıra çift tıklayınca o ziyaret için servis kaydı açılır.", 12, "Metin3", sar: true));
         govde.Children.Add(t.Grid);
         govde.Children.Add(Ui.Bosluk(12));
         govde.Children.Add(Ui.Stil("Aktif sözleşmeler", "BolumBaslik"));
@@ -264,8 +264,8 @@ public sealed partial class TeknikServisSayfasi : Sayfa
         var cm = Db.MusteriCihazlari.AsNoTracking().ToList()
             .Select(c => new Secenek(c.Id, $"{c.Tur} {c.Marka} {c.Model} {c.SeriNo}".Trim() + " · " + Db.Cariler.Where(x => x.Id == c.CariId).Select(x => x.Ad).FirstOrDefault())).ToList();
         var f = new Form()
-            .Secim("cari", "Müşteri", cariler, s.CariId == 0 ? null : s.CariId, aramali: true)
-            .Secim("cihaz", "Cihaz (müşteriye kayıtlı)", cm, s.CihazId == 0 ? null : s.CihazId, aramali: true)
+            .Secim("cari", "Müşteri", cariler, s.CariId == 0 ? null : s.CariId, aranabilir: true)
+            .Secim("cihaz", "Cihaz (müşteriye kayıtlı)", cm, s.CihazId == 0 ? null : s.CihazId, aranabilir: true)
             .CokSatir("kapsam", "Bakım kapsamı", s.Kapsam)
             .Tarih("bas", "Başlangıç", s.Baslangic, zorunlu: true).Tarih("bit", "Bitiş", s.Bitis, zorunlu: true)
             .Sayi("periyot", "Periyot (ay, 1–12)", s.PeriyotAy, zorunlu: true)
@@ -292,6 +292,6 @@ public sealed partial class TeknikServisSayfasi : Sayfa
             // The contracts panel is rebuilt after saving so that both lists reflect the change.
             Dispatcher.BeginInvoke(BakimSozlesmeleri);
             return true;
-        }, "Kaydet", cm.Count == 0 ? Ui.Metin("Önce cihazı servis kabulünde ya da müşteri cihazları listesinde kaydedin.", 12, "Metin3", aksanlimi: true) : null, null, digerleri);
+        }, "Kaydet", cm.Count == 0 ? Ui.Metin("Önce cihazı servis kabulünde ya da müşteri cihazları listesinde kaydedin.", 12, "Metin3", sar: true) : null, null, digerleri);
     }
 }

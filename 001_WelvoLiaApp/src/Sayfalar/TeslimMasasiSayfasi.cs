@@ -101,18 +101,18 @@ public sealed class TeslimMasasiSayfasi : Sayfa
     private bool Teslim => _teslim.IsChecked == true;
 
     /// <summary>
-    /// Handover offers only Depoda or BakimBekliyor machines; return offers only Teslimde or
-    /// TestteDevrede. Ekle repeats these rules because scanned codes bypass this list.
+    /// Handover offers only Depoda or Atolyede machines; return offers only Personelde or
+    /// Santiyede. Ekle repeats these rules because scanned codes bypass this list.
     /// </summary>
-    private List<Makine> UygunMakineler() => M.Makineler().Where(m => Teslim ? m.Durum is MakineDurumu.Depoda or MakineDurumu.BakimBekliyor : m.Durum is MakineDurumu.Teslimde or MakineDurumu.TestteDevrede).ToList();
+    private List<Makine> UygunMakineler() => M.Makineler().Where(m => Teslim ? m.Durum is MakineDurumu.Depoda or MakineDurumu.Atolyede : m.Durum is MakineDurumu.Personelde or MakineDurumu.Santiyede).ToList();
 
     private void Ekle(Makine m)
     {
         // The same machine must not appear twice in one record; scanning it again raises an error
         // instead of being ignored.
         if (_secili.Any(x => x.Id == m.Id)) throw new IsKuraliHatasi(m.EnvanterNo + " zaten listede.");
-        if (Teslim && m.Durum is not (MakineDurumu.Depoda or MakineDurumu.BakimBekliyor)) throw new IsKuraliHatasi(m.EnvanterNo + " şu an " + MakineServisi.DurumAd(m.Durum) + "; teslim edilemez.");
-        if (!Teslim && m.Durum is not (MakineDurumu.Teslimde or MakineDurumu.TestteDevrede)) throw new IsKuraliHatasi(m.EnvanterNo + " kimsede değil; iade alınamaz.");
+        if (Teslim && m.Durum is not (MakineDurumu.Depoda or MakineDurumu.Atolyede)) throw new IsKuraliHatasi(m.EnvanterNo + " şu an " + MakineServisi.DurumAd(m.Durum) + "; teslim edilemez.");
+        if (!Teslim && m.Durum is not (MakineDurumu.Personelde or MakineDurumu.Santiyede)) throw new IsKuraliHatasi(m.EnvanterNo + " kimsede değil; iade alınamaz.");
         _secili.Add(m);
         Ciz();
     }
@@ -141,7 +141,7 @@ public sealed class TeslimMasasiSayfasi : Sayfa
         _f = Teslim ? new Form()
             .Secim("kisi", "Teslim alan personel", Personeller(), null, true, true, "", true)
             .Metin("eden", "Teslim eden", O.Kullanici.AdSoyad, true)
-            .Secim("cikis", "Çıkış konumu", Konumlar(), Db.MakineKonumlari.Where(k => k.Tur == MakineKonumTur.Depo).Select(k => (int?)k.Id).FirstOrDefault(), false, true)
+            .Secim("cikis", "Çıkış konumu", Konumlar(), Db.MakineKonumlari.Where(k => k.Tur == KonumTuru.Depo).Select(k => (int?)k.Id).FirstOrDefault(), false, true)
             .Secim("santiye", "Şantiye", O.ModulAcik("santiye") ? Santiyeler() : new(), null, false, true)
             .Secim("hedef", "Hedef konum", Konumlar(), null, false, true)
             .Tarih("iade", "Beklenen iade")
@@ -150,7 +150,7 @@ public sealed class TeslimMasasiSayfasi : Sayfa
             .Onay("onay", "Teslim alan onayladı") : new Form()
             .Metin("getiren", "Getiren", "", true)
             .Metin("alan", "Teslim alan (depo)", O.Kullanici.AdSoyad, true)
-            .Secim("konum", "İade konumu", Konumlar(), Db.MakineKonumlari.Where(k => k.Tur == MakineKonumTur.Depo).Select(k => (int?)k.Id).FirstOrDefault(), true, true)
+            .Secim("konum", "İade konumu", Konumlar(), Db.MakineKonumlari.Where(k => k.Tur == KonumTuru.Depo).Select(k => (int?)k.Id).FirstOrDefault(), true, true)
             .Secim("durum", "Geliş durumu", Metinler(MakineOrtak.Durumlar), "Sağlam")
             .Metin("eksik", "Eksik aksesuar")
             .CokSatir("hasar", "Hasar açıklaması")

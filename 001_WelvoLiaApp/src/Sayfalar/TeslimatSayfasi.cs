@@ -36,10 +36,10 @@ public sealed class TeslimatSayfasi : Sayfa
         _t
             .Kolon<TeslimatKaydi>("No", x => x.No)
             .Kolon<TeslimatKaydi>("Tür", x => x.SahaTutanagi ? "Saha tutanağı" : "Teslimat")
-            .Kolon<TeslimatKaydi>("Durum", x => SahaServisi.DurumAd(x.Durum), KolonTuru.Rozet, rozetRenk:
-                x => x.Durum == TeslimatDurumu.SorunVar ? "#33EF5F57"
+            .Kolon<TeslimatKaydi>("Durum", x => SahaServisi.DurumAd(x.Durum), KolonTuru.Rozet, renk:
+                x => x.Durum == TeslimatDurumu.Sorunlu ? "#33EF5F57"
                     : x.Durum == TeslimatDurumu.TeslimEdildi ? "#223FBF7F"
-                    : x.Durum == TeslimatDurumu.YolaCikti ? "#33FFC83D" : null)
+                    : x.Durum == TeslimatDurumu.Yolda ? "#33FFC83D" : null)
             .Kolon<TeslimatKaydi>("Plan", x => x.PlanTarihi, KolonTuru.Tarih)
             .Kolon<TeslimatKaydi>("Cari", x => x.CariId is { } c ? _cari.GetValueOrDefault(c, "") : "", genislik: 1.4)
             .Kolon<TeslimatKaydi>("İçerik", x => x.Icerik.Split('\n')[0], genislik: 2)
@@ -80,23 +80,22 @@ public sealed class TeslimatSayfasi : Sayfa
     private void Formu(TeslimatKaydi t)
     {
         var f = new Form()
-            .Secim("cari", "Cari", Cariler(true), t.CariId, calismaZamani: false, silZamani: true)
+            .Secim("cari", "Cari", Cariler(true), t.CariId, zorunlu: false, aranabilir: true)
             .Secim("siparis", "Sipariş", Secenekler(Db.Siparisler.AsNoTracking()
-                .Where(x => x.Durum != SiparisDurum.TamamlandiFaturali
-                            && x.Durum != SiparisDurum.TamamlandiFaturasiz
+                .Where(x => x.Durum != SiparisDurumu.TeslimEdildi
                             || x.Id == t.SiparisId),
-                x => new Secenek(x.Id, x.No)), t.SiparisId, silZamani: false)
+                x => new Secenek(x.Id, x.No)), t.SiparisId, aranabilir: false)
             .Secim("isemri", "İş emri", Secenekler(Db.IsEmirleri.AsNoTracking()
-                .Where(x => x.Durum != IsEmriDurum.Biten && x.Durum != IsEmriDurum.Iptal
+                .Where(x => x.Durum != IsEmriDurumu.TeslimEdildi && x.Durum != IsEmriDurumu.Iptal
                             || x.Id == t.IsEmriId),
-                x => new Secenek(x.Id, x.No + " " + x.Aciklama)), t.IsEmriId, silZamani: false)
+                x => new Secenek(x.Id, x.No + " " + x.Aciklama)), t.IsEmriId, aranabilir: false)
             .Secim("santiye", "Şantiye", Secenekler(Db.Santiyeler.AsNoTracking()
-                .Where(x => x.Durum == SantiyeDurumu.Devam || x.Id == t.SantiyeId),
-                x => new Secenek(x.Id, x.Ad)), t.SantiyeId, silZamani: false)
+                .Where(x => x.Durum == SantiyeDurumu.Aktif || x.Id == t.SantiyeId),
+                x => new Secenek(x.Id, x.Ad)), t.SantiyeId, aranabilir: false)
             .Tarih("plan", "Plan tarihi", t.PlanTarihi)
             .Metin("adres", "Adres", t.Adres, false, "", true)
             .Secim("arac", "Araç", Secenekler(Db.Makineler.AsNoTracking().Where(x => x.Aktif),
-                x => new Secenek(x.Id, x.Ad + (x.SeriNo != "" ? " " + x.SeriNo : ""))), t.AracId, silZamani: false)
+                x => new Secenek(x.Id, x.Ad + (x.SeriNo != "" ? " " + x.SeriNo : ""))), t.AracId, aranabilir: false)
             .Metin("sofor", "Şoför / sorumlu", t.Sofor)
             .CokSatir("icerik", t.SahaTutanagi ? "Yapılan iş / tespitler" : "Teslim edilecekler", t.Icerik)
             .CokSatir("not", "Not", t.Not)
@@ -116,7 +115,7 @@ public sealed class TeslimatSayfasi : Sayfa
             });
             Bildirim.Goster(kayit.No + " kaydedildi.", BildirimTuru.Olumlu);
             return true;
-        }, extra: Ui.Dugme("Fotoğraf ekle…", () => f.MetinYaz("foto", FotoSec(f.Metin("foto"))), "HayaletDugme"));
+        }, ek: Ui.Dugme("Fotoğraf ekle…", () => f.MetinYaz("foto", FotoSec(f.Metin("foto"))), "HayaletDugme"));
         // Drafts are used only for new records, kept apart for deliveries and field reports, so
         // editing an existing record never loads a draft.
         if (t.Id == 0)
@@ -183,7 +182,7 @@ public sealed class TeslimatSayfasi : Sayfa
         {
             // Dispatch is offered only from the planned state, and rescheduling only after a
             // reported problem.
-            if (t.Durum == TeslimatDurumu.Planlandi)
+            if (t.Durum == TeslimatDurumu.Hazirlaniyor)
             {
                 dugmeler.Add(Ui.Dugme("Yola çıktı", () =>
                 {
@@ -193,11 +192,11 @@ public sealed class TeslimatSayfasi : Sayfa
                 }));
             }
 
-            if (t.Durum == TeslimatDurumu.SorunVar)
+            if (t.Durum == TeslimatDurumu.Sorunlu)
             {
                 dugmeler.Add(Ui.Dugme("Yeniden planla", () =>
                 {
-                    S.YenidenPlanla(t.Id);
+                    S.YenidenPlanla(t.Id, null);
                     PanelKapat();
                     Yenile();
                 }));
@@ -219,7 +218,7 @@ public sealed class TeslimatSayfasi : Sayfa
                     S.TeslimEt(t.Id, form.Metin("alan"), form.Metin("unvan"), form.Metin("foto"), form.Metin("gerekce"), form.Metin("not"));
                     Bildirim.Goster("Teslim kaydedildi.", BildirimTuru.Olumlu);
                     return true;
-                }, "Teslim edildi", extra: extra);
+                }, "Teslim edildi", ek: extra);
             }, "BirincilDugme"));
             dugmeler.Add(Ui.Dugme("Sorun bildir", () =>
             {

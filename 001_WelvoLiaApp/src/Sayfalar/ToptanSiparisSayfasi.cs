@@ -27,7 +27,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
     private bool _hepsi;
     private bool _bayiIslem; // bayi portalı işlemi sürerken yenisi başlatılmaz (çifte yayın önlemi)
     private readonly Tablo _t = new();
-    private readonly TextBlock _ozet = Ui.Metin("", 12, "Metin3", yanMetin: true);
+    private readonly TextBlock _ozet = Ui.Metin("", 12, "Metin3", sar: true);
     private Dictionary<int, string> _c = new();
 
     public ToptanSiparisSayfasi() : base("Bayi siparişleri",
@@ -49,7 +49,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
           .Kolon<ToptanSiparis>("Bayi", x => _c.GetValueOrDefault(x.CariId, ""), KolonTuru.Metin, 1.6)
           .Kolon<ToptanSiparis>("Tutar (KDV hariç)", x => x.ToplamKurus, KolonTuru.Para)
           .Kolon<ToptanSiparis>("Risk", x => x.RiskUyari == "" ? "" : "onay gerekli", KolonTuru.Rozet,
-              rozet: x => x.RiskUyari != "" && x.Durum == ToptanSiparisDurumu.Acik ? "#33EF5F57" : null)
+              renk: x => x.RiskUyari != "" && x.Durum == ToptanSiparisDurumu.Alindi ? "#33EF5F57" : null)
           .Kolon<ToptanSiparis>("Durum", x => ToptanServisi.DurumAd(x.Durum), KolonTuru.Rozet);
         _t.Acildi += o => Ac((ToptanSiparis)o);
         if (TYaz) Eylem("+ Sipariş", SiparisFormu, "BirincilDugme");
@@ -86,10 +86,10 @@ public sealed class ToptanSiparisSayfasi : Sayfa
     {
         var urunler = Urunler();
         var f = new Form()
-            .Secim("cari", "Bayi", HizmetOrtak.Cariler(), zorunlu: true, ara: true);
+            .Secim("cari", "Bayi", HizmetOrtak.Cariler(), zorunlu: true, aranabilir: true);
         for (var i = 1; i <= Satir; i++)
         {
-            f.Secim($"u{i}", $"{i}. ürün", urunler, zorunlu: i == 1, ara: true)
+            f.Secim($"u{i}", $"{i}. ürün", urunler, zorunlu: i == 1, aranabilir: true)
              .Miktar($"m{i}", $"{i}. miktar", zorunlu: i == 1);
             // The manual price field appears only for users with pricing permission.
             if (Fiyat) f.Para($"f{i}", $"{i}. elle fiyat (boş = liste)");
@@ -126,29 +126,29 @@ public sealed class ToptanSiparisSayfasi : Sayfa
         var kl = sv.Kalemler(s.Id);
         var yigin = Ui.Dikey(
             Ui.Metin($"{_c.GetValueOrDefault(s.CariId)} · {Tarih.Yaz(s.Tarih)} · {ToptanServisi.DurumAd(s.Durum)}",
-                14, "Metin", FontWeights.SemiBold, yanMetin: true));
-        if (s.RiskUyari != "") yigin.Children.Add(Ui.Metin(s.RiskUyari, 12.5, "Metin", yanMetin: true));
-        if (s.Onaylayan != "") yigin.Children.Add(Ui.Metin("Onaylayan: " + s.Onaylayan, 12, "Metin3", yanMetin: true));
-        yigin.Children.Add(Ui.Metin("KALEMLER", 11, "Metin3", FontWeights.SemiBold, yanMetin: true));
+                14, "Metin", FontWeights.SemiBold, sar: true));
+        if (s.RiskUyari != "") yigin.Children.Add(Ui.Metin(s.RiskUyari, 12.5, "Metin", sar: true));
+        if (s.Onaylayan != "") yigin.Children.Add(Ui.Metin("Onaylayan: " + s.Onaylayan, 12, "Metin3", sar: true));
+        yigin.Children.Add(Ui.Metin("KALEMLER", 11, "Metin3", FontWeights.SemiBold, sar: true));
         foreach (var k in kl)
             yigin.Children.Add(Ui.Metin($"{k.Ad} · {Miktar.Yaz(k.Miktar)} × {Para.Yaz(k.BirimFiyatKurus)}" +
                                         (k.IskontoYuzde > 0 ? $" − %{k.IskontoYuzde:0.##}" : "") +
-                                        $" · sevk {Miktar.Yaz(k.SevkMiktar)}", 12.5, "Metin2", yanMetin: true));
+                                        $" · sevk {Miktar.Yaz(k.SevkMiktar)}", 12.5, "Metin2", sar: true));
         var sev = sv.Sevkler(s.Id);
         if (sev.Count > 0)
         {
-            yigin.Children.Add(Ui.Metin("SEVKLER", 11, "Metin3", FontWeights.SemiBold, yanMetin: true));
+            yigin.Children.Add(Ui.Metin("SEVKLER", 11, "Metin3", FontWeights.SemiBold, sar: true));
             foreach (var v in sev)
                 yigin.Children.Add(Ui.Metin($"{v.No} · {Tarih.Yaz(v.Tarih)} · fatura {Para.Yaz(v.TutarKurus)} · {v.Yapan}",
-                    12, "Metin2", yanMetin: true));
+                    12, "Metin2", sar: true));
         }
-        if (s.IptalNedeni != "") yigin.Children.Add(Ui.Metin(s.IptalNedeni, 12, "Metin3", yanMetin: true));
-        yigin.Children.Add(Ui.Metin("Toplam " + Para.Yaz(s.ToplamKurus) + " + KDV", 13, "Metin", FontWeights.SemiBold, yanMetin: true));
+        if (s.IptalNedeni != "") yigin.Children.Add(Ui.Metin(s.IptalNedeni, 12, "Metin3", sar: true));
+        yigin.Children.Add(Ui.Metin("Toplam " + Para.Yaz(s.ToplamKurus) + " + KDV", 13, "Metin", FontWeights.SemiBold, sar: true));
 
         var dugmeler = new List<Button>();
-        if (TYaz && s.Durum == ToptanSiparisDurumu.Acik)
+        if (TYaz && s.Durum == ToptanSiparisDurumu.Alindi)
             dugmeler.Add(Ui.Dugme("Onayla", () => { S.Onayla(s.Id); PanelKapat(); Yenile(); }, "BirincilDugme"));
-        if (TYaz && s.Durum is ToptanSiparisDurumu.Onayli or ToptanSiparisDurumu.KismiSevk)
+        if (TYaz && s.Durum is ToptanSiparisDurumu.Onaylandi or ToptanSiparisDurumu.KismiSevk)
             dugmeler.Add(Ui.Dugme("Sevk et", () =>
             {
                 var f = new Form().Tarih("t", "Sevk tarihi", O.Saat.Bugun, true);
@@ -167,7 +167,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
                     return true;
                 }, "Sevk et ve faturala");
             }, "BirincilDugme"));
-        if (TYaz && s.Durum is ToptanSiparisDurumu.Acik or ToptanSiparisDurumu.Onayli or ToptanSiparisDurumu.KismiSevk)
+        if (TYaz && s.Durum is ToptanSiparisDurumu.Alindi or ToptanSiparisDurumu.Onaylandi or ToptanSiparisDurumu.KismiSevk)
             dugmeler.Add(Ui.Dugme(s.Durum == ToptanSiparisDurumu.KismiSevk ? "Kalanı kapat" : "İptal", () =>
             {
                 var n = Ui.Sor("Sipariş", "Neden:");
@@ -192,12 +192,12 @@ public sealed class ToptanSiparisSayfasi : Sayfa
         var yigin = Ui.Dikey();
         foreach (var l in ll)
         {
-            yigin.Children.Add(Ui.Metin(l.Ad + (l.Aktif ? "" : " (pasif)"), 13.5, "Metin", FontWeights.SemiBold, yanMetin: true));
+            yigin.Children.Add(Ui.Metin(l.Ad + (l.Aktif ? "" : " (pasif)"), 13.5, "Metin", FontWeights.SemiBold, sar: true));
             foreach (var k2 in S.ListeKalemleri(l.Id))
                 yigin.Children.Add(Ui.Metin($"{urunAd.GetValueOrDefault(k2.UrunId)} · {Miktar.Yaz(k2.MinMiktar)}+ · {Para.Yaz(k2.FiyatKurus)} + KDV",
-                    12, "Metin2", yanMetin: true));
+                    12, "Metin2", sar: true));
         }
-        if (ll.Count == 0) yigin.Children.Add(Ui.Metin("Henüz fiyat listesi yok.", 12, "Metin3", yanMetin: true));
+        if (ll.Count == 0) yigin.Children.Add(Ui.Metin("Henüz fiyat listesi yok.", 12, "Metin3", sar: true));
 
         var d = new List<Button>();
         if (Fiyat)
@@ -215,7 +215,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
                     const int min = 1;
                     var f = new Form()
                         .Secim("l", "Liste", ll.Select(x => new Secenek(x.Id, x.Ad)).ToList(), ll[0].Id, true, false, "", false, false)
-                        .Secim("u", "Ürün", Urunler(), zorunlu: true, ara: true)
+                        .Secim("u", "Ürün", Urunler(), zorunlu: true, aranabilir: true)
                         .Miktar("min", "Bu miktardan itibaren (kademe)", min, zorunlu: true)
                         .Para("f", "Birim fiyat (KDV hariç; 0 = kademeyi sil)", zorunlu: true);
                     FormPaneli("Liste fiyatı", f, () =>
@@ -299,7 +299,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
     {
         var bp = BP();
         PanelGenislik = 980;
-        PanelAc("Bayi portalı", Ui.Metin("Portal bilgileri alınıyor…", 13, "Metin2", yanMetin: true));
+        PanelAc("Bayi portalı", Ui.Metin("Portal bilgileri alınıyor…", 13, "Metin2", sar: true));
         BayiIs(async () =>
         {
             ByDurum d; List<ByHesap> h;
@@ -310,10 +310,10 @@ public sealed class ToptanSiparisSayfasi : Sayfa
             {
                 BayiBaglantiDurumu.Basarisiz(DateTime.Now, e.Message);
                 PanelAc("Bayi portalı", Ui.Dikey(
-                    Ui.Metin("Bayi portalına şu an bağlanılamıyor.", 14, "Metin", FontWeights.SemiBold, yanMetin: true),
-                    Ui.Metin(BayiBaglantiDurumu.Metin(), 12.5, "Metin2", yanMetin: true),
+                    Ui.Metin("Bayi portalına şu an bağlanılamıyor.", 14, "Metin", FontWeights.SemiBold, sar: true),
+                    Ui.Metin(BayiBaglantiDurumu.Metin(), 12.5, "Metin2", sar: true),
                     Ui.Metin("Program normal çalışmaya devam eder; gelen siparişler bağlantı gelince kendiliğinden alınır. Bekleyen iptal talepleri aşağıda (bu bilgisayardaki son bilgiyle):",
-                        12, "Metin3", yanMetin: true),
+                        12, "Metin3", sar: true),
                     Ui.Bosluk(6),
                     IptalTablosu(bp)),
                     Ui.Dugme("Yeniden dene", BayiPortali, "BirincilDugme"));
@@ -339,7 +339,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
             .Kolon<ByHesap>("Yetki", x => x.Yetki == "siparis" ? "Sipariş verir" : "Yalnız görür", KolonTuru.Metin)
             .Kolon<ByHesap>("Stok miktarı", x => x.StokGoster == 1 ? "Görür" : "", KolonTuru.Metin)
             .Kolon<ByHesap>("Durum", x => HesapDurum(x), KolonTuru.Rozet, 1.1,
-                rozet: x => x.Aktif == 0 ? "#33EF5F57"
+                renk: x => x.Aktif == 0 ? "#33EF5F57"
                             : BayiPortalServisi.DavetSuresiDoldu(x, simdi) ? "#33EF5F57"
                             : x.Kuruldu != 1 ? "#33F5A524" : null)
             .Kolon<ByHesap>("Davet geçerliliği",
@@ -358,23 +358,23 @@ public sealed class ToptanSiparisSayfasi : Sayfa
         // ignored.
         var davetuzun = h.Count(x => x.Aktif == 1 && BayiPortalServisi.DavetSuresiDoldu(x, simdi));
         var yigin = Ui.Dikey(
-            Ui.Metin($"Portal adresi: {d.Adres}", 13, "Metin", FontWeights.SemiBold, yanMetin: true),
-            Ui.Metin($"Bağlantı: {BayiBaglantiDurumu.Metin()}", 12.5, BayiBaglantiDurumu.Bagli ? "Metin2" : "Uyari", yanMetin: true),
+            Ui.Metin($"Portal adresi: {d.Adres}", 13, "Metin", FontWeights.SemiBold, sar: true),
+            Ui.Metin($"Bağlantı: {BayiBaglantiDurumu.Metin()}", 12.5, BayiBaglantiDurumu.Bagli ? "Metin2" : "Uyari", sar: true),
             Ui.Metin((d.Surum > 0
                 ? $"Son yayın {DateTimeOffset.FromUnixTimeMilliseconds(d.YayinAt).LocalDateTime:dd.MM.yyyy HH:mm} · {d.Urun} ürün"
                 : "Katalog henüz yayınlanmadı")
               + $" · {d.Hesap} bayi hesabı · {d.Bekleyen} gelen sipariş bekliyor · okunmamış bayi bildirimi: {okunmamis}"
-              + $" · portal kategorileri: {(kategoriler.Count == 0 ? "satışa uygun bütün ürünler" : string.Join(", ", kategoriler))}", 12.5, "Metin2", yanMetin: true),
-            Ui.Metin("Otomatik kontrol: " + (aralik == 0 ? "kapalı (yalnız düğmeyle)" : $"{aralik} saniyede bir, program açıkken arka planda") + " · bayi iptal talebi: " + iptalAd, 12.5, "Metin2", yanMetin: true),
+              + $" · portal kategorileri: {(kategoriler.Count == 0 ? "satışa uygun bütün ürünler" : string.Join(", ", kategoriler))}", 12.5, "Metin2", sar: true),
+            Ui.Metin("Otomatik kontrol: " + (aralik == 0 ? "kapalı (yalnız düğmeyle)" : $"{aralik} saniyede bir, program açıkken arka planda") + " · bayi iptal talebi: " + iptalAd, 12.5, "Metin2", sar: true),
             davetuzun > 0
-                ? Ui.Metin($"{davetuzun} bayinin davet bağlantısının süresi doldu: hesabı açıp “Yeni davet bağlantısı oluştur”u işaretleyin (eski bağlantı çalışmaz).", 12.5, "Uyari", yanMetin: true)
+                ? Ui.Metin($"{davetuzun} bayinin davet bağlantısının süresi doldu: hesabı açıp “Yeni davet bağlantısı oluştur”u işaretleyin (eski bağlantı çalışmaz).", 12.5, "Uyari", sar: true)
                 : Ui.Bosluk(0),
             Ui.Metin("Fiyatlar bu programdaki bayi koşulu, fiyat listesi ve kampanyalarla hesaplanıp yayınlanır; fiyat ya da stok değişince yeniden yayınlayın. Gelen sipariş aynı kurallarla toptan siparişi olarak açılır (risk limiti ve onay geçerli). Davet bağlantısını bayiye siz iletin.",
-                12, "Metin3", yanMetin: true),
+                12, "Metin3", sar: true),
             Ui.Bosluk(6),
             t.Grid,
             Ui.Bosluk(10),
-            Ui.Metin("İptal talepleri", 13.5, "Metin", FontWeights.SemiBold, yanMetin: true),
+            Ui.Metin("İptal talepleri", 13.5, "Metin", FontWeights.SemiBold, sar: true),
             IptalTablosu(bp));
 
         var dugmeler = new List<Button>();
@@ -419,7 +419,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
     private UIElement IptalTablosu(BayiPortalServisi bp)
     {
         var liste = bp.IptalTalepleri();
-        if (liste.Count == 0) return Ui.Metin("Açık iptal talebi yok.", 12.5, "Metin3", yanMetin: true);
+        if (liste.Count == 0) return Ui.Metin("Açık iptal talebi yok.", 12.5, "Metin3", sar: true);
         var bayiAd = Db.Cariler.AsNoTracking().ToDictionary(x => x.Id, x => x.Ad);
         var t = new Tablo()
             .Kolon<(BayiPortalSiparis Portal, ToptanSiparis Siparis)>("Sipariş", x => x.Siparis.No, KolonTuru.Metin)
@@ -433,7 +433,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
         if (TYaz) t.Acildi += o => IptalKarari(((BayiPortalSiparis Portal, ToptanSiparis Siparis))o);
         return Ui.Dikey(
             Ui.Metin("Karar sizde: kabul ederseniz sipariş iptal edilir (kısmen sevk edildiyse kalan kapatılır); reddederseniz sipariş sürer ve notunuz bayiye görünür. Bayi onaylanmış siparişi kendisi silemez.",
-                12, "Metin3", yanMetin: true),
+                12, "Metin3", sar: true),
             t.Grid);
     }
 
@@ -443,7 +443,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
         var f = new Form()
             .Secim("karar", "Karar", new List<Secenek> { new("kabul", "İptali kabul et"), new("red", "Reddet (sipariş sürer)") },
                 "kabul", true, false, "", false, false)
-            .Metin("not", "Not (redde zorunlu; bayi görür)", cokSatir: true);
+            .CokSatir("not", "Not (redde zorunlu; bayi görür)");
         FormPaneli("İptal talebi · " + x.Siparis.No, f, () =>
         {
             var kabul = f.SeciliMetin("karar") == "kabul";
@@ -471,7 +471,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
     {
         var bp = BP();
         var f = new Form()
-            .Metin("k", "Portal kategorileri (virgülle; boş = satışa uygun bütün ürünler)", string.Join(", ", bp.Kategoriler()), cokSatir: true)
+            .CokSatir("k", "Portal kategorileri (virgülle; boş = satışa uygun bütün ürünler)", string.Join(", ", bp.Kategoriler()))
             .Secim("iptal", "Bayi iptal talebini en son hangi aşamada gönderebilir",
                 BayiPortalServisi.IptalAsamalari.Select(x => new Secenek(x.Item1, x.Item2)).ToList(), bp.IptalAsama(),
                 true, false, "", false, true)
@@ -497,7 +497,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
     {
         var bp = BP();
         PanelGenislik = 980;
-        PanelAc("Bayi portalı · sunucu kayıtları", Ui.Metin("Alınıyor…", 13, "Metin2", yanMetin: true));
+        PanelAc("Bayi portalı · sunucu kayıtları", Ui.Metin("Alınıyor…", 13, "Metin2", sar: true));
         BayiIs(async () =>
         {
             var giris = await bp.KayitlarAsync();
@@ -519,7 +519,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
             t.Grid.MaxHeight = 520;
             PanelAc("Bayi portalı · sunucu kayıtları",
                 Ui.Dikey(Ui.Metin("Son 300 işlem: katalog yayını, hesap ve yetki değişiklikleri, bayi girişleri (başarılı / hatalı), siparişler, iptaller, sahiplenme ve durum değişiklikleri. Şifre, davet bağlantısı ve IP adresi kaydedilmez. Bu bilgisayardaki işlemler ayrıca Ayarlar › İşlem kayıtları'nda.",
-                         12, "Metin3", yanMetin: true), Ui.Bosluk(6), t.Grid),
+                         12, "Metin3", sar: true), Ui.Bosluk(6), t.Grid),
                 Ui.Dugme("Bayi portalına dön", BayiPortali));
         });
     }
@@ -533,7 +533,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
         // a fresh link.
         var davetuzun = h != null && BayiPortalServisi.DavetSuresiDoldu(h, DateTime.Now);
         var f = new Form()
-            .Secim("cari", "Bayi", adaylar, h?.Cari, zorunlu: true, ara: true, aciklama: "yalnız bayi koşulu tanımlı cariler")
+            .Secim("cari", "Bayi", adaylar, h?.Cari, zorunlu: true, aranabilir: true, ipucu: "yalnız bayi koşulu tanımlı cariler")
             .Metin("eposta", "Bayinin e-postası", h?.Eposta ?? "", zorunlu: true)
             .Onay("siparis", "Sipariş verebilir (kapalıysa yalnız görür)", h == null || h.Yetki == "siparis")
             .Onay("stok", "Stok miktarını görebilir (kapalıysa yalnız var / az / yok)", h?.StokGoster == 1)
@@ -596,7 +596,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
         // 14.5%.
         PanelAc("Toptan kampanyalar", Ui.Dikey(
                 Ui.Metin("Geçerli kampanyanın ek iskontosu siparişte bayi iskontosunun üstüne zincirleme eklenir (%10 bayi + %5 kampanya = %14,5). Bölge, bayi koşulundaki bölgeyle eşleşir; boş = bütün bayiler.",
-                    12, "Metin3", yanMetin: true),
+                    12, "Metin3", sar: true),
                 Ui.Bosluk(6), t.Grid),
             Fiyat ? new[] { Ui.Dugme("+ Kampanya", () => KampanyaFormu(new ToptanKampanya { Baslangic = Bugun, Bitis = Bugun.AddDays(30) }), "BirincilDugme") } : Array.Empty<Button>());
     }
@@ -607,7 +607,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
             .Select(x => new Secenek(x.Id, x.Ad)).ToList();
         var f = new Form()
             .Metin("ad", "Kampanya adı", k.Ad, zorunlu: true)
-            .Secim("urun", "Ürün (boş = kategori / bütün ürünler)", urunAd, k.UrunId, ara: true)
+            .Secim("urun", "Ürün (boş = kategori / bütün ürünler)", urunAd, k.UrunId, aranabilir: true)
             .Metin("kat", "Kategori (ürün seçilmezse)", k.Kategori)
             .Metin("bolge", "Bayi bölgesi (boş = hepsi)", k.Bolge)
             .Miktar("min", "En az miktar", k.MinMiktar == 0 ? null : k.MinMiktar)
@@ -634,7 +634,7 @@ public sealed class ToptanSiparisSayfasi : Sayfa
     private void BayiFormu(BayiKosul b, Dictionary<int, string> ll)
     {
         var f = new Form()
-            .Secim("cari", "Bayi (cari)", HizmetOrtak.Cariler(), b.CariId == 0 ? null : b.CariId, zorunlu: true, ara: true)
+            .Secim("cari", "Bayi (cari)", HizmetOrtak.Cariler(), b.CariId == 0 ? null : b.CariId, zorunlu: true, aranabilir: true)
             .Secim("liste", "Fiyat listesi", ll.Select(x => new Secenek(x.Key, x.Value)).ToList(), b.ListeId, false, true, "", false, false)
             .Miktar("isk", "İskonto %", b.IskontoYuzde)
             .Sayi("vade", "Vade (gün)", b.VadeGun)

@@ -26,16 +26,16 @@ public sealed class TurlarSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<TurOzet>("Kod", x => x.Tur.Kod, width: 0.7)
-          .Kolon<TurOzet>("Tur", x => x.Tur.Ad, width: 2)
-          .Kolon<TurOzet>("Tür", x => x.Tur.Kategori, width: 1)
-          .Kolon<TurOzet>("Tarih", x => $"{Tarih.Yaz(x.Tur.Baslangic)} – {Tarih.Yaz(x.Tur.Bitis)}", width: 1.4)
+        _t.Kolon<TurOzet>("Kod", x => x.Tur.Kod, genislik: 0.7)
+          .Kolon<TurOzet>("Tur", x => x.Tur.Ad, genislik: 2)
+          .Kolon<TurOzet>("Tür", x => x.Tur.Kategori, genislik: 1)
+          .Kolon<TurOzet>("Tarih", x => $"{Tarih.Yaz(x.Tur.Baslangic)} – {Tarih.Yaz(x.Tur.Bitis)}", genislik: 1.4)
           .Kolon<TurOzet>("Kesin", x => x.Kesin, KolonTuru.Sayi)
           .Kolon<TurOzet>("Opsiyon", x => x.Opsiyon, KolonTuru.Sayi)
-          .Kolon<TurOzet>("Boş", x => x.Bos, KolonTuru.Sayi, bg: x => x.Bos == 0 ? "#33FFC83D" : null)
+          .Kolon<TurOzet>("Boş", x => x.Bos, KolonTuru.Sayi, renk: x => x.Bos == 0 ? "#33FFC83D" : null)
           .Kolon<TurOzet>("Satış", x => x.Satis, KolonTuru.Para)
           .Kolon<TurOzet>("Tahsil", x => x.Tahsil, KolonTuru.Para)
-          .Kolon<TurOzet>("Evrak eksik", x => x.EvrakEksik, KolonTuru.Sayi, bg: x => x.EvrakEksik > 0 ? "#33EF5F57" : null);
+          .Kolon<TurOzet>("Evrak eksik", x => x.EvrakEksik, KolonTuru.Sayi, renk: x => x.EvrakEksik > 0 ? "#33EF5F57" : null);
         _t.Acildi += o => Ac(((TurOzet)o).Tur);
         // Default new tour: departs in 14 days, returns in 16, 40 seats, 20% VAT, 3-day option
         // period. Yeni uses the same values.
@@ -67,7 +67,7 @@ public sealed class TurlarSayfasi : Sayfa
             .Metin("kalkis", "Kalkış yeri", t.Kalkis)
             .Metin("rehber", "Rehber", t.Rehber)
             .Onay("evrak", "Pasaport / vize gerekli", t.EvrakGerekli)
-            .Secim("durum", "Durum", Enum.GetValues<TurDurumu>().Select(x => new Secenek(x, x switch { TurDurumu.Satista => "Satışta", TurDurumu.SatisaKapali => "Satışa kapalı", TurDurumu.Tamamlandi => "Tamamlandı", _ => "İptal" })), t.Durum, true)
+            .Secim("durum", "Durum", Enum.GetValues<TurDurumu>().Select(x => new Secenek(x, x switch { TurDurumu.Satista => "Satışta", TurDurumu.Kapali => "Satışa kapalı", TurDurumu.Tamamlandi => "Tamamlandı", _ => "İptal" })), t.Durum, true)
             .CokSatir("program", "Program", t.Program);
         FormPaneli(t.Id == 0 ? "Yeni tur" : t.Kod, f, () =>
         {
@@ -110,7 +110,7 @@ public sealed class TurlarSayfasi : Sayfa
             var rt = s.YolcuListesi(t.Id);
             // Rows are untyped arrays: index 0 is the number, 1 the name, 4 the room, 5 the room
             // number, 6 documents, 7 the reservation; indexes 2 and 3 are not shown.
-            var tablo = new Tablo().Kolon<object[]>("#", x => x[0], KolonTuru.Sayi, 0.4).Kolon<object[]>("Ad soyad", x => x[1], width: 2).Kolon<object[]>("Oda", x => x[4]).Kolon<object[]>("Oda no", x => x[5]).Kolon<object[]>("Evrak", x => x[6]).Kolon<object[]>("Rez.", x => x[7]);
+            var tablo = new Tablo().Kolon<object[]>("#", x => x[0], KolonTuru.Sayi, 0.4).Kolon<object[]>("Ad soyad", x => x[1], genislik: 2).Kolon<object[]>("Oda", x => x[4]).Kolon<object[]>("Oda no", x => x[5]).Kolon<object[]>("Evrak", x => x[6]).Kolon<object[]>("Rez.", x => x[7]);
             tablo.Doldur(rt.Satirlar);
             // The passenger list uses a wider panel, then the width is set back to 640 for the
             // tour panel below.
@@ -135,7 +135,7 @@ public sealed class TurlarSayfasi : Sayfa
         for (int i = 1; i <= 6; i++)
             f.Metin($"ad{i}", $"{i}. katılımcı", "")
              .Metin($"kim{i}", "T.C. / pasaport", "")
-             .Secim($"oda{i}", "Oda", odaSecenek, OdaTipi.Iki)
+             .Secim($"oda{i}", "Oda", odaSecenek, OdaTipi.Cift)
              .Onay($"cocuk{i}", "Çocuk");
         f.CokSatir("not", "Not");
         FormPaneli("Rezervasyon · " + t.Ad, f, () =>
@@ -210,15 +210,15 @@ public sealed class TurlarSayfasi : Sayfa
     private void Bloklar(TurProgram t)
     {
         var tablo = new Tablo()
-            .Kolon<BlokSatir>("Tür", x => TurServisi.BlokAd(x.Blok.Tur), width: 0.5)
-            .Kolon<BlokSatir>("Havayolu / otel", x => x.Blok.Ad, width: 1.3)
-            .Kolon<BlokSatir>("Detay", x => x.Blok.Detay, width: 1.3)
+            .Kolon<BlokSatir>("Tür", x => TurServisi.BlokAd(x.Blok.Tur), genislik: 0.5)
+            .Kolon<BlokSatir>("Havayolu / otel", x => x.Blok.Ad, genislik: 1.3)
+            .Kolon<BlokSatir>("Detay", x => x.Blok.Detay, genislik: 1.3)
             .Kolon<BlokSatir>("Tarih", x => x.Blok.Baslangic, KolonTuru.Tarih)
             .Kolon<BlokSatir>("Çıkış", x => x.Blok.Bitis, KolonTuru.Tarih)
             .Kolon<BlokSatir>("Kontenjan", x => x.Blok.Kontenjan, KolonTuru.Sayi, 0.6)
             .Kolon<BlokSatir>("Kullanılan", x => x.Kullanilan, KolonTuru.Sayi, 0.6)
             .Kolon<BlokSatir>("Opsiyon", x => x.Blok.OpsiyonTarihi, KolonTuru.Tarih)
-            .Kolon<BlokSatir>("Uyarı", x => x.Uyari, width: 1.8, bg: x => x.Uyari != "" ? "#33F5A524" : null);
+            .Kolon<BlokSatir>("Uyarı", x => x.Uyari, genislik: 1.8, renk: x => x.Uyari != "" ? "#33F5A524" : null);
         tablo.Doldur(S.Bloklar(t.Id));
         tablo.Grid.MaxHeight = 440;
         if (YTur) tablo.Acildi += o => BlokFormu(t, ((BlokSatir)o).Blok);
@@ -258,7 +258,7 @@ public sealed class TurlarSayfasi : Sayfa
 
     private void Gorevliler(TurProgram t)
     {
-        var tablo = new Tablo().Kolon<TurGorevli>("Ad soyad", x => x.AdSoyad, width: 1.5)
+        var tablo = new Tablo().Kolon<TurGorevli>("Ad soyad", x => x.AdSoyad, genislik: 1.5)
                                .Kolon<TurGorevli>("Görev", x => x.Gorev)
                                .Kolon<TurGorevli>("Telefon", x => x.Telefon);
         tablo.Doldur(S.Gorevliler(t.Id));
@@ -296,12 +296,12 @@ public sealed class TurlarSayfasi : Sayfa
     private void VizeTakibi(TurProgram t)
     {
         var tablo = new Tablo()
-            .Kolon<VizeSatir>("Rezervasyon", x => x.Rezervasyon, width: 0.8)
-            .Kolon<VizeSatir>("Katılımcı", x => x.Katilimci.AdSoyad, width: 1.6)
+            .Kolon<VizeSatir>("Rezervasyon", x => x.Rezervasyon, genislik: 0.8)
+            .Kolon<VizeSatir>("Katılımcı", x => x.Katilimci.AdSoyad, genislik: 1.6)
             .Kolon<VizeSatir>("Vize", x => TurServisi.VizeAd(x.Vize?.Durum ?? VizeDurumu.Bekliyor), KolonTuru.Rozet, 0.8,
-                bg: x => x.Vize?.Durum == VizeDurumu.Alindi ? "#223FBF7F" : x.Vize?.Durum == VizeDurumu.Olumsuz ? "#33EF5F57" : null)
+                renk: x => x.Vize?.Durum == VizeDurumu.Onaylandi ? "#223FBF7F" : x.Vize?.Durum == VizeDurumu.Reddedildi ? "#33EF5F57" : null)
             .Kolon<VizeSatir>("Pasaport bitiş", x => x.Vize?.PasaportBitis, KolonTuru.Tarih)
-            .Kolon<VizeSatir>("Uyarı", x => x.Uyari, width: 2.4, bg: x => x.Uyari != "" ? "#33F5A524" : null);
+            .Kolon<VizeSatir>("Uyarı", x => x.Uyari, genislik: 2.4, renk: x => x.Uyari != "" ? "#33F5A524" : null);
         tablo.Doldur(S.VizeListesi(t.Id));
         tablo.Grid.MaxHeight = 460;
         // Rows open for everyone, but the edit form appears only for users with tour write rights.

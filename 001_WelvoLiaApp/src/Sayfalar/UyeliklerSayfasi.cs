@@ -32,18 +32,18 @@ public sealed class UyeliklerSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<Uyelik>("No", x => x.No, width: 0.8);
-        _t.Kolon<Uyelik>("Müşteri", x => _cari.GetValueOrDefault(x.CariId, ""), width: 1.6);
-        _t.Kolon<Uyelik>("Paket", x => x.PaketAd, width: 1.4);
-        _t.Kolon<Uyelik>("Başlangıç", x => x.Baslangic, KolonTuru.Tarih, width: 1.0);
+        _t.Kolon<Uyelik>("No", x => x.No, genislik: 0.8);
+        _t.Kolon<Uyelik>("Müşteri", x => _cari.GetValueOrDefault(x.CariId, ""), genislik: 1.6);
+        _t.Kolon<Uyelik>("Paket", x => x.PaketAd, genislik: 1.4);
+        _t.Kolon<Uyelik>("Başlangıç", x => x.Baslangic, KolonTuru.Tarih, genislik: 1.0);
         // Only active memberships ending within 7 days of today (or already past) are tinted;
         // frozen or cancelled ones are not.
-        _t.Kolon<Uyelik>("Bitiş", x => x.Bitis, KolonTuru.Tarih, width: 1.0, renk: x =>
+        _t.Kolon<Uyelik>("Bitiş", x => x.Bitis, KolonTuru.Tarih, genislik: 1.0, renk: x =>
             x.Durum == UyelikDurumu.Aktif && x.Bitis <= Bugun.AddDays(7) ? "#33FFC83D" : null);
         // Time-only memberships have no session count, so a dash is shown instead of used/total.
-        _t.Kolon<Uyelik>("Seans", x => x.Tur == UyelikTuru.Surulu ? "—" : $"{x.Kullanilan}/{x.SeansHakki}", width: 1.0);
-        _t.Kolon<Uyelik>("Tutar", x => x.FiyatKurus, KolonTuru.Para, width: 1.0);
-        _t.Kolon<Uyelik>("Durum", x => UyelikServisi.DurumAd(x.Durum), KolonTuru.Rozet, width: 1.0,
+        _t.Kolon<Uyelik>("Seans", x => x.Tur == UyelikTuru.Sureli ? "—" : $"{x.Kullanilan}/{x.SeansHakki}", genislik: 1.0);
+        _t.Kolon<Uyelik>("Tutar", x => x.FiyatKurus, KolonTuru.Para, genislik: 1.0);
+        _t.Kolon<Uyelik>("Durum", x => UyelikServisi.DurumAd(x.Durum), KolonTuru.Rozet, genislik: 1.0,
             renk: x => HizmetOrtak.UyelikRenk(x.Durum));
         _t.Acildi += o => Ac((Uyelik)o);
 
@@ -128,7 +128,7 @@ public sealed class UyeliklerSayfasi : Sayfa
         var bilgi = Ui.Dikey(
             Ui.Metin(_cari.GetValueOrDefault(u.CariId) + " · " + u.PaketAd, 14, "Metin", System.Windows.FontWeights.SemiBold),
             Ui.Metin($"{UyelikServisi.TurAd(u.Tur)} · {Tarih.Yaz(u.Baslangic)} – {Tarih.Yaz(u.Bitis)}"
-              + (u.Tur != UyelikTuru.Surulu ? $" · seans {u.Kullanilan}/{u.SeansHakki}" : "")
+              + (u.Tur != UyelikTuru.Sureli ? $" · seans {u.Kullanilan}/{u.SeansHakki}" : "")
               + (u.DondurulanGun > 0 ? $" · {u.DondurulanGun} gün donduruldu" : "")),
             Ui.Metin("Durum: " + UyelikServisi.DurumAd(u.Durum) + " · " + Para.Yaz(u.FiyatKurus)),
             Ui.Bosluk(), Ui.Metin("SON KULLANIMLAR", 11.5, "Metin3", System.Windows.FontWeights.SemiBold));
@@ -146,7 +146,7 @@ public sealed class UyeliklerSayfasi : Sayfa
                 // for freezing.
                 dugmeler.Add(Ui.Dugme("Dondur", () => { string? n = Ui.Sor("Dondur", "Neden:"); if (n is not null) Islem(() => s.Dondur(u.Id, n), "Donduruldu."); }));
             }
-            if (u.Durum == UyelikDurumu.Dondurulmus)
+            if (u.Durum == UyelikDurumu.Donduruldu)
             {
                 dugmeler.Add(Ui.Dugme("Dondurmayı aç", () =>
                     Islem(() => Bildirim.Goster($"{s.DondurmaAc(u.Id)} gün uzatıldı.", BildirimTuru.Olumlu), "Açıldı.")));
@@ -163,7 +163,7 @@ public sealed class UyeliklerSayfasi : Sayfa
             }
             // Only active or frozen memberships can be cancelled, and a non-blank reason is
             // required. The sales document is not reversed here and must be refunded separately.
-            if (u.Durum is UyelikDurumu.Aktif or UyelikDurumu.Dondurulmus)
+            if (u.Durum is UyelikDurumu.Aktif or UyelikDurumu.Donduruldu)
                 dugmeler.Add(Ui.Dugme("İptal", () =>
                 {
                     string? n = Ui.Sor("Üyelik iptali", "İptal nedeni (satış belgesi ayrıca iade edilmeli):");
@@ -205,14 +205,14 @@ public sealed class UyeliklerSayfasi : Sayfa
     {
         UyelikServisi s = S;
         var tablo = new Tablo()
-            .Kolon<UyeOlcum>("Tarih", x => x.Tarih, KolonTuru.Tarih, width: 1)
+            .Kolon<UyeOlcum>("Tarih", x => x.Tarih, KolonTuru.Tarih, genislik: 1)
             .Kolon<UyeOlcum>("Kilo", x => x.Kilo, KolonTuru.Miktar)
             .Kolon<UyeOlcum>("VKİ", x => UyelikServisi.Vki(x.Kilo, x.Boy), KolonTuru.Miktar)
             .Kolon<UyeOlcum>("Yağ %", x => x.YagYuzde, KolonTuru.Miktar)
             .Kolon<UyeOlcum>("Bel", x => x.Bel, KolonTuru.Miktar)
             .Kolon<UyeOlcum>("Kalça", x => x.Kalca, KolonTuru.Miktar)
             .Kolon<UyeOlcum>("Göğüs", x => x.Gogus, KolonTuru.Miktar)
-            .Kolon<UyeOlcum>("Not", x => x.Not, width: 1.4);
+            .Kolon<UyeOlcum>("Not", x => x.Not, genislik: 1.4);
         tablo.Doldur(s.Olcumler(cariId));
         var ekle = Ui.Dugme("+ Ölçüm", () =>
         {
@@ -243,7 +243,7 @@ public sealed class UyeliklerSayfasi : Sayfa
     private void Paketler()
     {
         var tablo = new Tablo()
-            .Kolon<UyelikPaketi>("Paket", x => x.Ad, width: 1.6)
+            .Kolon<UyelikPaketi>("Paket", x => x.Ad, genislik: 1.6)
             .Kolon<UyelikPaketi>("Tür", x => UyelikServisi.TurAd(x.Tur))
             .Kolon<UyelikPaketi>("Gün", x => x.GunSayisi, KolonTuru.Sayi)
             .Kolon<UyelikPaketi>("Seans", x => x.SeansSayisi, KolonTuru.Sayi)
@@ -264,7 +264,7 @@ public sealed class UyeliklerSayfasi : Sayfa
             ? new RandevuServisi(Db, O).Hizmetler(false) : new List<RandevuHizmet>();
         var f = new Form()
             .Metin("ad", "Paket adı", p.Ad, true)
-            .Secim("tur", "Tür", [new(UyelikTuru.Surulu, "Süreli (gün)"), new(UyelikTuru.Seansli, "Seanslı"), new(UyelikTuru.SureliSeansli, "Süreli + seanslı")], p.Tur)
+            .Secim("tur", "Tür", [new(UyelikTuru.Sureli, "Süreli (gün)"), new(UyelikTuru.Seansli, "Seanslı"), new(UyelikTuru.SureliSeansli, "Süreli + seanslı")], p.Tur)
             .Sayi("gun", "Gün sayısı", p.GunSayisi).Sayi("seans", "Seans sayısı", p.SeansSayisi)
             .Para("fiyat", "Fiyat (KDV dahil)", p.FiyatKurus, true).Sayi("kdv", "KDV %", p.KdvOran, true)
             .Sayi("dondur", "Dondurma hakkı (gün)", p.DondurmaHakkiGun)

@@ -31,10 +31,10 @@ public sealed class ZamanSayfasi : Sayfa
     internal static Tablo Tablo() => new Tablo()
         .Kolon<ZamanSatir>("Tarih", x => x.Kayit.Tarih, KolonTuru.Tarih, 1, null)
         .Kolon<ZamanSatir>("Kişi", x => x.Kisi)
-        .Kolon<ZamanSatir>("Proje", x => x.Proje, oran: 1.8)
+        .Kolon<ZamanSatir>("Proje", x => x.Proje, genislik: 1.8)
         .Kolon<ZamanSatir>("Aşama", x => x.Asama)
         .Kolon<ZamanSatir>("Süre", x => ProjeServisi.Saat(x.Kayit.Dakika))
-        .Kolon<ZamanSatir>("Açıklama", x => x.Kayit.Aciklama, oran: 2)
+        .Kolon<ZamanSatir>("Açıklama", x => x.Kayit.Aciklama, genislik: 2)
         .Kolon<ZamanSatir>("Fatura", x => x.Kayit.BelgeId is not null ? "Faturalandı" : x.Kayit.Faturalanir ? "Bekliyor" : "—", KolonTuru.Rozet);
 
     protected override void Kur()

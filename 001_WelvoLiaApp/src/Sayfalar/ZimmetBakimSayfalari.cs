@@ -32,7 +32,7 @@ public sealed class ZimmetlerSayfasi : Sayfa
 			.Kolon<ZimmetSatir>("Personel", z => z.Personel, KolonTuru.Metin, 1.4).Kolon<ZimmetSatir>("Şantiye", z => z.Santiye, KolonTuru.Metin, 1.2)
 			.Kolon<ZimmetSatir>("Konum", z => z.Konum).Kolon<ZimmetSatir>("Teslim", z => z.Zimmet.Baslangic, KolonTuru.TarihSaat)
 			.Kolon<ZimmetSatir>("Beklenen iade", z => z.Zimmet.BeklenenIade, KolonTuru.Tarih,
-				arka: z => z.Gecikti ? "#33EF5F57" : null)
+				renk: z => z.Gecikti ? "#33EF5F57" : null)
 			.Kolon<ZimmetSatir>("Bitiş", z => z.Zimmet.Bitis, KolonTuru.TarihSaat)
 			.Kolon<ZimmetSatir>("Durum", z => z.Zimmet.Bitis is null ? z.Zimmet.TeslimDurumu : z.Zimmet.BitisTuru + ": " + z.Zimmet.IadeDurumu);
 		_t.Acildi += o =>
@@ -80,7 +80,7 @@ public sealed class BakimSayfasi : Sayfa
 			.Kolon<MakineBakim>("Makine", b => _m.TryGetValue(b.MakineId, out var m) ? m.EnvanterNo + " · " + m.Ad : "", KolonTuru.Metin, 2)
 			.Kolon<MakineBakim>("Tür", b => b.Tur).Kolon<MakineBakim>("Servis", b => b.Servis).Kolon<MakineBakim>("İşlem", b => b.YapilanIslem, KolonTuru.Metin, 1.6)
 			.Kolon<MakineBakim>("Masraf", b => b.MasrafKurus, KolonTuru.Para)
-			.Kolon<MakineBakim>("Durum", b => b.Tamamlandi ? "Tamamlandı" : "Serviste", KolonTuru.Rozet, arka: b => b.Tamamlandi ? "#183FBF7F" : "#33E8B339")
+			.Kolon<MakineBakim>("Durum", b => b.Tamamlandi ? "Tamamlandı" : "Serviste", KolonTuru.Rozet, renk: b => b.Tamamlandi ? "#183FBF7F" : "#33E8B339")
 			.Kolon<MakineBakim>("Sonraki", b => b.SonrakiBakim, KolonTuru.Tarih);
 		_t.Acildi += o => Kapat((MakineBakim)o);
 		// The maintenance cost export always covers the last year up to today, regardless of the
@@ -108,7 +108,7 @@ public sealed class BakimSayfasi : Sayfa
 		var f = new Form().CokSatir("islem", "Yapılan işlem").Metin("parca", "Değişen parçalar")
 			.Para("masraf", "Masraf (KDV hariç)").Secim("kdv", "KDV", KdvOranlari(), 20)
 			.Tarih("sonraki", "Sonraki bakım").Secim("konum", "Dönüş konumu", Konumlar(),
-				Db.MakineKonumlari.Where(k => k.Tur == MakineKonumTuru.Depo).Select(k => (int?)k.Id).FirstOrDefault());
+				Db.MakineKonumlari.Where(k => k.Tur == KonumTuru.Depo).Select(k => (int?)k.Id).FirstOrDefault());
 		if (mm) f.Onay("gider", "Ön muhasebeye gider belgesi oluştur", true).Secim("cari", "Servis (cari)", Cariler(true), null, false, true, "", true);
 		FormPaneli("Bakımı kapat", f, () =>
 		{

@@ -288,7 +288,7 @@ public sealed class FinansAnalizServisi : ServisTemeli
         return m;
     }
 
-    public void MutabakatSonuc(int kayitId, bool mutabik, long? karsiBakiye, string? not)
+    public void MutabakatSonuc(int kayitId, bool mutabik, long? karsiBakiye = null, string? not = null)
     {
         O.Yaz("muhasebe", "muhasebe.yaz");
         var k = Bul<MutabakatKaydi>(kayitId, "Mutabakat kaydı");

@@ -120,7 +120,7 @@ public sealed class MuhasebeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
 
     /// <summary>Hesabın hareketlerinin kronolojik ekstresi: açılış bakiyesinden yürüyen bakiye,
     /// iptaller dışarıda. Yön: Tahsilat giriş, Ödeme çıkış, virman hedefse giriş / kaynaksa çıkış.</summary>
-    public List<HesapEkstreSatir> HesapEkstre(int hesapId, DateOnly? bas, DateOnly? bit)
+    public List<HesapEkstreSatir> HesapEkstre(int hesapId, DateOnly? bas = null, DateOnly? bit = null)
     {
         O.Gor("muhasebe", "muhasebe.gor");
         var h = Bul<Hesap>(hesapId, "Hesap");
@@ -210,7 +210,7 @@ public sealed class MuhasebeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
     /// <summary>Cari ekstresi: kesin belgeler + hesaba bağlı tahsilat/ödemeler, tarih sırasıyla
     /// açılıştan yürüyen bakiye. Satış/gelir belgesi ve ödeme borç, alış/gider belgesi ve tahsilat
     /// alacak yazar. Taslaklar ve iptaller girmez.</summary>
-    public List<EkstreSatir> CariEkstre(int cariId, DateOnly? bas, DateOnly? bit)
+    public List<EkstreSatir> CariEkstre(int cariId, DateOnly? bas = null, DateOnly? bit = null)
     {
         O.Gor("muhasebe", "muhasebe.gor");
         var cari = Bul<Cari>(cariId, "Cari");
