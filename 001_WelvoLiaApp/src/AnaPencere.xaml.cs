@@ -1231,6 +1231,7 @@ public sealed class AnaPencere : Window
                 else if (s is MakinelerSayfasi mak) mak.Ac(id);
                 else if (s is SantiyelerSayfasi san) san.Ac(id);
                 else if (s is IhalelerSayfasi ihi) ihi.Ac(id);
+                else if (s is UrunlerSayfasi urn) urn.Ac(id);
                 else if (s is HakedislerSayfasi hak) hak.Ac(id);
                 else if (s is RezervasyonlarSayfasi rez) rez.Ac(id);
             });

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using WelvoLia.App.Arayuz;
+using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 using Microsoft.EntityFrameworkCore;
@@ -12,7 +13,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
     // ── Kategoriler ve hazır açıklamalar ─────────────────────────────────
     private void GenelSekmesi(StackPanel ic)
     {
-        var FG = new FinansGirisServisi(App.Ayar);
+        var FG = new FinansGirisServisi(Db, O);
         // The id-to-name map is read once when the tab is built. It names parent categories and
         // the categories on preset descriptions until Tekrar rebuilds the page.
         var katAd = Db.Kategoriler.AsNoTracking().ToDictionary(k => k.Id, k => k.Ad);
@@ -111,12 +112,12 @@ public sealed partial class AyarlarSayfasi : Sayfa
     // ── Güvenlik: MFA, onay eşikleri, zincirler, vekâletler, talepler ────
     private void GuvenlikSekmesi(StackPanel ic)
     {
-        var s = new KullaniciServisi(App.Ayar);
-        var ko = new KritikOnayServisi(App.Ayar);
+        var s = new KullaniciServisi(Db, O);
+        var ko = new KritikOnayServisi(Db, O);
         var kad = Db.Kullanicilar.AsNoTracking().ToDictionary(k => k.Id, k => k.AdSoyad);
 
         // MFA
-        if (O.Kullanici.MfaEtkin)
+        if (O.Kullanici.MfaAcik)
         {
             var mfa = new StackPanel();
             mfa.Children.Add(new TextBlock { Text = "MFA etkin. Kapatmak için uygulamadaki güncel kod istenir.", TextWrapping = TextWrapping.Wrap });
@@ -132,14 +133,14 @@ public sealed partial class AyarlarSayfasi : Sayfa
                 Tekrar();
             };
             mfa.Children.Add(kapat);
-            ic.Children.Add(new Kart("MFA").Icerik(mfa));
+            ic.Children.Add(Kart("MFA", mfa));
         }
 
         // Eşikler
         var ef = new Form();
         foreach (var (a, e) in KritikOnayServisi.EsikTurleri)
             ef.Para(a, e, ko.Esik(a));
-        ef.Kaydet(() => Ui.Guvenli(() =>
+        var efKaydet = Ui.Dugme("Kaydet", () => Ui.Guvenli(() =>
         {
             // An empty threshold field is written as 0. Every threshold type is written on each
             // save, not only the ones that changed.
@@ -147,7 +148,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
                 ko.EsikYaz(a, ef.ParaBos(a) ?? 0);
             Bildirim.Goster("Onay eşikleri kaydedildi.", BildirimTuru.Olumlu);
         }));
-        ic.Children.Add(new Kart("Onay eşikleri").Icerik(ef));
+        ic.Children.Add(Kart("Onay eşikleri", Ui.Dikey(ef.Ciz(), efKaydet)));
 
         // Zincirler
         var zincirTablo = new TabloKart<(OnayZinciri Zincir, List<OnayZinciriAdimi> Adimlar)>
@@ -162,9 +163,9 @@ public sealed partial class AyarlarSayfasi : Sayfa
                     Baslik = "Adımlar (sıralı)",
                     Deger = x => string.Join(" → ", x.Adimlar.Select(a => ko.AdimMetni(new OnayTalepAdimi { Ad = a.Ad, RolId = a.RolId, KullaniciId = a.KullaniciId }))),
                 },
-                new() { Baslik = "Eşik", Deger = x => x.Zincir.EnAzTutar == 0 ? "Her zaman" : Paralar.Metin(x.Zincir.EnAzTutar) },
-                new() { Baslik = "Yükseltme", Deger = x => x.Zincir.YukseltmeSaat <= 0 ? "" : x.Zincir.YukseltmeSaat + " sa → " + AdimDeger(x.Zincir.YukseltmeRolId, x.Zincir.YukseltmeKullaniciId) },
-                new() { Baslik = "Durum", Deger = x => x.Zincir.Aktif ? "Aktif" : "Pasif", Renk = x => x.Zincir.Aktif ? Tema.Olumlu : Tema.Muted },
+                new() { Baslik = "Eşik", Deger = x => x.Zincir.EnAzTutar == 0 ? "Her zaman" : Para.Yaz(x.Zincir.EnAzTutar) },
+                new() { Baslik = "Yükseltme", Deger = x => ko.Yukseltme(x.Zincir.Id) is not { Saat: > 0 } y ? "" : y.Saat + " sa → " + ko.AdimMetni(new OnayTalepAdimi { RolId = y.RolId, KullaniciId = y.KullaniciId }) },
+                new() { Baslik = "Durum", Deger = x => x.Zincir.Aktif ? "Aktif" : "Pasif", Renk = x => x.Zincir.Aktif ? "#3322C55E" : "#33888888" },
             ],
             Ekle =
             [
@@ -190,7 +191,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
                 new() { Baslik = "Veren", Deger = x => kad.GetValueOrDefault(x.VerenId, "") },
                 new() { Baslik = "Vekil", Deger = x => kad.GetValueOrDefault(x.VekilId, "") },
             ],
-            Sil = x => ko.VekaletSil(x.Id),
+            Sil = x => ko.VekaletBitir(x.Id),
             Ekle =
             [
                 new()
@@ -235,7 +236,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
             Baslik = "Kritik işlem talepleri", ArananAd = "talep",
             Sutunlar =
             [
-                new() { Baslik = "Açan", Deger = x => x.AcanKullanici },
+                new() { Baslik = "Açan", Deger = x => x.TalepEden },
                 new()
                 {
                     Baslik = "Durum",
@@ -244,7 +245,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
                         KritikOnayDurumu.Bekliyor => AdimDurum(ko, x),
                         KritikOnayDurumu.Uygulandi => "Uygulandı · " + x.KararVeren,
                         KritikOnayDurumu.Reddedildi => "Reddedildi · " + x.KararVeren,
-                        KritikOnayDurumu.GeriCekildi => "Geri çekildi",
+                        KritikOnayDurumu.Iptal => "Geri çekildi",
                         KritikOnayDurumu.SuresiDoldu => "Süresi doldu",
                         _ => "Uygulanamadı",
                     },
@@ -261,13 +262,13 @@ public sealed partial class AyarlarSayfasi : Sayfa
                     FormPaneli("Kritik işlem talebi", tf, () => true);
                     return;
                 }
-                tf.Bilgi($"Talep eden: {(string.IsNullOrWhiteSpace(t.AcanKullanici) ? "—" : t.AcanKullanici)}\nAdım: {AdimDurum(ko, t)}");
+                tf.SaltOkunur("", $"Talep eden: {(string.IsNullOrWhiteSpace(t.TalepEden) ? "—" : t.TalepEden)}\nAdım: {AdimDurum(ko, t)}", true);
                 tf.Metin("yorum", "Yorum", "", false, "", true);
                 var reddet = new Button { Content = "Reddet" };
                 reddet.Click += (_, _) => Ui.Guvenli(() =>
                 {
                     ko.Reddet(t.Id, tf.Metin("yorum"));
-                    Bildirim.Goster("Talep reddedildi.", BildirimTuru.Dikkat);
+                    Bildirim.Goster("Talep reddedildi.", BildirimTuru.Uyari);
                     PanelKapat();
                     Tekrar();
                 });
@@ -275,7 +276,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
                 // the panel itself with PanelKapat, because it is not the confirm handler.
                 FormPaneli("Kritik işlem talebi", tf, () =>
                 {
-                    ko.Onayla(t.Id, tf.Metin("yorum"));
+                    ko.Onayla(t.Id);
                     Bildirim.Goster("Talep onaylandı.", BildirimTuru.Olumlu);
                     Tekrar();
                     return true;
@@ -283,12 +284,12 @@ public sealed partial class AyarlarSayfasi : Sayfa
             }),
         };
 
-        zincirTablo.VeriDoldur(ko.Zincirler().Select(z => (z, ko.Adimlar(z.Id).ToList())).ToList());
+        zincirTablo.VeriDoldur(ko.Zincirler());
         // Users with "ayar.yonet" see every delegation, and others see only their own. The table
         // title at the top uses the same check.
-        vekalet.VeriDoldur(bizim ? Db.OnayVekaletleri.AsNoTracking().ToList() : ko.Vekaletlerim(O.Kullanici.Id));
-        // Only the first page of requests is loaded, with the page size from the listing setting.
-        talep.VeriDoldur(ko.Liste(sayfa: 1, boyut: ListelemeAyari.AdetGetir(App.Ayar)).Kayitlar.ToList());
+        vekalet.VeriDoldur(bizim ? Db.OnayVekaletleri.AsNoTracking().ToList() : ko.Vekaletler());
+        // All recent requests (pending and decided) the user may see.
+        talep.VeriDoldur(ko.Liste(true));
 
         ic.Children.Add(zincirTablo);
         ic.Children.Add(vekalet);
@@ -299,7 +300,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
     private void ZincirFormu(KritikOnayServisi ko, OnayZinciri? z, List<OnayZinciriAdimi> adimlar)
     {
         var secenekler = new List<Secenek>();
-        secenekler.AddRange(Db.Roller.AsNoTracking().OrderBy(r => r.RolAdi).ToList().Select(r => new Secenek("r" + r.Id, "Rol · " + r.RolAdi)));
+        secenekler.AddRange(Db.Roller.AsNoTracking().OrderBy(r => r.Ad).ToList().Select(r => new Secenek("r" + r.Id, "Rol · " + r.Ad)));
         secenekler.AddRange(Db.Kullanicilar.AsNoTracking().Where(k => k.Aktif).OrderBy(k => k.AdSoyad).ToList().Select(k => new Secenek("k" + k.Id, "Kişi · " + k.AdSoyad)));
         // Approver values are coded as text: "r" plus a role id, or "k" plus a user id. A role
         // wins when both ids are set. For example, role 4 becomes "r4" and user 12 becomes "k12".
@@ -308,7 +309,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
 
         var f = new Form()
             .Metin("ad", "Zincir adı", z?.Ad ?? "", true, "", false)
-            .Secim("islem", "Hangi işlemler", Ortak.KritikIslemler, z?.Islem, true, true, "", false, false)
+            .Secim("islem", "Hangi işlemler", [new Secenek("*", "Tüm kritik işlemler"), .. KritikOnayServisi.Islemler.Select(x => new Secenek(x.Key, x.Value.Ad))], z?.Islem, true, true, "", false, false)
             .Para("tutar", "En az tutar (boşsa her zaman)", z?.EnAzTutar)
             .Onay("aktif", "Aktif", z?.Aktif ?? true, "");
         // Each chain gets six fixed step slots, o0–o5 for the approver, a0–a5 for the step name
@@ -321,10 +322,11 @@ public sealed partial class AyarlarSayfasi : Sayfa
             f.Secim("o" + d, $"{d + 1}. adım", secenekler, adim == null ? null : deger(adim.RolId, adim.KullaniciId), false, true, "", true, false)
              .Metin("a" + d, $"{d + 1}. adım adı", adim?.Ad ?? "", false, "", false);
             if (d > 0)
-                f.Onay("p" + d, "Önceki adımla birlikte", adim?.Paralel ?? false, "");
+                f.Onay("p" + d, "Önceki adımla birlikte", adim != null && adim.Grup != 0 && adimlar[d - 1].Grup == adim.Grup, "");
         }
-        f.Sayi("yksaat", "Yükseltme (saat, 0 = yok)", z?.YukseltmeSaat)
-         .Secim("ykhedef", "Yükseltme hedefi", secenekler, z == null ? null : deger(z.YukseltmeRolId, z.YukseltmeKullaniciId), false, true, "", true, false);
+        var yuk = z == null ? null : ko.Yukseltme(z.Id);
+        f.Sayi("yksaat", "Yükseltme (saat, 0 = yok)", yuk?.Saat)
+         .Secim("ykhedef", "Yükseltme hedefi", secenekler, yuk == null ? null : deger(yuk.RolId, yuk.KullaniciId), false, true, "", true, false);
 
         var dugmeler = new List<Button>();
         if (z != null)

@@ -25,7 +25,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
         AiBaglamServisi bs = new(Db, O);
         return Ui.Kart(Ui.Dikey(
             Ui.Stil("MIVODOR AI", "BolumBaslik"),
-            Ui.Metin("Yapay zekâ asistanı, soruyu yanıtlamak için yalnız soran kişinin görme yetkisi olan raporlardan kısa bir özet gönderir. IBAN, vergi/kimlik no, telefon, e-posta ve adres gönderilmez. Asistan hiçbir kayıt değiştirmez.", 12.5, "Metin2", dolgu: true),
+            Ui.Metin("Yapay zekâ asistanı, soruyu yanıtlamak için yalnız soran kişinin görme yetkisi olan raporlardan kısa bir özet gönderir. IBAN, vergi/kimlik no, telefon, e-posta ve adres gönderilmez. Asistan hiçbir kayıt değiştirmez.", 12.5, "Metin2", sar: true),
             Ui.Bosluk(8),
             Ui.Metin("Durum: " + (bs.FirmaKapali ? "bu firma için KAPALI" : !bs.Izinli ? "ONAY BEKLİYOR — açmanız, özet gönderimine onay vermeniz demektir" : "açık (mivodor.com'da ayrıca firmanız için etkinleştirilmiş olmalı)"), 13, "Metin", FontWeights.SemiBold, true),
             Ui.Bosluk(8),
@@ -46,28 +46,26 @@ public sealed partial class AyarlarSayfasi : Sayfa
             Ui.Stil("Logo ve alt not", "BolumBaslik"),
             Ui.Metin(kimlik.Logo != null
                 ? "Logo yüklü; teklif, iş emri, tutanak gibi belgelerin üst bilgisinde görünür."
-                : "Logo yok: belgelerde yalnız firma unvanı ve iletişim bilgileri (Ayarlar › Firma) görünür.", 12.5, "Metin2", dolgu: true),
+                : "Logo yok: belgelerde yalnız firma unvanı ve iletişim bilgileri (Ayarlar › Firma) görünür.", 12.5, "Metin2", sar: true),
             Ui.Bosluk(8),
             Ui.Yatay(
                 Ui.Dugme("Logo seç (PNG / JPEG, en çok 512 KB)…", async () =>
                 {
-                    // The filter offers only .png, .jpg and .jpeg, but the MIME type below is
-                    // chosen from the extension alone: anything not ending in ".png" is stored as
-                    // "image/jpeg".
+                    // The filter offers only .png, .jpg and .jpeg.
                     Microsoft.Win32.OpenFileDialog dlg = new() { Filter = "Resim|*.png;*.jpg;*.jpeg" };
                     if (dlg.ShowDialog() != true) return;
                     byte[] veri = await File.ReadAllBytesAsync(dlg.FileName);
                     // The limit is 512 * 1024 = 524,288 bytes, matching the button's "512 KB"; a
                     // larger file is rejected before anything is written.
                     if (veri.Length > 512 * 1024) { Bildirim.Goster("Logo çok büyük; 512 KB altında bir resim seçin.", BildirimTuru.Uyari); return; }
-                    cs.LogoYaz(dlg.FileName.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg", veri);
+                    cs.LogoKaydet(veri);
                     Bildirim.Goster("Logo kaydedildi.", BildirimTuru.Olumlu);
                 }, ""),
-                new Border { Width = 8 }, Ui.Dugme("Logoyu kaldır", () => { cs.LogoKaldir(); Bildirim.Goster("Logo kaldırıldı."); }, "HayaletDugme"))), 18);
+                new Border { Width = 8 }, Ui.Dugme("Logoyu kaldır", () => { cs.LogoKaydet(null); Bildirim.Goster("Logo kaldırıldı."); }, "HayaletDugme"))), 18);
         // The note is prefilled from the identity read when the page was built; saving writes the
         // field's current text, so an empty field saves an empty note.
         Form f = new Form().CokSatir("not", "Belge alt notu (her belgenin sonunda; ör. IBAN, teşekkür, iletişim)", kimlik.AltNot);
-        Border sag = Ui.Kart(Ui.Dikey(f.Ciz(1), Ui.Dugme("Alt notu kaydet", () => { cs.AltNotYaz(f.Metin("not")); Bildirim.Goster("Alt not kaydedildi."); })), 18);
+        Border sag = Ui.Kart(Ui.Dikey(f.Ciz(1), Ui.Dugme("Alt notu kaydet", () => { cs.AltNotKaydet(f.Metin("not")); Bildirim.Goster("Alt not kaydedildi."); })), 18);
         // SelectedIndex = 0 assumes at least one type remains after filtering; with none, the
         // combo has no selection when SablonGoster first runs.
         List<BelgeTuruTanim> turler = cs.KullanilabilirTurler().Where(t => t.Anahtar != "rapor").ToList();
@@ -77,47 +75,47 @@ public sealed partial class AyarlarSayfasi : Sayfa
         // selected template, since setting SelectedIndex in the initializer raised no handler.
         sec.SelectionChanged += (_, _) => SablonGoster(cs, turler, sec, icerik);
         SablonGoster(cs, turler, sec, icerik);
-        return Ui.Dikey(sol, Ui.Bosluk(12), sag, Ui.Bosluk(12), Ui.Kart(Ui.Dikey(Ui.Stil("Belge şablonları", "BolumBaslik"), Ui.Metin("Şablon yalnız başlık, metin ve imza alanlarını değiştirir; tutarlar ve kayıtlar her zaman programdaki verilerden gelir.", 12, "Metin3", dolgu: true), Ui.Bosluk(6), sec, icerik), 18));
+        return Ui.Dikey(sol, Ui.Bosluk(12), sag, Ui.Bosluk(12), Ui.Kart(Ui.Dikey(Ui.Stil("Belge şablonları", "BolumBaslik"), Ui.Metin("Şablon yalnız başlık, metin ve imza alanlarını değiştirir; tutarlar ve kayıtlar her zaman programdaki verilerden gelir.", 12, "Metin3", sar: true), Ui.Bosluk(6), sec, icerik), 18));
     }
 
     private UIElement Kullanicilar()
     {
         KullaniciServisi s = new(Db, O);
         List<Rol> roller = s.Roller();
-        Tablo rt = new Tablo().Kolon<Kullanici>("Ad soyad", k => k.AdSoyad, dolgu: 1.5).Kolon<Kullanici>("E-posta", k => k.Eposta, dolgu: 1.8).Kolon<Kullanici>("Rol", k => roller.FirstOrDefault(r => r.Id == k.RolId)?.Ad ?? "—", dolgu: 1.4).Kolon<Kullanici>("MFA", k => k.MfaAcik ? "Açık" : "—", dolgu: .6).Kolon<Kullanici>("Son giriş", k => k.SonGiris, KolonTuru.TarihSaat).Kolon<Kullanici>("Durum", k => k.Aktif ? "Aktif" : "Pasif", dolgu: .7);
+        Tablo rt = new Tablo().Kolon<Kullanici>("Ad soyad", k => k.AdSoyad, genislik: 1.5).Kolon<Kullanici>("E-posta", k => k.Eposta, genislik: 1.8).Kolon<Kullanici>("Rol", k => roller.FirstOrDefault(r => r.Id == k.RolId)?.Ad ?? "—", genislik: 1.4).Kolon<Kullanici>("MFA", k => k.MfaAcik ? "Açık" : "—", genislik: .6).Kolon<Kullanici>("Son giriş", k => k.SonGiris, KolonTuru.TarihSaat).Kolon<Kullanici>("Durum", k => k.Aktif ? "Aktif" : "Pasif", genislik: .7);
         // The staff-card column, the card lookup and the link button appear only when the
         // "personel" module is on and the user holds "kullanici.yonet"; otherwise bag and kartlar
         // stay empty.
         bool personelAcik = O.ModulAcik("personel") && O.Var("kullanici.yonet");
         OrganizasyonServisi org = new(Db, O);
-        Dictionary<int, int> bag = personelAcik ? org.PersonelHesaplari() : new();
+        Dictionary<int, int> bag = personelAcik ? org.PersonelHesaplari().ToDictionary(x => x.Value, x => x.Key) : new();
         // Staff marked Ayrildi are left out, so an account linked to a departed staff card shows
         // "—" in the staff-card column.
-        List<Personel> kartlar = personelAcik ? Db.Personeller.AsNoTracking().Where(p => p.Durum != Personel.Durumu.Ayrildi).OrderBy(p => p.AdSoyad).ToList() : [];
+        List<Personel> kartlar = personelAcik ? Db.Personeller.AsNoTracking().Where(p => p.Durum != PersonelDurumu.Ayrildi).OrderBy(p => p.AdSoyad).ToList() : [];
         if (personelAcik)
-            rt.Kolon<Kullanici>("Personel kartı", k => bag.TryGetValue(k.Id, out int p) ? kartlar.FirstOrDefault(x => x.Id == p)?.AdSoyad ?? "—" : "—", dolgu: 1.2);
+            rt.Kolon<Kullanici>("Personel kartı", k => bag.TryGetValue(k.Id, out int p) ? kartlar.FirstOrDefault(x => x.Id == p)?.AdSoyad ?? "—" : "—", genislik: 1.2);
         rt.Doldur(s.Liste());
         rt.Grid.MaxHeight = 280;
         rt.Acildi += o => { if (o is Kullanici u) Kullanici(u, roller); };
         Button davet = Ui.Dugme("+ Kullanıcı davet et", () => Kullanici(null, roller), "BirincilDugme");
         // Role permissions are a comma-separated list, with "*" meaning all; a code not found in
         // Yetki.Liste is shown as the raw code.
-        Tablo rolTablo = new Tablo().Kolon<Rol>("Rol", r => r.Ad, dolgu: 1.4).Kolon<Rol>("Yetkiler", r => r.Yetkiler == "*" ? "Hepsi" : string.Join(", ", r.Yetkiler.Split(',').Select(y => Yetki.Liste.FirstOrDefault(x => x.Item1 == y).Item2 ?? y)), dolgu: 4);
+        Tablo rolTablo = new Tablo().Kolon<Rol>("Rol", r => r.Ad, genislik: 1.4).Kolon<Rol>("Yetkiler", r => r.Yetkiler == "*" ? "Hepsi" : string.Join(", ", r.Yetkiler.Split(',').Select(y => Yetki.Liste.FirstOrDefault(x => x.Item1 == y).Item2 ?? y)), genislik: 4);
         rolTablo.Doldur(roller); rolTablo.Grid.MaxHeight = 280; rolTablo.Acildi += o => { if (o != null) Rol(o as Rol); };
         // 0 means no license content or no limit, and the heading then omits the limit note.
         int sinirAlt = O.Lisans.Icerik?.KullaniciSinir ?? 0;
         StackPanel davetPanel = new();
         Tablo dt = new Tablo()
-            .Kolon<MerkezDavet>("E-posta", x => x.Eposta, dolgu: 1.8).Kolon<MerkezDavet>("Ad", x => x.Ad, dolgu: 1.2)
-            .Kolon<MerkezDavet>("Durum", x => x.DurumAd, KolonTuru.Rozet, renk: x => x.Durum == "bekliyor" ? "#33E8B339" : null, dolgu: .9)
+            .Kolon<MerkezDavet>("E-posta", x => x.Eposta, genislik: 1.8).Kolon<MerkezDavet>("Ad", x => x.Ad, genislik: 1.2)
+            .Kolon<MerkezDavet>("Durum", x => x.DurumAd, KolonTuru.Rozet, renk: x => x.Durum == "bekliyor" ? "#33E8B339" : null, genislik: .9)
             .Kolon<MerkezDavet>("Geçerlilik", x => DateTimeOffset.FromUnixTimeMilliseconds(x.Bitis).LocalDateTime, KolonTuru.Tarih);
         dt.Grid.MaxHeight = 220;
         // The online token exists only with a selected firm; without it, invitations and
         // remembered devices are not fetched and a message asks for an online sign-in.
         string? djeton = U.Firma == null ? null : U.Depo.JetonOku(U.Firma.FirmaId);
         davetPanel.Children.Add(Ui.Stil("Gönderilen davetler", "BolumBaslik"));
-        davetPanel.Children.Add(Ui.Metin("Davet yalnız davet edilen e-posta adresiyle ve bir kez kullanılabilir; 14 gün geçerlidir. Çalışan kendi hesabıyla girer, sizin şifreniz paylaşılmaz.", 12, "Metin3", dolgu: true));
-        TextBlock dDurum = Ui.Metin(djeton == null ? "Davetleri görmek için çevrimiçi giriş gerekir." : "Yükleniyor…", 12, "Metin3", dolgu: true);
+        davetPanel.Children.Add(Ui.Metin("Davet yalnız davet edilen e-posta adresiyle ve bir kez kullanılabilir; 14 gün geçerlidir. Çalışan kendi hesabıyla girer, sizin şifreniz paylaşılmaz.", 12, "Metin3", sar: true));
+        TextBlock dDurum = Ui.Metin(djeton == null ? "Davetleri görmek için çevrimiçi giriş gerekir." : "Yükleniyor…", 12, "Metin3", sar: true);
         davetPanel.Children.Add(dDurum);
         davetPanel.Children.Add(dt.Grid);
         // Skipped when U.Duman is set, leaving "Yükleniyor…" in place; on failure the status text
@@ -127,29 +125,29 @@ public sealed partial class AyarlarSayfasi : Sayfa
             {
                 try
                 {
-                    DavetOzet o = await new MerkezIstemcisi(MerkezYol).DavetListeleAsync(djeton);
-                    dDurum.Text = ""; dt.Doldur(o.Davetler);
+                    List<MerkezDavet> o = await U.Merkez.Davetler(djeton);
+                    dDurum.Text = ""; dt.Doldur(o);
                 }
                 catch (Exception ex) { dDurum.Text = Kisaltma.Iletisim(Teshis.Anlat(ex, "Davetler alınamadı.")); }
             });
         // djeton! relies on rows existing only after a successful fetch, which itself required a
         // token.
-        dt.Acildi += o => { if (o is MerkezDavet d) AyarlarSayfasi.Davetler(dt.Grid, dDurum, () => new MerkezIstemcisi(MerkezYol).DavetIptalAsync(djeton!, d.Id)); };
+        dt.Acildi += o => { if (o is MerkezDavet d) AyarlarSayfasi.Davetler(dt.Grid, dDurum, () => U.Merkez.DavetIptal(djeton!, d.Id)); };
         if (personelAcik)
         {
             davetPanel.Children.Add(Ui.Bosluk(8));
-            davetPanel.Children.Add(Ui.Dugme("Personel kartını hesaba bağla…", () => PersonelBagla(dt.Grid), ""));
+            davetPanel.Children.Add(Ui.Dugme("Personel kartını hesaba bağla…", PersonelBagla, ""));
         }
         StackPanel trPanel = new();
-        Tablo trt = new Tablo().Kolon<MerkezHatirlaKayit>("Kişi", x => x.Ad + " <" + x.Eposta + ">", dolgu: 2)
+        Tablo trt = new Tablo().Kolon<MerkezHatirlaKayit>("Kişi", x => x.Ad + " <" + x.Eposta + ">", genislik: 2)
             .Kolon<MerkezHatirlaKayit>("Bilgisayar", x => x.CihazAd).Kolon<MerkezHatirlaKayit>("Son kullanım", x => DateTimeOffset.FromUnixTimeMilliseconds(x.SonAt).LocalDateTime, KolonTuru.TarihSaat).Kolon<MerkezHatirlaKayit>("Bitiş", x => DateTimeOffset.FromUnixTimeMilliseconds(x.Bitis).LocalDateTime, KolonTuru.TarihSaat);
         trt.Grid.MaxHeight = 200;
         trPanel.Children.Add(Ui.Stil("Hatırlanan cihazlar", "BolumBaslik"));
-        trPanel.Children.Add(Ui.Metin("\"Bu cihazı 10 gün hatırla\" ile şifresiz açılan bilgisayarlar. İptal edilen cihazda kişi bir sonraki açılışta şifresini girer. Şifre değişince, hesap askıya alınınca ya da firmadan çıkarılınca otomatik kapanır.", 12, "Metin3", dolgu: true));
+        trPanel.Children.Add(Ui.Metin("\"Bu cihazı 10 gün hatırla\" ile şifresiz açılan bilgisayarlar. İptal edilen cihazda kişi bir sonraki açılışta şifresini girer. Şifre değişince, hesap askıya alınınca ya da firmadan çıkarılınca otomatik kapanır.", 12, "Metin3", sar: true));
         // Only the "sahip" central role sees remembered devices; others get an explanatory message
         // and no request is sent.
         bool sahip = O.Lisans.Icerik?.MerkezRol == "sahip";
-        TextBlock hDurum = Ui.Metin(!sahip ? "Bu listeyi yalnız firma sahibi görür." : djeton == null ? "Görmek için çevrimiçi giriş gerekir." : "Yükleniyor…", 12, "Metin3", dolgu: true);
+        TextBlock hDurum = Ui.Metin(!sahip ? "Bu listeyi yalnız firma sahibi görür." : djeton == null ? "Görmek için çevrimiçi giriş gerekir." : "Yükleniyor…", 12, "Metin3", sar: true);
         trPanel.Children.Add(hDurum);
         trPanel.Children.Add(trt.Grid);
         if (sahip && djeton != null && !U.Duman)
@@ -157,14 +155,13 @@ public sealed partial class AyarlarSayfasi : Sayfa
             {
                 try
                 {
-                    HatirlaOzet o = await new MerkezIstemcisi(MerkezYol).HatirlaListeleAsync(djeton);
-                    hDurum.Text = ""; trt.Doldur(o.Cihazlar);
+                    List<MerkezHatirlaKayit> o = await U.Merkez.HatirlaListe(djeton);
+                    hDurum.Text = ""; trt.Doldur(o);
                 }
                 catch (Exception ex) { hDurum.Text = Kisaltma.Iletisim(Teshis.Anlat(ex, "Liste alınamadı.")); }
             });
-        // A device is cancelled by email plus device id, so one person's other computers stay
-        // remembered.
-        trt.Acildi += o => { if (o is MerkezHatirlaKayit c) AyarlarSayfasi.HatirlananiIptal(trt.Grid, hDurum, () => new MerkezIstemcisi(MerkezYol).HatirlaIptalAsync(djeton!, new IptalIstegi(c.Eposta, c.Cihaz))); };
+        // A device is cancelled by its own id, so one person's other computers stay remembered.
+        trt.Acildi += o => { if (o is MerkezHatirlaKayit c) AyarlarSayfasi.HatirlananiIptal(trt.Grid, hDurum, () => U.Merkez.HatirlaIptal(djeton!, c.Id)); };
         return Ui.Dikey(
             Ui.Kart(Ui.Dikey(Ui.Stil("Çalışanlar ve erişim" + (sinirAlt > 0 ? $" (lisans sınırı {sinirAlt})" : ""), "BolumBaslik"), rt.Grid, Ui.Bosluk(8), davet), 18),
             Ui.Bosluk(12),
@@ -182,13 +179,13 @@ public sealed partial class AyarlarSayfasi : Sayfa
         // Empty stored values become null so the selection starts unset; storage defaults to
         // "yerel" when empty.
         Form f = new Form()
-            .Secim("boyut", "İşletme büyüklüğü", avt(FirmaProfiliServisi.Boyutlar), p.Boyut == "" ? null : p.Boyut, true, true)
+            .Secim("boyut", "İşletme büyüklüğü", SecenekListesi(FirmaProfiliServisi.Boyutlar), p.Boyut == "" ? null : p.Boyut, true, true)
             .Sayi("calisan", "Çalışan sayısı (sizin dışınızda)", p.Calisan)
-            .Secim("ucret", "Personel ücret düzeni", avt(FirmaProfiliServisi.UcretModelleri), p.Ucret == "" ? null : p.Ucret, true, true)
+            .Secim("ucret", "Personel ücret düzeni", SecenekListesi(FirmaProfiliServisi.UcretModelleri), p.Ucret == "" ? null : p.Ucret, true, true)
             .Secim("tatil", "Hafta tatili", [.. FirmaProfiliServisi.Tatiller.Select(x => new Secenek(x, x))], p.Tatil)
             .Onay("puantaj", "Günlük puantaj / çalışma kaydı tutuyorum", p.Puantaj)
-            .Secim("stok", "Stok düzeni", avt(FirmaProfiliServisi.StokModelleri), p.Stok == "" ? null : p.Stok, true, true)
-            .Secim("depolama", "Veriler nerede tutulsun", avt(FirmaProfiliServisi.DepolamaSecenekleri), p.Depolama == "" ? "yerel" : p.Depolama, true)
+            .Secim("stok", "Stok düzeni", SecenekListesi(FirmaProfiliServisi.StokModelleri), p.Stok == "" ? null : p.Stok, true, true)
+            .Secim("depolama", "Veriler nerede tutulsun", SecenekListesi(FirmaProfiliServisi.DepolamaSecenekleri), p.Depolama == "" ? "yerel" : p.Depolama, true)
             .Onay("iceaktar", "Mevcut listelerimi (Excel) programa aktarmak istiyorum", p.IceAktar);
         Button kaydet = Ui.Dugme("Kaydet", () =>
         {
@@ -206,7 +203,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
         }, "BirincilDugme");
         return Ui.Dikey(
             Ui.Stil("İşletme profili", "BolumBaslik"),
-            Ui.Metin("Cevaplarınız Genel bakış'taki kurulum adımlarını sadeleştirir; yeni personelde önerilen ücret türünü ve hafta tatilini belirler. Kayıtlarınızı değiştirmez; istediğiniz zaman güncelleyebilirsiniz. Veri saklama \"birden çok bilgisayar\" seçilirse eşitleme ayrıca Veri ve eşitleme bölümünden açılır (kendiliğinden açılmaz).", 12, "Metin3", dolgu: true),
+            Ui.Metin("Cevaplarınız Genel bakış'taki kurulum adımlarını sadeleştirir; yeni personelde önerilen ücret türünü ve hafta tatilini belirler. Kayıtlarınızı değiştirmez; istediğiniz zaman güncelleyebilirsiniz. Veri saklama \"birden çok bilgisayar\" seçilirse eşitleme ayrıca Veri ve eşitleme bölümünden açılır (kendiliğinden açılmaz).", 12, "Metin3", sar: true),
             f.Ciz(2),
             kaydet);
     }

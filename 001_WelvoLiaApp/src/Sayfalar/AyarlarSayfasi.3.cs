@@ -36,7 +36,7 @@ namespace WelvoLia.App.Sayfalar
         {
             var b = new StackPanel { MaxWidth = 900, HorizontalAlignment = HorizontalAlignment.Left };
             b.Children.Add(Ui.Stil("Müşteri portalı", "BolumBaslik"));
-            b.Children.Add(Ui.Metin("Müşterileriniz kendi teklif, sipariş, proje ve faturalarının ÖZETİNİ web'den görür ve destek talebi açar. Yalnız sizin seçtiğiniz müşteri ve türler, yalnız siz “Yayınla” dediğinizde MIVODOR sunucusuna gönderilir. Maliyet, kâr, iç not, taslak belge ve personel bilgisi hiçbir zaman gönderilmez. Yayın ve hesap açma yalnız firma sahibinin hesabıyla yapılabilir.", 12, "Metin3", wrap: true));
+            b.Children.Add(Ui.Metin("Müşterileriniz kendi teklif, sipariş, proje ve faturalarının ÖZETİNİ web'den görür ve destek talebi açar. Yalnız sizin seçtiğiniz müşteri ve türler, yalnız siz “Yayınla” dediğinizde MIVODOR sunucusuna gönderilir. Maliyet, kâr, iç not, taslak belge ve personel bilgisi hiçbir zaman gönderilmez. Yayın ve hesap açma yalnız firma sahibinin hesabıyla yapılabilir.", 12, "Metin3", sar: true));
             // The name lookup covers all customers, so the share and request tables can show names
             // without a query per row. An id with no customer shows as an empty string rather than
             // throwing.
@@ -53,7 +53,7 @@ namespace WelvoLia.App.Sayfalar
             liste.Acildi += o => PaylasimFormu((PortalPaylasim)o);
             b.Children.Add(liste.Grid);
 
-            var durum = Ui.Metin("", 12, "Metin2", wrap: true);
+            var durum = Ui.Metin("", 12, "Metin2", sar: true);
             // New shares start with sales documents and balance enabled and every other kind
             // disabled.
             b.Children.Add(Ui.Yatay(Ui.Dugme("+ Müşteri paylaşımı", () => PaylasimFormu(new PortalPaylasim { Belge = true, Bakiye = true }), "HayaletDugme"),
@@ -138,7 +138,7 @@ namespace WelvoLia.App.Sayfalar
         private void PaylasimFormu(PortalPaylasim p)
         {
             var f = new Form()
-                .Secim("cari", "Müşteri", Cariler(true), p.CariId == 0 ? null : p.CariId, true, true, orada: true)
+                .Secim("cari", "Müşteri", Cariler(true), p.CariId == 0 ? null : p.CariId, true, true, aranabilir: true)
                 .Metin("eposta", "Müşterinin portal e-postası", p.Eposta, true, "", false)
                 .Onay("teklif", "Teklifler", p.Teklif).Onay("siparis", "Siparişler", p.Siparis).Onay("proje", "Projeler (şantiye)", p.Proje)
                 .Onay("belge", "Kesin satış belgeleri (fatura)", p.Belge).Onay("bakiye", "Cari bakiye", p.Bakiye)
@@ -178,7 +178,7 @@ namespace WelvoLia.App.Sayfalar
             var b = new StackPanel { MaxWidth = 900, HorizontalAlignment = HorizontalAlignment.Left };
             b.Children.Add(Ui.Stil("e-Fatura, banka ve WhatsApp", "BolumBaslik"));
             b.Children.Add(Ui.Metin("Bu sürümde gerçek GİB özel entegratörü, banka ya da WhatsApp Business bağlantısı YOK; bunlar sağlayıcı sözleşmesi ve size ait kimlik bilgisi gerektirir. Test modunda iş kuralları (VKN denetimi, toplam tutarlılığı, mükerrer gönderim, banka hareketi taslağı, ileti izni) denenebilir; hiçbir veri bilgisayardan çıkmaz ve kayıtlar “TEST” işaretlenir.",
-                12, "Metin3", wrap: true));
+                12, "Metin3", sar: true));
             // Any mode other than "test" is shown as off.
             var mod = new ComboBox { Width = 320, ItemsSource = new[] { "Kapalı", "Test bağdaştırıcıları (veri dışarı gitmez)" }, SelectedIndex = s.Mod == "test" ? 1 : 0 };
             // Each selection change is saved at once; there is no separate save button.

@@ -26,9 +26,9 @@ public sealed partial class AyarlarSayfasi : Sayfa
             Ui.Stil("Sözleşme ve form şablonları", "BolumBaslik"),
             Ui.Metin("Teklif, hizmet sözleşmesi, teslim tutanağı, ödeme planı, servis raporu, iş bitirme ve personel görevlendirme şablonları. Firma, cari, proje ve personel bilgileri kayıtlardan dolar; {{elle.…}} alanları belge oluştururken sorulur. " +
                 "Çıktı logonuz ve firma başlığınızla PDF / Word olur; her oluşturulan belge değişmez kopya olarak saklanır.",
-                12, "Metin2", wrap: true),
+                12, "Metin2", sar: true),
             Ui.Uyari("Hazır şablonlar genel örnektir; hukuki geçerliliği garanti edilmez. İmzalamadan önce hukuk danışmanınıza kontrol ettirin.", "uyari"),
-            Ui.Metin("Açmak için satıra çift tıklayın.", 11.5, "Metin3", wrap: true),
+            Ui.Metin("Açmak için satıra çift tıklayın.", 11.5, "Metin3", sar: true),
             tablo.Grid);
         // Without the settings permission the list stays readable but no new template can be
         // started; new ones default to the customer subject.
@@ -57,7 +57,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
             };
             kok.Children.Add(Ui.Bosluk(12));
             kok.Children.Add(Ui.Stil("Oluşturulan belgeler", "BolumBaslik"));
-            kok.Children.Add(Ui.Metin("Çift tıklayınca o günkü metniyle yeniden dışa aktarılır (şablon sonradan değişse de).", 11.5, "Metin3", wrap: true));
+            kok.Children.Add(Ui.Metin("Çift tıklayınca o günkü metniyle yeniden dışa aktarılır (şablon sonradan değişse de).", 11.5, "Metin3", sar: true));
             kok.Children.Add(gt.Grid);
         }
         return kok;
@@ -88,12 +88,12 @@ public sealed partial class AyarlarSayfasi : Sayfa
                     PanelKapat();
                     Tekrar();
                 });
-                PanelAc(sb.Ad + " · sürümler", Ui.Dikey(Ui.Metin("Bir sürüme dönmek için çift tıklayın.", 11.5, "Metin3", wrap: true), surumler.Grid));
+                PanelAc(sb.Ad + " · sürümler", Ui.Dikey(Ui.Metin("Bir sürüme dönmek için çift tıklayın.", 11.5, "Metin3", sar: true), surumler.Grid));
             })));
         // Generation needs the export permission and is offered only for enabled templates.
         if (O.Var("disa.aktar") && sb.Aktif) eylemler.Add(Ui.Dugme("Belge oluştur…", () => Ui.Guvenli(() => BelgeOlustur(s, sb)), "BirincilDugme"));
         PanelGenislik = 720;
-        PanelAc(sb.Ad, Ui.Dikey(Ui.Metin($"Konu: {KonuAd(sb.Konu)} · sürüm {sb.Surum}", 12, "Metin3", wrap: true), Ui.Bosluk(6),
+        PanelAc(sb.Ad, Ui.Dikey(Ui.Metin($"Konu: {KonuAd(sb.Konu)} · sürüm {sb.Surum}", 12, "Metin3", sar: true), Ui.Bosluk(6),
             new TextBox { Text = sb.Govde, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(0), Background = null }), [.. eylemler]);
     }
 
@@ -101,14 +101,14 @@ public sealed partial class AyarlarSayfasi : Sayfa
     {
         var f = new Form()
             .Metin("ad", "Şablon adı", sb.Ad, true)
-            .Secim("konu", "Konu (alanların geldiği kayıt)", [.. MetinSablonServisi.Konular.Select(x => new Secenek(x.Key, x.Ad))], sb.Konu, true)
+            .Secim("konu", "Konu (alanların geldiği kayıt)", [.. MetinSablonServisi.Konular.Select(x => new Secenek(x.Konu, x.Aciklama))], sb.Konu, true)
             .Onay("aktif", "Etkin", sb.Id == 0 || sb.Aktif)
             .CokSatir("govde", "Metin (## başlık, boş satır = yeni paragraf, İMZA: Taraf 1 | Taraf 2)", sb.Govde);
         // Distinct drops field names listed more than once for a subject, so each placeholder is
         // shown a single time.
         var alanlar = Ui.Metin("Kullanılabilir alanlar — " + string.Join(" · ", new[] { "cari", "proje", "personel" }.Select(k =>
-            KonuAd(k) + ": " + string.Join(", ", MetinSablonServisi.Alanlar(k).Select(a => "{{" + a.Alan + "}}").Distinct()))),
-            11, "Metin3", wrap: true);
+            KonuAd(k) + ": " + string.Join(", ", MetinSablonServisi.Alanlar(k).Select(a => "{{" + a.Anahtar + "}}").Distinct()))),
+            11, "Metin3", sar: true);
         PanelGenislik = 760;
         FormPaneli(sb.Id == 0 ? "Yeni şablon" : "Şablonu düzenle", f, () =>
         {

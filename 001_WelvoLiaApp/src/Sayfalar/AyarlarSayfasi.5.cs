@@ -38,6 +38,19 @@ public sealed partial class AyarlarSayfasi : Sayfa
         if (O.ModulAcik("atolye"))
             f.CokSatir("asama", "Atölye üretim aşamaları (her satıra bir aşama)", string.Join("\n", asamaServis.Sablon));
 
+        // Numeric fields fall back to their defaults when empty and are clamped to their ranges.
+        void Kaydet()
+        {
+            ayar.Yaz("negatif_stok", f.SeciliMetin("negatif"));
+            ayar.Yaz("gunluk_normal_dk", Math.Clamp(f.Sayi("normal") ?? 450, 60, 1440).ToString());
+            ayar.Yaz("fazla_mesai_carpani", Math.Clamp(f.Sayi("carpan") ?? 150, 100, 400).ToString());
+            ayar.Yaz("tatil_calisma_carpani", Math.Clamp(f.Sayi("tatilc") ?? 100, 100, 400).ToString());
+            ayar.Yaz("hafta_tatili", f.SeciliMetin("tatil"));
+            ayar.Yaz("yedek_tut", Math.Clamp(f.Sayi("tut") ?? 30, 3, 365).ToString());
+            if (O.ModulAcik("atolye")) asamaServis.SablonYaz(f.Metin("asama").Split('\n'));
+            Db.SaveChanges();
+            Bildirim.Goster("Kaydedildi.", BildirimTuru.Olumlu);
+        }
         Button kaydet = Ui.Dugme("Kaydet", Kaydet, "BirincilDugme");
 
         FinansGirisServisi FG = new FinansGirisServisi(Db, O);
@@ -81,32 +94,37 @@ public sealed partial class AyarlarSayfasi : Sayfa
         katTablo.Acildi += x =>
         {
             Kategori k = (Kategori)x;
-            Form kf = new Form().Metin("ad", "Ad", k.Ad).Secim("aktif", "Durum", Secenekler.EvetHayir(), k.Aktif);
+            Form kf = new Form().Metin("ad", "Ad", k.Ad).Onay("aktif", "Aktif", k.Aktif);
             // Parent choices are limited to top-level categories of the same income/expense type,
             // excluding the category itself. A category therefore cannot be its own parent, and
             // only one level of nesting can be chosen here.
-            foreach (Kategori u in Db.Kategoriler.AsNoTracking().Where(p => p.Tur == k.Tur && p.UstId == null && p.Id != k.Id).OrderBy(p => p.Ad))
-                kf.NullSecenek(u.Ad);
-            if (kf.TamamMi(k.UstId.HasValue ? "↳ (alt kategori - ust bag)" : "Üst kategori yok", k.UstId) != true) return;
+            kf.Secim("alt", "Üst kategori (boş: ana kategori)", Db.Kategoriler.AsNoTracking().Where(p => p.Tur == k.Tur && p.UstId == null && p.Id != k.Id).OrderBy(p => p.Ad)
+                .ToList().Select(u => new Secenek(u.Id, u.Ad)), k.UstId);
             // The chosen parent comes back from the "alt" choice as a nullable int; null keeps or
             // makes the category top-level. Disabling only sets the active flag to no.
-            FG.KategoriGuncelle(k, kf.Metin("ad").Trim(), kf.Sec("aktif") == "evet", (int?)kf.Cok("alt"));
-            Tekrar();
+            FormPaneli("Kategori", kf, () =>
+            {
+                FG.KategoriKaydet(new Kategori { Id = k.Id, Ad = kf.Metin("ad"), Tur = k.Tur, UstId = kf.SeciliId("alt"), Aktif = kf.Onay("aktif") });
+                Tekrar();
+                return true;
+            });
         };
         Button katEkle = Ui.Dugme("+ Kategori", () =>
         {
             Form kf = new Form().Metin("ad", "Ad").Secim("tur", "Tür", new List<Secenek>
                 {
                     new Secenek("gider", "Gider"), new Secenek("gelir", "Gelir"),
-                });
+                }, "gider", true);
             // Every top-level category is offered, ordered by type then name, with the type shown
-            // as a prefix. The parent's type is not cross-checked here against the type picked in
-            // the form.
-            foreach (Kategori u in Db.Kategoriler.AsNoTracking().Where(p => p.UstId == null).OrderBy(p => p.Tur).ThenBy(p => p.Ad))
-                kf.NullSecenek((u.Tur == KategoriTuru.Gelir ? "Gelir" : "Gider") + " › " + u.Ad);
-            if (kf.TamamMi("Yeni kategori (alt olarak)") != true) return;
-            FG.KategoriEkle(kf.Metin("ad").Trim(), kf.Sec("tur") == "gelir" ? KategoriTuru.Gelir : KategoriTuru.Gider, (int?)kf.Cok("alt"));
-            Tekrar();
+            // as a prefix. The service rejects a parent of the other type.
+            kf.Secim("alt", "Üst kategori (boş: ana kategori)", Db.Kategoriler.AsNoTracking().Where(p => p.UstId == null).OrderBy(p => p.Tur).ThenBy(p => p.Ad)
+                .ToList().Select(u => new Secenek(u.Id, (u.Tur == KategoriTuru.Gelir ? "Gelir" : "Gider") + " › " + u.Ad)));
+            FormPaneli("Yeni kategori", kf, () =>
+            {
+                FG.KategoriKaydet(new Kategori { Ad = kf.Metin("ad"), Tur = kf.SeciliMetin("tur") == "gelir" ? KategoriTuru.Gelir : KategoriTuru.Gider, UstId = kf.SeciliId("alt") });
+                Tekrar();
+                return true;
+            });
         });
         Button katYenile = Ui.Dugme("Sektör kataloğunu yeniden uygula", () =>
         {
@@ -114,7 +132,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
             // aborts.
             if (Ui.Sor("Katalog", "Hazır sektör alt kategorilerini ekle (yalnız eksikler eklenir; var olanlara dokunulmaz) - olası?", "evet") == null) return;
             // Returns how many subcategories were added; 0 means the catalog was already applied.
-            int n = FG.KatalogYenidenUygula();
+            int n = FG.KatalogUygula(true);
             Bildirim.Goster(n == 0 ? "Yeni eklenecek bir şey yok." : n + " alt kategori eklendi.", BildirimTuru.Bilgi);
             Tekrar();
         }, "HayaletDugme", "Yalnız eksikler eklenir; var olan ve pasifleştirdiğiniz kategorilere dokunulmaz");
@@ -122,7 +140,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
         // --- Hazır açıklamalar (muhasebe) - çift tık düzenler ---
         Tablo acTablo = new Tablo()
             .Kolon<HazirAciklama>("Hazır açıklama", x => x.Metin, KolonTuru.Metin, 2.2)
-            .Kolon<HazirAciklama>("Kategori", KategoriAdi, KolonTuru.Metin, 1.4)
+            .Kolon<HazirAciklama>("Kategori", x => x.KategoriId is int kid ? katAd.GetValueOrDefault(kid, "") : "", KolonTuru.Metin, 1.4)
             .Kolon<HazirAciklama>("Kullanım", x => (object)x.Kullanim, KolonTuru.Sayi)
             .Kolon<HazirAciklama>("Durum", x => x.Aktif ? "Aktif" : "Pasif");
         // Ordered by type, then most used first, so the common descriptions appear at the top of
@@ -133,18 +151,19 @@ public sealed partial class AyarlarSayfasi : Sayfa
         {
             HazirAciklama a = (HazirAciklama)x;
             Form af = new Form().Metin("m", "Açıklama", a.Metin)
-                .Secim("tur", null, new List<Secenek> { new Secenek("gider", "Gider"), new Secenek("gelir", "Gelir") }, a.Tur == KategoriTuru.Gelir ? "gelir" : "gider");
-            af.NullSecenek("(kategori seçilmesin)");
+                .Secim("tur", "Tür", new List<Secenek> { new Secenek("gider", "Gider"), new Secenek("gelir", "Gelir") }, a.Tur == KategoriTuru.Gelir ? "gelir" : "gider", true);
             // Only active categories of the description's current type are listed. If its category
             // is now inactive or of another type, that category is not among the options.
-            foreach (Kategori k in Db.Kategoriler.AsNoTracking().Where(p => p.Tur == a.Tur && p.Aktif).OrderBy(p => p.Ad))
-                af.NullSecenek(k.Ad);
-            af.Cok("kat", a.KategoriId.HasValue ? (int?)a.KategoriId : null);
-            af.Secim("aktif", "Durum", Secenekler.EvetHayir(), a.Aktif);
-            if (af.TamamMi("") != true) return;
-            FG.HazirAciklamaGuncelle(a, af.Metin("m").Trim(), af.Sec("tur") == "gelir" ? KategoriTuru.Gelir : KategoriTuru.Gider,
-                (int?)af.Cok("kat"), af.Sec("aktif") == "evet");
-            Tekrar();
+            af.Secim("kat", "Kategori (boş: kategori seçilmesin)", Db.Kategoriler.AsNoTracking().Where(p => p.Tur == a.Tur && p.Aktif).OrderBy(p => p.Ad)
+                .ToList().Select(k => new Secenek(k.Id, k.Ad)), a.KategoriId);
+            af.Onay("aktif", "Aktif", a.Aktif);
+            FormPaneli("Hazır açıklama", af, () =>
+            {
+                FG.AciklamaKaydet(new HazirAciklama { Id = a.Id, Metin = af.Metin("m"), Tur = af.SeciliMetin("tur") == "gelir" ? KategoriTuru.Gelir : KategoriTuru.Gider,
+                    KategoriId = af.SeciliId("kat"), Aktif = af.Onay("aktif") });
+                Tekrar();
+                return true;
+            });
         };
         Button acEkle = Ui.Dugme("+ Hazır açıklama", () =>
         {
@@ -152,14 +171,15 @@ public sealed partial class AyarlarSayfasi : Sayfa
             // Blank or whitespace-only text is rejected before the type/category form opens, so no
             // empty description is saved.
             if (s == null || string.IsNullOrWhiteSpace(s)) return;
-            Form af = new Form().Secim("tur", "Tür", new List<Secenek> { new Secenek("gider", "Gider"), new Secenek("gelir", "Gelir") });
-            af.NullSecenek("(yok)");
-            foreach (Kategori k in Db.Kategoriler.AsNoTracking().Where(x => x.Aktif).OrderBy(x => x.Ad))
-                af.NullSecenek(k.Ad);
-            if (af.TamamMi("Kategori?") != true) return;
-            (new FinansGirisServisi(Db, O)).HazirAciklamaEkle(s.Trim(), af.Sec("tur") == "gelir" ? KategoriTuru.Gelir : KategoriTuru.Gider,
-                (int?)af.Cok("kat"));
-            Tekrar();
+            Form af = new Form().Secim("tur", "Tür", new List<Secenek> { new Secenek("gider", "Gider"), new Secenek("gelir", "Gelir") }, "gider", true);
+            af.Secim("kat", "Kategori (boş: yok)", Db.Kategoriler.AsNoTracking().Where(x => x.Aktif).OrderBy(x => x.Ad).ToList().Select(k => new Secenek(k.Id, k.Ad)));
+            FormPaneli("Yeni hazır açıklama", af, () =>
+            {
+                (new FinansGirisServisi(Db, O)).AciklamaKaydet(new HazirAciklama { Metin = s.Trim(), Tur = af.SeciliMetin("tur") == "gelir" ? KategoriTuru.Gelir : KategoriTuru.Gider,
+                    KategoriId = af.SeciliId("kat") });
+                Tekrar();
+                return true;
+            });
         });
 
         // --- Puantaj kodları (personel) - renk + ad ---

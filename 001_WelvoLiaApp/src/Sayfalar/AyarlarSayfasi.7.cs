@@ -38,7 +38,8 @@ public sealed partial class AyarlarSayfasi : Sayfa
             panel.Children.Add(Ui.Bosluk(8));
             panel.Children.Add(Ui.Dugme("MFA'yı kapat", () =>
             {
-                if (!Sor("MFA'yı kapatmak", out var parola, tehlike: true)) return;
+                var parola = Ui.Sor("MFA'yı kapatmak", "Doğrulama uygulamasındaki güncel 6 haneli kod:");
+                if (parola is null) return;
                 if (!Yap(() => servis.MfaKapat(parola))) return;
                 Bildir();
                 Yenile();
@@ -102,7 +103,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
             kritikKutu.Click += (_, _) =>
             {
                 if (!Sor("Ayarı kaydetmek için parolanızı doğrulayın", out var parola)) return;
-                if (!Yap(() => ko.Ayarla(kritikKutu.IsChecked == true, parola))) return;
+                if (!Yap(() => ko.AcKapat(kritikKutu.IsChecked == true))) return;
                 Bildir();
             };
             panel.Children.Add(kritikKutu);
@@ -112,17 +113,17 @@ public sealed partial class AyarlarSayfasi : Sayfa
         var esikForm = new Form();
         foreach (var (anahtar, ad) in KritikOnayServisi.EsikTurleri)
             esikForm.Para(anahtar, $"{ad} — bu tutar ve üstü onay ister (boş = eşik yok)", ko.Esik(anahtar) is var esik and > 0 ? esik : (long?)null, false, "TL");
-        panel.Children.Add(esikForm.Ciz(kolon: 2));
+        panel.Children.Add(esikForm.Ciz(2));
         if (O.Var("ayar.yonet"))
             panel.Children.Add(Ui.Dugme("Eşikleri kaydet", () =>
             {
                 if (!Sor("Ayarı kaydetmek için parolanızı doğrulayın", out var parola)) return;
-                // Every threshold is saved in one pass with the same password; an empty field is
-                // passed as null.
+                // Every threshold is saved in one pass after one password check; an empty field is
+                // saved as 0 (no threshold).
                 Yap(() =>
                 {
                     foreach (var (anahtar, _) in KritikOnayServisi.EsikTurleri)
-                        ko.EsigiAyarla(anahtar, esikForm.Para(anahtar), parola);
+                        ko.EsikYaz(anahtar, esikForm.Para(anahtar));
                 });
                 Bildir();
             }));
@@ -155,41 +156,13 @@ public sealed partial class AyarlarSayfasi : Sayfa
                 {
                     var (zincir, _) = ((OnayZinciri Z, List<OnayZinciriAdimi> Adimlar))s;
                     if (!Sor("Bu onay zincirini silmek için parolanızı doğrulayın", out var parola, tehlike: true)) return;
-                    Yap(() => ko.ZinciriSil(zincir.Id, parola));
+                    Yap(() => ko.ZincirSil(zincir.Id));
                     Bildir();
                 };
                 panel.Children.Add(zt.Grid);
             }
-            panel.Children.Add(Ui.Dugme("Yeni onay zinciri", () =>
-            {
-                var f = new Form()
-                    .Metin("ad", "Ad (ör. Kasa işlemi genel müdür onayı)")
-                    .SecimAciklamali("islem", "İşlem", KritikOnayServisi.Islemler.Select(k => new DialogSecenek(k.Value.Ad, k.Key, k.Value.Aciklama)).Prepend(new DialogSecenek("Tüm kritik işlemler", "*")))
-                    .Para("esik", "En az tutar (isteğe bağlı — boşsa her tutar, dolarsa bu tutar ve üstü)", 0, false, "TL")
-                    .Sayi("zamanasimi", "Yükseltme süresi (saat, 0 = yok)", 72);
-                // Up to five approver slots. Each filled slot must be an active user, checked when
-                // the form is submitted.
-                for (var i = 1; i <= 5; i++)
-                    f.Urun($"kisi{i}", $"{i}. adım onaycısı", "", false, "kisi", "",
-                        ve: k => Db.Kullanicilar.Any(x => x.Id == k && x.Aktif) ? null : "Aktif bir kullanıcı seçin");
-                if (!Ask("Yeni onay zinciri", 2, "Her adımı farklı bir kişi onaylar; talep eden onay veremez.", "fa-sitemap", ref f)) return;
-                var kriterler = new List<OnayKriteri>();
-                var kayitHata = false;
-                // Slots are read in order and empty ones are skipped, so slots 1, 3 and 5 become
-                // steps 1 to 3. Duplicate users are dropped, keeping the first position, so no
-                // person holds two steps.
-                for (var i = 1; i <= 5; i++)
-                {
-                    int? k = f.Urun($"kisi{i}");
-                    if (k is null) continue;
-                    if (!kriterler.Any(x => x.OnayciUserId == k.Value)) kriterler.Add(new OnayKriteri(k.Value));
-                }
-                // The esik field falls back to 0 when empty, which is shown as "every amount".
-                // Yenile runs even on failure, so the form is lost and must be filled in again.
-                if (!Yap(() => ko.ZincirOlustur(f.Metin("ad"), f.Secim("islem")!, f.Para("esik") ?? 0, f.Sayi("zamanasimi"), kriterler))) kayitHata = true;
-                if (!kayitHata) Bildir();
-                Yenile();
-            }, "HayaletDugme"));
+            // Opens the chain editor (steps by role or person, parallel steps, escalation).
+            panel.Children.Add(Ui.Dugme("Yeni onay zinciri", () => ZincirFormu(ko, null, new List<OnayZinciriAdimi>()), "HayaletDugme"));
             var gecikenler = ko.Gecikenler();
             // Only the first five overdue steps are listed, but the full count is shown. Hours are
             // truncated, so 71.9 h shows as 71.
@@ -210,8 +183,8 @@ public sealed partial class AyarlarSayfasi : Sayfa
         if (vekaletler.Count > 0)
         {
             var vt = new Tablo()
-                .Kolon<OnayVekaleti>("Veren", x => adlar.GetValueOrDefault(x.VerenUserId, "#" + x.VerenUserId), KolonTuru.Metin)
-                .Kolon<OnayVekaleti>("Vekil", x => adlar.GetValueOrDefault(x.VekilUserId, "#" + x.VekilUserId), KolonTuru.Metin)
+                .Kolon<OnayVekaleti>("Veren", x => adlar.GetValueOrDefault(x.VerenId, "#" + x.VerenId), KolonTuru.Metin)
+                .Kolon<OnayVekaleti>("Vekil", x => adlar.GetValueOrDefault(x.VekilId, "#" + x.VekilId), KolonTuru.Metin)
                 .Kolon<OnayVekaleti>("Başlangıç", x => x.Baslangic, KolonTuru.TarihSaat)
                 .Kolon<OnayVekaleti>("Bitiş", x => x.Bitis, KolonTuru.TarihSaat)
                 .Kolon<OnayVekaleti>("Not", x => x.Not, KolonTuru.Metin, 1.5);
@@ -221,7 +194,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
             {
                 var v = (OnayVekaleti)s;
                 if (!Sor("Vekâleti iptal etmek için parolanızı doğrulayın", out var parola, tehlike: true)) return;
-                Yap(() => ko.VekaletIptal(v.Id, parola));
+                Yap(() => ko.VekaletBitir(v.Id));
                 Bildir();
             };
             panel.Children.Add(vt.Grid);
@@ -231,19 +204,22 @@ public sealed partial class AyarlarSayfasi : Sayfa
             // Lists only active users other than the current one, so a user cannot delegate to
             // themself.
             var kullanicilar = Db.Kullanicilar.Where(x => x.Aktif && x.Id != O.Kullanici.Id)
-                .OrderBy(x => x.AdSoyad).Select(x => new DialogSecenek(x.AdSoyad, x.Id));
+                .OrderBy(x => x.AdSoyad).ToList().Select(x => new Secenek(x.Id, x.AdSoyad));
             var f = new Form()
-                .Secim("vekil", "Vekil", kullanicilar)
-                .Tarih("baslangic", "Başlangıç", O.Saat.BugunYerel)
-                .Tarih("bitis", "Bitiş (en çok 90 gün, en geç +360 gün)", O.Saat.BugunYerel.AddDays(7))
+                .Secim("vekil", "Vekil", kullanicilar, null, true)
+                .Tarih("baslangic", "Başlangıç", O.Saat.Bugun)
+                .Tarih("bitis", "Bitiş (en çok 90 gün, en geç +360 gün)", O.Saat.Bugun.AddDays(7))
                 .Metin("not", "Not (ör. yıllık izin)", zorunlu: false);
-            if (!Ask("Onay vekâleti ver", 1, "Yalnız içinde olduğunuz adımları devreder; zincirin sırası ve gözden geçirme zorunluluğu değişmez. Kendi ve bir önceki adımı bir kişide birleştiren vekâlet verilemez.", "fa-right-left", ref f)) return;
-            // Empty dates fall back to today, so an empty end date gives a delegation that lasts
-            // only today. Limits on range and length are enforced by VekaletOlustur.
-            if (!Yap(() => ko.VekaletOlustur(f.Secim("vekil")!, f.Tarih("baslangic") ?? O.Saat.BugunYerel,
-                f.Tarih("bitis") ?? O.Saat.BugunYerel, f.Metin("not")))) return;
-            Bildir();
-            Yenile();
+            FormPaneli("Onay vekâleti ver", f, () =>
+            {
+                // Empty dates fall back to today, so an empty end date gives a delegation that lasts
+                // only today. Limits on range and length are enforced by VekaletVer.
+                if (!Yap(() => ko.VekaletVer(O.Kullanici.Id, f.Secili<int>("vekil"), (f.Tarih("baslangic") ?? O.Saat.Bugun).ToDateTime(TimeOnly.MinValue),
+                    (f.Tarih("bitis") ?? O.Saat.Bugun).ToDateTime(new TimeOnly(23, 59)), f.Metin("not")))) return false;
+                Bildir();
+                Yenile();
+                return true;
+            }, "Kaydet", Ui.Uyari("Yalnız içinde olduğunuz adımları devreder; zincirin sırası ve gözden geçirme zorunluluğu değişmez. Kendi ve bir önceki adımı bir kişide birleştiren vekâlet verilemez.", "bilgi"));
         }, "HayaletDugme"));
 
         panel.Children.Add(Ui.Metin("Açıkken bu işlemler doğrudan yapılmaz; talep kaydedilir ve aynı yetkiye sahip başka bir kullanıcı onaylayınca uygulanır. Firmada o yetkide başka aktif kullanıcı yoksa işlem engellenmez, işlem geçmişine \"tek yetkili\" diye yazılır. Talepler 72 saatte düşer.", 11.5, "Metin3"));
@@ -260,48 +236,8 @@ public sealed partial class AyarlarSayfasi : Sayfa
                 .Kolon<KritikOnayTalebi>("Durum", TalepDurumu, KolonTuru.Rozet);
             tablo.Doldur(talepler);
             tablo.Grid.MaxHeight = 260;
-            tablo.Acildi += s =>
-            {
-                var talep = (KritikOnayTalebi)s;
-                // Only the current user's own pending approval steps become choices; each choice
-                // value is the step order as an int.
-                var adimSeceneri = ko.Adimlar(talep).Where(a => a.Aksiyon == OnayAdimAksiyonu.Onay && a.Durum == OnayTalepDurumu.Bekliyor && a.OnayciUserId == O.Kullanici.Id)
-                    .Select(a => new DialogSecenek($"{a.Sira}. adım onayla", a.Sira)).ToList();
-                var secenekler = new List<DialogSecenek>(adimSeceneri);
-                // Reject is offered only to someone who has a pending step here. Withdraw is
-                // offered only to the requester.
-                if (adimSeceneri.Count > 0) secenekler.Add(new DialogSecenek("Reddet", "Reddet"));
-                if (talep.TalepEden == O.Kullanici.Id) secenekler.Add(new DialogSecenek("Geri çek", "Geri çek"));
-                var sonuc = Soru($"Kritik işlem talebi #{talep.Id}",
-                    $"{KritikOnayServisi.Islemler.GetValueOrDefault(talep.Islem)?.Ad ?? talep.Islem}\n{talep.Aciklama}\n\nTalep eden: {talep.TalepEden} — {talep.TalepZamani:dd.MM.yyyy HH:mm}\n" + (talep.RetNotu is null ? "" : "Not: " + talep.RetNotu), secenekler);
-                // An int value always means approve, since Reddet and Geri çek carry string
-                // values. Cancelling the dialog matches no branch and only refreshes.
-                if (sonuc.Value is int sira)
-                {
-                    if (!Sor("Bu onayı vermek için parolanızı doğrulayın", out var parola)) return;
-                    if (Yap(() => ko.Onayla(talep.Id, sira, parola)))
-                        Bildir();
-                }
-                else if ((string?)sonuc.Value == "Reddet")
-                {
-                    // If the reason prompt is cancelled, nothing is rejected, but the card is
-                    // still refreshed.
-                    if (!IptalGiris("Reddetme nedenini girin", out var neden)) { }
-                    else if (Sor("İşlemi reddetmek için parolanızı doğrulayın", out var parola))
-                    {
-                        Yap(() => ko.Reddet(talep.Id, neden!, parola));
-                        Bildir();
-                    }
-                }
-                else if ((string?)sonuc.Value == "Geri çek")
-                {
-                    if (!Sor("Talebi geri çekmek için parolanızı doğrulayın", out var parola, tehlike: true)) return;
-                    // A withdrawal passes no note, only the password.
-                    Yap(() => ko.Iptal(talep.Id, null, parola));
-                    Bildir();
-                }
-                Yenile();
-            };
+            // Withdraw (own request), approve or reject (when the turn is the user's), otherwise info.
+            tablo.Acildi += s => KritikTalepAc(ko, s);
             panel.Children.Add(Ui.Metin("Onaylamak / reddetmek ya da kendi talebinizi geri çekmek için satıra çift tıklayın.", 11.5, "Metin3"));
             panel.Children.Add(tablo.Grid);
         }

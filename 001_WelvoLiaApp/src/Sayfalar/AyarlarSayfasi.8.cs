@@ -206,7 +206,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
                             ? $"Eşitlendi: {once} değişiklik gönderildi, diğer bilgisayarların değişiklikleri alındı."
                             : "Eşitlendi."
                         : "Sunucuya ulaşılamadı; değişiklikler bu bilgisayarda bekliyor.",
-                        indi ? BildirimTuru.Basari : BildirimTuru.Uyari);
+                        indi ? BildirimTuru.Olumlu : BildirimTuru.Uyari);
                     // The page is rebuilt so the status rows and button labels show the counts
                     // after the sync.
                     Tekrar();

@@ -27,7 +27,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
     {
         var firma = U.Firma;
         var motor = U.Esitleme;
-        if (m == EsitlemeModu.YaliciBuCihaz)
+        if (m == EsitlemeModu.Yerel)
         {
             // No engine means nothing can be queued, so the pending count shown in the dialog
             // falls back to 0.
@@ -50,7 +50,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
             // The re-enable warning appears only when leaving this-computer-only mode with queued
             // changes. Switching between manual and automatic, or having an empty queue, saves
             // without asking.
-            if (motor.Mod == EsitlemeModu.YaliciBuCihaz && bekleyen > 0 &&
+            if (motor.Mod == EsitlemeModu.Yerel && bekleyen > 0 &&
                 !Ui.Onayla("Eşitlemeyi yeniden aç",
                     $"Bu bilgisayarda bekleyen {bekleyen} değişiklik {(m == EsitlemeModu.Otomatik ? "hemen" : "\"Şimdi eşitle\" dediğinizde")} \"{U.FirmaAdi}\" firmasının ortak defterine gönderilecek. Başka bilgisayarda aynı kayıtlar değiştirildiyse çakışma olarak listelenir, hiçbiri silinmez.",
                     "Eşitlemeyi aç", false)) { Tekrar(); return; }
@@ -94,10 +94,9 @@ public sealed partial class AyarlarSayfasi : Sayfa
             .SaltOkunur("Durum", lis.Durum switch
             {
                 LisansDurumu.Gecerli => "Etkin",
-                LisansDurumu.Suresi => "Süresi doldu (salt okunur)",
-                LisansDurumu.Askida => "Askıda (salt okunur)",
-                LisansDurumu.Gecikmis => "İnternete bağlanılmalı (salt okunur)",
-                LisansDurumu.SaatHatasi => "Saat hatası (salt okunur)",
+                LisansDurumu.Askida => "Askıda ya da süresi doldu (salt okunur)",
+                LisansDurumu.CevrimiciGerekli => "İnternete bağlanılmalı (salt okunur)",
+                LisansDurumu.SaatGeriAlindi => "Saat hatası (salt okunur)",
                 _ => "Geçersiz"
             }, false)
             .SaltOkunur("Lisans türü", ic?.Tur switch { "deneme" => "Deneme", "aylik" => "Aylık", "yillik" => "Yıllık", "suresiz" => "Süresiz", "hediye" => "Hediye", "kurumsal" => "Kurumsal", _ => ic?.Tur ?? "—" }, false)

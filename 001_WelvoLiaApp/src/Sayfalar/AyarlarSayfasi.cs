@@ -135,12 +135,12 @@ public sealed partial class AyarlarSayfasi : Sayfa
 
     private UIElement Firma()
     {
-        // The form is read without tracking. The save path below loads a tracked row again so that
-        // it can be changed and written.
+        // The form is read without tracking; saving goes through AyarServisi, which writes the
+        // single company row.
         var f_nesne = Db.Firma.AsNoTracking().FirstOrDefault() ?? new FirmaBilgi();
         var f = new Form()
             .Metin("ad", "Kısa ad (programda görünen ad)", f_nesne.Ad, true)
-            .Metin("unvan", "Ticari unvan", f_nesne.Unvan, tamSatir: true)
+            .Metin("unvan", "Ticari unvan", f_nesne.Unvan, genis: true)
             .Metin("vd", "Vergi dairesi", f_nesne.VergiDairesi)
             .Metin("vn", "Vergi no / TCKN", f_nesne.VergiNo)
             .CokSatir("adres", "Adres", f_nesne.Adres)
@@ -149,20 +149,21 @@ public sealed partial class AyarlarSayfasi : Sayfa
             .Metin("iban", "IBAN", f_nesne.Iban);
         var kaydet = Ui.Dugme("Kaydet", () => Kaydet(() =>
         {
-            var kayit = Db.Firma.FirstOrDefault() ?? new FirmaBilgi();
-            f.Doldur(kayit);
-            kayit.GuncellemeTarihi = Core.Ortak.Zaman.SimdikiIso();
-            // Id 0 means no company row exists yet, so the first save inserts the row instead of
-            // updating it.
-            if (kayit.Id == 0) Db.Firma.Add(kayit);
+            new AyarServisi(Db, O).FirmaBilgisiYaz(new FirmaBilgi
+            {
+                Ad = f.Metin("ad"), Unvan = f.Metin("unvan"), VergiDairesi = f.Metin("vd"),
+                VergiNo = f.Metin("vn"), Adres = f.Metin("adres"), Telefon = f.Metin("tel"),
+                Eposta = f.Metin("eposta"), Iban = f.Metin("iban")
+            });
+            AnaPencere.Mevcut?.UstBilgiYenile();
         }, "Firma bilgileri kaydedildi."), "BirincilDugme");
         var subeTablo = new Tablo()
-            .Kolon<Core.Veri.Sube>("Şube / iş yeri", s => s.Ad, genişlik: 2)
-            .Kolon<Core.Veri.Sube>("Adres", s => s.Adres, genişlik: 3)
-            .Kolon<Core.Veri.Sube>("Durum", s => s.Aktif ? "Aktif" : "Pasif", genişlik: 1);
+            .Kolon<Core.Veri.Sube>("Şube / iş yeri", s => s.Ad, genislik: 2)
+            .Kolon<Core.Veri.Sube>("Adres", s => s.Adres, genislik: 3)
+            .Kolon<Core.Veri.Sube>("Durum", s => s.Aktif ? "Aktif" : "Pasif", genislik: 1);
         subeTablo.Doldur(Db.Subeler.AsNoTracking().ToList());
         subeTablo.Grid.MaxHeight = 200;
-        subeTablo.Acildi += nesne =>
+        void SubeAc(object nesne)
         {
             var s = (Core.Veri.Sube)nesne;
             var sf = new Form()
@@ -173,30 +174,39 @@ public sealed partial class AyarlarSayfasi : Sayfa
             // Id 0 marks a branch that has not been saved yet; the new-branch button passes such a
             // branch, already set to active.
             FormPaneli(s.Id == 0 ? "Yeni şube" : "Şube", sf,
-                () => { var tamam = Kaydet(() => { sf.Doldur(s); s.Aktif = sf.Onay("aktif"); new SubeServisi(Db, O).Kaydet(s, Oturum.KullaniciId); }, "Şube kaydedildi."); Yenile(); return tamam; },
-                iptal: "Kapat",
-                ek: s.Id == 0 ? [] : [Ui.Dugme("Sil", () => Kaydet(() => new SubeServisi(Db, O).Sil(s.Id, Oturum.KullaniciId), "Silindi."), stilAnahtari: "TehlikeDugme")]);
-        };
+                () => { var tamam = Kaydet(() => new AyarServisi(Db, O).SubeKaydet(new Core.Veri.Sube { Id = s.Id, Ad = sf.Metin("ad"), Adres = sf.Metin("adres"), Telefon = sf.Metin("telefon"), Aktif = sf.Onay("aktif") }), "Şube kaydedildi."); Yenile(); return tamam; },
+                ek: s.Id == 0 ? [] : [Ui.Dugme("Sil", () => Kaydet(() => new AyarServisi(Db, O).SubeSil(s.Id), "Silindi."), stil: "TehlikeDugme")]);
+        }
+        subeTablo.Acildi += SubeAc;
 
         // Görünen ad: önizleme ve seçenekler
         var baslik_tercih = U.BaslikTercihi;
         var onizleme = Ui.Metin("", 13, "Metin", System.Windows.FontWeights.SemiBold, true);
         var fg = new CheckBox { Content = "Başlıkta firma adını (ve varsa logosunu) göster" }; fg.IsChecked = baslik_tercih.FirmaGoster;
         var mg = new CheckBox { Content = "Başlıkta etkin modülü / ekranı göster", Margin = new(0, 6, 0, 0) }; mg.IsChecked = baslik_tercih.ModulGoster;
-        // The preview uses a fixed sample screen name and the live checkbox states, so it follows
-        // each toggle before anything is saved.
-        void Onizle() => onizleme.Text = "Başlık önizlemesi: " + PencereBasligi.Olustur("Olay kaydı", fg.IsChecked == true, mg.IsChecked == true);
-        fg.Checked += (_, _) => Onizle(); fg.Unchecked += (_, _) => Onizle();
-        mg.Checked += (_, _) => Onizle(); mg.Unchecked += (_, _) => Onizle();
+        // The preview uses a fixed sample screen name and the live checkbox states.
+        void Onizle() => onizleme.Text = "Başlık önizlemesi: " + BaslikMetni.Pencere(new BaslikTercihi(fg.IsChecked == true, mg.IsChecked == true), U.FirmaGorunenAd, "Olay kaydı");
+        // Each toggle is written and saved at once; the audit entry records the key and
+        // "açık"/"kapalı", then the preview and the live window title are refreshed.
+        void BaslikAyariYaz(string anahtar, bool deger)
+        {
+            Db.AyarYaz(anahtar, deger ? "1" : "0");
+            Db.Kaydet("pencere.baslik", "Ayar", anahtar, deger ? "açık" : "kapalı");
+            Db.SaveChanges();
+            Onizle();
+            AnaPencere.Mevcut?.BaslikBilgi();
+        }
+        fg.Checked += (_, _) => BaslikAyariYaz(BaslikMetni.FirmaAnahtar, true); fg.Unchecked += (_, _) => BaslikAyariYaz(BaslikMetni.FirmaAnahtar, false);
+        mg.Checked += (_, _) => BaslikAyariYaz(BaslikMetni.ModulAnahtar, true); mg.Unchecked += (_, _) => BaslikAyariYaz(BaslikMetni.ModulAnahtar, false);
         Onizle();
 
         var pencereBaslik = Ui.Kart(Ui.Dikey(
             Ui.Stil("Pencere başlığı ve görünüm", "BolumBaslik"),
-            Ui.Metin("Varsayılan başlık yalnız ürün adıdır: MIVODOR ONE Business. Firma adı olarak \"Kısa ad\" kullanılır (boşsa ticari unvan); belgelerde her zaman ticari unvan yazar. Logo, belgelerdeki firma logosudur (Ayarlar › Belge şablonları). Bu ayarlar bu firmaya özeldir ve her bilgisayarda aynıdır.", 12, "Metin3", wrap: true),
+            Ui.Metin("Varsayılan başlık yalnız ürün adıdır: MIVODOR ONE Business. Firma adı olarak \"Kısa ad\" kullanılır (boşsa ticari unvan); belgelerde her zaman ticari unvan yazar. Logo, belgelerdeki firma logosudur (Ayarlar › Belge şablonları). Bu ayarlar bu firmaya özeldir ve her bilgisayarda aynıdır.", 12, "Metin3", sar: true),
             Ui.Bosluk(8), fg, mg, Ui.Bosluk(10), onizleme));
         return Ui.Dikey(Ui.Kart(Ui.Dikey(Ui.Stil("Firma bilgileri", "BolumBaslik"), f.Ciz(2), kaydet)),
                      Ui.Bosluk(12), pencereBaslik, Ui.Bosluk(12),
                      Ui.Kart(Ui.Dikey(Ui.Stil("Şubeler", "BolumBaslik"), subeTablo.Grid,
-                                  Ui.Bosluk(8), Ui.Dugme("+ Şube", () => subeTablo.Ac(new Core.Veri.Sube { Aktif = true }, "Yeni şube")))));
+                                  Ui.Bosluk(8), Ui.Dugme("+ Şube", () => SubeAc(new Core.Veri.Sube { Aktif = true })))));
     }
 }

@@ -140,7 +140,7 @@ public sealed class MakinelerSayfasi : Sayfa
             });
             Bildirim.Goster("Makine kaydedildi.", BildirimTuru.Olumlu);
             return true;
-        }, ekstraButonlar: new[] { foto });
+        }, ek: new[] { foto });
     }
 
     internal void Ac(int id)

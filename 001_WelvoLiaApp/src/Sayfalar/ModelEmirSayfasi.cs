@@ -132,7 +132,7 @@ public sealed class ModelEmirSayfasi : Sayfa
                 icerik.Children.Add(satir);
             }
         }
-        // Material need is shown only while the order is still Planli, before any cutting has
+        // Material need is shown only while the order is still Planlandi, before any cutting has
         // drawn from stock.
         if (e.Durum == Mv.ModelEmirDurumu.Planlandi)
         {

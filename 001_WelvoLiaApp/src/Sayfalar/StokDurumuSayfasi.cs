@@ -224,7 +224,7 @@ public sealed class StokDurumuSayfasi : Sayfa
         // Count sheets are offered only in the full stock view, not in the below-minimum view.
         if (!Kritik && Var("disa.aktar"))
         {
-            Eylem("Sayım formu…", () => BelgeAktar(() => new SektorBelgeleri(Db, O).SayimFormu(SeciliDepo()), "Stok sayım formu"),
+            Eylem("Sayım formu…", () => BelgeAktar(() => new SektorBelgeleri(Db, O).SayimFormu(SeciliDepo(), false), "Stok sayım formu"),
                 ipucu: "Seçili depo için sayım formu (sistem miktarıyla)");
             Eylem("Kör sayım formu…", () => BelgeAktar(() => new SektorBelgeleri(Db, O).SayimFormu(SeciliDepo(), true), "Kör sayım formu"),
                 ipucu: "Sistem miktarı yazılmadan sayım formu");

@@ -62,7 +62,7 @@ public sealed partial class TeknikServisSayfasi
                 var f = new Form().Secim("durum", "Yeni durum", new[] { ServisDurumu.Teshis, ServisDurumu.OnayBekliyor, ServisDurumu.Onarimda, ServisDurumu.ParcaBekliyor, ServisDurumu.Hazir }
                         .Where(x => x != k.Durum).Select(x => new Secenek(x, TeknikServisServisi.DurumAd(x))), null, true)
                     .Metin("not", "Not");
-                FormPaneli("Durum · " + k.No, f, () => { S.DurumYaz(id, f.Secili<ServisDurumu>("durum"), f.Metin("not")); Yenile(); Dispatcher.BeginInvoke(() => Ac(id)); return true; });
+                FormPaneli("Durum · " + k.No, f, () => { S.DurumYaz(id, f.Secili<ServisDurumu>("durum"), f.Metin("not")); Dispatcher.BeginInvoke(() => Ac(id)); return true; });
             }));
         }
         if (acik && Yazabilir("servis", "servis.teslim"))
@@ -78,7 +78,7 @@ public sealed partial class TeknikServisSayfasi
                     {
                         var sonuc = S.TeslimEt(id, f.Metin("alan"), f.AlanVar("hesap") ? f.SeciliId("hesap") : null, f.AlanVar("yontem") ? f.SeciliMetin("yontem") : "Nakit");
                         Bildirim.Goster(sonuc.No + " teslim edildi" + (sonuc.BelgeId != null ? ", satış belgesi kesildi." : "."), BildirimTuru.Olumlu);
-                        Yenile(); return true;
+                        return true;
                     }, "Teslim et");
                 }, "BirincilDugme"));
             d.Add(Ui.Dugme("İptal", () =>

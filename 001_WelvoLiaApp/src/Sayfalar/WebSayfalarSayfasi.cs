@@ -176,7 +176,7 @@ public sealed class WebSayfalarSayfasi : Sayfa
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Görsel|*.png;*.jpg;*.jpeg;*.webp;*.gif" };
             if (dlg.ShowDialog() != true) return;
             var aciklama = Ui.Sor("Görsel", "Açıklama (isteğe bağlı):");
-            Gorsel(S.GorselEkle(dlg.FileName, File.ReadAllBytes(dlg.FileName), aciklama ?? ""));
+            Gorsel(S.GorselEkle(dlg.FileName, System.IO.File.ReadAllBytes(dlg.FileName), aciklama ?? ""));
         }, "BirincilDugme")] : [];
         PanelGenislik = 820;
         PanelAc("Görseller", Ui.Dikey(Ui.Metin("PNG, JPEG, WEBP ya da GIF; en çok 2 MB. Satıra çift tıklayınca sayfaya yazılacak bağlantı ve kullanan sayfalar görünür.", 12, "Metin3"),

@@ -143,6 +143,10 @@ public sealed class KullaniciServisi : ServisTemeli
 
     public List<Kullanici> Liste() { O.Genel("kullanici.yonet"); return Db.Kullanicilar.AsNoTracking().OrderBy(x => x.AdSoyad).ToList(); }
     public List<Rol> Roller() => Db.Roller.AsNoTracking().OrderBy(x => x.Id).ToList();
+    public string RolAdi(int rolId) => Db.Roller.AsNoTracking().Where(x => x.Id == rolId).Select(x => x.Ad).FirstOrDefault() ?? "";
+
+    /// <summary>Davet edilmiş ama henüz merkez hesabıyla hiç girmemiş kullanıcı.</summary>
+    public bool BekleyenDavetMi(Kullanici k) => k.MerkezId == "";
 
     public Kullanici Ekle(string eposta, string adSoyad, int rolId)
     {
