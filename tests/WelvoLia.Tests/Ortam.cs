@@ -35,24 +35,25 @@ public sealed class Ortam : IDisposable
         Db.Kullanicilar.Add(Kullanici);
         Db.SaveChanges();
         Db.Kullanici = (Kullanici.Id, Kullanici.AdSoyad);
-        O = Oturum(Kullanici, yetkiler ?? ["*"], moduller ?? TumModuller);
+        O = Oturum(Kullanici, yetkiler ?? ["*"], moduller ?? TumModuller, Saat);
     }
 
-    public static Oturum Oturum(Kullanici k, string[] yetkiler, string[] moduller) => new()
+    public static Oturum Oturum(Kullanici k, string[] yetkiler, string[] moduller, ISaat? saat = null, AlanSifreleme? sifreleme = null) => new()
     {
         Kullanici = k,
+        Saat = saat ?? new SistemSaati(),
         Yetkiler = yetkiler.ToHashSet(),
         Lisans = new LisansSonuc(LisansDurumu.Gecerli, new LisansIcerik { Moduller = moduller.ToList() }, ""),
-        Sifreleme = new AlanSifreleme(RandomNumberGenerator.GetBytes(32)) { Hassas = RandomNumberGenerator.GetBytes(32) },
+        Sifreleme = sifreleme ?? new AlanSifreleme(RandomNumberGenerator.GetBytes(32)) { Hassas = RandomNumberGenerator.GetBytes(32) },
     };
 
-    /// <summary>Another user of the same company, with the given permissions.</summary>
+    /// <summary>Another user of the same company (same clock and data key), with the given permissions.</summary>
     public Oturum BaskaKullanici(string ad, params string[] yetkiler)
     {
         var k = new Kullanici { AdSoyad = ad, Eposta = ad.ToLowerInvariant().Replace(' ', '.') + "@ornek.tr", RolId = Kullanici.RolId };
         Db.Kullanicilar.Add(k);
         Db.SaveChanges();
-        return Oturum(k, yetkiler, TumModuller);
+        return Oturum(k, yetkiler, TumModuller, Saat, O.Sifreleme);
     }
 
     public void Dispose()

@@ -673,7 +673,8 @@ public sealed class Uygulama
         var lisans = O.Lisans.Icerik ?? throw new IsKuraliHatasi("Örnek firma için önce lisanslı firmanıza giriş yapın.");
         var ad = O.Kullanici.AdSoyad;
         var eposta = O.Kullanici.Eposta;
-        // The licence, name and email are read before Cikis(), because Cikis() clears the session
+        var sektor = O.AktifSistem ?? "";
+        // The licence, name, email and open system are read before Cikis(), because Cikis() clears the session
         // they come from.
         Cikis();
         try
@@ -716,6 +717,8 @@ public sealed class Uygulama
         db.Kullanici = (k.Id, k.AdSoyad);
         VeriKapsami.Uygula(db, oturum);
         OrnekVeri.Doldur(db, oturum);
+        // Açık sistemin hizmet modüllerine özgü örnekler (randevu, tur, servis, adisyon...).
+        HizmetOrnek.Kur(db, oturum, sektor);
         OturumAc(new AcikFirma("ornek-firma", db, oturum, anahtar));
     }
 

@@ -221,7 +221,7 @@ public sealed class CalismaAlaniSayfasi : Sayfa
     }
 
     /// <summary>Bir listenin ilk birkaç satırı + "Aç".</summary>
-    private static Border Liste(DashboardListe l)
+    internal static Border Liste(DashboardListe l)
     {
         var st = new StackPanel();
         var ust = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };

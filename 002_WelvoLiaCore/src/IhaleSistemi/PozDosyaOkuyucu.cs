@@ -86,13 +86,14 @@ public static class PozDosyaOkuyucu
                 // 30'dan fazla ardışık boş satırda sayfa biter
                 if (no == "") { if (++bosArda > 30) break; continue; }
                 bosArda = 0;
-                var fiyat = sh.Al(r, sut["fiyat"]).Sayi;
+                var fh = sh.Al(r, sut["fiyat"]);
+                var fiyat = fh.Sayi is { } f ? Para.Kurus(f) : Kurus(fh.Metin);   // CSV hücresi yalnız metindir
                 o.Satirlar.Add(new PozAday
                 {
                     Satir = r, Yer = k.Sayfalar.Count > 1 ? sh.Ad + ":" + r : r.ToString(), PozNo = no,
                     Tanim = sut.TryGetValue("tanim", out var tc) ? sh.Al(r, tc).Metin : "",
                     Birim = sut.TryGetValue("birim", out var bc) ? BirimNorm(sh.Al(r, bc).Metin) : "",
-                    Fiyat = fiyat is >= 0 ? Para.Kurus(fiyat.Value) : null
+                    Fiyat = fiyat is >= 0 ? fiyat : null
                 });
             }
         }

@@ -51,7 +51,7 @@ public sealed class ZamanKaydi : Varlik
     public DateOnly Tarih { get; set; }
     public int Dakika { get; set; }
     public string Aciklama { get; set; } = "";
-    public bool Faturalanir { get; set; }
+    public bool Faturalanir { get; set; } = true;
     public long SaatUcretKurus { get; set; }
     public long SaatMaliyetKurus { get; set; }
     public int? BelgeId { get; set; }

@@ -52,7 +52,7 @@ public sealed class ServisKalem : Varlik
     public ServisKalemTuru Tur { get; set; }
     public int? UrunId { get; set; }
     public string Aciklama { get; set; } = "";
-    public decimal Miktar { get; set; }
+    public decimal Miktar { get; set; } = 1;
     public long BirimFiyatKurus { get; set; }
     public int KdvOran { get; set; }
 }

@@ -18,9 +18,6 @@ internal static class P3Yardim
     }
 
     /// <summary>Aynı firmanın başka kullanıcısı; firma veri anahtarı programdaki gibi ortak.</summary>
-    public static Oturum Kullanici(this Ortam o, string ad, params string[] yetkiler)
-    {
-        var b = o.BaskaKullanici(ad, yetkiler);
-        return new() { Kullanici = b.Kullanici, Yetkiler = b.Yetkiler, Lisans = b.Lisans, Sifreleme = o.O.Sifreleme };
-    }
+    public static Oturum BaskaOturum(this Ortam o, string ad, params string[] yetkiler)
+        => o.BaskaKullanici(ad, yetkiler);
 }

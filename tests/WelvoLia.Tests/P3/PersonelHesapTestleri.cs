@@ -45,7 +45,7 @@ public class PersonelHesapTestleri
         var p = o.Kisi("Ali Usta");
         var q = o.Kisi("Veli Can");
         f.AvansVer(p.Id, PfTur.MasrafAvansi, o.O.Saat.Bugun, 50_000, Kasa(o));
-        var ben = o.Kullanici("Ali");
+        var ben = o.BaskaOturum("Ali");
         var kf = new PersonelFinansServisi(o.Db, ben);
         Assert.Null(kf.KendiPersonelId());
 
@@ -67,7 +67,7 @@ public class PersonelHesapTestleri
         using var o = new Ortam();
         var f = new PersonelFinansServisi(o.Db, o.O);
         var p = o.Kisi("Ali Usta");
-        var ben = o.Kullanici("Ali");
+        var ben = o.BaskaOturum("Ali");
         f.KullaniciBagla(p.Id, ben.Kullanici.Id);
         var kf = new PersonelFinansServisi(o.Db, ben);
 
@@ -87,7 +87,7 @@ public class PersonelHesapTestleri
         Assert.Throws<IsKuraliHatasi>(() => kf.EkEkle(m.Id, "ayni.pdf", pdf));
         Assert.Throws<IsKuraliHatasi>(() => kf.EkEkle(m.Id, "fis.png", [.. "%PDF-1.4 sahte png"u8]));
         Assert.Throws<IsKuraliHatasi>(() => kf.EkEkle(m.Id, "fis.exe", [.. "MZ..............."u8]));
-        Assert.Throws<YetkiHatasi>(() => new PersonelFinansServisi(o.Db, o.Kullanici("Başka")).EkOku(ek.Id));
+        Assert.Throws<YetkiHatasi>(() => new PersonelFinansServisi(o.Db, o.BaskaOturum("Başka")).EkOku(ek.Id));
     }
 
     [Fact]
@@ -105,7 +105,7 @@ public class PersonelHesapTestleri
 
         f.KullaniciBagla(p.Id, o.Kullanici.Id);
         Assert.Throws<IsKuraliHatasi>(() => f.MasrafOnayla(m1.Id));
-        var sef = new PersonelFinansServisi(o.Db, o.Kullanici("Müdür", "*"));
+        var sef = new PersonelFinansServisi(o.Db, o.BaskaOturum("Müdür", "*"));
         sef.MasrafOnayla(m1.Id);
         sef.MasrafIptal(m2.Id, "mükerrer fiş");
 

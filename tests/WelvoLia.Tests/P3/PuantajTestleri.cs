@@ -1,4 +1,5 @@
 using Xunit;
+using System.Globalization;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
@@ -99,7 +100,7 @@ public class PuantajTestleri
         var s = o.Db.Santiyeler.Add(new Santiye { Kod = "S1", Ad = "Okul" }).Entity;
         o.Db.SaveChanges();
         CalismaParcasi Parca(int pid, string bas, string bit) => new()
-            { PersonelId = pid, Tarih = Mart(2), SantiyeId = s.Id, Baslangic = TimeOnly.Parse(bas), Bitis = TimeOnly.Parse(bit) };
+            { PersonelId = pid, Tarih = Mart(2), SantiyeId = s.Id, Baslangic = TimeOnly.Parse(bas, CultureInfo.InvariantCulture), Bitis = TimeOnly.Parse(bit, CultureInfo.InvariantCulture) };
 
         ps.ParcaKaydet(Parca(p.Id, "07:00", "12:00"));
         var ikinci = ps.ParcaKaydet(Parca(p.Id, "13:00", "16:20"));

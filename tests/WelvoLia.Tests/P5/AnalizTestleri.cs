@@ -30,6 +30,8 @@ public sealed class AnalizTestleri : IDisposable
         Assert.Equal((1000L, 150L, 288L), (h.Toplam, h.GenelGiderKar, h.BirimFiyat));
         Assert.Equal((600L, 400L), (h.Turler[AnalizSatirTuru.Malzeme], h.Turler[AnalizSatirTuru.Iscilik]));
         Assert.Equal(313, M.BirimFiyat(a.Id, 25));
+        var dokum = M.Dokum(a.Id).Satirlar[0];
+        Assert.Equal((300L, 600L), ((long)dokum[5]!, (long)dokum[6]!));
 
         var ust = A.Kaydet(new BirimFiyatAnaliz { Kod = "AN.2", Ad = "Döşeme", AnalizMiktari = 1 },
             [new AnalizSatir { Tur = AnalizSatirTuru.AltAnaliz, Miktar = 2, AltAnalizId = a.Id }]);
@@ -51,10 +53,17 @@ public sealed class AnalizTestleri : IDisposable
     public void AnalizRayicleriPozListesindenGuncellenir()
     {
         var p = new PozServisi(e.Db, e.O);
-        int k = p.KaynakKaydet(new PozKaynak { Kurum = "ÇŞB", Ad = "Rayiçler", Yil = 2026 }).Id;
-        p.OzelPozKaydet(new Poz { KaynakId = k, PozNo = "R.1", Birim = "Kg", BirimFiyatKurus = 350 });
+        int Kaynak(int yil, long fiyat)
+        {
+            int id = p.KaynakKaydet(new PozKaynak { Kurum = "ÇŞB", Ad = "Rayiçler", Yil = yil }).Id;
+            p.OzelPozKaydet(new Poz { KaynakId = id, PozNo = "R.1", Birim = "Kg", BirimFiyatKurus = fiyat });
+            return id;
+        }
+        int eski = Kaynak(2025, 250), k = Kaynak(2026, 350);
         var a = Beton();
-        Assert.Equal(["Güncel fiyat farklı", "Kütüphanede yok"], M.SatirDurumlari(a.Id).Select(x => x.Durum));
+        Assert.Equal(["Güncel fiyat farklı|600|300", "Kütüphanede yok|400|800"], M.SatirDurumlari(a.Id).Select(x => $"{x.Durum}|{x.Tutar}|{x.BirimFiyat}"));
+        var y = M.YilKarsilastir(a.Id, eski, k);
+        Assert.Equal((900L, 1100L, 259L, 316L, 1, 1), (y.ToplamA, y.ToplamB, y.BirimA, y.BirimB, y.BulunamayanA, y.BulunamayanB));
         Assert.Equal("Güncelleme bekliyor", M.Liste().Single().DurumAd);
 
         var (degisen, yok) = M.RayicleriGuncelle(a.Id, k);

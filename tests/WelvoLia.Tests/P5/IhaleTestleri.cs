@@ -56,16 +56,57 @@ public sealed class IhaleTestleri : IDisposable
         Assert.Equal(IhaleDurumu.TeklifHazir, s.Getir(id).Durum);
     }
 
+    /// <summary>xlsx ClosedXML'le, xls NPOI ile okunup yazılır; tutar formülleri yerinde kalır.</summary>
+    [Theory]
+    [InlineData(".xlsx", 28_592_231L)]
+    [InlineData(".xls", 28_582_231L)]
+    public void OrnekCetvelFiyatlanipAyniBicimdeDisaAktarilir(string uzanti, long toplam)
+    {
+        var s = new IhaleServisi(e.Db, e.O);
+        int id = s.Kaydet(new Ihale { Ad = "Örnek yol" }).Id;
+        var d = s.DosyaYukle(id, "ornek" + uzanti, uzanti == ".xls" ? OrnekCetvel.Xls() : OrnekCetvel.Xlsx());
+        var on = s.Onizle(d.Id);
+        s.IceAktar(d.Id, on.Sayfa, on.BaslikSatiri, on.Eslesme);
+        int sid = s.Senaryolar(id).Single().Id;
+        foreach (var k in s.Kalemler(id).Where(x => x.Durum != KalemDurumu.Baslik))
+            if (OrnekCetvel.OrnekFiyatlar[int.Parse(k.SiraNo) - 1] is { } f) s.TeklifYaz(sid, k.Id, Para.Kurus(f));
+        Assert.Equal(toplam, s.Ozet(sid).TeklifToplam);
+
+        var a = s.DisaAktar(sid);
+        Assert.True(a.Karsilastirma.Sorunsuz, string.Join("; ", a.Karsilastirma.Farklar));
+        using var kitap = ExcelKitap.Ac(a.Dosya, uzanti);
+        var (sayfa, baslik, esl) = TeklifCetveli.Tani(kitap);
+        var yeni = TeklifCetveli.Oku(sayfa!, baslik, esl).FiyatlanacakKalemler.ToList();
+        Assert.Equal((85.50m, true), (yeni[0].MevcutFiyat ?? 0, yeni[0].TutarFormul));
+    }
+
     [Fact]
     public void YenidenIceAktarmaOnaysizFiyatlariSilmez()
     {
-        var (s, _, dosya, sid, k) = CetvelliIhale();
+        var (s, id, dosya, sid, k) = CetvelliIhale();
         s.TeklifYaz(sid, k[1].Id, 50_000);
-        var on = s.Onizle(dosya);
+        var d = s.Dosyalar(id).Single();
+        Assert.True(d.IceAktarildi);
+        var on = s.Onizle(dosya, d.Sayfa, d.BaslikSatiri, SutunEslesme.JsondanOku(d.Eslesme));
+        Assert.Equal((2, 6), (on.KalemSayisi, on.Eslesme[CetvelAlani.Fiyat]));
         Assert.Contains("1 kaleme fiyat", Assert.Throws<IsKuraliHatasi>(() => s.IceAktar(dosya, on.Sayfa, on.BaslikSatiri, on.Eslesme)).Message);
         Assert.Equal(1, s.Ozet(sid).Fiyatli);
         s.IceAktar(dosya, on.Sayfa, on.BaslikSatiri, on.Eslesme, yenidenOnay: true);
         Assert.Equal(0, s.Ozet(sid).Fiyatli);
+    }
+
+    [Fact]
+    public void KalemDuzeltmesiDurumuYenidenBelirler()
+    {
+        var (s, _, _, _, k) = CetvelliIhale();
+        IhaleKalem Duzelt(IhaleKalem x, string birim, decimal miktar) =>
+            s.KalemDuzelt(new IhaleKalem { Id = x.Id, PozNo = x.PozNo, Aciklama = x.Aciklama, Birim = birim, Miktar = miktar, Durum = x.Durum });
+        Assert.Equal(KalemDurumu.Belirsiz, Duzelt(k[1], "", 100).Durum);
+        Assert.Equal(KalemDurumu.Iptal, Duzelt(k[1], "m3", 0).Durum);
+        var t = Duzelt(k[1], "m3", 90);
+        Assert.Equal((KalemDurumu.Tamam, ""), (t.Durum, t.Uyari));
+        Assert.Equal(KalemDurumu.Baslik, Duzelt(k[0], "", 0).Durum);
+        Assert.Throws<IsKuraliHatasi>(() => Duzelt(k[2], "m3", -1));
     }
 
     [Fact]

@@ -2,6 +2,10 @@ using WelvoLia.Core.Altyapi;
 using WelvoLia.Core.IhaleSistemi;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Veri;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 using Xunit;
 using static WelvoLia.Tests.P5.P5Veri;
 
@@ -44,9 +48,31 @@ public sealed class PozTestleri : IDisposable
         Assert.Contains("daha önce", tekrar.Metin);
     }
 
+    /// <summary>PDF satırı poz numarasıyla başlar; tanım alt satıra taşabilir, birim ve fiyat satır sonundadır.</summary>
     [Fact]
-    public void PozDosyasiBaslikYoksaReddedilir() =>
+    public void PozListesiPdftenOkunur()
+    {
+        var b = new PdfDocumentBuilder();
+        var sayfa = b.AddPage(PageSize.A4);
+        var font = b.AddStandard14Font(Standard14Font.Helvetica);
+        string[] satirlar = ["2026 YILI BIRIM FIYAT LISTESI", "15.100.1001 Makine ile kazi m3 123,45", "15.100.1002 Elle kazi yapilmasi,",
+            "sert zeminde m3 1.234,56", "15.100.1003 Dolgu", "15.100.1004 Blokaj Ton 50,00"];
+        for (int i = 0; i < satirlar.Length; i++) sayfa.AddText(satirlar[i], 10, new PdfPoint(40, 780 - i * 20), font);
+        var o = PozDosyaOkuyucu.Oku(b.Build(), "liste.pdf");
+        Assert.Equal(("pdf", 1, 3, 1), (o.Bicim, o.SayfaSayisi, o.Alinacak, o.Alinmayan));
+        Assert.Equal(["15.100.1001|m³|12345", "15.100.1002|m³|123456", "15.100.1003||", "15.100.1004|Ton|5000"],
+            o.Satirlar.Select(x => $"{x.PozNo}|{x.Birim}|{x.Fiyat}"));
+        Assert.Equal("Elle kazi yapilmasi, sert zeminde", o.Satirlar[1].Tanim);
+    }
+
+    /// <summary>CSV hücresi yalnız metin taşır; fiyat Türkçe yazımından okunur.</summary>
+    [Fact]
+    public void PozListesiCsvdenOkunur()
+    {
+        var o = PozDosyaOkuyucu.Oku(System.Text.Encoding.UTF8.GetBytes("Poz No;Tanımı;Birimi;Birim Fiyatı\n15.100.1001;Kazı;m3;1.234,56\n"), "liste.txt");
+        Assert.Equal(("csv", "m³", (long?)123_456, 1), (o.Bicim, o.Satirlar[0].Birim, o.Satirlar[0].Fiyat, o.Alinacak));
         Assert.Throws<IsKuraliHatasi>(() => PozDosyaOkuyucu.Oku(Xlsx(["Kod", "Ad"], ["1", "x"]), "x.xlsx"));
+    }
 
     [Fact]
     public void KarsilastirmaPozNoYazimFarkiniAyniPozSayar()
@@ -83,6 +109,22 @@ public sealed class PozTestleri : IDisposable
         new KesifServisi(e.Db, e.BaskaKullanici("Metrajcı", "ihale.gor", "ihale.yaz")).PozlariEkle(id, [(poz, 2)]);
         var (satirlar, _, bos) = p.YmSatirlari(id);
         Assert.Equal((2, 1), (satirlar.Count, bos));
+    }
+
+    [Fact]
+    public void MerkezListesiYalnizDagitimIzniyleKaydedilir()
+    {
+        var p = new PozServisi(e.Db, e.O);
+        MerkezPozListe L(string lisans, long fiyat) => new()
+        {
+            Kurum = "DSİ", Ad = "Birim fiyatlar", Yil = 2026, Lisans = lisans,
+            Kalemler = [new() { PozNo = "D.1", Birim = "m", Fiyat = fiyat }, new() { PozNo = "D.2", Fiyat = 10 }, new() { PozNo = " ", Fiyat = 5 }, new() { PozNo = "D.3", Fiyat = -1 }]
+        };
+        Assert.Throws<IsKuraliHatasi>(() => p.MerkezdenKaydet(L("belirsiz", 100), ""));
+        var (k, ekle, guncel) = p.MerkezdenKaydet(L("izin_verildi", 100), "https://dsi.gov.tr");
+        Assert.Equal((2, 0, KaynakLisans.Izinli), (ekle, guncel, k.Lisans));
+        var (k2, ekle2, guncel2) = p.MerkezdenKaydet(L("izin_verildi", 120), "https://dsi.gov.tr");
+        Assert.Equal((k.Id, 0, 1), (k2.Id, ekle2, guncel2));
     }
 
     [Fact]

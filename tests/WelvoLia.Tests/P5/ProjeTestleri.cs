@@ -39,6 +39,7 @@ public sealed class ProjeTestleri : IDisposable
 
         var o = S.Ozetler(true).Single();
         Assert.Equal((60_000L, 100_000L, (decimal?)60m), (o.Faturalanan, o.Gelir, o.ButceTutarYuzde));
+        Assert.Equal(60_000L, Assert.Single(S.Rapor().Satirlar)[6]);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using WelvoLia.Core.Cikti;
 using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Ortak;
+using WelvoLia.Core.Rapor;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 using Xunit;
@@ -42,6 +43,28 @@ public sealed class SantiyeTestleri : IDisposable
         Assert.Equal(15_000, Assert.Single(o.Maliyetler, x => x.Kategori == "Nakliye").TutarKurus);
         Assert.Equal(1_000_000 - 15_000, o.TahminiKar);
         Assert.Contains(s.Liste(), x => x.Id == st.Id);
+        var rapor = new RaporServisi(e.Db, e.O).Olustur("santiye-karzarar", new RaporFiltre());
+        Assert.Equal(985_000L, Assert.Single(rapor.Satirlar)[7]);
+    }
+
+    [Fact]
+    public void SantiyeMalzemesiGonderimTuketimFireVeIadeyleIzlenir()
+    {
+        var s = new SantiyeServisi(e.Db, e.O);
+        var st = Yeni();
+        var stok = new StokServisi(e.Db, e.O);
+        int urun = stok.UrunKaydet(new Urun { Kod = "CMT", Ad = "Çimento", Birim = "torba" }).Id;
+        int merkez = e.Db.Depolar.First(x => x.SantiyeId == null).Id;
+        stok.Giris(urun, merkez, 20, "torba", 10_000);
+        s.MalzemeGonder(st.Id, urun, merkez, 10, "torba", "Depocu", "Şef");
+        s.MalzemeTuket(st.Id, urun, 3, "torba", "Temel");
+        s.MalzemeTuket(st.Id, urun, 1, "torba", "Yırtık", fire: true);
+        s.MalzemeIade(st.Id, urun, merkez, 2, "torba", "Şef", "Depocu", "Artan");
+
+        var o = s.Ozet(st.Id);
+        Assert.Equal(new SantiyeMalzeme("Çimento", "torba", 10, 3, 2, 1, 4, 40_000), Assert.Single(o.Malzemeler));
+        Assert.Equal(40_000, o.ToplamMaliyet);
+        Assert.Equal(12m, stok.Stok(urun, merkez));
     }
 
     [Fact]

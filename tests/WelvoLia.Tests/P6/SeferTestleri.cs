@@ -41,7 +41,7 @@ public class SeferTestleri
         Assert.Equal((a.Id, 3000_00L, 3600_00L), (belge.CariId, belge.AraKurus, belge.GenelKurus));
         Assert.Null(det.Duraklar.Single(x => x.Id == d2.Id).BelgeId);
         var k = Assert.Single(s.Karlilik(o.Bugun(), o.Bugun()));
-        Assert.Equal((3000_00L, 10L), (k.Navlun, k.Kar / 3000_00));
+        Assert.Equal((3000_00L, 3000_00L, (int?)500), (k.Navlun, k.Kar, k.Km));
     }
 
     [Fact]
