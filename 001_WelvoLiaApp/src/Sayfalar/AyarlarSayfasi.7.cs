@@ -217,7 +217,6 @@ public sealed partial class AyarlarSayfasi : Sayfa
                 if (!Yap(() => ko.VekaletVer(O.Kullanici.Id, f.Secili<int>("vekil"), (f.Tarih("baslangic") ?? O.Saat.Bugun).ToDateTime(TimeOnly.MinValue),
                     (f.Tarih("bitis") ?? O.Saat.Bugun).ToDateTime(new TimeOnly(23, 59)), f.Metin("not")))) return false;
                 Bildir();
-                Yenile();
                 return true;
             }, "Kaydet", Ui.Uyari("Yalnız içinde olduğunuz adımları devreder; zincirin sırası ve gözden geçirme zorunluluğu değişmez. Kendi ve bir önceki adımı bir kişide birleştiren vekâlet verilemez.", "bilgi"));
         }, "HayaletDugme"));

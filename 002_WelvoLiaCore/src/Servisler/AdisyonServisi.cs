@@ -247,9 +247,9 @@ public sealed class AdisyonServisi : ServisTemeli
         if (indirimKurus < 0 || servisYuzde is < 0 or > 30) throw Hata("İndirim / servis oranı geçersiz.");
         a.IndirimKurus = indirimKurus;
         a.ServisYuzde = servisYuzde;
-        // The new values are set on the tracked ticket before this check. If the check throws they
-        // are not saved, but they stay on the context.
-        if (Toplam(a.Id).Genel < 0) throw Hata("İndirim adisyon tutarından büyük olamaz.");
+        // The new values are set on the tracked ticket before this check; a refused discount is
+        // reloaded away so that the next save on the shared context does not write it.
+        if (Toplam(a.Id).Genel < 0) { Db.Entry(a).Reload(); throw Hata("İndirim adisyon tutarından büyük olamaz."); }
         Db.SaveChanges();
     }
 

@@ -112,7 +112,7 @@ public sealed class CrmServisi : ServisTemeli
                     {
                         // Re-saves the same document (same Id and BelgeNo) instead of creating a
                         // new one. The date becomes today, and a due date already in the past is
-                        // dropped, so a won deal does not start out overdue. The false argument
+                        // dropped, so a won deal does not start out overdue. taslak: true
                         // keeps it a draft, and items are passed in their Sira order.
                         var kopya = M.BelgeKaydet(new Belge
                         {
@@ -127,7 +127,7 @@ public sealed class CrmServisi : ServisTemeli
                                 BirimFiyatKurus = x.BirimFiyatKurus, KdvOran = x.KdvOran,
                                 IndirimKurus = x.IndirimKurus, UrunId = x.UrunId, DepoId = x.DepoId,
                             }).ToList(),
-                        }, false);          // ← TASLAK: muhasebe hareketi yok
+                        }, taslak: true);   // ← TASLAK: muhasebe hareketi yok
                         f.KazanilanBelgeId = kopya.Id;
                     }
                 }

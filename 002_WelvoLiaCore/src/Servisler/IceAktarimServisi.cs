@@ -111,7 +111,7 @@ public sealed class IceAktarimServisi : ServisTemeli
         Dictionary<string, int>? eslesme = null)
     {
         Yetki_(t, false);
-        using var kitap = ExcelKitap.Ac(veri, Path.GetExtension(dosyaAd));
+        using var kitap = ExcelKitap.Ac(veri, Path.GetExtension(dosyaAd), true);
         var s = kitap.Sayfalar.FirstOrDefault(x => x.SonSatir >= 1) ?? throw Hata("Dosyada veri bulunamadı.");
         // Only the first 60 columns are read as headers.
         var basliklar = Enumerable.Range(1, Math.Min(s.SonSutun, 60)).Select(c => s.Al(1, c).Metin.Trim()).ToList();

@@ -64,9 +64,9 @@ public class AktarimTestleri
         Assert.Equal((2, 2), (on.Gecerli, on.Hatali));
         Assert.Equal("Tahsilat toplamı: 1.250,50 ₺ · ödeme toplamı: 300,00 ₺", on.Toplam);
 
-        var k = s.Uygula(AktarimTuru.CariHareket, csv, "gecmis.csv", null, true);
-        Assert.Equal(125_050 + 0, o.Db.Hareketler.Where(x => x.Tur == HareketTuru.Tahsilat).Sum(x => x.TutarKurus));
-        Assert.Equal(125_050, m.CariBakiye(a.Id) * -1);
+        var k = s.Uygula(AktarimTuru.CariHareket, csv, "gecmis.csv", on.Eslesme, true);
+        Assert.Equal(2, o.Db.Hareketler.Count());
+        Assert.Equal(-125_050, m.CariBakiye(a.Id));
         Assert.Contains(o.Db.IslemKayitlari, x => x.Islem == "iceaktarim.gecis" && x.Aciklama.Contains("kaydedilen Tahsilat toplamı: 1.250,50 ₺"));
         // Aynı dosya ikinci kez: satırlar zaten var, yeni kayıt yok.
         Assert.Equal(2, s.Onizle(AktarimTuru.CariHareket, csv, "gecmis.csv").Mevcut);

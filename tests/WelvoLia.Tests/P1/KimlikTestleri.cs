@@ -49,6 +49,16 @@ public class KimlikTestleri
     }
 
     [Fact]
+    public void KritikIslemOncesiSifreYenidenDogrulanir()
+    {
+        using var o = new Ortam();
+        var k = YerelKimlik.MerkezGirisi(o.Db, "m-1", "test@ornek.tr", "Test Kullanıcı", "Parola.1234", "sahip", o.Saat);
+        Assert.True(YerelKimlik.SifreDogrula(o.Db, k, "Parola.1234", o.Saat));
+        for (var i = 0; i < 5; i++) Assert.False(YerelKimlik.SifreDogrula(o.Db, k, "yanlis", o.Saat));
+        Assert.Throws<IsKuraliHatasi>(() => YerelKimlik.SifreDogrula(o.Db, k, "Parola.1234", o.Saat));
+    }
+
+    [Fact]
     public void IkiAdimliDogrulamaAcikkenKodIstenir()
     {
         using var o = new Ortam();
@@ -66,7 +76,7 @@ public class KimlikTestleri
     }
 
     [Fact]
-    public void LisansJetonuYoksaVeyaSahteyseGecersizdir()
+    public async Task LisansJetonuYoksaVeyaSahteyseGecersizdir()
     {
         var kok = Directory.CreateTempSubdirectory("welvolia-").FullName;
         try
@@ -74,6 +84,7 @@ public class KimlikTestleri
             var depo = new FirmaDeposu(kok, new DuzKasa());
             var acici = new OturumAcici(depo, new MerkezIstemci("http://127.0.0.1:9/"), new SabitSaat(new DateTime(2026, 6, 15, 10, 0, 0)), "1.0.0");
             Assert.Equal(LisansDurumu.Yok, acici.LisansDenetle("f1").Durum);
+            Assert.Equal(LisansDurumu.Yok, (await acici.Yenile("f1")).Durum);
 
             // Yalnız ortak anahtar: imzalayacak bir özel anahtar yok, jeton sahte kalır.
             using (var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256))

@@ -104,5 +104,9 @@ public class BelgeTestleri
         // Kesin belge kilitsiz tarihe taşınsa da eski tarihi kilitli olduğundan değişmez.
         Assert.Throws<IsKuraliHatasi>(() => m.BelgeKaydet(new Belge { Id = eski.Id, CariId = c.Id, Tarih = o.Gun(), Kalemler = [P2Yardim.Kalem(1_000)] }));
         Assert.Equal(BelgeDurumu.Kesin, o.Belge(BelgeTuru.Satis, c.Id, tarih: -9).Durum);
+        // Açılış bakiyeleri de kilitli döneme aittir.
+        Assert.Throws<IsKuraliHatasi>(() => m.CariKaydet(new Cari { Id = c.Id, Ad = c.Ad, AcilisKurus = 500 }));
+        Assert.Throws<IsKuraliHatasi>(() => m.HesapKaydet(new Hesap { Ad = "Yeni banka", Tur = HesapTuru.Banka, AcilisKurus = 500, AcilisTarihi = o.Gun(-15) }));
+        m.HesapKaydet(new Hesap { Ad = "Yeni banka", Tur = HesapTuru.Banka, AcilisKurus = 500, AcilisTarihi = o.Gun(-9) });
     }
 }

@@ -55,4 +55,25 @@ public class CekSenetTestleri
         Assert.Equal(0, m.HesapBakiye(s.SistemHesabi(true)));
         Assert.Equal([CekSenetDurumu.CiroEdildi, CekSenetDurumu.Karsiliksiz], s.Liste().Select(x => x.Durum));
     }
+
+    [Fact]
+    public void VerilenCekVadesindeBankadanOdenirIslemsizKayitIptalEdilir()
+    {
+        using var o = new Ortam();
+        var s = new CekSenetServisi(o.Db, o.O);
+        var m = o.M();
+        var banka = o.Banka(200_000);
+        var t = o.Cari("Demir Çelik");
+        CekSenet Verilen(string seri) => s.Kaydet(new CekSenet { Tur = CekSenetTuru.VerilenCek, SeriNo = seri, CariId = t.Id, TutarKurus = 80_000, IslemTarihi = o.Gun(), Vade = o.Gun(20) });
+        var odenecek = Verilen("V-1");
+        var yanlis = Verilen("V-2");
+        Assert.Equal((160_000L, CekSenetDurumu.Verildi), (m.CariBakiye(t.Id), odenecek.Durum));
+
+        s.Ode(odenecek.Id, banka.Id, o.Gun());
+        Assert.Equal((120_000L, -80_000L), (m.HesapBakiye(banka.Id), m.HesapBakiye(s.SistemHesabi(false))));
+        Assert.Throws<IsKuraliHatasi>(() => s.Iptal(odenecek.Id, "yanlış giriş"));
+        s.Iptal(yanlis.Id, "yanlış giriş");
+        Assert.Equal((80_000L, 0L), (m.CariBakiye(t.Id), m.HesapBakiye(s.SistemHesabi(false))));
+        Assert.Empty(s.Liste(alinan: false, acik: true));
+    }
 }

@@ -103,4 +103,57 @@ public class FinansTestleri
         await d.TcmbAl(isleyici);
         Assert.Equal(2, o.Db.Kurlar.Count());
     }
+
+    [Fact]
+    public void DovizliBelgeninKurFarkiTahsilatKurundanHesaplanirBirKezBelgelenir()
+    {
+        using var o = new Ortam();
+        var d = new DovizServisi(o.Db, o.O);
+        var c = o.Cari();
+        var b = o.Belge(BelgeTuru.Satis, c.Id, 350_000, 1, kdv: 0);
+        Assert.Equal(100m, d.Bagla("belge", b.Id, "usd", 35m).DovizTutar);
+        var h = o.Hareket(HareketTuru.Tahsilat, o.Kasa(), 176_000, b.Id);
+        d.Bagla("hareket", h.Id, "USD", 35.20m);
+
+        var kf = d.KurFarkiHesapla(b.Id)!;
+        Assert.Equal((50m, 1_000L, true), (kf.KapananDoviz, kf.KurFarkiKurus, kf.Lehimize));
+        var kb = d.KurFarkiBelgesi(b.Id, 20, o.Gun());
+        Assert.Equal((BelgeTuru.Satis, c.Id, 1_200L, (int?)o.KategoriId("Diğer gelir")), (kb.Tur, kb.CariId, kb.GenelKurus, kb.KategoriId));
+        Assert.Throws<WelvoLia.Core.Ortak.IsKuraliHatasi>(() => d.KurFarkiBelgesi(b.Id, 20, o.Gun()));
+        Assert.Equal([100m, 50m], d.CariDovizEkstre(c.Id, "USD").Satirlar.Select(x => (decimal)x[6]!));
+    }
+
+    [Fact]
+    public void KarSimulasyonuKurDegisiminiYalnizDovizliBelgeyeUygular()
+    {
+        using var o = new Ortam();
+        var c = o.Cari();
+        o.Belge(BelgeTuru.Satis, c.Id, 100_000, 1, kdv: 0);
+        new DovizServisi(o.Db, o.O).Bagla("belge", o.Belge(BelgeTuru.Satis, c.Id, 50_000, 1, kdv: 0).Id, "USD", 40m);
+        o.Belge(BelgeTuru.Gider, null, 60_000, 1);
+
+        var (g, s) = new FinansIzlemServisi(o.Db, o.O).KarSimulasyonu(10, -5, 20);
+        Assert.Equal(new KarSenaryo(150_000, 60_000, 90_000, 60.0m), g);
+        Assert.Equal(new KarSenaryo(175_000, 57_000, 118_000, 67.4m), s);
+    }
+
+    [Fact]
+    public void KapanisKontroluAcikKalanlariGosterir()
+    {
+        using var o = new Ortam();
+        var iz = new FinansIzlemServisi(o.Db, o.O);
+        var f = new FinansAnalizServisi(o.Db, o.O);
+        var c = o.Cari();
+        o.Belge(BelgeTuru.Satis, c.Id, taslak: true);
+        f.MutabakatMektubu(c.Id, o.Gun());
+        new WelvoLia.Core.Servisler.AyarServisi(o.Db, o.O).DonemKilidiYaz(o.Gun(), "Haziran kapandı");
+        Assert.Equal([false, true, true, true, false, true], iz.KapanisKontrolu(o.Gun()).Select(x => x.Tamam));
+
+        var m = f.Mutabakatlar(c.Id).Single();
+        Assert.Throws<WelvoLia.Core.Ortak.IsKuraliHatasi>(() => f.MutabakatSonuc(m.Id, false));
+        f.MutabakatSonuc(m.Id, false, 20_000, "fatura bizde yok");
+        Assert.Equal((MutabakatDurumu.Itiraz, (long?)20_000), (f.Mutabakatlar().Single().Durum, f.Mutabakatlar().Single().KarsiBakiyeKurus));
+        Assert.True(iz.KapanisKontrolu(o.Gun())[4].Tamam);
+        Assert.False(iz.KapanisKontrolu(o.Gun().AddDays(1))[5].Tamam);
+    }
 }

@@ -18,4 +18,7 @@ internal static class P4Yardim
 
     public static Cari Cari(this Ortam o, string ad, CariTuru tur = CariTuru.Tedarikci)
         => new MuhasebeServisi(o.Db, o.O).CariKaydet(new Cari { Ad = ad, Tur = tur });
+
+    public static Personel Kisi(this Ortam o, string ad)
+        => new PersonelServisi(o.Db, o.O).PersonelKaydet(new Personel { AdSoyad = ad, GirisTarihi = new DateOnly(2025, 1, 1) }).Kayit;
 }

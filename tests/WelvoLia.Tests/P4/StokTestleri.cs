@@ -1,4 +1,5 @@
 using Xunit;
+using WelvoLia.Core.Cikti;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
@@ -92,6 +93,10 @@ public class StokTestleri
         Assert.Equal((6m, 4m), (s.Stok(u.Id, merkez), s.Stok(u.Id, sube)));
         Assert.All(o.Db.StokHareketleri.Where(x => x.FisNo == fis), h => Assert.Equal(500, h.BirimMaliyetKurus));
         Assert.Single(s.Hareketler(u.Id, sube));
+        var fisBelge = new SektorBelgeleri(o.Db, o.O).TransferFisi(fis);
+        var alan = fisBelge.Parcalar.OfType<CiktiAlanlar>().Single().Liste.ToDictionary(x => x.Etiket, x => x.Deger);
+        Assert.Equal(("Merkez depo", "Şube", "Ali", "Veli"), (alan["Çıkış deposu"], alan["Giriş deposu"], alan["Teslim eden"], alan["Teslim alan"]));
+        Assert.Equal(4m, Assert.Single(fisBelge.Tablolar.Single().Satirlar)[2]);
 
         var bacak = o.Db.StokHareketleri.First(x => x.FisNo == fis && x.DepoId == sube).Id;
         s.TersKayit(bacak, "yanlış depo");

@@ -150,6 +150,13 @@ public sealed class IhaleTestleri : IDisposable
         Assert.Throws<IsKuraliHatasi>(() => ExcelKitap.Ac(x, ".xls"));
     }
 
+    [Fact]
+    public void KalemTutariYukariYuvarlanir()
+    {
+        Assert.Equal((3L, -3L, 33L), (IhaleHesap.Tutar(2.5m, 1), IhaleHesap.Tutar(-2.5m, 1), IhaleHesap.Tutar(0.333m, 100)));
+        Assert.Equal(1_050L, IhaleHesap.Oranla(1_000, 5));
+    }
+
     [Theory]
     [InlineData("9.100,33", 9100.33)]
     [InlineData("9,100.33", 9100.33)]

@@ -108,7 +108,7 @@ public sealed class SantiyeTestleri : IDisposable
         Assert.Throws<IsKuraliHatasi>(() => op.KalemKaydet(new IsProgramiKalemi { SantiyeId = st.Id, Ad = "Z", PlanBaslangic = g, PlanBitis = g.AddDays(-1) }));
 
         var o = op.IsProgrami(st.Id);
-        Assert.Equal(66.7m, o.GenelIlerleme);
+        Assert.Equal((66.7m, 82.2m), (o.GenelIlerleme, o.PlanlananIlerleme));
         Assert.Equal(new[] { "Kaba inşaat", "Hafriyat" }, o.Kalemler.Select(x => x.Ad));
         Assert.Equal("Kaba inşaat", Assert.Single(o.Geciken).Ad);
 

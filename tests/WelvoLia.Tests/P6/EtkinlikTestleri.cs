@@ -11,7 +11,7 @@ public class EtkinlikTestleri
     {
         var s = new EtkinlikServisi(o.Db, o.O);
         var e = s.Kaydet(new Etkinlik { CariId = o.Cari("Gelin ailesi").Id, Ad = "Düğün", Tur = "Düğün",
-            Baslangic = DateTime.Now.AddHours(-2), Bitis = DateTime.Now.AddHours(3), KdvOran = 20 });
+            Baslangic = o.Simdi().AddHours(-2), Bitis = o.Simdi().AddHours(3), KdvOran = 20 });
         s.KalemKaydet(new EtkinlikKalem { EtkinlikId = e.Id, Ad = "Menü", Miktar = 100, Birim = "kişi", SatisKurus = 500_00, MaliyetKurus = 300_00 });
         var dekor = s.KalemKaydet(new EtkinlikKalem { EtkinlikId = e.Id, Ad = "Dekor", SatisKurus = 10000_00, MaliyetKurus = 6000_00, TedarikciCariId = o.Cari("Çiçekçi").Id });
         return (s, e, dekor);
@@ -27,7 +27,10 @@ public class EtkinlikTestleri
         Assert.Throws<IsKuraliHatasi>(() => s.Tahsilat(e.Id, o.Kasa(), 1000_00));
         Assert.Throws<IsKuraliHatasi>(() => s.Yapildi(e.Id));
 
+        Assert.Throws<IsKuraliHatasi>(() => o.Belge().EtkinlikSozlesmesi(e.Id));
+        Assert.Equal(2, o.Belge().EtkinlikTeklifi(e.Id).SatirSayisi);
         s.Kesinlestir(e.Id);
+        Assert.Equal(e.No, o.Belge().EtkinlikSozlesmesi(e.Id).No);
         s.Tahsilat(e.Id, o.Kasa(), 30000_00);
         Assert.Throws<IsKuraliHatasi>(() => s.Tahsilat(e.Id, o.Kasa(), 42000_01));
         s.Yapildi(e.Id);

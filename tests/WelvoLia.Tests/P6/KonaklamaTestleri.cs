@@ -1,4 +1,5 @@
 using WelvoLia.Core.Ortak;
+using WelvoLia.Core.Rapor;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 using Xunit;
@@ -42,6 +43,9 @@ public class KonaklamaTestleri
         // Temiz birim çıkışta temizlenecek olur ve kat defterine yazılır.
         Assert.Equal(BirimDurumu.Kirli, t.K.Birimler().Single().Durum);
         Assert.Equal(BirimDurumu.Kirli, Assert.Single(t.K.TemizlikGecmisi(b.Id)).YeniDurum);
+        // Misafirler ekranının dışa aktardığı liste konaklama ve gece sayar.
+        var rapor = new RaporServisi(t.O.Db, t.O.O).Olustur("konaklama-misafir", new RaporFiltre());
+        Assert.Equal(("Ali Veli", 1, 2), ((string)rapor.Satirlar[0][0]!, (int)rapor.Satirlar[0][4]!, (int)rapor.Satirlar[0][5]!));
     }
 
     [Fact]
@@ -216,15 +220,17 @@ public class KonaklamaTestleri
         var gelmedi = t.Rez(b1.Id, 0, 2);
         var kalan = t.Rez(b2.Id, 0, 1);
         t.K.TahsilatEkle(kalan.Id, t.Bugun, 100_00, TahsilatYontemi.KrediKarti, "");
+        t.K.GirisYap(kalan.Id);
+        Assert.Equal(2, t.O.Belge().KonaklayanListesi(t.Bugun).SatirSayisi);
         var on = t.KO.GunSonuHazirla(t.Bugun);
-        Assert.Equal(2, on.GelmeyenAdaylar.Count);
+        Assert.Equal(gelmedi.Id, Assert.Single(on.GelmeyenAdaylar).Rez.Id);
         Assert.Equal(100_00, on.TahsilatYontem[TahsilatYontemi.KrediKarti]);
         Assert.Null(on.Kapanmis);
 
         var gs = t.KO.GunSonuKapat(t.Bugun, [gelmedi.Id], "not");
         Assert.Equal((1, 100_00L), (gs.Gelmedi, gs.TahsilatKurus));
         Assert.Equal(RezervasyonDurumu.Gelmedi, gelmedi.Durum);
-        Assert.Equal(RezervasyonDurumu.Onayli, kalan.Durum);
+        Assert.Equal(RezervasyonDurumu.GirisYapildi, kalan.Durum);
         Assert.NotNull(t.KO.GunSonuHazirla(t.Bugun).Kapanmis);
         Assert.Throws<IsKuraliHatasi>(() => t.KO.GunSonuKapat(t.Bugun, []));
         Assert.Throws<IsKuraliHatasi>(() => t.KO.GunSonuKapat(t.Bugun.AddDays(1), []));
@@ -237,18 +243,26 @@ public class KonaklamaTestleri
         Assert.Equal(1800, KonaklamaOperasyonServisi.VergiDahilden(11800, 18));
         Assert.Equal(0, KonaklamaOperasyonServisi.VergiDahilden(11800, 0));
         using var t = new Otel();
-        t.KO.VergiOraniYaz(2);
+        t.KO.VergiOraniYaz(18);
         Assert.Throws<IsKuraliHatasi>(() => t.KO.VergiOraniYaz(60));
-        var ay = new DateOnly(t.Bugun.Year, t.Bugun.Month, 1);
-        foreach (var (cikis, tutar, durum) in new[] { (ay.AddDays(2), 5100_00L, RezervasyonDurumu.CikisYapildi),
-                     (ay.AddDays(9), 5100_00L, RezervasyonDurumu.CikisYapildi), (ay.AddMonths(-1), 10200_00L, RezervasyonDurumu.CikisYapildi),
-                     (ay.AddDays(3), 9999_00L, RezervasyonDurumu.Onayli) })
-            t.O.Db.Rezervasyonlar.Add(new Rezervasyon { No = "RZ" + cikis + durum, Giris = cikis.AddDays(-1), Cikis = cikis, KonaklamaKurus = tutar + 100_00, IndirimKurus = 100_00, Durum = durum });
-        t.O.Db.SaveChanges();
+        var b = t.Birim("101", 1180_00);
+        void Konakla(int gece)
+        {
+            var r = t.Rez(b.Id, 0, gece);
+            t.K.GirisYap(r.Id, true);
+            t.O.Saat.Simdi = t.O.Saat.Simdi.AddDays(gece);
+            t.K.CikisYap(r.Id);
+        }
+        var haziran = new DateOnly(t.Bugun.Year, t.Bugun.Month, 1);
+        Konakla(2);
+        t.O.Saat.Simdi = haziran.AddMonths(1).ToDateTime(new TimeOnly(12, 0));
+        Konakla(2);
+        Konakla(2);
+        t.Rez(b.Id, 0, 2);
 
-        var rapor = t.KO.VergiRaporu(ay.AddMonths(-1), ay.AddMonths(1).AddDays(-1));
-        Assert.Equal([ay.AddMonths(-1), ay], rapor.Select(x => x.Ay));
-        Assert.Equal((10000_00L, 200_00L, 2), (rapor[1].Matrah, rapor[1].Vergi, rapor[1].Rezervasyon));
-        Assert.Equal(200_00, rapor[0].Vergi);
+        var rapor = t.KO.VergiRaporu(haziran, haziran.AddMonths(2).AddDays(-1));
+        Assert.Equal([haziran, haziran.AddMonths(1)], rapor.Select(x => x.Ay));
+        Assert.Equal((2000_00L, 360_00L, 1), (rapor[0].Matrah, rapor[0].Vergi, rapor[0].Rezervasyon));
+        Assert.Equal((4000_00L, 720_00L, 2), (rapor[1].Matrah, rapor[1].Vergi, rapor[1].Rezervasyon));
     }
 }

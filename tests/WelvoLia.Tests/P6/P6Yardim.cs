@@ -1,3 +1,4 @@
+using WelvoLia.Core.Cikti;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 
@@ -12,4 +13,9 @@ internal static class P6Yardim
     public static int Kasa(this Ortam o) => o.Db.Hesaplar.Single(x => x.Ad == "Kasa").Id;
 
     public static DateOnly Bugun(this Ortam o) => o.O.Saat.Bugun;
+
+    public static DateTime Simdi(this Ortam o) => o.O.Saat.Simdi;
+
+    /// <summary>Ekranların yazdırdığı sektör belgeleri.</summary>
+    public static SektorBelgeleri Belge(this Ortam o) => new(o.Db, o.O);
 }

@@ -38,6 +38,7 @@ public class RandevuTestleri
         Assert.Equal((s.Yarin.AddMinutes(75), 450_00L), (r.Bitis, r.ToplamKurus));
         Assert.Equal([r.Id], s.S.Gun(DateOnly.FromDateTime(s.Yarin)).Select(x => x.Id));
 
+        Assert.Equal((r.No, 2), s.O.Belge().RandevuFisi(r.Id) is var f ? (f.No, f.SatirSayisi) : default);
         s.S.Geldi(r.Id);
         var t = s.S.Tamamla(r.Id, s.O.Kasa());
         var belge = s.O.Db.Belgeler.Single(x => x.Id == t.BelgeId);
@@ -75,7 +76,7 @@ public class RandevuTestleri
         Assert.Throws<IsKuraliHatasi>(() => s.Ac(s.Oda, s.Yarin.AddMinutes(20)));
         // Çalışma saati dışı ve geçmiş saat reddedilir; iptal edilen randevu yeri boşaltır.
         Assert.Throws<IsKuraliHatasi>(() => s.Ac(s.Ayse, s.Yarin.Date.AddHours(18).AddMinutes(45)));
-        Assert.Throws<IsKuraliHatasi>(() => s.Ac(s.Ayse, DateTime.Now.AddHours(-2)));
+        Assert.Throws<IsKuraliHatasi>(() => s.Ac(s.Ayse, s.O.Simdi().AddHours(-1)));
         s.S.Iptal(ilk.Id, "hasta");
         s.Ac(s.Ayse, s.Yarin);
     }

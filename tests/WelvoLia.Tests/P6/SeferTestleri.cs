@@ -8,7 +8,7 @@ namespace WelvoLia.Tests.P6;
 public class SeferTestleri
 {
     private static Sefer Sefer(LojistikServisi s, Ortam o, string plaka = "34 abc 12", int? aracId = null)
-        => s.Kaydet(new Sefer { Tip = SeferTipi.Yuk, Plaka = plaka, AracId = aracId, Sofor = "Hasan", Guzergah = "İstanbul → Ankara", PlanZamani = DateTime.Now.AddHours(1) });
+        => s.Kaydet(new Sefer { Tip = SeferTipi.Yuk, Plaka = plaka, AracId = aracId, Sofor = "Hasan", Guzergah = "İstanbul → Ankara", PlanZamani = o.Simdi().AddHours(1) });
 
     [Fact]
     public void YukSeferiDurakYolaTeslimVeMusteriBasinaTekFatura()
@@ -33,6 +33,7 @@ public class SeferTestleri
         Assert.Throws<IsKuraliHatasi>(() => s.Tamamla(sf.Id, 1500));
         s.Sorun(d2.Id, "alıcı yok");
         Assert.Throws<IsKuraliHatasi>(() => s.Tamamla(sf.Id, 900));
+        Assert.Equal(3, o.Belge().SeferBelgesi(sf.Id).SatirSayisi);
         var det = s.Tamamla(sf.Id, 1500);
         Assert.Equal((SeferDurumu.Tamamlandi, (int?)500), (det.Sefer.Durum, det.Km));
 
@@ -70,8 +71,8 @@ public class SeferTestleri
         using var o = new Ortam();
         var s = new LojistikServisi(o.Db, o.O);
         var otel = o.Cari("Otel");
-        Assert.Throws<IsKuraliHatasi>(() => s.Kaydet(new Sefer { Tip = SeferTipi.Transfer, Plaka = "07AB123", Sofor = "Ali", Guzergah = "Havalimanı → Otel", PlanZamani = DateTime.Now.AddHours(1) }));
-        var tr = s.Kaydet(new Sefer { Tip = SeferTipi.Transfer, Plaka = "07AB123", Sofor = "Ali", Guzergah = "Havalimanı → Otel", YolcuSayisi = 3, PlanZamani = DateTime.Now.AddHours(1) });
+        Assert.Throws<IsKuraliHatasi>(() => s.Kaydet(new Sefer { Tip = SeferTipi.Transfer, Plaka = "07AB123", Sofor = "Ali", Guzergah = "Havalimanı → Otel", PlanZamani = o.Simdi().AddHours(1) }));
+        var tr = s.Kaydet(new Sefer { Tip = SeferTipi.Transfer, Plaka = "07AB123", Sofor = "Ali", Guzergah = "Havalimanı → Otel", YolcuSayisi = 3, PlanZamani = o.Simdi().AddHours(1) });
         Assert.StartsWith("TR-", tr.No);
 
         s.FiyatKaydet(new TransferFiyat { Nereden = "İstanbul", Nereye = "Ankara", FiyatKurus = 500_00 });

@@ -38,6 +38,7 @@ public class TeknikServisTestleri
         Assert.Equal("Fan", s.Kalemler(k.Id)[1].Aciklama);
         Assert.Throws<IsKuraliHatasi>(() => s.TeslimEt(k.Id, "Ali"));
         s.DurumYaz(k.Id, ServisDurumu.Hazir);
+        Assert.Equal(2, o.Belge().ServisFisi(k.Id).SatirSayisi);
 
         var t = s.TeslimEt(k.Id, "Ali", o.Kasa());
         Assert.Equal(ServisDurumu.TeslimEdildi, t.Durum);
@@ -91,8 +92,36 @@ public class TeknikServisTestleri
         Assert.Equal(1, s.TeknisyenRaporu(o.Bugun(), o.Bugun()).Single().TekrarAriza);
 
         // Teslimden 31 gün sonra gelen cihaz garanti dışıdır.
-        foreach (var x in o.Db.ServisKayitlari) x.Teslim = x.Teslim!.Value.AddDays(-31);
-        o.Db.SaveChanges();
+        o.Saat.Simdi = o.Saat.Simdi.AddDays(31).AddMinutes(1);
         Assert.False(Kabul(s, cari, cihaz).GarantiKapsaminda);
+    }
+
+    [Fact]
+    public void BakimSozlesmesiZiyaretAcarAracBakimiAralikGelinceHatirlatilir()
+    {
+        using var o = new Ortam();
+        var (s, cari, cihaz) = Kur(o);
+        var b = o.Bugun();
+        var bs = s.SozlesmeKaydet(new BakimSozlesmesi { CariId = cari.Id, CihazId = cihaz.Id, Kapsam = "Filtre değişimi", Baslangic = b.AddDays(10), Bitis = b.AddMonths(7), PeriyotAy = 6 });
+        Assert.Equal(b.AddDays(10), Assert.Single(s.ZiyaretiGelenler()).Planlanan);
+        var k = s.ZiyaretAc(bs.Id);
+        Assert.Equal((cihaz.Id, (DateOnly?)b.AddDays(10)), (k.CihazId, k.SozVerilen));
+        Assert.Equal(b.AddDays(10).AddMonths(6), TeknikServisServisi.SiradakiZiyaret(s.Sozlesmeler().Single()));
+        Assert.Empty(s.ZiyaretiGelenler());
+        Assert.Equal(bs.No, o.Belge().BakimSozlesmesiBelgesi(bs.Id).No);
+
+        // Araç servisi teslim edilince bakım aralığı (ay, km) dolmaya yaklaşınca hatırlatılır.
+        var arac = new RandevuServisi(o.Db, o.O).AracKaydet(new MusteriArac { CariId = cari.Id, Plaka = "34ABC12" });
+        s.BakimAraligiYaz(6, 10000);
+        var sv = s.KabulEt(new ServisKaydi { CariId = cari.Id, AracId = arac.Id, Sayac = 50000, Sikayet = "Periyodik bakım" });
+        Assert.Throws<IsKuraliHatasi>(() => s.KabulEt(new ServisKaydi { CariId = cari.Id, AracId = arac.Id, Sayac = 40000, Sikayet = "Fren" }));
+        s.DurumYaz(sv.Id, ServisDurumu.Onarimda);
+        s.DurumYaz(sv.Id, ServisDurumu.Hazir);
+        s.TeslimEt(sv.Id, "Ali");
+        Assert.Empty(s.BakimHatirlatmalari());
+        o.Saat.Simdi = o.Saat.Simdi.AddMonths(6).AddDays(-20);
+        var h = Assert.Single(s.BakimHatirlatmalari());
+        Assert.Equal((b.AddMonths(6), (int?)60000, 20), (h.SonrakiTarih, h.SonrakiKm, h.KalanGun));
+        Assert.Throws<IsKuraliHatasi>(() => s.KabulEt(new ServisKaydi { CariId = cari.Id, AracId = arac.Id, Sayac = 49000, Sikayet = "Fren" }));
     }
 }

@@ -27,6 +27,7 @@ public class TurTestleri
         Assert.Equal((TurRezDurumu.Opsiyon, o.Bugun().AddDays(3), 18000_00L), (r.Durum, r.OpsiyonBitis, r.ToplamKurus));
         Assert.Null(r.BelgeId);
 
+        Assert.Equal(2, o.Belge().TurVoucher(r.Id).SatirSayisi);
         s.Kesinlestir(r.Id);
         var satir = s.Rezervasyonlar(t.Id).Single();
         Assert.Equal(TurRezDurumu.Kesin, satir.Rez.Durum);
@@ -53,8 +54,7 @@ public class TurTestleri
         // Kendi katılımcıları sayılmadan yeniden kaydedilir.
         s.RezervasyonKaydet(new TurRezervasyon { Id = a.Id, TurId = t.Id, CariId = cari.Id }, Kisi(3));
 
-        o.Db.TurRezervasyonlari.Single(x => x.Id == a.Id).OpsiyonBitis = o.Bugun().AddDays(-1);
-        o.Db.SaveChanges();
+        o.Saat.Simdi = o.Saat.Simdi.AddDays(4);
         var b = s.RezervasyonKaydet(new TurRezervasyon { TurId = t.Id, CariId = cari.Id }, Kisi(3));
         Assert.Equal(2, s.Ozetler().Single().Bos);
         // Süresi dolmuş opsiyon yer kalmadıysa kesinleşmez; iptalle yer açılınca kesinleşir.

@@ -21,6 +21,7 @@ public class UyelikTestleri
         Assert.Equal(1200_00, o.Db.Belgeler.Single(x => x.Id == u.BelgeId).GenelKurus);
         Assert.Equal(1200_00, o.Db.Hareketler.Single(x => x.BelgeId == u.BelgeId).TutarKurus);
 
+        Assert.Equal(u.No, o.Belge().UyelikBelgesi(u.Id).No);
         s.Giris(u.Id);
         var (_, ozet) = s.HizliGiris(cari.Id);
         Assert.Contains("kalan seans 0", ozet);
@@ -94,5 +95,24 @@ public class UyelikTestleri
         Assert.Equal((2, 1, 1, 1), (oz.Aktif, oz.Donduruldu, oz.BuHaftaBiten, oz.SeansiAzalan));
         Assert.Equal(500_00, oz.AylikGelir);
         Assert.Equal(2, s.Bitecekler().Count);
+    }
+
+    [Fact]
+    public void PlakaGirisiAracaBagliUyeligiKullanirYenilemeBitistenSonraBaslar()
+    {
+        using var o = new Ortam();
+        var s = new UyelikServisi(o.Db, o.O);
+        var cari = o.Cari("Deniz");
+        var arac = new RandevuServisi(o.Db, o.O).AracKaydet(new MusteriArac { CariId = cari.Id, Plaka = "34 ABC 12" });
+        var yikama = s.PaketKaydet(new UyelikPaketi { Ad = "Yıkama 5", Tur = UyelikTuru.Seansli, SeansSayisi = 5 });
+        var aylik = s.PaketKaydet(new UyelikPaketi { Ad = "Aylık", Tur = UyelikTuru.Sureli, GunSayisi = 30 });
+        var genel = s.Sat(cari.Id, aylik.Id, o.Bugun());
+        var aracli = s.Sat(cari.Id, yikama.Id, o.Bugun(), aracId: arac.Id);
+        var (u, _) = s.PlakaGiris("34abc12");
+        Assert.Equal((aracli.Id, 1), (u!.Id, u.Kullanilan));
+        Assert.Throws<IsKuraliHatasi>(() => s.PlakaGiris("06XYZ99"));
+
+        var yeni = s.Yenile(genel.Id);
+        Assert.Equal((genel.Bitis.AddDays(1), (int?)genel.Id), (yeni.Baslangic, yeni.OncekiId));
     }
 }
