@@ -1,5 +1,4 @@
 // Stand-in for the maker's central server (MIVODOR merkezi): customer portal (musteri/…), web site (site/…), dealer portal, and their other side (karsi/…).
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using static WelvoLia.Merkez.MerkezSunucu;
 
@@ -79,7 +78,8 @@ internal static class Portallar
         var davetler = c.RequestServices.GetRequiredService<Depo>().Davetler;
         foreach (var eski in davetler.Where(x => x.Value.F == f && x.Value.Portal == portal && x.Value.Cari == cari).Select(x => x.Key).ToList())
             davetler.Remove(eski);
-        var kod = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        // Kod gizli değildir: bu sunucu jeton üretmez.
+        var kod = $"{f.No}-{portal}-{cari}-{Simdi}";
         davetler[kod] = (f, portal, cari);
         h!["davetBitis"] = Simdi + 7 * Gun;
         return $"{Taban(c)}karsi/{f.No}/davet/{kod}";
@@ -197,7 +197,7 @@ internal static class Portallar
             {
                 var ad = S(g, "ad").Trim().ToLowerInvariant();
                 f.Site.Alanlar.Add(a = new JsonObject { ["ad"] = ad, ["ssl"] = "", ["sslNot"] = "", ["txtAd"] = "_mivodor." + ad,
-                    ["txtDeger"] = "mivodor-dogrulama=" + Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant(), ["dogrulandi"] = false });
+                    ["txtDeger"] = $"mivodor-dogrulama={f.No}-{ad}", ["dogrulandi"] = false });
                 Kayit(f.Site, "alan-ekle", ad);
             }
             return Results.Json(new { ad = S(a, "ad"), txtAd = S(a, "txtAd"), txtDeger = S(a, "txtDeger") });

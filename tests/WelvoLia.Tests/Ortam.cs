@@ -3,14 +3,15 @@ using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Ortak;
+using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 
 namespace WelvoLia.Tests;
 
 /// <summary>
-/// A company of the test's own: a FirmaDb in a temporary folder, opened through Kurulum.Ac as the
-/// program opens it, and a session that begins behind the licence check (an in-memory LisansSonuc;
-/// no key or token is made).
+/// Testin kendi firması: geçici klasörde, programın açtığı gibi Kurulum.Ac ile açılan bir FirmaDb ve
+/// lisans denetiminin arkasında başlayan bir oturum (bellekte kurulan LisansSonuc; anahtar ya da jeton
+/// üretilmez).
 /// </summary>
 public sealed class Ortam : IDisposable
 {
@@ -25,8 +26,8 @@ public sealed class Ortam : IDisposable
     public Kullanici Kullanici { get; }
     public Oturum O { get; }
 
-    /// <param name="yetkiler">The user's permissions; "*" grants all.</param>
-    /// <param name="moduller">Modules open in the licence; all of them when none are given.</param>
+    /// <param name="yetkiler">Kullanıcının izinleri; "*" hepsini verir.</param>
+    /// <param name="moduller">Lisansta açık modüller; verilmezse hepsi.</param>
     public Ortam(DateTime? simdi = null, string[]? yetkiler = null, string[]? moduller = null)
     {
         Saat = new SabitSaat(simdi ?? new DateTime(2026, 6, 15, 10, 0, 0));
@@ -47,13 +48,31 @@ public sealed class Ortam : IDisposable
         Sifreleme = sifreleme ?? new AlanSifreleme(RandomNumberGenerator.GetBytes(32)) { Hassas = RandomNumberGenerator.GetBytes(32) },
     };
 
-    /// <summary>Another user of the same company (same clock and data key), with the given permissions.</summary>
+    /// <summary>Aynı firmanın (aynı saat ve veri anahtarı) verilen izinlerle başka bir kullanıcısı.</summary>
     public Oturum BaskaKullanici(string ad, params string[] yetkiler)
     {
         var k = new Kullanici { AdSoyad = ad, Eposta = ad.ToLowerInvariant().Replace(' ', '.') + "@ornek.tr", RolId = Kullanici.RolId };
         Db.Kullanicilar.Add(k);
         Db.SaveChanges();
         return Oturum(k, yetkiler, TumModuller, Saat, O.Sifreleme);
+    }
+
+    /// <summary>Kurulum'un açtığı kasa.</summary>
+    public int Kasa() => Db.Hesaplar.First(x => x.Tur == HesapTuru.Kasa).Id;
+
+    public int KategoriId(string ad) => Db.Kategoriler.First(x => x.Ad == ad).Id;
+
+    /// <summary>Cari kartı, ekranların çağırdığı MuhasebeServisi.CariKaydet ile.</summary>
+    public Cari Cari(string ad = "Ada Yapı", string vergiNo = "", long acilis = 0)
+        => new MuhasebeServisi(Db, O).CariKaydet(new Cari { Ad = ad, VergiNo = vergiNo, AcilisKurus = acilis });
+
+    /// <summary>Personel kartı (personel/liste ekranının yaptığı gibi); ücret verilirse baştan geçerli yazılır.</summary>
+    public Personel Kisi(string ad, UcretTuru tur = UcretTuru.Aylik, long ucret = 0)
+    {
+        var ps = new PersonelServisi(Db, O);
+        var p = ps.PersonelKaydet(new Personel { AdSoyad = ad, GirisTarihi = new DateOnly(2025, 1, 1) }).Kayit;
+        if (ucret > 0) ps.UcretYaz(p.Id, tur, ucret);
+        return p;
     }
 
     public void Dispose()

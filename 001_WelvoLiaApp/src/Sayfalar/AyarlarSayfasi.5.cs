@@ -116,7 +116,8 @@ public sealed partial class AyarlarSayfasi : Sayfa
                     new Secenek("gider", "Gider"), new Secenek("gelir", "Gelir"),
                 }, "gider", true);
             // Every top-level category is offered, ordered by type then name, with the type shown
-            // as a prefix. The service rejects a parent of the other type.
+            // as a prefix. The parent's type is not cross-checked here against the type picked in
+            // the form.
             kf.Secim("alt", "Üst kategori (boş: ana kategori)", Db.Kategoriler.AsNoTracking().Where(p => p.UstId == null).OrderBy(p => p.Tur).ThenBy(p => p.Ad)
                 .ToList().Select(u => new Secenek(u.Id, (u.Tur == KategoriTuru.Gelir ? "Gelir" : "Gider") + " › " + u.Ad)));
             FormPaneli("Yeni kategori", kf, () =>

@@ -38,9 +38,11 @@ public sealed partial class AyarlarSayfasi : Sayfa
             panel.Children.Add(Ui.Bosluk(8));
             panel.Children.Add(Ui.Dugme("MFA'yı kapat", () =>
             {
-                var parola = Ui.Sor("MFA'yı kapatmak", "Doğrulama uygulamasındaki güncel 6 haneli kod:");
-                if (parola is null) return;
-                if (!Yap(() => servis.MfaKapat(parola))) return;
+                if (!Sor("MFA'yı kapatmak", out var parola, tehlike: true)) return;
+                // MfaKapat takes the current code from the authenticator app, not the password.
+                var kod = Ui.Sor("MFA'yı kapatmak", "Uygulamadaki güncel kod:");
+                if (kod is null) return;
+                if (!Yap(() => servis.MfaKapat(kod))) return;
                 Bildir();
                 Yenile();
             }, "TehlikeDugme"));

@@ -130,13 +130,10 @@ public sealed class UrunlerSayfasi : Sayfa
         if (u.Id != 0) f.Onay("aktif", "Aktif", u.Aktif);
         FormPaneli(u.Id == 0 ? "Yeni ürün" : u.Ad, f, () =>
         {
-            // A scanned barcode must pass its check digit, otherwise a later scan of it is refused.
-            var barkod = BarkodServisi.Temizle(f.Metin("barkod"));
-            if (!BarkodServisi.KontrolHanesiGecerli(barkod)) throw new IsKuraliHatasi("Barkodun kontrol hanesi tutmuyor; barkodu yeniden okutun.");
             var k = S.UrunKaydet(new Urun
             {
                 Id = u.Id, Ad = f.Metin("ad"), Kod = f.Metin("kod"), Tur = f.Secili<UrunTuru>("tur"),
-                Kategori = f.Metin("kategori"), Barkod = barkod, Birim = f.SeciliMetin("birim"),
+                Kategori = f.Metin("kategori"), Barkod = f.Metin("barkod"), Birim = f.SeciliMetin("birim"),
                 AlisFiyatKurus = f.Para("alis"), SatisFiyatKurus = f.Para("satis"), KdvOran = f.Secili<int>("kdv"),
                 MinStok = f.Miktar("min"), VarsayilanDepoId = f.SeciliId("depo"), Raf = f.Metin("raf"),
                 TedarikciCariId = f.SeciliId("tedarikci"), Kalinlik = u.Kalinlik, FotoYolu = u.FotoYolu,

@@ -52,7 +52,7 @@ public sealed class BySiparis
     [JsonPropertyName("id")] public long Id { get; set; }
     [JsonPropertyName("cari")] public int Cari { get; set; }
     [JsonPropertyName("durum")] public string Durum { get; set; } = "";
-    /// <summary>Sipariş bu firmaca sahiplenildi.</summary>
+    /// <summary>Sipariş bu cihazca sahiplenildi.</summary>
     [JsonPropertyName("sahipBen")] public bool SahipBen { get; set; }
     /// <summary>Bayinin gördüğü KDV hariç toplam (kuruş).</summary>
     [JsonPropertyName("toplam")] public long Toplam { get; set; }
@@ -82,7 +82,7 @@ public interface IBayiSunucu
     string? Hesap(int cari, string ad, string eposta, string yetki, bool stokGoster, bool aktif, bool davetYenile);
     /// <summary>Numarası <paramref name="sonra"/>dan büyük siparişler (en çok 500).</summary>
     BySiparisPaketi Siparisler(long sonra);
-    /// <summary>Gönderilmiş siparişi bu firmaya alır; başkası aldıysa false.</summary>
+    /// <summary>Gönderilmiş siparişi bu cihaza alır; başka cihaz aldıysa false.</summary>
     bool Sahiplen(long id);
     void DurumYaz(List<ByDurumYaz> durumlar);
     List<ByKayit> Kayitlar();

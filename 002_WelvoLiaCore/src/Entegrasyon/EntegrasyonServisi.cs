@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using WelvoLia.Core.Guvenlik;
+using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Platform;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
@@ -115,7 +116,7 @@ public sealed class EntegrasyonServisi(FirmaDb db, Oturum o) : ServisTemeli(db, 
                 uyarilar.Add($"Okunamayan MT940 satırı atlandı: {etiketler[i].Groups[2].Value.Split('\n')[0]}");
                 continue;
             }
-            var tutar = (long)Math.Round(decimal.Parse(m.Groups[4].Value.Replace(',', '.'), CultureInfo.InvariantCulture) * 100);
+            var tutar = Para.Kurus(decimal.Parse(m.Groups[4].Value.Replace(',', '.'), CultureInfo.InvariantCulture));
             if (m.Groups[3].Value is "D" or "RC") tutar = -tutar;
             var ack = i + 1 < etiketler.Count && etiketler[i + 1].Groups[1].Value == "86"
                 ? Regex.Replace(etiketler[i + 1].Groups[2].Value, @"\s+", " ").Trim() : "";

@@ -154,8 +154,6 @@ public static class PozDosyaOkuyucu
         return basMetin;
     }
 
-    private static readonly string[] Aylar = ["Ocak", "Şubat", "Mart", "Nisan", "Mayıs", "Haziran", "Temmuz", "Ağustos", "Eylül", "Ekim", "Kasım", "Aralık"];
-
     /// <summary>Dosya adından ve başlık metninden kurum, liste adı, yıl ve dönem tahmini.</summary>
     private static PozTahmin Tahmin(string dosyaAd, List<string> basMetin)
     {
@@ -166,7 +164,7 @@ public static class PozDosyaOkuyucu
             : t.Contains("devlet su işleri") || Regex.IsMatch(t, @"\bdsi\b") ? "Devlet Su İşleri"
             : t.Contains("iller bankası") ? "İller Bankası" : "";
         var y = Regex.Match(t, @"\b(199\d|20\d{2})\b");
-        var ay = Aylar.FirstOrDefault(a => Regex.IsMatch(t, @"\b" + a.ToLower(Tr) + @"\b"));
+        var ay = Enumerable.Range(1, 12).Select(Tarih.AyAdi).FirstOrDefault(a => Regex.IsMatch(t, @"\b" + a.ToLower(Tr) + @"\b"));
         var d = Regex.Match(t, @"\b(\d)\s*\.\s*dönem");
         var ad = basMetin.FirstOrDefault(x => x.ToLower(Tr).Contains("fiyat") && !x.ToLower(Tr).Contains("poz")) ?? "";
         return new PozTahmin(kurum, ad.Length > 160 ? ad[..160] : ad, y.Success ? int.Parse(y.Value) : null,

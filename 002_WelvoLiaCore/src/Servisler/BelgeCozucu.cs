@@ -139,7 +139,7 @@ public static class BelgeCozucu
         if (!int.TryParse(p[0], out var g) || !int.TryParse(p[1], out var a) || !int.TryParse(p[2], out var y)) return null;
         if (y < 100) y += 2000;
         if (y is < 2000 or > 2100 || a is < 1 or > 12 || g < 1 || g > DateTime.DaysInMonth(y, a)) return null;
-        return new DateOnly(y, a, g).ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
+        return Tarih.Yaz(new DateOnly(y, a, g));
     }
 
     private static string Sade(string s) => new(s.ToUpper(CultureInfo.GetCultureInfo("tr-TR")).Select(c => c switch

@@ -15,7 +15,6 @@ public sealed class FirmaBilgi : Varlik
     public string Eposta { get; set; } = "";
     public string Iban { get; set; } = "";
     public DateTime OlusturmaZamani { get; set; }
-    public string GuncellemeTarihi { get; set; } = "";
 }
 
 /// <summary>Şube / iş yeri.</summary>

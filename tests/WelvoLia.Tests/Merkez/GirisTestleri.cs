@@ -1,4 +1,5 @@
 using WelvoLia.Core.Altyapi;
+using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Ortak;
 using Xunit;
 
@@ -17,6 +18,7 @@ public sealed class GirisTestleri(MerkezSunucusu m) : IClassFixture<MerkezSunucu
             var h = await Assert.ThrowsAsync<IsKuraliHatasi>(() => acici.CevrimiciGiris("sahip@ornek.tr", "Parola.123", ""));
             Assert.Contains("lisans vermez", h.Message);
             Assert.Null(depo.SabitAnahtar());
+            Assert.Equal(LisansDurumu.Yok, (await acici.Yenile("firma-1")).Durum);
             Assert.Throws<IsKuraliHatasi>(() => acici.FirmaAc("firma-1", "sahip@ornek.tr", "Parola.123", "", true));
             Assert.False(File.Exists(depo.DbYolu("firma-1")));
         }

@@ -14,13 +14,11 @@ public sealed class PortalTestleri(MerkezSunucusu m) : IClassFixture<MerkezSunuc
     readonly string _firma = MerkezSunucusu.YeniFirma();
     readonly HttpClient _karsi = new();
 
-    Cari Cari(string ad) => new MuhasebeServisi(_o.Db, _o.O).CariKaydet(new Cari { Ad = ad, AcilisKurus = 12_500 });
-
     [Fact]
     public async Task MusteriPortaliYayinlarVeTalebiYanitlar()
     {
         var mp = new MusteriPortalServisi(_o.Db, _o.O, new MerkezMusteri(m.Taban, () => _firma, "cihaz-a"));
-        var cari = Cari("Portal müşterisi");
+        var cari = _o.Cari("Portal müşterisi", acilis: 12_500);
         Assert.NotNull(mp.PaylasimKaydet(new PortalPaylasim { CariId = cari.Id, Eposta = "Musteri@Ornek.tr", Bakiye = true, TalepAcabilir = true }));
         Assert.Equal(1, mp.Yayinla(true).Cari);
 
@@ -41,7 +39,7 @@ public sealed class PortalTestleri(MerkezSunucusu m) : IClassFixture<MerkezSunuc
     public async Task BayiPortaliUrunYayinlarVeSiparisiAlir()
     {
         var bp = new BayiPortalServisi(_o.Db, _o.O, new MerkezBayi(m.Taban, () => _firma, "cihaz-a"));
-        var cari = Cari("Bayi");
+        var cari = _o.Cari("Bayi");
         var urun = new StokServisi(_o.Db, _o.O).UrunKaydet(new Urun { Ad = "Vida", Birim = "adet", Tur = UrunTuru.TicariUrun, SatisFiyatKurus = 1_000, KdvOran = 20 });
         new ToptanServisi(_o.Db, _o.O).BayiYaz(new BayiKosul { CariId = cari.Id, IskontoYuzde = 10 });
         bp.HesapKaydet(cari.Id, "bayi@ornek.tr", true, true, true);

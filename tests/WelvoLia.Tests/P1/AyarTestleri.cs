@@ -93,6 +93,22 @@ public class AyarTestleri
     }
 
     [Fact]
+    public void SozlesmeSablonuKonusununAlanlariylaDolarBosAlanIsaretlenir()
+    {
+        using var o = new Ortam();
+        var s = new MetinSablonServisi(o.Db, o.O);
+        Assert.Equal(MetinSablonServisi.Hazirlar.Length, s.Liste().Count);
+        Assert.Contains("{{proje.ad}}", Assert.Throws<IsKuraliHatasi>(() => s.Kaydet(new MetinSablonu { Ad = "Teklif", Konu = "cari", Govde = "Sayın {{cari.ad}}, {{proje.ad}}" })).Message);
+        var sb = s.Kaydet(new MetinSablonu { Ad = "Teklif", Konu = "cari", Govde = "Sayın {{cari.ad}}, bedel {{elle.bedel}}, vade {{elle.vade}}." });
+        Assert.Equal(["bedel", "vade"], MetinSablonServisi.ElleAlanlar(sb.Govde));
+        Assert.Throws<IsKuraliHatasi>(() => s.Uret(sb.Id, null, new Dictionary<string, string>()));
+
+        var (_, belge, eksik) = s.Uret(sb.Id, o.Cari("Ayşe Çelik").Id, new Dictionary<string, string> { ["bedel"] = "1.000 TL", ["vade"] = " " });
+        Assert.Equal("Sayın Ayşe Çelik, bedel 1.000 TL, vade …………….", belge.Metin);
+        Assert.Equal(["elle.vade"], eksik);
+    }
+
+    [Fact]
     public void IslemGecmisiSuzulurYetkisizeKapalidir()
     {
         using var o = new Ortam();

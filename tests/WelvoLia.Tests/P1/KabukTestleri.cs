@@ -6,7 +6,7 @@ using Xunit;
 
 namespace WelvoLia.Tests.P1;
 
-/// <summary>Ana pencerenin menü, sistem seçimi ve komut araması kuralları.</summary>
+/// <summary>Ana pencerenin menü, sistem seçimi, yeni işlem menüsü, komut araması, yardım ve yenilikler kuralları.</summary>
 public class KabukTestleri
 {
     [Fact]
@@ -45,6 +45,22 @@ public class KabukTestleri
     }
 
     [Fact]
+    public void YeniIslemMenusuEkranVeYetkiyleSuzulurProfilIslemleriKatalogdaVardir()
+    {
+        // Ana pencerenin KullanilabilirIslemler'i gibi: ekran açık mı, yazma izni var mı.
+        var l = Islemler.Kullanilabilir(e => e.StartsWith("muhasebe/") || e == "gorevler", y => y == "muhasebe.yaz");
+        Assert.Contains(l, x => x.Kod == "yeni-gorev");
+        Assert.All(l, x => Assert.True(x.Yetki is "" or "muhasebe.yaz" && (x.Ekran.StartsWith("muhasebe/") || x.Ekran == "gorevler"), x.Kod));
+        Assert.All(Islemler.Hepsi, x => Assert.NotNull(EkranKatalogu.Bul(x.Ekran)));
+
+        Assert.Equal(KullaniciProfili.Muhasebe, ProfilSecimi.Belirle(y => y is "muhasebe.yaz" or "stok.yaz" or "rapor.gor"));
+        Assert.Equal(KullaniciProfili.Calisan, ProfilSecimi.Belirle(y => y == "stok.yaz"));
+        foreach (var p in Enum.GetValues<KullaniciProfili>())
+            foreach (var s in Sistemler.Katalog)
+                Assert.All(ProfilSecimi.VarsayilanIslemler(p, s.Kod), k => Assert.NotNull(Islemler.Bul(k)));
+    }
+
+    [Fact]
     public void KomutAramasiHarfVeYazimFarkiniTolereEder()
     {
         Assert.Equal("isik cagri", KomutArama.Sadele("IŞIK, Çağrı!"));
@@ -55,6 +71,16 @@ public class KabukTestleri
         Assert.Equal(0, KomutArama.Puan("ve ile", "Tahsilat ve ödemeler", ""));
         Assert.Equal(("Ahmet", "cari"), KomutArama.KayitTerimi("Ahmet'in cari ekstresi"));
         Assert.Equal(("34 ABC 12", "arac"), KomutArama.KayitTerimi("plaka 34 ABC 12"));
+    }
+
+    [Fact]
+    public void GuncellemedenSonraYalnizGorulmemisSurumlerinNotlariGelir()
+    {
+        Assert.Equal(["1.0.0"], SurumNotlari.Yeniler("0.9.5", "1.0.0").Select(x => x.Surum));
+        Assert.NotEmpty(SurumNotlari.Yeniler("0.9.5", "1.0.0")[0].Maddeler);
+        Assert.Empty(SurumNotlari.Yeniler("1.0.0", "1.0.0"));
+        Assert.Empty(SurumNotlari.Yeniler("1.0.0", "0.9.5"));
+        Assert.Empty(SurumNotlari.Yeniler(null, "1.0.0"));
     }
 
     /// <summary>İlk isteğe makale listesi döner, sonrakilerde ağ yokmuş gibi davranır.</summary>

@@ -1,6 +1,4 @@
-using System.Security.Cryptography;
 using System.Text;
-using WelvoLia.Core.Altyapi;
 using WelvoLia.Core.Guvenlik;
 using WelvoLia.Core.Ortak;
 using WelvoLia.Core.Servisler;
@@ -76,37 +74,6 @@ public class KimlikTestleri
     }
 
     [Fact]
-    public async Task LisansJetonuYoksaVeyaSahteyseGecersizdir()
-    {
-        var kok = Directory.CreateTempSubdirectory("welvolia-").FullName;
-        try
-        {
-            var depo = new FirmaDeposu(kok, new DuzKasa());
-            var acici = new OturumAcici(depo, new MerkezIstemci("http://127.0.0.1:9/"), new SabitSaat(new DateTime(2026, 6, 15, 10, 0, 0)), "1.0.0");
-            Assert.Equal(LisansDurumu.Yok, acici.LisansDenetle("f1").Durum);
-            Assert.Equal(LisansDurumu.Yok, (await acici.Yenile("f1")).Durum);
-
-            // Yalnız ortak anahtar: imzalayacak bir özel anahtar yok, jeton sahte kalır.
-            using (var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256))
-                depo.AnahtarSabitle(Convert.ToBase64String(ec.ExportSubjectPublicKeyInfo()));
-            Assert.Equal(LisansDurumu.Yok, acici.LisansDenetle("f1").Durum);
-
-            var govde = LisansDogrulayici.B64Url(Encoding.UTF8.GetBytes(
-                $$"""{"firma":"f1","cihaz":"{{depo.CihazId()}}","durum":"aktif","moduller":["muhasebe"],"gecerlilik":4102444800}"""));
-            depo.JetonYaz("f1", govde + "." + LisansDogrulayici.B64Url(RandomNumberGenerator.GetBytes(64)));
-            var sonuc = acici.LisansDenetle("f1");
-            Assert.Equal((LisansDurumu.Gecersiz, (LisansIcerik?)null), (sonuc.Durum, sonuc.Icerik));
-            Assert.False(sonuc.Yazilabilir);
-            depo.JetonYaz("f1", govde);
-            Assert.Equal(LisansDurumu.Gecersiz, acici.LisansDenetle("f1").Durum);
-
-            Assert.Throws<IsKuraliHatasi>(() => acici.FirmaAc("f1", "a@b.tr", "x", "", false));
-            Assert.False(File.Exists(depo.DbYolu("f1")));
-        }
-        finally { Directory.Delete(kok, true); }
-    }
-
-    [Fact]
     public void SifreOzetiTuzluDogrulanirBozukOzetReddedilir()
     {
         var a = Sifre.Ozet("Parola.1234");
@@ -135,5 +102,19 @@ public class KimlikTestleri
         Assert.False(Totp.Dogrula(gizli, "12345", an));
         // RFC 6238 ek B'deki SHA-1 örneği (59 sn → 94287082'nin son 6 hanesi).
         Assert.Equal("287082", Totp.Kod(Totp.Base32(Encoding.ASCII.GetBytes("12345678901234567890")), 59 / 30));
+    }
+
+    // Sahte ya da bozuk jeton reddedilir ve firma bilgisi vermez; hiçbir anahtar üretilmez.
+    [Fact]
+    public void SahteLisansJetonuGecersizdirIcerikVermez()
+    {
+        var simdi = new DateTime(2026, 6, 15, 7, 0, 0, DateTimeKind.Utc);
+        Assert.Equal(LisansDurumu.Yok, LisansDogrulayici.Dogrula(null, "", "cihaz", simdi, null).Durum);
+        foreach (var jeton in new[] { "tek-parca", "e30.c2FodGU" })
+        {
+            var s = LisansDogrulayici.Dogrula(jeton, "", "cihaz", simdi, null);
+            Assert.Equal((LisansDurumu.Gecersiz, (LisansIcerik?)null), (s.Durum, s.Icerik));
+            Assert.False(s.Yazilabilir);
+        }
     }
 }

@@ -98,7 +98,7 @@ public class KuralTestleri
         Assert.Contains("silinemez", Assert.Throws<IsKuraliHatasi>(() => o.Db.SaveChanges()).Message);
         o.Db.BekleyenleriAt();
 
-        var h = m.HareketKaydet(new Hareket { Tur = HareketTuru.Tahsilat, Tarih = o.Saat.Bugun, HesapId = o.Db.Hesaplar.First().Id, CariId = kesin.CariId, TutarKurus = 5_000 });
+        var h = m.HareketKaydet(new Hareket { Tur = HareketTuru.Tahsilat, Tarih = o.Saat.Bugun, HesapId = o.Kasa(), CariId = kesin.CariId, TutarKurus = 5_000 });
         o.Db.Hareketler.Remove(h);
         Assert.Throws<IsKuraliHatasi>(() => o.Db.SaveChanges());
         o.Db.BekleyenleriAt();
@@ -111,6 +111,7 @@ public class KuralTestleri
         Assert.Throws<IsKuraliHatasi>(() => m.TaslakSil(kesin.Id));
         m.TaslakSil(taslak.Id);
         Assert.Equal([kesin.Id], o.Db.Belgeler.Select(x => x.Id));
+        Assert.Single(o.Db.BelgeKalemleri);
         Assert.Single(o.Db.Hareketler);
         Assert.Contains(o.Db.IslemKayitlari, x => x.Varlik == "Belge" && x.Islem == "sil" && x.KayitId == taslak.Id.ToString());
     }

@@ -9,7 +9,7 @@ internal static class P1Veri
     public static Belge Satis(this Ortam o, string cari, long birimKurus, int gunOnce = 0, int? vadeGun = null)
     {
         var m = new MuhasebeServisi(o.Db, o.O);
-        var c = o.Db.Cariler.FirstOrDefault(x => x.Ad == cari) ?? m.CariKaydet(new Cari { Ad = cari });
+        var c = o.Db.Cariler.FirstOrDefault(x => x.Ad == cari) ?? o.Cari(cari);
         var t = o.Saat.Bugun.AddDays(-gunOnce);
         return m.BelgeKaydet(new Belge
         {

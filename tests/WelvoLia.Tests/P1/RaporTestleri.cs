@@ -107,12 +107,30 @@ public class RaporTestleri
     }
 
     [Fact]
+    public void AiBaglamiOnaysizHazirlanmazHassasSutunuVeYetkisizKonuyuGondermez()
+    {
+        using var o = new Ortam();
+        o.Cari("Güneş İnşaat", "1234567890");
+        var b = new AiBaglamServisi(o.Db, o.O);
+        Assert.Throws<IsKuraliHatasi>(() => b.GonderimIcinHazirla("Carilerin borç durumu"));
+        b.FirmaAyarla(false);
+        var bg = b.GonderimIcinHazirla("Carilerin borç durumu");
+        Assert.Equal(["Cari hesap bakiyeleri"], bg.Kullanilan);
+        Assert.Contains("Güneş İnşaat", bg.Metin);
+        Assert.DoesNotContain("1234567890", bg.Metin);
+
+        var s = new AiBaglamServisi(o.Db, o.BaskaKullanici("Stokçu", "rapor.gor", "stok.gor")).GonderimIcinHazirla("Carilerin borç durumu");
+        Assert.Equal((0, "Cari hesap bakiyeleri"), (s.Kullanilan.Count, Assert.Single(s.Yetkisiz)));
+        Assert.DoesNotContain("Güneş", s.Metin);
+    }
+
+    [Fact]
     public void PatronOzetiNakitAlacakVeGecikenRiskiGosterir()
     {
         using var o = new Ortam();
         var b = o.Satis("Ak Yapı", 100_000, gunOnce: 20, vadeGun: 10);
         new MuhasebeServisi(o.Db, o.O).HareketKaydet(new Hareket
-        { Tur = HareketTuru.Tahsilat, Tarih = o.Saat.Bugun, HesapId = o.Db.Hesaplar.First().Id, BelgeId = b.Id, TutarKurus = 20_000 });
+        { Tur = HareketTuru.Tahsilat, Tarih = o.Saat.Bugun, HesapId = o.Kasa(), BelgeId = b.Id, TutarKurus = 20_000 });
 
         var p = new PatronServisi(o.Db, o.O).Olustur();
         long? Metrik(string grup, string ad) => p.Metrikler.Single(x => x.Grup == grup && x.Ad == ad).Kurus;

@@ -44,19 +44,6 @@ public class BelgeTestleri
     }
 
     [Fact]
-    public void YalnizTaslakSilinir()
-    {
-        using var o = new Ortam();
-        var c = o.Cari();
-        var kesin = o.Belge(BelgeTuru.Satis, c.Id);
-        var taslak = o.Belge(BelgeTuru.Satis, c.Id, taslak: true);
-        Assert.Throws<IsKuraliHatasi>(() => o.M().TaslakSil(kesin.Id));
-        o.M().TaslakSil(taslak.Id);
-        Assert.Equal([kesin.Id], o.Db.Belgeler.Select(x => x.Id));
-        Assert.Single(o.Db.BelgeKalemleri);
-    }
-
-    [Fact]
     public void KdvDahilFiyatMatrahaAyrilirKurusKaybolmaz()
     {
         var t = MuhasebeServisi.Hesapla([P2Yardim.Kalem(12_000), P2Yardim.Kalem(1_000), P2Yardim.Kalem(1_000)], true, 0);

@@ -8,11 +8,6 @@ internal static class P2Yardim
 {
     public static MuhasebeServisi M(this Ortam o) => new(o.Db, o.O);
     public static DateOnly Gun(this Ortam o, int fark = 0) => o.O.Saat.Bugun.AddDays(fark);
-    public static int Kasa(this Ortam o) => o.Db.Hesaplar.First(x => x.Tur == HesapTuru.Kasa).Id;
-    public static int KategoriId(this Ortam o, string ad) => o.Db.Kategoriler.First(x => x.Ad == ad).Id;
-
-    public static Cari Cari(this Ortam o, string ad = "Ada Yapı", string vergiNo = "", long acilis = 0)
-        => o.M().CariKaydet(new Cari { Ad = ad, VergiNo = vergiNo, AcilisKurus = acilis });
 
     public static Hesap Banka(this Ortam o, long acilis = 0, string ad = "Ziraat TL", string iban = "")
         => o.M().HesapKaydet(new Hesap { Ad = ad, Tur = HesapTuru.Banka, AcilisKurus = acilis, Iban = iban });

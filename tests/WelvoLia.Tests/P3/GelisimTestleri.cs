@@ -101,7 +101,7 @@ public class GelisimTestleri
         using var o = new Ortam();
         var s = new PersonelIcServisi(o.Db, o.O);
         var a = o.Kisi("Ali Usta");
-        var ali = o.BaskaOturum("Ali");
+        var ali = o.BaskaKullanici("Ali");
         new OrganizasyonServisi(o.Db, o.O).HesapBagla(a.Id, ali.Kullanici.Id);
         var zimmet = o.Db.Zimmetler.Add(new Zimmet { PersonelId = a.Id }).Entity;
         o.Db.SaveChanges();

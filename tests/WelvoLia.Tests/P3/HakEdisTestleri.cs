@@ -60,7 +60,7 @@ public class HakEdisTestleri
     {
         using var o = new Ortam();
         var f = new PersonelFinansServisi(o.Db, o.O);
-        var kasa = o.Db.Hesaplar.First(x => x.Tur == HesapTuru.Kasa).Id;
+        var kasa = o.Kasa();
         var bugun = o.O.Saat.Bugun;
         var p = o.Kisi("Aylıkçı", UcretTuru.Aylik, 3_000_000);
 

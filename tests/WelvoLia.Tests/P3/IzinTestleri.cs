@@ -34,7 +34,7 @@ public class IzinTestleri
         var org = new OrganizasyonServisi(o.Db, o.O);
         var bugun = o.O.Saat.Bugun;
         var p = o.Kisi("Ali Usta");
-        var ali = o.BaskaOturum("Ali");
+        var ali = o.BaskaKullanici("Ali");
         org.HesapBagla(p.Id, ali.Kullanici.Id);
         var kendi = new PersonelIcServisi(o.Db, ali);
 

@@ -14,7 +14,7 @@ public class KurumTestleri
         using var o = new Ortam();
         var ik = new PersonelIcServisi(o.Db, o.O);
         var bugun = o.O.Saat.Bugun;
-        var ali = o.BaskaOturum("Ali");
+        var ali = o.BaskaKullanici("Ali");
         var p = new PersonelServisi(o.Db, o.O).PersonelKaydet(new Personel { AdSoyad = "Ali Usta", Departman = "Saha" }).Kayit;
         new OrganizasyonServisi(o.Db, o.O).HesapBagla(p.Id, ali.Kullanici.Id);
         var kendi = new PersonelIcServisi(o.Db, ali);
@@ -56,7 +56,7 @@ public class KurumTestleri
         Assert.Equal(2, Yaz("İş güvenliği", metin: "Yeni metin", id: a.Id).Surum);
         Yaz("İş güvenliği", metin: "FORKLİFT yalnız ehliyetli kullanılır", id: a.Id);
 
-        var kendi = new PersonelIcServisi(o.Db, o.BaskaOturum("Ali"));
+        var kendi = new PersonelIcServisi(o.Db, o.BaskaKullanici("Ali"));
         Assert.Equal(["Forklift kullanımı", "Depo düzeni", "İş güvenliği"], kendi.Makaleler("forklift").Select(x => x.Baslik));
         Assert.Equal(3, kendi.Makaleler(kategori: "İSG").Count);
         Assert.Throws<IsKuraliHatasi>(() => kendi.MakaleKaydet(new BilgiMakale { Baslik = "B", Metin = "M" }));
@@ -69,7 +69,7 @@ public class KurumTestleri
         var ik = new PersonelIcServisi(o.Db, o.O);
         var bugun = o.O.Saat.Bugun;
         var p = o.Kisi("Ali Usta");
-        var ali = o.BaskaOturum("Ali");
+        var ali = o.BaskaKullanici("Ali");
         var kendi = new PersonelIcServisi(o.Db, ali);
         Assert.Null(kendi.BenimPersonelim());
         Assert.Throws<IsKuraliHatasi>(() => kendi.Kartim());

@@ -9,8 +9,6 @@ namespace WelvoLia.Tests.P3;
 /// <summary>Personel hesapları, Hesabım ve personel masrafları.</summary>
 public class PersonelHesapTestleri
 {
-    static int Kasa(Ortam o) => o.Db.Hesaplar.First(x => x.Tur == HesapTuru.Kasa).Id;
-
     [Fact]
     public void AvansVeIadeOzetteEkstredeVeHesaplardaGorunur()
     {
@@ -19,11 +17,11 @@ public class PersonelHesapTestleri
         var bugun = o.O.Saat.Bugun;
         var p = o.Kisi("Ali Usta");
 
-        Assert.Throws<IsKuraliHatasi>(() => f.AvansVer(p.Id, PfTur.MasrafAvansi, bugun.AddDays(1), 100_000, Kasa(o)));
-        Assert.Throws<IsKuraliHatasi>(() => f.AvansVer(p.Id, PfTur.Kesinti, bugun, 100_000, Kasa(o)));
-        f.AvansVer(p.Id, PfTur.MasrafAvansi, bugun.AddDays(-2), 100_000, Kasa(o));
-        Assert.Throws<IsKuraliHatasi>(() => f.AvansIadesi(p.Id, bugun, 150_000, Kasa(o)));
-        f.AvansIadesi(p.Id, bugun.AddDays(-1), 30_000, Kasa(o));
+        Assert.Throws<IsKuraliHatasi>(() => f.AvansVer(p.Id, PfTur.MasrafAvansi, bugun.AddDays(1), 100_000, o.Kasa()));
+        Assert.Throws<IsKuraliHatasi>(() => f.AvansVer(p.Id, PfTur.Kesinti, bugun, 100_000, o.Kasa()));
+        f.AvansVer(p.Id, PfTur.MasrafAvansi, bugun.AddDays(-2), 100_000, o.Kasa());
+        Assert.Throws<IsKuraliHatasi>(() => f.AvansIadesi(p.Id, bugun, 150_000, o.Kasa()));
+        f.AvansIadesi(p.Id, bugun.AddDays(-1), 30_000, o.Kasa());
 
         Assert.Equal((100_000, 30_000, 70_000), (f.Ozet(p.Id).VerilenAvans, f.Ozet(p.Id).AvansIadesi, f.Ozet(p.Id).AcikAvans));
         Assert.Equal([100_000L, 70_000L], f.Ekstre(p.Id).Select(x => x.AvansBakiye));
@@ -32,7 +30,7 @@ public class PersonelHesapTestleri
         Assert.Equal(70_000, Assert.Single(f.Hesaplar(false), x => x.Personel.Id == p.Id).Ozet.AcikAvans);
         // Ön Muhasebe: kasa → avans hesabı ve geri virman.
         var avansHesabi = f.AvansHesabi();
-        Assert.Equal([(Kasa(o), (int?)avansHesabi, 100_000L), (avansHesabi, (int?)Kasa(o), 30_000L)],
+        Assert.Equal([(o.Kasa(), (int?)avansHesabi, 100_000L), (avansHesabi, (int?)o.Kasa(), 30_000L)],
             o.Db.Hareketler.Where(x => x.Tur == HareketTuru.Virman).OrderBy(x => x.Id).Select(x => new { x.HesapId, x.HedefHesapId, x.TutarKurus })
                 .AsEnumerable().Select(x => (x.HesapId, x.HedefHesapId, x.TutarKurus)));
     }
@@ -44,8 +42,8 @@ public class PersonelHesapTestleri
         var f = new PersonelFinansServisi(o.Db, o.O);
         var p = o.Kisi("Ali Usta");
         var q = o.Kisi("Veli Can");
-        f.AvansVer(p.Id, PfTur.MasrafAvansi, o.O.Saat.Bugun, 50_000, Kasa(o));
-        var ben = o.BaskaOturum("Ali");
+        f.AvansVer(p.Id, PfTur.MasrafAvansi, o.O.Saat.Bugun, 50_000, o.Kasa());
+        var ben = o.BaskaKullanici("Ali");
         var kf = new PersonelFinansServisi(o.Db, ben);
         Assert.Null(kf.KendiPersonelId());
 
@@ -67,7 +65,7 @@ public class PersonelHesapTestleri
         using var o = new Ortam();
         var f = new PersonelFinansServisi(o.Db, o.O);
         var p = o.Kisi("Ali Usta");
-        var ben = o.BaskaOturum("Ali");
+        var ben = o.BaskaKullanici("Ali");
         f.KullaniciBagla(p.Id, ben.Kullanici.Id);
         var kf = new PersonelFinansServisi(o.Db, ben);
 
@@ -87,7 +85,7 @@ public class PersonelHesapTestleri
         Assert.Throws<IsKuraliHatasi>(() => kf.EkEkle(m.Id, "ayni.pdf", pdf));
         Assert.Throws<IsKuraliHatasi>(() => kf.EkEkle(m.Id, "fis.png", [.. "%PDF-1.4 sahte png"u8]));
         Assert.Throws<IsKuraliHatasi>(() => kf.EkEkle(m.Id, "fis.exe", [.. "MZ..............."u8]));
-        Assert.Throws<YetkiHatasi>(() => new PersonelFinansServisi(o.Db, o.BaskaOturum("Başka")).EkOku(ek.Id));
+        Assert.Throws<YetkiHatasi>(() => new PersonelFinansServisi(o.Db, o.BaskaKullanici("Başka")).EkOku(ek.Id));
     }
 
     [Fact]
@@ -105,7 +103,7 @@ public class PersonelHesapTestleri
 
         f.KullaniciBagla(p.Id, o.Kullanici.Id);
         Assert.Throws<IsKuraliHatasi>(() => f.MasrafOnayla(m1.Id));
-        var sef = new PersonelFinansServisi(o.Db, o.BaskaOturum("Müdür", "*"));
+        var sef = new PersonelFinansServisi(o.Db, o.BaskaKullanici("Müdür", "*"));
         sef.MasrafOnayla(m1.Id);
         sef.MasrafIptal(m2.Id, "mükerrer fiş");
 

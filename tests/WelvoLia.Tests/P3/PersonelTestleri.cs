@@ -62,7 +62,7 @@ public class PersonelTestleri
             ps.UcretGecmisi(p));
         Assert.DoesNotContain("150000", p.UcretSifreli + p.UcretGecmisiSifreli);
 
-        var sef = new PersonelServisi(o.Db, o.BaskaOturum("Şef", "personel.gor"));
+        var sef = new PersonelServisi(o.Db, o.BaskaKullanici("Şef", "personel.gor"));
         Assert.Null(sef.Ucret(p));
         Assert.All(sef.UcretGecmisi(p), x => Assert.Null(x.Kurus));
         Assert.Throws<YetkiHatasi>(() => sef.UcretYaz(p.Id, UcretTuru.Aylik, 1));

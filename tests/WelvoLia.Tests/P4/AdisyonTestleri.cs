@@ -74,7 +74,7 @@ public class AdisyonTestleri
     {
         using var o = new Ortam();
         var (s, kofte, ayran, kiyma) = Menu(o);
-        var kasa = o.Db.Hesaplar.First(x => x.Tur == HesapTuru.Kasa).Id;
+        var kasa = o.Kasa();
         var a = s.Ac(AdisyonTuru.Masa, s.MasaKaydet(new Masa { Ad = "M1" }).Id, 2);
         s.Ekle(a.Id, kofte.Id, 2);
         s.Ekle(a.Id, ayran.Id);
@@ -102,7 +102,7 @@ public class AdisyonTestleri
     {
         using var o = new Ortam();
         var (s, kofte, ayran, kiyma) = Menu(o);
-        var kasa = o.Db.Hesaplar.First(x => x.Tur == HesapTuru.Kasa).Id;
+        var kasa = o.Kasa();
         var a = s.Ac(AdisyonTuru.GelAl);
         s.Ekle(a.Id, kofte.Id, 2);
         s.Ikram(s.Ekle(a.Id, kofte.Id).Id);

@@ -15,7 +15,7 @@ public class AtolyeTestleri
         var dolap = o.Urun("Dolap");
         var s = a.SiparisKaydet(new Siparis
         {
-            CariId = o.Cari("Müşteri", CariTuru.Musteri).Id, Tarih = o.O.Saat.Bugun, TeslimTarihi = o.O.Saat.Bugun.AddDays(10),
+            CariId = o.Cari("Müşteri").Id, Tarih = o.O.Saat.Bugun, TeslimTarihi = o.O.Saat.Bugun.AddDays(10),
             Kalemler = [new SiparisKalem { UrunId = dolap.Id, Aciklama = "Dolap", Adet = 2, Miktar = 2, BirimFiyatKurus = 15_000, KdvOran = 20 }]
         });
         var e = a.SiparistenIsEmri(s.Kalemler[0].Id, a.AtolyeKaydet(new Atolye { Ad = "Kaynakhane" }).Id, null);

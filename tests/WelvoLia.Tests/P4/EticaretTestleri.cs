@@ -9,7 +9,7 @@ namespace WelvoLia.Tests.P4;
 public class EticaretTestleri
 {
     static EtKanal Kanal(Ortam o) => new EticaretServisi(o.Db, o.O)
-        .KanalKaydet(new EtKanal { Ad = "Pazaryeri", CariId = o.Cari("Pazaryeri A.Ş.", CariTuru.Musteri).Id, KomisyonYuzde = 10, KargoKurus = 3_000 });
+        .KanalKaydet(new EtKanal { Ad = "Pazaryeri", CariId = o.Cari("Pazaryeri A.Ş.").Id, KomisyonYuzde = 10, KargoKurus = 3_000 });
 
     [Fact]
     public void KargolananSiparisFaturalanirStoktanCikarIadeCikisMaliyetiyleDoner()

@@ -39,7 +39,7 @@ public class OperasyonTestleri
         var a = new AtolyeServisi(o.Db, o.O);
         var ie = a.IsEmriKaydet(new IsEmri { Aciklama = "Korkuluk" });
         a.Durum(ie.Id, IsEmriDurumu.Hazir);
-        var cari = o.Cari("Müşteri", CariTuru.Musteri);
+        var cari = o.Cari("Müşteri");
         Assert.Throws<IsKuraliHatasi>(() => s.TeslimatKaydet(new TeslimatKaydi { Icerik = "Korkuluk" }));
         var t = s.TeslimatKaydet(new TeslimatKaydi { CariId = cari.Id, IsEmriId = ie.Id, Icerik = "Korkuluk 12 m", PlanTarihi = o.O.Saat.Bugun });
         Assert.Equal("TS-2026-0001", t.No);

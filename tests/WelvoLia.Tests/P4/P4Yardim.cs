@@ -15,10 +15,4 @@ internal static class P4Yardim
         => new StokServisi(o.Db, o.O).Giris(u.Id, depo, miktar, u.Birim, maliyet);
 
     public static decimal Stok(this Ortam o, Urun u, int? depo = null) => new StokServisi(o.Db, o.O).Stok(u.Id, depo);
-
-    public static Cari Cari(this Ortam o, string ad, CariTuru tur = CariTuru.Tedarikci)
-        => new MuhasebeServisi(o.Db, o.O).CariKaydet(new Cari { Ad = ad, Tur = tur });
-
-    public static Personel Kisi(this Ortam o, string ad)
-        => new PersonelServisi(o.Db, o.O).PersonelKaydet(new Personel { AdSoyad = ad, GirisTarihi = new DateOnly(2025, 1, 1) }).Kayit;
 }

@@ -8,8 +8,6 @@ namespace WelvoLia.Tests.P4;
 /// <summary>pos/kasa ve pos/varyant: satış, kampanya, para üstü, müşteri puanı, iade, gün sonu, varyant matrisi.</summary>
 public class PerakendeTestleri
 {
-    static int Kasa(Ortam o) => o.Db.Hesaplar.First(x => x.Tur == HesapTuru.Kasa).Id;
-
     [Fact]
     public void VaryantMatrisiHerRenkBedenIcinKartAcarEkYalnizYenileriEkler()
     {
@@ -44,9 +42,9 @@ public class PerakendeTestleri
         Assert.Equal(2_000, s.KampanyaHesapla([(u.Id, 2m, 10_000L)]).Single().Indirim);
 
         var sepet = new[] { new SepetSatir(u.Id, 3, u.SatisFiyatKurus) };
-        Assert.Throws<IsKuraliHatasi>(() => s.Satis(sepet, [new(Kasa(o), 25_000, "Kart")]));
-        Assert.Throws<IsKuraliHatasi>(() => s.Satis(sepet, [new(Kasa(o), 15_000)]));
-        var satis = s.Satis(sepet, [new(Kasa(o), 5_000, "Kart"), new(Kasa(o), 20_000)]);
+        Assert.Throws<IsKuraliHatasi>(() => s.Satis(sepet, [new(o.Kasa(), 25_000, "Kart")]));
+        Assert.Throws<IsKuraliHatasi>(() => s.Satis(sepet, [new(o.Kasa(), 15_000)]));
+        var satis = s.Satis(sepet, [new(o.Kasa(), 5_000, "Kart"), new(o.Kasa(), 20_000)]);
         Assert.Equal((20_000L, 5_000L), (satis.ToplamKurus, satis.ParaUstuKurus));
         Assert.Equal(20_000, o.Db.Hareketler.Where(x => x.BelgeId == satis.BelgeId).Sum(x => x.TutarKurus));
         Assert.Equal(7, o.Stok(u));
@@ -62,20 +60,20 @@ public class PerakendeTestleri
         var s = new PerakendeServisi(o.Db, o.O);
         var u = o.Urun("Ayakkabı", satis: 10_000);
         o.Giris(u, 5);
-        var c = o.Cari("Sadık Müşteri", CariTuru.Musteri);
+        var c = o.Cari("Sadık Müşteri");
         s.SadakatAyariYaz(5, 100);
-        var ilk = s.Satis([new SepetSatir(u.Id, 2, 10_000)], [new(Kasa(o), 20_000)], c.Id);
+        var ilk = s.Satis([new SepetSatir(u.Id, 2, 10_000)], [new(o.Kasa(), 20_000)], c.Id);
         Assert.Equal(10, s.PuanBakiye(c.Id));
-        Assert.Throws<IsKuraliHatasi>(() => s.Satis([new SepetSatir(u.Id, 1, 10_000)], [new(Kasa(o), 10_000)], c.Id, puanKullan: 11));
-        var ikinci = s.Satis([new SepetSatir(u.Id, 1, 10_000)], [new(Kasa(o), 9_700)], c.Id, puanKullan: 3);
+        Assert.Throws<IsKuraliHatasi>(() => s.Satis([new SepetSatir(u.Id, 1, 10_000)], [new(o.Kasa(), 10_000)], c.Id, puanKullan: 11));
+        var ikinci = s.Satis([new SepetSatir(u.Id, 1, 10_000)], [new(o.Kasa(), 9_700)], c.Id, puanKullan: 3);
         Assert.Equal((9_700L, 7L), (ikinci.ToplamKurus, s.PuanBakiye(c.Id)));
 
-        var iade = s.Iade(ilk.Id, [(u.Id, 1m)], Kasa(o), "numara küçük");
+        var iade = s.Iade(ilk.Id, [(u.Id, 1m)], o.Kasa(), "numara küçük");
         Assert.Equal(10_000, iade.TutarKurus);
         Assert.Equal(2, s.PuanBakiye(c.Id));
         Assert.Equal(3, o.Stok(u));
-        Assert.Throws<IsKuraliHatasi>(() => s.Iade(ilk.Id, [(u.Id, 2m)], Kasa(o), "numara küçük"));
-        Assert.Throws<IsKuraliHatasi>(() => s.Iade(ilk.Id, [(u.Id, 1m)], Kasa(o), ""));
+        Assert.Throws<IsKuraliHatasi>(() => s.Iade(ilk.Id, [(u.Id, 2m)], o.Kasa(), "numara küçük"));
+        Assert.Throws<IsKuraliHatasi>(() => s.Iade(ilk.Id, [(u.Id, 1m)], o.Kasa(), ""));
         var gs = s.GunSonu(o.O.Saat.Bugun);
         Assert.Equal((2, 29_700L, 1, 10_000L), (gs.Satis, gs.Ciro, gs.Iade, gs.IadeTutar));
     }

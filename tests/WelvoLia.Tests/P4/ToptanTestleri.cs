@@ -20,7 +20,7 @@ public class ToptanTestleri
         s.FiyatYaz(liste.Id, sampuan.Id, 900, 10);
         s.FiyatYaz(liste.Id, sampuan.Id, 800, 50);
         s.FiyatYaz(liste.Id, sampuan.Id, 0, 50);
-        var bayi = o.Cari("Ege Bayi", CariTuru.Musteri);
+        var bayi = o.Cari("Ege Bayi");
         s.BayiYaz(new BayiKosul { CariId = bayi.Id, ListeId = liste.Id, IskontoYuzde = 10, VadeGun = 30, Bolge = "Ege" });
         return (s, bayi, sampuan, krem, liste);
     }

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using WelvoLia.Core.IhaleSistemi;
-using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 
 namespace WelvoLia.Tests.P5;
@@ -9,10 +8,6 @@ namespace WelvoLia.Tests.P5;
 internal static class P5Veri
 {
     public static DateOnly Bugun(Ortam e) => e.O.Saat.Bugun;
-    public static int Cari(Ortam e, string ad = "Yapı A.Ş.") =>
-        new MuhasebeServisi(e.Db, e.O).CariKaydet(new Cari { Ad = ad, Tur = CariTuru.Ikisi }).Id;
-    public static int Kategori(Ortam e, string ad) => e.Db.Kategoriler.First(x => x.Ad == ad).Id;
-    public static int Kasa(Ortam e) => e.Db.Hesaplar.First().Id;
 
     /// <summary>Satırları ilk sayfaya yazılmış bir xlsx; "=" ile başlayan metin formüldür.</summary>
     public static byte[] Xlsx(params object?[][] satirlar)

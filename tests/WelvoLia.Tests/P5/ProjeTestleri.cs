@@ -15,7 +15,7 @@ public sealed class ProjeTestleri : IDisposable
 
     private Proje Yeni(ProjeUcretTuru tur, long bedel = 0, decimal butceSaat = 0) => S.ProjeKaydet(new Proje
     {
-        Ad = "Web sitesi", CariId = Cari(e), UcretTuru = tur, ButceKurus = bedel, SaatUcretKurus = 10_000, ButceSaat = butceSaat,
+        Ad = "Web sitesi", CariId = e.Cari().Id, UcretTuru = tur, ButceKurus = bedel, SaatUcretKurus = 10_000, ButceSaat = butceSaat,
         KdvOran = 20, Baslangic = Bugun(e).AddDays(-10), Durum = ProjeDurumu.Aktif, SorumluId = e.Kullanici.Id
     });
 

@@ -24,16 +24,16 @@ public sealed class SantiyeTestleri : IDisposable
     public void SantiyeMasrafVeTahsilatOzeteYansir()
     {
         var s = new SantiyeServisi(e.Db, e.O);
-        int cari = Cari(e), nakliye = Kategori(e, "Nakliye");
+        int cari = e.Cari().Id, nakliye = e.KategoriId("Nakliye");
         var st = Yeni(cari);
         Assert.StartsWith("ST", st.Kod);
         Assert.Equal(st.Id, e.Db.Depolar.Single(x => x.Id == st.StokDepoId).SantiyeId);
 
-        var b = s.MasrafEkle(st.Id, Bugun(e), nakliye, 10_000, 20, false, "Kum nakliyesi", cari, "F-1", Kasa(e));
+        var b = s.MasrafEkle(st.Id, Bugun(e), nakliye, 10_000, 20, false, "Kum nakliyesi", cari, "F-1", e.Kasa());
         Assert.Equal(BelgeTuru.Alis, b.Tur);
         Assert.Equal(12_000, e.Db.Hareketler.Single(x => x.BelgeId == b.Id && x.Tur == HareketTuru.Odeme).TutarKurus);
         Assert.Equal(BelgeTuru.Gider, s.MasrafEkle(st.Id, Bugun(e), nakliye, 5_000, 0, false, "Yol").Tur);
-        s.TahsilatEkle(st.Id, Bugun(e), 500_000, Kasa(e), "Hakediş", "");
+        s.TahsilatEkle(st.Id, Bugun(e), 500_000, e.Kasa(), "Hakediş", "");
 
         var o = s.Ozet(st.Id);
         Assert.Equal(1_200_000, o.SozlesmeKdvDahil);
@@ -74,14 +74,14 @@ public sealed class SantiyeTestleri : IDisposable
         var h = Assert.Throws<IsKuraliHatasi>(() => s.Kaydet(new Santiye { Ad = "X", Baslangic = Bugun(e), PlanlananBitis = Bugun(e).AddDays(-1) }));
         Assert.Contains("bitiş", h.Message);
         var st = Yeni();
-        Assert.Throws<IsKuraliHatasi>(() => s.TahsilatEkle(st.Id, Bugun(e), 100, Kasa(e), "Avans", ""));
+        Assert.Throws<IsKuraliHatasi>(() => s.TahsilatEkle(st.Id, Bugun(e), 100, e.Kasa(), "Avans", ""));
         Assert.Throws<IsKuraliHatasi>(() => s.Kaydet(new Santiye { Ad = "Y", Kod = st.Kod }));
     }
 
     [Fact]
     public void MaliyetYetkisizOzetTutarGostermez()
     {
-        var st = Yeni(Cari(e));
+        var st = Yeni(e.Cari().Id);
         var o = new SantiyeServisi(e.Db, e.BaskaKullanici("Şef", "santiye.gor")).Ozet(st.Id);
         Assert.False(o.MaliyetGorunur);
         Assert.Equal(0, o.SozlesmeKdvDahil);
@@ -139,10 +139,10 @@ public sealed class SantiyeTestleri : IDisposable
     {
         var op = new SantiyeOperasyonServisi(e.Db, e.O);
         var st = Yeni();
-        int taseron = Cari(e, "Demirci Ltd.");
+        int taseron = e.Cari("Demirci Ltd.").Id;
         var t = op.TaseronKaydet(new TaseronSozlesme { SantiyeId = st.Id, CariId = taseron, Kapsam = "Demir işleri", TutarKurus = 500_000 });
-        new SantiyeServisi(e.Db, e.O).MasrafEkle(st.Id, Bugun(e), Kategori(e, "Malzeme"), 100_000, 20, false, "1. hakediş", taseron, "T-1");
-        var mb = new SantiyeServisi(e.Db, e.O).MasrafEkle(st.Id, Bugun(e), Kategori(e, "Malzeme"), 50_000, 20, false, "2. hakediş", taseron, "T-2", Kasa(e));
+        new SantiyeServisi(e.Db, e.O).MasrafEkle(st.Id, Bugun(e), e.KategoriId("Malzeme"), 100_000, 20, false, "1. hakediş", taseron, "T-1");
+        var mb = new SantiyeServisi(e.Db, e.O).MasrafEkle(st.Id, Bugun(e), e.KategoriId("Malzeme"), 50_000, 20, false, "2. hakediş", taseron, "T-2", e.Kasa());
 
         var satir = Assert.Single(op.Taseronlar(st.Id));
         Assert.Equal(("Demirci Ltd.", 150_000L, mb.GenelKurus), (satir.Cari, satir.Faturalanan, satir.Odenen));
@@ -184,10 +184,10 @@ public sealed class SantiyeTestleri : IDisposable
     {
         var op = new SantiyeOperasyonServisi(e.Db, e.O);
         var st = Yeni();
-        int nakliye = Kategori(e, "Nakliye");
+        int nakliye = e.KategoriId("Nakliye");
         op.ButceYaz(st.Id, nakliye, 40_000);
         op.ButceYaz(st.Id, nakliye, 50_000);
-        Assert.Throws<IsKuraliHatasi>(() => op.ButceYaz(st.Id, Kategori(e, "Satış"), 1));
+        Assert.Throws<IsKuraliHatasi>(() => op.ButceYaz(st.Id, e.KategoriId("Satış"), 1));
         new SantiyeServisi(e.Db, e.O).MasrafEkle(st.Id, Bugun(e), nakliye, 10_000, 20, false, "Nakliye");
         Assert.Equal(new ButceSatir(nakliye, "Nakliye", 50_000, 10_000), Assert.Single(op.Butce(st.Id)));
     }
