@@ -372,7 +372,7 @@ public sealed class AnaPencere : Window
         yedek.Tick += GunlukYedekTik;
         var esDurum = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         esDurum.Tick += EsDurumZamanlayiciTik;
-        var olay = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
+        var olay = new DispatcherTimer { Interval = TimeSpan.FromMinutes(15) };
         olay.Tick += OlayTik;
         foreach (var z in new[] { yedek, esDurum, olay }) z.Start();
         Closed += (_, _) => { foreach (var z in new[] { yedek, esDurum, olay }) z.Stop(); };
@@ -828,8 +828,24 @@ public sealed class AnaPencere : Window
         {
             var o = new MenuItem { Header = i.Ad, Icon = new TextBlock { Text = i.Simge, FontFamily = Ikonlar, FontSize = 13 } };
             o.Click += (_, _) => IslemCalistir(i);
+            o.ContextMenu = IslemMenusu(i);
             hedef.Add(o);
         }
+    }
+
+    /// <summary>İşlemin sağ tık menüsü: sık işlemlere sabitle ya da kaldır, varsayılana dön.</summary>
+    public ContextMenu IslemMenusu(IslemKaydi i, Action? sonra = null)
+    {
+        var menu = new ContextMenu();
+        menu.Opened += (_, _) =>
+        {
+            menu.Items.Clear();
+            var pinli = U.IslemPinli(i.Kod);
+            void Oge(string ad, Action a) { var m = new MenuItem { Header = ad }; m.Click += (_, _) => Ui.Guvenli(() => { a(); sonra?.Invoke(); }); menu.Items.Add(m); }
+            Oge(pinli ? "Sabitlemeyi kaldır" : "Sık işlemlere sabitle", () => U.IslemPinle(i.Kod, !pinli, Profil, KabukSistemi()));
+            Oge("Varsayılana dön", U.IslemleriSifirla);
+        };
+        return menu;
     }
 
     // ── Hesap menüsü (avatar) ──

@@ -116,7 +116,9 @@ public static partial class Duman
         } while (rehber.DumanIleri());
         rehber.Close();
 
-        var sonuclar = new List<SayfaSonuc>();
+        // Giriş penceresinde, ana pencerenin ilk çiziminde ve rehberde çıkan hatalar da raporlanır.
+        var sonuclar = new List<SayfaSonuc> { new("acilis", "Giriş, ana pencere ve rehber", 0,
+            Ui.Hatalar.Where(h => !h.StartsWith("is: ")).ToList()) };
         var atlanan = new List<string>();
         int sira = 0;
         foreach (var m in AnaPencere.Menu)

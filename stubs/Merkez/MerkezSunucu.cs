@@ -1,4 +1,7 @@
-// Stand-in for the maker's central server (MIVODOR merkezi): start-up, account/licence refusal, unit-price lists, AI, updates, error reports.
+// Stand-in for the maker's central server (MIVODOR merkezi): start-up, account/licence refusal, unit-price lists, help articles, AI, updates, error reports.
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -7,7 +10,8 @@ namespace WelvoLia.Merkez;
 /// <summary>
 /// Programın merkez istemcilerinin (MerkezIstemci, MerkezEsitleme, MerkezMusteri, MerkezSite, MerkezBayi) konuştuğu
 /// sunucunun yerel yerine geçeni. Hesap açmaz, giriş ve lisans vermez; jeton, anahtar ya da imza üretmez.
-/// Ayarlar: --urls (varsayılan http://127.0.0.1:5080), --veri (saklananlar), --poz (birim fiyat listeleri, *.json).
+/// Ayarlar: --urls (varsayılan http://127.0.0.1:5080), --veri (saklananlar), --poz (birim fiyat listeleri, *.json),
+/// --yardim (Yardım Merkezi makaleleri, *.json).
 /// </summary>
 public static class MerkezSunucu
 {
@@ -25,6 +29,7 @@ public static class MerkezSunucu
         var app = b.Build();
         var veri = Path.GetFullPath(b.Configuration["veri"] ?? Path.Combine(Path.GetTempPath(), "merkez-veri"));
         var poz = Path.GetFullPath(b.Configuration["poz"] ?? Path.Combine(veri, "poz"));
+        var yardim = Path.GetFullPath(b.Configuration["yardim"] ?? Path.Combine(veri, "yardim"));
         Directory.CreateDirectory(veri);
 
         // Hesap, giriş, lisans, davet, sistem talebi: hepsi aynı açıklamayla reddedilir; çıkışlarda yapılacak iş yok.
@@ -35,18 +40,20 @@ public static class MerkezSunucu
         app.Post("cikis", (_, _) => Tamam());
         app.Post("hatirla-cikis", (_, _) => Tamam());
 
-        // Birim fiyat listeleri: klasördeki her *.json bir liste (poz/indir yanıtı biçiminde; turAd, sayfa, lisansAd, aciklama isteğe bağlı).
-        app.MapGet("poz/kaynaklar", () => Results.Json(new { kaynaklar = PozKaynaklar(poz), yayinlar = Array.Empty<object>() }));
+        // Birim fiyat listeleri: klasördeki her *.json bir liste ve onun yayını (poz/indir yanıtı biçiminde; turAd, sayfa, lisansAd,
+        // aciklama ile yayının url, dosyaTuru, gecerlilik, yayin, nasil alanları isteğe bağlı).
+        app.MapGet("poz/kaynaklar", () => Results.Json(PozKatalog(poz)));
         app.Post("poz/indir", (g, _) =>
         {
             if (S(g, "jeton") == "") return Hata(401, "Oturum yok.");
-            var l = PozListeleri(poz);
-            var no = (int)L(g, "surum");
-            if (no < 1 || no > l.Count) return Hata(404, "Poz listesi bulunamadı.");
-            var d = l[no - 1];
+            var d = PozListeleri(poz).FirstOrDefault(x => x.No == L(g, "surum")).D;
+            if (d is null) return Hata(404, "Poz listesi bulunamadı.");
             if (S(d, "lisans") != "izin_verildi") return Hata(403, "Bu liste merkezden dağıtılamaz (lisans izni yok).");
             return Results.Json(new { yil = L(d, "yil"), kurum = S(d, "kurum"), ad = S(d, "ad"), donem = S(d, "donem"), lisans = S(d, "lisans"), kalemler = d["kalemler"]?.DeepClone() ?? new JsonArray() });
         });
+
+        // Yardım Merkezi: klasördeki her *.json bir makale (YardimMakale alanları ve gösterildiği ekranların anahtarları, "ekranlar").
+        app.MapGet("api/ym/v1/yardim", (string? ekran, string? q) => Results.Json(new { makaleler = Makaleler(yardim, ekran, q) }));
 
         // Bulut asistanı ve ses modeli yok; sürüm sorusuna istemcinin kendi sürümü döner (daha yenisi yok).
         const string AiYok = "Bulut asistanı bu sunucuda yok; program içi asistan çalışmaya devam eder.";
@@ -76,24 +83,61 @@ public static class MerkezSunucu
         return Results.Json(new { surum = s, notlar = "", url = "", sha256 = "", boyut = 0, imza = "", kanal = "", zorunlu = false });
     }
 
-    static List<JsonObject> PozListeleri(string klasor) => !Directory.Exists(klasor) ? [] :
+    /// <summary>Listenin numarası dosya adından türer (başka dosya eklenince değişmez); Zaman dosyanın son yazıldığı an.</summary>
+    static List<(int No, JsonObject D, long Zaman)> PozListeleri(string klasor) => !Directory.Exists(klasor) ? [] :
         Directory.GetFiles(klasor, "*.json").Order(StringComparer.Ordinal)
-            .Select(d => JsonNode.Parse(File.ReadAllText(d)) as JsonObject ?? new JsonObject()).ToList();
+            .Select(d => (No(Path.GetFileName(d)), JsonNode.Parse(File.ReadAllText(d)) as JsonObject ?? new JsonObject(), Zaman(d))).ToList();
 
-    /// <summary>Aynı kurum ve addaki listeler tek kaynağın sürümleridir; sürüm numarası dosyanın sıradaki yeri (1'den).</summary>
-    static List<object> PozKaynaklar(string klasor) =>
-        PozListeleri(klasor).Select((d, i) => (d, no: i + 1)).GroupBy(x => (S(x.d, "kurum"), S(x.d, "ad")))
-            .Select((k, i) =>
+    /// <summary>Aynı kurum ve addaki listeler tek kaynağın sürümleridir (kaynak numarası kurum ve addan); her liste bir yayındır,
+    /// yayının ve sürümün numarası listenin numarası.</summary>
+    static object PozKatalog(string klasor)
+    {
+        var l = PozListeleri(klasor);
+        int Kaynak(JsonObject d) => No(S(d, "kurum") + "\n" + S(d, "ad"));
+        return new
+        {
+            kaynaklar = l.GroupBy(x => Kaynak(x.D)).Select(k =>
             {
-                var d = k.First().d;
-                return (object)new
+                var d = k.First().D;
+                return new
                 {
-                    id = i + 1, kurum = S(d, "kurum"), ad = S(d, "ad"), turAd = S(d, "turAd"), sayfa = S(d, "sayfa"),
+                    id = k.Key, kurum = S(d, "kurum"), ad = S(d, "ad"), turAd = S(d, "turAd"), sayfa = S(d, "sayfa"),
                     lisans = S(d, "lisans"), lisansAd = S(d, "lisansAd"), dagitilabilir = S(d, "lisans") == "izin_verildi",
                     aciklama = S(d, "aciklama"), kontrol = "",
-                    surumler = k.Select(x => new { id = x.no, yil = L(x.d, "yil"), donem = S(x.d, "donem"), kayit = (x.d["kalemler"] as JsonArray)?.Count ?? 0 }),
+                    surumler = k.Select(x => new { id = x.No, yil = L(x.D, "yil"), donem = S(x.D, "donem"), kayit = (x.D["kalemler"] as JsonArray)?.Count ?? 0 }),
                 };
-            }).ToList();
+            }),
+            yayinlar = l.Select(x => new
+            {
+                id = x.No, kaynak = Kaynak(x.D), kurum = S(x.D, "kurum"), baslik = S(x.D, "ad"), tur = S(x.D, "turAd"),
+                yil = x.D["yil"] is null ? (long?)null : L(x.D, "yil"), donem = S(x.D, "donem"), dosyaTuru = S(x.D, "dosyaTuru"),
+                url = S(x.D, "url"), sayfa = S(x.D, "sayfa"), gecerlilik = S(x.D, "gecerlilik"), yayin = S(x.D, "yayin"),
+                lisans = S(x.D, "lisans"), lisansAd = S(x.D, "lisansAd"), nasil = S(x.D, "nasil"), bulundu = x.Zaman,
+            }),
+        };
+    }
+
+    /// <summary>ekran verilince o ekranın makaleleri; q verilince başlık, özet ya da gövdesinde q'nun her sözcüğü geçenler
+    /// (büyük/küçük harf ayrılmaz). Adresi olmayan makalenin adresi yardim/&lt;dosya adı&gt;.</summary>
+    static IEnumerable<object> Makaleler(string klasor, string? ekran, string? q)
+    {
+        var tr = new CultureInfo("tr-TR").CompareInfo;
+        var sozcukler = (q ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return (Directory.Exists(klasor) ? Directory.GetFiles(klasor, "*.json") : []).Order(StringComparer.Ordinal)
+            .Select(d => (d, m: JsonNode.Parse(File.ReadAllText(d)) as JsonObject ?? new JsonObject()))
+            .Where(x => ekran is not null ? (x.m["ekranlar"] as JsonArray)?.Any(e => (string?)e == ekran) == true
+                : sozcukler.Length > 0 && sozcukler.All(s => tr.IndexOf($"{S(x.m, "baslik")} {S(x.m, "ozet")} {S(x.m, "govde")}", s, CompareOptions.IgnoreCase) >= 0))
+            .Select(x => new
+            {
+                baslik = S(x.m, "baslik"), ozet = S(x.m, "ozet"), govde = S(x.m, "govde"),
+                url = S(x.m, "url") is { Length: > 0 } u ? u : "yardim/" + Path.GetFileNameWithoutExtension(x.d),
+                kategori = S(x.m, "kategori"), guncelleme = L(x.m, "guncelleme") is > 0 and var g ? g : Zaman(x.d),
+            });
+    }
+
+    /// <summary>Metinden kalıcı numara (1…int.MaxValue): aynı metin her çalışmada aynı numarayı verir.</summary>
+    static int No(string s) => (int)(BitConverter.ToUInt32(SHA256.HashData(Encoding.UTF8.GetBytes(s))) % int.MaxValue) + 1;
+    static long Zaman(string dosya) => new DateTimeOffset(File.GetLastWriteTimeUtc(dosya)).ToUnixTimeMilliseconds();
 
     // ---- ortak yardımcılar
 

@@ -26,7 +26,9 @@ public sealed class YardimPenceresi : Window
 		// replaced.
 		if (_acik is { IsVisible: true }) _acik.Close();
 		string veri = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MIVODOR Yazilim Muhasebe");
-		_acik = new YardimPenceresi(new YardimIstemcisi(veri, "https://mivodor.example/", (HttpMessageHandler?)null), ekran, ekranAdi);
+		// MIVODOR_YARDIM, yardım adresini (ör. bu makinedeki yerine geçen sunucu) değiştirir; boşsa ya da yoksa varsayılan adres.
+		var yardim = Environment.GetEnvironmentVariable("MIVODOR_YARDIM");
+		_acik = new YardimPenceresi(new YardimIstemcisi(veri, string.IsNullOrEmpty(yardim) ? "https://mivodor.example/" : yardim, (HttpMessageHandler?)null), ekran, ekranAdi);
 		_acik.Show();
 	}
 

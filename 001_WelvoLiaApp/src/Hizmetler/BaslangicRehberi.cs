@@ -312,6 +312,7 @@ namespace WelvoLia.App.Arayuz
                 btn.Content = icerik;
                 btn.Width = 320; btn.Margin = new Thickness(0, 0, 10, 10);
                 Ui.AutomationAdi(btn, islem.Ad);
+                btn.ContextMenu = _p.IslemMenusu(islem);
                 izgara.Children.Add(btn);
             }
             s.Children.Add(izgara);

@@ -27,7 +27,7 @@ public sealed class CekSenetSayfasi : Sayfa
                 renk: x => CekSenetServisi.Alinan(x.Tur) ? "#223FBF7F" : "#22F0782F")
             .Kolon<CekSenet>("Seri no", x => x.SeriNo).Kolon<CekSenet>("Banka", x => x.Banka).Kolon<CekSenet>("Cari", x => _c.GetValueOrDefault(x.CariId, ""), genislik: 1.8)
             .Kolon<CekSenet>("Vade", x => x.Vade, KolonTuru.Tarih, renk: x => x.Vade < Bugun &&
-            (x.Durum == CekSenetDurumu.Portfoyde || x.Durum == CekSenetDurumu.Bankada || x.Durum == CekSenetDurumu.Verildi) ? "#33EF5F57" : null)
+            (x.Durum == CekSenetDurumu.Portfoyde || x.Durum == CekSenetDurumu.TahsileVerildi || x.Durum == CekSenetDurumu.Verildi) ? "#33EF5F57" : null)
             .Kolon<CekSenet>("Durum", x => CekSenetServisi.DurumAd(x.Durum), KolonTuru.Rozet, genislik: 1.2)
             .Kolon<CekSenet>("Tutar", x => x.TutarKurus, KolonTuru.Para);
         _t.Acildi += o => Ac((CekSenet)o);
@@ -136,7 +136,7 @@ public sealed class CekSenetSayfasi : Sayfa
                     { S.Ciro(c.Id, ayni[0].Id, d); Bitti("Ciro edildi."); }
                 }));
             }
-            if (c.Durum == CekSenetDurumu.Portfoyde || c.Durum == CekSenetDurumu.Bankada)
+            if (c.Durum == CekSenetDurumu.Portfoyde || c.Durum == CekSenetDurumu.TahsileVerildi)
             {
                 // When the item already sits at a bank account (KonumHesapId set by handing it to
                 // collection), that account is used and the user is not asked; only items still in

@@ -113,11 +113,11 @@ public sealed class UrunlerSayfasi : Sayfa
     {
         var f = new Form()
             .Metin("ad", "Ürün adı", u.Ad, true, "", true)
-            .Metin("kod", "Kod", u.Kod, false, "Boşsa otomatik (UR-000001)")
+            .Metin("kod", "Kod", u.Kod, false, "Boşsa otomatik (UR-2026-0001)")
             .Secim("tur", "Tür", EnumSec<UrunTuru>(StokServisi.TurAd), u.Tur, true, false)
             .Metin("kategori", "Kategori", u.Kategori)
             .Metin("barkod", "Barkod", u.Barkod)
-            .Secim("birim", "Stok birimi", Metinler(Birimler.Liste), u.Birim, true, false)
+            .Secim("birim", "Stok birimi", Metinler([.. Birimler.Liste.Union([u.Birim])]), u.Birim, true, false)
             .Para("alis", "Alış fiyatı (KDV hariç)", u.AlisFiyatKurus)
             .Para("satis", "Satış fiyatı (KDV hariç)", u.SatisFiyatKurus)
             .Secim("kdv", "KDV", KdvOranlari(), u.KdvOran, true, false)

@@ -109,10 +109,10 @@ public static class KomutArama
             var ham = parca.Split('\'', '’')[0];
             var s = Sadele(ham);
             if (s == "") continue;
-            // Trimming trailing i/u/n letters lets inflected forms such as "musterin" or "carinin"
-            // hit the table. Only the first recognised term sets Ekran; later terms are dropped.
-            if (terim.TryGetValue(s, out var e) || terim.TryGetValue(s.TrimEnd('i', 'u', 'n'), out e))
-            { if (ekran == "") ekran = e; continue; }
+            // A term followed only by i/u/n letters counts, so inflected forms such as "musterin" or
+            // "carinin" hit the table. Only the first recognised term sets Ekran; later terms are dropped.
+            if (terim.Keys.FirstOrDefault(t => s.StartsWith(t, StringComparison.Ordinal) && s[t.Length..].Trim('i', 'u', 'n') == "") is { } kok)
+            { if (ekran == "") ekran = terim[kok]; continue; }
             if (edatlar.Contains(s) || Dolgu.Contains(s)) continue;
             // The raw form, minus trailing punctuation, is kept so the remaining name keeps its
             // original letters and case.

@@ -196,7 +196,9 @@ public sealed class EtkinlikServisi : ServisTemeli
     public List<EtkinlikOdemePlan> Plan(int etkinlikId)
     {
         Gor();
-        return Db.EtkinlikOdemePlanlari.AsNoTracking().Where(x => x.EtkinlikId == etkinlikId).OrderBy(x => x.Vade).ThenBy(x => x.Id).ToList();
+        var plan = Db.EtkinlikOdemePlanlari.AsNoTracking().Where(x => x.EtkinlikId == etkinlikId).OrderBy(x => x.Vade).ThenBy(x => x.Id).ToList();
+        if (Db.Etkinlikler.AsNoTracking().FirstOrDefault(x => x.Id == etkinlikId) is { } e) Dagit(plan, Odenen(e));
+        return plan;
     }
 
     /// <summary>Planı verilen satırlarla yeniden yazar; alınmış ödemeler yeni satırlara vade sırasıyla dağıtılır.</summary>
@@ -256,9 +258,9 @@ public sealed class EtkinlikServisi : ServisTemeli
     public List<(Etkinlik Etkinlik, long Geciken)> GecikenOdemeler()
     {
         Gor();
-        var gec = Db.EtkinlikOdemePlanlari.AsNoTracking().Where(x => x.Vade < Bugun && x.OdenenKurus < x.TutarKurus).ToList()
-            .GroupBy(x => x.EtkinlikId).ToDictionary(g => g.Key, g => g.Sum(x => x.TutarKurus - x.OdenenKurus));
-        var ids = gec.Keys.ToList();
+        var gec = Db.EtkinlikOdemePlanlari.AsNoTracking().Select(x => x.EtkinlikId).Distinct().ToList()
+            .ToDictionary(id => id, id => Plan(id).Where(x => x.Vade < Bugun).Sum(x => x.TutarKurus - x.OdenenKurus));
+        var ids = gec.Where(x => x.Value > 0).Select(x => x.Key).ToList();
         return Db.Etkinlikler.AsNoTracking().Where(x => ids.Contains(x.Id) && (x.Durum == EtkinlikDurumu.Kesin || x.Durum == EtkinlikDurumu.Yapildi))
             .OrderBy(x => x.Baslangic).ToList().Select(x => (x, gec[x.Id])).ToList();
     }

@@ -405,7 +405,7 @@ public sealed class MuhasebeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
         if (onDurum is { Durum: BelgeDurumu.Kesin } && Temiz(neden, 300).Length >= 3)
             KritikOnayServisi.GerekirseTalepEt(Db, O, "belge.iptal",
                 $"{onDurum.No} ({Para.Yaz(onDurum.GenelKurus)}) iptali: {Temiz(neden, 300)}",
-                new() { ["id"] = id.ToString(), ["neden"] = neden });
+                new() { ["id"] = id.ToString(), ["neden"] = neden }, tutar: onDurum.GenelKurus);
         Db.Islem(() =>
         {
             var b = Db.Belgeler.Include(x => x.Kalemler).FirstOrDefault(x => x.Id == id)

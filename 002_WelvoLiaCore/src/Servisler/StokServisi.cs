@@ -206,9 +206,9 @@ public sealed class StokServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
             satirlar.Add(new StokSatir(u, g.Key.DepoId, depolar.GetValueOrDefault(g.Key.DepoId, "?"),
                 miktar, OrtalamaMaliyet(u.Id), kritik));
         }
-        // Hiç hareketi olmayan (stoğu sıfır) ürünler — kritik filtresinde de görünsün
+        // Stoğu sıfır olan (hiç hareketi olmayan ya da hareketleri sıfırlanan) ürünler — kritik filtresinde de görünsün
         if (depoId is null)
-            foreach (var u in urunler.Values.Where(u => u.MinStok > 0 && !toplam.ContainsKey(u.Id)))
+            foreach (var u in urunler.Values.Where(u => u.MinStok > 0 && toplam.GetValueOrDefault(u.Id) == 0 && satirlar.All(s => s.Urun.Id != u.Id)))
                 satirlar.Add(new StokSatir(u, 0, "—", 0, u.AlisFiyatKurus, true));
 
         return [.. satirlar.OrderBy(x => x.Urun.Ad).ThenBy(x => x.Depo)];

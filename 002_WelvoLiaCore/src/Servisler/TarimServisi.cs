@@ -225,7 +225,7 @@ public sealed class TarimServisi : ServisTemeli
                 var m = Maliyet(e);
                 var svs = new StokServisi(Db, O);
                 var urun = Bul<Urun>(uid, "Hasat ürün kartı");
-                svs.Ekle(StokHareketTuru.UretimTuketim, urun, svs.VarsayilanDepo(urun), kg, Db.SiradakiNo("TH"),
+                svs.Ekle(StokHareketTuru.UretimGiris, urun, svs.VarsayilanDepo(urun), kg, Db.SiradakiNo("TH"),
                     m.HasatKg > 0 ? (long)Math.Round((decimal)m.Toplam / m.HasatKg, MidpointRounding.AwayFromZero) : 0,
                     $"{e.No} {e.Urun} hasadı");
                 Db.SaveChanges();

@@ -4,7 +4,7 @@ public enum BelgeTuru { Satis, Alis, Gelir, Gider }
 public enum BelgeDurumu { Taslak, Kesin, Iptal }
 public enum CariTuru { Musteri, Tedarikci, Ikisi }
 public enum CekSenetTuru { AlinanCek, AlinanSenet, VerilenCek, VerilenSenet }
-public enum CekSenetDurumu { Portfoyde, TahsileVerildi, TahsilEdildi, Bankada, CiroEdildi, Verildi, Odendi, IadeEdildi, Karsiliksiz, Iptal }
+public enum CekSenetDurumu { Portfoyde, TahsileVerildi, TahsilEdildi, CiroEdildi, Verildi, Odendi, IadeEdildi, Karsiliksiz, Iptal }
 public enum BankaTaslakDurumu { Bekliyor, Islendi, Yoksayildi }
 public enum AktiviteTuru { Arama, Eposta, Toplanti, Ziyaret, Gorev, Not }
 

@@ -10,6 +10,8 @@ public sealed class MerkezSunucusu : IAsyncLifetime
     public string Klasor { get; } = Directory.CreateTempSubdirectory("merkez-").FullName;
     /// <summary>Sunucunun dağıttığı birim fiyat listelerinin klasörü.</summary>
     public string PozKlasoru => Path.Combine(Klasor, "poz");
+    /// <summary>Sunucunun Yardım Merkezi makalelerinin klasörü.</summary>
+    public string YardimKlasoru => Path.Combine(Klasor, "yardim");
     public string Taban { get; private set; } = "";
 
     /// <summary>Sunucuda yeni bir firma: yerine geçen firmaları yalnız bu metinle ayırır, hiçbir şey onu doğrulamaz.</summary>
@@ -18,7 +20,8 @@ public sealed class MerkezSunucusu : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(PozKlasoru);
-        _app = WelvoLia.Merkez.MerkezSunucu.Kur(["--urls", "http://127.0.0.1:0", "--poz", PozKlasoru, "--veri", Klasor]);
+        Directory.CreateDirectory(YardimKlasoru);
+        _app = WelvoLia.Merkez.MerkezSunucu.Kur(["--urls", "http://127.0.0.1:0", "--poz", PozKlasoru, "--yardim", YardimKlasoru, "--veri", Klasor]);
         await _app.StartAsync();
         Taban = _app.Urls.First() + "/";
     }

@@ -25,4 +25,18 @@ public sealed class PozTestleri(MerkezSunucusu m) : IClassFixture<MerkezSunucusu
         Assert.Equal(2, eklenen);
         Assert.Equal(12_345, o.Db.Pozlar.Single(p => p.KaynakId == k.Id && p.PozNo == "15.150.1001").BirimFiyatKurus);
     }
+
+    [Fact]
+    public async Task YeniYayimlananListeBildirilir()
+    {
+        void Yaz(string dosya, int yil) => File.WriteAllText(Path.Combine(m.PozKlasoru, dosya),
+            JsonSerializer.Serialize(new { kurum = "Karayolları", ad = "Yol birim fiyatları", yil, lisans = "izin_verilmedi" }));
+        using var o = new Ortam();
+        var (merkez, p) = (new MerkezIstemci(m.Taban), new PozServisi(o.Db, o.O));
+        Yaz("karayollari-2025.json", 2025);
+        Assert.Empty(p.YeniYayinlar(await merkez.PozKaynaklari()));
+        Yaz("a-karayollari-2026.json", 2026); // öncekilerden önce sıralanır
+        Assert.Equal(2026, Assert.Single(p.YeniYayinlar(await merkez.PozKaynaklari())).Yil);
+        Assert.Contains(o.Db.Bildirimler, b => b.Baslik == "Yeni resmî liste: Karayolları");
+    }
 }

@@ -74,6 +74,12 @@ public class KabukTestleri
     }
 
     [Fact]
+    public void KomutAramasiCekimliKayitSozcugunuTanir()
+    {
+        Assert.Equal(("Atlas", "cari"), KomutArama.KayitTerimi("Atlas carinin ekstresi"));
+    }
+
+    [Fact]
     public void GuncellemedenSonraYalnizGorulmemisSurumlerinNotlariGelir()
     {
         Assert.Equal(["1.0.0"], SurumNotlari.Yeniler("0.9.5", "1.0.0").Select(x => x.Surum));

@@ -44,6 +44,17 @@ public class BelgeTestleri
     }
 
     [Fact]
+    public void TutarliOnayZinciriKesinBelgeIptaliniTalebeCevirir()
+    {
+        using var o = new Ortam();
+        var mudur = o.BaskaKullanici("Müdür", "*").Kullanici.Id;
+        new KritikOnayServisi(o.Db, o.O).ZincirKaydet(new OnayZinciri { Ad = "Büyük iptal", Islem = "belge.iptal", EnAzTutar = 100_000 }, [new(null, mudur, "Müdür")]);
+        var c = o.Cari();
+        Assert.Throws<OnayBekliyor>(() => o.M().BelgeIptal(o.Belge(BelgeTuru.Satis, c.Id, 100_000, 1).Id, "müşteri vazgeçti"));
+        o.M().BelgeIptal(o.Belge(BelgeTuru.Satis, c.Id).Id, "müşteri vazgeçti");
+    }
+
+    [Fact]
     public void KdvDahilFiyatMatrahaAyrilirKurusKaybolmaz()
     {
         var t = MuhasebeServisi.Hesapla([P2Yardim.Kalem(12_000), P2Yardim.Kalem(1_000), P2Yardim.Kalem(1_000)], true, 0);

@@ -135,6 +135,18 @@ public class StokTestleri
     }
 
     [Fact]
+    public void StokuSifiraDonenUrunKritikListesindeTekSatirdir()
+    {
+        using var o = new Ortam();
+        var s = new StokServisi(o.Db, o.O);
+        var u = o.Urun("Eldiven", minStok: 5);
+        o.Giris(u, 5);
+        s.Cikis(u.Id, null, 5, "adet", StokHareketTuru.SatisCikis);
+        var satir = Assert.Single(s.StokListesi(null, true));
+        Assert.Equal(("—", 0m), (satir.Depo, satir.Miktar));
+    }
+
+    [Fact]
     public void PasifDepoyaHareketYazilmaz()
     {
         using var o = new Ortam();

@@ -68,6 +68,21 @@ public class EtkinlikTestleri
     }
 
     [Fact]
+    public void FaturayaAlinanTahsilatPlaniKapatirGecikmeKalmaz()
+    {
+        using var o = new Ortam();
+        var (s, e, _) = Kur(o);
+        s.Kesinlestir(e.Id);
+        s.PlanYaz(e.Id, [(o.Bugun().AddDays(-5), 72000_00, "Tümü")]);
+        s.Yapildi(e.Id);
+        var y = s.Liste(hepsi: true).Single();
+        new MuhasebeServisi(o.Db, o.O).HareketKaydet(new Hareket { Tur = HareketTuru.Tahsilat, Tarih = o.Bugun(), HesapId = o.Kasa(),
+            CariId = y.CariId, BelgeId = y.BelgeId, TutarKurus = 72000_00, Yontem = "Nakit", Aciklama = "fatura tahsilatı" });
+        Assert.Equal(72000_00, Assert.Single(s.Plan(e.Id)).OdenenKurus);
+        Assert.Empty(s.GecikenOdemeler());
+    }
+
+    [Fact]
     public void TedarikciFaturasiKesinEtkinlikteKesilirKalemiKilitler()
     {
         using var o = new Ortam();

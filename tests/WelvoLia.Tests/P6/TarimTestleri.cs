@@ -64,6 +64,20 @@ public class TarimTestleri
     }
 
     [Fact]
+    public void HasatStogaKgMaliyetiyleUretimGirisiOlarakGirer()
+    {
+        using var o = new Ortam();
+        var s = new TarimServisi(o.Db, o.O);
+        var domates = o.Db.Urunler.Add(new Urun { Ad = "Domates", Birim = "kg" }).Entity;
+        o.Db.SaveChanges();
+        var tarla = s.TarlaKaydet(new Tarla { Ad = "Sera", AlanDekar = 2 });
+        var e = s.EkimKaydet(new Ekim { TarlaId = tarla.Id, Urun = "Domates", EkimTarihi = o.Bugun().AddDays(-90), AlanDekar = 2, HasatUrunId = domates.Id });
+        s.IslemEkle(e.Id, "Gübreleme", o.Bugun().AddDays(-30), "", maliyet: 1000_00);
+        s.HasatGir(e.Id, o.Bugun(), 500);
+        Assert.Equal(200, new StokServisi(o.Db, o.O).OrtalamaMaliyet(domates.Id));
+    }
+
+    [Fact]
     public void DestekOzetiReddedileniSaymazOdendiTarihIster()
     {
         using var o = new Ortam();
