@@ -362,7 +362,7 @@ public sealed class Tablo
     {
         // Only the rows currently bound are considered, meaning the first row of the current page
         // in the current sort.
-        if (Grid.ItemsSource is IEnumerable<Satir> dizi && dizi.FirstOrDefault() is { } s)
+        if (Grid.Items.OfType<Satir>().FirstOrDefault() is { } s)
             Ui.Guvenli(() => Acildi?.Invoke(s.Kaynak));
     }
 
