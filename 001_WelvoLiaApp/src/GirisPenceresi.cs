@@ -107,13 +107,15 @@ public sealed class GirisPenceresi : Window
         // so the next sign-in starts without it.
         p.Children.Add(Bag("Başka hesapla giriş yap (bu cihazı unut)", () => { U.Acici.HatirlaCikis(); GirisEkrani(); }));
         Goster(p);
-        _ = Mesgul(async () =>
+        _ = Ui.GuvenliAsync(async () =>
         {
             MerkezGirisSonuc? r;
             // A business-rule error, such as a revoked or expired remember token, sends the user
-            // to the password form with the server's message. Other exceptions are left to Mesgul.
+            // to the password form with the server's message. Other exceptions are left to Ui.GuvenliAsync.
             try { r = await U.Acici.HatirlananGiris(); }
-            catch (IsKuraliHatasi e) { GirisEkrani(e.Message); return; }
+            catch (IsKuraliHatasi e) { if (ReferenceEquals(_ic.Content, p)) GirisEkrani(e.Message); return; }
+            // The user may have left this screen (forgot the device) while the call was running.
+            if (!ReferenceEquals(_ic.Content, p)) return;
             // A null result means the server could not be reached. The e-mail is kept so the
             // password form is prefilled and offline sign-in is still possible.
             if (r is null)
