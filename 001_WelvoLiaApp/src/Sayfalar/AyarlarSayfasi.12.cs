@@ -122,7 +122,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
             var mfa = new StackPanel();
             mfa.Children.Add(new TextBlock { Text = "MFA etkin. Kapatmak için uygulamadaki güncel kod istenir.", TextWrapping = TextWrapping.Wrap });
             var kapat = new Button { Content = "MFA'yı kapat" };
-            kapat.Click += (_, _) =>
+            kapat.Click += (_, _) => Ui.Guvenli(() =>
             {
                 var kod = Ui.Sor("MFA kapat", "Uygulamadaki güncel kod:", "", false);
                 // A cancelled prompt returns null and leaves MFA on. An empty code is still passed
@@ -131,7 +131,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
                 s.MfaKapat(kod);
                 Bildirim.Goster("MFA kapatıldı.", BildirimTuru.Olumlu);
                 Tekrar();
-            };
+            });
             mfa.Children.Add(kapat);
             ic.Children.Add(Kart("MFA", mfa));
         }
