@@ -93,7 +93,8 @@ public sealed partial class AyarlarSayfasi : Sayfa
             File.Delete(gecici);
             throw new IsKuraliHatasi("Bu yedek başka bir firmaya ait (" + bilgi.FirmaAd + "). Yalnız aynı firmanın yedeği geri yüklenebilir.");
         }
-        U.KritikDogrula("Yedekten geri yükleme");
+        try { U.KritikDogrula("Yedekten geri yükleme"); }
+        catch { File.Delete(gecici); throw; }
         if (!Ui.Onayla("Geri yükle", $"{bilgi.Zaman:dd.MM.yyyy HH:mm} tarihli yedek ({bilgi.ProgramSurumu}) geri yüklenecek. Şu anki veriler önce 'geri-yukleme-oncesi' olarak saklanır. Program yeniden açılacak.", "Geri yükle", true))
         {
             // Declining also removes the decrypted temporary file.
