@@ -43,7 +43,7 @@ public sealed class CalismaAlaniSayfasi : Sayfa
     {
         _kok.Children.Clear();
         var ap = AnaPencere.Mevcut;
-        var alan = Kabuk.Alan(AlanAnahtari);
+        var alan = (Kabuk ?? Mevcut)?.Alan(AlanAnahtari);
         if (ap is null || alan is null) { _kok.Children.Add(Ui.Uyari("Bu çalışma alanında açabileceğiniz ekran yok.", "bilgi")); return; }
 
         // Only screens of this area that the window reports as open count. The same set filters
