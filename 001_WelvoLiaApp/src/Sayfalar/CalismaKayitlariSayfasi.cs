@@ -178,7 +178,7 @@ public sealed class CalismaKayitlariSayfasi : Sayfa
         // editing.
         if (duzenle && mevcut!.Miktar != "") f.SaltOkunur("Mevcut kayıt", mevcut.Miktar);
 
-        var sil = !duzenle ? null : Ui.Dugme("Sil", () =>
+        var sil = !duzenle || !Yazabilir("personel", "puantaj.yaz") ? null : Ui.Dugme("Sil", () =>
         {
             var neden = Ui.Sor("Kaydı sil", "Silme nedeni (işlem geçmişine yazılır):");
             // A blank or cancelled reason stops the deletion, since every delete must record a
