@@ -77,7 +77,9 @@ public static class FinansEkleri
         // The "f{id}-" prefix keeps same-named attachments apart, and invalid file-name characters
         // are dropped, so "a/b.pdf" for id 7 becomes "f7-ab.pdf".
         var yol = System.IO.Path.Combine(klasor, $"f{ekId}-{new string(ad.Where(c => !System.IO.Path.GetInvalidFileNameChars().Contains(c)).ToArray())}");
-        System.IO.File.WriteAllBytes(yol, veri);
+        // If an earlier copy is still held open by a viewer, that copy of the same attachment is opened.
+        try { System.IO.File.WriteAllBytes(yol, veri); }
+        catch (System.IO.IOException) when (System.IO.File.Exists(yol)) { }
         // If no program can open the file, the user is told the saved path so it can be opened
         // manually.
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(yol) { UseShellExecute = true }); }
