@@ -38,7 +38,7 @@ public sealed class HesaplarSayfasi : Sayfa
     /// through HesapKaydet.
     /// </summary>
     public override void Yenile() => _t.Doldur(Db.Hesaplar.AsNoTracking().OrderBy(h => h.Id).ToList());
-    public override void Yeni() => Duzenle(new Hesap());
+    public override void Yeni() { if (Yazabilir("muhasebe", "muhasebe.yaz")) Duzenle(new Hesap()); }
     private void Duzenle(Hesap h)
     {
         var f = new Form()
