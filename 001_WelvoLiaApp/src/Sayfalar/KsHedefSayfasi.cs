@@ -79,14 +79,13 @@ namespace WelvoLia.App.Sayfalar
                 dugmeler.Add(Ui.Dugme("Para ayır / geri al", () =>
                 {
                     var f = new Form()
-                        .Secim("h", "Hesap", Ks.Hesaplar(S), null, bos: true)
+                        .Secim("h", "Hesap", Ks.Hesaplar(S), null, zorunlu: true)
                         .Para("tutar", "Tutar", null, ipucu: "eksi = hedeften geri al")
                         .Tarih("t", "Tarih", O.Saat.Bugun, true)
                         .Metin("n", "Not", "", false);
                     FormPaneli("Katkı · " + d.Hedef.Ad, f, () =>
                     {
-                        // The account field allows an empty choice, but the value is unwrapped
-                        // with !, so saving with no account throws here.
+                        // The account field is required, so it offers no empty choice to unwrap.
                         S.Katki(d.Hedef.Id, f.SeciliId("h")!.Value, f.Para("tutar"), f.TarihZorunlu("t"), f.Metin("n"));
                         Ac(S.HedefDurumu(d.Hedef.Id));
                         // Keeps the form open after the panel is rebuilt, so several contributions
