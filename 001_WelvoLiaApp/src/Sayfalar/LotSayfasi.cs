@@ -78,7 +78,7 @@ public sealed class LotSayfasi : Sayfa
     {
         var f = new Form()
             .Secim("urun", "Ürün", Urunler(), null, true, true, "", true)
-            .Secim("depo", "Depo", Depolar())
+            .Secim("depo", "Depo", Depolar(), null, true, true, "", true)
             .Miktar("miktar", "Miktar")
             .Secim("tur", "Çıkış türü", new[] { new Secenek(StokHareketTuru.SatisCikis, "Satış / sevk"), new Secenek(StokHareketTuru.Fire, "Fire / imha"), new Secenek(StokHareketTuru.SantiyeTuketim, "Şantiyede tüketim") }, StokHareketTuru.SatisCikis)
             .Metin("lot", "Lot no (boş = FEFO)")
