@@ -115,12 +115,9 @@ public sealed class MenuSayfasi : Sayfa
             // When the stock fields are hidden, the existing UrunId is kept instead of being
             // cleared. An empty VAT field falls back to 10.
             var kk = new MenuKalem { Id = k.Id, Ad = f.Metin("ad"), Kategori = f.Metin("kat"), FiyatKurus = f.Para("fiyat"), KdvOran = f.Sayi("kdv") ?? 10, Mutfak = f.Onay("mutfak"), Aktif = f.Onay("aktif"), UrunId = urunler.Count > 0 ? f.SeciliId("dogrudan") : k.UrunId };
-            // Saving the item first supplies the Id (ok.Id) that a new item needs before its
-            // recipe can be written.
-            var ok = s.MenuKaydet(kk);
+            var satirlar = new List<(int UrunId, decimal Miktar)>();
             if (urunler.Count > 0)
             {
-                var satirlar = new List<(int UrunId, decimal Miktar)>();
                 for (var i = 0; i < 6; i++)
                 {
                     var id = f.SeciliId("r" + i);
@@ -128,13 +125,20 @@ public sealed class MenuSayfasi : Sayfa
                     // allowed.
                     if (id == null) continue;
                     // A selected ingredient without a quantity stops the save with a business-rule
-                    // error. The menu item itself has already been saved by then.
+                    // error. The menu item itself has not been saved yet at that point.
                     satirlar.Add((id.Value, f.MiktarBos("rm" + i) ?? throw new IsKuraliHatasi("Malzeme " + (i + 1) + " için miktar yazın.")));
                 }
+            }
+            // Saving the item first supplies the Id (ok.Id) that a new item needs before its
+            // recipe can be written. Both are saved together, so a rejected recipe leaves no new
+            // item behind for a retry to duplicate.
+            Db.Islem(() =>
+            {
+                var ok = s.MenuKaydet(kk);
                 // Writes the rows collected from the form, so the recipe matches exactly what the
                 // six slots show.
-                S.ReceteYaz(ok.Id, satirlar);
-            }
+                if (urunler.Count > 0) S.ReceteYaz(ok.Id, satirlar);
+            });
             Bildirim.Goster("Menü ürünü kaydedildi.", BildirimTuru.Olumlu);
             return true;
         });
