@@ -80,7 +80,8 @@ public sealed class TeslimatSayfasi : Sayfa
     private void Formu(TeslimatKaydi t)
     {
         var f = new Form()
-            .Secim("cari", "Cari", Cariler(true), t.CariId, zorunlu: false, aranabilir: true)
+            .Secim("cari", "Cari", Secenekler(Db.Cariler.AsNoTracking().Where(x => x.Aktif || x.Id == t.CariId).OrderBy(x => x.Ad),
+                x => new Secenek(x.Id, x.Ad)), t.CariId, zorunlu: false, aranabilir: true)
             .Secim("siparis", "Sipariş", Secenekler(Db.Siparisler.AsNoTracking()
                 .Where(x => x.Durum != SiparisDurumu.TeslimEdildi
                             || x.Id == t.SiparisId),
@@ -94,7 +95,7 @@ public sealed class TeslimatSayfasi : Sayfa
                 x => new Secenek(x.Id, x.Ad)), t.SantiyeId, aranabilir: false)
             .Tarih("plan", "Plan tarihi", t.PlanTarihi)
             .Metin("adres", "Adres", t.Adres, false, "", true)
-            .Secim("arac", "Araç", Secenekler(Db.Makineler.AsNoTracking().Where(x => x.Aktif),
+            .Secim("arac", "Araç", Secenekler(Db.Makineler.AsNoTracking().Where(x => x.Aktif || x.Id == t.AracId),
                 x => new Secenek(x.Id, x.Ad + (x.SeriNo != "" ? " " + x.SeriNo : ""))), t.AracId, aranabilir: false)
             .Metin("sofor", "Şoför / sorumlu", t.Sofor)
             .CokSatir("icerik", t.SahaTutanagi ? "Yapılan iş / tespitler" : "Teslim edilecekler", t.Icerik)
