@@ -77,6 +77,8 @@ public sealed class Esitleyici
         // has four characters; for example "ab" becomes "AB00".
         CihazKisa = (cihazId.Length >= 4 ? cihazId[..4] : cihazId.PadRight(4, '0')).ToUpperInvariant();
         db.EsitlemeTablolari();
+        if (_db.EsDurumAl("bilinmeyen").Split(',', StringSplitOptions.RemoveEmptyEntries).Any(Tipler.ContainsKey))
+        { Seq = 0; _db.EsDurumYaz("bilinmeyen", ""); }
     }
 
     public string Epoch => _db.EsDurumAl("epoch");
@@ -409,7 +411,8 @@ public sealed class Esitleyici
             {
                 Tazele(k.Liste);
                 EsGonderSonuc gr;
-                try { gr = await Task.Run(() => _s.Gonder(Epoch, k.Paket, k.Liste, true)); }
+                var gep = Epoch;
+                try { gr = await Task.Run(() => _s.Gonder(gep, k.Paket, k.Liste, true)); }
                 catch (IsKuraliHatasi e) when (e is not BaglantiHatasi and not EsitlemeSifirlandi)
                 {
                     SaltOkunur = true; SonHata = e.Message; break;   // kuyruk kalsın, sonra yeniden gönderilir
@@ -463,6 +466,11 @@ public sealed class Esitleyici
         // Records with changes still waiting in the queue are skipped, so incoming data does not
         // overwrite local edits that have not been sent yet.
         var kuyrukta = KuyrukOku().SelectMany(k => k.Liste).Select(d => (d.T, d.Id)).ToHashSet();
+        // Rows of tables this version does not know are skipped, but their tables are noted so the
+        // ledger is read again from the start once an upgraded version knows them.
+        var yeniTablo = satirlar.Select(s => s.T).Where(t => !Tipler.ContainsKey(t)).Distinct().ToList();
+        if (yeniTablo.Count > 0)
+            _db.EsDurumYaz("bilinmeyen", string.Join(",", _db.EsDurumAl("bilinmeyen").Split(',', StringSplitOptions.RemoveEmptyEntries).Union(yeniTablo)));
         int n = 0;
         Uyguluyor = true;
         try
