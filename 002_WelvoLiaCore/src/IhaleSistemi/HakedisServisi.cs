@@ -182,6 +182,7 @@ public sealed class HakedisServisi : ServisTemeli
         // are accepted here and caught at approval through the cumulative check.
         var m = Db.HakedisMiktarlari.FirstOrDefault(x => x.HakedisId == hakedisId && x.KalemId == kalemId)
                 ?? Db.HakedisMiktarlari.Add(new HakedisMiktar { HakedisId = hakedisId, KalemId = kalemId }).Entity;
+        if (m.BuDonem != buDonem) { h.FiyatFarkiKurus = 0; h.FfAciklama = ""; }
         m.BuDonem = buDonem;
         Db.SaveChanges();
     }
