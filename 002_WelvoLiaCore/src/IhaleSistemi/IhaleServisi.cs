@@ -214,7 +214,14 @@ public sealed class IhaleServisi : ServisTemeli
         });
     }
 
-    public List<IhaleKalem> Kalemler(int ihaleId) { Gor(); return Db.IhaleKalemleri.AsNoTracking().Where(x => x.IhaleId == ihaleId).OrderBy(x => x.Sira).ToList(); }
+    public List<IhaleKalem> Kalemler(int ihaleId)
+    {
+        Gor();
+        var liste = Db.IhaleKalemleri.AsNoTracking().Where(x => x.IhaleId == ihaleId).OrderBy(x => x.Sira).ToList();
+        // Without permission to see prices the reference price is hidden; the rows are not tracked.
+        if (!FiyatGorebilir) foreach (var k in liste) k.ReferansKurus = null;
+        return liste;
+    }
 
     /// <summary>Cetvelden gelen satırı düzeltir (poz/birim/miktar/başlık). Düzeltme ihale içinde geçerlidir;
     /// dışa aktarma cetvele yalnız fiyat ve tutar yazar.</summary>
