@@ -159,6 +159,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
         }
         if (Var(s, "bugun neler", "neler var", "ozetle", "gunaydin"))
         {
+            if (!Yt("kisisel.gor")) return Yetkisiz("kisisel.yukumluluk");
             var h = ks.Hatirlatmalar();
             return new AsistanYanit((Var(s, "gunaydin") ? "Günaydın. " : "") + (h.Count == 0 ? "Bugün dikkat isteyen bir kişisel iş görünmüyor." : string.Join(" ", h.Take(5))),
                 "genel", null, false, null, "Kişisel hatırlatmalar", false, null, "kisisel.yukumluluk", null);
