@@ -114,7 +114,9 @@ public sealed partial class AsistanMotoru : ServisTemeli
     AsistanYanit IsleIc(string metin)
     {
         var ham = (metin ?? "").Trim();
-        var s = S(ham);
+        // Thousands dots ("15.000") are dropped first, because Sadele turns every dot into a space
+        // and the amount would read as 15.
+        var s = S(System.Text.RegularExpressions.Regex.Replace(ham, @"(?<=\d)\.(?=\d{3}(?!\d))", ""));
         if (s.Length == 0) return new AsistanYanit("Sizi dinliyorum.");
         // The slice lengths equal the prefix lengths: "hey mivodor" is 11 characters and "mivodor"
         // is 7. The longer prefix is tested first so the shorter one cannot leave "hey" behind.
