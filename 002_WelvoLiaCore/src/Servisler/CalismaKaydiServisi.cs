@@ -199,9 +199,9 @@ public sealed class CalismaKaydiServisi : ServisTemeli
         {
             // Statuses other than worked must carry no quantity at all, overtime included.
             if (g.Saat != null || g.Gun != null || g.FazlaSaat > 0) return ("", DurumAdi(g.Durum) + " gününe saat / gün yazılmaz.");
-            // Paid leave, unpaid leave and sick report become leave records, so a day already
-            // covered by leave cannot get a second one.
-            if (g.Durum is CalismaDurumu.UcretliIzin or CalismaDurumu.UcretsizIzin or CalismaDurumu.Rapor && IzinVar(p.Id, g.Tarih))
+            // A day already covered by leave belongs to that leave record, so no other status
+            // can be written over it.
+            if (IzinVar(p.Id, g.Tarih))
                 return ("", ad + " için bu günde zaten izin kaydı var.");
             if (g.Durum is CalismaDurumu.UcretliIzin or CalismaDurumu.UcretsizIzin or CalismaDurumu.Rapor && !O.Var("personel.yaz"))
                 return ("", "İzin / rapor kaydı için personel kaydı yazma yetkisi gerekir (İzinler ile aynı).");
