@@ -204,7 +204,7 @@ public sealed class FinansIzlemServisi(FirmaDb db, Oturum o) : ServisTemeli(db, 
             .Select(x => new { x.SantiyeId, x.MatrahKurus }).ToList()
             .GroupBy(x => x.SantiyeId!.Value)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.MatrahKurus));
-        var toplam = gelir.Values.Sum();
+        var toplam = gelir.Where(x => sant.Any(s => s.Id == x.Key)).Sum(x => x.Value);
         // With the income key, zero total income would cause a division by zero. The equal key
         // does not need income.
         if (anahtar == "gelir" && toplam == 0) throw Hata("Dönemde şantiyelere bağlı gelir yok; eşit dağıtımı seçin.");
