@@ -49,11 +49,12 @@ public static class YerelKimlik
             if (string.IsNullOrWhiteSpace(mfaKod)) throw new MfaGerekli();
             var gizli = sifreleme?.Coz(k.MfaGizli);
             if (gizli == null) throw new IsKuraliHatasi("MFA anahtarı okunamadı.");
-            // A wrong authenticator code raises the counter but never sets a lock here; the lock
-            // only comes from the password branch once the shared counter reaches 5.
+            // A wrong authenticator code raises the shared counter and locks the account for 15
+            // minutes once it reaches 5, as in the password branch.
             if (!Totp.Dogrula(gizli, mfaKod, saat.Simdi.ToUniversalTime()))
             {
                 k.HataliDeneme++;
+                if (k.HataliDeneme >= 5) { k.KilitBitis = saat.Simdi.AddMinutes(15); k.HataliDeneme = 0; }
                 db.SaveChanges();
                 throw new IsKuraliHatasi("Doğrulama kodu hatalı.");
             }
