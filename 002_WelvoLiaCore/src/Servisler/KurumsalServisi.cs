@@ -116,7 +116,7 @@ public sealed class KurumsalServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
             if (!s.Add(id) || d > 20) return;
             foreach (var c in cocuk[id]) Aşağı(c, d + 1);
         }
-        foreach (var k in kap)
+        foreach (var k in kap.OrderByDescending(x => x.AltBirimler))
         {
             if (k.AltBirimler) Aşağı(k.BirimId, 0);
             else s.Add(k.BirimId);
@@ -214,6 +214,7 @@ public sealed class KurumsalServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
         {
             Bul<Belge>(belgeId, "Belge");
             var m = Db.BelgeMaliyetMerkezleri.FirstOrDefault(x => x.BelgeId == belgeId);
+            if (m != null) BirimDenetle(m.MaliyetMerkeziId);
             // A null mmId means unlink. Removing a link that does not exist is a no-op.
             if (mmId is not { } id) { if (m != null) Db.BelgeMaliyetMerkezleri.Remove(m); Db.SaveChanges(); return; }
             var b = Bul<OrgBirim>(id, "Maliyet merkezi");
@@ -259,6 +260,7 @@ public sealed class KurumsalServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
         // Both ends are inclusive. A warning fires once the usage percentage reaches this value.
         if (b.UyariYuzde is < 1 or > 100) throw Hata("Uyarı eşiği %1–100 olmalı.");
         var e = b.Id == 0 ? Db.KurumsalButceler.Add(new()).Entity : Bul<KurumsalButce>(b.Id, "Bütçe");
+        if (b.Id != 0) BirimDenetle(e.BirimId);
         e.BirimId = b.BirimId; e.Gelir = b.Gelir; e.Bas = b.Bas; e.Bit = b.Bit;
         e.TutarKurus = b.TutarKurus; e.UyariYuzde = b.UyariYuzde; e.Not = Temiz(b.Not, 300);
         Db.SaveChanges();
@@ -360,7 +362,7 @@ public sealed class KurumsalServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                     $"{r.Count} birim", "kurumsal/birimler"));
             }
         }
-        if (rol is "genel_mudur" or "finans" or "sube")
+        if (Var("muhasebe", "muhasebe.gor") && (rol is "genel_mudur" or "finans" or "sube"))
         {
             var b = ButceDurumu();
             k.Add(new("Bütçe aşımı", b.Count(x => x.Asildi).ToString(),
@@ -387,7 +389,7 @@ public sealed class KurumsalServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
         if (rol is "ik" or "genel_mudur" or "sube" && Var("personel", "personel.gor"))
         {
             var kadro = KadroDurumu();
-            var r = BirimRaporu(bas, g);
+            var r = tamGorunum ? new List<KBirimSatir>() : BirimRaporu(bas, g);
             k.Add(new("Personel (aktif atama)",
                 (tamGorunum ? Db.Personeller.AsNoTracking().Count(p => p.CikisTarihi == null || p.CikisTarihi >= g)
                             : r.Where(x => r.All(y => y.BirimId == x.BirimId || !x.Yol.StartsWith(y.Yol + " › "))).Sum(x => x.Personel)).ToString(),
@@ -453,6 +455,7 @@ public sealed class KurumsalServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
         // Tur plus KayitId identify a link. There is at most one unit per resource, and a new unit
         // replaces the old one.
         var e = Db.BirimKaynaklari.FirstOrDefault(x => x.Tur == tur && x.KayitId == kayitId);
+        if (e != null) BirimDenetle(e.BirimId);
         if (birimId is not { } bid)
         {
             if (e != null) { Db.BirimKaynaklari.Remove(e); Db.SaveChanges(); }
