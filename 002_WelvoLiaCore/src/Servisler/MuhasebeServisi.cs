@@ -472,7 +472,8 @@ public sealed class MuhasebeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
         O.Yaz("muhasebe", "muhasebe.yaz");
         return Db.Islem(() =>
         {
-            KilitDenetle(g.Tarih);
+            var mevcut = g.Id != 0 ? Bul<Hareket>(g.Id, "Hareket") : null;
+            KilitDenetle(g.Tarih, mevcut?.Tarih);
             // One day of tolerance on future dates allows for time zone and midnight edge cases.
             if (g.Tarih > Bugun.AddDays(1)) throw Hata("İleri tarihli tahsilat/ödeme girilemez (vadeyi belgede tutun).");
             if (g.TutarKurus <= 0) throw Hata("Tutar sıfırdan büyük olmalı.");
@@ -499,7 +500,8 @@ public sealed class MuhasebeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                     throw Hata(Giris(b.Tur) ? "Satış / gelir belgesine yalnız tahsilat bağlanır." : "Alış / gider belgesine yalnız ödeme bağlanır.");
                 // A partial payment is allowed; paying over the remaining amount is rejected, and
                 // the excess must be recorded as a payment with no document.
-                var kalan = b.GenelKurus - Odenen(b.Id);
+                var kalan = b.GenelKurus - Odenen(b.Id)
+                    + (mevcut is { Iptal: false } && mevcut.BelgeId == b.Id ? mevcut.TutarKurus : 0);
                 if (g.TutarKurus > kalan)
                     throw Hata("Tutar belgenin kalanını aşıyor (kalan " + Para.Yaz(kalan) + "). Fazlası için belgesiz tahsilat/ödeme girin.");
                 if (cariId is { } fc && b.CariId is { } bc && fc != bc) throw Hata("Belge başka bir cariye ait.");
@@ -514,17 +516,18 @@ public sealed class MuhasebeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
                 Bul<Cari>(fc, "Cari");
             }
             if (santiyeId is { } sid2) Bul<Santiye>(sid2, "Şantiye");
-            var no = Db.SiradakiNo(g.Tur switch { HareketTuru.Tahsilat => "TH", HareketTuru.Odeme => "OD", _ => "VR" });
-            var h = Db.Hareketler.Add(new Hareket
+            var h = mevcut ?? Db.Hareketler.Add(new Hareket
             {
-                No = no, Tur = g.Tur, Tarih = g.Tarih, HesapId = hesap.Id, HedefHesapId = hedef,
-                CariId = cariId, BelgeId = belgeId, SantiyeId = santiyeId, TutarKurus = g.TutarKurus,
-                Yontem = Temiz(g.Yontem, 30), Aciklama = Temiz(g.Aciklama, 500), Olusturan = O.Kullanici.AdSoyad,
-                OlusturmaZamani = Simdi, OdemeYontemi = Temiz(g.OdemeYontemi, 20), KartBanka = Temiz(g.KartBanka, 80),
-                Taksit = g.Taksit, KomisyonKurus = g.KomisyonKurus, Referans = Temiz(g.Referans, 60),
-                KarsiIban = karsiIban, EvrakNo = Temiz(g.EvrakNo, 40), EvrakVade = g.EvrakVade,
-                IlgiliKisi = Temiz(g.IlgiliKisi, 150), OdemeGrubu = Temiz(g.OdemeGrubu, 40)
+                No = Db.SiradakiNo(g.Tur switch { HareketTuru.Tahsilat => "TH", HareketTuru.Odeme => "OD", _ => "VR" }),
+                Olusturan = O.Kullanici.AdSoyad, OlusturmaZamani = Simdi
             }).Entity;
+            h.Tur = g.Tur; h.Tarih = g.Tarih; h.HesapId = hesap.Id; h.HedefHesapId = hedef;
+            h.CariId = cariId; h.BelgeId = belgeId; h.SantiyeId = santiyeId; h.TutarKurus = g.TutarKurus;
+            h.Yontem = Temiz(g.Yontem, 30); h.Aciklama = Temiz(g.Aciklama, 500);
+            h.OdemeYontemi = Temiz(g.OdemeYontemi, 20); h.KartBanka = Temiz(g.KartBanka, 80);
+            h.Taksit = g.Taksit; h.KomisyonKurus = g.KomisyonKurus; h.Referans = Temiz(g.Referans, 60);
+            h.KarsiIban = karsiIban; h.EvrakNo = Temiz(g.EvrakNo, 40); h.EvrakVade = g.EvrakVade;
+            h.IlgiliKisi = Temiz(g.IlgiliKisi, 150); h.OdemeGrubu = Temiz(g.OdemeGrubu, 40);
             Db.SaveChanges();
             return h;
         });
