@@ -89,7 +89,9 @@ public static class OlcuHesap
         // 0.1235, and × 3 gives 0.3705, not 0.37035.
         var birimBasina = Math.Round(f.Hesapla(metreCinsinden), 4, MidpointRounding.AwayFromZero);
         var toplam = Math.Round(birimBasina * adet, 4, MidpointRounding.AwayFromZero);
-        var ifade = string.Join(" × ", metreCinsinden.Select(x => Miktar.Yaz(x) + " m"));
+        var ifade = f.Ad == "Çevre (m)"
+            ? $"2 × ({string.Join(" + ", metreCinsinden.Select(x => Miktar.Yaz(x) + " m"))})"
+            : string.Join(" × ", metreCinsinden.Select(x => Miktar.Yaz(x) + " m"));
         var aciklama = $"{ifade} = {Miktar.Yaz(birimBasina)} {f.SonucBirimi}";
         // With quantity 1 the second "× adet" part is omitted, since it would repeat the same
         // figure.
