@@ -206,9 +206,10 @@ public sealed class PatronServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
             riskler.Add(new PatronRisk("orta", "Yedek alınmamış ya da eski",
                 son == "" ? "Bu firmada hiç yedek alınmamış." : $"Son yedek: {son[..Math.Min(10, son.Length)]}", "ayarlar"));
 
+        var sirali = riskler.OrderBy(x => x.Seviye == "yuksek" ? 0 : x.Seviye == "orta" ? 1 : 2).ToList();
         return new PatronOzet(bugun, metrikler,
-            [.. riskler.OrderBy(x => x.Seviye == "yuksek" ? 0 : x.Seviye == "orta" ? 1 : 2)], onaylar, birimler,
-            Brifing(bugun, metrikler, riskler, onaylar));
+            [.. sirali], onaylar, birimler,
+            Brifing(bugun, metrikler, sirali, onaylar));
     }
 
     /// <summary>
