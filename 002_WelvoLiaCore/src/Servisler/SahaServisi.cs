@@ -256,6 +256,7 @@ public sealed class SahaServisi : ServisTemeli
         // period never reaches the context.
         KilitDenetle(g.Tarih);
         var k = g.Id == 0 ? Db.AracGiderleri.Add(new AracGider()).Entity : Bul<AracGider>(g.Id, "Araç gideri");
+        if (g.Id != 0) KilitDenetle(k.Tarih);
         k.MakineId = g.MakineId; k.Tarih = g.Tarih; k.Tur = g.Tur;
         k.TutarKurus = g.TutarKurus; k.Km = g.Km; k.Litre = g.Litre;
         k.GecerlilikBitis = g.GecerlilikBitis; k.BelgeId = g.BelgeId;
