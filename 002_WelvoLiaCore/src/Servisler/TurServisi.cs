@@ -122,19 +122,22 @@ public sealed class TurServisi : ServisTemeli
             // This first save gives a new reservation its Id; the participant rows below need it
             // as RezervasyonId.
             Db.SaveChanges();
-            // Participants are replaced wholesale rather than merged, so existing OdaNo
-            // assignments and participant Ids are lost on every save. Rows in TurVizeleri that
-            // point at old participant ids no longer match any participant in this reservation.
-            Db.TurKatilimcilari.RemoveRange(Db.TurKatilimcilari.Where(x => x.RezervasyonId == v.Id));
-            var kat = katilimcilar.Select(k => new TurKatilimci
+            // Participants are merged by Id: rows sent back with their Id are updated in place, so
+            // their Ids and the TurVizeleri rows pointing at them stay; rows not sent are removed
+            // and rows without an Id are added.
+            var eski = Db.TurKatilimcilari.Where(x => x.RezervasyonId == v.Id).ToList();
+            Db.TurKatilimcilari.RemoveRange(eski.Where(e => !katilimcilar.Any(k => k.Id == e.Id)));
+            var kat = katilimcilar.Select(k =>
             {
-                RezervasyonId = v.Id, AdSoyad = Temiz(k.AdSoyad, 120),
-                KimlikNo = Temiz(k.KimlikNo, 40).Replace(" ", ""), DogumTarihi = k.DogumTarihi,
-                Cocuk = k.Cocuk, Telefon = Temiz(k.Telefon, 30), Oda = k.Oda,
-                OdaNo = Temiz(k.OdaNo, 20), EvrakTamam = k.EvrakTamam || !t.EvrakGerekli,
-                Not = Temiz(k.Not, 300)
+                var e = eski.FirstOrDefault(x => x.Id == k.Id) ?? new TurKatilimci { RezervasyonId = v.Id };
+                e.AdSoyad = Temiz(k.AdSoyad, 120);
+                e.KimlikNo = Temiz(k.KimlikNo, 40).Replace(" ", ""); e.DogumTarihi = k.DogumTarihi;
+                e.Cocuk = k.Cocuk; e.Telefon = Temiz(k.Telefon, 30); e.Oda = k.Oda;
+                e.OdaNo = Temiz(k.OdaNo, 20); e.EvrakTamam = k.EvrakTamam || !t.EvrakGerekli;
+                e.Not = Temiz(k.Not, 300);
+                return e;
             }).ToList();
-            Db.TurKatilimcilari.AddRange(kat);
+            Db.TurKatilimcilari.AddRange(kat.Where(x => x.Id == 0));
             // The total is computed from the cleaned list, not from the stored rows. Example:
             // price 10 000, single supplement 2 000, child discount 3 000; one adult in a single
             // room plus one child in a double, with an indirim of 1 000, gives 12 000 + 7 000 − 1
