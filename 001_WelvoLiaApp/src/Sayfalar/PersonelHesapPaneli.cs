@@ -928,7 +928,9 @@ public static class PersonelHesapPaneli
         // The id prefix keeps two attachments with the same name apart. Invalid file-name
         // characters are removed so the path stays valid.
         var yol = Path.Combine(klasor, $"{ekId}-{string.Concat(ad.Where(c => !Path.GetInvalidFileNameChars().Contains(c)))}");
-        File.WriteAllBytes(yol, icerik);
+        // If an earlier copy is still held open by a viewer, that copy of the same attachment is opened.
+        try { File.WriteAllBytes(yol, icerik); }
+        catch (IOException) when (File.Exists(yol)) { }
         Process.Start(new ProcessStartInfo(yol) { UseShellExecute = true });
     }
 
