@@ -37,7 +37,7 @@ public sealed class CarilerSayfasi : Sayfa, IEylemSayfasi
         // each row, so the cost grows with the number of accounts.
         _t.Doldur(Db.Cariler.AsNoTracking().OrderBy(c => c.Ad).ToList().Select(c => (c, m.CariBakiye(c.Id))).ToList());
     }
-    public override void Yeni() => Duzenle(new Cari());
+    public override void Yeni() { if (Yazabilir("muhasebe", "muhasebe.yaz")) Duzenle(new Cari()); }
     public bool IslemYap(string kod)
     {
         // Returns false for codes this page does not handle; a handled code returns true even when
