@@ -91,7 +91,7 @@ public sealed class KsIslemSayfasi : Sayfa
         bool tr = i.Tur == Transfer, gelirMi = i.Tur is Gelir or BorcGiris;
         var f = new Form()
             .Tarih("t", "Tarih", i.Tarih)
-            .Secim("h", tr ? "Çıkan hesap" : "Hesap", Ks.Hesaplar(s), i.HesapId == 0 ? s.Hesaplar(false).FirstOrDefault()?.Hesap.Id : i.HesapId)
+            .Secim("h", tr ? "Çıkan hesap" : "Hesap", Ks.Hesaplar(s), i.HesapId == 0 ? s.Hesaplar(false).FirstOrDefault()?.Hesap.Id : i.HesapId, true)
             .Para("tutar", "Tutar", i.TutarKurus == 0 ? null : i.TutarKurus);
         if (tr)
             f.Secim("hh", "Giden hesap", Ks.Hesaplar(s), i.HedefHesapId)
@@ -194,7 +194,7 @@ public sealed class KsIslemSayfasi : Sayfa
         var f = new Form()
             .Metin("ad", "Ad", t.Ad, true, "ör. Kira, maaş")
             .Secim("tur", "Tür", new[] { Gelir, Gider }.Select(x => new Secenek(x, TurAd(x))), t.Tur, true, false)
-            .Secim("h", "Hesap", Ks.Hesaplar(s), t.HesapId == 0 ? null : t.HesapId)
+            .Secim("h", "Hesap", Ks.Hesaplar(s), t.HesapId == 0 ? null : t.HesapId, true)
             .Secim("k", "Kategori", Ks.Kategoriler(s, null), t.KategoriId, false, true, "", true)
             .Para("tutar", "Tutar", t.TutarKurus == 0 ? null : t.TutarKurus)
             .Secim("p", "Periyot", EnumSec<KsPeriyot>(PeriyotAd), t.Periyot, true, false)
