@@ -181,7 +181,7 @@ public sealed class HakedislerSayfasi : Sayfa
             // After storing the quantity the whole panel is rebuilt, so totals, deductions and
             // warnings are recomputed from the service.
             H.MiktarYaz(h.Id, k.Kalem.Id, m);
-            HakedisAc(h);
+            HakedisAc(H.Hesapla(h.Id).Hakedis);
         };
         icerik.Children.Add(Ui.Metin(yazar ? "Bu dönem miktarını girmek için satırı çift tıklayın." : "Onaylanmış hakediş değiştirilemez. Düzeltme için \"Revize et\" kullanın.", 12, "Metin3"));
         icerik.Children.Add(t.Grid);
