@@ -92,7 +92,7 @@ public sealed class MetrajServisi(FirmaDb db, Guvenlik.Oturum o) : Servisler.Ser
             .GroupBy(x => x.KalemId!.Value).ToDictionary(g => g.Key, g => g.Sum(x => x.Sonuc));
         // Only items that have at least one take-off row appear; the difference is take-off total
         // minus item quantity.
-        return Db.IhaleKalemleri.AsNoTracking().Where(k => k.IhaleId == ihaleId).OrderBy(k => k.Sira).ToList()
+        return new IhaleServisi(Db, O).Kalemler(ihaleId)
             .Where(k => top.ContainsKey(k.Id)).Select(k => (k, top[k.Id], top[k.Id] - k.Miktar)).ToList();
     }
 
