@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace WelvoLia.App.Sayfalar;
 
 /// <summary>
-/// Alert list page; rows are Bildirim2 snapshots, so read state is written through the tracked Db
+/// Alert list page; rows are BildirimSatiri snapshots, so read state is written through the tracked Db
 /// set, then the page reloads.
 /// </summary>
 public sealed class BildirimlerSayfasi : Sayfa
@@ -15,16 +15,16 @@ public sealed class BildirimlerSayfasi : Sayfa
 
     protected override void Kur()
     {
-        _t.Kolon<Bildirim2>("Zaman", x => x.Zaman, KolonTuru.TarihSaat)
-          .Kolon<Bildirim2>("Tür", x => x.Tur, KolonTuru.Rozet, renk: x => x.Tur == "uyari" ? "#33E8B339" : x.Tur == "hata" ? "#33EF5F57" : null)
-          .Kolon<Bildirim2>("Başlık", x => x.Baslik, KolonTuru.Metin, genislik: 1.6)
-          .Kolon<Bildirim2>("Açıklama", x => x.Metin, genislik: 3)
-          .Kolon<Bildirim2>("", x => x.Okundu ? "" : "●", KolonTuru.Metin, genislik: 0.3);
+        _t.Kolon<BildirimSatiri>("Zaman", x => x.Zaman, KolonTuru.TarihSaat)
+          .Kolon<BildirimSatiri>("Tür", x => x.Tur, KolonTuru.Rozet, renk: x => x.Tur == "uyari" ? "#33E8B339" : x.Tur == "hata" ? "#33EF5F57" : null)
+          .Kolon<BildirimSatiri>("Başlık", x => x.Baslik, KolonTuru.Metin, genislik: 1.6)
+          .Kolon<BildirimSatiri>("Açıklama", x => x.Metin, genislik: 3)
+          .Kolon<BildirimSatiri>("", x => x.Okundu ? "" : "●", KolonTuru.Metin, genislik: 0.3);
         _t.Acildi += o =>
         {
             // Rows are detached copies; the tracked entity is fetched by Id so SaveChanges
             // persists the change.
-            var b = (Bildirim2)o;
+            var b = (BildirimSatiri)o;
             if (!b.Okundu)
             {
                 Db.Bildirimler.First(x => x.Id == b.Id).Okundu = true;
@@ -44,11 +44,11 @@ public sealed class BildirimlerSayfasi : Sayfa
 
     /// <summary>
     /// Newest 500 by Id only; older alerts are not listed. Materialised before projecting into
-    /// Bildirim2.
+    /// BildirimSatiri.
     /// </summary>
     public override void Yenile() =>
         _t.Doldur(Db.Bildirimler.AsNoTracking().OrderByDescending(b => b.Id).Take(500).ToList()
-            .Select(b => new Bildirim2(b.Id, b.Zaman, b.Tur, b.Baslik, b.Metin, b.Okundu)).ToList());
+            .Select(b => new BildirimSatiri(b.Id, b.Zaman, b.Tur, b.Baslik, b.Metin, b.Okundu)).ToList());
 
-    public sealed record Bildirim2(int Id, DateTime Zaman, string Tur, string Baslik, string Metin, bool Okundu);
+    public sealed record BildirimSatiri(int Id, DateTime Zaman, string Tur, string Baslik, string Metin, bool Okundu);
 }

@@ -157,7 +157,7 @@ public sealed class CalismaAlaniSayfasi : Sayfa
         // ORTAK ÇERÇEVE: tüm dizinin çevresine ince bir çerçeve ve hücreler arasına ince
         // çizgiler (sütun sayısına göre yeniden çizilir).
         var hucreler = new List<Border>();
-        void ckf(double gen)
+        void SutunlariYerlestir(double gen)
         {
             // Column count follows the strip's width: 980 and wider shows every card in one row,
             // 620 to 979 at most three, narrower at most two. With 5 cards at width 700, say = 3,
@@ -215,8 +215,8 @@ public sealed class CalismaAlaniSayfasi : Sayfa
         kab.SetResourceReference(Border.BorderBrushProperty, "Kenar");
         // Lays out once for a wide strip before the first SizeChanged arrives, so the cells have
         // dividers from the start; the real width then corrects the column count.
-        ckf(1200);
-        kab.SizeChanged += (_, e) => ckf(e.NewSize.Width);
+        SutunlariYerlestir(1200);
+        kab.SizeChanged += (_, e) => SutunlariYerlestir(e.NewSize.Width);
         return kab;
     }
 

@@ -5,14 +5,13 @@ using WelvoLia.Core.Veri;
 using Microsoft.EntityFrameworkCore;
 using System.Windows;
 using System.Windows.Controls;
-using T = WelvoLia.App.Arayuz.Ui;
 
 namespace WelvoLia.App.Sayfalar;
 
 public sealed class CekSenetSayfasi : Sayfa
 {
     private readonly Tablo _t = new();
-    private readonly TextBlock _ozet = T.Metin("", 13, "Metin2");
+    private readonly TextBlock _ozet = Ui.Metin("", 13, "Metin2");
     private Dictionary<int, string> _c = new();
 
     public CekSenetSayfasi() : base("Çek / senet", "Alınan çek/senetler portföyde izlenir; tahsil, ciro, karşılıksız ve verilen çek ödemesi cari ve hesap bakiyelerine hareket olarak işlenir.") { }
@@ -37,7 +36,7 @@ public sealed class CekSenetSayfasi : Sayfa
             Eylem("+ Verilen çek / senet", () => Form(false));
         }
         DisaAktarEylemleri(() => S.VadeRaporu(true));
-        Icerik(T.Dikey(_ozet, T.Bosluk(), ListeDuzeni(_t)));
+        Icerik(Ui.Dikey(_ozet, Ui.Bosluk(), ListeDuzeni(_t)));
     }
 
     public override void Yenile()
@@ -85,7 +84,7 @@ public sealed class CekSenetSayfasi : Sayfa
 
     private DateOnly? TarihSor(string baslik)
     {
-        var t = T.Sor(baslik, "Tarih (gg.aa.yyyy):", Tarih.Yaz(Bugun));
+        var t = Ui.Sor(baslik, "Tarih (gg.aa.yyyy):", Tarih.Yaz(Bugun));
         if (t == null) { return null; }
         // Only the exact dd.MM.yyyy form is accepted, so 1.2.2024 fails; an error is thrown rather
         // than falling back to today, while a cancelled prompt returns null.
@@ -101,29 +100,29 @@ public sealed class CekSenetSayfasi : Sayfa
         // The choice is a 1-based position in the list, not an account id: typing 2 with accounts
         // [7, 9] returns 9. Cancel, non-numeric or out-of-range input returns null and the action
         // quietly stops.
-        if (!int.TryParse(T.Sor(baslik, "Hesap: " + string.Join(", ", h.Select((h, i) => $"{i+1}) {h.Ad}")) + "\nNumarasını yazın:", "1"), out var i) || i < 1 || i > h.Count) { return null; }
+        if (!int.TryParse(Ui.Sor(baslik, "Hesap: " + string.Join(", ", h.Select((h, i) => $"{i+1}) {h.Ad}")) + "\nNumarasını yazın:", "1"), out var i) || i < 1 || i > h.Count) { return null; }
         return h[i - 1].Id;
     }
     private void Ac(CekSenet c)
     {
         var p = new StackPanel();
-        p.Children.Add(T.Metin($"{CekSenetServisi.TurAd(c.Tur)} · {c.SeriNo} · {c.Banka} {c.Sube}", 14, "Metin", FontWeights.SemiBold));
-        p.Children.Add(T.Metin($"{_c.GetValueOrDefault(c.CariId)} · {Para.Yaz(c.TutarKurus)} · vade {Tarih.Yaz(c.Vade)} · {CekSenetServisi.DurumAd(c.Durum)}" + (c.Borclu != "" ? " · keşideci " + c.Borclu : ""), 12.5, "Metin2"));
+        p.Children.Add(Ui.Metin($"{CekSenetServisi.TurAd(c.Tur)} · {c.SeriNo} · {c.Banka} {c.Sube}", 14, "Metin", FontWeights.SemiBold));
+        p.Children.Add(Ui.Metin($"{_c.GetValueOrDefault(c.CariId)} · {Para.Yaz(c.TutarKurus)} · vade {Tarih.Yaz(c.Vade)} · {CekSenetServisi.DurumAd(c.Durum)}" + (c.Borclu != "" ? " · keşideci " + c.Borclu : ""), 12.5, "Metin2"));
         var tg = new Tablo().Kolon<CekSenetHareket>("Tarih", x => x.Tarih, KolonTuru.Tarih)
             .Kolon<CekSenetHareket>("Durum", x => CekSenetServisi.DurumAd(x.Durum)).Kolon<CekSenetHareket>("Açıklama", x => x.Aciklama, genislik: 2)
             .Kolon<CekSenetHareket>("Kişi", x => x.Kullanici);
         // A fixed maximum height lets a long history scroll inside the panel.
         tg.Doldur(S.Gecmis(c.Id)); tg.Grid.MaxHeight = 220; // pano küçükse kendi içinde kayar; kasmaz
-        p.Children.Add(T.Bosluk()); p.Children.Add(tg.Grid);
+        p.Children.Add(Ui.Bosluk()); p.Children.Add(tg.Grid);
         var dugmeler = new List<Button>();
         if (Yazabilir("muhasebe", "muhasebe.yaz"))
         {
             if (c.Durum == CekSenetDurumu.Portfoyde)
             {
-                dugmeler.Add(T.Dugme("Tahsile ver", () => { if (HesapSec("Tahsile ver", true) is { } h && TarihSor("Tahsile verme tarihi") is { } d) { S.TahsileVer(c.Id, h, d); Bitti("Tahsile verildi."); } }));
-                dugmeler.Add(T.Dugme("Ciro et", () =>
+                dugmeler.Add(Ui.Dugme("Tahsile ver", () => { if (HesapSec("Tahsile ver", true) is { } h && TarihSor("Tahsile verme tarihi") is { } d) { S.TahsileVer(c.Id, h, d); Bitti("Tahsile verildi."); } }));
+                dugmeler.Add(Ui.Dugme("Ciro et", () =>
                 {
-                    var ad = T.Sor("Ciro", "Ciro edilecek cari (adı ya da adının başı):");
+                    var ad = Ui.Sor("Ciro", "Ciro edilecek cari (adı ya da adının başı):");
                     if (string.IsNullOrWhiteSpace(ad)) { return; }
                     // Name matching runs in memory after loading all active customers, so the
                     // culture-aware, case-insensitive prefix test applies. The item's own customer
@@ -132,7 +131,7 @@ public sealed class CekSenetSayfasi : Sayfa
                     // Exactly one match is required; for example "Ak" matching three customers
                     // stops with a request for a fuller name rather than picking one.
                     if (ayni.Count != 1) { throw new IsKuraliHatasi(ayni.Count == 0 ? "Bu adla cari bulunamadı." : $"{ayni.Count} cari eşleşti; adı daha ayrıntılı yazın."); }
-                    if (TarihSor("Ciro tarihi") is { } d && T.Onayla("Ciro", $"{c.No} ({Para.Yaz(c.TutarKurus)}) → {ayni[0].Ad}. Tedarikçi borcundan düşülecek.", "Ciro et"))
+                    if (TarihSor("Ciro tarihi") is { } d && Ui.Onayla("Ciro", $"{c.No} ({Para.Yaz(c.TutarKurus)}) → {ayni[0].Ad}. Tedarikçi borcundan düşülecek.", "Ciro et"))
                     { S.Ciro(c.Id, ayni[0].Id, d); Bitti("Ciro edildi."); }
                 }));
             }
@@ -141,10 +140,10 @@ public sealed class CekSenetSayfasi : Sayfa
                 // When the item already sits at a bank account (KonumHesapId set by handing it to
                 // collection), that account is used and the user is not asked; only items still in
                 // the portfolio prompt for an account.
-                dugmeler.Add(T.Dugme("Tahsil edildi", () => { if ((c.KonumHesapId ?? HesapSec("Tahsil edildi", false)) is { } h && TarihSor("Tahsil tarihi") is { } d) { S.TahsilEt(c.Id, d, h); Bitti("Tahsil edildi."); } }, "BirincilDugme"));
-                dugmeler.Add(T.Dugme("Karşılıksız / iade", () =>
+                dugmeler.Add(Ui.Dugme("Tahsil edildi", () => { if ((c.KonumHesapId ?? HesapSec("Tahsil edildi", false)) is { } h && TarihSor("Tahsil tarihi") is { } d) { S.TahsilEt(c.Id, d, h); Bitti("Tahsil edildi."); } }, "BirincilDugme"));
+                dugmeler.Add(Ui.Dugme("Karşılıksız / iade", () =>
                 {
-                    var n = T.Sor("Karşılıksız ya da iade", "Neden? (yalnız \"iade\" yazarsanız iade olarak işlenir)");
+                    var n = Ui.Sor("Karşılıksız ya da iade", "Neden? (yalnız \"iade\" yazarsanız iade olarak işlenir)");
                     if (string.IsNullOrWhiteSpace(n)) { return; }
                     // The item is treated as returned only when the whole reason, trimmed, is the
                     // word "iade" in any case; any other text, even one containing it, is
@@ -154,13 +153,13 @@ public sealed class CekSenetSayfasi : Sayfa
             }
             if (c.Durum == CekSenetDurumu.Verildi)
             {
-                dugmeler.Add(T.Dugme("Ödendi", () => { if (HesapSec("Ödendiği banka", true) is { } h && TarihSor("Ödeme tarihi") is { } d) { S.Ode(c.Id, h, d); Bitti("Ödendi olarak işlendi."); } }, "BirincilDugme"));
+                dugmeler.Add(Ui.Dugme("Ödendi", () => { if (HesapSec("Ödendiği banka", true) is { } h && TarihSor("Ödeme tarihi") is { } d) { S.Ode(c.Id, h, d); Bitti("Ödendi olarak işlendi."); } }, "BirincilDugme"));
             }
             // Cancelling needs a separate permission on top of write access and is offered only
             // for items still in portfolio or issued, not for ones already moved on.
             if (Var("muhasebe.iptal") && c.Durum is CekSenetDurumu.Portfoyde or CekSenetDurumu.Verildi)
             {
-                dugmeler.Add(T.Dugme("İptal", () => { var n = T.Sor("Kaydı iptal et", "Yanlış girişin iptal nedeni (bağlı tahsilat/ödeme de iptal edilir):"); if (!string.IsNullOrWhiteSpace(n)) { S.Iptal(c.Id, n); Bitti("İptal edildi."); } }));
+                dugmeler.Add(Ui.Dugme("İptal", () => { var n = Ui.Sor("Kaydı iptal et", "Yanlış girişin iptal nedeni (bağlı tahsilat/ödeme de iptal edilir):"); if (!string.IsNullOrWhiteSpace(n)) { S.Iptal(c.Id, n); Bitti("İptal edildi."); } }));
             }
         }
         PanelGenislik = 640; PanelAc(c.No, p, dugmeler.ToArray());

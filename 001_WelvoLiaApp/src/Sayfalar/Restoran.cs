@@ -10,7 +10,7 @@ namespace WelvoLia.App.Sayfalar;
 public sealed class MutfakSayfasi : Sayfa
 {
     private readonly Tablo _t = new();
-    private DispatcherTimer? _z;
+    private DispatcherTimer? _yenileZamanlayici;
     public MutfakSayfasi() : base("Mutfak", "Hazırlanacak siparişler, geliş sırasıyla. Satıra çift tıklayınca bir sonraki duruma geçer (Bekliyor → Hazırlanıyor → Hazır → Servis). 20 saniyede bir yenilenir.") { }
 
     protected override void Kur()
@@ -30,14 +30,14 @@ public sealed class MutfakSayfasi : Sayfa
         // upper bound at Servis.
         _t.Acildi += o => { var s = (MutfakSatir)o; if (Yazabilir("adisyon", "adisyon.yaz")) { new AdisyonServisi(Db, O).MutfakDurumYaz(s.Kalem.Id, s.Kalem.Mutfak + 1); Yenile(); } };
         Icerik(ListeDuzeni(_t));
-        _z = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
+        _yenileZamanlayici = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
         // Ticks are skipped while the page is hidden, and the refresh goes through Ui.Guvenli so
         // an error during a timed reload is not raised straight from the timer callback.
-        _z.Tick += (_, _) => { if (IsVisible) Ui.Guvenli(Yenile); };
-        _z.Start();
+        _yenileZamanlayici.Tick += (_, _) => { if (IsVisible) Ui.Guvenli(Yenile); };
+        _yenileZamanlayici.Start();
         // The timer is stopped on unload; without this it would keep ticking for a page that is no
         // longer shown.
-        Unloaded += (_, _) => _z?.Stop();
+        Unloaded += (_, _) => _yenileZamanlayici?.Stop();
     }
     public override void Yenile()
     {

@@ -52,13 +52,13 @@ public sealed class SeferlerSayfasi : Sayfa
 		_t.Acildi += o => Ac(((Sefer)o).Id);
 		// The button label follows the page's trip type. With no type set the page covers all
 		// types and a new trip defaults to road transport.
-		if (LYaz) Eylem(_tip == SeferTipi.Transfer ? "+ Transfer" : "+ Sefer", () => Formu(Yeni0()), "BirincilDugme");
+		if (LYaz) Eylem(_tip == SeferTipi.Transfer ? "+ Transfer" : "+ Sefer", () => Formu(YeniSefer()), "BirincilDugme");
 		if (O.Var("sefer.fiyat")) Eylem("Kârlılık", Karlilik);
 		if (O.Var("sefer.fiyat")) Eylem("Fiyat listesi", FiyatListesi);
 		Icerik(ListeDuzeni(_t, _ozet));
 	}
 
-	private Sefer Yeni0()
+	private Sefer YeniSefer()
 	{
 		var s = new Sefer { Tip = _tip ?? SeferTipi.Yuk };
 		// A new trip is planned for 08:00 tomorrow; transfers start with one passenger, other
@@ -84,7 +84,7 @@ public sealed class SeferlerSayfasi : Sayfa
 
 	public override void Yeni()
 	{
-		if (LYaz) Formu(Yeni0());
+		if (LYaz) Formu(YeniSefer());
 	}
 
 	// ------------------------------------------------------------------ Sefer formu

@@ -12,8 +12,8 @@ public sealed class AlanSifreleme
     /// callers can tell an empty result from a withheld one.
     /// </summary>
     public bool HassasErisimYok { get; private set; }
-    private byte[] fcm;
-    public AlanSifreleme(byte[] anahtar) { fcm = anahtar; }
+    private byte[] _anahtar;
+    public AlanSifreleme(byte[] anahtar) { _anahtar = anahtar; }
 
     public string SifreleHassas(string duz)
     {
@@ -49,7 +49,7 @@ public sealed class AlanSifreleme
         var b = Encoding.UTF8.GetBytes(duz);
         var sifre = new byte[b.Length];
         var etiket = new byte[16];
-        using (var gcm = new AesGcm(fcm, 16))
+        using (var gcm = new AesGcm(_anahtar, 16))
         {
             gcm.Encrypt(iv, b, sifre, etiket);
         }
@@ -62,7 +62,7 @@ public sealed class AlanSifreleme
         var iv = RandomNumberGenerator.GetBytes(12);
         var sifre = new byte[p.Length];
         var etiket = new byte[16];
-        using (var gcm = new AesGcm(fcm, 16))
+        using (var gcm = new AesGcm(_anahtar, 16))
         {
             gcm.Encrypt(iv, p, sifre, etiket);
         }
@@ -82,7 +82,7 @@ public sealed class AlanSifreleme
         var d = new byte[b.Length - 28 - 2];
         // Decrypt throws if the tag does not match, so a tampered or wrong-key file never returns
         // partial data.
-        using (var gcm = new AesGcm(fcm, 16)) { gcm.Decrypt(b.AsSpan(2, 12), b.AsSpan(30), b.AsSpan(14, 16), d); }
+        using (var gcm = new AesGcm(_anahtar, 16)) { gcm.Decrypt(b.AsSpan(2, 12), b.AsSpan(30), b.AsSpan(14, 16), d); }
         return d;
     }
 
@@ -119,7 +119,7 @@ public sealed class AlanSifreleme
         }
         var h = Convert.FromBase64String(sifreli[3..]);
         var d = new byte[h.Length - 28];
-        using (var gcm = new AesGcm(fcm, 16))
+        using (var gcm = new AesGcm(_anahtar, 16))
         {
             gcm.Decrypt(h.AsSpan(0, 12), h.AsSpan(28), h.AsSpan(12, 16), d);
         }

@@ -9,7 +9,7 @@ namespace WelvoLia.Core.Rapor;
 public sealed partial class RaporServisi : ServisTemeli
 {
     /// <summary>Tarih aralığı olan raporlar.</summary>
-    private static readonly string[] T = { "tarih" };
+    private static readonly string[] TarihAraligi = { "tarih" };
 
     public static readonly RaporTanim[] Tanimlar =
     {
@@ -22,14 +22,14 @@ public sealed partial class RaporServisi : ServisTemeli
         new("vade", "Muhasebe", "Alacak / borç vade listesi", "muhasebe", "muhasebe.gor", Array.Empty<string>()),
         new("kdv", "Muhasebe", "KDV özeti (bilgi amaçlı)", "muhasebe", "muhasebe.gor", new[] { "yil" }),
         // --- Mali müşavir ---
-        new("mm-belgeler", "Mali müşavir", "Alış / satış / gelir / gider belgeleri", "muhasebe", "muhasebe.gor", T),
-        new("mm-hareketler", "Mali müşavir", "Tahsilat / ödeme / virman", "muhasebe", "muhasebe.gor", T),
+        new("mm-belgeler", "Mali müşavir", "Alış / satış / gelir / gider belgeleri", "muhasebe", "muhasebe.gor", TarihAraligi),
+        new("mm-hareketler", "Mali müşavir", "Tahsilat / ödeme / virman", "muhasebe", "muhasebe.gor", TarihAraligi),
         new("mm-cariler", "Mali müşavir", "Cari listesi (VKN/TCKN)", "muhasebe", "muhasebe.gor", Array.Empty<string>()),
         // --- Personel ---
         new("puantaj", "Personel", "Aylık puantaj", "personel", "puantaj.gor", new[] { "ay", "santiye", "personel" }),
-        new("fazla-mesai", "Personel", "Fazla mesai", "personel", "puantaj.gor", T),
-        new("izin", "Personel", "İzin / rapor kayıtları", "personel", "personel.gor", T),
-        new("devamsizlik", "Personel", "Devamsızlık", "personel", "puantaj.gor", T),
+        new("fazla-mesai", "Personel", "Fazla mesai", "personel", "puantaj.gor", TarihAraligi),
+        new("izin", "Personel", "İzin / rapor kayıtları", "personel", "personel.gor", TarihAraligi),
+        new("devamsizlik", "Personel", "Devamsızlık", "personel", "puantaj.gor", TarihAraligi),
         // --- Personel hesapları ---
         new("pf-ekstre", "Personel hesapları", "Personel hesap ekstresi (tarih aralıklı)", "personel", "personel.finans.gor", new[] { "personel", "tarih" }),
         new("pf-avans", "Personel hesapları", "Personel bazında avans raporu", "personel", "personel.finans.gor", new[] { "tarih", "personel" }),
@@ -45,12 +45,12 @@ public sealed partial class RaporServisi : ServisTemeli
         new("stok-mevcut", "Stok", "Mevcut stok (depo bazlı)", "stok", "stok.gor", new[] { "depo" }),
         new("stok-kritik", "Stok", "Kritik stok", "stok", "stok.gor", Array.Empty<string>()),
         new("stok-hareket", "Stok", "Stok hareketleri", "stok", "stok.gor", new[] { "tarih", "depo" }),
-        new("uretim-tuketim", "Stok", "Üretim tüketimi", "stok", "stok.gor", T),
-        new("fire", "Stok", "Fire", "stok", "stok.gor", T),
+        new("uretim-tuketim", "Stok", "Üretim tüketimi", "stok", "stok.gor", TarihAraligi),
+        new("fire", "Stok", "Fire", "stok", "stok.gor", TarihAraligi),
         // --- Atölye ---
         new("is-emirleri", "Atölye", "İş emirleri ve üretim durumları", "atolye", "atolye.gor", Array.Empty<string>()),
         new("malzeme-ihtiyac", "Atölye", "Malzeme ihtiyaçları (açık iş emirleri)", "atolye", "atolye.gor", Array.Empty<string>()),
-        new("tamamlanan-isler", "Atölye", "Tamamlanan işler", "atolye", "atolye.gor", T),
+        new("tamamlanan-isler", "Atölye", "Tamamlanan işler", "atolye", "atolye.gor", TarihAraligi),
         new("siparisler", "Atölye", "Siparişler", "atolye", "atolye.gor", Array.Empty<string>()),
         // --- Makine ---
         new("makine-envanter", "Makine", "Tüm makine envanteri", "makine", "makine.gor", Array.Empty<string>()),
@@ -60,7 +60,7 @@ public sealed partial class RaporServisi : ServisTemeli
         new("makine-hareket", "Makine", "Makine hareketleri", "makine", "makine.gor", new[] { "tarih", "makine" }),
         new("zimmetler", "Makine", "Zimmet / devir geçmişi", "makine", "makine.gor", new[] { "tarih", "personel", "santiye" }),
         new("arizalar", "Makine", "Arızalı / bakımdaki makineler", "makine", "makine.gor", Array.Empty<string>()),
-        new("bakim-masraf", "Makine", "Bakım masrafları", "makine", "makine.gor", T),
+        new("bakim-masraf", "Makine", "Bakım masrafları", "makine", "makine.gor", TarihAraligi),
         // --- Şantiye ---
         new("santiye-gunluk", "Şantiye", "Günlük şantiye personel listesi", "santiye", "santiye.gor", new[] { "gun", "santiye" }),
         new("santiye-personel-gecmis", "Şantiye", "Personelin şantiye çalışma geçmişi", "santiye", "santiye.gor", new[] { "personel", "tarih" }),

@@ -32,10 +32,10 @@ public sealed partial class AsistanMotoru : ServisTemeli
         // A given positive amount replaces the expected one; zero, negative or absent falls back
         // to the bill's expected amount in kuruş.
         var tutar = tutarTl is > 0 ? Kurus(tutarTl.Value) : f.BeklenenKurus;
-        return FaturaOdeHazirla2(f, tutar);
+        return FaturaOdemeOnayi(f, tutar);
     }
 
-    private AsistanYanit FaturaOdeHazirla2(KsFatura f, long tutar)
+    private AsistanYanit FaturaOdemeOnayi(KsFatura f, long tutar)
     {
         var odeme = "kisisel.fatura_ode";
         var ozet = $"{f.Ad} · {Tarih.Yaz(f.SonrakiTarih)} dönemi · {Para.Yaz(tutar)} ödendi" + (f.HesapId is null ? "" : " · gider hareketi yazılacak");
@@ -44,7 +44,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
         var fid = f.Id; var gider = f.HesapId is not null;
         B.Bekleyen = new BekleyenIslem(odeme, ozet,
             () => { new KisiselServisi(Db, O).FaturaOde(fid, tutar, Bugun, gider); return $"İşaretlendi: {ozet}."; },
-            yeni => FaturaOdeHazirla2(f, yeni));
+            yeni => FaturaOdemeOnayi(f, yeni));
         return new AsistanYanit(ozet + " — onaylıyor musunuz?", null, null, true,
             new[] { "Evet", "Hayır" }, "", false, null, odeme);
     }
@@ -150,7 +150,7 @@ public sealed partial class AsistanMotoru : ServisTemeli
         if (!O.ModulAcik("kurumsal")) return null;
 
         // Şube / departman raporu — önce yetki: yoksa erişim iddiası değil,
-        // açık "görmüyorum" cevabı (düzeltme 35). Bu refleks sayım öncesi gelir.
+        // açık "görmüyorum" cevabı. Bu refleks sayım öncesi gelir.
         if (!O.Var("kurumsal.gor"))
             return Var(s, "sube", "departman", "birim", "kadro") ? Yetkisiz("kurumsal.birim") : null;
         var ks = new KurumsalServisi(Db, O);

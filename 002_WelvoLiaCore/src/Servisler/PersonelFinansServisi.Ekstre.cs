@@ -23,9 +23,9 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         var blNo = Db.Belgeler.AsNoTracking().Where(x => bIds.Contains(x.Id)).ToDictionary(x => x.Id, x => (x.No, x.Durum));
         // Builds the cash and marketplace references for the matching links; links with neither id
         // are skipped.
-        string Ksm(Func<PersonelFinansBag, bool> p)
+        string MuhasebeBaglari(Func<PersonelFinansBag, bool> p)
         { var pa = baglar.Where(p).Select(b => b.HareketId != null ? $"Kasa: {hrNo.GetValueOrDefault(b.HareketId.Value).No}" : b.BelgeId != null ? $"Pazar yerinden: {blNo.GetValueOrDefault(b.BelgeId.Value).No}" : "").Where(s => s != "").ToList(); return string.Join(", ", pa); }
-        var list = new List<(DateOnly Tarih, int Kat, int Id, string No, string Tur, string Aciklama, long Tutar, long? Hakedis, long? Avans, long? Odeme, string Odeme_, string Iptal, int? FId, int? MId, bool Ipt)>();
+        var list = new List<(DateOnly Tarih, int Kat, int Id, string No, string Tur, string Aciklama, long Tutar, long? Ucret, long? Avans, long? Masraf, string Durum, string Muhasebe, int? FinansId, int? MasrafId, bool Iptal)>();
         foreach (var x in Db.PersonelFinansHareketleri.AsNoTracking().Where(x => x.PersonelId == personelId).ToList())
         {
             // Pay-type movements are dropped entirely for users without pay visibility, so their
@@ -52,7 +52,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
             if (x.HesapId != null) ack += (ack != "" ? " · " : "") + kasalar.GetValueOrDefault(x.HesapId.Value, "");
             if (x.Odeyen != "") ack += " · ödeyen: " + x.Odeyen;
             // Cancelled rows keep their amount for display but contribute nothing to any balance.
-            list.Add((x.Tarih, 0, x.Id, x.No, TurAd(x.Tur), ack, t, x.Iptal ? null : h, x.Iptal ? null : a, x.Iptal ? null : o, x.Iptal ? "İptal: " + x.IptalNedeni : "", Ksm(b => b.FinansId == x.Id), x.Id, null, x.Iptal));
+            list.Add((x.Tarih, 0, x.Id, x.No, TurAd(x.Tur), ack, t, x.Iptal ? null : h, x.Iptal ? null : a, x.Iptal ? null : o, x.Iptal ? "İptal: " + x.IptalNedeni : "", MuhasebeBaglari(b => b.FinansId == x.Id), x.Id, null, x.Iptal));
         }
         foreach (var x in Db.PersonelMasraflari.AsNoTracking().Where(x => x.PersonelId == personelId).ToList())
         {
@@ -68,7 +68,7 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
             }
             var ack = KategoriAd(x.Kategori) + " · " + KaynakAd(x.Kaynak) + (x.Satici != "" ? " · " + x.Satici : "") + (x.Aciklama != "" ? " · " + x.Aciklama : "");
             var dur = DurumAd(x.Durum) + (x.Durum == MasrafDurum.Reddedildi && x.RedNedeni != "" ? ": " + x.RedNedeni : "");
-            list.Add((x.Tarih, 1, x.Id, x.No, "Masraf", ack, x.TutarKurus, null, a, o, dur, Ksm(b => b.MasrafId == x.Id), null, x.Id, x.Durum == MasrafDurum.Iptal));
+            list.Add((x.Tarih, 1, x.Id, x.No, "Masraf", ack, x.TutarKurus, null, a, o, dur, MuhasebeBaglari(b => b.MasrafId == x.Id), null, x.Id, x.Durum == MasrafDurum.Iptal));
         }
         // Finance movements sort before expense claims on the same date, then by id, which keeps
         // balances stable between runs.
@@ -79,13 +79,13 @@ public sealed partial class PersonelFinansServisi : ServisTemeli
         {
             // Balances accumulate over every row, including those before the start date, so later
             // rows show true running totals rather than period-only sums.
-            hb += x.Hakedis ?? 0; ab += x.Avans ?? 0; ob += x.Odeme ?? 0;
+            hb += x.Ucret ?? 0; ab += x.Avans ?? 0; ob += x.Masraf ?? 0;
             if (bas != null && x.Tarih < bas) continue; if (bit != null && x.Tarih > bit) continue;
             // The carried-forward line is built from the first in-range row: its running totals
             // minus its own amounts give the balances before the start date. It is added only when
             // some row falls in range, so an empty period returns no lines at all.
-            if (bas != null && satirlar.Count == 0) satirlar.Add(new PfEkstreSatir(bas.Value, "", "Devir", "Önceki dönemden devreden bakiye", 0, null, null, null, hb - (x.Hakedis ?? 0), ab - (x.Avans ?? 0), ob - (x.Odeme ?? 0), "", "", null, null, false));
-            satirlar.Add(new PfEkstreSatir(x.Tarih, x.No, x.Tur, x.Aciklama, x.Tutar, x.Hakedis, x.Avans, x.Odeme, hb, ab, ob, x.Odeme_, x.Iptal, x.FId, x.MId, x.Ipt));
+            if (bas != null && satirlar.Count == 0) satirlar.Add(new PfEkstreSatir(bas.Value, "", "Devir", "Önceki dönemden devreden bakiye", 0, null, null, null, hb - (x.Ucret ?? 0), ab - (x.Avans ?? 0), ob - (x.Masraf ?? 0), "", "", null, null, false));
+            satirlar.Add(new PfEkstreSatir(x.Tarih, x.No, x.Tur, x.Aciklama, x.Tutar, x.Ucret, x.Avans, x.Masraf, hb, ab, ob, x.Durum, x.Muhasebe, x.FinansId, x.MasrafId, x.Iptal));
         }
         return satirlar;
     }

@@ -111,7 +111,7 @@ public sealed class PersonelServisi : ServisTemeli
         // turned into a period valid from the start so the new entry does not replace it. The
         // default state (empty wage, hourly type) counts as having no wage at all.
         if (donem.Count == 0 && (p.UcretSifreli != "" || p.UcretTuru != UcretTuru.Saatlik))
-            donem.Add((DateOnly.MinValue, p.UcretTuru, Ucret0(p)));
+            donem.Add((DateOnly.MinValue, p.UcretTuru, KayitliUcret(p)));
         // The first period ever recorded is treated as valid from DateOnly.MinValue, whatever date
         // was passed in, so earlier days never end up without a wage.
         if (donem.Count == 0) gun = DateOnly.MinValue;
@@ -129,7 +129,7 @@ public sealed class PersonelServisi : ServisTemeli
         var onceki = donem.Where(x => x.T <= Bugun).ToList();
         var gecerliKayit = onceki.Count > 0 ? onceki[^1] : donem[0];
         p.UcretTuru = gecerliKayit.Tur;
-        // A zero amount is stored as an empty string, and Ucret0 reads an empty string back as 0.
+        // A zero amount is stored as an empty string, and KayitliUcret reads an empty string back as 0.
         p.UcretSifreli = gecerliKayit.Kurus == 0 ? "" : s.SifreleHassas(gecerliKayit.Kurus.ToString());
         Db.Kaydet("personel.ucret", "Personel", p.Id.ToString(),
             $"{p.AdSoyad}: ücret türü {UcretTuruAdi(tur)}, geçerlilik " +
@@ -144,7 +144,7 @@ public sealed class PersonelServisi : ServisTemeli
         _ => "saatlik"
     };
 
-    private long Ucret0(Veri.Personel p)
+    private long KayitliUcret(Veri.Personel p)
     {
         if (p.UcretSifreli == "" || O.Sifreleme == null) return 0;
         return long.TryParse(O.Sifreleme.Coz(p.UcretSifreli), out var k) ? k : 0;
@@ -201,7 +201,7 @@ public sealed class PersonelServisi : ServisTemeli
         if (!O.Var("personel.ucret") && !O.Var("santiye.maliyet")) return null;
         // Callers without wage or cost permission get null, which is not the same as a zero wage.
         var d = UcretDonemleriIc(p);
-        if (d.Count == 0) return Ucret0(p);
+        if (d.Count == 0) return KayitliUcret(p);
         var onceki = d.Where(x => x.T <= t).ToList();
         return onceki.Count > 0 ? onceki[^1].Kurus : d[0].Kurus;
     }
@@ -213,7 +213,7 @@ public sealed class PersonelServisi : ServisTemeli
         var yetki = O.Var("personel.ucret");
         var d = UcretDonemleriIc(p);
         if (d.Count == 0)
-            return [(DateOnly.MinValue, p.UcretTuru, yetki ? Ucret0(p) : null)];
+            return [(DateOnly.MinValue, p.UcretTuru, yetki ? KayitliUcret(p) : null)];
         return d.Select(x => (x.T, x.Tur, (long?)(yetki ? x.Kurus : null))).ToList();
     }
 
@@ -223,7 +223,7 @@ public sealed class PersonelServisi : ServisTemeli
         var yetki = O.Var("personel.ucret") || O.Var("santiye.maliyet");
         var donem = UcretDonemleriIc(p);
         if (donem.Count == 0)
-            return [(bas, bit, p.UcretTuru, yetki ? Ucret0(p) : 0)];
+            return [(bas, bit, p.UcretTuru, yetki ? KayitliUcret(p) : 0)];
         var sonuc = new List<(DateOnly, DateOnly, UcretTuru, long)>();
         for (var i = 0; i < donem.Count; i++)
         {
@@ -243,7 +243,7 @@ public sealed class PersonelServisi : ServisTemeli
     public long? Ucret(Veri.Personel p)
     {
         if (!O.Var("personel.ucret") && !O.Var("santiye.maliyet")) return null;
-        return Ucret0(p);
+        return KayitliUcret(p);
     }
 
     public static string SigortaMetni(SigortaDurumu d) => d switch

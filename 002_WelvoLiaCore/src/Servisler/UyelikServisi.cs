@@ -343,7 +343,7 @@ public sealed class UyelikServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
             .FirstOrDefault();
 
     /// <summary>Plaka ile hızlı giriş: aracın müşterisinin geçerli üyeliğiyle giriş sayılır.</summary>
-    public (Uyelik? Ystd, string Ozet) PlakaGiris(string plaka)
+    public (Uyelik? Uyelik, string Ozet) PlakaGiris(string plaka)
     {
         // The plate is normalised the same way it was stored, so the lookup matches regardless of
         // spacing or case.
@@ -381,7 +381,7 @@ public sealed class UyelikServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
     }
 
     /// <summary>Müşteri girişi: geçerli üyelik varsa giriş sayar ve özeti döndürür.</summary>
-    public (Uyelik? Ystd, string Ozet) HizliGiris(int cariId, int? aracId = null)
+    public (Uyelik? Uyelik, string Ozet) HizliGiris(int cariId, int? aracId = null)
     {
         Yaz();
         var u = Gecerli(cariId, aracId);
