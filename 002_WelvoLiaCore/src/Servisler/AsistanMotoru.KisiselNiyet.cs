@@ -5,7 +5,7 @@ using WelvoLia.Core.Veri;
 namespace WelvoLia.Core.Servisler;
 
 /// <summary>
-/// Asistan motoru — kural-temelli niyet tespiti + DB'den yanıt (faz 36).
+/// Asistan motoru — kural-temelli niyet tespiti + DB'den yanıt.
 ///
 /// Bu bir dil modeli değil, kapsam-kilitli niyet sınıflandırıcısı: kullanıcının cümlesinden
 /// niyeti (intent) ve varlığı (slot) çıkarır, işletmenin kendi kayıtlarından deterministik
@@ -17,9 +17,9 @@ namespace WelvoLia.Core.Servisler;
 /// </summary>
 public sealed partial class AsistanMotoru : ServisTemeli
 {
-    // ---------------- kişisel yönetim (faz 38) ----------------
+    // ---------------- kişisel yönetim ----------------
 
-    /// <summary>Harcama/gelir/fatura/bütçe/hedef/borç — sağlıklı para düzeni (faz 38e).
+    /// <summary>Harcama/gelir/fatura/bütçe/hedef/borç — sağlıklı para düzeni.
     /// Tutarlı: yalnız TRY hesapları/rapor; çok para birimli kayıtlar sayılmaz.</summary>
     private AsistanYanit? KisiselNiyet(string s)
     {

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace WelvoLia.Core.Servisler;
 
-#region Komisyon (v1.21.0)
+#region Komisyon
 
 /// <summary>
 /// Alici and Satici are whole long amounts, one suggested commission for each side of the deal;
@@ -14,7 +14,7 @@ public sealed record KomisyonOnerisi(long Alici, long Satici,
 
 #endregion
 
-#region Kira aylık ödeme / gecikme takibi (v1.21.0)
+#region Kira aylık ödeme / gecikme takibi
 
 /// <summary>Bir kira dönemi (ay) özeti.</summary>
 public sealed record KiraDonem(DateOnly Donem, DateOnly Vade,

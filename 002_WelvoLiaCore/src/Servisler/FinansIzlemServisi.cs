@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace WelvoLia.Core.Servisler;
 
-// v1.20 — finans zekası: davranış, tahmin, öncelik, sağlık. Hepsi mevcut kayıtlardan türetilir:
+// finans zekası: davranış, tahmin, öncelik, sağlık. Hepsi mevcut kayıtlardan türetilir:
 // "motor" katmanının arkasında veri birikiyor; bunlar onu işe dönüştürür.
 
 public sealed class FinansIzlemServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace WelvoLia.Core.Servisler;
 
 /// <summary>
-/// Kişisel defter v1.9: düzenli hareketler, bütçeler, borç/alacak ve taksitler.
+/// Kişisel defter: düzenli hareketler, bütçeler, borç/alacak ve taksitler.
 /// </summary>
 public sealed partial class KisiselServisi : ServisTemeli
 {
@@ -18,7 +18,7 @@ public sealed partial class KisiselServisi : ServisTemeli
         var islemler = Db.KsIslemler.AsNoTracking().Where(x => !x.Iptal && x.Tur == tur && x.Tarih >= bas
             && x.Tarih <= bit && (hesapId == null || x.HesapId == hesapId)).ToList();
         var ids = islemler.Select(x => x.Id).ToList();
-        // v1.11: parçalı işlemler kendi kategori dağılımıyla katılır.
+        // parçalı işlemler kendi kategori dağılımıyla katılır.
         var parcalar = Db.KsIslemParcalari.AsNoTracking().Where(p => ids.Contains(p.IslemId)).ToList()
             .GroupBy(p => p.IslemId).ToDictionary(g => g.Key, g => g.ToList());
         var d = new Dictionary<(string, int?), long>();
@@ -42,7 +42,7 @@ public sealed partial class KisiselServisi : ServisTemeli
     public long Toplam(DateOnly bas, DateOnly bit, bool gelir, string paraBirimi = "TRY")
         => Dagilim(bas, bit, gelir).Where(x => x.Key.ParaBirimi == paraBirimi).Sum(x => x.Value);
 
-    // ─── v1.9: düzenli hareketler ───
+    // ─── düzenli hareketler ───
 
     public KsTekrar TekrarKaydet(KsTekrar t)
     {
@@ -107,7 +107,7 @@ public sealed partial class KisiselServisi : ServisTemeli
         return n;
     }
 
-    // ─── v1.9: bütçeler ───
+    // ─── bütçeler ───
 
     public KsButce ButceKaydet(KsButce b)
     {
@@ -181,7 +181,7 @@ public sealed partial class KisiselServisi : ServisTemeli
         return tutarlar.All(x => x == 0) ? null : (long)Math.Round(tutarlar.Average());
     }
 
-    // ─── v1.9: borç / alacak / taksitler ───
+    // ─── borç / alacak / taksitler ───
 
     /// <summary>Tutarı eşit payla taksitlere böler. <paramref name="adet"/>: 1–360; kalan kuruş son taksite yazılır.</summary>
     public static List<KsTaksit> TaksitPlani(long tutar, int adet, DateOnly ilk, KsPeriyot p = KsPeriyot.Aylik)

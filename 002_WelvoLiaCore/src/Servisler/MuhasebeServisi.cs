@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace WelvoLia.Core.Servisler;
 
-/// <summary>Cari, hesap, belge, ödeme/tahsilat ve ekstre servisi. Aşama 7 - İş Kuralları 5.2 ve 5.3.
+/// <summary>Cari, hesap, belge, ödeme/tahsilat ve ekstre servisi.
 /// Yazan taraf stoğu yönetir: kesin belge = stoğa etki, taslak = etki yok.</summary>
 public sealed class MuhasebeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
 {
@@ -116,7 +116,7 @@ public sealed class MuhasebeServisi(FirmaDb db, Oturum o) : ServisTemeli(db, o)
         return bakiye;
     }
 
-    // --- Hesap ekstresi (Aşama 19) ---
+    // --- Hesap ekstresi ---
 
     /// <summary>Hesabın hareketlerinin kronolojik ekstresi: açılış bakiyesinden yürüyen bakiye,
     /// iptaller dışarıda. Yön: Tahsilat giriş, Ödeme çıkış, virman hedefse giriş / kaynaksa çıkış.</summary>

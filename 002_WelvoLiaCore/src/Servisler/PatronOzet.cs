@@ -5,7 +5,7 @@ using WelvoLia.Core.Ortak;
 namespace WelvoLia.Core.Servisler;
 
 /// <summary>Bir patron metriği: kuruşsa tutar, değilse sayı, ikisi de yoksa "—".
-/// <see cref="OncekiKurus"/> doluysa (v1.20) bir önceki döneme göre % DEĞİŞİM türetilir;
+/// <see cref="OncekiKurus"/> doluysa bir önceki döneme göre % DEĞİŞİM türetilir;
 /// yüzde, iki anlık görüntünün Kurus'undan türetildiği için ayrıca TUTULMAZ (çiftlenmez).</summary>
 public sealed record PatronMetrik(string Grup, string Ad, long? Kurus, decimal? Sayi,
     string? Kaynak, string Donem, string Varsayim, string Ekran, string Ton = "normal", long? OncekiKurus = null)
@@ -16,7 +16,7 @@ public sealed record PatronMetrik(string Grup, string Ad, long? Kurus, decimal? 
     /// </summary>
     public string Deger => Kurus is { } k ? Para.Yaz(k) : Sayi is { } s ? Miktar.Yaz(s) : "—";
 
-    /// <summary>Önceki dönemle kıyas yüzdesi (v1.20), %1 ondalık — kurus ya da önceki yoksa veya önceki sıfırsa null.</summary>
+    /// <summary>Önceki dönemle kıyas yüzdesi, %1 ondalık — kurus ya da önceki yoksa veya önceki sıfırsa null.</summary>
     public decimal? Degisim => Kurus is { } k && OncekiKurus is { } onceki && onceki != 0
         ? Math.Round((k - onceki) * 100m / Math.Abs(onceki), 1)
         : null;

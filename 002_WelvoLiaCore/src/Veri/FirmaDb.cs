@@ -12,7 +12,7 @@ namespace WelvoLia.Core.Veri;
 
 public sealed class FirmaDb : DbContext
 {
-    // Şube/kurum kapsamı (Faz 32). Operasyonel veriler birime bağlanır.
+    // Şube/kurum kapsamı. Operasyonel veriler birime bağlanır.
     private int[]? _kapsam;              // null = tüm birimler (kapsamsız oturum).
     private int? _kapsamVarsayilan;      // eklerken kullanılan birim.
     private DateOnly _kapsamGunu;
@@ -138,7 +138,7 @@ public sealed class FirmaDb : DbContext
     public DbSet<GrupSirketi> GrupSirketleri => Set<GrupSirketi>();
     public DbSet<BirimKaynak> BirimKaynaklari => Set<BirimKaynak>();
 
-    // Faz 32m — uygulanmış birim kapsamı (null = tüm birimler); eşitleme uygulanırken kapsam yoktur.
+    // uygulanmış birim kapsamı (null = tüm birimler); eşitleme uygulanırken kapsam yoktur.
     public int[]? KapsamBirim => Esitleme?.Uyguluyor == true ? null : _kapsam;
     public DateOnly KapsamGunu => _kapsamGunu;
     public bool KapsamliOturum => _kapsam != null;
@@ -146,52 +146,52 @@ public sealed class FirmaDb : DbContext
     public void KapsamAyarla(int[]? birimler, int? varsayilan, DateOnly gun = default)
     { _kapsam = birimler; _kapsamVarsayilan = varsayilan; _kapsamGunu = gun; }
 
-    // ---- müşteri portalı (Faz 54) ----
+    // ---- müşteri portalı ----
     public DbSet<PortalPaylasim> PortalPaylasimlari => Set<PortalPaylasim>();
     public DbSet<PortalTalebi> PortalTalepleri => Set<PortalTalebi>();
-    // ---- belge şablonları ve taslak üretimi (Faz 55) ----
+    // ---- belge şablonları ve taslak üretimi ----
     public DbSet<MetinSablonu> MetinSablonlari => Set<MetinSablonu>();
     public DbSet<MetinSablonSurumu> MetinSablonSurumleri => Set<MetinSablonSurumu>();
     public DbSet<UretilenMetinBelgesi> UretilenMetinBelgeleri => Set<UretilenMetinBelgesi>();
-    // ---- çek / senet portföyü — alınan + verilen (Faz 56) ----
+    // ---- çek / senet portföyü — alınan + verilen ----
     public DbSet<CekSenet> CekSenetler => Set<CekSenet>();
     public DbSet<CekSenetHareket> CekSenetHareketleri => Set<CekSenetHareket>();
     // ---- düzenli gider şablonu + bütçe kalemi ----
     public DbSet<DuzenliGider> DuzenliGiderler => Set<DuzenliGider>();
     public DbSet<ButceKalemi> ButceKalemleri => Set<ButceKalemi>();
-    // ---- cari hesap mutabakatı — yazışma + onay + uyuşmazlık etiketi (Faz 57) ----
+    // ---- cari hesap mutabakatı — yazışma + onay + uyuşmazlık etiketi ----
     public DbSet<MutabakatKaydi> Mutabakatlar => Set<MutabakatKaydi>();
-    // ---- cari risk limiti + yaşlandırma / ödeme skoru (Faz 58) ----
+    // ---- cari risk limiti + yaşlandırma / ödeme skoru ----
     public DbSet<CariRiskLimiti> CariRiskLimitleri => Set<CariRiskLimiti>();
-    // ---- döviz + çok para birimi (Faz 59) ----
+    // ---- döviz + çok para birimi ----
     public DbSet<DovizKaydi> DovizKayitlari => Set<DovizKaydi>();
     public DbSet<KurKaydi> Kurlar => Set<KurKaydi>();
-    // ---- SatisKRM aşama 1 — fırsat işlem hattı (Faz 60) ----
+    // ---- SatisKRM — fırsat işlem hattı ----
     public DbSet<Firsat> Firsatlar => Set<Firsat>();
-    // ---- SatisKRM aşama 2 — teklif sürümleri (Faz 61) ----
+    // ---- SatisKRM — teklif sürümleri ----
     public DbSet<TeklifSurumu> TeklifSurumleri => Set<TeklifSurumu>();
-    // ---- SatisKRM aşama 3 — aktivite + satış hedefi ----
+    // ---- SatisKRM — aktivite + satış hedefi ----
     public DbSet<Aktivite> Aktiviteler => Set<Aktivite>();
     public DbSet<SatisHedefi> SatisHedefleri => Set<SatisHedefi>();
-    // ---- SatisKRM aşama 5 — garanti + servis (Faz 64) ----
+    // ---- SatisKRM — garanti + servis ----
     public DbSet<Garanti> Garantiler => Set<Garanti>();
     public DbSet<ServisTalebi> ServisTalepleri => Set<ServisTalebi>();
-    // ---- SatisKRM aşama 6 — çok kullanıcılı operasyon (Faz 65) ----
+    // ---- SatisKRM — çok kullanıcılı operasyon ----
     public DbSet<Gorev> Gorevler => Set<Gorev>();
     public DbSet<GorevAdim> GorevAdimlari => Set<GorevAdim>();
     public DbSet<GorevYorum> GorevYorumlari => Set<GorevYorum>();
     public DbSet<IsDevri> IsDevirleri => Set<IsDevri>();
     public DbSet<TeslimatKaydi> Teslimatlar => Set<TeslimatKaydi>();
     public DbSet<AracGider> AracGiderleri => Set<AracGider>();
-    // ---- stok — lot / seri takibi (Faz 67) ----
+    // ---- stok — lot / seri takibi ----
     public DbSet<StokLot> StokLotlari => Set<StokLot>();
-    // ---- İK modül — Yetkinlik + Sertifika + Eğitim (Faz 69) ----
+    // ---- İK modül — Yetkinlik + Sertifika + Eğitim ----
     public DbSet<Yetkinlik> Yetkinlikler => Set<Yetkinlik>();
     public DbSet<PersonelYetkinlik> PersonelYetkinlikleri => Set<PersonelYetkinlik>();
     public DbSet<Sertifika> Sertifikalar => Set<Sertifika>();
     public DbSet<Egitim> Egitimler => Set<Egitim>();
     public DbSet<EgitimKatilim> EgitimKatilimlari => Set<EgitimKatilim>();
-    // ---- İK modül — personel süreç adımları (Faz 70) ----
+    // ---- İK modül — personel süreç adımları ----
     public DbSet<PersonelSurecAdim> PersonelSurecAdimlari => Set<PersonelSurecAdim>();
     // Duyuru/bilgi paylaşımı — rol/birim hedefli, OKUNDU işaretleme (İK modülü 3. parça)
     public DbSet<Duyuru> Duyurular => Set<Duyuru>();
@@ -201,22 +201,22 @@ public sealed class FirmaDb : DbContext
     public DbSet<VardiyaTanimi> VardiyaTanimlari => Set<VardiyaTanimi>();
     public DbSet<VardiyaAtama> VardiyaAtamalari => Set<VardiyaAtama>();
     public DbSet<IzinTalebi> IzinTalepleri => Set<IzinTalebi>();
-    // ---- Satınalma modülü — talep + teklif (Faz 68) ----
+    // ---- Satınalma modülü — talep + teklif ----
     public DbSet<TeklifIstegi> TeklifIstekleri => Set<TeklifIstegi>();
     public DbSet<TeklifIstegiKalem> TeklifIstegiKalemleri => Set<TeklifIstegiKalem>();
     public DbSet<TedarikciTeklifi> TedarikciTeklifleri => Set<TedarikciTeklifi>();
     public DbSet<TedarikciTeklifKalem> TedarikciTeklifKalemleri => Set<TedarikciTeklifKalem>();
-    // Faz 68 — Satın alma ⇆ stok ⇆ cari uçtan uca akış
+    // Satın alma ⇆ stok ⇆ cari uçtan uca akış
     public DbSet<SatinAlmaSiparisi> SatinAlmaSiparisleri => Set<SatinAlmaSiparisi>();
     public DbSet<SatinAlmaSiparisKalem> SatinAlmaSiparisKalemleri => Set<SatinAlmaSiparisKalem>();
     public DbSet<SatinAlmaTeslim> SatinAlmaTeslimleri => Set<SatinAlmaTeslim>();
-    // ---- Otomasyon motoru — Olay + İşlem + Kural (Faz 71) ----
+    // ---- Otomasyon motoru — Olay + İşlem + Kural ----
     public DbSet<Olay> Olaylar => Set<Olay>();
     public DbSet<OlayIslem> OlayIslemleri => Set<OlayIslem>();
     public DbSet<OtomasyonKurali> OtomasyonKurallari => Set<OtomasyonKurali>();
     public DbSet<KararKaydi> KararKayitlari => Set<KararKaydi>();
-    // Faz 72 — Randevu (hizmet/kaynak) + kalem
-    // Faz 74 — Üyelik + ölçüm + müşteri aracı
+    // Randevu (hizmet/kaynak) + kalem
+    // Üyelik + ölçüm + müşteri aracı
     public DbSet<RandevuHizmet> RandevuHizmetleri => Set<RandevuHizmet>();
     public DbSet<RandevuKaynak> RandevuKaynaklari => Set<RandevuKaynak>();
     public DbSet<Randevu> Randevular => Set<Randevu>();
@@ -226,55 +226,55 @@ public sealed class FirmaDb : DbContext
     public DbSet<UyelikKullanim> UyelikKullanimlari => Set<UyelikKullanim>();
     public DbSet<UyeOlcum> UyeOlcumleri => Set<UyeOlcum>();
     public DbSet<MusteriArac> MusteriAraclari => Set<MusteriArac>();
-    // Faz 75 — Proje + Masa + Varyant modülü
+    // Proje + Masa + Varyant modülü
     public DbSet<Proje> Projeler => Set<Proje>();
     public DbSet<Masa> Masalar => Set<Masa>();
     public DbSet<VaryantGrup> VaryantGruplari => Set<VaryantGrup>();
     public DbSet<UrunVaryant> UrunVaryantlari => Set<UrunVaryant>();
-    // Faz 76 — POS satış + ödeme + iade
+    // POS satış + ödeme + iade
     public DbSet<PosSatis> PosSatislari => Set<PosSatis>();
     public DbSet<PosSatisKalem> PosSatisKalemleri => Set<PosSatisKalem>();
     public DbSet<PosOdeme> PosOdemeleri => Set<PosOdeme>();
     public DbSet<PosIade> PosIadeleri => Set<PosIade>();
-    // Faz 77 — Sadakat modülü (kampanya/kupon + müşteri puan hareketi)
+    // Sadakat modülü (kampanya/kupon + müşteri puan hareketi)
     public DbSet<Kampanya> Kampanyalar => Set<Kampanya>();
     public DbSet<SadakatHareket> SadakatHareketleri => Set<SadakatHareket>();
-    // Faz 78 — Tur operatörü modülü (program, rezervasyon/katılımcı/vize/blok/görevli)
+    // Tur operatörü modülü (program, rezervasyon/katılımcı/vize/blok/görevli)
     public DbSet<TurProgram> TurProgramlari => Set<TurProgram>();
     public DbSet<TurRezervasyon> TurRezervasyonlari => Set<TurRezervasyon>();
     public DbSet<TurKatilimci> TurKatilimcilari => Set<TurKatilimci>();
     public DbSet<TurVize> TurVizeleri => Set<TurVize>();
     public DbSet<TurBlok> TurBloklari => Set<TurBlok>();
     public DbSet<TurGorevli> TurGorevlileri => Set<TurGorevli>();
-    // Faz 79 — Servis modülü (cihaz + servis kaydı + parça + geçmiş + bakım sözleşmesi)
+    // Servis modülü (cihaz + servis kaydı + parça + geçmiş + bakım sözleşmesi)
     public DbSet<MusteriCihaz> MusteriCihazlari => Set<MusteriCihaz>();
     public DbSet<ServisKaydi> ServisKayitlari => Set<ServisKaydi>();
     public DbSet<ServisKalem> ServisKalemleri => Set<ServisKalem>();
     public DbSet<ServisGecmis> ServisGecmisleri => Set<ServisGecmis>();
     public DbSet<BakimSozlesmesi> BakimSozlesmeleri => Set<BakimSozlesmesi>();
-    // Faz 82 — Web/CMS modülü (sayfa + sürüm + yönlendirme + ürün + medya)
+    // Web/CMS modülü (sayfa + sürüm + yönlendirme + ürün + medya)
     public DbSet<WebSayfa> WebSayfalari => Set<WebSayfa>();
     public DbSet<WebSayfaSurum> WebSayfaSurumleri => Set<WebSayfaSurum>();
     public DbSet<WebYonlendirme> WebYonlendirmeleri => Set<WebYonlendirme>();
     public DbSet<WebUrun> WebUrunleri => Set<WebUrun>();
     public DbSet<WebMedya> WebMedyalari => Set<WebMedya>();
     public DbSet<WebMedyaParca> WebMedyaParcalari => Set<WebMedyaParca>();
-    // Faz 104 — Pazaryeri modülü (kanal + sipariş)
+    // Pazaryeri modülü (kanal + sipariş)
     public DbSet<EtKanal> EtKanallari => Set<EtKanal>();
     public DbSet<EtSiparis> EtSiparisleri => Set<EtSiparis>();
     public DbSet<EtSiparisKalem> EtSiparisKalemleri => Set<EtSiparisKalem>();
-    // Faz 105 — Düğün/etkinlik planlama modülü (etkinlik + kalem + ödeme planı + görev)
+    // Düğün/etkinlik planlama modülü (etkinlik + kalem + ödeme planı + görev)
     public DbSet<Etkinlik> Etkinlikler => Set<Etkinlik>();
     public DbSet<EtkinlikKalem> EtkinlikKalemleri => Set<EtkinlikKalem>();
     public DbSet<EtkinlikOdemePlan> EtkinlikOdemePlanlari => Set<EtkinlikOdemePlan>();
     public DbSet<EtkinlikGorev> EtkinlikGorevleri => Set<EtkinlikGorev>();
-    // Faz 106 — Hazır giyim modülü (üretim modeli + malzeme + model emri + fason)
+    // Hazır giyim modülü (üretim modeli + malzeme + model emri + fason)
     public DbSet<UretimModel> UretimModelleri => Set<UretimModel>();
     public DbSet<ModelMalzeme> ModelMalzemeleri => Set<ModelMalzeme>();
     public DbSet<ModelEmir> ModelEmirleri => Set<ModelEmir>();
     public DbSet<ModelEmirAdet> ModelEmirAdetleri => Set<ModelEmirAdet>();
     public DbSet<ModelFason> ModelFasonlari => Set<ModelFason>();
-    // Faz 108 — Toptan/kredili bayi ticareti
+    // Toptan/kredili bayi ticareti
     public DbSet<FiyatListesi> FiyatListeleri => Set<FiyatListesi>();
     public DbSet<FiyatListeKalem> FiyatListeKalemleri => Set<FiyatListeKalem>();
     public DbSet<BayiKosul> BayiKosullari => Set<BayiKosul>();
@@ -283,7 +283,7 @@ public sealed class FirmaDb : DbContext
     public DbSet<ToptanSiparis> ToptanSiparisleri => Set<ToptanSiparis>();
     public DbSet<ToptanSiparisKalem> ToptanSiparisKalemleri => Set<ToptanSiparisKalem>();
     public DbSet<ToptanSevk> ToptanSevkleri => Set<ToptanSevk>();
-    // Faz 110 — Tarım/hayvancılık
+    // Tarım/hayvancılık
     public DbSet<Tarla> Tarlalar => Set<Tarla>();
     public DbSet<Ekim> Ekimler => Set<Ekim>();
     public DbSet<TarlaIslem> TarlaIslemleri => Set<TarlaIslem>();
@@ -294,7 +294,7 @@ public sealed class FirmaDb : DbContext
     public DbSet<SutKaydi> SutKayitlari => Set<SutKaydi>();
     public DbSet<YemKaydi> YemKayitlari => Set<YemKaydi>();
     public DbSet<SutTeslim> SutTeslimleri => Set<SutTeslim>();
-    // Faz 111 — Gayrimenkul portföy/emlak ajanlığı
+    // Gayrimenkul portföy/emlak ajanlığı
     public DbSet<Portfoy> Portfoyler => Set<Portfoy>();
     public DbSet<EmlakTalep> EmlakTalepleri => Set<EmlakTalep>();
     public DbSet<Gosterim> Gosterimler => Set<Gosterim>();
@@ -302,56 +302,56 @@ public sealed class FirmaDb : DbContext
     public DbSet<KiraTakip> KiraTakipleri => Set<KiraTakip>();
     public DbSet<KiraOdeme> KiraOdemeleri => Set<KiraOdeme>();
     public DbSet<PortfoyGorsel> PortfoyGorselleri => Set<PortfoyGorsel>();
-    // Faz 112 — Ulaştırma/transfer/ekskursiyon
+    // Ulaştırma/transfer/ekskursiyon
     public DbSet<Sefer> Seferler => Set<Sefer>();
     public DbSet<SeferDurak> SeferDuraklari => Set<SeferDurak>();
     public DbSet<TransferFiyat> TransferFiyatlari => Set<TransferFiyat>();
     public DbSet<SeferMasraf> SeferMasraflari => Set<SeferMasraf>();
-    // Faz 113 — Araç/ekipman kiralama
+    // Araç/ekipman kiralama
     public DbSet<KiralikBirim> KiralikBirimler => Set<KiralikBirim>();
     public DbSet<KiraSozlesme> KiraSozlesmeleri => Set<KiraSozlesme>();
     public DbSet<KiraSurucu> KiraSuruculeri => Set<KiraSurucu>();
-    // Faz 114 — Restoran/yiyecek-içecek (menü / reçete / adisyon)
+    // Restoran/yiyecek-içecek (menü / reçete / adisyon)
     public DbSet<MenuKalem> MenuKalemleri => Set<MenuKalem>();
     public DbSet<ReceteSatir> ReceteSatirlari => Set<ReceteSatir>();
     public DbSet<Adisyon> Adisyonlar => Set<Adisyon>();
     public DbSet<AdisyonKalem> AdisyonKalemleri => Set<AdisyonKalem>();
     public DbSet<AdisyonOdeme> AdisyonOdemeleri => Set<AdisyonOdeme>();
-    // Faz 116 — Proje operasyonu (ekip / aşama / zaman kaydı). Proje Faz 75'teydi.
+    // Proje operasyonu (ekip / aşama / zaman kaydı).
     public DbSet<ProjeEkip> ProjeEkipleri => Set<ProjeEkip>();
     public DbSet<ProjeAsama> ProjeAsamalari => Set<ProjeAsama>();
     public DbSet<ZamanKaydi> ZamanKayitlari => Set<ZamanKaydi>();
-    // Faz 117 — Kurs/eğitim yönetimi (grup/ders/yoklama/taksit). Sertifika Faz 69'daydı.
+    // Kurs/eğitim yönetimi (grup/ders/yoklama/taksit).
     public DbSet<KursGrup> KursGruplari => Set<KursGrup>();
     public DbSet<KursKayit> KursKayitlari => Set<KursKayit>();
     public DbSet<KursTaksit> KursTaksitleri => Set<KursTaksit>();
     public DbSet<KursDers> KursDersleri => Set<KursDers>();
     public DbSet<KursYoklama> KursYoklamalari => Set<KursYoklama>();
-    // Faz 118 — Şantiye operasyonu.
+    // Şantiye operasyonu.
     public DbSet<IsProgramiKalemi> IsProgrami => Set<IsProgramiKalemi>();
     public DbSet<GunlukRapor> GunlukRaporlar => Set<GunlukRapor>();
     public DbSet<TaseronSozlesme> TaseronSozlesmeleri => Set<TaseronSozlesme>();
     public DbSet<IsgKaydi> IsgKayitlari => Set<IsgKaydi>();
     public DbSet<SantiyeRisk> SantiyeRiskleri => Set<SantiyeRisk>();
     public DbSet<SantiyeButce> SantiyeButceleri => Set<SantiyeButce>();
-    // Faz 119 — Üretim derinleşme.
+    // Üretim derinleşme.
     public DbSet<SatinAlmaTalebi> SatinAlmaTalepleri => Set<SatinAlmaTalebi>();
     public DbSet<IsEmriAsama> IsEmriAsamalari => Set<IsEmriAsama>();
     public DbSet<PozIceAktarim> PozIceAktarimlari => Set<PozIceAktarim>();
     public DbSet<PozDenetimNotu> PozDenetimNotlari => Set<PozDenetimNotu>();
     public DbSet<AnalizBilgi> AnalizBilgileri => Set<AnalizBilgi>();
-    // Faz 120 — Personel finans hareketleri.
+    // Personel finans hareketleri.
     public DbSet<PersonelFinansHareket> PersonelFinansHareketleri => Set<PersonelFinansHareket>();
-    // Faz 121 — Personel/finans bağları, masraflar ve ekleri.
+    // Personel/finans bağları, masraflar ve ekleri.
     public DbSet<PersonelFinansBag> PersonelFinansBaglari => Set<PersonelFinansBag>();
     public DbSet<PersonelMasraf> PersonelMasraflari => Set<PersonelMasraf>();
     public DbSet<PersonelMasrafEk> PersonelMasrafEkleri => Set<PersonelMasrafEk>();
     public DbSet<PersonelEkParca> PersonelEkParcalari => Set<PersonelEkParca>();
     public DbSet<HazirAciklama> HazirAciklamalar => Set<HazirAciklama>();
-    // Faz 124 — Finans ekleri.
+    // Finans ekleri.
     public DbSet<FinansEk> FinansEkleri => Set<FinansEk>();
     public DbSet<FinansEkParca> FinansEkParcalari => Set<FinansEkParca>();
-    // Faz 125 — Personel ↔ kullanıcı / cari bağları.
+    // Personel ↔ kullanıcı / cari bağları.
     public DbSet<PersonelKullaniciBag> PersonelKullaniciBaglari => Set<PersonelKullaniciBag>();
     public DbSet<PersonelCariBag> PersonelCariBaglari => Set<PersonelCariBag>();
 
@@ -373,7 +373,7 @@ public sealed class FirmaDb : DbContext
         if (_kapsam == null || _kapsamBagliyor || Esitleme?.Uyguluyor == true)
             return KaydetCekirdek(acceptAllChangesOnSuccess);
 
-        // Faz 32m — kapsamlı oturumda yeni kayıtlar oturumun birimine bağlanır.
+        // kapsamlı oturumda yeni kayıtlar oturumun birimine bağlanır.
         var yeni = ChangeTracker.Entries()
             .Where(e => e.State == EntityState.Added && e.Entity
                 is Belge or Veri.Cari or Veri.Hesap or Veri.StokDepo)
@@ -396,14 +396,14 @@ public sealed class FirmaDb : DbContext
                 switch (e)
                 {
                     // A Belge is linked only if it has no BelgeBirim row yet. Cari, Hesap and
-                    // StokDepo are checked the same way inside Ckb, against BirimKaynak by kind
+                    // StokDepo are checked the same way inside BirimKaynagiEkle, against BirimKaynak by kind
                     // and id.
                     case Belge b when !BelgeBirimleri.Any(y => y.BelgeId == b.Id):
                         BelgeBirimleri.Add(new BelgeBirim { BelgeId = b.Id, BirimId = vb });
                         break;
-                    case Cari c: Ckb("cari", c.Id, vb); break;
-                    case Hesap h: Ckb("hesap", h.Id, vb); break;
-                    case StokDepo d: Ckb("depo", d.Id, vb); break;
+                    case Cari c: BirimKaynagiEkle("cari", c.Id, vb); break;
+                    case Hesap h: BirimKaynagiEkle("hesap", h.Id, vb); break;
+                    case StokDepo d: BirimKaynagiEkle("depo", d.Id, vb); break;
                 }
             }
             // The second save always accepts changes, so the link rows leave the tracker as
@@ -879,7 +879,7 @@ CREATE TABLE IF NOT EXISTS _esitle_ek (t TEXT NOT NULL, id INTEGER NOT NULL, jso
     /// Adds the unit link for a record only if none exists for that kind and id. Calling it twice
     /// does not add a duplicate.
     /// </summary>
-    private void Ckb(string tur, int id, int vb)
+    private void BirimKaynagiEkle(string tur, int id, int vb)
     {
         if (!BirimKaynaklari.Any(y => y.Tur == tur && y.KayitId == id))
             BirimKaynaklari.Add(new BirimKaynak { Tur = tur, KayitId = id, BirimId = vb });
