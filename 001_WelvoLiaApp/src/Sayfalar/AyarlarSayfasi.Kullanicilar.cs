@@ -57,7 +57,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
                     byte[] veri = await File.ReadAllBytesAsync(dlg.FileName);
                     // The limit is 512 * 1024 = 524,288 bytes, matching the button's "512 KB"; a
                     // larger file is rejected before anything is written.
-                    if (veri.Length > 512 * 1024) { Bildirim.Goster("Logo çok büyük; 512 KB altında bir resim seçin.", BildirimTuru.Uyari); return; }
+                    if (veri.Length > CiktiServisi.LogoSiniri) { Bildirim.Goster("Logo çok büyük; 512 KB altında bir resim seçin.", BildirimTuru.Uyari); return; }
                     cs.LogoKaydet(veri);
                     Bildirim.Goster("Logo kaydedildi.", BildirimTuru.Olumlu);
                 }, ""),

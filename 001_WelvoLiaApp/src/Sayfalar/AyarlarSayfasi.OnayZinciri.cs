@@ -316,7 +316,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
         // and p1–p5 for the parallel flag. Existing steps fill the slots in order, and steps past
         // the sixth are not shown. Slot 0 has no parallel flag because there is no earlier step to
         // run with.
-        for (var d = 0; d < 6; d++)
+        for (var d = 0; d < KritikOnayServisi.EnCokAdim; d++)
         {
             var adim = d < adimlar.Count ? adimlar[d] : null;
             f.Secim("o" + d, $"{d + 1}. adım", secenekler, adim == null ? null : deger(adim.RolId, adim.KullaniciId), false, true, "", true, false)
@@ -353,7 +353,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
             // filled slots close up. If slots 0 and 2 are filled, they are saved as two steps. The
             // parallel flag is read only for slots after the first, which keeps the first step
             // sequential.
-            for (var d = 0; d < 6; d++)
+            for (var d = 0; d < KritikOnayServisi.EnCokAdim; d++)
             {
                 var secim = f.SeciliMetin("o" + d);
                 if (secim != null && secim.Length > 1)

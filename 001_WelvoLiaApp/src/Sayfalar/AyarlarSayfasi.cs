@@ -71,7 +71,7 @@ public sealed partial class AyarlarSayfasi : Sayfa
         // Setting IsChecked to true on a button that is already checked raises no Checked event,
         // so it is cleared first; this makes every refresh rebuild the tab content from fresh
         // data.
-        if ((secilen.IsChecked ?? false)) secilen.IsChecked = false;
+        if (secilen.IsChecked ?? false) secilen.IsChecked = false;
         secilen.IsChecked = true;
     }
 

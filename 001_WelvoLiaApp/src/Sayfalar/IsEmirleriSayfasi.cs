@@ -77,7 +77,7 @@ public sealed class IsEmirleriSayfasi : Sayfa
             .CokSatir("gorseller", "Görsel dosyaları (satır başına bir yol)", e.GorselYollari);
 
         // malzeme listesi (taslak — kaydetmeden önce)
-        var mal = e.Malzemeler.Select(m => ((int)m.Id, m.UrunId, m.DepoId, m.Gereken, m.Tuketilen)).ToList();
+        var mal = e.Malzemeler.Select(m => (m.Id, m.UrunId, m.DepoId, m.Gereken, m.Tuketilen)).ToList();
         var mp = new StackPanel();
         void Ciz()
         {

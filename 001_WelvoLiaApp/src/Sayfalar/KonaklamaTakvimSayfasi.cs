@@ -219,7 +219,7 @@ namespace WelvoLia.App.Sayfalar
 							hucre.ToolTip = b.No + " · " + Tarih.Yaz(gece) + " için rezervasyon";
 							// Suggests a one-night stay with two adults, or fewer if the unit's
 							// capacity is smaller.
-							hucre.MouseLeftButtonUp += (_, _2) => Ui.Guvenli(() => RezFormu(new Rezervasyon { BirimId = bid, Giris = gece, Cikis = gece.AddDays(1), Yetiskin = Math.Min(2, b.Kapasite) }));
+							hucre.MouseLeftButtonUp += (_, _) => Ui.Guvenli(() => RezFormu(new Rezervasyon { BirimId = bid, Giris = gece, Cikis = gece.AddDays(1), Yetiskin = Math.Min(2, b.Kapasite) }));
 						}
 					}
 				}

@@ -48,7 +48,7 @@ public sealed class KsBelgeSayfasi : Sayfa
         var fi = new FileInfo(d.FileName);
         // The 20 MB limit is checked before the form opens, so oversized files are never read into
         // memory.
-        if (fi.Length > 20 * 1024 * 1024) { Bildirim.Goster("Dosya 20 MB'den büyük.", BildirimTuru.Uyari); return; }
+        if (fi.Length > KisiselServisi.EnBuyukBelgeBayt) { Bildirim.Goster("Dosya 20 MB'den büyük.", BildirimTuru.Uyari); return; }
         var f = new Form()
             .Metin("ad", "Belge adı", Path.GetFileNameWithoutExtension(fi.Name), zorunlu: true)
             .Metin("kat", "Kategori", "", ipucu: "Garanti, sigorta, sözleşme, kimlik dışı resmî belge…")

@@ -749,7 +749,7 @@ public static class PersonelHesapPaneli
                 var fi = new System.IO.FileInfo(yol);
                 // Files over 10 MB are skipped one by one with a warning. The rest are still read
                 // into memory.
-                if (fi.Length > 10 * 1024 * 1024)
+                if (fi.Length > PersonelFinansServisi.EkSiniri)
                 {
                     Bildirim.Goster(fi.Name + ": en çok 10 MB.", BildirimTuru.Uyari);
                     continue;

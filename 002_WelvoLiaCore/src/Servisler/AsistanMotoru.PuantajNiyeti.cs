@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 
 public sealed partial class AsistanMotoru : ServisTemeli
 {
-    private System.Nullable<System.ValueTuple<int?, string, System.Collections.Generic.HashSet<int>>> SantiyeBul(string n)
+    private (int?, string, HashSet<int>)? SantiyeBul(string n)
     {
         var w = n.Split(' ');
         // Son " degil " sonrası söylenen şantiye aranır.
