@@ -134,5 +134,21 @@ public sealed class EsitlemeTestleri(MerkezSunucusu m) : IClassFixture<MerkezSun
         Assert.False(b.Esitleme.YetkiUygula(yetki, ""));
     }
 
+    [Fact]
+    public void BilinmeyenTabloSatiriCekmeyiDurdurmazSonraDefterBastanOkunur()
+    {
+        var a = Kuran();
+        var (b, _) = Katilan(a, "cihaz-b");
+        Sunucu("cihaz-a").Gonder(a.Db.Esitleme!.Epoch, "yeni-surum", [new EsDegisiklik { T = "GelecekTablo", Id = 999_999, Veri = "x" }], false);
+        var cari = new MuhasebeServisi(a.Db, a.O).CariKaydet(new Cari { Ad = "Sonra gelen" });
+        b.Esitleme!.Cek();
+        Assert.Equal("Sonra gelen", Ad(b, cari.Id));
+        Assert.Equal("GelecekTablo", b.EsDurumAl("bilinmeyen"));
+        // Tabloyu tanıyan sürüm açılınca defter baştan okunur.
+        b.EsDurumYaz("bilinmeyen", "Cari");
+        new Esitleyici(b, Sunucu("cihaz-b"), _anahtar, "cihaz-b");
+        Assert.Equal("0", b.EsDurumAl("seq"));
+    }
+
     public void Dispose() => _kapat.ForEach(x => x.Dispose());
 }

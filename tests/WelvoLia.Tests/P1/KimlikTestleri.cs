@@ -57,7 +57,7 @@ public class KimlikTestleri
     }
 
     [Fact]
-    public void IkiAdimliDogrulamaAcikkenKodIstenir()
+    public void IkiAdimliDogrulamaAcikkenKodIstenirHataliKodKilitler()
     {
         using var o = new Ortam();
         YerelKimlik.MerkezGirisi(o.Db, "m-1", "test@ornek.tr", "Test Kullanıcı", "Parola.1234", "uye", o.Saat);
@@ -71,6 +71,10 @@ public class KimlikTestleri
         Assert.Throws<MfaGerekli>(() => YerelKimlik.Giris(o.Db, "test@ornek.tr", "Parola.1234", "", o.O.Sifreleme, o.Saat));
         Assert.Throws<IsKuraliHatasi>(() => YerelKimlik.Giris(o.Db, "test@ornek.tr", "Parola.1234", Totp.Kod(gizli, adim - 2), o.O.Sifreleme, o.Saat));
         Assert.NotNull(YerelKimlik.Giris(o.Db, "test@ornek.tr", "Parola.1234", Totp.Kod(gizli, adim + 1), o.O.Sifreleme, o.Saat));
+        for (var i = 0; i < 5; i++)
+            Assert.Throws<IsKuraliHatasi>(() => YerelKimlik.Giris(o.Db, "test@ornek.tr", "Parola.1234", Totp.Kod(gizli, adim - 2), o.O.Sifreleme, o.Saat));
+        var kilit = Assert.Throws<IsKuraliHatasi>(() => YerelKimlik.Giris(o.Db, "test@ornek.tr", "Parola.1234", Totp.Kod(gizli, adim), o.O.Sifreleme, o.Saat));
+        Assert.Contains("Çok fazla hatalı deneme", kilit.Message);
     }
 
     [Fact]

@@ -156,4 +156,17 @@ public class FinansTestleri
         Assert.True(iz.KapanisKontrolu(o.Gun())[4].Tamam);
         Assert.False(iz.KapanisKontrolu(o.Gun().AddDays(1))[5].Tamam);
     }
+
+    [Fact]
+    public void HareketDuzenleninceYerindeDegisirYeniKayitAcilmaz()
+    {
+        using var o = new Ortam();
+        var m = o.M();
+        var b = o.Belge(BelgeTuru.Satis, o.Cari().Id);
+        var h = o.Hareket(HareketTuru.Tahsilat, o.Kasa(), 10_000, belgeId: b.Id);
+        var d = m.HareketKaydet(new Hareket { Id = h.Id, Tur = HareketTuru.Tahsilat, Tarih = h.Tarih, HesapId = o.Kasa(), BelgeId = b.Id, TutarKurus = 24_000 });
+        Assert.Equal((h.Id, h.No), (d.Id, d.No));
+        Assert.Equal(24_000, m.Odenen(b.Id));
+        Assert.Equal(1, o.Db.Hareketler.Count());
+    }
 }

@@ -63,7 +63,7 @@ public class KurumsalTestleri
         var (bolge, kadikoy, bursa) = Birimler(o);
         var k = new KurumsalServisi(o.Db, o.O);
         var mudurO = o.BaskaKullanici("Bölge Müdürü", "kurumsal.gor", "muhasebe.gor");
-        var sefO = o.BaskaKullanici("Şube Şefi", "kurumsal.gor", "muhasebe.gor");
+        var sefO = o.BaskaKullanici("Şube Şefi", "kurumsal.gor", "kurumsal.finans", "muhasebe.gor");
         var genis = k.KapsamKaydet(new KurumsalKapsam { KullaniciId = mudurO.Kullanici.Id, BirimId = bolge.Id, AltBirimler = true, Rol = KapsamRolu.BolgeMuduru });
         k.KapsamKaydet(new KurumsalKapsam { KullaniciId = sefO.Kullanici.Id, BirimId = kadikoy.Id, Rol = KapsamRolu.SubeMuduru });
 
@@ -73,10 +73,27 @@ public class KurumsalTestleri
         Assert.Equal([kadikoy.Id], sef.BirimRaporu(o.Gun(-30), o.Gun()).Select(x => x.BirimId));
         Assert.Throws<YetkiHatasi>(() => sef.Karsilastir([kadikoy.Id, bursa.Id], o.Gun(-30), o.Gun()));
         Assert.Throws<YetkiHatasi>(() => sef.KapsamKaydet(new KurumsalKapsam { KullaniciId = sefO.Kullanici.Id, BirimId = bolge.Id }));
+        // Görmediği birimin bütçesi kendi birimine taşınamaz.
+        var butce = k.ButceKaydet(new KurumsalButce { BirimId = bursa.Id, Bas = o.Gun(-30), Bit = o.Gun(), TutarKurus = 2_500 });
+        Assert.Throws<YetkiHatasi>(() => sef.ButceKaydet(new KurumsalButce { Id = butce.Id, BirimId = kadikoy.Id, Bas = o.Gun(-30), Bit = o.Gun(), TutarKurus = 9_000 }));
+        Assert.Equal(bursa.Id, o.Db.KurumsalButceler.Single().BirimId);
 
         var g = k.GozdenGecir([genis.Id], "yıllık erişim gözden geçirmesi");
         Assert.Equal((1, 1), (g.Onaylanan, g.Kaldirilan));
         Assert.Empty(k.GorunurBirimler(mudurO.Kullanici.Id)!);
+    }
+
+    [Fact]
+    public void KapsamAyniBirimeTekVeAltBirimliVerilinceAltBirimlerGorunur()
+    {
+        using var o = new Ortam();
+        var (bolge, kadikoy, bursa) = Birimler(o);
+        var k = new KurumsalServisi(o.Db, o.O);
+        var mudurO = o.BaskaKullanici("Bölge Müdürü", "kurumsal.gor");
+        k.KapsamKaydet(new KurumsalKapsam { KullaniciId = mudurO.Kullanici.Id, BirimId = bolge.Id, Baslangic = o.Gun(-10), Rol = KapsamRolu.SubeMuduru });
+        k.KapsamKaydet(new KurumsalKapsam { KullaniciId = mudurO.Kullanici.Id, BirimId = bolge.Id, AltBirimler = true, Rol = KapsamRolu.BolgeMuduru });
+        VeriKapsami.Uygula(o.Db, mudurO);
+        Assert.Equal([bolge.Id, kadikoy.Id, bursa.Id], o.Db.KapsamBirim!);
     }
 
     [Fact]

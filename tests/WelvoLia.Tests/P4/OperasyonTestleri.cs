@@ -124,4 +124,15 @@ public class OperasyonTestleri
         s.LotluGiris(cihaz.Id, null, 1, 1_000, "", null, "SN1");
         Assert.Throws<IsKuraliHatasi>(() => s.LotluGiris(cihaz.Id, null, 1, 1_000, "", null, "SN1"));
     }
+
+    [Fact]
+    public void KilitliDonemdekiAracGideriAcikDonemeTasinamaz()
+    {
+        using var o = new Ortam();
+        var s = new SahaServisi(o.Db, o.O);
+        var arac = new MakineServisi(o.Db, o.O).MakineKaydet(new Makine { Ad = "Kamyonet" }).Id;
+        var g = s.AracGiderKaydet(new AracGider { MakineId = arac, Tarih = o.O.Saat.Bugun.AddDays(-20), Tur = AracGiderTuru.Sigorta, TutarKurus = 50_000 });
+        new AyarServisi(o.Db, o.O).DonemKilidiYaz(o.O.Saat.Bugun.AddDays(-10), "");
+        Assert.Throws<IsKuraliHatasi>(() => s.AracGiderKaydet(new AracGider { Id = g.Id, MakineId = arac, Tarih = o.O.Saat.Bugun, Tur = AracGiderTuru.Sigorta, TutarKurus = 50_000 }));
+    }
 }

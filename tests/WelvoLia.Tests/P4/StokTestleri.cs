@@ -176,4 +176,16 @@ public class StokTestleri
         Assert.False(BarkodServisi.KontrolHanesiGecerli("96385075"));
         Assert.True(BarkodServisi.KontrolHanesiGecerli("036000291452"));
     }
+
+    [Fact]
+    public void AsistanBinlikNoktaliMiktariTamOkur()
+    {
+        using var o = new Ortam();
+        var u = o.Urun("Çimento", "torba");
+        var a = new AsistanMotoru(o.Db, o.O);
+        var y = a.Isle("çimentoya 15.000 torba ekle tanesi 250 lira");
+        Assert.Contains("15000 torba", y.Metin);
+        a.Onayla(y.OnayKimligi!);
+        Assert.Equal(15_000m, o.Stok(u));
+    }
 }

@@ -96,6 +96,10 @@ public sealed class HakedisTestleri : IDisposable
         Assert.Equal(45_000, H.FiyatFarkiHesapla(h.Id, new() { ["a"] = 110, ["c"] = 100 }));
         var r = H.Hesapla(h.Id);
         Assert.Equal((1_045_000L, 209_000L), (r.KdvMatrah, r.Kdv));
+        // Miktar değişince eski fark silinir; yeniden hesaplanmadan onaylanmaz.
+        H.MiktarYaz(h.Id, k.Id, 20);
+        Assert.Throws<IsKuraliHatasi>(() => H.Onayla(h.Id));
+        Assert.Equal(90_000, H.FiyatFarkiHesapla(h.Id, new() { ["a"] = 110, ["c"] = 100 }));
         H.Onayla(h.Id);
         Assert.Throws<IsKuraliHatasi>(() => H.KalemKaydet(new SozlesmeKalem { Id = k.Id, SozlesmeId = s.Id, SozlesmeMiktari = 1 }));
     }

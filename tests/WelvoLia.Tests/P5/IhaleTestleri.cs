@@ -210,6 +210,14 @@ public sealed class IhaleTestleri : IDisposable
     }
 
     [Fact]
+    public void FiyatIzniOlmayanKalemlerdeReferansFiyatiGormez()
+    {
+        var (id, _) = Kesif(e, ("R.1", 1_000, 10));
+        Assert.Equal(1_000L, new IhaleServisi(e.Db, e.O).Kalemler(id).Single().ReferansKurus);
+        Assert.Null(new IhaleServisi(e.Db, e.BaskaKullanici("Metrajcı", "ihale.gor")).Kalemler(id).Single().ReferansKurus);
+    }
+
+    [Fact]
     public void YaklasikMaliyetPozlaDolarElleGirileniKorur()
     {
         var (id, k) = Kesif(e, ("Y.1", 1_000, 10), ("Y.2", 2_000, 5));

@@ -110,4 +110,18 @@ public class TurTestleri
         Assert.Equal("", l[1].Uyari);
         Assert.Equal("vize reddedildi", l[2].Uyari);
     }
+
+    [Fact]
+    public void RezervasyonKatilimciIdleriyleYenidenKaydedilinceVizeKalir()
+    {
+        using var o = new Ortam();
+        var s = new TurServisi(o.Db, o.O);
+        var t = Tur(o);
+        var cari = o.Cari("Aile").Id;
+        var r = s.RezervasyonKaydet(new TurRezervasyon { TurId = t.Id, CariId = cari }, Kisi(1));
+        var k = s.Katilimcilar(r.Id).Single();
+        s.VizeKaydet(new TurVize { KatilimciId = k.Id, Durum = VizeDurumu.Basvuruldu });
+        s.RezervasyonKaydet(new TurRezervasyon { Id = r.Id, TurId = t.Id, CariId = cari }, [k, new TurKatilimci { AdSoyad = "Baba", Oda = OdaTipi.Cift }]);
+        Assert.Contains(s.Katilimcilar(r.Id), x => x.Id == k.Id);
+    }
 }
