@@ -74,6 +74,17 @@ public sealed class Tablo
                 }
             }
         };
+        // The grid holds only the shown page, so a header click sorts the whole filtered list
+        // and the page is drawn again; the order then holds across pages.
+        Grid.Sorting += (_, e) =>
+        {
+            e.Handled = true;
+            var i = Grid.Columns.IndexOf(e.Column);
+            var artan = e.Column.SortDirection != System.ComponentModel.ListSortDirection.Ascending;
+            _suzulen = (artan ? _suzulen.OrderBy(s => s.Sira[i]) : _suzulen.OrderByDescending(s => s.Sira[i])).ToList();
+            Goster();
+            e.Column.SortDirection = artan ? System.ComponentModel.ListSortDirection.Ascending : System.ComponentModel.ListSortDirection.Descending;
+        };
     }
 
     /// <summary>Sütun başlığı için sağ tık menüsü:

@@ -260,7 +260,7 @@ public sealed class EtSiparisSayfasi : Sayfa
         var f = new Form()
             .Secim("kanal", "Kanal", kanallar.Select(x => new Secenek(x.Id, x.Ad)), kanallar[0].Id)
             .Para("tutar", "Yatan net tutar", zorunlu: true)
-            .Secim("hesap", "Banka hesabı", HizmetOrtak.Hesaplar(), null, aranabilir: true)
+            .Secim("hesap", "Banka hesabı", HizmetOrtak.Hesaplar(), null, zorunlu: true, aranabilir: true)
             .Tarih("t", "Tarih", O.Saat.Bugun).Metin("acik", "Açıklama (dönem)", "");
         FormPaneli("Kanal hakedişi", f, () =>
         {

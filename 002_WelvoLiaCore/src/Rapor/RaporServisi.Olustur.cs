@@ -374,9 +374,9 @@ public sealed partial class RaporServisi : ServisTemeli
             {
                 var cari = Cariler(); var per = Personeller(); var ont = Db.Atolyeler.AsNoTracking().ToDictionary(x => x.Id, x => x.Ad);
                 // true passes closed work orders as well, so completed jobs are available for the
-                // second report.
+                // second report, which keeps those whose delivery date falls in the range.
                 var emirler = new Servisler.AtolyeServisi(Db, O).IsEmirleri(true);
-                if (anahtar == "tamamlanan-isler") emirler = emirler.Where(x => x.Durum == IsEmriDurumu.TeslimEdildi).ToList();
+                if (anahtar == "tamamlanan-isler") emirler = emirler.Where(x => x.Durum == IsEmriDurumu.TeslimEdildi && (f.Bas is null || x.HedefTeslim >= f.Bas) && (f.Bit is null || x.HedefTeslim <= f.Bit)).ToList();
                 var t = Yeni(anahtar == "is-emirleri" ? "İş emirleri ve üretim durumları" : "Tamamlanan işler", anahtar == "is-emirleri" ? "" : Aralik(f),
                     new Sutun("No", SutunTuru.Metin, 1, false), new Sutun("İş", SutunTuru.Metin, 2.5, false), new Sutun("Müşteri", SutunTuru.Metin, 1.5, false), new Sutun("Ölçü", SutunTuru.Metin, 1, false),
                     new Sutun("Miktar", SutunTuru.Miktar, 1, false), new Sutun("Birim", SutunTuru.Metin, 0.6, false), new Sutun("Atölye", SutunTuru.Metin, 1, false), new Sutun("Sorumlu", SutunTuru.Metin, 1, false),

@@ -1,5 +1,6 @@
 using Xunit;
 using WelvoLia.Core.Ortak;
+using WelvoLia.Core.Rapor;
 using WelvoLia.Core.Servisler;
 using WelvoLia.Core.Veri;
 
@@ -60,6 +61,13 @@ public class AtolyeTestleri
         Assert.Equal(SiparisDurumu.Hazir, o.Db.Siparisler.Single().Durum);
         Assert.Throws<IsKuraliHatasi>(() => a.UretimiTamamla(e.Id, true));
         Assert.Equal(2, o.Stok(dolap));
+
+        // Tamamlanan işler raporu teslim tarihi (bugün + 10) aralıktaysa listeler.
+        a.Durum(e.Id, IsEmriDurumu.TeslimEdildi);
+        var rs = new RaporServisi(o.Db, o.O);
+        var bugun = o.O.Saat.Bugun;
+        Assert.Empty(rs.Olustur("tamamlanan-isler", new RaporFiltre(bugun.AddDays(-30), bugun)).Satirlar);
+        Assert.Single(rs.Olustur("tamamlanan-isler", new RaporFiltre(bugun, bugun.AddDays(30))).Satirlar);
     }
 
     [Fact]
